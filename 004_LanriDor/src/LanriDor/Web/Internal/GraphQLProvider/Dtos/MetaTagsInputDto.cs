@@ -1,0 +1,6 @@
+namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;
+
+public class MetaTagsInputDto
+{
+    public string PlaceHolder { get; set; }
+}

@@ -1,0 +1,41 @@
+using System;
+using LanriDor.Catalog.Model;
+using LanriDor.Settings;
+
+using Microsoft.AspNetCore.Http;
+
+namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
+{
+    public class WMSRequestParameters : RequestParameters
+    {
+        public WMSRequestParameters(HttpContext context, string postBodyString)
+            : base(context, postBodyString)
+        { }
+
+        protected override string LayerNameKey
+        {
+            get { return "layers"; }
+        }
+
+        /// <summary>
+        /// Layers flagged as missing Strmi are dropped. Only the Mpt, Sgd, Sgdx and Vbs catalog
+        /// types can be served over WMS.
+        /// </summary>
+        protected override bool IsLayerValid(Layer layer)
+        {
+            if (layer.CatalogItem.IsMissingStrmi.HasValue && layer.CatalogItem.IsMissingStrmi.Value)
+            {
+                return false;
+            }
+            return layer.CatalogType == SpatialItemType.Mpt ||
+                   layer.CatalogType == SpatialItemType.Sgd ||
+                   layer.CatalogType == SpatialItemType.Sgdx ||
+                   layer.CatalogType == SpatialItemType.Vbs;
+        }
+
+        protected override string XPathQuery
+        {
+            get { throw new NotImplementedException(); }
+        }
+    }
+}

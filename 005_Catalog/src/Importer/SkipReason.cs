@@ -1,0 +1,14 @@
+namespace Catalog.Importer
+{
+    /// <summary>
+    /// Reasons an import step skips a file or item.
+    /// </summary>
+    enum SkipReason
+    {
+        ItemAlreadyExistsInCatalog,
+        FileTooSmall,
+        SystemFile,
+        SystemDirectory,
+        UnknownFormat
+    }
+}
