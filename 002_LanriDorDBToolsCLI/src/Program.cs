@@ -100,7 +100,7 @@ namespace LanriDor.DBTools.CLI
 
                     var optionsField = options.DBActionInput.Split(':');
 
-                    var action = DBAction.CREATE;
+                    var action = DBAction.Create;
                     // Enum.TryParse also accepts numeric strings, so "1" parses to whichever
                     // DBAction member has that value.
                     if (!Enum.TryParse(optionsField[0], true, out action)) 
@@ -110,7 +110,7 @@ namespace LanriDor.DBTools.CLI
                         return;
                     }
 
-                    var schema = DBSchema.ALL;
+                    var schema = DBSchema.All;
                     if (optionsField.Length > 1 && !Enum.TryParse(optionsField[1], true, out schema)) 
                     {
                         Console.WriteLine(string.Format(Resources.ParserHelp_UnknownSchema, optionsField[1]));
@@ -123,7 +123,7 @@ namespace LanriDor.DBTools.CLI
                     // accepted but nothing reads it further.
                     if (options.ModifySGS) 
                     {
-                        if (action == DBAction.CREATE || action == DBAction.UPGRADE || action == DBAction.MIGRATE)
+                        if (action == DBAction.Create || action == DBAction.Upgrade || action == DBAction.Migrate)
                         {
                             if(string.IsNullOrEmpty(options.SGSFolder) || string.IsNullOrEmpty(options.TargetDBInput))
                             {
@@ -146,7 +146,7 @@ namespace LanriDor.DBTools.CLI
                     // folder must be given. An explicit "vN.NN" version needs a single schema
                     // because each schema has its own version line, while "latest" is allowed with
                     // ALL.
-                    if (action == DBAction.CREATE || action == DBAction.UPGRADE)
+                    if (action == DBAction.Create || action == DBAction.Upgrade)
                     {
                         if (!string.IsNullOrEmpty(options.TargetDBVersionInput) && !string.IsNullOrEmpty(options.SGSFolder))
                         {
@@ -174,7 +174,7 @@ namespace LanriDor.DBTools.CLI
                                 Environment.ExitCode = 1;
                                 return;
                             }
-                            if(version && schema == DBSchema.ALL)
+                            if(version && schema == DBSchema.All)
                             {
                                 Console.WriteLine(Resources.ParserHelp_VersionNotAllowedWhenAll);
                                 Environment.ExitCode = 1;
@@ -192,7 +192,7 @@ namespace LanriDor.DBTools.CLI
 
                     var uriDBObject = new UriDBObject(options.TargetDBInput);
 
-                    var dbType = DBType.POSTGRES;
+                    var dbType = DBType.PostgreSQL;
                     if (!Enum.TryParse(uriDBObject.Scheme, true, out dbType)) 
                     {
                         Console.WriteLine(string.Format(Resources.ParserHelp_UnknownDB, uriDBObject.Scheme));
@@ -200,19 +200,19 @@ namespace LanriDor.DBTools.CLI
                         return;
                     }
 
-                    if (action == DBAction.DROP) 
+                    if (action == DBAction.Drop) 
                     {
                         // With ALL, the three schemas are processed one after another. An
                         // exception in one leaves the earlier ones already applied, and the later
                         // ones are not attempted.
-                        if (schema == DBSchema.ALL)
+                        if (schema == DBSchema.All)
                         {
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Dropping} {DBSchema.CATALOG}");
-                            DBToolManager.DropDB(DBObject.BuildDBObject(dbType, DBSchema.CATALOG, options.TargetDBInput));
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Dropping} {DBSchema.MESSAGES}");
-                            DBToolManager.DropDB(DBObject.BuildDBObject(dbType, DBSchema.MESSAGES, options.TargetDBInput));
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Dropping} {DBSchema.STATISTICS}");
-                            DBToolManager.DropDB(DBObject.BuildDBObject(dbType, DBSchema.STATISTICS, options.TargetDBInput));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Dropping} {DBSchema.Catalog}");
+                            DBToolManager.DropDB(DBObject.BuildDBObject(dbType, DBSchema.Catalog, options.TargetDBInput));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Dropping} {DBSchema.Messages}");
+                            DBToolManager.DropDB(DBObject.BuildDBObject(dbType, DBSchema.Messages, options.TargetDBInput));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Dropping} {DBSchema.SGStatistics}");
+                            DBToolManager.DropDB(DBObject.BuildDBObject(dbType, DBSchema.SGStatistics, options.TargetDBInput));
                         }
                         else 
                         {
@@ -222,16 +222,16 @@ namespace LanriDor.DBTools.CLI
                         return; 
                     }
                     
-                    if (action == DBAction.CREATE)
+                    if (action == DBAction.Create)
                     {
-                        if (schema == DBSchema.ALL)
+                        if (schema == DBSchema.All)
                         {
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Creating} {DBSchema.CATALOG}");
-                            DBToolManager.CreateDB(DBObject.BuildDBObject(dbType, DBSchema.CATALOG, options.TargetDBInput), GetTargetDBVersion(DBSchema.CATALOG, options));
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Creating} {DBSchema.MESSAGES}");
-                            DBToolManager.CreateDB(DBObject.BuildDBObject(dbType, DBSchema.MESSAGES, options.TargetDBInput), GetTargetDBVersion(DBSchema.MESSAGES, options));
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Creating} {DBSchema.STATISTICS}");
-                            DBToolManager.CreateDB(DBObject.BuildDBObject(dbType, DBSchema.STATISTICS, options.TargetDBInput), GetTargetDBVersion(DBSchema.STATISTICS, options));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Creating} {DBSchema.Catalog}");
+                            DBToolManager.CreateDB(DBObject.BuildDBObject(dbType, DBSchema.Catalog, options.TargetDBInput), GetTargetDBVersion(DBSchema.Catalog, options));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Creating} {DBSchema.Messages}");
+                            DBToolManager.CreateDB(DBObject.BuildDBObject(dbType, DBSchema.Messages, options.TargetDBInput), GetTargetDBVersion(DBSchema.Messages, options));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Creating} {DBSchema.SGStatistics}");
+                            DBToolManager.CreateDB(DBObject.BuildDBObject(dbType, DBSchema.SGStatistics, options.TargetDBInput), GetTargetDBVersion(DBSchema.SGStatistics, options));
                         }
                         else 
                         {
@@ -250,16 +250,16 @@ namespace LanriDor.DBTools.CLI
                         return;
                     }
                     
-                    if (action == DBAction.UPGRADE) 
+                    if (action == DBAction.Upgrade) 
                     {
-                        if (schema == DBSchema.ALL)
+                        if (schema == DBSchema.All)
                         {
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Upgrading} {DBSchema.CATALOG}");
-                            DBToolManager.UpgradeDB(DBObject.BuildDBObject(dbType, DBSchema.CATALOG, options.TargetDBInput), GetTargetDBVersion(DBSchema.CATALOG, options), false);
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Upgrading} {DBSchema.MESSAGES}");
-                            DBToolManager.UpgradeDB(DBObject.BuildDBObject(dbType, DBSchema.MESSAGES, options.TargetDBInput), GetTargetDBVersion(DBSchema.MESSAGES, options), false);
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Upgrading} {DBSchema.STATISTICS}");
-                            DBToolManager.UpgradeDB(DBObject.BuildDBObject(dbType, DBSchema.STATISTICS, options.TargetDBInput), GetTargetDBVersion(DBSchema.STATISTICS, options), false);
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Upgrading} {DBSchema.Catalog}");
+                            DBToolManager.UpgradeDB(DBObject.BuildDBObject(dbType, DBSchema.Catalog, options.TargetDBInput), GetTargetDBVersion(DBSchema.Catalog, options), false);
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Upgrading} {DBSchema.Messages}");
+                            DBToolManager.UpgradeDB(DBObject.BuildDBObject(dbType, DBSchema.Messages, options.TargetDBInput), GetTargetDBVersion(DBSchema.Messages, options), false);
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Upgrading} {DBSchema.SGStatistics}");
+                            DBToolManager.UpgradeDB(DBObject.BuildDBObject(dbType, DBSchema.SGStatistics, options.TargetDBInput), GetTargetDBVersion(DBSchema.SGStatistics, options), false);
                         }
                         else 
                         {
@@ -276,15 +276,15 @@ namespace LanriDor.DBTools.CLI
                         return;
                     }
 
-                    if (action == DBAction.MIGRATE) 
+                    if (action == DBAction.Migrate) 
                     {
                         // A missing source is reported as an exception rather than a message, so
                         // it ends the process with exit code 1 through the catch below.
                         if (string.IsNullOrEmpty(options.SourceDBInput))
-                            throw new Exception(string.Format(Resources.ParserHelp_MissingSourceDBParam, DBAction.MIGRATE));
+                            throw new Exception(string.Format(Resources.ParserHelp_MissingSourceDBParam, DBAction.Migrate));
                         var uriDBObjectSource = new UriDBObject(options.SourceDBInput);
 
-                        var dbTypeSource = DBType.POSTGRES;
+                        var dbTypeSource = DBType.PostgreSQL;
                         if (!Enum.TryParse(uriDBObjectSource.Scheme, true, out dbTypeSource))
                         {
                             Console.WriteLine(string.Format(Resources.ParserHelp_UnknownDB, uriDBObjectSource.Scheme));
@@ -292,18 +292,18 @@ namespace LanriDor.DBTools.CLI
                             return;
                         }
 
-                        if (schema == DBSchema.ALL)
+                        if (schema == DBSchema.All)
                         {
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Migrating} {DBSchema.CATALOG}");
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Migrating} {DBSchema.Catalog}");
                             // Within ALL, the catalog is migrated with false and no version, while
                             // messages and statistics get true plus a target version. A
                             // single-schema migrate always uses false and null, even for messages
                             // or statistics.
-                            DBToolManager.MigrateDB(DBObject.BuildDBObject(dbTypeSource, DBSchema.CATALOG, options.SourceDBInput), DBObject.BuildDBObject(dbType, DBSchema.CATALOG, options.TargetDBInput), false, null);
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Migrating} {DBSchema.MESSAGES}");
-                            DBToolManager.MigrateDB(DBObject.BuildDBObject(dbTypeSource, DBSchema.MESSAGES, options.SourceDBInput), DBObject.BuildDBObject(dbType, DBSchema.MESSAGES, options.TargetDBInput), true, GetTargetDBVersion(DBSchema.MESSAGES, options));
-                            Console.WriteLine($"\t- {Resources.ParserHelp_Migrating} {DBSchema.STATISTICS}");
-                            DBToolManager.MigrateDB(DBObject.BuildDBObject(dbTypeSource, DBSchema.STATISTICS, options.SourceDBInput), DBObject.BuildDBObject(dbType, DBSchema.STATISTICS, options.TargetDBInput), true, GetTargetDBVersion(DBSchema.STATISTICS, options));
+                            DBToolManager.MigrateDB(DBObject.BuildDBObject(dbTypeSource, DBSchema.Catalog, options.SourceDBInput), DBObject.BuildDBObject(dbType, DBSchema.Catalog, options.TargetDBInput), false, null);
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Migrating} {DBSchema.Messages}");
+                            DBToolManager.MigrateDB(DBObject.BuildDBObject(dbTypeSource, DBSchema.Messages, options.SourceDBInput), DBObject.BuildDBObject(dbType, DBSchema.Messages, options.TargetDBInput), true, GetTargetDBVersion(DBSchema.Messages, options));
+                            Console.WriteLine($"\t- {Resources.ParserHelp_Migrating} {DBSchema.SGStatistics}");
+                            DBToolManager.MigrateDB(DBObject.BuildDBObject(dbTypeSource, DBSchema.SGStatistics, options.SourceDBInput), DBObject.BuildDBObject(dbType, DBSchema.SGStatistics, options.TargetDBInput), true, GetTargetDBVersion(DBSchema.SGStatistics, options));
                         }
                         else 
                         {
@@ -348,7 +348,7 @@ namespace LanriDor.DBTools.CLI
         private static void RunScript(CommandLineOptions options) 
         {
             var scriptPath = options.Script.Split(':');
-            var schema = DBSchema.CATALOG;
+            var schema = DBSchema.Catalog;
             // A bad schema or ALL ends the process immediately, unlike the bad-scheme case further
             // down, which only sets ExitCode and returns.
             if (!Enum.TryParse(scriptPath[0], true, out schema)) 
@@ -356,7 +356,7 @@ namespace LanriDor.DBTools.CLI
                 Console.WriteLine(string.Format(Resources.ParserHelp_UnknownSchema, scriptPath[0]));
                 Environment.Exit(1);
             }
-            if (schema == DBSchema.ALL) 
+            if (schema == DBSchema.All) 
             {
                 Console.WriteLine(string.Format(Resources.ParserHelp_AllSchemasNotSupported, schema));
                 Environment.Exit(1);
@@ -367,7 +367,7 @@ namespace LanriDor.DBTools.CLI
 
             var uriDBObject = new UriDBObject(options.DBForScript);
 
-            var dbType = DBType.POSTGRES;
+            var dbType = DBType.PostgreSQL;
             if (!Enum.TryParse(uriDBObject.Scheme, true, out dbType)) 
             {
                 Console.WriteLine(string.Format(Resources.ParserHelp_UnknownDB, uriDBObject.Scheme));
@@ -385,7 +385,7 @@ namespace LanriDor.DBTools.CLI
         /// </summary>
         private static string GetTargetDBVersion(DBSchema dbSchema, CommandLineOptions options) 
         {
-            if (dbSchema == DBSchema.ALL)
+            if (dbSchema == DBSchema.All)
                 return null;
 
             if (!string.IsNullOrEmpty(options.TargetDBVersionInput))
@@ -400,7 +400,7 @@ namespace LanriDor.DBTools.CLI
 
             if (!string.IsNullOrEmpty(options.SGSFolder)) 
             {
-                if (dbSchema == DBSchema.CATALOG) 
+                if (dbSchema == DBSchema.Catalog) 
                 {
                     // The version file is looked for first in the install folder and then in its
                     // bin subfolder. If neither file exists, ReadAllText throws. The file text is
@@ -410,14 +410,14 @@ namespace LanriDor.DBTools.CLI
 
                     return File.ReadAllText(pathVer);
                 }
-                if (dbSchema == DBSchema.MESSAGES)
+                if (dbSchema == DBSchema.Messages)
                 {
                     var pathVer = Path.Combine(options.SGSFolder, "MESSAGES_DB.VER");
                     if (!File.Exists(pathVer)) pathVer = Path.Combine(options.SGSFolder, "bin", "MESSAGES_DB.VER");
 
                     return File.ReadAllText(pathVer);
                 }
-                if (dbSchema == DBSchema.STATISTICS)
+                if (dbSchema == DBSchema.SGStatistics)
                 {
                     var pathVer = Path.Combine(options.SGSFolder, "SGSTATISTICS_DB.VER");
                     if( !File.Exists(pathVer) ) pathVer = Path.Combine(options.SGSFolder, "bin", "SGSTATISTICS_DB.VER");
