@@ -1,0 +1,19 @@
+-- Catalog database, version v1.00 (SQLite). [Run:Transaction]
+CREATE TABLE Version (Ver TEXT NOT NULL);
+INSERT INTO Version (Ver) VALUES ('v1.00');
+
+CREATE TABLE Sites (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL);
+CREATE TABLE Groups (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER REFERENCES Sites (Id), Name TEXT NOT NULL);
+CREATE TABLE Users (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER REFERENCES Sites (Id), GroupId INTEGER REFERENCES Groups (Id),
+    Username TEXT NOT NULL, Permission INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE LayerAliases (Id INTEGER PRIMARY KEY AUTOINCREMENT, Alias TEXT NOT NULL,
+    IsGlobalAlias BOOLEAN NOT NULL DEFAULT 0, IsDeleted BOOLEAN NOT NULL DEFAULT 0);
+CREATE TABLE SpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type TEXT, UserId INTEGER REFERENCES Users (Id),
+    SourceProjection TEXT, Alias1 INTEGER REFERENCES LayerAliases (Id), Alias2 INTEGER REFERENCES LayerAliases (Id),
+    PublishLevelRead INTEGER, PublishLevelWrite INTEGER,
+    AllowedSitesViewAccess TEXT, AllowedSitesEditAccess TEXT, AllowedGroupsViewAccess TEXT,
+    AllowedGroupsEditAccess TEXT, AllowedUsersViewAccess TEXT, AllowedUsersEditAccess TEXT);
+CREATE TABLE FileRepository (Id INTEGER PRIMARY KEY AUTOINCREMENT, CatalogItem INTEGER REFERENCES SpatialItems (Id),
+    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt TEXT);
+CREATE TABLE AwaitingSpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT);
+CREATE TABLE ScanningOutputMessages (Id INTEGER PRIMARY KEY AUTOINCREMENT, Message TEXT, RowModifiedAt TEXT);
