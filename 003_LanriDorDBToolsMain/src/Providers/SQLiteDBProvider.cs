@@ -26,7 +26,7 @@ namespace LanriDor.DBTools.Main.Providers
             // File name is the schema name lower-cased plus ".db", inside that folder; for example
             // "/data" with schema Catalog gives "/data/catalog.db".
             _ConnectionStringForSGSConfig = Path.Combine(path, dbSchema.ToString().ToLower() + ".db");
-            ConnectionString = $"Data Source=" + _ConnectionStringForSGSConfig;
+            ConnectionString = $"Data Source=" + _ConnectionStringForSGSConfig + ";Foreign Keys=False";
         }
     }
 
