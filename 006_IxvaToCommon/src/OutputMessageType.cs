@@ -16,7 +16,8 @@ namespace IxvaTo.Common
     {
         Error = 1,
         Warning = 2,
-        Information = 3
+        Info = 3,
+        Alert = 4
     }
 
     // ReSharper disable once InconsistentNaming

@@ -37,8 +37,8 @@ namespace IxvaTo.Common
 
     public enum LayerAccessType
     {
-        View = 1,
-        Edit = 2
+        Read = 1,
+        Write = 2
     }
 
     public enum LayerErrorType

@@ -162,17 +162,17 @@ namespace Catalog.API
                 if (requestingUser != null)
                 {
                     // Super and site admins skip the read-permission filter and see every layer of
-                    // the site. Everyone else sees Public and Internal layers, Site layers of
+                    // the site. Everyone else sees All and SelectedList layers, Site layers of
                     // their own site, Group layers of their group and Private layers they own.
                     if (requestingUser.Permission.GetPermissionType() != UserPermissionType.SuperAdmin && requestingUser.Permission.GetPermissionType() != UserPermissionType.SiteAdmin)
                     {
-                        AbstractCriterion accessCriterion = Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Public);
+                        AbstractCriterion accessCriterion = Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.All);
                         if (requestingUser != null)
                         {
-                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.And(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Site), Restrictions.Eq("_Site.Id", requestingUser.Site.Id)));
-                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.And(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Group), Restrictions.Eq("_Group.Id", requestingUser._Group.Id)));
-                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.And(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Private), Restrictions.Eq("_User.Id", requestingUser.Id)));
-                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Internal));
+                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.And(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.Site), Restrictions.Eq("_Site.Id", requestingUser.Site.Id)));
+                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.And(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.Group), Restrictions.Eq("_Group.Id", requestingUser._Group.Id)));
+                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.And(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.Private), Restrictions.Eq("_User.Id", requestingUser.Id)));
+                            accessCriterion = Restrictions.Or(accessCriterion, Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.SelectedList));
                         }
 
                         fetchCriteria.Add(accessCriterion);
@@ -182,9 +182,9 @@ namespace Catalog.API
 
                 if (excludePublishLevelReadZero)
                 {
-                    // This drops Local layers from both the page and the search count.
-                    fetchCriteria.Add(Restrictions.Not(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Local)));
-                    countSearchCriteria.Add(Restrictions.Not(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelEnum.Local)));
+                    // This drops None-level layers from both the page and the search count.
+                    fetchCriteria.Add(Restrictions.Not(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.None)));
+                    countSearchCriteria.Add(Restrictions.Not(Restrictions.Eq("PublishLevelRead.Id", (long)PublishLevelType.None)));
                 }
 
                 if (layerIdList != null && layerIdList.Any())

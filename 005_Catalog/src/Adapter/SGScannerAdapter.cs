@@ -440,7 +440,7 @@ namespace Catalog.Adapter
         item.FileSize = fileInfo.Length;
         item.Type = SGLayerToCatalog.GetGeometryType(adapter.GetLayerType());
         // Layers whose geometry type maps to None are dropped without any message.
-        if (item.Type == SpatialItemType.None)
+        if (item.Type == SpatialItemType.Unsupported)
           return null;
         item.SourceGeoInformation = new GeographicalInformation();
 

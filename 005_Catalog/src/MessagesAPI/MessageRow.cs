@@ -170,7 +170,7 @@ namespace Catalog.MessagesAPI
             {
                 // Only a stored role name that matches the enum exactly is parsed; any other
                 // non-null text becomes Standard. NULL stays null.
-                operatorUserRole = Enum.IsDefined(typeof(UserPermissionType), reader.GetString("OperatorUserRole")) ? Enum.Parse<UserPermissionType>(reader.GetString("OperatorUserRole")) : UserPermissionType.Standard;
+                operatorUserRole = Enum.IsDefined(typeof(UserPermissionType), reader.GetString("OperatorUserRole")) ? Enum.Parse<UserPermissionType>(reader.GetString("OperatorUserRole")) : UserPermissionType.Viewer;
             }
             else
             {

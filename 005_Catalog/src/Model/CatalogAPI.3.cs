@@ -609,7 +609,7 @@ namespace Catalog.Model
 
             foreach (var scanLayer in spatialItems)
             {
-                if (scanLayer.Type == SpatialItemType.Unknown) continue;
+                if (scanLayer.Type == SpatialItemType.Unsupported) continue;
 
                 if (dataSource != null)
                 {

@@ -121,7 +121,7 @@ namespace Catalog.StatisticsAPI
             string serverName = reader.IsDBNull(reader.GetOrdinal("ServerName")) ? default : reader.GetString("ServerName");
             // A layer type name not defined in the enum maps to Undefined.
             SpatialItemType? layerType = reader.IsDBNull(reader.GetOrdinal("LayerType")) ? default :
-                (SpatialItemType)(Enum.IsDefined(typeof(SpatialItemType), reader.GetString("LayerType")) ? Enum.Parse<SpatialItemType>(reader.GetString("LayerType")) : SpatialItemType.Undefined); // default for data that was inserted before the support of Future Layer type
+                (SpatialItemType)(Enum.IsDefined(typeof(SpatialItemType), reader.GetString("LayerType")) ? Enum.Parse<SpatialItemType>(reader.GetString("LayerType")) : SpatialItemType.Unsupported); // default for data that was inserted before the support of Future Layer type
             string serverIP = reader.IsDBNull(reader.GetOrdinal("ServerIP")) ? default : reader.GetString("ServerIP");
             long dataSiteId = reader.IsDBNull(reader.GetOrdinal("DataSiteId")) ? default : reader.GetInt64("DataSiteId");
             string dataSiteName = reader.IsDBNull(reader.GetOrdinal("DataSiteName")) ? default : reader.GetString("DataSiteName");

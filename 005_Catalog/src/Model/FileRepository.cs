@@ -1,0 +1,32 @@
+using System;
+
+namespace Catalog.Model
+{
+    /// <summary>
+    /// An uploaded file: where it is stored, its size, who uploaded it and the layer it became.
+    /// </summary>
+    [Serializable]
+    public class FileRepository : Entity
+    {
+        public virtual SpatialItem CatalogItem { get; set; }
+
+        public virtual CatalogUser UserUploaded { get; set; }
+
+        /// <summary>
+        /// The full path of the stored file.
+        /// </summary>
+        public virtual string FullPath { get; set; }
+
+        /// <summary>
+        /// The path relative to the upload folder.
+        /// </summary>
+        public virtual string RelativePath { get; set; }
+
+        public virtual long FileSize { get; set; }
+
+        /// <summary>
+        /// True once the whole file has been received.
+        /// </summary>
+        public virtual bool IsComplete { get; set; }
+    }
+}

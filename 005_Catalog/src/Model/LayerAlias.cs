@@ -1,0 +1,15 @@
+using System;
+
+namespace Catalog.Model
+{
+    /// <summary>
+    /// An alias name a layer can be requested by.
+    /// </summary>
+    [Serializable]
+    public class LayerAlias : Entity
+    {
+        public virtual string Alias { get; set; }
+
+        public virtual bool IsDeleted { get; set; }
+    }
+}
