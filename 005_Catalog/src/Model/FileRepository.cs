@@ -28,5 +28,7 @@ namespace Catalog.Model
         /// True once the whole file has been received.
         /// </summary>
         public virtual bool IsComplete { get; set; }
+
+        public virtual DateTime CreatedAt { get; set; }
     }
 }

@@ -13,6 +13,11 @@ namespace Catalog.Model
         public virtual string ScanId { get; set; }
 
         /// <summary>
+        /// Last time the row was written; rows older than an hour are deleted at start-up.
+        /// </summary>
+        public virtual DateTime? RowModifiedAt { get; set; }
+
+        /// <summary>
         /// The scan's messages, by category.
         /// </summary>
         public virtual Dictionary<string, List<string>> DataObject { get; set; }

@@ -23,5 +23,10 @@ namespace Catalog.Model
         public virtual CatalogSite Site { get; set; }
 
         public virtual bool IsGlobalSetting { get; set; }
+
+        /// <summary>
+        /// Last time the row was written.
+        /// </summary>
+        public virtual DateTime? RowModifiedAt { get; set; }
     }
 }

@@ -124,6 +124,11 @@ namespace Catalog.Model
 
         public virtual bool IsO3DMLVirtualLayer { get; set; }
 
+        /// <summary>
+        /// The index of the layer's current cache folder; raised to drop the cached data.
+        /// </summary>
+        public virtual long CacheCurrentIndex { get; set; }
+
         #region Data adapter details
 
         public virtual List<LayerAttribute> DataAdapterAttributes { get; set; }
@@ -178,6 +183,27 @@ namespace Catalog.Model
         /// The layer's id and name, for messages.
         /// </summary>
         public virtual string CatalogIDDescription => $"{Id} ({Name})";
+
+        /// <summary>
+        /// The source's full path, see <see cref="GetFullPath"/>.
+        /// </summary>
+        public virtual string SourcePath => GetFullPath();
+
+        /// <summary>
+        /// True when the layer's type lies within the given type or group of types.
+        /// </summary>
+        public virtual bool IsTypeOf(SpatialItemType type)
+        {
+            return Type != SpatialItemType.Unsupported && (Type & type) == Type;
+        }
+
+        /// <summary>
+        /// Moves the layer to a new cache folder, so the cached data is built again.
+        /// </summary>
+        public virtual void IncrementCachePath()
+        {
+            CacheCurrentIndex++;
+        }
 
         /// <summary>
         /// The source's full path: the data source's connection path joined with the relative
