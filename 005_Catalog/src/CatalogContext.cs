@@ -37,4 +37,24 @@ namespace Catalog
         string Description { get; }
         SessionProvider DatabaseContext { get; }
     }
+
+    /// <summary>
+    /// One catalog database: its engine and the session provider that CatalogContextFactory builds
+    /// for it.
+    /// </summary>
+    public class CatalogContext : ICatalogContext
+    {
+        public CatalogContext(DatabaseType databaseType, string description, SessionProvider databaseContext)
+        {
+            DatabaseType = databaseType;
+            Description = description;
+            DatabaseContext = databaseContext;
+        }
+
+        public DatabaseType DatabaseType { get; private set; }
+
+        public string Description { get; private set; }
+
+        public SessionProvider DatabaseContext { get; private set; }
+    }
 }

@@ -2,18 +2,67 @@
 CREATE TABLE Version (Ver TEXT NOT NULL);
 INSERT INTO Version (Ver) VALUES ('v1.00');
 
-CREATE TABLE Sites (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL);
-CREATE TABLE Groups (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER REFERENCES Sites (Id), Name TEXT NOT NULL);
+CREATE TABLE Sites (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT NOT NULL, Description TEXT, IsDefault BOOLEAN NOT NULL DEFAULT 0, IsActive BOOLEAN NOT NULL DEFAULT 1, ExpireDate TEXT,
+    LimitSessionsFlag BOOLEAN NOT NULL DEFAULT 0, LimitSessionsValue INTEGER NOT NULL DEFAULT 0, LimitStorageFlag BOOLEAN NOT NULL DEFAULT 0, LimitStorageValueMB INTEGER NOT NULL DEFAULT 0,
+    IsTefPlusAllowed BOOLEAN NOT NULL DEFAULT 0, IsPublicProjectAllowed BOOLEAN NOT NULL DEFAULT 0, DateCreated TEXT, TotalFileSize INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE Groups (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER REFERENCES Sites (Id), Name TEXT NOT NULL, Description TEXT, DataSourceId INTEGER,
+    IsActive BOOLEAN NOT NULL DEFAULT 1, ExpireDate TEXT, LimitSessionsFlag BOOLEAN NOT NULL DEFAULT 0, LimitSessionsValue INTEGER NOT NULL DEFAULT 0, LimitStorageFlag BOOLEAN NOT NULL DEFAULT 0, LimitStorageValueMB INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE Users (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER REFERENCES Sites (Id), GroupId INTEGER REFERENCES Groups (Id),
-    Username TEXT NOT NULL, Permission INTEGER NOT NULL DEFAULT 0);
+    Username TEXT NOT NULL, Permission INTEGER NOT NULL DEFAULT 0, DisplayName TEXT, IsActive BOOLEAN NOT NULL DEFAULT 1, ExpireDate TEXT,
+    LimitSessionsFlag BOOLEAN NOT NULL DEFAULT 0, LimitSessionsValue INTEGER NOT NULL DEFAULT 0, LimitStorageFlag BOOLEAN NOT NULL DEFAULT 0, LimitStorageValueMB INTEGER NOT NULL DEFAULT 0, IsSGCloudUser BOOLEAN NOT NULL DEFAULT 0,
+    AccessTokenKey TEXT, String1 TEXT, String2 TEXT, PasswordHash TEXT, PasswordSalt TEXT, Password TEXT,
+    PasswordNeverExpires BOOLEAN NOT NULL DEFAULT 0, PasswordChangeRequired BOOLEAN NOT NULL DEFAULT 0, PasswordChangedAt TEXT);
 CREATE TABLE LayerAliases (Id INTEGER PRIMARY KEY AUTOINCREMENT, Alias TEXT NOT NULL,
     IsGlobalAlias BOOLEAN NOT NULL DEFAULT 0, IsDeleted BOOLEAN NOT NULL DEFAULT 0);
+CREATE TABLE SpatialReferences (Id INTEGER PRIMARY KEY AUTOINCREMENT, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN NOT NULL DEFAULT 0, IsWKTFull BOOLEAN NOT NULL DEFAULT 0);
 CREATE TABLE SpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type TEXT, UserId INTEGER REFERENCES Users (Id),
-    SourceProjection TEXT, Alias1 INTEGER REFERENCES LayerAliases (Id), Alias2 INTEGER REFERENCES LayerAliases (Id),
+    SourceProjection INTEGER, Alias1 INTEGER REFERENCES LayerAliases (Id), Alias2 INTEGER REFERENCES LayerAliases (Id),
     PublishLevelRead INTEGER, PublishLevelWrite INTEGER,
     AllowedSitesViewAccess TEXT, AllowedSitesEditAccess TEXT, AllowedGroupsViewAccess TEXT,
-    AllowedGroupsEditAccess TEXT, AllowedUsersViewAccess TEXT, AllowedUsersEditAccess TEXT);
+    AllowedGroupsEditAccess TEXT, AllowedUsersViewAccess TEXT, AllowedUsersEditAccess TEXT,
+    Description TEXT, LayerName TEXT, RelativePath TEXT, SourceTableName TEXT, LayerTags TEXT, GuidId TEXT,
+    IsDeleted BOOLEAN NOT NULL DEFAULT 0, DeletedAt TEXT, LayerCreatedAt TEXT, LayerModifiedAt TEXT, SourceCreatedAt TEXT, SourceModifiedAt TEXT,
+    FileSize INTEGER NOT NULL DEFAULT 0, FeatureCount INTEGER NOT NULL DEFAULT 0, DataSourceId INTEGER, CategoryItem INTEGER, ResourcesFolderId INTEGER, IsPublicProject BOOLEAN NOT NULL DEFAULT 0,
+    Metadata INTEGER, BaseHash TEXT, SuggestedBlockSize INTEGER NOT NULL DEFAULT 0, MaximumRequestSize INTEGER NOT NULL DEFAULT 0, IsAutoBlockWidth BOOLEAN NOT NULL DEFAULT 0,
+    FlyContainedLayersArray TEXT, TileData TEXT, IsMissingStrmi BOOLEAN, IsO3DMLVirtualLayer BOOLEAN NOT NULL DEFAULT 0, CacheCurrentIndex INTEGER NOT NULL DEFAULT 0,
+    SourceWidth INTEGER NOT NULL DEFAULT 0, SourceHeight INTEGER NOT NULL DEFAULT 0, SourceUppX REAL NOT NULL DEFAULT 0, SourceUppY REAL NOT NULL DEFAULT 0, SourceTopLeftX REAL NOT NULL DEFAULT 0, SourceTopLeftY REAL NOT NULL DEFAULT 0,
+    SourceBottomRightX REAL NOT NULL DEFAULT 0, SourceBottomRightY REAL NOT NULL DEFAULT 0, SourceProjectionWKTFull INTEGER,
+    LatLonWidth INTEGER NOT NULL DEFAULT 0, LatLonHeight INTEGER NOT NULL DEFAULT 0, LatLonUppX REAL NOT NULL DEFAULT 0, LatLonUppY REAL NOT NULL DEFAULT 0, LatLonTopLeftX REAL NOT NULL DEFAULT 0, LatLonTopLeftY REAL NOT NULL DEFAULT 0,
+    LatLonBottomRightX REAL NOT NULL DEFAULT 0, LatLonBottomRightY REAL NOT NULL DEFAULT 0, LatLonProjection INTEGER, LatLonProjectionWKTFull INTEGER,
+    DataAdapterAttributes TEXT, DataAdapterLayerType TEXT, DataAdapterSRSList TEXT, DataAdapterProperties TEXT,
+    DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion INTEGER NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT 0,
+    SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE FileRepository (Id INTEGER PRIMARY KEY AUTOINCREMENT, CatalogItem INTEGER REFERENCES SpatialItems (Id),
-    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt TEXT);
-CREATE TABLE AwaitingSpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT);
-CREATE TABLE ScanningOutputMessages (Id INTEGER PRIMARY KEY AUTOINCREMENT, Message TEXT, RowModifiedAt TEXT);
+    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt TEXT,
+    RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT 0, CreatedAt TEXT);
+CREATE TABLE AwaitingSpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Session TEXT, SpatialItemString TEXT);
+CREATE TABLE ScanningOutputMessages (Id INTEGER PRIMARY KEY AUTOINCREMENT, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);
+
+CREATE TABLE DataSources (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Description TEXT, Site INTEGER, DataSourceType INTEGER NOT NULL DEFAULT 0, ConnPath TEXT,
+    ConnServer TEXT, ConnPort TEXT, ConnDatabase TEXT, ConnServiceName TEXT, ConnUsername TEXT, ConnPassword TEXT,
+    IsDeleted BOOLEAN NOT NULL DEFAULT 0, AutoScan BOOLEAN NOT NULL DEFAULT 0, AutoScanPeriod INTEGER NOT NULL DEFAULT 0, ForceScan BOOLEAN NOT NULL DEFAULT 0, LastScanAt TEXT, SkipBBOXCalc BOOLEAN NOT NULL DEFAULT 0,
+    DefaultCategory INTEGER, LastReadLevel INTEGER, LastWriteLevel INTEGER, LastReadSelectedEntities TEXT, LastWriteSelectedEntities TEXT);
+CREATE TABLE DataSourceDefaultOwners (Id INTEGER PRIMARY KEY AUTOINCREMENT, DataSourceId INTEGER, Owner INTEGER);
+CREATE TABLE Categories (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER, Path TEXT, OrderValue REAL NOT NULL DEFAULT 0);
+CREATE TABLE Settings (Id INTEGER PRIMARY KEY AUTOINCREMENT, "key" TEXT, Value TEXT, ValueType TEXT, Site INTEGER, IsGlobalSetting BOOLEAN NOT NULL DEFAULT 0, RowModifiedAt TEXT);
+CREATE TABLE ProjectVersionings (Id INTEGER PRIMARY KEY AUTOINCREMENT, CatalogItem INTEGER, FileRepository INTEGER, FlyContainedLayersArray TEXT, CreatedAt TEXT);
+CREATE TABLE SGTasks (Id INTEGER PRIMARY KEY AUTOINCREMENT, TaskName TEXT, ItemId TEXT, Status INTEGER, ServerName TEXT, ServerIp TEXT,
+    StartAt TEXT, EndAt TEXT, KeepAliveAt TEXT);
+CREATE TABLE FormalMetadata (Id INTEGER PRIMARY KEY AUTOINCREMENT, Xml TEXT);
+CREATE TABLE ClusterSettings (Id INTEGER PRIMARY KEY AUTOINCREMENT, GlobalSessions TEXT);
+CREATE TABLE CustomFields (Id INTEGER PRIMARY KEY AUTOINCREMENT, QueryName TEXT, PropertyName TEXT, FieldType INTEGER NOT NULL DEFAULT 0, Enabled BOOLEAN NOT NULL DEFAULT 0);
+
+CREATE TABLE PublishLevels (Id INTEGER PRIMARY KEY, Level TEXT, LevelDescription TEXT);
+INSERT INTO PublishLevels (Id, Level, LevelDescription) VALUES (1, 'None', 'None'), (2, 'Private', 'Private'),
+    (3, 'Group', 'Group'), (4, 'All', 'All'), (5, 'SelectedList', 'Selected list'), (6, 'Site', 'Site');
+CREATE TABLE UserPermissions (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
+INSERT INTO UserPermissions (Id, Name, Description) VALUES (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
+    (4, 'SiteAdmin', 'Site administrator'), (5, 'SuperAdmin', 'Super administrator');
+CREATE TABLE UserCredentials (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
+INSERT INTO UserCredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms'), (2, 'Windows', 'Windows'),
+    (3, 'AD', 'AD'), (4, 'Custom', 'Custom');
+CREATE TABLE AccessTypes (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
+INSERT INTO AccessTypes (Id, Name, Description) VALUES (1, 'View', 'View'), (2, 'Edit', 'Edit');
+CREATE TABLE TaskStatuses (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
+INSERT INTO TaskStatuses (Id, Name, Description) VALUES (1, 'Pending', 'Pending'), (2, 'Working', 'Working'),
+    (3, 'Succeed', 'Succeed'), (4, 'Failed', 'Failed');

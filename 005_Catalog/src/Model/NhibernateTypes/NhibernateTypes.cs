@@ -10,6 +10,7 @@ using System.Drawing.Imaging;
 using System.Reflection;
 using System.Xml.Serialization;
 using NHibernate.Engine;
+using NHibernate.UserTypes;
 using NHibernate.Dialect;
 using NHibernate.Criterion;
 using NHibernate.Dialect.Function;
@@ -101,4 +102,41 @@ namespace Catalog.Model.NhibernateTypes
     #endregion
 
 
+
+    /// <summary>
+    /// Stores a property as its JSON text in one text column (settings values, data adapter lists
+    /// and dictionaries).
+    /// </summary>
+    [Serializable]
+    public class JsonType<T> : IUserType
+    {
+        public SqlType[] SqlTypes => new[] { new StringClobSqlType() };
+
+        public Type ReturnedType => typeof(T);
+
+        public bool IsMutable => true;
+
+        public new bool Equals(object x, object y) => JsonConvert.SerializeObject(x) == JsonConvert.SerializeObject(y);
+
+        public int GetHashCode(object x) => x == null ? 0 : JsonConvert.SerializeObject(x).GetHashCode();
+
+        public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
+        {
+            var text = NHibernateUtil.StringClob.NullSafeGet(rs, names[0], session) as string;
+            return string.IsNullOrEmpty(text) ? null : JsonConvert.DeserializeObject<T>(text);
+        }
+
+        public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
+        {
+            NHibernateUtil.StringClob.NullSafeSet(cmd, value == null ? null : JsonConvert.SerializeObject(value), index, session);
+        }
+
+        public object DeepCopy(object value) => value == null ? null : JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));
+
+        public object Replace(object original, object target, object owner) => DeepCopy(original);
+
+        public object Assemble(object cached, object owner) => DeepCopy(cached);
+
+        public object Disassemble(object value) => DeepCopy(value);
+    }
 }
