@@ -13,6 +13,7 @@ namespace LanriDor.Tests.DBTools;
 /// the process) against SQLite, and against PostgreSQL and MariaDB when .ci/run gives their URIs.
 /// One class, so the cases that share a server run one after another.
 /// </summary>
+[Collection("Database servers")]
 public class DBToolCliTests
 {
     public static TheoryData<string> Engines => new() { "sqlite", "postgresql", "mysql" };
