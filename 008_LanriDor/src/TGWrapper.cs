@@ -323,7 +323,7 @@ namespace LanriDor
         {
             try
             {
-                Logger.Debug("Start DoGetMptPath: guid " + pGuid + ", MapName " + MapName, level: LogLevel.DETAILED);
+                Logger.Debug("Start DoGetMptPath: guid " + pGuid + ", MapName " + MapName, logLevel: LogLevel.Debug);
                 if (string.IsNullOrEmpty(pGuid) || string.IsNullOrEmpty(MapName))
                 {
                     return "\0";
@@ -345,7 +345,7 @@ namespace LanriDor
                         var fullPath = layer.CatalogItem.GetFullPath();
                         if (!string.IsNullOrEmpty(fullPath))
                         {
-                            Logger.Debug($"Return DoGetMptPath: guid {pGuid}, MapName {MapName}, fullPath {fullPath}", level: LogLevel.DETAILED);
+                            Logger.Debug($"Return DoGetMptPath: guid {pGuid}, MapName {MapName}, fullPath {fullPath}", logLevel: LogLevel.Debug);
                             // The explicit terminator is appended because the native side expects
                             // a null-terminated path.
                             return fullPath + "\0";
@@ -357,7 +357,7 @@ namespace LanriDor
             {
                 Logger.Error($"tg.dll - DoGetMptPath, Map Name: {MapName}, Guid: {(pGuid == null ? "NULL" : pGuid.ToString())}", ex);
             }
-            Logger.Debug($"Return2 DoGetMptPath: guid {pGuid}, MapName {MapName}, fullPath ", level: LogLevel.DETAILED);
+            Logger.Debug($"Return2 DoGetMptPath: guid {pGuid}, MapName {MapName}, fullPath ", logLevel: LogLevel.Debug);
             return "\0";
         }
 

@@ -28,27 +28,27 @@ public class LayerAccessesManager : ObjectsManagerBase<string, AccessesForLayer>
         var result = new AccessesForLayer();
         foreach (var layerAccess in layerAccesses)
         {
-            if (layerAccess.Access.Id == (int)AccessType.View && layerAccess.Site != null)
+            if (layerAccess.Access.Id == (int)AccessTypeEnum.View && layerAccess.Site != null)
             {
                 result.SiteViewAceesses.Add(layerAccess.Site.Id);
             }
-            else if (layerAccess.Access.Id == (int)AccessType.Edit && layerAccess.Site != null)
+            else if (layerAccess.Access.Id == (int)AccessTypeEnum.Edit && layerAccess.Site != null)
             {
                 result.SiteEditAceesses.Add(layerAccess.Site.Id);
             }
-            else if (layerAccess.Access.Id == (int)AccessType.View && layerAccess.Group != null)
+            else if (layerAccess.Access.Id == (int)AccessTypeEnum.View && layerAccess.Group != null)
             {
                 result.GroupViewAceesses.Add(layerAccess.Group.Id);
             }
-            else if (layerAccess.Access.Id == (int)AccessType.Edit && layerAccess.Group != null)
+            else if (layerAccess.Access.Id == (int)AccessTypeEnum.Edit && layerAccess.Group != null)
             {
                 result.GroupEditAceesses.Add(layerAccess.Group.Id);
             }
-            else if (layerAccess.Access.Id == (int)AccessType.View && layerAccess.User != null)
+            else if (layerAccess.Access.Id == (int)AccessTypeEnum.View && layerAccess.User != null)
             {
                 result.UserViewAceesses.Add(layerAccess.User.Id);
             }
-            else if (layerAccess.Access.Id == (int)AccessType.Edit && layerAccess.User != null)
+            else if (layerAccess.Access.Id == (int)AccessTypeEnum.Edit && layerAccess.User != null)
             {
                 result.UserEditAceesses.Add(layerAccess.User.Id);
             }

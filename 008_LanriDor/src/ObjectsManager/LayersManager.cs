@@ -201,7 +201,7 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
                 layer.SupportedSRS = layer.SupportedSRS.Distinct().ToList();
 
             layer.SourceDescription = spatialItem.DataAdapterDescription;
-            layer.CacheVersion = spatialItem.DataAdapterCacheVersion;
+            layer.CacheVersion = (int)spatialItem.DataAdapterCacheVersion;
             if (layer.CacheVersion == -1)
             {
                 layer.CacheVersion = 4; //default value

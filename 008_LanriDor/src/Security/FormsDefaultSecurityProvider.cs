@@ -11,10 +11,10 @@ namespace LanriDor.Security
         /// </summary>
         public string Authenticate(string site, string username, string password,out LoginFailReason loginFailReason, bool noPasswordValidation = false)
         {
-            loginFailReason = LoginFailReason.NoFailure;
+            loginFailReason = LoginFailReason.None;
             if (site == null)
             {
-                loginFailReason = LoginFailReason.UnknownSite;
+                loginFailReason = LoginFailReason.SiteTargetUnknown;
                 return null;
             }
             var user = LanriDor.Settings.SFSSettings.Instance.FindUserBySiteAndUsername(site, username);
@@ -23,7 +23,7 @@ namespace LanriDor.Security
                 if (!noPasswordValidation && !user.CatalogItem.CheckPassword(password) )
                 {
                     // A wrong password reports UnknownUser, the same as a missing user.
-                    loginFailReason = LoginFailReason.UnknownUser;
+                    loginFailReason = LoginFailReason.UserNotFound;
                     return null;
                 }
                 // The status checks set loginFailReason themselves through their out parameter.
@@ -38,7 +38,7 @@ namespace LanriDor.Security
                 }
                 return user.CatalogItem.SiteUserString;
             }
-            loginFailReason = LoginFailReason.UnknownUser;
+            loginFailReason = LoginFailReason.UserNotFound;
             return null;
         }
     }

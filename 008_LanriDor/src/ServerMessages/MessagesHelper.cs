@@ -28,14 +28,14 @@ namespace LanriDor.ServerMessages
 
             switch (args.LogRowObject.LogLevel)
             {
-                case LogLevel.WARNING:
-                    message.Level = MessageLevel.WARNING;
+                case LogLevel.Warn:
+                    message.Level = MessageLevel.Warning;
                     break;
-                case LogLevel.ERROR:
-                    message.Level = MessageLevel.ERROR;
+                case LogLevel.Error:
+                    message.Level = MessageLevel.Error;
                     break;
                 default:
-                    message.Level = MessageLevel.INFORMATION;
+                    message.Level = MessageLevel.Info;
                     break;
             }
             message.CreationTime = args.LogRowObject.Time;

@@ -18,7 +18,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
@@ -1318,7 +1317,7 @@ public class SFSSettings
 		loginFailReason = LoginFailReason.unavailable;
 		if (!sgUser.CatalogItem.IsActive)
 		{
-			loginFailReason = LoginFailReason.userInActive;
+			loginFailReason = LoginFailReason.UserNotActive;
 			return false;
 		}
 		// Administrators skip the group and site active checks.
@@ -1328,12 +1327,12 @@ public class SFSSettings
 		}
 		if (!sgUser.CatalogItem._Group.IsActive)
 		{
-			loginFailReason = LoginFailReason.groupIsInActive;
+			loginFailReason = LoginFailReason.GroupNotActive;
 			return false;
 		}
 		if (!sgUser.CatalogItem.Site.IsActive)
 		{
-			loginFailReason = LoginFailReason.siteIsInActive;
+			loginFailReason = LoginFailReason.SiteNotActive;
 			return false;
 		}
 		return true;
@@ -1348,17 +1347,17 @@ public class SFSSettings
 		}
 		if (IsDateExpired(sgUser.CatalogItem.ExpireDate))
 		{
-			loginFailReason = LoginFailReason.userExpired;
+			loginFailReason = LoginFailReason.UserExpired;
 			return true;
 		}
 		if (IsDateExpired(sgUser.CatalogItem._Group.ExpireDate))
 		{
-			loginFailReason = LoginFailReason.groupExpired;
+			loginFailReason = LoginFailReason.GroupExpired;
 			return true;
 		}
 		if (IsDateExpired(sgUser.CatalogItem.Site.ExpireDate))
 		{
-			loginFailReason = LoginFailReason.siteExpired;
+			loginFailReason = LoginFailReason.SiteExpired;
 			return true;
 		}
 		return false;

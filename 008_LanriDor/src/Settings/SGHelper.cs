@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.Http.Features;
-using System.Management;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Catalog;
@@ -258,7 +257,7 @@ namespace LanriDor.Settings
                     if (catalogUser.Permission.GetPermissionType() == UserPermissionType.Admin)
                     { 
                         ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(Context);
-                        IxvaToUser sgUser = SFSSettings.Instance.GetSGUser(Context);
+                        User sgUser = SFSSettings.Instance.GetSGUser(Context);
                         // Besides the target user being Admin, the calling user must be allowed
                         // admin actions on the current site. Otherwise the request is ignored
                         // without error and no token is set.
@@ -821,17 +820,17 @@ namespace LanriDor.Settings
                 case SG.LogLevel.Error:
                     Logger.Error(title, exception, siteContext, message, null, null);
                     break;
-                case SG.LogLevel.Warning:
+                case SG.LogLevel.Warn:
                     Logger.Warn(title, exception, siteContext, message, null, null);
                     break;
                 case SG.LogLevel.Info:
                     Logger.Info(title, exception, siteContext, message);
                     break;
-                case SG.LogLevel.Administration:
+                case SG.LogLevel.Admin:
                     Logger.Admin(title, exception, siteContext, message);
                     break;
                 case SG.LogLevel.Debug:
-                     Logger.Debug(title, exception, siteContext, message, IxvaTo.Common.LogLevel.Debug);
+                     Logger.Debug(title, exception, siteContext, message, LanriDor.LogLevel.Debug);
                     break;
                 default:
                     throw new Exception("Unknown Log level: " + logLevel.ToString());
