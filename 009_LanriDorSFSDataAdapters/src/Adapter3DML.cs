@@ -12,7 +12,7 @@ namespace LanriDor.SFSDataAdapters
     using global::ThreeDML;
     using global::ThreeDML.Db.SFS;
 
-    using static IxvaTo.Common.Logger;
+    using static LanriDor.Logger;
 
 /// <summary>
 /// Adapter for reading 3DML projects.

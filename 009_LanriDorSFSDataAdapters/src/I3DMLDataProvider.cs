@@ -7,9 +7,9 @@ namespace LanriDor.SFSDataAdapters
         void OpenConnection(string layerId, string layerName);
         void CloseConnection();
 
-        byte[] GetMesh(long id);
+        Task<byte[]> GetMesh(long id);
 
-        byte[] GetMeshIndex(long id);
+        Task<byte[]> GetMeshIndex(long id);
 
         string FeatureLayerIndexToTabeName(int index);
 

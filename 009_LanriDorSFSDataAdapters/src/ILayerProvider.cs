@@ -114,12 +114,12 @@ namespace LanriDor.SFSDataAdapters
       /// Returns raw mesh bytes for the given id. Mesh is the layer type with value 200, so this
       /// matters for mesh layers rather than vector or image layers.
       /// </summary>
-      byte[] GetMesh(long id);
+      Task<byte[]> GetMesh(long id);
       /// <summary>
       /// Returns the index bytes that go with the mesh of the same id, so both calls should be
       /// given the same id.
       /// </summary>
-      byte[] GetMeshIndex(long id);
+      Task<byte[]> GetMeshIndex(long id);
       /// <summary>
       /// Maps a feature layer index to its table name. The member name is kept as it stands, so
       /// implementations and callers must use this exact spelling.

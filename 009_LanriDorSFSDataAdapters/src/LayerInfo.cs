@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using IxvaTo.Common;
 using ThreeDML.FeatureLayer;
-using ThreeDML.BBO.Common;
 using LanriDor.SFSDataAdapters.Filter;
 using IxvaTo.Common.Localization;
 

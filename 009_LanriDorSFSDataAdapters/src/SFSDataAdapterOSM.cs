@@ -7,9 +7,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using IxvaTo.Common;
-using IxvaTo.Common.Enums;
-using IxvaTo.Common.Helpers;
-using IxvaTo.Common.Specialized;
 using IxvaTo.Common.Localization;
 
 namespace LanriDor.SFSDataAdapters

@@ -1,7 +1,6 @@
 using Npgsql;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.Common.Network;
 using LanriDor.SFSDataAdapters.Dialects;
 using LanriDor.SFSDataAdapters.Filter;
 using System;

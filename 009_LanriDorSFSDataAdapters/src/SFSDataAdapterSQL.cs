@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Data.Common;
 using ThreeDML.Db;
 using IxvaTo.Common.Localization;
+using static IxvaTo.Common.Localization.Localization;
 
 namespace LanriDor.SFSDataAdapters
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.XPath;
 using System.Globalization;
-using BrineTro;
 using LanriDor.SFSDataAdapters;
 
 namespace LanriDor.SFSDataAdapters

@@ -519,7 +519,7 @@ namespace LanriDor.SFSDataAdapters
                     layer.Substring(layer.Length - 4);
             }
 
-            Logger.Debug(string.Format("SFSDataAdapterTerragate.GetData() start: {0}, bbox: {1}", layer, requestedBoundingBox.ToString()), level: LogLevel.Trace);
+            Logger.Debug(string.Format("SFSDataAdapterTerragate.GetData() start: {0}, bbox: {1}", layer, requestedBoundingBox.ToString()), logLevel: LogLevel.Debug);
 
             if (fullUrl != null)
             {
@@ -547,7 +547,7 @@ namespace LanriDor.SFSDataAdapters
                 Logger.Admin("Total Active WMS Requests: " + Interlocked.Decrement(ref currentActiveRequests) + ", WMS request end: " + fullUrl);
             }
 
-            Logger.Debug(string.Format("SFSDataAdapterTerragate.GetData() end: {0}, bbox: {1}", layer, requestedBoundingBox.ToString()), level: LogLevel.Trace);
+            Logger.Debug(string.Format("SFSDataAdapterTerragate.GetData() end: {0}, bbox: {1}", layer, requestedBoundingBox.ToString()), logLevel: LogLevel.Debug);
 
 
             if (res != 0)

@@ -4,15 +4,7 @@ using System.Data.Common;
 using System.Globalization;
 using System.Xml;
 using IxvaTo.Common;
-using IxvaTo.Common.Enums;
-using IxvaTo.Common.Geometry;
-using IxvaTo.Common.Helpers;
-using IxvaTo.Common.Specialized;
 using LanriDor.SFSDataAdapters.Dialects;
-using LanriDor.SFSDataAdapters.Exceptions;
-using LanriDor.SFSDataAdapters.Helpers;
-using LanriDor.SFSDataAdapters.Interfaces;
-using IxvaTo.Common.Helpers.Logger;
 using IxvaTo.Common.Localization;
 
 namespace LanriDor.SFSDataAdapters

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using LayerBlock = IxvaTo.Common.LayerBlock;
+using LayerBlock = LanriDor.SFSDataAdapters.LayerBlock;
 using IxvaTo.Common;
 using LanriDor.SFSDataAdapters.Filter;
 using DataRow = System.Data.DataRow;
 using DataTableReader = System.Data.DataTableReader;
-using Logger = IxvaTo.Common.Logger;
+using Logger = LanriDor.Logger;
 using SchemaType = System.Data.SchemaType;
 using StringWriter = System.IO.StringWriter;
 

@@ -9,7 +9,6 @@ using System.Text;
 using LanriDor.SFSDataAdapters.Dialects;
 using System.Globalization;
 using LanriDor.SFSDataAdapters.Filter;
-using IxvaTo.Common.Licensing;
 using OSGeo.OGR;
 using IxvaTo.Common.Localization;
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Runtime.Caching;
 using LanriDor.SFSDataAdapters.Filter;
-using IxvaTo.Common.Licensing;
 using IxvaTo.Common.Localization;
 
 

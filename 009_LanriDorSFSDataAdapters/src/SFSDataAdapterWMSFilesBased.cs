@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.Caching;
 using LanriDor.SFSDataAdapters.Dialects;
 using LanriDor.SFSDataAdapters.Filter;
-using IxvaTo.Common.Licensing;
 using IxvaTo.Common.Localization;
 using OSGeo.OGR;
 
@@ -169,6 +168,25 @@ namespace LanriDor.SFSDataAdapters
         public override string GetWellKnowText()
         {
             return null;
+        }
+
+        /// <summary>
+        /// The files are rendered by the local Terragate service, as the server does for tiles.
+        /// </summary>
+        public byte[] GetData(List<string> ids, LayerBlock requestedBoundingBox, List<LayerBlock> clippingBBoxes, string format, int width, int height, bool transparent, int bgColor, string queryParams, out string contentType, string fullUrl = null, int? flags = null)
+        {
+            using (var terragate = new SFSDataAdapterTerragate("localhost"))
+            {
+                return terragate.GetData(ids, requestedBoundingBox, clippingBBoxes, format, width, height, transparent, bgColor, queryParams, out contentType, fullUrl, flags);
+            }
+        }
+
+        public byte[] GetData(string id, LayerBlock bbox, int width, int height, string format, string queryParams, out string contentType, int? flags = null)
+        {
+            using (var terragate = new SFSDataAdapterTerragate("localhost"))
+            {
+                return terragate.GetData(id, bbox, width, height, format, queryParams, out contentType, flags);
+            }
         }
     }
 }

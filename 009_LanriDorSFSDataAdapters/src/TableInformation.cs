@@ -43,6 +43,14 @@ namespace LanriDor.SFSDataAdapters
         }
 
 
+        /// <summary>
+        /// An OGR layer: its feature ids are integers and its geometry is no column of its own.
+        /// </summary>
+        public TableInformation(List<LayerAttribute> attributes, string tableName, string idColumn)
+            : this(attributes, tableName, idColumn, typeof(long), null, null)
+        {
+        }
+
         public TableInformation(string tableName, string idColumn, Type idColumnType, string geomColumn, int? srid)
             : this(new List<LayerAttribute>(), tableName, idColumn, idColumnType, geomColumn, srid)
         {

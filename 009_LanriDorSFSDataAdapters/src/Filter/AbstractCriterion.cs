@@ -11,6 +11,14 @@ namespace LanriDor.SFSDataAdapters.Filter
     {
         private static int counter = 0;
         public abstract string GetSql(DialectBase dialect, TableInformation tInfo, DbCommand command);
+
+        /// <summary>
+        /// The clause with its values written inline, for OGR sources that take no parameters.
+        /// </summary>
+        public string GetSql(DialectBase dialect, TableInformation tInfo)
+        {
+            return GetSql(dialect, tInfo, null);
+        }
         protected DbParameter AddParameter(DbCommand command, object value, DbType propertyType = DbType.String)
         {
             var param = command.CreateParameter();

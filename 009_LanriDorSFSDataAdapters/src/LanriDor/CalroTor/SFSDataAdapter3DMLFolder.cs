@@ -5,13 +5,13 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
-using LanriDor.CalroTor.Dialects;
+using LanriDor.SFSDataAdapters.Dialects;
 using IxvaTo.Common;
 using ThreeDML.Db;
 using IxvaTo.Common.Localization;
 using ThreeDML;
 
-namespace LanriDor.CalroTor
+namespace LanriDor.SFSDataAdapters
 {
     [DataAdapter]
     [LocalizedName("Mesh_Name")]

@@ -4,12 +4,13 @@ using System.Data.Common;
 using System.Globalization;
 using Oracle.ManagedDataAccess.Client;
 using Oracle.ManagedDataAccess.Types;
-using LanriDor.CalroTor.Dialects;
+using LanriDor.SFSDataAdapters.Dialects;
 using IxvaTo.Common;
 using System.Data;
 using IxvaTo.Common.Localization;
+using ThreeDML.Db;
 
-namespace LanriDor.CalroTor
+namespace LanriDor.SFSDataAdapters
 {
     [DataAdapter]
     [LocalizedName("Oracle_Name")]

@@ -6,7 +6,7 @@ using SerializationException = System.Runtime.Serialization.SerializationExcepti
 using System.Runtime.Serialization;
 using System.Globalization;
 
-namespace Catalog.Adapter
+namespace LanriDor.SFSDataAdapters
 {
     /// <summary>
     /// Serializable <see cref="StringDictionary"/>
