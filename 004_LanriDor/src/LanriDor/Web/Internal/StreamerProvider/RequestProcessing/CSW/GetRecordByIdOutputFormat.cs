@@ -1,0 +1,11 @@
+namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
+{
+    /// <summary>
+    /// The output format of a CSW GetRecordById answer.
+    /// </summary>
+    public enum GetRecordByIdOutputFormat
+    {
+        ApplicationXml,
+        ApplicationCatalogData
+    }
+}

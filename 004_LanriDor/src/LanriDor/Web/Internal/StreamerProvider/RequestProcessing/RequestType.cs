@@ -1,0 +1,14 @@
+namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
+{
+    /// <summary>
+    /// The OGC request named by the "request" parameter or the root element of a posted document; names match the request text, case ignored.
+    /// </summary>
+    public enum RequestType
+    {
+        Unsupported,
+        Capabilities,
+        GetCapabilities,
+        GetMap,
+        GetLayerExBaseInfo
+    }
+}
