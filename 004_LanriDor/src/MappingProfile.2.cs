@@ -1,8 +1,9 @@
 using AutoMapper;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.Internal.GraphQLProvider.Dtos.Interfaces;
 using Catalog;
 using Catalog.Model;
+
+namespace LanriDor.Web.Internal.GraphQLProvider.Helpers;
 
 public partial class MappingProfile : Profile
 {

@@ -5,6 +5,8 @@ using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using System.Dynamic;
 using System.Linq;
 
+namespace LanriDor.Web.Internal.GraphQLProvider.Helpers;
+
 public partial class MappingProfile : Profile
 {
     /// <summary>

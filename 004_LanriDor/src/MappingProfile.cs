@@ -1,6 +1,8 @@
 using AutoMapper;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
+namespace LanriDor.Web.Internal.GraphQLProvider.Helpers;
+
 public partial class MappingProfile : Profile
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using IxvaTo.Catalog;
 using LanriDor.Settings;
 using System.Data.SQLite;
 using System.Globalization;

@@ -21,10 +21,8 @@ using Microsoft.Extensions.Primitives;
 using LanriDor.ObjectsManager;
 using System.Linq.Expressions;
 using System.Resources;
-using Catalog.DAO.Repository;
 
 using ProjMd = Catalog.Model.SpatialItem;
-using LanriDor.Web.Internal.UserDAO;
 using CryptID = System.String;
 using NameSpace = System.String; // GUID
 using PubID = System.UInt64;

@@ -11,7 +11,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Catalog.DAO.Repository;
 using Newtonsoft.Json;
 using System.Net;
 using System.Collections.Generic;
@@ -20,7 +19,6 @@ using LanriDor.Security;
 using ProjMd = Catalog.Model.SpatialItem;
 
 using LanriDor.Web.Internal;
-using LanriDor.Web.Internal.UserDAO;
 using System.Reflection;
 using Catalog.Tools;
 using System.Text.RegularExpressions;

@@ -7,7 +7,6 @@ using LanriDor.Settings;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.DataProtection;
 
-using LanriDor.Common;
 using LanriDor.Web.Internal;
 using IxvaTo.Common;
 using System.Linq;

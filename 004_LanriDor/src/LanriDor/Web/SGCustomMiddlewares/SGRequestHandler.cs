@@ -15,12 +15,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using LanriDor.MappingServices.Caching;
 using LanriDor.Settings;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.DataProtection;
 
-using LanriDor.Common;
 using LanriDor.Web.Internal;
 using IxvaTo.Common;
 using Microsoft.AspNetCore.Authentication;

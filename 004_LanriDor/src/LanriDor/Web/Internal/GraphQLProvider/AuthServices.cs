@@ -1,10 +1,8 @@
 using Catalog.Model;
-using Catalog.Model.Extensions;
 using HotChocolate.Language;
 using LanriDor.Security;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Schema;
-using IxvaTo.Common.Session;
 using System.Net;
 using User = LanriDor.Settings.User;
 using Lo = IxvaTo.Common.Localization.Localization;

@@ -4,6 +4,7 @@ using HotChocolate.AspNetCore;
 using HotChocolate.AspNetCore.Subscriptions;
 using HotChocolate.Subscriptions;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
+using LanriDor.Web.Internal.GraphQLProvider.Helpers;
 using LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations;
 using LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 using System.Security.Claims;

@@ -8,7 +8,6 @@ using System.Globalization;
 using Catalog;
 using Newtonsoft.Json;
 using LanriDor.Security;
-using LanriDor.Extensions;
 
 namespace LanriDor.Web.Internal.GraphQLProvider
 {

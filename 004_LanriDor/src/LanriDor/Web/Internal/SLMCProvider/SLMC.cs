@@ -11,10 +11,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using LanriDor.ObjectsManager;
 using LanriDor.Settings;
-using LanriDor.Utils;
 using LanriDor.Web.Internal.B3DMProvider;
 using LanriDor.Web.SGCustomMiddlewares;
-using IxvaTo.Catalog.Model;
+using Catalog.Model;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 

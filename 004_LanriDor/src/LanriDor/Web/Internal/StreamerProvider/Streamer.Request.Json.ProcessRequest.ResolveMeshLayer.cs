@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.Caching;
 using Catalog.Model;
-using Catalog.Model.SpatialItem;
 using LanriDor.Settings;
 using LanriDor.SFSDataAdapters;
 

@@ -5,8 +5,6 @@ using Catalog;
 using Catalog.Model;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.ColladaRelated;
-using LanriDor.UtilityClasses;
 using LanriDor.SFSDataAdapters;
 
 namespace LanriDor.Web.Internal.StreamerProvider

@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Http.Extensions;
 using System.Threading.Tasks;
 using IxvaTo.Common;
 using LanriDor.Web.SGCustomMiddlewares;
-using IxvaTo.Common.Extensions;
 using IxvaTo.Common.Localization;
 using System.Threading;
 using System.IO;

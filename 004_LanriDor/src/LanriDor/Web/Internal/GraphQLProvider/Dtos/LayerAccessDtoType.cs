@@ -1,6 +1,6 @@
 using HotChocolate.Types;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Catalog.Model;
+using Catalog.Model;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;
 

@@ -1,4 +1,4 @@
-using LanriDor.Catalog.Model;
+using Catalog.Model;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;
 

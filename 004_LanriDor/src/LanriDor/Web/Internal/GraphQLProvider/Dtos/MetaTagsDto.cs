@@ -1,4 +1,4 @@
-using LanriDor.Catalog.Model;
+using Catalog.Model;
 using System.Collections.Generic;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using LanriDor.Apis;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS;
 using IxvaTo.Common.Localization;
 using System;

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using LanriDor.Settings;
 using IxvaTo.Common;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,4 @@
 using Catalog.API;
-using Catalog.API.Extensions;
-using Catalog.API.Library;
 using Catalog.API.Utilities;
 using Catalog.Model;
 using GraphQL.Types;
@@ -14,9 +12,6 @@ using LanriDor.Web.Internal;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.Common.Utilities;
-using IxvaTo.MapServices.Data;
-using IxvaTo.Security;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using LanriDor.Security;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.Internal.Models;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using MessagesAPI = Catalog.MessagesAPI;

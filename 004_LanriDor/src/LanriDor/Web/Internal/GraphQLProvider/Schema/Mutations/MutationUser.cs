@@ -15,6 +15,7 @@ using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
+using LanriDor.Web.Internal.GraphQLProvider.Types;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 {

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.Internal.Helpers;
 using HotChocolate.Subscriptions;
 using HotChocolate;
 using HotChocolate.Types;

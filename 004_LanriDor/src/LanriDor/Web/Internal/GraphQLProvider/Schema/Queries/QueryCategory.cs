@@ -1,13 +1,11 @@
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {
-    using Catalog.API.Exceptions;
     using Catalog.Model;
     using Microsoft.Extensions.Configuration;
     using LanriDor.Security;
     using LanriDor.Settings;
     using LanriDor.Web.Internal.GraphQLProvider.Dtos;
     using IxvaTo.Common;
-    using IxvaTo.Common.Utils;
 
     public class QueryCategory
     {

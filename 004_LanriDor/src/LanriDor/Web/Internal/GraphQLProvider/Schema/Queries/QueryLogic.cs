@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Catalog.API;
 using IxvaTo.Common;
-using IxvaTo.Security;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using HotChocolate.Authorization;

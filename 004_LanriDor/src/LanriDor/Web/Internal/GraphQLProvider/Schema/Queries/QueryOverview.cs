@@ -9,7 +9,6 @@ using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.Security;
  
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {

@@ -1,5 +1,4 @@
 using AutoMapper.Execution;
-using Catalog.ArcGisAPI;
 using Catalog.MessagesAPI;
 using Catalog.Model;
 using Catalog.StatisticsAPI;
@@ -7,11 +6,7 @@ using HotChocolate;
 using HotChocolate.Authorization;
 using LanriDor.Security;
 using LanriDor.Settings;
-using LanriDor.Web.Internal.FlsDataHive;
-using LanriDor.Web.Internal.FlsFeatures;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.Internal.GraphQLProvider.Middlewares;
-using LanriDor.Web.Internal.ImagePackager;
 using LanriDor.Web.SGCustomMiddlewares;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
@@ -28,7 +23,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using HotChocolate.Language;
 using Microsoft.AspNetCore.Http;
-using LanriDor.Web.Internal.GraphQLProvider.Schema.Filters.EntityFilter;
 using WrappedMemoryResponse = LanriDor.Web.Internal.FlsFeatures.ServerWrappedObjects.WrappedMemoryResponse;
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {

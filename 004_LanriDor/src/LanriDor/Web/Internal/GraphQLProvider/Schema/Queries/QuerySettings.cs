@@ -12,20 +12,12 @@ using Microsoft.Extensions.Configuration;
 
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.CacheCreation;
-using IxvaTo.CacheCreation.Data;
-using IxvaTo.Security;
 
-using LanriDor.Logging;
 using LanriDor.Settings;
-using LanriDor.Settings.Cache;
-using LanriDor.Toolbox;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 using Catalog.API;
-using Catalog.DAO;
 using Catalog.Model;
-using Catalog.Shared;
 
 using NHibernate;
 using NHibernate.Criterion;

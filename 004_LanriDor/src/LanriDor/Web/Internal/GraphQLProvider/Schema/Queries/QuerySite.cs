@@ -6,21 +6,13 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
 
 using IxvaTo.Common;
-using IxvaTo.Settings;
 using IxvaTo.Common.Localization;
-using IxvaTo.CacheCreation;
-using IxvaTo.CacheCreation.Data;
 
-using LanriDor.Logging;
 using LanriDor.Settings;
-using LanriDor.Settings.Cache;
-using LanriDor.Toolbox;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 using Catalog.API;
-using Catalog.DAO;
 using Catalog.Model;
-using Catalog.Shared;
 
 using NHibernate;
 using NHibernate.Criterion;

@@ -7,27 +7,19 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
 
 using IxvaTo.Common;
-using IxvaTo.Settings;
-using IxvaTo.Security;
 using IxvaTo.Common.Localization;
-using IxvaTo.CacheCreation;
-using IxvaTo.CacheCreation.Data;
 
-using LanriDor.Logging;
 using LanriDor.Security;
 using LanriDor.Settings;
-using LanriDor.Settings.Cache;
-using LanriDor.Toolbox;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 using Catalog.API;
-using Catalog.DAO;
 using Catalog.Model;
-using Catalog.Shared;
 
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
+using LanriDor.Web.Internal.GraphQLProvider.Types;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {

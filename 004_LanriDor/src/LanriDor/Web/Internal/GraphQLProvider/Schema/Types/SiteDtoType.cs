@@ -1,4 +1,3 @@
-using LanriDor.Common.WebService.Dtos;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Types;

@@ -7,7 +7,6 @@ using Catalog.Model;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using LanriDor.Settings;
-using LanriDor.Web.Internal.JSOND;
 using IxvaTo.Common.Localization;
 
 namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW

@@ -10,7 +10,6 @@ using Catalog.Model;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using LanriDor.Settings;
-using LanriDor.Web.Internal.JSOND;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 

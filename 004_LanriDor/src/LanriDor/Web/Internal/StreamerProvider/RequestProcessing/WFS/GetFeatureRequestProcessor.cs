@@ -1,11 +1,7 @@
 using Microsoft.AspNetCore.Http;
-using LanriDor.CacheCreation;
-using LanriDor.Controllers;
 using LanriDor.SFSDataAdapters;
 using LanriDor.Settings;
-using LanriDor.Web.Handlers;
 using LanriDor.Web.Internal.AuthProvider;
-using LanriDor.Web.Internal.Settings;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using LanriDor.SFSDataAdapters;
 using LanriDor.Settings;
-using LanriDor.Web.Internal.Settings;
 using IxvaTo.Common;
 using System;
 using System.Collections.Generic;

@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Http;
 
 using LanriDor.Settings;
 using LanriDor.SFSDataAdapters;
-using LanriDor.Utils;
 using LanriDor.Web.Internal.AuthProvider;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;

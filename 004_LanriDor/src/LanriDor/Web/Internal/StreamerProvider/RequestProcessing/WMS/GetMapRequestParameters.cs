@@ -1,6 +1,5 @@
 using LanriDor.SFSDataAdapters;
 using LanriDor.Settings;
-using LanriDor.Utils;
 using IxvaTo.Common.Localization;
 using System;
 using System.Linq;

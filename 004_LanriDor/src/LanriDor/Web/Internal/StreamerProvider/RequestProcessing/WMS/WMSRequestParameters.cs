@@ -1,5 +1,5 @@
 using System;
-using LanriDor.Catalog.Model;
+using Catalog.Model;
 using LanriDor.Settings;
 
 using Microsoft.AspNetCore.Http;
