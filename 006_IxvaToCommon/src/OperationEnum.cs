@@ -7,6 +7,7 @@ namespace IxvaTo.Common
         /// Explicit values, likely stored in audit records, so new operations belong at the end and
         /// existing numbers must not be reused.
         /// </summary>
+        NONE = 0,
         General = 1,
         AddAccount = 2,
         EditAccount = 3,

@@ -589,6 +589,32 @@ namespace OSGeo.OGR
             return (wkbGeometryType)OGR_G_GetGeometryType(Handle);
         }
 
+        public int GetGeometryCount()
+        {
+            return OGR_G_GetGeometryCount(Handle);
+        }
+
+        /// <summary>A part of this geometry; it belongs to this geometry, so disposing it frees nothing.</summary>
+        public Geometry GetGeometryRef(int index)
+        {
+            return new Geometry(OGR_G_GetGeometryRef(Handle, index), false);
+        }
+
+        public int GetPointCount()
+        {
+            return OGR_G_GetPointCount(Handle);
+        }
+
+        public void GetPoint_2D(int index, double[] argout)
+        {
+            OGR_G_GetPoint(Handle, index, out argout[0], out argout[1], out _);
+        }
+
+        [DllImport(GdalLibrary.Name)] private static extern int OGR_G_GetGeometryCount(IntPtr h);
+        [DllImport(GdalLibrary.Name)] private static extern IntPtr OGR_G_GetGeometryRef(IntPtr h, int index);
+        [DllImport(GdalLibrary.Name)] private static extern int OGR_G_GetPointCount(IntPtr h);
+        [DllImport(GdalLibrary.Name)] private static extern void OGR_G_GetPoint(IntPtr h, int index, out double x, out double y, out double z);
+
         public void GetEnvelope(Envelope env)
         {
             OGR_G_GetEnvelope(Handle, out OGREnvelope e);

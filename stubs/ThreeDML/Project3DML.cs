@@ -10,6 +10,8 @@ namespace ThreeDML.Db
         Creating,
         Ready,
         Failed,
+        /// <summary>An active project (the scanner lists projects in this state, 65535).</summary>
+        Live = 65535,
     }
 
     /// <summary>A project's coordinate system, as WKT.</summary>
@@ -33,6 +35,7 @@ namespace ThreeDML.Db
     {
         public long Id { get; set; }
         public string Name { get; set; }
+        public string Description { get; set; }
         public Project3DMLState State { get; set; }
         public Guid Guid { get; set; }
         public double MinX { get; set; }
@@ -52,6 +55,7 @@ namespace ThreeDML.Db
     public class Project3DMLFeatureLayer
     {
         public string Name { get; set; }
+        public string Description { get; set; }
         public int Index { get; set; }
         public string TableName { get; set; }
     }

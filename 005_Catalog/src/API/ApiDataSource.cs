@@ -167,7 +167,7 @@ public static class ApiDataSource
         // The filter string "_DataSource.Id = {catalogId}" is read by the group query. Groups must
         // drop their reference before the data source row is removed, or they would still point at
         // a missing record.
-        var groups = (await ApiGroup.GetGroupsAsync<CatalogGroup>(ds.Site, $"_DataSource.Id = {catalogId}", null, 0, 0, "", false, null, null)).groups;
+        var groups = (await ApiGroup.GetGroupsAsync<CatalogGroup>(ds.Site, $"_DataSource.Id = {catalogId}", null, 0, 0, "", false, null, null)).Item1;
         foreach (var group in groups)
         {
             group._DataSource = null;

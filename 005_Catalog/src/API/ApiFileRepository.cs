@@ -1,6 +1,4 @@
-using Catalog.Data;
 using Catalog.Model;
-using Catalog.Model.Http;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,7 +8,6 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using NHibernate;
 using NHibernate.Criterion;
-using MitaRo.SFS_Catalog.Service;
 using NHibernate.Linq;
 using System.Security.Policy;
 using IxvaTo.Common;

@@ -1,8 +1,6 @@
 using IxvaTo.Common;
 using Catalog.Model;
-using Catalog.Shared;
 using Npgsql;
-using SGSDBTool.Main.StandardImplementations.SchemaCommand;
 using System.Data.Common;
 using NHibernate;
 using NHibernate.Criterion;

@@ -824,11 +824,11 @@ namespace Catalog.API
 
                     // The second term already covers the first, because "%x%" includes "x%". With
                     // the id present, the match is narrowed to that single row.
-                    Disjunction nameSearchConditions = Restrictions.Disjunction()
+                    Junction nameSearchConditions = Restrictions.Disjunction()
                         .Add(new LikeExpression("Name", safe + "%", '\\', false))
                         .Add(new LikeExpression("Name", "%" + safe + "%", '\\', false));
 
-                    Conjunction finalConditions = Restrictions.Conjunction()
+                    Junction finalConditions = Restrictions.Conjunction()
                         .Add(nameSearchConditions);
 
                     if (idPart.HasValue)

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Catalog.Model;
-using Utils;
 using NHibernate;
 using NHibernate.Criterion;
 using System.Threading.Tasks;
 using static Catalog.Model.CatalogAPI;
-using NHibernate.DAL._History;
-using geniC.Util;
 
 namespace Catalog.API
 {

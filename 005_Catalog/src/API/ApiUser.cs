@@ -3,7 +3,6 @@ using Catalog.Model;
 using NHibernate;
 using NHibernate.Criterion;
 using IxvaTo.Common;
-using IxvaTo.SFSDataAdapters;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -301,7 +300,7 @@ namespace Catalog.API
             }
             (List<SpatialItem> DataSources, long, long, string, string) layers = await ApiSpatialItem.GetLayersAsync<SpatialItem>(
                 userToRemove.Site,
-                archived: false,
+                showDeleted: false,
                 ownerId: userToRemove.Id);
             if (layers.DataSources.Any())
             {
@@ -315,10 +314,10 @@ namespace Catalog.API
             // Runs after the user's own layers and file stores are gone and before the user row is
             // deleted, so data sources can be handed to a default owner while the user still
             // exists.
-            await ApiDataSource.UpdateDataSourcesDefaultOwnerAsync(userToRemove);
+            await ApiDataSource.UpdateDataSourcesDefaultOwnerAsync(userToRemove, null);
             // getAll asks for every access entry of the user, and these are removed before the
             // user row itself.
-            var layerAccesses = await CatalogAPI.Instance.GetLayerAccessesAsync(userId: userToRemove.Id, getAll: true);
+            var layerAccesses = await CatalogAPI.Instance.GetLayerAccessesAsync(null, userId: userToRemove.Id);
             await CatalogAPI.Instance.RemoveLayersAccessesAsync(layerAccesses);
             if (userToRemove != null)
             {

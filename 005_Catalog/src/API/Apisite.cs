@@ -3,14 +3,12 @@ using NHibernate.Criterion;
 
 using Newtonsoft.Json.Linq;
 
-using IxvaTo.Common.Helpers;
 
 using Catalog.Model;
 
-using static Catalog.API.Utilities;
+using Catalog.API.Utilities;
 
 
-using CriteriaHelper = Catalog.API.Utilities.CriteriaHelper;
 
 using Projections = NHibernate.Criterion.Projections;
 
@@ -20,7 +18,6 @@ using System.Linq;
 
 using NHibernate.Util;
 
-using ServiceBase.Common;
 using IxvaTo.Common;
 
 

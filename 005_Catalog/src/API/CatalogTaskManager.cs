@@ -1,19 +1,14 @@
-using Catalog.Common;
 using Catalog.Importer;
 using Catalog.Model;
 using Newtonsoft.Json;
 using LanriDor;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.SFSDataAdapters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Web;
-using IxvaTo.Common.Config;
-using IxvaTo.SGSDBTool.Main;
-using DataSourceConfiguration = Catalog.Model.DataSourceConfiguration;
 
 namespace Catalog.API
 {
@@ -232,7 +227,7 @@ namespace Catalog.API
                                 runningTask.StartAt = DateTime.UtcNow;
                                 runningTask.EndAt = null;
                                 runningTask.KeepAliveAt = DateTime.UtcNow;
-                                runningTask.Status = new TaskStatus() { Status = TaskStatusType.Working };
+                                runningTask.Status = new Catalog.Model.TaskStatus() { Status = TaskStatusType.Working };
 
                                 if (isNewTask)
                                 {
@@ -385,7 +380,7 @@ namespace Catalog.API
                                         CatalogAPI.Instance.RemoveLayers(layersToCleanup, true);
                                         CatalogAPI.Instance.UpdateLayers(layersToUpdate, true);
 
-                                        CatalogAPI.Instance.ImportLayers(layersToAdd, datasource, null, importParams, (fullPath) => CatalogAPI.GetMptInfo(fullPath));
+                                        CatalogAPI.Instance.ImportLayers(layersToAdd, datasource, null, importParams, new Func<string, string>((fullPath) => CatalogAPI.GetMptInfo(fullPath)));
 
                                         CatalogAPI.Instance.AddLayersAccessesAsync(allAccessToAdd).GetAwaiter().GetResult();
 
@@ -411,7 +406,7 @@ namespace Catalog.API
                                                 layersToAdd.Count,
                                                 layersToRemove.Count);
 
-                                            Logger.InfoWithOperator(auditdetail, auditoperator?.Id, auditoperator?._Group?.Id, auditoperator?.Site?.Id, datasource?.Site?.Name, auditdetail, OperationTypeEnum.Admin, OperationEnum.AUTO_DATASOURCE_SCAN);
+                                            Logger.InfoWithOperator(auditdetail, auditoperator?.Id, auditoperator?._Group?.Id, auditoperator?.Site?.Id, datasource?.Site?.Name, auditdetail, OperationTypeEnum.Admin, OperationEnum.ScanDataSource);
                                         }
 
                                         // LastScanAt only moves forward when something changed, on

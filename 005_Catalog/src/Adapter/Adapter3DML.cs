@@ -8,6 +8,7 @@ using Catalog.Model;
 using IxvaTo.Common;
 using System.Threading.Tasks;
 using ThreeDML.Db.SFS;
+using LanriDor.SFSDataAdapters;
 
 namespace Catalog.Adapter
 {
@@ -112,7 +113,7 @@ namespace Catalog.Adapter
                 foreach (var p in Repository.GetProjects())
                 {
                     // Only live projects are listed. Projects in any other state are skipped.
-                    if (p.State == ProjectState.Live)
+                    if (p.State == Project3DMLState.Live)
                     {
                         // This relative path is the same string that Get3DMLProjectId parses, so
                         // both formats must change together.

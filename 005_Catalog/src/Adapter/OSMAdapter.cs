@@ -129,7 +129,7 @@ namespace Catalog.Adapter
 
             spatialItem.DataAdapterAttributes = sfsDataAdapter.GetAttributes();
             spatialItem.DataAdapterLayerType = sfsDataAdapter.GetLayerType();
-            spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList();
+            spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList(null);
             spatialItem.DataAdapterProperties = sfsDataAdapter.GetLayerProperties();
             spatialItem.DataAdapterType = sfsDataAdapter.GetType().Name;
             spatialItem.DataAdapterDescription = sfsDataAdapter.GetSourceDescription();
@@ -171,7 +171,7 @@ namespace Catalog.Adapter
                 {
                     spatialItem.DataAdapterAttributes = sfsDataAdapter.GetAttributes();
                     spatialItem.DataAdapterLayerType = sfsDataAdapter.GetLayerType();
-                    spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList();
+                    spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList(null);
                     spatialItem.DataAdapterProperties = sfsDataAdapter.GetLayerProperties();
                     spatialItem.DataAdapterType = sfsDataAdapter.GetType().Name;
                     spatialItem.DataAdapterDescription = sfsDataAdapter.GetSourceDescription();

@@ -83,7 +83,7 @@ namespace Catalog.Adapter
                         // Only the first SRS entry is checked for an EPSG code. For example, "
                         // EPSG:27700 " gives 27700. If there is no entry or no match, epsgCode
                         // stays 0.
-                        List<string> srsInfo = sfsDataAdapter.GetSupportedSRSList();
+                        List<string> srsInfo = sfsDataAdapter.GetSupportedSRSList(null);
                         int epsgCode = 0;
                         if (srsInfo != null && srsInfo.Count > 0 && srsInfo[0] != null)
                         {
@@ -127,7 +127,7 @@ namespace Catalog.Adapter
                                     layerInfo.ID,
                                     layerInfo.ID,
                                     null,
-                                    MessageTypeEnum.Warning);
+                                    MessageTypeEnum.BBox);
                             }
                         }
 
@@ -186,7 +186,7 @@ namespace Catalog.Adapter
                                 layerInfo.ID,
                                 layerInfo.ID,
                                 ex.Message,
-                                MessageTypeEnum.Error);
+                                MessageTypeEnum.Any);
                         }
                     }
                 }
@@ -272,7 +272,7 @@ namespace Catalog.Adapter
                     sfsDataAdapter.OpenConnection(layerInfo);
                     spatialItem.DataAdapterAttributes = sfsDataAdapter.GetAttributes();
                     spatialItem.DataAdapterLayerType = sfsDataAdapter.GetLayerType();
-                    spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList();
+                    spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList(null);
                     spatialItem.DataAdapterProperties = sfsDataAdapter.GetLayerProperties();
                     spatialItem.DataAdapterType = sfsDataAdapter.GetType().Name;
                     spatialItem.DataAdapterDescription = sfsDataAdapter.GetSourceDescription();

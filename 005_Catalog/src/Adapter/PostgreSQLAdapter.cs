@@ -74,7 +74,7 @@ namespace Catalog.Adapter
                         // always what the adapter reported.
                         var sourceProjectionFull = Model.SpatialReference.BuildSpatialReference(sfsDataAdapter.GetWKTFull(), false, true);
                         spatialItem.SourceGeoInformation = new GeographicalInformation();
-                        List<string> srsInfo = sfsDataAdapter.GetSupportedSRSList();
+                        List<string> srsInfo = sfsDataAdapter.GetSupportedSRSList(null);
                         string sourceProjection = sfsDataAdapter.GetWKT();
                         if (string.IsNullOrEmpty(sourceProjection))
                         {
@@ -109,7 +109,7 @@ namespace Catalog.Adapter
                                     layerInfo.ID,
                                     layerInfo.ID,
                                     null,
-                                    MessageTypeEnum.Warning);
+                                    MessageTypeEnum.BBox);
                             }
                         }
 
@@ -151,7 +151,7 @@ namespace Catalog.Adapter
                                 layerInfo.ID,
                                 layerInfo.ID,
                                 ex.Message,
-                                MessageTypeEnum.Error);
+                                MessageTypeEnum.Any);
                         }
                         // The connection may be left unusable after an error, so it is closed and
                         // reopened before the next layer. A failure to reset is only logged.
@@ -322,7 +322,7 @@ namespace Catalog.Adapter
                     sfsDataAdapter.OpenConnection(layerInfo);
                     spatialItem.DataAdapterAttributes = sfsDataAdapter.GetAttributes();
                     spatialItem.DataAdapterLayerType = sfsDataAdapter.GetLayerType();
-                    spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList();
+                    spatialItem.DataAdapterSRSList = sfsDataAdapter.GetSupportedSRSList(null);
                     spatialItem.DataAdapterProperties = sfsDataAdapter.GetLayerProperties();
                     spatialItem.DataAdapterType = sfsDataAdapter.GetType().Name;
                     spatialItem.DataAdapterDescription = sfsDataAdapter.GetSourceDescription();

@@ -445,7 +445,7 @@ namespace Catalog.Adapter
         item.SourceGeoInformation = new GeographicalInformation();
 
         LayerBlock sgBB = adapter.GetBoundingBox();
-        List<string> srsList = adapter.GetSupportedSRSList();
+        List<string> srsList = adapter.GetSupportedSRSList(null);
 
         string prj_sours_wkt = adapter.GetWellKnowText();
         // A missing WKT or the "-1" marker falls back first to an EPSG code parsed from the first
@@ -481,7 +481,7 @@ namespace Catalog.Adapter
         // An all-zero box is reported as a warning but the item is still built.
         if (sgBB.x1 == 0 && sgBB.y1 == 0 && sgBB.x2 == 0 && sgBB.y2 == 0 && outputMessageManager != null)  // bounding box is 0
         {
-          outputMessageManager.Add(importParameters.DataSource.ConnectionStringForDisplay + " " + layerName, OutputMessageTypeEnum.Error, importParameters.DataSource.ConnectionStringForDisplay, relative, layerName, null, MessageTypeEnum.Warning);
+          outputMessageManager.Add(importParameters.DataSource.ConnectionStringForDisplay + " " + layerName, OutputMessageTypeEnum.Error, importParameters.DataSource.ConnectionStringForDisplay, relative, layerName, null, MessageTypeEnum.BBox);
         }
         var p_sours_full = SpatialReference.BuildSpatialReference(adapter.GetWKTFull(), false, true);
 
@@ -556,7 +556,7 @@ namespace Catalog.Adapter
       // Retrieve DataAdapterAttributes from sgLayer
       SFSDataAdapterWMSFilesBased sgLayer = new SFSDataAdapterWMSFilesBased(item.dataSource.ConnPath);
       item.DataAdapterAttributes = isRasterFile ? sgLayer.GetAttributes() : new List<LayerAttribute>();
-      item.DataAdapterLayerType = isRasterFile ? sgLayer.GetLayerType() : LayerType.unknown;
+      item.DataAdapterLayerType = isRasterFile ? sgLayer.GetLayerType() : LayerType.Unknown;
 
       // Retrieve DataAdapterSRSList from sgLayer
       if (isRasterFile)
@@ -794,7 +794,7 @@ namespace Catalog.Adapter
         }
         else if ((spatialItem.Type & SpatialItemType.Raster) == spatialItem.Type || spatialItem.Type == SpatialItemType.PointCloud || spatialItem.Type == SpatialItemType.TerraBuilderProject)
         {
-          var adapters = CatalogAPI.GetAdapters(SpatialItemType.Imagery, SpatialItemType.Elevation, SpatialItemType.Mesh3DML, SpatialItemType.Raster, SpatialItemType.PointCloud, SpatialItemType.TerraBuilderProject);
+          var adapters = CatalogAPI.GetAdapters(new[] { SpatialItemType.Imagery, SpatialItemType.Elevation, SpatialItemType.Mesh3DML, SpatialItemType.Raster, SpatialItemType.PointCloud, SpatialItemType.TerraBuilderProject });
           // Only the projection WKT is read here, to feed the SRS list below; GetSourceAdapter
           // returns null when no adapter fits, and the call then throws and is logged.
           using (var sph = GetSourceAdapter(adapters, fullPath).Open(fullPath, false))

@@ -8,8 +8,6 @@ using Catalog.Model;
 using Catalog.Tools;
 using LanriDor.SFSDataAdapters;
 using IxvaTo.Common;
-using IxvaTo.Common.Constants;
-using ExceptionExtensions = IxvaTo.Common.ExceptionExtensions;
 using IxvaTo.Common.Localization;
 using Logger = LanriDor.Logger;
 
@@ -72,7 +70,7 @@ namespace Catalog.Adapter
                         }
                         SpatialReference sr = SpatialReference.BuildSpatialReference(oracle.GetWKTFull());
                         item.SourceGeoInformation = new GeographicalInformation();
-                        var supportedSrsList = oracle.GetSupportedSRSList();
+                        var supportedSrsList = oracle.GetSupportedSRSList(null);
                         int srsId = 0;
                         // Only the first supported SRS is read, and only an "EPSG:n" form; for
                         // example " epsg:32633 " gives 32633, and anything else leaves 0.
@@ -112,8 +110,8 @@ namespace Catalog.Adapter
                         // and the item is still added.
                         if (bbox.x1 == 0 && bbox.y1 == 0 && bbox.x2 == 0 && bbox.y2 == 0)
                         {
-                            outputMessageManager?.Add(importParameters.DataSource.ConnectionStringForDisplay + " " + layer.ID, OutputMessageTypeEnum.Failure, 
-                                importParameters.DataSource.ConnectionStringForDisplay, layer.ID, layer.ID, null, MessageTypeEnum.Warning);
+                            outputMessageManager?.Add(importParameters.DataSource.ConnectionStringForDisplay + " " + layer.ID, OutputMessageTypeEnum.Error, 
+                                importParameters.DataSource.ConnectionStringForDisplay, layer.ID, layer.ID, null, MessageTypeEnum.BBox);
                         }
                         SpatialReference latLon = SpatialReference.WGS84;
                         long sourcePrecision = 0;
@@ -154,9 +152,9 @@ namespace Catalog.Adapter
                     {
                         Logger.Error(string.Format(Localization.L._("Scanner_FailedToScan"), cds.ConnectionStringForDisplay, layer.ID), exInternal,
                             importParameters?.DataSource?.Site?.Name);
-                        outputMessageManager?.Add(importParameters.DataSource.ConnectionStringForDisplay + " " + layer.ID, OutputMessageTypeEnum.Failure, 
+                        outputMessageManager?.Add(importParameters.DataSource.ConnectionStringForDisplay + " " + layer.ID, OutputMessageTypeEnum.Error, 
                             importParameters.DataSource.ConnectionStringForDisplay, layer.ID, layer.ID,
-                            exInternal.Message, MessageTypeEnum.Error);
+                            exInternal.Message, MessageTypeEnum.Any);
                     }
                 } 
             }
@@ -217,7 +215,7 @@ namespace Catalog.Adapter
                         adapter.OpenConnection(fl);
                         spatialItem.DataAdapterAttributes = adapter.GetAttributes();
                         spatialItem.DataAdapterLayerType = adapter.GetLayerType();
-                        spatialItem.DataAdapterSRSList = adapter.GetSupportedSRSList();
+                        spatialItem.DataAdapterSRSList = adapter.GetSupportedSRSList(null);
                         spatialItem.DataAdapterProperties = adapter.GetLayerProperties();
                         spatialItem.DataAdapterType = adapter.GetType().Name;
                         spatialItem.DataAdapterDescription = adapter.GetSourceDescription();

@@ -17,7 +17,7 @@ public class DataSourceColumnsSchema : ITableSchema<string>
 
     private readonly Dictionary<string,Type> _columnTypes = new()
     {
-        { nameof(Datasource.Name), typeof(string) }
+        { nameof(CatalogDataSource.Name), typeof(string) }
     };
     
     public IReadOnlyDictionary<string, Type> ColumnTypes => _columnTypes;
@@ -28,7 +28,7 @@ public class GroupsColumnsSchema : ITableSchema<string>
     public string TableName { get; } = Tables.Groups.ToString();
     private readonly Dictionary<string, Type> _columnTypes = new()
     {
-        { nameof(Group.Name), typeof(string) },
+        { nameof(CatalogGroup.Name), typeof(string) },
         { "resourceLimits.limitSessionsValue", typeof(long) },
         { "resourceLimits.LimitStorageValueMB", typeof(long) },
         { "uploadDataSource.name", typeof(string) }
@@ -64,7 +64,7 @@ public class SitesColumnsSchema : ITableSchema<string>
     public string TableName { get; } = Tables.Sites.ToString();
     private readonly Dictionary<string, Type> _columnTypes = new()
     {
-        { nameof(Site.Name), typeof(string) },
+        { nameof(CatalogSite.Name), typeof(string) },
         { "resourceLimits.limitStorageValueMB", typeof(string) },
         { "resourceLimits.limitSessionsValue", typeof(long) }
     };
@@ -92,12 +92,12 @@ public class UserColumnsSchema : ITableSchema<string>
     public string TableName { get; } = Tables.Users.ToString();
     private readonly Dictionary<string, Type> _columnTypes = new()
     {
-        {nameof(User.Username), typeof(string)},
-        {nameof(User.DisplayName), typeof(string)},
+        {nameof(CatalogUser.Username), typeof(string)},
+        {nameof(CatalogUser.DisplayName), typeof(string)},
         {"resourceLimits.limitSessionsValue", typeof(long)},
         {"resourceLimits.limitStorageValueMB", typeof(long)},
         {"expirationDate", typeof(DateTime)},
-        {nameof(User.IsActive), typeof(Boolean)},
+        {nameof(CatalogUser.IsActive), typeof(Boolean)},
         {"group.name", typeof(string)},
         {"PermissionLevels_Name", typeof(string)},
         {"permission.description", typeof(string)}

@@ -8,6 +8,7 @@ using IxvaTo.Common.Localization;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using Region = Catalog.Model.Region;
 using Catalog.Model;
 using Catalog.TBImports;
 

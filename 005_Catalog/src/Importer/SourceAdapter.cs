@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using Region = Catalog.Model.Region;
 using Catalog.Model;
 
 namespace Catalog.Importer

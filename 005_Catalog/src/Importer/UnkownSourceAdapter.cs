@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Drawing;
 using System.IO;
 using Catalog.Model;
 

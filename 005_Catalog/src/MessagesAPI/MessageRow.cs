@@ -11,8 +11,6 @@ using System.IO;
 using System.Security.Policy;
 using System.Text;
 using Catalog.API.Utilities;
-using ErrorCodes = IxvaTo.Common.ErrorCodes;
-using SortOrder = Catalog.API.Utilities.SortOrder;
 
 namespace Catalog.MessagesAPI
 {

@@ -10,7 +10,6 @@ using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ErrorCodes = IxvaTo.Common.ErrorCodes;
 
 namespace Catalog.MessagesAPI
 {

@@ -1,6 +1,5 @@
 using MySql.Data.MySqlClient;
 using LanriDor.SFSDataAdapters;
-using SpatialDnAAPI;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -8,15 +7,12 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Web;
-using log4net;
 using NHibernate;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using IxvaTo.Common.Security;
 using Newtonsoft.Json;
 using System.Linq.Expressions;
 using System.Xml.XPath;
-using GDAL_Server;
 using System.Text.Json;
 using System.Reflection.Metadata;
 

@@ -1,15 +1,9 @@
-using FeatureExtension;
 using Newtonsoft.Json;
 using Npgsql;
-using NRivaPostGISExtension;
 using OSGeo.GDAL;
-using SkylineFeatureRAPI;
 using LanriDor;
-using SkylineFeatureUser;
-using BrineTro;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
-using SkylineSFSDataAdapters;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -25,8 +19,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using Skyline3DML_UI_Base_Helpers;
-using UI = Skyline3DML_UI_Base_Helpers.UI;
 
 namespace Catalog.Model
 {
@@ -97,7 +89,7 @@ namespace Catalog.Model
             GetGroups(site).ForEach(x => RemoveGroup(x.Id, forceLastGroupDelete: true));
 
             //remove non-SG_Upload data sources
-            GetDataSources(site).ForEach(x => RemoveDataSource(x.Id, deleteSource: true));
+            GetDataSources(site).ForEach(x => RemoveDataSource(x.Id, deletePermanently: true));
 
             _CatalogDB.RemoveItems(new List<CatalogSite>() { site });
         }
@@ -172,7 +164,7 @@ namespace Catalog.Model
             GetGroups(site).ForEach(x => RemoveGroup(x.Id, forceLastGroupDelete: true));
 
             //remove non-SG_Upload data sources
-            GetDataSources(site).ForEach(x => RemoveDataSource(x.Id, deleteSource: true));
+            GetDataSources(site).ForEach(x => RemoveDataSource(x.Id, deletePermanently: true));
 
             _CatalogDB.RemoveItems(new List<CatalogSite>() { site });
             return (error_reason, result);
@@ -279,7 +271,7 @@ namespace Catalog.Model
         public string FindUploadFolderForSite(string siteName)
         {
             string uploadBaseFolder = GetUNCBaseFolder(null, "uploads");
-            var defaultDs = GetDataSources(dataSourceType:CatalogDataSourceType.SG_Upload)
+            var defaultDs = GetDataSources(type:CatalogDataSourceType.SG_Upload)
                 .FirstOrDefault();
             if (defaultDs != null)
             {

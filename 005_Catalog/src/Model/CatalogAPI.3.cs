@@ -438,7 +438,7 @@ namespace Catalog.Model
             }
 
             // layers
-            var layerssource = GetLayers(site: catalogUser.Site, userId: catalogUser.Id);
+            var layerssource = GetLayers(site: catalogUser.Site, ownerId: catalogUser.Id);
             // Deleted layers are removed along with live ones, so no layer still refers to the
             // user.
             var delLayers = GetDeletedLayers(catalogUser.Site, userId: catalogUser.Id);
@@ -450,10 +450,10 @@ namespace Catalog.Model
             RemoveFileRepository(fileRepository);
 
             // catalog datasources
-            UpdateDataSourcesDefaultOwner(catalogUser);
+            UpdateDataSourcesDefaultOwner(catalogUser, null);
 
             // layers accesses
-            var items = GetLayerAccessesAsync(userId: catalogUser.Id, includeExpired: true).GetAwaiter().GetResult();
+            var items = GetLayerAccessesAsync(null, userId: catalogUser.Id).GetAwaiter().GetResult();
             // The async calls are waited on synchronously, so every access is gone before the user
             // record is removed.
             RemoveLayersAccessesAsync(items).GetAwaiter().GetResult();
@@ -681,7 +681,7 @@ namespace Catalog.Model
                     if ((scanLayer.SourceGeoInformation.BoundingBox is not null) && scanLayer.SourceGeoInformation.BoundingBox.IsEstimatedLatLon())
                         scanLayer.SourceGeoInformation.ProjectionSource = Catalog.Model.SpatialReference.WGS84;
                     else
-                        scanLayer.SourceGeoInformation.ProjectionSource = SpatialReference.BuildSpatialReference("-1", usePROJ4: true);
+                        scanLayer.SourceGeoInformation.ProjectionSource = SpatialReference.BuildSpatialReference("-1");
                 }
                 if (scanLayer.LatLonGeoInformation.ProjectionSource == null)
                 {

@@ -6,13 +6,11 @@ using Catalog.API;
 using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Catalog.API.Utils;
 using System.Data;
 using Newtonsoft.Json.Serialization;
 using System.IO;
 using Newtonsoft.Json;
 using NHibernate.Context;
-using Catalog.API.Query;
 using System.Web;
 using NHibernate;
 using Catalog.Adapter;
@@ -20,8 +18,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using IxvaTo.Common;
 using System.Security.Cryptography;
-using SGSDBTool.Main;
-using  Catalog.Database;
 
 namespace Catalog.Model
 {

@@ -1,5 +1,4 @@
 using Catalog.Importer;
-using Catalog.Importer.Utils;
 using NHibernate;
 using System;
 using System.Collections.Generic;
@@ -10,15 +9,11 @@ using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Web;
-using Catalog.API.Utils;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using Npgsql;
-using SGSDBTool.Main;
 using IxvaTo.Common;
-using IxvaTo.Common.Fields;
 using IxvaTo.Common.Localization;
-using IxvaTo.Common.Utils;
 
 namespace Catalog.Model
 {
@@ -189,7 +184,7 @@ namespace Catalog.Model
                     //Nullify the CategoryItem field of layer
                     layers.ForEach(x => { x.CategoryItem = null; });
 
-                    dsList.AddRange(GetDataSources(category.Site, categoryItem: item));
+                    dsList.AddRange(GetDataSources(category.Site, category: item));
 
                     //Nullify the DefaultCategory field of DataSource
                     dsList.ForEach(x => { x.DefaultCategory = null; });
@@ -722,7 +717,7 @@ namespace Catalog.Model
                         // not redo work.
                         if (layer.SLMCGetInfo != null && layer.SLMCGetInfo.Count > 0)
                             continue;
-                        layer.DataAdapterLayerType = SFS800.LayerType.Open3DML;
+                        layer.DataAdapterLayerType = SFS800.LayerType.Mesh;
                         using (OpenThreeDMLSourceAdapter adapter = new OpenThreeDMLSourceAdapter())
                         {
                             adapter.Open(layer.GetFullPath(), false);

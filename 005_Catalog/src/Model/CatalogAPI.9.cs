@@ -315,7 +315,7 @@ public void InitDefaultDataSource(string baseFolder = null)
     try
     {
         CatalogDataSource dataSource = null;
-        List<CatalogDataSource> dataSources = GetDataSources(Site: GetDefaultSite(), Type: CatalogDataSourceType.SG_Upload);
+        List<CatalogDataSource> dataSources = GetDataSources(site: GetDefaultSite(), type: CatalogDataSourceType.SG_Upload);
         // A default upload source is created only when the default site has none of type
         // SG_Upload. The folder is created before the record is added, so a folder that cannot be
         // created leaves no database row behind.

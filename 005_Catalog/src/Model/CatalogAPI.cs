@@ -4,9 +4,6 @@ using System.Runtime.InteropServices;
 using Catalog.API;
 using Catalog.API.Utilities;
 using Catalog.Importer;
-using Catalog.Model.Configs;
-using Catalog.Model.DTO;
-using Catalog.Model.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NHibernate;
@@ -15,7 +12,6 @@ using NHibernate.Impl;
 using NHibernate.SqlCommand;
 using OSGeo.GDAL;
 using OSGeo.OGR;
-using IxvaTo.Common.Config.Dependency;
 using UIBase;
 using Exception = System.Exception;
 using File = System.IO.File;
@@ -417,7 +413,7 @@ public partial class CatalogAPI
         var dependencySpatialSources = GetLayers(dataSource.Site, dataSource, null, null, 0, 0, null, null, null, false, null, null, null, "", false);
 
         //we're ready to mark it deleted
-        if (GetDeletedLayers(dataSource: dataSource).Count > 0 || dependencySpatialSources.Count > 0)
+        if (GetDeletedLayers(dataSource).Count > 0 || dependencySpatialSources.Count > 0)
         {
             if (!deletePermanently)
             {
@@ -812,7 +808,7 @@ public partial class CatalogAPI
             return;
 
         // The site is stored first, so the configuration files below can reference it.
-        _CatalogDB.AddItems(new() { catalogSite });
+        _CatalogDB.AddItems<CatalogSite>(new() { catalogSite });
 
         //when Site is created we need to create CatalogTE4WConfigFile and CatalogTEFConfigFile with BaseConfig for this site
         TE4WConfigFile te4WConfig = new TE4WConfigFile();
@@ -821,7 +817,7 @@ public partial class CatalogAPI
         // The new site's base KML configuration is copied from the default site's configuration.
         te4WConfig.XmlValue = GetDefaultTE4WConfig(GetDefaultSite()).XmlValue;
         te4WConfig.IsBaseConfig = true;
-        _CatalogDB.AddItems(new() { te4WConfig });
+        _CatalogDB.AddItems<TE4WConfigFile>(new() { te4WConfig });
 
         TEFConfigFile teConfig = new TEFConfigFile();
         teConfig.Name = "DefaultConfig";
@@ -830,6 +826,6 @@ public partial class CatalogAPI
         // base.
         teConfig.JsonValue = GetDefaultTEFConfig(GetDefaultSite())?.JsonValue ?? JObject.Parse("{ }");
         teConfig.IsBaseConfig = true;
-        _CatalogDB.AddItems(new() { teConfig });
+        _CatalogDB.AddItems<TEFConfigFile>(new() { teConfig });
     }
 }

@@ -96,7 +96,7 @@ namespace Catalog.Model
                         }
 
                         // The same localized text is passed for both message arguments.
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, localizedMessage, localizedMessage, OperationTypeEnum.System, OperationEnum.UserExpired, user.Site, user);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, localizedMessage, localizedMessage, OperationTypeEnum.System, OperationEnum.UserExpiration, user.Site, user);
                     }
 
                     var groups = await ApiGroup.GetAllGroupsAsync();
@@ -125,7 +125,7 @@ namespace Catalog.Model
 
                         // No user is attached to group notices. They are tied to the group's site
                         // only.
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, localizedMessage, localizedMessage, OperationTypeEnum.System, OperationEnum.GroupExpired, group.Site, null);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, localizedMessage, localizedMessage, OperationTypeEnum.System, OperationEnum.GroupExpiration, group.Site, null);
                     }
 
                     var sites = await ApiSite.GetAllSitesAsync();
@@ -152,7 +152,7 @@ namespace Catalog.Model
                             continue;
                         }
 
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, localizedMessage, localizedMessage, OperationTypeEnum.System, OperationEnum.SiteExpired, site, null);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, localizedMessage, localizedMessage, OperationTypeEnum.System, OperationEnum.SiteExpiration, site, null);
                     }
                 }
                 catch (Exception ex)

@@ -99,15 +99,15 @@ namespace Catalog.Model
         {
             // Read target database versions.
             var targetCatalogDBVersion = GetTargetDBVersion(Environment.CurrentDirectory,
-                "CATALOG_DB.VER", DBSchema.CatalogDB.ToString());
+                "CATALOG_DB.VER", DBSchema.Catalog.ToString());
 
             // All three version files are read before any database is touched, so a missing file
             // aborts start-up with nothing changed.
             var targetMessagesDBVersion = GetTargetDBVersion(Environment.CurrentDirectory,
-                "MESSAGES_DB.VER", DBSchema.MessagesDB.ToString());
+                "MESSAGES_DB.VER", DBSchema.Messages.ToString());
 
             var targetStatisticsDBVersion = GetTargetDBVersion(Environment.CurrentDirectory,
-                "SGSTATISTICS_DB.VER", DBSchema.SGStatisticsDB.ToString());
+                "SGSTATISTICS_DB.VER", DBSchema.SGStatistics.ToString());
 
             // Maps the provider's DatabaseType onto the DBTools DBType; a value outside the three
             // cases throws before any database is built.
@@ -144,19 +144,19 @@ namespace Catalog.Model
             }
             // The catalog database runs outside any try block, so a failure here stops start-up,
             // unlike the messages and statistics databases below.
-            var dbObjectCatalog = DBObject.BuildDBObject(dbType, DBSchema.CatalogDB, mysqlConnStr);
+            var dbObjectCatalog = DBObject.BuildDBObject(dbType, DBSchema.Catalog, mysqlConnStr);
 
             // Check for existence of database. If DB doesn't exist, create it.
             if (!DBToolManager.IsDBExists(dbObjectCatalog))
             {
                 // Create database.
-                Logger.Admin($"Creating {DBSchema.CatalogDB}");
+                Logger.Admin($"Creating {DBSchema.Catalog}");
                 DBToolManager.CreateDB(dbObjectCatalog, targetCatalogDBVersion);
             }
             else
             {
                 // DB exists: back it up and upgrade it.
-                Logger.Admin($"Upgrading {DBSchema.CatalogDB}");
+                Logger.Admin($"Upgrading {DBSchema.Catalog}");
                 // The backup is taken before UpgradeDB so that a failed upgrade still leaves a
                 // copy at the version found on disk.
                 DBToolManager.BackupDB(dbObjectCatalog, targetCatalogDBVersion, dbType,
@@ -169,17 +169,17 @@ namespace Catalog.Model
             {
                 // Rebuilding the same variable for the next schema reuses the connection string
                 // chosen above.
-                dbObjectCatalog = DBObject.BuildDBObject(dbType, DBSchema.MessagesDB, mysqlConnStr);
+                dbObjectCatalog = DBObject.BuildDBObject(dbType, DBSchema.Messages, mysqlConnStr);
                 if (!DBToolManager.IsDBExists(dbObjectCatalog))
                 {
                     // Create database.
-                    Logger.Admin($"Creating {DBSchema.MessagesDB}");
+                    Logger.Admin($"Creating {DBSchema.Messages}");
                     DBToolManager.CreateDB(dbObjectCatalog, targetMessagesDBVersion);
                 }
                 else
                 {
                     // DB exists: back it up and upgrade it.
-                    Logger.Admin($"Upgrading {DBSchema.MessagesDB}");
+                    Logger.Admin($"Upgrading {DBSchema.Messages}");
                     DBToolManager.BackupDB(dbObjectCatalog, targetMessagesDBVersion, dbType,
                         SGConfigurationManager.AppSettings["SharedDataPath"]);
                     DBToolManager.UpgradeDB(dbObjectCatalog, targetMessagesDBVersion, false);
@@ -189,24 +189,24 @@ namespace Catalog.Model
             {
                 // A messages database failure is only logged; start-up goes on and the catalog
                 // stays usable.
-                Logger.Admin($"Warning - Failed to create or upgrade {DBSchema.MessagesDB}", ex);
+                Logger.Admin($"Warning - Failed to create or upgrade {DBSchema.Messages}", ex);
             }
 
             // Create/Upgrade SGStatisticsDB
             try
             {
-                dbObjectCatalog = DBObject.BuildDBObject(dbType, DBSchema.SGStatisticsDB, mysqlConnStr);
+                dbObjectCatalog = DBObject.BuildDBObject(dbType, DBSchema.SGStatistics, mysqlConnStr);
 
                 if (!DBToolManager.IsDBExists(dbObjectCatalog))
                 {
                     // Create database.
-                    Logger.Admin($"Creating {DBSchema.SGStatisticsDB}");
+                    Logger.Admin($"Creating {DBSchema.SGStatistics}");
                     DBToolManager.CreateDB(dbObjectCatalog, targetStatisticsDBVersion);
                 }
                 else
                 {
                     // DB exists: back it up and upgrade it.
-                    Logger.Admin($"Upgrading {DBSchema.SGStatisticsDB}");
+                    Logger.Admin($"Upgrading {DBSchema.SGStatistics}");
                     DBToolManager.BackupDB(dbObjectCatalog, targetStatisticsDBVersion, dbType,
                         SGConfigurationManager.AppSettings["SharedDataPath"]);
                     DBToolManager.UpgradeDB(dbObjectCatalog, targetStatisticsDBVersion, false);
@@ -215,7 +215,7 @@ namespace Catalog.Model
             catch (Exception ex)
             {
                 // A statistics failure is likewise logged and not rethrown.
-                Logger.Admin($"Warning - Failed to create or upgrade {DBSchema.SGStatisticsDB}", ex);
+                Logger.Admin($"Warning - Failed to create or upgrade {DBSchema.SGStatistics}", ex);
             }
         }
 

@@ -1,5 +1,4 @@
 using Catalog.TBImports;
-using GlobeServerCommon;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System;
@@ -292,7 +291,7 @@ namespace Catalog.Model
             }
             string conversionMessage = "";
             // An invalid WKT is still accepted when forceIfNull is true.
-            if (CatalogAPI.IsWktValid(wkt, out conversionMessage, alterWKT: true) || forceIfNull)
+            if (CatalogAPI.IsWktValid(wkt, out conversionMessage) || forceIfNull)
             {
                 var sr = new SpatialReference(wkt, isWKTFull);
                 // Lat/lon is resolved at build time, so IsLatLon reflects the WKT rather than the

@@ -5,6 +5,7 @@ namespace Catalog.StatisticsAPI
     /// </summary>
     public enum SGServiceType
     {
+        Shared = 0,
         _3D = 1,
         DirectConnect = 2,
         Features = 3,

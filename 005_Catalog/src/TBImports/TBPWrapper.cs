@@ -2,6 +2,7 @@ using Microsoft.Win32.SafeHandles;
 using System;
 using System.Runtime.InteropServices;
 using IxvaTo.Common;
+using Catalog.Model;
 
 namespace Catalog.TBImports {
     /// <summary>

@@ -1,5 +1,6 @@
 using Microsoft.Win32.SafeHandles;
 using IxvaTo.Common;
+using Catalog.Model;
 using System;
 using System.Runtime.InteropServices;
 
