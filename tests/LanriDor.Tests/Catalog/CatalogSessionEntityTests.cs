@@ -2,8 +2,6 @@ using Catalog.Model;
 
 namespace LanriDor.Tests.Catalog;
 
-// Left out of the build (see the project file) until the catalog's site, user, group and layer
-// classes come in with part 009.
 public partial class CatalogSessionTests
 {
     [Theory, MemberData(nameof(Engines))]
