@@ -165,9 +165,9 @@ namespace Catalog.MessagesAPI
             using var connection = OpenConnection();
             using var command = connection.CreateCommand();
             string where = BuildWhere(nodes, targetSite, currentSiteDataOnly, command);
-            string sortColumn = string.IsNullOrEmpty(sortByColumn) ? "Id" : new string(sortByColumn.Where(char.IsLetterOrDigit).ToArray());
+            string sortColumn = string.IsNullOrEmpty(sortByColumn) ? "data.Id" : new string(sortByColumn.Where(char.IsLetterOrDigit).ToArray());
             string orderBy = "ORDER BY " + sortColumn + (isOrderByDesc == true ? " DESC" : " ASC");
-            command.CommandText = string.Format(CultureInfo.InvariantCulture, Queries.GetMessages, where, orderBy, maxRecords ?? -1, skipRecords ?? 0,
+            command.CommandText = string.Format(CultureInfo.InvariantCulture, Queries.GetMessages, where, orderBy, maxRecords ?? int.MaxValue, skipRecords ?? 0,
                 currentUser?.Id ?? 0, "1 = 1");
             var result = new MessagesResult();
             using (var reader = await command.ExecuteReaderAsync())
@@ -192,9 +192,36 @@ namespace Catalog.MessagesAPI
             return MessagesSummaryResult.CreateSingleMessageResult(reader);
         }
 
-        public Task<List<AutoCompleteResult>> AutoCompleteSearch(CatalogSite targetSite, CatalogUser currentUser, string columnName, string searchString, int? maxRecords, int? skipRecords, List<long> excludeIds, Metadata metadata)
+        /// <summary>
+        /// The columns auto-complete serves: its query, the column its value is matched on and the
+        /// Id column excludeIds leave out.
+        /// </summary>
+        private static readonly Dictionary<string, (string Query, string Column, string Id)> AutoCompleteColumns = new Dictionary<string, (string, string, string)>(StringComparer.OrdinalIgnoreCase)
         {
-            throw new NotSupportedException("Auto-complete over the messages database is not written yet");
+            { "TargetSiteId", (Queries.AutoCompleteTargetSiteId, "Id", "Id") }, { "TargetSiteName", (Queries.AutoCompleteTargetSiteName, "SiteName", "Id") },
+            { "OperatorSiteId", (Queries.AutoCompleteOperatorSiteId, "Id", "Id") }, { "OperatorSiteName", (Queries.AutoCompleteOperatorSiteName, "SiteName", "Id") },
+            { "OperatorGroupId", (Queries.AutoCompleteOperatorGroupId, "Id", "Id") }, { "OperatorGroupName", (Queries.AutoCompleteOperatorGroupName, "GroupName", "Id") },
+            { "OperatorUserId", (Queries.AutoCompleteOperatorUserId, "Id", "Id") }, { "OperatorUsername", (Queries.AutoCompleteOperatorUsername, "Username", "Id") },
+            { "OperatorUserRole", (Queries.AutoCompleteOperatorUserRole, "userroles.UserRoleName", "userroles.Id") }, { "Severity", (Queries.AutoCompleteSeverity, "SeverityName", "Id") },
+            { "OperationType", (Queries.AutoCompleteOperationTypes, "OperationTypeName", "Id") }, { "Operation", (Queries.AutoCompleteOperations, "OperationName", "Id") }
+        };
+
+        /// <summary>
+        /// Values of one message column that contain searchString, leaving out the rows whose Id is
+        /// in excludeIds.
+        /// </summary>
+        public async Task<List<AutoCompleteResult>> AutoCompleteSearch(CatalogSite targetSite, CatalogUser currentUser, string columnName, string searchString, int? maxRecords, int? skipRecords, List<long> excludeIds, Metadata metadata)
+        {
+            if (columnName == null || !AutoCompleteColumns.TryGetValue(columnName, out var target))
+                throw new ReportsAPIException($"Auto-complete is not supported for the column '{columnName}'");
+            using var connection = OpenConnection();
+            using var command = connection.CreateCommand();
+            var conditions = new List<string> { AddParameter(command, "%" + searchString + "%", "CAST(" + target.Column + " AS VARCHAR) LIKE {0}") };
+            if (excludeIds != null && excludeIds.Count > 0)
+                conditions.Add(target.Id + " NOT IN (" + string.Join(", ", excludeIds.Select(id => AddParameter(command, id, "{0}"))) + ")");
+            command.CommandText = string.Format(CultureInfo.InvariantCulture, target.Query, "WHERE " + string.Join(" AND ", conditions), maxRecords ?? int.MaxValue, skipRecords ?? 0);
+            using var reader = await command.ExecuteReaderAsync();
+            return AutoCompleteResult.CreateAutoCompleteResult(reader);
         }
 
         public async Task ExportMessages(string exportCsvPath, CatalogSite targetSite, CatalogUser currentUser, ExpressionDescriptor nodes, bool? currentSiteDataOnly, Metadata? metadata)
@@ -202,7 +229,7 @@ namespace Catalog.MessagesAPI
             using var connection = OpenConnection();
             using var command = connection.CreateCommand();
             command.CommandText = string.Format(CultureInfo.InvariantCulture, Queries.GetMessages, BuildWhere(nodes, targetSite, currentSiteDataOnly, command),
-                "ORDER BY Id", -1, 0, currentUser?.Id ?? 0, "1 = 1");
+                "ORDER BY Id", int.MaxValue, 0, currentUser?.Id ?? 0, "1 = 1");
             using var reader = await command.ExecuteReaderAsync();
             using var writer = new StreamWriter(exportCsvPath);
             MessagesExportResult.ExportMessagesRows(reader, writer);

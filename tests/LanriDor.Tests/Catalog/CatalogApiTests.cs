@@ -1,0 +1,103 @@
+using Catalog;
+using Catalog.API;
+using Catalog.MessagesAPI;
+using Catalog.Model;
+using Catalog.StatisticsAPI;
+using IxvaTo.Common;
+using Messages = Catalog.MessagesAPI.MessagesAPI;
+
+namespace LanriDor.Tests.Catalog;
+
+/// <summary>
+/// The catalog's jobs through CatalogAPI, the Api* services, MessagesAPI and StatisticsAPI, as the
+/// server calls them, on the one SQLite catalog of CatalogApiFixture. Each test makes its own rows.
+/// </summary>
+[Collection("Catalog API")]
+public class CatalogApiTests(CatalogApiFixture fixture)
+{
+    private static string Name(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    private async Task<(CatalogSite Site, CatalogGroup Group, CatalogUser User)> AddUserInGroup()
+    {
+        var site = fixture.DefaultSite;
+        var group = new CatalogGroup { Name = Name("group"), Site = site, IsActive = true };
+        await ApiGroup.AddGroupAsync(group);
+        var user = new CatalogUser { Username = Name("user"), Site = site, _Group = group, IsActive = true, Permission = new UserPermission { Id = 3 } };
+        await ApiUser.AddUserAsync(user);
+        return (site, group, user);
+    }
+
+    [Fact]
+    public async Task SiteIsReadByNameOrIdAndUpdated()
+    {
+        var site = await ApiSite.GetSiteAsync(fixture.DefaultSite.Name.ToUpperInvariant());
+        site.Description = "north";
+        await ApiSite.UpdateSiteAsync(site);
+        Assert.Equal("north", (await ApiSite.GetSiteAsync(site.Id)).Description);
+        Assert.Equal(site.Id, (await ApiSite.GetDefaultSiteAsync()).Id);
+    }
+
+    [Fact]
+    public async Task UserInAGroupIsReadUpdatedAndRemovedAndItsGroupAfterIt()
+    {
+        var (site, group, user) = await AddUserInGroup();
+        var read = await ApiUser.GetUserAsync(site, user.Username);
+        Assert.Equal(group.Name, read._Group.Name);
+        Assert.Equal(UserPermissionType.Publisher, read.Permission.GetPermissionType());
+        read.DisplayName = "Ann";
+        await ApiUser.UpdateUserAsync(read);
+        Assert.Equal("Ann", (await ApiUser.GetUserAsync(site, user.Id)).DisplayName);
+
+        var linked = await Assert.ThrowsAsync<Exception>(() => ApiGroup.RemoveGroupAsync(group.Id));
+        Assert.Contains("linked to users", linked.Message);
+        await ApiUser.RemoveUserAsync(user.Id);
+        Assert.Null(await ApiUser.GetUserAsync(site, user.Id));
+        await ApiGroup.RemoveGroupAsync(group.Id, true);
+        Assert.Null(await ApiGroup.GetGroupAsync(site, group.Id));
+    }
+
+    [Fact]
+    public async Task UnknownIdsAndAGuestUserAreRefused()
+    {
+        Assert.Contains("does not exist", (await Assert.ThrowsAsync<Exception>(() => ApiUser.RemoveUserAsync(long.MaxValue))).Message);
+        Assert.Equal("Group not found", (await Assert.ThrowsAsync<Exception>(() => ApiGroup.RemoveGroupAsync(long.MaxValue))).Message);
+        await Assert.ThrowsAsync<Exception>(() => ApiUser.AddUserAsync(new CatalogUser { Username = "Guest", Site = fixture.DefaultSite }));
+    }
+
+    [Fact]
+    public async Task DataSourceAndCategoryAreAddedReadAndRemoved()
+    {
+        var site = fixture.DefaultSite;
+        var category = CatalogAPI.Instance.AddCategory(site, Name("roads"), null, null, null);
+        Assert.Equal(category.Path, (await ApiCategory.GetCategoryAsync(site.Id, category.Id)).Path);
+
+        var dataSource = new CatalogDataSource { Name = Name("folder"), Site = site, DataSourceType = CatalogDataSourceType.SG_Scanner, ConnPath = "/data", DefaultCategory = category };
+        await ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource });
+        var read = await ApiDataSource.GetDataSourceAsync(dataSource.Name, site);
+        Assert.Equal(category.Id, read.DefaultCategory.Id);
+        await ApiDataSource.RemoveDataSourceAsync(read.Id, true);
+        Assert.Null(await ApiDataSource.GetDataSourceAsync(read.Id, site));
+    }
+
+    [Fact]
+    public async Task MessageIsWrittenAndFoundThroughASearchString()
+    {
+        var (site, _, user) = await AddUserInGroup();
+        var title = Name("title");
+        Messages.Instance.AddMessage(MessageLevel.Error, title, "disk full", OperationTypeEnum.System, OperationEnum.General, site, user);
+
+        MessageOutputRow row = null;
+        for (var i = 0; i < 50 && row == null; i++)
+        {
+            await Task.Delay(200);
+            row = (await Messages.Instance.GetMessagesAsync("MessageTitle=" + title, null, null, null, null, true, true, null, site, user)).DataRows.SingleOrDefault();
+        }
+        Assert.NotNull(row);
+        Assert.Equal(user.Username, row.OperatorUsername);
+        Assert.Equal(OperationEnum.General, row.Operation);
+
+        var names = await Messages.Instance.AutoCompleteSearch(site, user, "OperatorUsername", user.Username[4..], null, null, null, null);
+        Assert.Equal(user.Username, names.Single().Value);
+        await Assert.ThrowsAsync<ReportsAPIException>(() => Messages.Instance.GetMessagesAsync("MessageTitle", null, null, null, null, null, null));
+    }
+}
