@@ -12,6 +12,7 @@ namespace LanriDor
 
 	public enum TgMessageCode
 	{
+		Success = 0,
 		Error = 1,
 		Warning = 2,
 		Information = 3,

@@ -145,7 +145,7 @@ namespace LanriDor
 
         private Layer OpenLayerSQLite(string path)
         {
-            var cacheRepository = new CacheRepositorySQLite(path);
+            var cacheRepository = new CacheRepositorySQLite(path, null);
 
             try
             {

@@ -299,12 +299,12 @@ namespace LanriDor
                                 //Do nothing because we don't care about TG's "Information" messages.
                                 break;
                             case TgMessageCode.Warning:
-                                Logger.Warn(title, message: strErrorMessage, messageAsDetail: strErrorMessage, operationType: OperationTypeEnum.Service, operation: OperationEnum.TGException);
+                                Logger.Warn(title, message: strErrorMessage, messageAsDetail: strErrorMessage, operationType: OperationTypeEnum.System, operation: OperationEnum.TGWarning);
                                 break;
                             case TgMessageCode.Error:
                             // Any defined code not named above also falls through to Error.
                             default:
-                                Logger.Error(title, message: strErrorMessage, messageAsDetail: strErrorMessage, operationType: OperationTypeEnum.Service, operation: OperationEnum.GeneralException);
+                                Logger.Error(title, message: strErrorMessage, messageAsDetail: strErrorMessage, operationType: OperationTypeEnum.System, operation: OperationEnum.TGError);
                                 break;
                         }
                     }

@@ -30,5 +30,7 @@ namespace Catalog.Model
         public virtual bool LimitStorageFlag { get; set; }
 
         public virtual long LimitStorageValueMB { get; set; }
+
+        public virtual string DataSourceName => _DataSource?.Name;
     }
 }

@@ -11,5 +11,10 @@ namespace Catalog.Model
         public virtual string Alias { get; set; }
 
         public virtual bool IsDeleted { get; set; }
+
+        /// <summary>
+        /// The key the alias is looked up by: the alias in lower case.
+        /// </summary>
+        public virtual string AliasSite => Alias?.ToLower();
     }
 }

@@ -125,6 +125,20 @@ namespace Catalog.Model
         public virtual bool IsO3DMLVirtualLayer { get; set; }
 
         /// <summary>
+        /// The character between a layer's display name and its id ("name_42"): a layer name
+        /// ending in it and digits is looked up by those digits.
+        /// </summary>
+        public const char SpecialDisplayChar = '_';
+
+        /// <summary>
+        /// Whether the layer's cache is stored encrypted, and whether the layer is cached at all
+        /// (not stored: the catalog schema has no columns for them).
+        /// </summary>
+        public virtual bool EncryptData { get; set; }
+
+        public virtual bool NoCache { get; set; }
+
+        /// <summary>
         /// The index of the layer's current cache folder; raised to drop the cached data.
         /// </summary>
         public virtual long CacheCurrentIndex { get; set; }

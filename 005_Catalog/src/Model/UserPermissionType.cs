@@ -8,6 +8,8 @@ namespace Catalog.Model
         Viewer = 2,
         Publisher = 3,
         SiteAdmin = 4,
-        SuperAdmin = 5
+        SuperAdmin = 5,
+        /// <summary>Application account (no row in the permissions table); never passes as a cross-site admin.</summary>
+        AppAdmin = 6
     }
 }

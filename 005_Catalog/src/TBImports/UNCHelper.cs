@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using IxvaTo.Common;
 
 namespace Catalog.TBImports {
-    internal static class UNCHelper {
+    public static class UNCHelper {
         /// <summary>
         /// The runtime runs this once, before the first ConvertPathToUNC call. If unc_Init throws,
         /// the type becomes unusable for the rest of the process.

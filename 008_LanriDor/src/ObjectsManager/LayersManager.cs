@@ -100,7 +100,7 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
                 }
 
                 //Clean Catalog Requests
-                if (upd.NewObject.Type == SFSDataAdapters.LayerType.Catalog)
+                if (upd.NewObject.Type == SFSDataAdapters.LayerType.Unknown)
                 {
                     foreach (KeyValuePair<String, Object> item in MemoryCache.Default.Where(x => x.Key.EndsWith("_" + upd.NewObject.CatalogId.ToString())))
                     {
@@ -167,7 +167,7 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
             layer.CacheIsEncrypted = spatialItem.EncryptData;
             layer.NoLayerCache = spatialItem.NoCache;
 
-            layer.IsAnonymousLayer = spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.Anonymous;
+            layer.IsAnonymousLayer = spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.None;
 
             if (spatialItem.SourceGeoInformation != null && spatialItem.SourceGeoInformation.BoundingBox != null)
                 layer.BoundingBoxOriginal = new SFSDataAdapters.LayerBlock(spatialItem.SourceGeoInformation.BoundingBox.TopLeftX, spatialItem.SourceGeoInformation.BoundingBox.TopLeftY, spatialItem.SourceGeoInformation.BoundingBox.BottomRightX, spatialItem.SourceGeoInformation.BoundingBox.BottomRightY
@@ -227,12 +227,12 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
 
     private SFSDataAdapters.LayerType GetRasterType(SpatialItemType spatialItemType)
     {
-        if (spatialItemType == SpatialItemType.Folder)
+        if (spatialItemType == SpatialItemType.Imagery)
         {
-            return SFSDataAdapters.LayerType.Folder;
+            return SFSDataAdapters.LayerType.Imagery;
         }
-        else if (spatialItemType == SpatialItemType.Network)
-            return SFSDataAdapters.LayerType.Collage;
+        else if (spatialItemType == SpatialItemType.RasterComplex)
+            return SFSDataAdapters.LayerType.Imagery;
         else
             return SFSDataAdapters.LayerType.Unknown;
     }

@@ -39,9 +39,9 @@ namespace LanriDor.ServerMessages
                     break;
             }
             message.CreationTime = args.LogRowObject.Time;
-            // Missing operation values default to User and System.
-            message.OperationType = args.LogRowObject.OperationTypeEnum != null ? (OperationTypeEnum)args.LogRowObject.OperationTypeEnum : OperationTypeEnum.User;
-            message.Operation = args.LogRowObject.OperationEnum != null ? (OperationEnum)args.LogRowObject.OperationEnum : OperationEnum.System;
+            // Missing operation values default to Admin and General.
+            message.OperationType = args.LogRowObject.OperationTypeEnum != null ? (OperationTypeEnum)args.LogRowObject.OperationTypeEnum : OperationTypeEnum.Admin;
+            message.Operation = args.LogRowObject.OperationEnum != null ? (OperationEnum)args.LogRowObject.OperationEnum : OperationEnum.General;
             // Failures while resolving the user are swallowed, so the message is still stored,
             // only without a user.
             try

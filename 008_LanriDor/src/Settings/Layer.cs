@@ -12,6 +12,8 @@ public class Layer
 {
     public SpatialItem CatalogItem { get; set; }
 
+    public DataSource DataSource { get; set; }
+
     public string ID { get; set; }
 
     public string Name { get; set; }

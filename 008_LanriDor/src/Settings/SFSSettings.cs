@@ -32,6 +32,7 @@ using HttpUtility = System.Web.HttpUtility;
 namespace LanriDor.Settings;
 
 using Catalog.Model;
+using Catalog.TBImports;
 
 [Serializable]
 public class SFSSettings
@@ -1314,14 +1315,14 @@ public class SFSSettings
 
 	public bool IsUserActive(User sgUser, out LoginFailReason loginFailReason)
 	{
-		loginFailReason = LoginFailReason.unavailable;
+		loginFailReason = LoginFailReason.None;
 		if (!sgUser.CatalogItem.IsActive)
 		{
 			loginFailReason = LoginFailReason.UserNotActive;
 			return false;
 		}
 		// Administrators skip the group and site active checks.
-		if (sgUser.CatalogItem.Permission.GetPermissionType() == UserPermissionType.Administrator)
+		if (sgUser.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SuperAdmin)
 		{
 			return true;
 		}
@@ -1340,8 +1341,8 @@ public class SFSSettings
 
 	public bool IsUserDateExpired(User sgUser, out LoginFailReason loginFailReason)
 	{
-		loginFailReason = LoginFailReason.unavailable;
-		if (sgUser.CatalogItem.Permission.GetPermissionType() == UserPermissionType.Administrator)
+		loginFailReason = LoginFailReason.None;
+		if (sgUser.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SuperAdmin)
 		{
 			return false;
 		}
@@ -1462,11 +1463,11 @@ public class SFSSettings
 		}
 		// Inside a verified public project, read access is granted only to layers published to any
 		// authenticated user.
-		if (IsLayerUnderPublicProject(context, spatialItem) && accessType == LayerAccessType.Read && spatialItem.PublishLevelRead.GetPublishLevelType() != PublishLevelType.AnyAuthenticatedUser)
+		if (IsLayerUnderPublicProject(context, spatialItem) && accessType == LayerAccessType.Read && spatialItem.PublishLevelRead.GetPublishLevelType() != PublishLevelType.All)
 		{
 			return false;
 		}
-		if (user != null && user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.Administrator)
+		if (user != null && user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SuperAdmin)
 		{
 			// Administrators can read private layers except when streaming, and they cannot write
 			// to private layers.
@@ -1488,11 +1489,11 @@ public class SFSSettings
 		{
 			return false;
 		}
-		if (accessType == LayerAccessType.Read && spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.AnyAuthenticatedUser)
+		if (accessType == LayerAccessType.Read && spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.All)
 		{
 			return true;
 		}
-		if (accessType == LayerAccessType.Write && spatialItem.PublishLevelWrite.GetPublishLevelType() == PublishLevelType.AnyAuthenticatedUser)
+		if (accessType == LayerAccessType.Write && spatialItem.PublishLevelWrite.GetPublishLevelType() == PublishLevelType.All)
 		{
 			return true;
 		}

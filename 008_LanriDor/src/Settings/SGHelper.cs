@@ -111,7 +111,7 @@ namespace LanriDor.Settings
             ud.SiteName = u.Site.Name;
             ud.ExpireDate = u.ExpireDate;
             ud.IsActive = u.IsActive;
-            ud.PermissionType = u.Permission.GetPermissionType();
+            ud.PermissionType = (SGPermissionType)u.Permission.GetPermissionType();
             ud.String1 = u.String1;
             ud.String2 = u.String2;
             ud.DisplayName = u.DisplayName;
@@ -149,7 +149,7 @@ namespace LanriDor.Settings
             {
                 // The default group is the site group with the lowest Id. First throws if the site
                 // has no groups, even when groupName is given.
-                string defaultGroupName = CurrentSiteContext.CatalogItem.Groups.OrderBy(x => x.Id).First().Name;
+                string defaultGroupName = CatalogAPI.Instance.GetGroups(CurrentSiteContext.CatalogItem).OrderBy(x => x.Id).First().Name;
                 //Username validation
                 if (!System.Text.RegularExpressions.Regex.IsMatch(username ?? "", @"^.{1,50}$"))
                     throw new Exception("A Username cannot exceed 50 characters.");
@@ -193,7 +193,7 @@ namespace LanriDor.Settings
                 }
 
                 if (permissionType != null)
-                    catalogUser.Permission.SetType((SGPermissionType)permissionType);
+                    catalogUser.Permission.SetType((UserPermissionType)permissionType);
 
                 // String1 and String2 are always overwritten, unlike the other fields, so callers
                 // must pass the current values to keep them.
@@ -254,7 +254,7 @@ namespace LanriDor.Settings
                 if (createAccessToken != null && createAccessToken == true && string.IsNullOrEmpty(catalogUser.AccessTokenKey))
                 {
                     // Accounts can only have an access tokens for BuildManager accounts
-                    if (catalogUser.Permission.GetPermissionType() == UserPermissionType.Admin)
+                    if (catalogUser.Permission.GetPermissionType() == UserPermissionType.SiteAdmin)
                     { 
                         ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(Context);
                         User sgUser = SFSSettings.Instance.GetSGUser(Context);
@@ -407,7 +407,7 @@ namespace LanriDor.Settings
                 {
                     // Only GZIP data sources of the current site can be chosen. An unknown name
                     // throws before any field is changed.
-                    var ds = CatalogAPI.Instance.GetDataSources(CurrentSiteContext.CatalogItem).Where(x => x.DataSourceType == CatalogDataSourceType.GZIP && x.Name.Trim().ToLower() == defaultUploadsDataSource.Trim().ToLower()).FirstOrDefault();
+                    var ds = CatalogAPI.Instance.GetDataSources(CurrentSiteContext.CatalogItem).Where(x => x.DataSourceType == CatalogDataSourceType.SG_Upload && x.Name.Trim().ToLower() == defaultUploadsDataSource.Trim().ToLower()).FirstOrDefault();
                     if (ds == null)
                     {
                         throw new Exception(string.Format(Localization.L._("SGHelper_DataSourceNotFound"), defaultUploadsDataSource));
@@ -454,7 +454,7 @@ namespace LanriDor.Settings
         private CatalogDataSource GetDefaultDataSourceForUpload(CatalogSite site)
         {
             // First throws if the site has no GZIP data source, so group creation then fails.
-            return CatalogAPI.Instance.GetDataSources(site).Where(x => x.DataSourceType == CatalogDataSourceType.GZIP).OrderBy(x => x.Id).First();
+            return CatalogAPI.Instance.GetDataSources(site).Where(x => x.DataSourceType == CatalogDataSourceType.SG_Upload).OrderBy(x => x.Id).First();
         }
 
         public void RemoveGroup(string groupName)

@@ -59,7 +59,7 @@ namespace LanriDor.Settings
             if (item.ItemUser.Id != CatalogItem.Id &&
                 (item.ItemUser.Site.Id != CatalogItem.Site.Id
                     || CatalogItem.Permission.GetPermissionType() != UserPermissionType.SiteAdmin))
-                return CatalogItem.Permission.GetPermissionType() == UserPermissionType.CatalogAdmin &&
+                return CatalogItem.Permission.GetPermissionType() == UserPermissionType.SuperAdmin &&
                     CatalogItem.Permission.GetPermissionType() != UserPermissionType.AppAdmin;
             return true;
         }
@@ -68,7 +68,7 @@ namespace LanriDor.Settings
         {
             // A catalog admin may act on any site; a site admin only on the site their catalog
             // user belongs to.
-            return (CatalogItem.Permission.GetPermissionType() == UserPermissionType.CatalogAdmin ||
+            return (CatalogItem.Permission.GetPermissionType() == UserPermissionType.SuperAdmin ||
                 (CatalogItem.Permission.GetPermissionType() == UserPermissionType.SiteAdmin && targetSite.CatalogItem.Id == CatalogItem.Site.Id));
         }
     }
