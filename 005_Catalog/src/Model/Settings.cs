@@ -10,7 +10,27 @@ namespace Catalog.Model
     {
         public virtual string Key { get; set; }
 
-        public virtual object Value { get; set; }
+        private object _value;
+
+        /// <summary>
+        /// The value, as the type <see cref="ValueType"/> names (JSON text reads numbers back as
+        /// Int64 and objects as JObject); setting it records its type.
+        /// </summary>
+        public virtual object Value
+        {
+            get
+            {
+                Type type = ValueType == null ? null : Type.GetType(ValueType);
+                if (_value == null || type == null || type.IsInstanceOfType(_value))
+                    return _value;
+                return Newtonsoft.Json.Linq.JToken.FromObject(_value).ToObject(type);
+            }
+            set
+            {
+                _value = value;
+                ValueType = value?.GetType().AssemblyQualifiedName;
+            }
+        }
 
         /// <summary>
         /// The full name of the value's type.

@@ -931,6 +931,7 @@ public class SFSSettings
 			Settings settings2 = new Settings();
 			CatalogSite site = null;
 			settings2.Site = site;
+			settings2.IsGlobalSetting = true;
 			settings2.Key = item.Name;
 			settings2.Value = value;
 			list.Add(settings2);

@@ -120,7 +120,7 @@ namespace Catalog.Model.Mappings
         public SettingsMap() : base("settings")
         {
             Property(x => x.Key, m => m.Column("`key`"));
-            Property(x => x.Value, m => m.Type<JsonType<object>>());
+            Property(x => x.Value, m => { m.Type<JsonType<object>>(); m.Access(Accessor.Field); });
             Property(x => x.ValueType);
             ManyToOne(x => x.Site);
             Property(x => x.IsGlobalSetting);

@@ -1,0 +1,132 @@
+using System.Reflection;
+using Catalog;
+using Catalog.Model;
+using IxvaTo.Common;
+using IxvaTo.Common.Localization;
+using LanriDor.ActionsQueue;
+using LanriDor.DBTools.Main;
+using LanriDor.DBTools.Main.Enums;
+using LanriDor.DBTools.Main.Objects;
+using LanriDor.LicenseManager;
+using LanriDor.LicenseManager.Objects;
+using LanriDor.Settings;
+using LanriDor.Tests.Adapters;
+
+namespace LanriDor.Tests.Core;
+
+/// <summary>The server core's tests share the licence state and the catalog of the process.</summary>
+[CollectionDefinition("Server core", DisableParallelization = true)]
+public class ServerCoreCollection
+{
+}
+
+[Collection("Server core")]
+public class LicenceCheckTests
+{
+    /// <summary>The server's texts, from an empty locales folder (each reads as its key is missing).</summary>
+    internal static void Localize()
+    {
+        try { _ = Localization.Current; }
+        catch (InvalidOperationException)
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(folder, "en-US.json"), "{}");
+            Localization.Initialize(new JsonLocalizationEngine(folder, "en-US").ForCulture(new System.Globalization.CultureInfo("en-US")));
+        }
+    }
+
+    [Fact]
+    public void SettingsThrowTheLicenceServersRefusal()
+    {
+        Localize();
+        var e = Assert.Throws<LicenseException>(() => SFSSettings.Instance);
+        Assert.EndsWith(":" + SGLicenseManager.RefusalMessage, e.ToString());
+    }
+}
+
+/// <summary>
+/// Behind the licence check: each test grants a licence inside this process and takes it back
+/// after, over a SQLite catalog the database tool creates with a default site, group and user.
+/// </summary>
+[Collection("Server core")]
+public class ServerCoreTests : IDisposable
+{
+    private static readonly FieldInfo LicenceField = typeof(SGLicenseManager).GetField("_currentSettings", BindingFlags.NonPublic | BindingFlags.Instance);
+    private static readonly object CatalogLock = new();
+    private static string _sharedDataPath;
+    private readonly object _refusal;
+
+    public ServerCoreTests()
+    {
+        PrepareCatalog();
+        _refusal = LicenceField.GetValue(SGLicenseManager.Instance);
+        LicenceField.SetValue(SGLicenseManager.Instance, new GlobalLicense { IsValid = true, LicenseType = "unlimited" });
+    }
+
+    public void Dispose()
+    {
+        LicenceField.SetValue(SGLicenseManager.Instance, _refusal);
+    }
+
+    private static void PrepareCatalog()
+    {
+        lock (CatalogLock)
+        {
+            if (_sharedDataPath != null) return;
+            LicenceCheckTests.Localize();
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lanridor-core-" + Guid.NewGuid().ToString("N"))).FullName;
+            var db = DBObject.BuildDBObject(DBType.SQLite, DBSchema.Catalog, "sqlite://" + dir);
+            DBToolManager.CreateDB(db, DBToolManager.GetDBLatestVersions()[DBSchema.Catalog]);
+            var context = CatalogContextFactory.BuildContextFromFile(db.ConnectionString, DatabaseType.Sqlite);
+            using (var session = context.DatabaseContext.SessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                var site = new CatalogSite { Name = "Main", IsActive = true, IsDefault = true };
+                var group = new CatalogGroup { Name = "Editors", Site = site, IsActive = true, ExpireDate = DateTime.MaxValue };
+                session.Save(site);
+                session.Save(group);
+                session.Save(new CatalogUser { Username = "ann", Site = site, _Group = group, IsActive = true,
+                    ExpireDate = DateTime.MaxValue, Permission = session.Get<UserPermission>(3L) });
+                tx.Commit();
+            }
+            context.DatabaseContext.SessionFactory.Dispose();
+            AdapterSettings.Load();
+            SGConfigurationManager.AppSettings.Set(new Dictionary<string, string> { ["SharedDataPath"] = dir });
+            Environment.CurrentDirectory = AppContext.BaseDirectory;
+            _sharedDataPath = dir;
+        }
+    }
+
+    [Fact]
+    public void SettingsLoadFromTheCatalogAndSaveBack()
+    {
+        var settings = SFSSettings.Instance;
+        settings.WMSJpegQuality = 60;
+        settings.Save();
+        var stored = CatalogAPI.Instance.GetGlobalSettings().Single(x => x.Key == "WMSJpegQuality");
+        Assert.Equal(60, Convert.ToInt32(stored.Value));
+        Assert.Equal(60, SFSSettings.ReadGlobalSettings().WMSJpegQuality);
+    }
+
+    [Fact]
+    public void ManagersLoadSitesUsersAndLayersFromTheCatalog()
+    {
+        var settings = SFSSettings.Instance;
+        Assert.Equal("Main", settings.Sites.ServerDefaultSite.CatalogItem.Name);
+        Assert.Equal("Main", settings.Sites["main"].CatalogItem.Name);
+        var user = settings.Users["main:ann"];
+        Assert.Equal("Editors", user.CatalogItem.GroupName);
+        Assert.Null(settings.Users["main:nobody"]);
+        Assert.Null(settings.Layers["1"]);
+    }
+
+    [Fact]
+    public void ActionsQueueRunsAQueuedDelete()
+    {
+        var file = Path.Combine(_sharedDataPath, "stale.tmp");
+        File.WriteAllText(file, "x");
+        ActionsQueueManager.Instance.Enqueue(new DeleteFileAction(file));
+        for (var i = 0; i < 100 && File.Exists(file); i++) Thread.Sleep(100);
+        Assert.False(File.Exists(file));
+    }
+}
