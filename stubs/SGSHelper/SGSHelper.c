@@ -1,5 +1,13 @@
-/* Stand-in of the native SGSHelper library (not rebuilt here): CatalogAPI calls CoreInit once at
-   start on Linux; this stand-in has no core to set up, so it does nothing. */
+/* Stand-in of the native SGSHelper library (the server's core native helper, not rebuilt here):
+   only the entry points the code calls on Linux. CoreInit has nothing to set up;
+   SLSysFreeString frees a string handed out by native code. */
+#include <stdlib.h>
+
 void CoreInit(void)
 {
+}
+
+void SLSysFreeString(void *str)
+{
+    free(str);
 }

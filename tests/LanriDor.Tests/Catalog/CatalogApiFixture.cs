@@ -15,9 +15,22 @@ namespace LanriDor.Tests.Catalog;
 /// </summary>
 public class CatalogApiFixture
 {
-    public CatalogSite DefaultSite { get; }
+    private static readonly object Lock = new();
+    private static CatalogSite _defaultSite;
+
+    public CatalogSite DefaultSite => _defaultSite;
+
+    public static string Folder { get; private set; }
 
     public CatalogApiFixture()
+    {
+        lock (Lock)
+        {
+            if (_defaultSite == null) Prepare();
+        }
+    }
+
+    private static void Prepare()
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lanridor-api-" + Guid.NewGuid().ToString("N"))).FullName;
         File.WriteAllText(Path.Combine(folder, "en-US.json"), "{ }");
@@ -35,10 +48,11 @@ public class CatalogApiFixture
         using (var session = CatalogContextFactory.BuildContextFromFile(db.ConnectionString, DatabaseType.Sqlite).DatabaseContext.SessionFactory.OpenSession())
         using (var tx = session.BeginTransaction())
         {
-            DefaultSite = new CatalogSite { Name = "Default", IsDefault = true, IsActive = true, ExpireDate = DateTime.MaxValue.Date };
-            session.Save(DefaultSite);
+            _defaultSite = new CatalogSite { Name = "Default", IsDefault = true, IsActive = true, ExpireDate = DateTime.MaxValue.Date };
+            session.Save(_defaultSite);
             tx.Commit();
         }
+        Folder = folder;
         _ = CatalogAPI.Instance;
     }
 }
