@@ -311,7 +311,7 @@ public partial class CatalogAPI
         if (site == null)
             throw new Exception("Site cannot be null");
 
-        return GetDataSources(site: site);
+        return GetDataSources(site: site, type: null);
     }
 
     /// <summary>

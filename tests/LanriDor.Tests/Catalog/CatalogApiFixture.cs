@@ -11,11 +11,13 @@ namespace LanriDor.Tests.Catalog;
 /// <summary>
 /// The one catalog of the test process behind CatalogAPI.Instance (a process-wide singleton), set
 /// up as the server does: localization, settings SharedDataPath and CatalogDBType, the .VER files in the working
-/// folder, the three databases made by the database tool, and a default site.
+/// folder, the three databases made by the database tool, and a default site with its base KML configuration.
 /// </summary>
 public class CatalogApiFixture
 {
     public CatalogSite DefaultSite { get; }
+
+    public string DefaultKml { get; } = "<kml><Document /></kml>";
 
     public CatalogApiFixture()
     {
@@ -37,6 +39,7 @@ public class CatalogApiFixture
         {
             DefaultSite = new CatalogSite { Name = "Default", IsDefault = true, IsActive = true, ExpireDate = DateTime.MaxValue.Date };
             session.Save(DefaultSite);
+            session.Save(new TE4WConfigFile { Name = "DefaultKml", Site = DefaultSite, XmlValue = DefaultKml, IsBaseConfig = true });
             tx.Commit();
         }
         _ = CatalogAPI.Instance;

@@ -38,6 +38,24 @@ public class CatalogApiTests(CatalogApiFixture fixture)
     }
 
     [Fact]
+    public async Task SiteIsAddedWithTheDefaultSiteConfigsUpdatedAndDeleted()
+    {
+        await ApiSite.AddSiteAsync(new CatalogSite { Name = Name("site"), IsActive = true, ExpireDate = DateTime.MaxValue.Date });
+        var site = await ApiSite.GetSiteAsync((await ApiSite.GetAllSitesAsync()).Last().Name);
+        Assert.Equal(fixture.DefaultKml, (await ApiSite.GetTE4WConfigsAsync(site)).Single().XmlValue);
+        Assert.Equal("{}", (await ApiSite.GetTEFConfigsAsync(site)).Single().JsonValue.ToString(Newtonsoft.Json.Formatting.None));
+        site.Description = "east";
+        await ApiSite.UpdateSiteAsync(site);
+        Assert.Equal("east", (await ApiSite.GetSiteAsync(site.Id)).Description);
+
+        var (_, _, admin) = await AddUserInGroup();
+        var (errorKey, deleted) = await ApiSite.DeleteSiteAsync(site, admin);
+        Assert.True(deleted, errorKey);
+        Assert.Null(await ApiSite.GetSiteAsync(site.Id));
+        Assert.Empty(await ApiSite.GetTE4WConfigsAsync(site));
+    }
+
+    [Fact]
     public async Task UserInAGroupIsReadUpdatedAndRemovedAndItsGroupAfterIt()
     {
         var (site, group, user) = await AddUserInGroup();

@@ -277,6 +277,34 @@ namespace Catalog.Model.Mappings
         }
     }
 
+    public class TE4WConfigFileMap : EntityMap<TE4WConfigFile>
+    {
+        public TE4WConfigFileMap() : base("te4wconfigfiles")
+        {
+            ManyToOne(x => x.Site);
+            Property(x => x.Name);
+            Property("XmlValueToDB", m => m.Column("XmlValue"));
+            Property(x => x.EncryptionSalt);
+            Property(x => x.IsBaseConfig);
+            Property(x => x.CreatedAt);
+            Property(x => x.ModifiedAt);
+        }
+    }
+
+    public class TEFConfigFileMap : EntityMap<TEFConfigFile>
+    {
+        public TEFConfigFileMap() : base("tefconfigfiles")
+        {
+            ManyToOne(x => x.Site);
+            Property(x => x.Name);
+            Property("JsonValueToDB", m => m.Column("JsonValue"));
+            Property(x => x.EncryptionSalt);
+            Property(x => x.IsBaseConfig);
+            Property(x => x.CreatedAt);
+            Property(x => x.ModifiedAt);
+        }
+    }
+
     public class CustomFieldMap : EntityMap<CustomField>
     {
         public CustomFieldMap() : base("customfields")
