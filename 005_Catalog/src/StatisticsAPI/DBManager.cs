@@ -170,7 +170,7 @@ namespace Catalog.StatisticsAPI
             try
             {
                 if (values.Count > 0)
-                    Execute(string.Format(CultureInfo.InvariantCulture, isUpload ? Queries.InsertUploadRows : Queries.InsertDataRows, string.Join(", ", values)).Replace("{targetTableName}", "data."));
+                    Execute(string.Format(CultureInfo.InvariantCulture, (isUpload ? Queries.InsertUploadRows : Queries.InsertDataRows).Replace("{targetTableName}", "data."), string.Join(", ", values)));
                 return true;
             }
             catch (Exception e)

@@ -28,6 +28,7 @@ public class CatalogApiFixture
         AdapterSettings.Load();
         AdapterSettings.Values["SharedDataPath"] = folder;
         AdapterSettings.Values["CatalogDBType"] = "sqlite";
+        AdapterSettings.Values["UpdateStatisticsDBPeriodSeconds"] = "1";
         var versions = DBToolManager.GetDBLatestVersions();
         File.WriteAllText("CATALOG_DB.VER", versions[DBSchema.Catalog]);
         File.WriteAllText("MESSAGES_DB.VER", versions[DBSchema.Messages]);

@@ -5,6 +5,7 @@ using Catalog.Model;
 using Catalog.StatisticsAPI;
 using IxvaTo.Common;
 using Messages = Catalog.MessagesAPI.MessagesAPI;
+using Statistics = Catalog.StatisticsAPI.StatisticsAPI;
 
 namespace LanriDor.Tests.Catalog;
 
@@ -117,5 +118,25 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         var names = await Messages.Instance.AutoCompleteSearch(site, user, "OperatorUsername", user.Username[4..], null, null, null, null);
         Assert.Equal(user.Username, names.Single().Value);
         await Assert.ThrowsAsync<ReportsAPIException>(() => Messages.Instance.GetMessagesAsync("MessageTitle", null, null, null, null, null, null));
+    }
+
+    /// <summary>The write loop passes every 21 seconds; the fixture sets its period (UpdateStatisticsDBPeriodSeconds) to 1.</summary>
+    [Fact]
+    public async Task StatisticsRowIsWrittenAndReadBack()
+    {
+        var (site, _, user) = await AddUserInGroup();
+        var layer = new SpatialItem { Name = Name("layer"), Type = SpatialItemType.FeatureLine, ItemUser = user };
+        Statistics.Instance.AddStreamData(layer, SGServiceType.Features, user, "127.0.0.1", "session", null, 100);
+
+        StatisticOutputRow row = null;
+        for (var i = 0; i < 150 && row == null; i++)
+        {
+            await Task.Delay(200);
+            row = (await Statistics.Instance.GetReportsAsync("LayerName=" + layer.Name, null, null, null, null, null, null, null, site, user)).DataRows.SingleOrDefault();
+        }
+        Assert.NotNull(row);
+        Assert.Equal(SGServiceType.Features, row.ServiceType);
+        Assert.Equal(user.Username, row.Username);
+        Assert.Equal(100, row.Size);
     }
 }
