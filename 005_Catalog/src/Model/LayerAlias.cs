@@ -10,6 +10,11 @@ namespace Catalog.Model
     {
         public virtual string Alias { get; set; }
 
+        /// <summary>
+        /// The site the alias belongs to.
+        /// </summary>
+        public virtual CatalogSite Site { get; set; }
+
         public virtual bool IsDeleted { get; set; }
     }
 }

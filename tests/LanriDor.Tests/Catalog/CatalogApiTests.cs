@@ -139,4 +139,41 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         Assert.Equal(user.Username, row.Username);
         Assert.Equal(100, row.Size);
     }
+
+    [Fact]
+    public async Task LayerIsImportedUpdatedDeletedRestoredAndPurged()
+    {
+        var (site, _, user) = await AddUserInGroup();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var dataSource = new CatalogDataSource { Name = Name("scan"), Site = site, DataSourceType = CatalogDataSourceType.SG_Scanner, ConnPath = folder };
+        await ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource });
+
+        // A scanned layer as the awaiting-layers mutation hands it to ImportLayers (the scan itself runs the native import plugins).
+        var scanned = new SpatialItem { Name = "places", LayerName = "places", RelativePath = "places.geojson", Type = SpatialItemType.FeaturePoint,
+            PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 2 },
+            SourceGeoInformation = new GeographicalInformation { BoundingBox = new Region(10, 21, 12, 20), ProjectionSource = SpatialReference.WGS84 },
+            LatLonGeoInformation = new GeographicalInformation { BoundingBox = new Region(10, 21, 12, 20), ProjectionSource = SpatialReference.WGS84 } };
+        var layer = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, user).Single();
+        var read = await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id);
+        Assert.Equal(SpatialItemType.FeaturePoint, read.Type);
+        Assert.Equal(user.Id, read.ItemUser.Id);
+
+        read.Description = "towns";
+        await ApiSpatialItem.UpdateLayersAsync(new List<SpatialItem> { read });
+        Assert.Equal("towns", (await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id)).Description);
+
+        read.IsDeleted = true;
+        await ApiSpatialItem.DeleteLayersAsync(new List<SpatialItem> { read }, site.Id);
+        Assert.Null(await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id));
+        Assert.Contains(await ApiSpatialItem.GetDeletedLayersAsync(site), x => x.Id == layer.Id);
+
+        read.IsDeleted = false;
+        await ApiSpatialItem.UpdateLayerAsync(read);
+        Assert.NotNull(await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id));
+
+        var failed = new Dictionary<long, (SpatialItem, string)>();
+        await ApiSpatialItem.DeleteLayersPermanentlyAsync(new List<SpatialItem> { read }, failed);
+        Assert.Empty(failed);
+        Assert.Null(await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id, true));
+    }
 }

@@ -33,6 +33,7 @@ namespace Catalog.Model.Mappings
         public LayerAliasMap() : base("layeraliases")
         {
             Property(x => x.Alias);
+            ManyToOne(x => x.Site);
             Property(x => x.IsDeleted);
         }
     }
