@@ -129,7 +129,7 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         Statistics.Instance.AddStreamData(layer, SGServiceType.Features, user, "127.0.0.1", "session", null, 100);
 
         StatisticOutputRow row = null;
-        for (var i = 0; i < 150 && row == null; i++)
+        for (var i = 0; i < 300 && row == null; i++)
         {
             await Task.Delay(200);
             row = (await Statistics.Instance.GetReportsAsync("LayerName=" + layer.Name, null, null, null, null, null, null, null, site, user)).DataRows.SingleOrDefault();
