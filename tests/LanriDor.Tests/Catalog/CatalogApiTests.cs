@@ -5,6 +5,7 @@ using Catalog.Model;
 using Catalog.StatisticsAPI;
 using IxvaTo.Common;
 using Messages = Catalog.MessagesAPI.MessagesAPI;
+using Statistics = Catalog.StatisticsAPI.StatisticsAPI;
 
 namespace LanriDor.Tests.Catalog;
 
@@ -35,6 +36,24 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         await ApiSite.UpdateSiteAsync(site);
         Assert.Equal("north", (await ApiSite.GetSiteAsync(site.Id)).Description);
         Assert.Equal(site.Id, (await ApiSite.GetDefaultSiteAsync()).Id);
+    }
+
+    [Fact]
+    public async Task SiteIsAddedWithTheDefaultSiteConfigsUpdatedAndDeleted()
+    {
+        await ApiSite.AddSiteAsync(new CatalogSite { Name = Name("site"), IsActive = true, ExpireDate = DateTime.MaxValue.Date });
+        var site = await ApiSite.GetSiteAsync((await ApiSite.GetAllSitesAsync()).Last().Name);
+        Assert.Equal(fixture.DefaultKml, (await ApiSite.GetTE4WConfigsAsync(site)).Single().XmlValue);
+        Assert.Equal("{}", (await ApiSite.GetTEFConfigsAsync(site)).Single().JsonValue.ToString(Newtonsoft.Json.Formatting.None));
+        site.Description = "east";
+        await ApiSite.UpdateSiteAsync(site);
+        Assert.Equal("east", (await ApiSite.GetSiteAsync(site.Id)).Description);
+
+        var (_, _, admin) = await AddUserInGroup();
+        var (errorKey, deleted) = await ApiSite.DeleteSiteAsync(site, admin);
+        Assert.True(deleted, errorKey);
+        Assert.Null(await ApiSite.GetSiteAsync(site.Id));
+        Assert.Empty(await ApiSite.GetTE4WConfigsAsync(site));
     }
 
     [Fact]
@@ -99,5 +118,62 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         var names = await Messages.Instance.AutoCompleteSearch(site, user, "OperatorUsername", user.Username[4..], null, null, null, null);
         Assert.Equal(user.Username, names.Single().Value);
         await Assert.ThrowsAsync<ReportsAPIException>(() => Messages.Instance.GetMessagesAsync("MessageTitle", null, null, null, null, null, null));
+    }
+
+    /// <summary>The write loop passes every 21 seconds; the fixture sets its period (UpdateStatisticsDBPeriodSeconds) to 1.</summary>
+    [Fact]
+    public async Task StatisticsRowIsWrittenAndReadBack()
+    {
+        var (site, _, user) = await AddUserInGroup();
+        var layer = new SpatialItem { Name = Name("layer"), Type = SpatialItemType.FeatureLine, ItemUser = user };
+        Statistics.Instance.AddStreamData(layer, SGServiceType.Features, user, "127.0.0.1", "session", null, 100);
+
+        StatisticOutputRow row = null;
+        for (var i = 0; i < 300 && row == null; i++)
+        {
+            await Task.Delay(200);
+            row = (await Statistics.Instance.GetReportsAsync("LayerName=" + layer.Name, null, null, null, null, null, null, null, site, user)).DataRows.SingleOrDefault();
+        }
+        Assert.NotNull(row);
+        Assert.Equal(SGServiceType.Features, row.ServiceType);
+        Assert.Equal(user.Username, row.Username);
+        Assert.Equal(100, row.Size);
+    }
+
+    [Fact]
+    public async Task LayerIsImportedUpdatedDeletedRestoredAndPurged()
+    {
+        var (site, _, user) = await AddUserInGroup();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var dataSource = new CatalogDataSource { Name = Name("scan"), Site = site, DataSourceType = CatalogDataSourceType.SG_Scanner, ConnPath = folder };
+        await ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource });
+
+        // A scanned layer as the awaiting-layers mutation hands it to ImportLayers (the scan itself runs the native import plugins).
+        var scanned = new SpatialItem { Name = "places", LayerName = "places", RelativePath = "places.geojson", Type = SpatialItemType.FeaturePoint,
+            PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 2 },
+            SourceGeoInformation = new GeographicalInformation { BoundingBox = new Region(10, 21, 12, 20), ProjectionSource = SpatialReference.WGS84 },
+            LatLonGeoInformation = new GeographicalInformation { BoundingBox = new Region(10, 21, 12, 20), ProjectionSource = SpatialReference.WGS84 } };
+        var layer = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, user).Single();
+        var read = await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id);
+        Assert.Equal(SpatialItemType.FeaturePoint, read.Type);
+        Assert.Equal(user.Id, read.ItemUser.Id);
+
+        read.Description = "towns";
+        await ApiSpatialItem.UpdateLayersAsync(new List<SpatialItem> { read });
+        Assert.Equal("towns", (await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id)).Description);
+
+        read.IsDeleted = true;
+        await ApiSpatialItem.DeleteLayersAsync(new List<SpatialItem> { read }, site.Id);
+        Assert.Null(await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id));
+        Assert.Contains(await ApiSpatialItem.GetDeletedLayersAsync(site), x => x.Id == layer.Id);
+
+        read.IsDeleted = false;
+        await ApiSpatialItem.UpdateLayerAsync(read);
+        Assert.NotNull(await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id));
+
+        var failed = new Dictionary<long, (SpatialItem, string)>();
+        await ApiSpatialItem.DeleteLayersPermanentlyAsync(new List<SpatialItem> { read }, failed);
+        Assert.Empty(failed);
+        Assert.Null(await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id, true));
     }
 }
