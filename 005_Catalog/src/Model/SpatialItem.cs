@@ -131,8 +131,7 @@ namespace Catalog.Model
         public const char SpecialDisplayChar = '_';
 
         /// <summary>
-        /// Whether the layer's cache is stored encrypted, and whether the layer is cached at all
-        /// (not stored: the catalog schema has no columns for them).
+        /// Whether the layer's cache is stored encrypted, and whether the layer is cached at all.
         /// </summary>
         public virtual bool EncryptData { get; set; }
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.Caching;
+using Catalog;
 using Catalog.Model;
 using LanriDor.Settings;
 using static IxvaTo.Common.Localization.Localization;
@@ -166,6 +167,7 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
             layer.InternalID = spatialItem.GuidId.ToString();
             layer.CacheIsEncrypted = spatialItem.EncryptData;
             layer.NoLayerCache = spatialItem.NoCache;
+            layer.DataSource = GetDataSource(spatialItem);
 
             layer.IsAnonymousLayer = spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.None;
 
@@ -223,6 +225,29 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
             Logger.Error($"LoadCatalogItems: exception loading catalog item {spatialItem.CatalogIDDescription}, type: {spatialItem.Type}", ex);
             return null;
         }
+    }
+
+    /// <summary>
+    /// The layer's adapter: the adapter type the scanner recorded (DataAdapterType), made with the
+    /// values of the layer's catalog data source in its constructor's order.
+    /// </summary>
+    private static DataSource GetDataSource(SpatialItem spatialItem)
+    {
+        var dataSource = spatialItem.dataSource;
+        Type type = spatialItem.DataAdapterType == null ? null : typeof(SFSDataAdapters.SFSDataAdapter).Assembly.GetType("LanriDor.SFSDataAdapters." + spatialItem.DataAdapterType);
+        if (dataSource == null || type == null)
+            return null;
+
+        string[] values = dataSource.DataSourceType switch
+        {
+            CatalogDataSourceType.OracleSpatialDatabase => new[] { dataSource.ConnServer, dataSource.ConnPort, dataSource.ConnServiceName, dataSource.ConnUsername, dataSource.ConnPassword },
+            CatalogDataSourceType.PostgreSqlSpatialDatabase => new[] { dataSource.ConnServer, dataSource.ConnPort, dataSource.ConnUsername, dataSource.ConnPassword, dataSource.ConnDatabase },
+            CatalogDataSourceType.SqlServer => new[] { dataSource.ConnServer, dataSource.ConnUsername, dataSource.ConnPassword, string.IsNullOrEmpty(dataSource.ConnDatabase) ? null : dataSource.ConnDatabase },
+            _ => new[] { dataSource.ConnPath },
+        };
+
+        // Named by type and assembly name: DataAdapterReflectionHelper redirects the full names of this assembly.
+        return new DataSource { Name = dataSource.Name, DataAdapterClassName = type.FullName + ", " + type.Assembly.GetName().Name, ConnectionParameters = values };
     }
 
     private SFSDataAdapters.LayerType GetRasterType(SpatialItemType spatialItemType)

@@ -114,7 +114,7 @@ public class Layer
     /// </summary>
     public void InvalidateCache(string folder)
     {
-        CacheInvalidationTime = DateTime.UtcNow;
+        CacheInvalidationTime = DateTime.Now; // local time, as the cache tree and cache files record theirs
         _cacheTree = null;
     }
 

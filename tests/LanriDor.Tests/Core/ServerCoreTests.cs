@@ -1,5 +1,6 @@
 using System.Reflection;
 using Catalog;
+using Catalog.API;
 using Catalog.Model;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
@@ -10,6 +11,7 @@ using LanriDor.DBTools.Main.Objects;
 using LanriDor.LicenseManager;
 using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
+using LanriDor.SFSDataAdapters;
 using LanriDor.Tests.Adapters;
 
 namespace LanriDor.Tests.Core;
@@ -112,7 +114,7 @@ public class ServerCoreTests : IDisposable
         var user = settings.Users["default:ann"];
         Assert.Equal("Editors", user.CatalogItem.GroupName);
         Assert.Null(settings.Users["default:nobody"]);
-        Assert.Null(settings.Layers["1"]);
+        Assert.Null(settings.Layers["0"]);
     }
 
     [Fact]
@@ -123,5 +125,54 @@ public class ServerCoreTests : IDisposable
         ActionsQueueManager.Instance.Enqueue(new DeleteFileAction(file));
         for (var i = 0; i < 100 && File.Exists(file); i++) Thread.Sleep(100);
         Assert.False(File.Exists(file));
+    }
+
+    private static void WritePoint(string file, double x, double y) => File.WriteAllText(file,
+        "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"properties\":{\"name\":\"a\"},\"geometry\":{\"type\":\"Point\",\"coordinates\":["
+        + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + y.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]}}]}");
+
+    /// <summary>A GeoJSON layer of one point imported into the catalog as the awaiting-layers mutation does, loaded by the layers manager.</summary>
+    private static (Layer Layer, string File) ImportPointLayer(double x, double y)
+    {
+        var settings = SFSSettings.Instance;
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        WritePoint(Path.Combine(folder, "places.geojson"), x, y);
+        var dataSource = new CatalogDataSource { Name = "scan" + Guid.NewGuid().ToString("N")[..8], Site = settings.Sites.ServerDefaultSite.CatalogItem,
+            DataSourceType = CatalogDataSourceType.SG_Scanner, ConnPath = folder };
+        ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource }).GetAwaiter().GetResult();
+        var box = new GeographicalInformation { BoundingBox = new Region(x - 1, y + 1, x + 1, y - 1), ProjectionSource = SpatialReference.WGS84 };
+        var scanned = new SpatialItem { Name = "places", LayerName = "places", RelativePath = "places.geojson", Type = SpatialItemType.FeaturePoint,
+            DataAdapterType = nameof(SFSDataAdapterShapeFolder), PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 2 },
+            SourceGeoInformation = box, LatLonGeoInformation = box };
+        var item = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, settings.Users["default:ann"].CatalogItem).Single();
+        return (settings.Layers[item.Id.ToString()], Path.Combine(folder, "places.geojson"));
+    }
+
+    [Fact]
+    public void LayersManagerLoadsACatalogLayerWhoseDataSourceGivesItsAdapter()
+    {
+        var (layer, _) = ImportPointLayer(11, 20.5);
+        Assert.Equal(layer.CatalogId, SFSSettings.Instance.GetLayer(null, "places_" + layer.CatalogId).CatalogId);
+        Assert.Equal("ann", layer.Username);
+        using var adapter = layer.DataSource.GetAdapterInstance<SFSDataAdapterShapeFolder>();
+        adapter.OpenConnection(layer.ID, layer.Name, layer.FullPath, false);
+        Assert.Equal(1, adapter.GetFeatureCount());
+    }
+
+    /// <summary>The cache tree asks the layer's adapter once whether a block holds data, and again only after the layer's cache is invalidated.</summary>
+    [Fact]
+    public void CacheTreeKeepsEmptyBlocksUntilTheLayersCacheIsInvalidated()
+    {
+        var (layer, file) = ImportPointLayer(11, 20.5);
+        var tree = new CacheTree.CacheTree(layer.CatalogId.ToString(), 4); // two 180-degree cells, west and east
+        var west = new LayerBlock(-20, 30, -10, 20, true);
+        Assert.True(tree.IsEmpty(west));
+        Assert.False(tree.IsEmpty(new LayerBlock(10, 30, 20, 20, true)));
+
+        WritePoint(file, -15, 25);
+        Assert.True(tree.IsEmpty(west));
+        Thread.Sleep(10);
+        layer.InvalidateCache(layer.CacheFullPath);
+        Assert.False(tree.IsEmpty(west));
     }
 }

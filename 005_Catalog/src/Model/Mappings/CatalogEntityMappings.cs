@@ -70,6 +70,8 @@ namespace Catalog.Model.Mappings
             Property(x => x.PasswordHash);
             Property(x => x.PasswordSalt);
             Property(x => x.Password);
+            Property(x => x.AllowNotifications);
+            Property(x => x.GroupsMembership, m => m.Type<JsonType<List<long>>>());
             Property(x => x.PasswordNeverExpires);
             Property(x => x.PasswordChangeRequired);
             Property(x => x.PasswordChangedAt);
@@ -198,6 +200,8 @@ namespace Catalog.Model.Mappings
             Property(x => x.IsMissingStrmi);
             Property(x => x.IsO3DMLVirtualLayer);
             Property(x => x.CacheCurrentIndex);
+            Property(x => x.EncryptData);
+            Property(x => x.NoCache);
             Property(x => x.DataAdapterAttributes, m => m.Type<JsonType<List<LayerAttribute>>>());
             Property(x => x.DataAdapterLayerType, m => m.Type<JsonType<LayerType>>());
             Property(x => x.DataAdapterSRSList, m => m.Type<JsonType<List<string>>>());
