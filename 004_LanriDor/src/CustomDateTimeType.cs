@@ -1,6 +1,9 @@
 using System;
 using System.Web;
+using System.Text.Json;
+using HotChocolate.Features;
 using HotChocolate.Language;
+using HotChocolate.Text.Json;
 using HotChocolate.Types;
 
 /// <summary>
@@ -20,17 +23,11 @@ public class CustomDateTimeType : ScalarType<DateTime, StringValueNode>
     /// <param name="runtimeValue">The DateTime value to be serialized.</param>
     /// <returns>A string representing the DateTime in ISO 8601 UTC format.</returns>
     /// <exception cref="SerializationException">Thrown when the runtimeValue is not a valid DateTime.</exception>
-    public sealed override object Serialize(object runtimeValue)
+    protected sealed override void OnCoerceOutputValue(DateTime dateTime, ResultElement resultValue)
     {
-        if (runtimeValue is DateTime dateTime)
-        {
-            // Converts to UTC before formatting so the trailing "Z" is truthful; seconds are kept,
-            // fractions dropped, e.g. 14:05:09.750 local at UTC+2 becomes "…T12:05:09Z".
-            return dateTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
-        }
-
-        // Any non-DateTime value, including null, ends here.
-        throw new SerializationException("Invalid runtime value. Expected a DateTime object.", this);
+        // Converts to UTC before formatting so the trailing "Z" is truthful; seconds are kept,
+        // fractions dropped, e.g. 14:05:09.750 local at UTC+2 becomes "…T12:05:09Z".
+        resultValue.SetStringValue(dateTime.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
     }
 
     /// <summary>
@@ -39,7 +36,7 @@ public class CustomDateTimeType : ScalarType<DateTime, StringValueNode>
     /// <param name="valueSyntax">The literal value to parse, represented as a <see cref="StringValueNode"/>.</param>
     /// <returns>A <see cref="DateTime"/> instance parsed from the input string.</returns>
     /// <exception cref="SerializationException">Thrown when the input string cannot be parsed into a valid <see cref="DateTime"/> object.</exception>
-    protected override DateTime ParseLiteral(StringValueNode valueSyntax)
+    protected override DateTime OnCoerceInputLiteral(StringValueNode valueSyntax)
     {
         // RoundtripKind keeps a "Z" or offset as given, so "2020-01-01T10:00:00Z" parses as Utc; a
         // string without a zone stays Unspecified and is parsed with the current culture.
@@ -49,15 +46,18 @@ public class CustomDateTimeType : ScalarType<DateTime, StringValueNode>
         }
 
         // The offending text is echoed back in the error so the client can see which value failed.
-        throw new SerializationException("Invalid DateTime format: " + valueSyntax.Value, this);
+        throw new LeafCoercionException("Invalid DateTime format: " + valueSyntax.Value, this);
     }
+
+    protected override DateTime OnCoerceInputValue(JsonElement inputValue, IFeatureProvider context)
+        => OnCoerceInputLiteral(new StringValueNode(inputValue.GetString()));
 
     /// <summary>
     /// Parses a DateTime value into a StringValueNode formatted in ISO 8601 UTC string representation.
     /// </summary>
     /// <param name="runtimeValue">The DateTime value to be parsed and converted into a StringValueNode.</param>
     /// <returns>A StringValueNode representing the provided DateTime value in ISO 8601 UTC format.</returns>
-    protected override StringValueNode ParseValue(DateTime runtimeValue)
+    protected override StringValueNode OnValueToLiteral(DateTime runtimeValue)
     {
         // Same format as Serialize; an Unspecified kind is treated as local time by
         // ToUniversalTime.
@@ -75,7 +75,7 @@ public class CustomDateTimeType : ScalarType<DateTime, StringValueNode>
     /// Returns a <see cref="NullValueNode.Default"/> if the input is null.
     /// Throws a <see cref="SerializationException"/> for unsupported types.
     /// </returns>
-    public override IValueNode ParseResult(object resultValue)
+    public IValueNode ParseResult(object resultValue)
     {
         // Output must match Serialize exactly, otherwise literals and results would differ for one
         // value.
@@ -90,6 +90,6 @@ public class CustomDateTimeType : ScalarType<DateTime, StringValueNode>
             return NullValueNode.Default;
         }
 
-        throw new SerializationException("Cannot parse result as a DateTime.", this);
+        throw new LeafCoercionException("Cannot parse result as a DateTime.", this);
     }
 }

@@ -8,5 +8,7 @@ namespace IxvaTo.Common.Localization
         string this[string key] { get; }
 
         string this[string key, params object[] args] { get; }
+
+        bool ContainsKey(string key);
     }
 }

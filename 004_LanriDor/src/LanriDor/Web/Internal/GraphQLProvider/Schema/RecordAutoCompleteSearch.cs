@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using sam=IxvaTo.Catalog.Map;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema
 {

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using HotChocolate;
 using HotChocolate.Types;
+using SfsDirTool;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations;
 

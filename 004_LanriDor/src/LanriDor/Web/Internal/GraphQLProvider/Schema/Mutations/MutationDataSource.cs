@@ -1,7 +1,6 @@
 using Catalog.API;
 using Catalog.API.Utilities;
 using Catalog.Model;
-using GraphQL.Types;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -22,7 +21,6 @@ using System.Threading.Tasks;
 using CatalogDataSourceType = Catalog.CatalogDataSourceType;
 using CatSettings = Catalog.Model.Settings;
 using CoreUserDto = LanriDor.Web.Internal.GraphQLProvider.Dtos.UserDto;
-using RoleDto = LanriDor.Web.Internal.GraphQLProvider.Dtos.RoleDto;
 using UserDto = LanriDor.Web.Internal.GraphQLProvider.Dtos.UserDto;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations

@@ -1,7 +1,6 @@
 using Catalog;
 using Catalog.API.Utilities;
 using Catalog.Model;
-using GraphQL.Language.AST;
 using HotChocolate;
 using HotChocolate.Resolvers;
 using HotChocolate.Types;
@@ -19,7 +18,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
-using static LanriDor.Web.ServicesForAPI;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 

@@ -4,7 +4,6 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Catalog.Model;
 using Catalog.StatisticsAPI;
-using LanriDor.Web.SGCustomMiddlewares;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using IxvaTo.Common;

@@ -7,7 +7,6 @@ using HotChocolate.Authorization;
 using LanriDor.Security;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.SGCustomMiddlewares;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System;
@@ -23,7 +22,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using HotChocolate.Language;
 using Microsoft.AspNetCore.Http;
-using WrappedMemoryResponse = LanriDor.Web.Internal.FlsFeatures.ServerWrappedObjects.WrappedMemoryResponse;
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {
     /// <summary>

@@ -9,7 +9,6 @@ using Catalog.API;
 using Catalog.ColumnsSchema;
 using Catalog.Model;
 using Catalog.StatisticsAPI;
-using GraphQL.Language.AST;
 using HotChocolate;
 using HotChocolate.Execution;
 using Microsoft.Extensions.Configuration;

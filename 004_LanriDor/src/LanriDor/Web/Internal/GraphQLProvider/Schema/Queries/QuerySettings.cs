@@ -4,7 +4,6 @@ using System.Linq;
 
 using HotChocolate;
 using HotChocolate.Types;
-using GraphQL;
 
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
