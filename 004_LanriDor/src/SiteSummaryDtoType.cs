@@ -1,6 +1,7 @@
 using HotChocolate.Language;
 using HotChocolate.Types;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
+using LanriDor.Web.Internal.GraphQLProvider.Schema.Types;
 using IxvaTo.Common;
 
 /// <summary>

@@ -59,6 +59,8 @@ namespace Catalog.Model
 
         public virtual long FileSize { get; set; }
 
+        public virtual string FileSizeSuffix => IxvaTo.Common.Methods.CalcFileSizeSuffix(FileSize);
+
         public virtual long FeatureCount { get; set; }
 
         public virtual CatalogUser ItemUser { get; set; }

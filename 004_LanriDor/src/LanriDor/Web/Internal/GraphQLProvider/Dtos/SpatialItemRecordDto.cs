@@ -18,9 +18,9 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Dtos
                 // Each status maps to a fixed localization key.
                 switch (Status)
                 {
-                    case ItemStatus.Remove:
+                    case ItemStatus.Deleted:
                         return Localization.L._("LayerSelection_Deleted");
-                    case ItemStatus.NoChange:
+                    case ItemStatus.Exists:
                         return Localization.L._("LayerSelection_Exists");
                     case ItemStatus.New:
                         return Localization.L._("LayerSelection_New");

@@ -76,7 +76,7 @@ public class MutationAwaitingLayer : ObjectType
             {
                 AwaitingSpatialItemInputDto? inputData = rcd.awaitingSpatialItemInputDtoList.FirstOrDefault(x => x.FileName == i.Value.Name);
                 
-                if (i.Value.Status == ItemStatus.Removed)
+                if (i.Value.Status == ItemStatus.Deleted)
                 {
                     layersToAdd.Add(i.Value.NewItem);
                 }
@@ -257,7 +257,7 @@ public class MutationAwaitingLayer : ObjectType
             if (!result.ContainsKey(mergeStr2))
             {
                 var spatialItemRecord =
-                    new SpatialItemRecord(ItemStatus.Removed, item, null);
+                    new SpatialItemRecord(ItemStatus.Deleted, item, null);
                 result.Add(mergeStr2, spatialItemRecord);
             }
           
