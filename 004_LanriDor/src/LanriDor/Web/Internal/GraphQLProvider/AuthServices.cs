@@ -52,7 +52,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider
                 throw new GraphQLException(ErrorBuilder.New()
                     .SetMessage(Lo.L._("Security_CookieExpire"))
                     .SetCode(HttpStatusCode.Unauthorized.ToString())
-                    .SetExtension("reasonCode", AuthorizationStatus.UserInvalidToken)
+                    .SetExtension("reasonCode", AuthorizationStatus.LoginRequired)
                     .Build());
             }
 
@@ -66,7 +66,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider
                 throw new GraphQLException(ErrorBuilder.New()
                     .SetMessage(Lo.L._("Security_CookieExpire"))
                     .SetCode(HttpStatusCode.Unauthorized.ToString())
-                    .SetExtension("reasonCode", AuthorizationStatus.UserInactive)
+                    .SetExtension("reasonCode", AuthorizationStatus.UserNotActive)
                     .Build());
             }
 

@@ -22,7 +22,7 @@ public class SettingsDto
     {
         SettingsSite = new SettingsSiteDto(configuration, httpContext, logger);
 
-        if (userPermission == Catalog.Model.UserPermissionType.Super)
+        if (userPermission == Catalog.Model.UserPermissionType.SuperAdmin)
         {
             SettingsGlobal = new SettingsGlobalDto(configuration, httpContext, logger);
         }
@@ -40,7 +40,7 @@ public class SettingsDto
     public SettingsSiteDto SettingsSite { get; }
 
     /// <summary>
-    /// Gets the global configuration settings, available only to <see cref="Catalog.Model.UserPermissionType.Super"/> users.
+    /// Gets the global configuration settings, available only to <see cref="Catalog.Model.UserPermissionType.SuperAdmin"/> users.
     /// </summary>
     public SettingsGlobalDto? SettingsGlobal { get; }
 }

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Http;
 using IxvaTo.Common;
 using Microsoft.Extensions.Logging;
 
+using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 
+using KeyNotFoundException = System.Collections.Generic.KeyNotFoundException;
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 /// <summary>

@@ -6,6 +6,7 @@ using LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 using System.Text.Json;
 using System.IO;
 
+using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos;
 
 /// <summary>

@@ -4,6 +4,7 @@ using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Abstracts;
 using IxvaTo.Common.Localization;
 
+using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider.Dtos
 {
     public class SettingsTefLanguagesDto : SettingsListItemBase

@@ -36,7 +36,7 @@ public class MutationAwaitingLayer : ObjectType
     {
         var serverSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
         // Validate and authorize the user
-        var checkAuth = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Write, true);
+        var checkAuth = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, true);
         var scanId = rcd.scanId;
         try
         {
@@ -124,7 +124,7 @@ public class MutationAwaitingLayer : ObjectType
             }
 
             var dataSourceDefaultOwner = CatalogAPI.Instance.GetDataSourceDefaultOwner(dataSource);
-            var checkIfOwnerIsPrivate = dataSourceDefaultOwner != null && dataSourceDefaultOwner.Owner.Permission.GetPermissionType() == UserPermissionType.Private;
+            var checkIfOwnerIsPrivate = dataSourceDefaultOwner != null && dataSourceDefaultOwner.Owner.Permission.GetPermissionType() == UserPermissionType.Viewer;
 
             // Handle accesses
             var accessToMove = CatalogAPI.Instance.HandleAccesses(layersUpdate.Union(layerToKeep).ToList(), checkIfOwnerIsPrivate, dataSource.LastReadSelectedEntities, dataSource.LastWriteSelectedEntities, changeAccess, removeAccess);
@@ -151,7 +151,7 @@ public class MutationAwaitingLayer : ObjectType
                     logOwner?.Site?.Id,
                     serverSite.CatalogItem.Name,
                     message,
-                    OperationTypeEnum.Sync,
+                    OperationTypeEnum.System,
                     OperationEnum.ScanDataSource
                 );
             }

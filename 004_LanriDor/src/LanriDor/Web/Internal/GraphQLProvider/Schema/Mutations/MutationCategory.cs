@@ -36,7 +36,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
         }
         
         internal async Task<CategoryActionResultDto> AddCategory(RecordCategoryInputDto rcd) {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.EditContent);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             var title = Localization.Current.ContainsKey("Log_Category_Creation_Failed_Title")
@@ -82,7 +82,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                     message += tmsg;
                     MessagesAPI.Instance.AddMessage(
                         MessageLevel.Error, title, message,
-                        OperationTypeEnum.API, OperationEnum.AddCategory, currentSite.CatalogItem,
+                        OperationTypeEnum.Admin, OperationEnum.AddCategory, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
                     var errorMessage = "Entity_Category_NotExists";
                     // The Key of the failed result is the parent id that was not found, while the
@@ -109,7 +109,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                 message += tmsg;
                 MessagesAPI.Instance.AddMessage(
                     MessageLevel.Error, title, message,
-                    OperationTypeEnum.API, OperationEnum.AddCategory, currentSite.CatalogItem,
+                    OperationTypeEnum.Admin, OperationEnum.AddCategory, currentSite.CatalogItem,
                     cookieDetails.Item2.CatalogItem);
 
                 // A duplicate path returns a failed result without throwing, so the client gets a
@@ -138,7 +138,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                               : "A new category has been created successfully. Category Name: " + mCategory.Name;
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message,
-                                                OperationTypeEnum.API, OperationEnum.AddCategory,
+                                                OperationTypeEnum.Admin, OperationEnum.AddCategory,
                                                 currentSite.CatalogItem,
                                                 cookieDetails.Item2.CatalogItem);
             }catch(Exception e) {
@@ -149,7 +149,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                 message += e.Message;
                 MessagesAPI.Instance.AddMessage(
                     MessageLevel.Error, title, message,
-                    OperationTypeEnum.API, OperationEnum.AddCategory, currentSite.CatalogItem,
+                    OperationTypeEnum.Admin, OperationEnum.AddCategory, currentSite.CatalogItem,
                     cookieDetails.Item2.CatalogItem);
 
                 SharedFunctions.ThrowGraphQlExeption(e.Message);
@@ -178,7 +178,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
         /// client only through the GraphQL error thrown in the catch block.
         /// </summary>
         internal CategoryDto RenameCategory(RecordRenameCategoryInputDto rcd) {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.EditContent);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             var title = Localization.Current.ContainsKey("Log_Category_Update_Failed_Title")
@@ -208,15 +208,15 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                               : "The category '" + mCategory.Name + "' was successfully updated.";
 
                 MessagesAPI.Instance.AddMessage(
-                    MessageLevel.Info, title, message, OperationTypeEnum.API, OperationEnum.UpdateCategory,
+                    MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditCategory,
                     currentSite.CatalogItem, cookieDetails.Item2.CatalogItem);
             }catch(Exception e) {
                 _logger.LogError("Exception Message: {0}, Exception Source: {1}", e.Message.ToString(), e.Source?.ToString());
 
                 message += e.Message;
                 MessagesAPI.Instance.AddMessage(
-                    MessageLevel.Error, title, message, OperationTypeEnum.API,
-                    OperationEnum.UpdateCategory, currentSite.CatalogItem,
+                    MessageLevel.Error, title, message, OperationTypeEnum.Admin,
+                    OperationEnum.EditCategory, currentSite.CatalogItem,
                     cookieDetails.Item2.CatalogItem);
 
                 SharedFunctions.ThrowGraphQlExeption(e.Message);
@@ -226,7 +226,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
         }
 
         internal List<ActionResultDto> DeleteCategory(RecordCategoryId rcd) {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.EditContent);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             var actionResultList = new List<ActionResultDto>();
@@ -256,7 +256,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                                   : $"The category '{rcd.categoryId}' was successfully deleted.";
 
                     MessagesAPI.Instance.AddMessage(
-                        MessageLevel.Info, title, message, OperationTypeEnum.API,
+                        MessageLevel.Info, title, message, OperationTypeEnum.Admin,
                         OperationEnum.DeleteCategory, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
                 } else {
@@ -264,7 +264,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                     // of the failure message.
                     message += isSuccess.Item1;
                     MessagesAPI.Instance.AddMessage(
-                        MessageLevel.Error, title, message, OperationTypeEnum.API,
+                        MessageLevel.Error, title, message, OperationTypeEnum.Admin,
                         OperationEnum.DeleteCategory, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
                 }
@@ -277,7 +277,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
 
                 message += e.Message;
                 MessagesAPI.Instance.AddMessage(
-                    MessageLevel.Error, title, message, OperationTypeEnum.API,
+                    MessageLevel.Error, title, message, OperationTypeEnum.Admin,
                     OperationEnum.DeleteCategory, currentSite.CatalogItem,
                     cookieDetails.Item2.CatalogItem);
             }
@@ -291,7 +291,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
         /// result to the request by context.
         /// </summary>
         internal ActionResultDto MoveCategory(RecordMoveCategoryInputDto rcd) {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.EditContent);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             var actionResultDto = new ActionResultDto();
@@ -324,14 +324,14 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                                   : $"The category '{moveCategoryInputDto.Id}' was successfully moved.";
 
                     MessagesAPI.Instance.AddMessage(
-                        MessageLevel.Info, title, message, OperationTypeEnum.API,
+                        MessageLevel.Info, title, message, OperationTypeEnum.Admin,
                         OperationEnum.MoveCategory, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
                 } else {
                     message += operationResponse.Item1;
                     MessagesAPI.Instance.AddMessage(
                         MessageLevel.Error, title, message,
-                        OperationTypeEnum.API, OperationEnum.MoveCategory, currentSite.CatalogItem,
+                        OperationTypeEnum.Admin, OperationEnum.MoveCategory, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
                 }
             }catch(Exception e) {
@@ -343,7 +343,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
 
                 message += e.Message;
                 MessagesAPI.Instance.AddMessage(
-                    MessageLevel.Error, title, message, OperationTypeEnum.API,
+                    MessageLevel.Error, title, message, OperationTypeEnum.Admin,
                     OperationEnum.MoveCategory, currentSite.CatalogItem,
                     cookieDetails.Item2.CatalogItem);
             }

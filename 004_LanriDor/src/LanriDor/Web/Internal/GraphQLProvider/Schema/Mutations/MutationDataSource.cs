@@ -46,7 +46,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
 		internal async Task<DataSourceActionResultDto> CreateDataSourceAsync(RecordDataSourceInputDto rcd)
 		{
-			var (_, _, userPermissionType, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Admin, true);
+			var (_, _, userPermissionType, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
 			var result = await SaveDataSourceAsync(rcd, userPermissionType, CreateUpdateAction.Create);
 
 			return result;
@@ -54,7 +54,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
 		internal async Task<DataSourceActionResultDto> UpdateDataSourceAsync(RecordDataSourceInputDto rcd)
 		{
-			var (_, _, userPermissionType, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Admin, true);
+			var (_, _, userPermissionType, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
 			var result = await SaveDataSourceAsync(rcd, userPermissionType, CreateUpdateAction.Update);
 
 			return result;
@@ -64,7 +64,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 		{
 			var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 			var inputDto = rcd.dataSourceInputDto;
-			var (_, user, _, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Admin, true);
+			var (_, user, _, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
 			// Title and message start out as failure text; each rejection appends its reason to
 			// message, and the success branches replace both.
 			var title = (action == CreateUpdateAction.Create
@@ -102,11 +102,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			{
 				var newMessageEnd = Localization.L._("Entity_DataSource_Name_AlreadyExists");
 				message += newMessageEnd;
-				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 					title,
 					message,
-					OperationTypeEnum.USER,
-					action == CreateUpdateAction.Create ? OperationEnum.DATASOURCE_CREATION : OperationEnum.DATASOURCE_UPDATE,
+					OperationTypeEnum.Admin,
+					action == CreateUpdateAction.Create ? OperationEnum.AddDataSource : OperationEnum.EditDataSource,
 					currentSite.CatalogItem,
 					user.CatalogItem);
 
@@ -144,11 +144,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 				{
 					var ownerMessageEnd = Localization.L._("Entity_User_NotExists");
 					message += ownerMessageEnd;
-					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 						title,
 						message,
-						OperationTypeEnum.USER,
-						action == CreateUpdateAction.Create ? OperationEnum.DATASOURCE_CREATION : OperationEnum.DATASOURCE_UPDATE,
+						OperationTypeEnum.Admin,
+						action == CreateUpdateAction.Create ? OperationEnum.AddDataSource : OperationEnum.EditDataSource,
 						currentSite.CatalogItem,
 						user.CatalogItem);
 
@@ -169,11 +169,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			{
 				var categoryMessageEnd = Localization.L._("Entity_Category_NotExists");
 				message += categoryMessageEnd;
-				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 					title,
 					message,
-					OperationTypeEnum.USER,
-					action == CreateUpdateAction.Create ? OperationEnum.DATASOURCE_CREATION : OperationEnum.DATASOURCE_UPDATE,
+					OperationTypeEnum.Admin,
+					action == CreateUpdateAction.Create ? OperationEnum.AddDataSource : OperationEnum.EditDataSource,
 					currentSite.CatalogItem,
 					user.CatalogItem);
 
@@ -197,11 +197,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 				{
 					var newMessageEnd = Localization.L._("Entity_DataSource_NoScannedLayers");
 					message += newMessageEnd;
-					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 						title,
 						message,
-						OperationTypeEnum.USER,
-						action == CreateUpdateAction.Create ? OperationEnum.DATASOURCE_CREATION : OperationEnum.DATASOURCE_UPDATE,
+						OperationTypeEnum.Admin,
+						action == CreateUpdateAction.Create ? OperationEnum.AddDataSource : OperationEnum.EditDataSource,
 						currentSite.CatalogItem,
 						user.CatalogItem);
 
@@ -293,11 +293,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 				{
 					var newMessageEnd = Localization.L._("Entity_DataSource_NoDataSourceType");
 					message += newMessageEnd;
-					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 						title,
 						message,
-						OperationTypeEnum.USER,
-						OperationEnum.DATASOURCE_CREATION,
+						OperationTypeEnum.Admin,
+						OperationEnum.AddDataSource,
 						currentSite.CatalogItem);
 
 					return BuildInvalidActionResult("Entity_DataSource_NoDataSourceType", inputDto.Name ?? string.Empty);
@@ -314,11 +314,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 				message = Localization.Current.ContainsKey("Log_DataSource_Creation_Message")
 							? Localization.L._("Log_DataSource_Creation_Message", dataSourceToBeProcessed.Name, currentSite.Name)
 							: "A new data source has been created successfully. Data Source Name: " + dataSourceToBeProcessed.Name + ", Site Name: " + currentSite.Name;
-				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.SUCCESS,
+				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info,
 					title,
 					message,
-					OperationTypeEnum.USER,
-					OperationEnum.DATASOURCE_CREATION,
+					OperationTypeEnum.Admin,
+					OperationEnum.AddDataSource,
 					currentSite.CatalogItem,
 					user.CatalogItem);
 			}
@@ -335,11 +335,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 				message = Localization.Current.ContainsKey("Log_DataSource_Update_Message")
 							? Localization.L._("Log_DataSource_Update_Message", dataSourceToBeProcessed.Name)
 							: "The data source '" + dataSourceToBeProcessed.Name + "' was successfully updated.";
-				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.SUCCESS,
+				MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info,
 					title,
 					message,
-					OperationTypeEnum.USER,
-					OperationEnum.DATASOURCE_UPDATE,
+					OperationTypeEnum.Admin,
+					OperationEnum.EditDataSource,
 					currentSite.CatalogItem,
 					user.CatalogItem);
 			}
@@ -453,14 +453,14 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			var readEntities = new List<EntityDetails>();
 			var writeEntities = new List<EntityDetails>();
 
-			AddEntities(inputDto.ReadAccess?.SiteReadEntities, readEntities, EntityType.SITE, true);
-			AddEntities(inputDto.WriteAccess?.SiteWriteEntities, writeEntities, EntityType.SITE, true);
+			AddEntities(inputDto.ReadAccess?.SiteReadEntities, readEntities, EntityType.Site, true);
+			AddEntities(inputDto.WriteAccess?.SiteWriteEntities, writeEntities, EntityType.Site, true);
 
-			AddEntities(inputDto.ReadAccess?.GroupReadEntities, readEntities, EntityType.GROUP, false);
-			AddEntities(inputDto.WriteAccess?.GroupWriteEntities, writeEntities, EntityType.GROUP, false);
+			AddEntities(inputDto.ReadAccess?.GroupReadEntities, readEntities, EntityType.Group, false);
+			AddEntities(inputDto.WriteAccess?.GroupWriteEntities, writeEntities, EntityType.Group, false);
 
-			AddEntities(inputDto.ReadAccess?.UserReadEntities, readEntities, EntityType.USER, false);
-			AddEntities(inputDto.WriteAccess?.UserWriteEntities, writeEntities, EntityType.USER, false);
+			AddEntities(inputDto.ReadAccess?.UserReadEntities, readEntities, EntityType.User, false);
+			AddEntities(inputDto.WriteAccess?.UserWriteEntities, writeEntities, EntityType.User, false);
 
 			// With no entities at all the strings come from an empty list, so the fields are
 			// overwritten rather than left as they were.
@@ -476,7 +476,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 		/// </summary>
 		internal async Task<DataSourceActionResultDto> DeleteDataSourcesAsync(List<RecordDataSourceId> rcdList)
 		{
-			var (_, user, _, _) = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Admin, true);
+			var (_, user, _, _) = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin, true);
 
 			var actionResultDtoList = new List<ActionResultDto>();
 			var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
@@ -511,11 +511,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 						var missingDataSourceNameMsg = Localization.L._("Entity_DataSource_NotExists");
 						actionResultDto.ErrorMessage = missingDataSourceNameMsg;
 						message += missingDataSourceNameMsg;
-						MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+						MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 							title,
 							message,
-							OperationTypeEnum.USER,
-							OperationEnum.DATASOURCE_DELETION,
+							OperationTypeEnum.Admin,
+							OperationEnum.DeleteDataSource,
 							currentSite.CatalogItem,
 							user.CatalogItem);
 
@@ -531,11 +531,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 						var notEmptyMsg = Localization.L._("Entity_DataSource_Groups_linked");
 						actionResultDto.ErrorMessage = notEmptyMsg;
 						message += notEmptyMsg;
-						MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+						MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 							title,
 							message,
-							OperationTypeEnum.USER,
-							OperationEnum.DATASOURCE_DELETION,
+							OperationTypeEnum.Admin,
+							OperationEnum.DeleteDataSource,
 							currentSite.CatalogItem,
 							user.CatalogItem);
 
@@ -552,11 +552,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 					message = Localization.Current.ContainsKey("Log_DataSource_Deletion_Message") 
 						? Localization.L._("Log_DataSource_Deletion_Message", dataSource.Name)
 						: "The data source '" + dataSource.Name + "' was successfully deleted.";
-					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.SUCCESS,
+					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info,
 						title,
 						message,
-						OperationTypeEnum.USER,
-						OperationEnum.DATASOURCE_DELETION,
+						OperationTypeEnum.Admin,
+						OperationEnum.DeleteDataSource,
 						currentSite.CatalogItem,
 						user.CatalogItem);
 				}
@@ -567,11 +567,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 					actionResultDtoList.Add(actionResultDto);
 					_logger.LogError("Exception Message: {0}, Exception Source: {1}", ex.Message, ex.Source);
 					message += actionResultDto.ErrorMessage;
-					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.WARNING,
+					MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Warning,
 						title,
 						message,
-						OperationTypeEnum.USER,
-						OperationEnum.DATASOURCE_DELETION,
+						OperationTypeEnum.Admin,
+						OperationEnum.DeleteDataSource,
 						currentSite.CatalogItem,
 						user.CatalogItem);
 				}

@@ -37,7 +37,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             List<ActionResultDto> actionResultList = new List<ActionResultDto>();
             List<GroupInputDto> groupInputDtoList = new List<GroupInputDto>();
             //Authorize/Authenticate
-            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Update);
+            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
 
             //Get Site From Site Name
             var serverSite = SFSSettings.Instance.GetServerSite(rcd.groupInputDto.SiteName);
@@ -55,7 +55,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     string reason = Localization.Current.ContainsKey("Entity_Site_NotExists") ? Localization.L._("Entity_Site_NotExists") : "Entity_Site_NotExists";
                     actionResultList.Add(new ActionResultDto() { Key = rcd.groupInputDto.Name, ErrorMessage = reason, SuccessStatus = false});
                     message += $"{reason}";
-                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.CreateGroup, serverSite?.CatalogItem, userInfo.CatalogItem, null);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddGroup, serverSite?.CatalogItem, userInfo.CatalogItem, null);
                 }
 
                 //Check if group name already exists
@@ -67,7 +67,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         string reason = Localization.Current.ContainsKey("Entity_Group_Name_AlreadyExists") ? Localization.L._("Entity_Group_Name_AlreadyExists") : "Entity_Group_Name_AlreadyExists";
                         actionResultList.Add(new ActionResultDto() { Key = rcd.groupInputDto.Name, ErrorMessage = reason, SuccessStatus = false });
                         message += $"{reason}";
-                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.CreateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
                         isValid = false;
                     }
 
@@ -78,7 +78,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         string reason = Localization.Current.ContainsKey("Entity_DataSource_NotExists") ? Localization.L._("Entity_DataSource_NotExists") : "Entity_DataSource_NotExists";
                         actionResultList.Add(new ActionResultDto() { Key = rcd.groupInputDto.Name, ErrorMessage = reason, SuccessStatus = false });
                         message += $"{reason}";
-                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.CreateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
                         isValid = false;
                     }
                 }
@@ -102,7 +102,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                  title = Localization.Current.ContainsKey("Log_Group_Creation_Title") ? Localization.L._("Log_Group_Creation_Title") : "Group Creation Successful"; 
                  message = Localization.Current.ContainsKey("Log_Group_Creation_Message") ? Localization.L._("Log_Group_Creation_Message", new object[] { catalogGroup.Name, serverSite.Name }) : $"A new group has been created successfully. Group Name: {catalogGroup.Name}, Site Name: { serverSite.Name}";
-                MessagesAPI.Instance.AddMessage(MessageLevel.General, title, message, OperationTypeEnum.Database, OperationEnum.CreateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.AddGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
             }
             catch (Exception ex)
             {
@@ -110,7 +110,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 string reason = Localization.Current.ContainsKey("Common_Exception_Error") ? Localization.L._("Common_Exception_Error") : "Common_Exception_Error";
                 actionResultList.Add(new ActionResultDto() { Key = rcd.groupInputDto.Name, ErrorMessage = reason, SuccessStatus = false });
                 message += $"{reason}";
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.CreateGroup, serverSite?.CatalogItem, userInfo.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddGroup, serverSite?.CatalogItem, userInfo.CatalogItem, null);
                 groupInputDtoList = new List<GroupInputDto>(); //outputting no groups
             }
 
@@ -122,7 +122,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         {
 
             //Authorize/Authenticate
-            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Create);
+            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
 
             //Get Site From Site Name
             var serverSite = SFSSettings.Instance.GetServerSite(rcd.groupInputDto.SiteName).ThrowIfNullOrEmpty(Localization.L._("Settings_KeySiteNotFound"));
@@ -142,13 +142,13 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                 title = Localization.Current.ContainsKey("Log_Group_Update_Title") ? Localization.L._("Log_Group_Update_Title") : "Group Update Successful";
                 message = Localization.Current.ContainsKey("Log_Group_Update_Message") ? Localization.L._("Log_Group_Update_Message", new object[] { mappedGroup.Name }) : $"The group '{mappedGroup.Name}' was successfully updated.";
-                MessagesAPI.Instance.AddMessage(MessageLevel.General, title, message, OperationTypeEnum.Database, OperationEnum.UpdateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
             }
             catch (Exception ex)
             {
                 _logger.LogError("Exception Message: {0}, Exception Source: {1}", ex.Message.ToString(), ex.Source?.ToString());
                 message += ex.Message;
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.UpdateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateGroup, serverSite.CatalogItem, userInfo.CatalogItem, null);
             }
 
             //look into the new updated data and see if it reflects the changes
@@ -163,7 +163,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal async Task<GroupsActionResultDto> UpdateGroupsAsync(List<RecordGroupInputDto> rcdList)
         {
             //Authorize/Authenticate
-            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Update);
+            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin);
 
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
@@ -191,7 +191,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         actionResults.Add(actionResult);
 
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
 
                         isValid = false;
                     }
@@ -206,7 +206,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         actionResults.Add(actionResult);
 
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
 
                         isValid = false;
                     }
@@ -227,7 +227,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     title = Localization.Current.ContainsKey("Log_Group_Update_Title") ? Localization.L._("Log_Group_Update_Title") : "Group Update Successful";
                     message = Localization.Current.ContainsKey("Log_Group_Update_Message") ? Localization.L._("Log_Group_Update_Message", new object[] { mappedCatalogGroup.Name }) : $"The group '{mappedCatalogGroup.Name}' was successfully updated.";
-                    MessagesAPI.Instance.AddMessage(MessageLevel.General, title, message, OperationTypeEnum.Database, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
                 }
                 catch (SqlException ex)
                 {
@@ -236,7 +236,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     _logger.LogError("Exception Message: {0}, Exception Source: {1}", ex.Message.ToString(), ex.Source?.ToString());
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
                 }
                 actionResults.Add(actionResult);
             }
@@ -246,7 +246,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal async Task<GroupsActionResultDto> DeleteGroupsAsync(List<RecordGroupId> rcdList)
         {
             //Authorize/Authenticate
-            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Update);
+            var (userCookieDetails, userInfo, userPermission, isTokenValid) = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
             var actionResults = new List<ActionResultDto>();
@@ -268,7 +268,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         actionResults.Add(actionResult);
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.DeleteGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
                         continue;
                     }
                     //Perform deletion
@@ -276,7 +276,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     title = Localization.Current.ContainsKey("Log_Group_Deletion_Title") ? Localization.L._("Log_Group_Deletion_Title") : "Group Deletion Successful";
                     message = Localization.Current.ContainsKey("Log_Group_Deletion_Message") ? Localization.L._("Log_Group_Deletion_Message", new object[] { groupExists.Name }) : $"The group '{groupExists.Name}' was successfully deleted.";
-                    MessagesAPI.Instance.AddMessage(MessageLevel.General, title, message, OperationTypeEnum.Database, OperationEnum.DeleteGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
                 }
                 catch (Exception ex)
                 {
@@ -285,7 +285,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     _logger.LogError("Exception Message: {0}, Exception Source: {1}", ex.Message.ToString(), ex.Source?.ToString());
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Database, OperationEnum.DeleteGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteGroup, currentSite.CatalogItem, userInfo.CatalogItem, null);
                 }
 
                 actionResults.Add(actionResult);

@@ -39,7 +39,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         {
             // The first record's HTTP context authorizes the whole batch, so rcdList must hold at
             // least one record. An empty list throws on the index before any layer is read.
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrators);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin);
             var actionResults = new List<ActionResultDto>();
             var layerDtoList = new List<LayerDto>();
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
@@ -75,7 +75,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResults.Add(new ActionResultDto { ErrorMessage = result, Key = rcd.layerInputDto.Id.ToString() });
                     isValid = false;
                     message += result;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Update, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     // Skip the record, because every later step dereferences layer.
                     continue;
                 }
@@ -89,7 +89,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResults.Add(new ActionResultDto { ErrorMessage = result, Key = rcd.layerInputDto.Id.ToString() });
                     isValid = false;
                     message += result;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Update, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
 
                 var wkt = rcd.layerInputDto?.SourceGeoInformation?.ProjectionSource?.Wkt?.Trim();
@@ -170,7 +170,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     // The admin flag is true only for system administrators. Ordinary
                     // administrators pass the authorization above but are mapped with isAdminUser
                     // false.
-                    bool isAdminUser = cookieDetails.rolesTypes == UserPermissionType.SystemAdministrators;
+                    bool isAdminUser = cookieDetails.rolesTypes == UserPermissionType.SuperAdmin;
                     // Map properties from LayerInputDto to SpatialItem
                     _mapperServices.MapLayerInputDtoToSpatialItem(rcd.layerInputDto, layer, cookieDetails.user, isAdminUser);
                     // Access changes are worked out after the input has been mapped onto the layer
@@ -197,13 +197,13 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         message = Localization.Current.ContainsKey("Log_Layer_Update_Message") ?
                                   Localization.L._("Log_Layer_Update_Message", layer.Name) :
                                   "The layer '" + layer.Name + "' was successfully updated.";
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Data, OperationEnum.Update, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                     catch (Exception exception)
                     {
                         _logger.LogError("Exception Message: {0}, Exception Source: {1}", exception.Message.ToString(), exception.Source?.ToString());
                         message += exception.Message;
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Update, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
 
                     // The DTO is built from the in-memory layer, so it is returned for every
@@ -340,7 +340,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
         internal async Task<LayersActionResultDto> DeleteLayersPermanentlyAsync(List<RecordLayerId> rcdList)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrators);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin);
             // true selects the permanent path, which with select-all acts only on layers already
             // in the recycle bin.
             var result = await SaveDeleteLayersAsync(rcdList, true);
@@ -349,7 +349,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
         internal async Task<LayersActionResultDto> DeleteLayersAsync(List<RecordLayerId> rcdList)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrators);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin);
             // false selects the soft delete, which marks layers as deleted so that they can be
             // restored later.
             var result = await SaveDeleteLayersAsync(rcdList, false);
@@ -358,7 +358,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
         internal async Task<LayersActionResultDto> RestoreDeletedLayersAsync(RecordListId rcd)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Administrators);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
             var actionResultDtoList = new List<ActionResultDto>();
             var layerDtoList = new List<LayerDto>();
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
@@ -392,7 +392,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                     isValid = false;
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Restore, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.RestoreLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
 
                 if (isValid)
@@ -418,7 +418,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         message = Localization.Current.ContainsKey("Log_Layer_Restore_Message") ?
                                   Localization.L._("Log_Layer_Restore_Message", spatialItem.Name) :
                                   "The layer '" + spatialItem.Name + "' was successfully restored.";
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Data, OperationEnum.Restore, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.RestoreLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                     catch (Exception exception)
                     {
@@ -426,7 +426,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         actionResult.ErrorMessage = "Exception Message: " + exception.Message.ToString() + ", Exception Source: " + exception.Source?.ToString();
                         _logger.LogError("Exception Message: {0}, Exception Source: {1}", exception.Message.ToString(), exception.Source?.ToString());
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Restore, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.RestoreLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                 }
                 // Every id, valid or not, gets exactly one result entry keyed by that id.
@@ -447,7 +447,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         /// </summary>
         private async Task<LayersActionResultDto> SaveDeleteLayersAsync(List<RecordLayerId> rcdList, bool IsPermanentDelete)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrators);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
             var actionResultDtoList = new List<ActionResultDto>();
             var layerDtoList = new List<LayerInputDto>();
@@ -496,7 +496,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         string key = "Entity_Layer_NotExists";
                         actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Delete, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                     else
                     {
@@ -525,7 +525,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                                           Localization.L._("Log_Layer_Deletion_Failed_Message", spatialItem.Name) :
                                           "An error occurred while trying to delete the layer '" + spatialItem.Name + "'. Reason: ";
                                 message += actionResult.ErrorMessage;
-                                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Delete, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                             }
                             else
                             {
@@ -535,7 +535,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                                 message = Localization.Current.ContainsKey("Log_Layer_Deletion_Message") ?
                                           Localization.L._("Log_Layer_Deletion_Message", spatialItem.Name) :
                                           "The layer '" + spatialItem.Name + "' was successfully deleted.";
-                                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Data, OperationEnum.Delete, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                             }
                         }
                         else
@@ -551,7 +551,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                             message = Localization.Current.ContainsKey("Log_Layer_Deletion_Message") ?
                                       Localization.L._("Log_Layer_Deletion_Message", spatialItem.Name) :
                                       "The layer '" + spatialItem.Name + "' was successfully deleted.";
-                            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Data, OperationEnum.Delete, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                         }
 
                         layerList.Add(spatialItem);
@@ -565,7 +565,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = exception.ToString();
                     _logger.LogError("Exception occurred while deleting user {layerId}. Exception Message: {Message}, Exception Source: {Source}", layerId, exception.Message, exception.Source);
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Delete, currentSite.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem);
                 }
                 actionResultDtoList.Add(actionResult);
             }
@@ -581,7 +581,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         {
             // Clearing a cache needs only Modifiers rights, unlike the other operations here,
             // which require Administrators.
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Modifiers);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Publisher);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
             List<ActionResultDto> actionResultDtoList = new List<ActionResultDto>();
 
@@ -607,7 +607,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         string key = "Entity_Layer_NotExists";
                         actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.ClearCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.ClearLayerCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                         // The result is added here because the continue skips the add at the end
                         // of the loop, so each layer still gets exactly one entry.
                         actionResultDtoList.Add(actionResult);
@@ -624,7 +624,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         string key = "Entity_Layer_Cached_ClearFailed";
                         actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.ClearCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.ClearLayerCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                     else
                     {
@@ -634,7 +634,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         message = Localization.Current.ContainsKey("Log_Layer_Cache_Clear_Message") ?
                                   Localization.L._("Log_Layer_Cache_Clear_Message", spatialItem.Name) :
                                   "The cache for layer '" + spatialItem.Name + "' was successfully cleared.";
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Data, OperationEnum.ClearCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.ClearLayerCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                 }
                 catch (Exception exception)
@@ -643,7 +643,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = exception.ToString();
                     _logger.LogError("Exception occurred while clearing layerId:{layerId} cache. Exception Message: {Message}, Exception Source: {Source}", rcd.layerId, exception.Message, exception.Source);
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.ClearCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.ClearLayerCache, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
                 actionResultDtoList.Add(actionResult);
             }
@@ -659,7 +659,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         {
             // Authorization needs the PublicProject permission, and validAdmin is also checked
             // below before anything is loaded.
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.PublicProject);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             var title = Localization.Current.ContainsKey("Log_Layer_PublicProject_Update_Failed_Title") ?
@@ -687,7 +687,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 message += unauthorizedMessage;
                 // currentSite is accessed null-safely here because the site check comes only after
                 // this one.
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite?.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite?.CatalogItem, cookieDetails.user.CatalogItem);
                 return new ActionResultDto { ErrorMessage = unauthorizedMessage, SuccessStatus = false };
             }
 
@@ -696,7 +696,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 string key1 = "Common_ServerSite_NotExists";
                 var message1 = Localization.Current.ContainsKey(key1) ? Localization.L._(key1) : key1;
                 message += message1;
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite?.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite?.CatalogItem, cookieDetails.user.CatalogItem);
                 return new ActionResultDto { ErrorMessage = message1, SuccessStatus = false };
             }
 
@@ -715,7 +715,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 actionResult.SuccessStatus = false;
                 actionResult.ErrorMessage = Localization.Current.ContainsKey(errorKey) ? Localization.L._(errorKey) : errorKey;
                 message += actionResult.ErrorMessage;
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 return actionResult;
             }
             
@@ -726,7 +726,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 actionResult.SuccessStatus = false;
                 actionResult.ErrorMessage = Localization.Current.ContainsKey("Layers_Failed_To_Retrieve_Layers") ? Localization.L._("Layers_Failed_To_Retrieve_Layers") : "Failed to retrieve layers.";
                 message += actionResult.ErrorMessage;
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 return actionResult;
             }
 
@@ -740,7 +740,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.SuccessStatus = false;
                     actionResult.ErrorMessage = Localization.Current.ContainsKey("Layers_License_Restriction_Public_Project") ? Localization.L._("Layers_License_Restriction_Public_Project") : "Your license does not allow setting projects as public.";
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Update, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     return actionResult;
                 }
 
@@ -749,7 +749,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.SuccessStatus = false;
                     actionResult.ErrorMessage = Localization.Current.ContainsKey("Layers_Site_Restriction_Public_Project") ? Localization.L._("Layers_Site_Restriction_Public_Project") : "Your site does not allow setting projects as public.";
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, OperationEnum.Update, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     return actionResult;
                 }
 
@@ -770,7 +770,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         string key = "Layers_Invalid_TerraExplorer_Project";
                         actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : "The layers are not TerraExplorer Project.";
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                         return actionResult;
                     }
 
@@ -790,14 +790,14 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 message = Localization.Current.ContainsKey("Log_Layer_PublicProject_Update_Message") ?
                           Localization.L._("Log_Layer_PublicProject_Update_Message", setOrRemovePublicProject) :
                           "The public project status for layers was successfully " + setOrRemovePublicProject + ".";
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
             }
             catch (Exception)
             {
                 actionResult.SuccessStatus = false;
                 actionResult.ErrorMessage = Localization.Current.ContainsKey("Layers_UpdatePublicProjectsAsync_Failed_Generic") ? Localization.L._("Layers_UpdatePublicProjectsAsync_Failed_Generic") : "An error occurred while updating layers";
                 message += actionResult.ErrorMessage;
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Data, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.LayerPublicProjectSet : OperationEnum.LayerPublicProjectRemove, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
             }
 
             actionResult.SuccessStatus = true;

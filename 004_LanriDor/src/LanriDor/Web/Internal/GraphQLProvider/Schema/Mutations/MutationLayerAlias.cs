@@ -31,7 +31,7 @@ public class MutationLayerAlias : ObjectType
         var layerAliasDtoList = new List<LayerAliasDto>();
         // The final true argument is passed to the authorization call; its returned user is used
         // for every audit message below.
-        var aux = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Site_Management, true);
+        var aux = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
         var currentServerSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         List<LayerAliasInputDto> layerAliasInputDtos = BuildLayerAliasInputDtoList(rcd);
@@ -49,7 +49,7 @@ public class MutationLayerAlias : ObjectType
             var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Message") ? Localization.L._("Log_LayerAlias_Update_Failed_Message", rcd.layerAliasesInputDto.LayerAlias1.LayerAliasInputDto.Name, layerName) : $"An error occurred while trying to update the layer alias '{rcd.layerAliasesInputDto.LayerAlias1.LayerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
             var valueError = Localization.Current.ContainsKey("Entity_LayerAlias_NotValidName") ? Localization.L._("Entity_LayerAlias_NotValidName") : "The provided name is not valid.";
             message += valueError;
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Update, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
             // Every early error is reported against the first input, even when the second alias
             // caused it; First throws if the request supplied neither alias.
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_NotValidName");
@@ -61,12 +61,12 @@ public class MutationLayerAlias : ObjectType
             var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Message") ? string.Format(Localization.L._("Log_LayerAlias_Update_Failed_Message"), rcd.layerAliasesInputDto.LayerAlias2.LayerAliasInputDto.Name, layerName) : $"An error occurred while trying to update the layer alias '{rcd.layerAliasesInputDto.LayerAlias2.LayerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
             var valueError = Localization.Current.ContainsKey("Entity_LayerAlias_NotValidName") ? Localization.L._("Entity_LayerAlias_NotValidName") : "The provided name is not valid.";
             message += valueError;
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Update, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_NotValidName");
         }
 
         // Cross-site settings validation
-        var crossSiteSettingsValidation = AuthServices.ValidateUserPermission(UserPermissionType.SuperSite, aux.User);
+        var crossSiteSettingsValidation = AuthServices.ValidateUserPermission(UserPermissionType.SuperAdmin, aux.User);
 
         // Marking an alias global needs the SuperSite permission in addition to Site_Management;
         // checking this before any write means a refused request changes nothing.
@@ -78,7 +78,7 @@ public class MutationLayerAlias : ObjectType
             var msg2 = Localization.Current.ContainsKey("Entity_LayerAlias_CrossSiteNotAllowed") ? Localization.L._("Entity_LayerAlias_CrossSiteNotAllowed") : "Cross-site settings are not allowed for this user.";
             msg += msg2;
 
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, msg, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Update, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, msg, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_CrossSiteNotAllowed");
         }
 
@@ -95,7 +95,7 @@ public class MutationLayerAlias : ObjectType
             var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Message") ? string.Format(Localization.L._("Log_LayerAlias_Update_Failed_Message"), string.Join(", ", duplicateAliases), layerName) : $"An error occurred while trying to update the layer alias '{string.Join(", ", duplicateAliases)}' for layer '{layerName}'. Reason: ";
             var valueError = Localization.Current.ContainsKey("Entity_LayerAlias_DuplicateAliases") ? Localization.L._("Entity_LayerAlias_DuplicateAliases") : "Duplicate aliases are not allowed for a layer.";
             message += valueError;
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Update, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_DuplicateAliases");
         }
 
@@ -201,7 +201,7 @@ public class MutationLayerAlias : ObjectType
 
                             var title = Localization.Current.ContainsKey("Log_LayerAlias_Reassignment_Title") ? Localization.L._("Log_LayerAlias_Reassignment_Title") : "Layer Alias Reassignment Successful";
                             var message = Localization.Current.ContainsKey("Log_LayerAlias_Reassignment_Message") ? Localization.L._("Log_LayerAlias_Reassignment_Message", layerAliasInputDto.Name, otherLayer.Name, layerName) : $"Layer alias '{layerAliasInputDto.Name}' was successfully reassigned from layer '{otherLayer.Name}' to layer '{layerName}'.";
-                            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Update, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
                         }
 
                         // The other layer is saved even when no slot matched.
@@ -263,7 +263,7 @@ public class MutationLayerAlias : ObjectType
                     await ApiLayerAlias.UpdateLayerAliasesAsync(new List<LayerAlias> { layerAlias });
                     var title = Localization.Current.ContainsKey("Log_LayerAlias_Update_Title") ? Localization.L._("Log_LayerAlias_Update_Title") : "Layer Alias Update Successful";
                     var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Message") ? Localization.L._("Log_LayerAlias_Update_Message", layerAliasInputDto.Name, layerName) : $"Layer alias '{layerAliasInputDto.Name}' was successfully updated for layer '{layerName}'.";
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Update, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
                 }
                 else if (layerAliasInputDto.IsDeleted && layerAliasInputDto.Id is not null)
                 {
@@ -279,7 +279,7 @@ public class MutationLayerAlias : ObjectType
                         await ApiLayerAlias.RemoveLayerAliasesAsync(new List<LayerAlias> { foundLayerAlias });
                         var title = Localization.Current.ContainsKey("Log_LayerAlias_Deletion_Title") ? Localization.L._("Log_LayerAlias_Deletion_Title") : "Layer Alias Deletion Successful";
                         var message = Localization.Current.ContainsKey("Log_LayerAlias_Deletion_Message") ? Localization.L._("Log_LayerAlias_Deletion_Message", aliasName, layerName) : $"Layer alias '{aliasName}' was successfully deleted from layer '{layerName}'.";
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Delete, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
                     }
                 }
                 else if (!string.IsNullOrEmpty(layerAliasInputDto.Name) && !layerAliasInputDto.IsDeleted)
@@ -295,7 +295,7 @@ public class MutationLayerAlias : ObjectType
                     await ApiLayerAlias.InsertAliasesAsync(new List<LayerAlias> { layerAlias });
                     var title = Localization.Current.ContainsKey("Log_LayerAlias_Creation_Title") ? Localization.L._("Log_LayerAlias_Creation_Title") : "Layer Alias Creation Successful";
                     var message = Localization.Current.ContainsKey("Log_LayerAlias_Creation_Message") ? Localization.L._("Log_LayerAlias_Creation_Message", layerAliasInputDto.Name, layerName) : $"Layer alias '{layerAliasInputDto.Name}' was successfully created for layer '{layerName}'.";
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.LayerAlias_Create, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.AddLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
                 }
 
                 // Deleted aliases leave layerAlias null, so their slot stays empty from the
@@ -309,11 +309,11 @@ public class MutationLayerAlias : ObjectType
             {
                 // The operation is chosen after the fact: a failure after an alias was found or
                 // created is logged as an update, and one before that as a create.
-                OperationEnum operation = layerAliasInputDto.IsDeleted ? OperationEnum.LayerAlias_Delete : layerAlias != null ? OperationEnum.LayerAlias_Update : OperationEnum.LayerAlias_Create;
-                var title = operation == OperationEnum.LayerAlias_Delete ? Localization.Current.ContainsKey("Log_LayerAlias_Deletion_Failed_Title") ? Localization.L._("Log_LayerAlias_Deletion_Failed_Title") : "Layer Alias Deletion Failed" :
-                operation == OperationEnum.LayerAlias_Update ? Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Title") ? Localization.L._("Log_LayerAlias_Update_Failed_Title") : "Layer Alias Update Failed" :
+                OperationEnum operation = layerAliasInputDto.IsDeleted ? OperationEnum.DeleteLayerAlias : layerAlias != null ? OperationEnum.EditLayerAlias : OperationEnum.AddLayerAlias;
+                var title = operation == OperationEnum.DeleteLayerAlias ? Localization.Current.ContainsKey("Log_LayerAlias_Deletion_Failed_Title") ? Localization.L._("Log_LayerAlias_Deletion_Failed_Title") : "Layer Alias Deletion Failed" :
+                operation == OperationEnum.EditLayerAlias ? Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Title") ? Localization.L._("Log_LayerAlias_Update_Failed_Title") : "Layer Alias Update Failed" :
                 Localization.Current.ContainsKey("Log_LayerAlias_Creation_Failed_Title") ? Localization.L._("Log_LayerAlias_Creation_Failed_Title") : "Layer Alias Creation Failed";
-                var localizationKey = operation == OperationEnum.LayerAlias_Delete ? "Log_LayerAlias_Deletion_Failed_Message" : operation == OperationEnum.LayerAlias_Update ? "Log_LayerAlias_Update_Failed_Message" : "Log_LayerAlias_Creation_Failed_Message";
+                var localizationKey = operation == OperationEnum.DeleteLayerAlias ? "Log_LayerAlias_Deletion_Failed_Message" : operation == OperationEnum.EditLayerAlias ? "Log_LayerAlias_Update_Failed_Message" : "Log_LayerAlias_Creation_Failed_Message";
                 var message = Localization.Current.ContainsKey(localizationKey) ? Localization.L._(localizationKey, layerAliasInputDto.Name, layerName) : $"An error occurred while trying to {operation.ToString().ToLower()} the layer alias '{layerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
                 message += ex.Message;
                 MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, operation, currentServerSite.CatalogItem, aux.User.CatalogItem);

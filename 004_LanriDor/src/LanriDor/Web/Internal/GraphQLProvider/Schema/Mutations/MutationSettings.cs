@@ -51,7 +51,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             lock (_serversAllowedLock)
             {
                 (CookieDetails cookieDetails, User userDetails, UserPermissionType currentUserRole, bool validPassword) =
-                    AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.AdminSettings, true);
+                    AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
 
                 ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
@@ -99,8 +99,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                             MessageLevel.Error,
                             errMessageTitle,
                             errMessage,
-                            OperationTypeEnum.WEBCLIENT,
-                            OperationEnum.UPDATE_SETTING,
+                            OperationTypeEnum.Admin,
+                            OperationEnum.EditSettings,
                             currentSite.CatalogItem,
                             userDetails.CatalogItem);
 
@@ -120,7 +120,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 // Global settings are applied only for an AdminGlobalSettings role. For a lesser
                 // role they are still validated above but silently ignored, and the result still
                 // reports success.
-                if (settings.SettingsGlobalInput != null && currentUserRole == UserPermissionType.AdminGlobalSettings)
+                if (settings.SettingsGlobalInput != null && currentUserRole == UserPermissionType.SuperAdmin)
                 {
                     settings.SettingsGlobalInput.ApplySettings();
                 }
@@ -146,8 +146,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         MessageLevel.Info,
                         successTitle,
                         successMessage,
-                        OperationTypeEnum.WEBCLIENT,
-                        OperationEnum.UPDATE_SETTING,
+                        OperationTypeEnum.Admin,
+                        OperationEnum.EditSettings,
                         currentSite.CatalogItem,
                         userDetails.CatalogItem);
                 }
@@ -165,8 +165,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         MessageLevel.Error,
                         errMessageTitle,
                         errMessage,
-                        OperationTypeEnum.WEBCLIENT,
-                        OperationEnum.UPDATE_SETTING,
+                        OperationTypeEnum.Admin,
+                        OperationEnum.EditSettings,
                         currentSite.CatalogItem,
                         userDetails.CatalogItem);
                 }
@@ -178,7 +178,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal ActionResultDto DeleteTefData(RecordEntityId rcd)
         {
             (CookieDetails cookieDetails, User userDetails, UserPermissionType currentUserRole, bool validPassword) =
-                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.AdminSettings, true);
+                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
 
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
@@ -208,8 +208,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Error,
                     errMessageTitle,
                     message,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.DELETE_SETTING,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.DeleteTef,
                     currentSite.CatalogItem,
                     userDetails.CatalogItem);
 
@@ -236,8 +236,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Error,
                     errMessageTitle,
                     message,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.DELETE_SETTING,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.DeleteTef,
                     currentSite.CatalogItem,
                     userDetails.CatalogItem);
 
@@ -267,8 +267,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Info,
                     successTitle,
                     successMessage,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.DELETE_SETTING,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.DeleteTef,
                     currentSite.CatalogItem,
                     userDetails.CatalogItem);
 
@@ -288,8 +288,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Error,
                     errMessageTitle,
                     message,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.DELETE_SETTING,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.DeleteTef,
                     currentSite.CatalogItem,
                     userDetails.CatalogItem);
 
@@ -305,7 +305,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal ActionResultDto DeleteSettings(RecordSettingKey rcd)
         {
             (CookieDetails cookieDetails, User userDetails, UserPermissionType currentUserRole, bool validPassword) =
-                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.AdminGlobalSettings, true);
+                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
 
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
@@ -341,8 +341,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         MessageLevel.Info,
                         successTitle,
                         successMessage,
-                        OperationTypeEnum.WEBCLIENT,
-                        OperationEnum.DELETE_SETTING_GLOBAL,
+                        OperationTypeEnum.Admin,
+                        OperationEnum.DeleteSettings,
                         currentSite.CatalogItem,
                         userDetails.CatalogItem);
                 }
@@ -354,8 +354,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         MessageLevel.Error,
                         errMessageTitle,
                         errMessage,
-                        OperationTypeEnum.WEBCLIENT,
-                        OperationEnum.DELETE_SETTING_GLOBAL,
+                        OperationTypeEnum.Admin,
+                        OperationEnum.DeleteSettings,
                         currentSite.CatalogItem,
                         userDetails.CatalogItem);
                 }
@@ -372,8 +372,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Error,
                     errMessageTitle,
                     errMessage,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.DELETE_SETTING_GLOBAL,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.DeleteSettings,
                     currentSite.CatalogItem,
                     userDetails.CatalogItem);
             }
@@ -384,7 +384,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal ActionResultDto UpdateSettingsTefData(RecordSettingsTefDataInputDto rcd)
         {
             (CookieDetails cookieDetails, User userDetails, UserPermissionType currentUserRole, bool validPassword) =
-                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.AdminSettings, true);
+                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
 
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
             SettingsTefDataInputDto inputDto = rcd.settingsTefDataInputDto;
@@ -496,8 +496,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Error,
                     errMessageTitle,
                     message,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.CREATE_SETTING,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.AddTef,
                     catalogItem,
                     userDetails);
 
@@ -546,8 +546,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 MessageLevel.Info,
                 sucessTitle,
                 successMessage,
-                OperationTypeEnum.WEBCLIENT,
-                OperationEnum.CREATE_SETTING,
+                OperationTypeEnum.Admin,
+                OperationEnum.AddTef,
                 catalogItem,
                 userDetails);
 
@@ -594,8 +594,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     MessageLevel.Error,
                     errMessageTitle,
                     message,
-                    OperationTypeEnum.WEBCLIENT,
-                    OperationEnum.UPDATE_SETTINGS,
+                    OperationTypeEnum.Admin,
+                    OperationEnum.EditTef,
                     currentSite.CatalogItem,
                     userDetails);
 
@@ -639,8 +639,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 MessageLevel.Info,
                 sucessTitle,
                 successMessage,
-                OperationTypeEnum.WEBCLIENT,
-                OperationEnum.UPDATE_SETTINGS,
+                OperationTypeEnum.Admin,
+                OperationEnum.EditTef,
                 currentSite.CatalogItem,
                 userDetails);
 

@@ -50,7 +50,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
             // Authorization runs before anything else, so an unauthorized caller reaches no
             // lookup, validation or feed message.
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.ADMIN, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, true);
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             // Each localized text falls back to a fixed English string when its key is absent from
@@ -71,7 +71,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                 actionResults.Add(actionResult);
                 message += actionResult.ErrorMessage;
-                MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.CREATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 return new SiteActionResultDto
                 {
                     ActionResultDtoList = actionResults,
@@ -86,7 +86,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                 actionResults.Add(actionResult);
                 message += actionResult.ErrorMessage;
-                MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.CREATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 return new SiteActionResultDto
                 {
                     ActionResultDtoList = actionResults,
@@ -108,7 +108,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                     actionResults.Add(actionResult);
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.CREATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     return new SiteActionResultDto
                     {
                         ActionResultDtoList = actionResults,
@@ -154,7 +154,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     string key = "Site_NotFound";
                     actionResult.ErrorMessage = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.CREATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
                 else
                 {
@@ -163,7 +163,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     // Success replaces the failure title and message completely rather than
                     // appending to them.
                     message = Localization.Current.ContainsKey("Log_Site_Creation_Message") ? string.Format(Localization.L._("Log_Site_Creation_Message"), siteDto.Name) : "A new site has been created successfully. Site Name: " + siteDto.Name;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.SUCCESS, title, message, OperationTypeEnum.ADMIN, OperationEnum.CREATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.AddSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
             }
             catch (Exception ex)
@@ -174,7 +174,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 // message. Only the log entry also records the source.
                 _logger.LogError("CreateSite. Exception Message: {0}, Exception Source: {1}", ex.Message, ex.Source);
                 message += actionResult.ErrorMessage;
-                MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.CREATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.AddSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
             }
             actionResults.Add(actionResult);
             return new SiteActionResultDto
@@ -194,7 +194,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             List<ActionResultDto> actionResults = new List<ActionResultDto>();
             List<SiteDto> siteDtoList = new List<SiteDto>();
 
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.ADMIN, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin, true);
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
             foreach (RecordSiteInputDto rcd in rcdList)
@@ -219,7 +219,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = errMsg;
                     isValid = false;
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.UPDATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
                 else if (rcd.siteInputDto.Description.Length > descMaxLength)
                 {
@@ -229,7 +229,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.SuccessStatus = false;
                     isValid = false;
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.UPDATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
                 else if (rcd.siteInputDto.Name.Length > nameMaxLength)
                 {
@@ -239,7 +239,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.SuccessStatus = false;
                     isValid = false;
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.UPDATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }        
                 else if (catalogSite.IsDefault)
                 {
@@ -250,7 +250,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         actionResult.SuccessStatus = false;
                         isValid = false;
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.UPDATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                 }
 
@@ -266,7 +266,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         siteDtoList.Add(siteDto);
                         title = Localization.Current.ContainsKey("Log_Site_Update_Title") ? Localization.L._("Log_Site_Update_Title") : "Site Update Successful";
                         message = Localization.Current.ContainsKey("Log_Site_Update_Message") ? string.Format(Localization.L._("Log_Site_Update_Message"), siteDto.Name) : "The site '" + siteDto.Name + "' was successfully updated.";
-                        MessagesAPI.Instance.AddMessage(MessageLevel.SUCCESS, title, message, OperationTypeEnum.ADMIN, OperationEnum.UPDATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                     catch (Exception ex)
                     {
@@ -276,7 +276,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         // the log.
                         actionResult.ErrorMessage = $"Error updating site.";
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.UPDATE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.UpdateSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                 }
                 actionResults.Add(actionResult);
@@ -294,7 +294,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         /// </summary>
         internal async Task<SiteActionResultDto> DeleteSitesAsync(List<RecordSiteName> rcdList)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.ADMIN, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SiteAdmin, true);
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
 
@@ -319,7 +319,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = errMsg;
                     isValid = false;
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.DELETE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                    MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
 
                 if (isValid)
@@ -352,13 +352,13 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                             string errMsg = Localization.Current.ContainsKey(key) ? Localization.L._(key) : key;
                             actionResult.ErrorMessage = errMsg;
                             message += actionResult.ErrorMessage;
-                            MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.DELETE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                            MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                         }
                         else
                         {
                             title = Localization.Current.ContainsKey("Log_Site_Deletion_Title") ? Localization.L._("Log_Site_Deletion_Title") : "Site Deletion Successful";
                             message = Localization.Current.ContainsKey("Log_Site_Deletion_Message") ? string.Format(Localization.L._("Log_Site_Deletion_Message"), rcd.siteName) : "The site '" + rcd.siteName + "' was successfully deleted.";
-                            MessagesAPI.Instance.AddMessage(MessageLevel.SUCCESS, title, message, OperationTypeEnum.ADMIN, OperationEnum.DELETE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                            MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                         }
                     }
                     catch (Exception ex)
@@ -367,7 +367,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         actionResult.ErrorMessage = ex.Message;
                         _logger.LogError("Exception Message: {0}, Exception Source: {1}", ex.Message.ToString(), ex.Source?.ToString());
                         message += actionResult.ErrorMessage;
-                        MessagesAPI.Instance.AddMessage(MessageLevel.ERROR, title, message, OperationTypeEnum.ADMIN, OperationEnum.DELETE, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteSite, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                     }
                 }
                 actionResults.Add(actionResult);

@@ -43,7 +43,7 @@ public class MutationSystemOperation : ObjectType
     internal async Task<SystemOperationsActionResultDto> SetLastSeenId(RecordSystemOperationInputDto rcd)
     {
         // Lets ensure we are allowed to perform this operation
-        var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Platform, true);
+        var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
 
         // Now lets process the operation
         var serverSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
@@ -72,7 +72,7 @@ public class MutationSystemOperation : ObjectType
             actionResult.ErrorMessage = errorMessage + ": " + e.Message;
             
             // Logs the failure against both the site and the user so administrators can trace it.
-            MessagesAPI.Instance.AddMessage(MessageLevel.Error, errorMessage, messageBody, OperationTypeEnum.SYSTEM, OperationEnum.MESSAGE_SET_LAST_SEEN_ID, serverSite.CatalogItem, cookieDetails.user.CatalogItem);
+            MessagesAPI.Instance.AddMessage(MessageLevel.Error, errorMessage, messageBody, OperationTypeEnum.System, OperationEnum.General, serverSite.CatalogItem, cookieDetails.user.CatalogItem);
         }
 
         return new SystemOperationsActionResultDto()

@@ -36,7 +36,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal async Task<UsersActionResultDto> CreateUser(RecordUserInputDto rcd)
         {
 
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Administrator, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
             var updatedUsers = new List<UserDto>();
             var actionResults = new List<ActionResultDto>();
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
@@ -71,7 +71,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     logMessage += actionResult.ErrorMessage;
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                        OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                        OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -80,7 +80,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 // Check if the user already exists
                 CatalogUser existingUser;
 
-                if (rcd.userInputDto.Permission == UserPermissionType.Standard)
+                if (rcd.userInputDto.Permission == UserPermissionType.Viewer)
                 {
                     try
                     {
@@ -110,7 +110,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                        OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                        OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -129,7 +129,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                        OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                        OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -148,7 +148,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                        OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                        OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -163,7 +163,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                        OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                        OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                         cookieDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -171,7 +171,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                 // validate user access token:
 
-                if (rcd.userInputDto.Permission == UserPermissionType.Standard && !string.IsNullOrWhiteSpace(rcd.userInputDto.AccessTokenKey))
+                if (rcd.userInputDto.Permission == UserPermissionType.Viewer && !string.IsNullOrWhiteSpace(rcd.userInputDto.AccessTokenKey))
                 {
                     var accessTokenKey = rcd.userInputDto.AccessTokenKey;
                     if (accessTokenKey.Length != 32 || !Regex.IsMatch(accessTokenKey, @"^[a-f0-9]{32}$"))
@@ -184,7 +184,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         logMessage += actionResult.ErrorMessage;
 
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
 
                         return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -213,7 +213,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     $"A new user has been created successfully. Username: {newUserDto?.Username}, Group Name: {newUserDto?.Group?.Name}, User Role: {newUserDto?.UserPermissionType}.";
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Info, logTitleUpdate, logMessageUpdate,
-                OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                 cookieDetails.Item2.CatalogItem);
             }
             catch (Exception ex)
@@ -236,7 +236,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 logMessage += actionResult.ErrorMessage;
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                                                OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                                                 cookieDetails.Item2.CatalogItem);
             }
 
@@ -248,7 +248,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         internal async Task<UsersActionResultDto> CreateUsers(List<RecordUserInputDto> rcdList)
         {
 
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrator, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SuperAdmin, true);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
             var updatedUsers = new List<UserDto>();
@@ -286,7 +286,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
 
                         continue;
@@ -294,7 +294,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     // Check if the user already exists
                     CatalogUser existingUser;
-                    if (rcd.userInputDto.Permission == UserPermissionType.Standard)
+                    if (rcd.userInputDto.Permission == UserPermissionType.Viewer)
                     {
                         existingUser = await ApiUser.GetUserByUsernameAsync(Username: rcd.userInputDto.Username);
                     }
@@ -312,7 +312,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
 
                         continue;
@@ -330,7 +330,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
 
                         continue;
@@ -348,7 +348,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
 
                         continue;
@@ -363,14 +363,14 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
 
                         continue;
                     }
 
                     // validate user access token:
-                    if (rcd.userInputDto.Permission == UserPermissionType.Standard && !string.IsNullOrWhiteSpace(rcd.userInputDto.AccessTokenKey))
+                    if (rcd.userInputDto.Permission == UserPermissionType.Viewer && !string.IsNullOrWhiteSpace(rcd.userInputDto.AccessTokenKey))
                     {
                         var accessTokenKey = rcd.userInputDto.AccessTokenKey.Trim();
                         if (accessTokenKey.Length != 32 || !Regex.IsMatch(accessTokenKey, @"^[a-f0-9]{32}$"))
@@ -383,7 +383,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                             logMessage += actionResult.ErrorMessage;
                             MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                                OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                                 cookieDetails.Item2.CatalogItem);
 
                             continue;
@@ -412,7 +412,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         $"A new user has been created successfully. Username: {newUserDto?.Username}, Group Name: {newUserDto?.Group?.Name}, User Role: {newUserDto?.UserPermissionType}.";
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Info, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                                                     cookieDetails.Item2.CatalogItem);
                 }
                 catch (Exception ex)
@@ -435,7 +435,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Create, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.AddUser, currentSite.CatalogItem,
                                                     cookieDetails.Item2.CatalogItem);
                 }
 
@@ -447,7 +447,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
         internal async Task<ActionResultDto> DeleteUserAsync(RecordUserName rcd)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Administrator, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
 
             var logTitle = Localization.Current.ContainsKey("Log_User_Deletion_Failed_Title") ? 
             Localization.L._("Log_User_Deletion_Failed_Title") : "Failed to Delete User";
@@ -476,7 +476,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += ActionResultDto.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                                                     cookieDetails.Item2.CatalogItem);
 
                     return ActionResultDto;
@@ -495,7 +495,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 logMessage += ActionResultDto.ErrorMessage;
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                                                OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                                                 cookieDetails.Item2.CatalogItem);
             }
 
@@ -511,7 +511,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 logMessage += ActionResultDto.ErrorMessage;
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Info, logTitle, logMessage,
-                                                OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                                                OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                                                 cookieDetails.Item2.CatalogItem);
             }
 
@@ -520,7 +520,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
         internal async Task<UsersActionResultDto> DeleteUsersAsync(List<RecordUserName> rcdList)
         {
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrator, true);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SuperAdmin, true);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
             var actionResultDtoList = new List<ActionResultDto>();
 
@@ -552,7 +552,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                                                     Localization.L._(msg) : msg;
                         logMessage += $" Reason: {actionResult.ErrorMessage}";
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
                         actionResultDtoList.Add(actionResult);
                         continue;
@@ -565,7 +565,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
                         actionResultDtoList.Add(actionResult);
                         continue;
@@ -584,7 +584,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                            OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                            OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                             cookieDetails.Item2.CatalogItem);
                         actionResultDtoList.Add(actionResult);
                         continue;
@@ -600,7 +600,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     $"The user '{rcd.userName}' was successfully deleted.";
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Info, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                                                     cookieDetails.Item2.CatalogItem);
 
                 }
@@ -612,7 +612,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Delete, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.DeleteAccount, currentSite.CatalogItem,
                                                     cookieDetails.Item2.CatalogItem);
                 }
 
@@ -628,7 +628,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             var updatedUsers = new List<UserDto>();
             var actionResults = new List<ActionResultDto>();
 
-            var contextDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Administrator, true);
+            var contextDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
             var currentUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, Username: contextDetails.Item2.Username, Permission: contextDetails.Item3).ThrowIfNullOrEmpty();
 
@@ -661,7 +661,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     logMessage += actionResult.ErrorMessage;
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -677,7 +677,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     logMessage += actionResult.ErrorMessage;
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -693,7 +693,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     logMessage += actionResult.ErrorMessage;
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -709,7 +709,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     logMessage += actionResult.ErrorMessage;
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -726,7 +726,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     logMessage += actionResult.ErrorMessage;
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
 
                     return new UsersActionResultDto { ActionResultDtoList = actionResults, UserDtoList = updatedUsers };
@@ -756,7 +756,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 logMessage += actionResult.ErrorMessage;
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                 contextDetails.Item2.CatalogItem);
             }
 
@@ -772,7 +772,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 $"The user '{rcd.userInputDto.Username}' was successfully updated.";
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Info, logTitle, logMessage,
-                                                OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                 contextDetails.Item2.CatalogItem);
             }
 
@@ -784,7 +784,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             var updatedUsers = new List<UserDto>();
             var actionResults = new List<ActionResultDto>();
 
-            var contextDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.Administrator, true);
+            var contextDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SuperAdmin, true);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
             var currentUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, Username: contextDetails.Item2.Username, Permission: contextDetails.Item3).ThrowIfNullOrEmpty();
@@ -821,7 +821,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                        OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                        OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                         contextDetails.Item2.CatalogItem);
 
                         continue;
@@ -837,7 +837,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                        OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                        OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                         contextDetails.Item2.CatalogItem);
 
                         continue;
@@ -855,7 +855,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                             logMessage += actionResult.ErrorMessage;
                             MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                            OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                            OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                             contextDetails.Item2.CatalogItem);
 
                             continue;
@@ -872,7 +872,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                        OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                        OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                         contextDetails.Item2.CatalogItem);
 
                         continue;
@@ -889,7 +889,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                         logMessage += actionResult.ErrorMessage;
                         MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                        OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                        OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                         contextDetails.Item2.CatalogItem);
 
                         continue;
@@ -897,7 +897,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     }
 
                     // validate user access token:
-                    if (rcd.userInputDto.Permission == UserPermissionType.Standard && !string.IsNullOrWhiteSpace(rcd.userInputDto.AccessTokenKey))
+                    if (rcd.userInputDto.Permission == UserPermissionType.Viewer && !string.IsNullOrWhiteSpace(rcd.userInputDto.AccessTokenKey))
                     {
                         var accessTokenKey = rcd.userInputDto.AccessTokenKey;
                         if (accessTokenKey.Length != 32 || !Regex.IsMatch(accessTokenKey, @"^[a-f0-9]{32}$"))
@@ -910,7 +910,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                             logMessage += actionResult.ErrorMessage;
                             MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                 contextDetails.Item2.CatalogItem);
 
                             continue;
@@ -933,7 +933,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     $"The user {rcd.userInputDto.Username} was successfully updated.";
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Info, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
 
                     var updatedUserDto = await _queryUser.GetUserAsync(new RecordUserName(rcd.httpContext, existingUser.Username));
@@ -957,7 +957,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     logMessage += actionResult.ErrorMessage;
 
                     MessagesAPI.Instance.AddMessage(MessageLevel.Warning, logTitle, logMessage,
-                                                    OperationTypeEnum.Access, OperationEnum.Update, currentSite.CatalogItem,
+                                                    OperationTypeEnum.AccessControl, OperationEnum.UpdateUser, currentSite.CatalogItem,
                                                     contextDetails.Item2.CatalogItem);
                 }
                 actionResults.Add(actionResult);

@@ -22,7 +22,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             // Authorization with Data permission runs before the catalog lookup, so it is checked
             // before any temp layers are fetched.
-            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Data);
+            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Publisher);
 
             // Temp layers are looked up by the session id string, so only uploads from this
             // session are listed.

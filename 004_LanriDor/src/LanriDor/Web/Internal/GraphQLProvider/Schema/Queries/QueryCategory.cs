@@ -24,7 +24,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<List<CategoryDto>> GetCategoriesAsync(RecordPaginated rcd)
         {
             // Listing categories requires View permission only.
-            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.View);
+            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Viewer);
             // The site is resolved from the request, so the categories are limited to that site's
             // catalog item.
             ServerSite currentServerSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);

@@ -44,7 +44,7 @@ public class QueryDataSource
     {
         // Runs before any connection details are read, so unauthorized callers never trigger a
         // catalog lookup or disk write.
-        AuthServices.ValidateAndAuthorize(rcd.httpContext,UserPermissionType.Manager, true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext,UserPermissionType.Publisher, true);
 
         var actionResultDto = new ActionResultDto()
         {
@@ -135,7 +135,7 @@ public class QueryDataSource
     /// </summary>
     internal async Task<AccessEntitiesSummaryDto> GetDataSourceAccessAsync(RecordDataSourceId rcd)
     {
-        var (_, _, _, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        var (_, _, _, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
         var errors = new List<string>();
 
         if (!isAuthorized)
@@ -169,12 +169,12 @@ public class QueryDataSource
 
             List<long> groupWriteIds, groupReadIds, userReadIds, userWriteIds, siteReadIds, siteWriteIds;
 
-            groupWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.GROUP, true);
-            groupReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.GROUP, false);
-            userReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.USER, false);
-            userWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.USER, true);
-            siteReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.SITE, false);
-            siteWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.SITE, true);
+            groupWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Group, true);
+            groupReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Group, false);
+            userReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.User, false);
+            userWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.User, true);
+            siteReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Site, false);
+            siteWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Site, true);
 
             // Groups are looked up within the current site's catalog item; currentSite is non-null
             // here because a null site adds an error and skips this block.
@@ -322,7 +322,7 @@ public class QueryDataSource
     internal async Task<DataSourceDto> GetDataSourceAsync(RecordDataSourceId rcd)
     {
         // AuthServices will throw an exception if its not authorized
-        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
 
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
@@ -345,7 +345,7 @@ public class QueryDataSource
     internal async Task<DataSourceSummaryDto> GetDataSourcesAsync(RecordSearch rcd)
     {
         // AuthServices will throw an exception if its not authorized
-        var (_, _, userPermission, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        var (_, _, userPermission, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         var dataSourceDtoList = new List<DataSourceDto>();
@@ -444,7 +444,7 @@ public class QueryDataSource
     /// </summary>
     internal async Task<List<UserDto>> GetDataSourceOwnersAsync(RecordContext rcd)
     {
-        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         List<CatalogUser> catalogUserList = await ApiUser.GetEditorUsersAsync(currentSite.CatalogItem);
@@ -512,7 +512,7 @@ public class QueryDataSource
         {
             CatalogDataSourceType type = (CatalogDataSourceType)enumValues.GetValue(i)!;
             if (!_enableScannerAndOSMTypes ||
-                userPermission == UserPermissionType.Administrator ||
+                userPermission == UserPermissionType.SuperAdmin ||
                 (type != CatalogDataSourceType.SG_SCANNER && type != CatalogDataSourceType.SG_UPLOAD && type != CatalogDataSourceType.OSM))
             {
                 keyValuePairs.Add(new KeyValuePair<string, string>(type.ToString(), GetCatalogDSTypeString(type)));

@@ -24,7 +24,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
         internal async Task<GroupDto?> GetGroupAsync(RecordGroupId rcd)
         {
-            var username = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Read, true).Item2.Username;
+            var username = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Viewer, true).Item2.Username;
 
             ServerSite site = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
             var currentSiteDto = _mapperServices.MapServerSiteToSiteDto(site).ThrowIfNullOrEmpty();
@@ -47,7 +47,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
         internal async Task<GroupSummaryDto> GetGroupsAsync(RecordSearch rcd)
         {
-            var authentication = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Read, true);
+            var authentication = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Viewer, true);
             List<GroupDto> groupDtos = new List<GroupDto>();
             List<string> errorMessages = new();
             long totalReccordCount = 0;

@@ -19,7 +19,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             string msg = "";
             try
             {
-                var auth = AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.UserGroupReader, true);
+                var auth = AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Viewer, true);
                 if (!auth.Item4)
                 {
                     var key = "Validation_User_Unauthorized";

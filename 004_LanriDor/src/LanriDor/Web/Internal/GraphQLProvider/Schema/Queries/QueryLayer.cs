@@ -36,7 +36,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<LayerSummaryDto> GetLayersAsync(RecordSearch rcd, bool showLayersByCurrentUser=false,  List<string> layerTypes=null )
         {
             var (cookieDetails, user, userPermission, hasAccess) =
-                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.ManageLayers, true);
+                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, true);
             var isManagerServer = cookieDetails.UserData?["IsManagerUIAuthorized"]?.ToString() == "true";
             var layerDtos        = new List<LayerDto>();
             var validationErrors = new List<string>();
@@ -62,10 +62,10 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 validCredentials = false;
             }
 
-            var isAdmin        = (userPermission == UserPermissionType.SuperAdministrator);
+            var isAdmin        = (userPermission == UserPermissionType.SuperAdmin);
             // This compares enum values numerically, so it holds for SystemAdministrator and any
             // permission ranked above it, while isAdmin matches SuperAdministrator exactly.
-            var isSuperAdmin   = (int) userPermission >= (int) UserPermissionType.SystemAdministrator;
+            var isSuperAdmin   = (int) userPermission >= (int) UserPermissionType.SuperAdmin;
             var userId         = 0L;
             // userId stays 0 unless results are restricted to the current user; 0 is passed to the
             // catalog query as the no-filter value.
@@ -206,7 +206,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         /// </summary>
         internal async Task<AccessEntitiesSummaryDto> GetLayersAccessAsync(RecordlayerIds rcd)
         {
-            var (_, _, permission, includePermissions) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SystemAdministrator, true);
+            var (_, _, permission, includePermissions) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
             var validationErrors = new List<string>();
 
             if (!includePermissions)
@@ -229,7 +229,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             {
                 // Only a SystemAdministrator gets local accesses; any higher permission queries
                 // with excludeLocal.
-                var allLayerAccessList = permission == UserPermissionType.SystemAdministrator
+                var allLayerAccessList = permission == UserPermissionType.SuperAdmin
                                              ? await CatalogAPI.Instance.GetLayerAccessesAsync(rcd.layerIds)
                                              : await CatalogAPI.Instance.GetLayerAccessesAsync(rcd.layerIds, excludeLocal:true);
                 // Grouping by layer id gives one DTO per layer that has at least one access entry;
@@ -241,22 +241,22 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     var entityAccessDto = new AccessEntitiesDto {EntityId = entityGroup.Key};
                     
                     entityAccessDto.SitesRead = entityGroup.Value
-                                                .Where(x => x.Access.GetAccess() == AccessTypeEnum.Read && x.Site != null)
+                                                .Where(x => x.Access.GetAccess() == AccessTypeEnum.View && x.Site != null)
                                                 .Select(y=>new NameIdItemDto{Id=y.Site!.Id,Name = y.Site!.Name}).ToList();
                     entityAccessDto.SitesWrite = entityGroup.Value
-                                                 .Where(x => x.Access.GetAccess() == AccessTypeEnum.Write && x.Site != null)
+                                                 .Where(x => x.Access.GetAccess() == AccessTypeEnum.Edit && x.Site != null)
                                                  .Select(y=>new NameIdItemDto{Id=y.Site!.Id,Name = y.Site!.Name}).ToList();
                     entityAccessDto.GroupsRead = entityGroup.Value
-                                                 .Where(x => x.Access.GetAccess() == AccessTypeEnum.Read && x.Group != null)
+                                                 .Where(x => x.Access.GetAccess() == AccessTypeEnum.View && x.Group != null)
                                                  .Select(y=>new NameIdItemDto{Id=y.Group!.Id,Name = y.Group!.Name}).ToList();
                     entityAccessDto.GroupsWrite = entityGroup.Value
-                                                  .Where(x => x.Access.GetAccess() == AccessTypeEnum.Write && x.Group != null)
+                                                  .Where(x => x.Access.GetAccess() == AccessTypeEnum.Edit && x.Group != null)
                                                   .Select(y=>new NameIdItemDto{Id=y.Group!.Id,Name = y.Group!.Name}).ToList();
                     entityAccessDto.UsersRead = entityGroup.Value
-                                                 .Where(x => x.Access.GetAccess() == AccessTypeEnum.Read && x.User != null)
+                                                 .Where(x => x.Access.GetAccess() == AccessTypeEnum.View && x.User != null)
                                                  .Select(y=>new NameIdItemDto{Id=y.User!.Id,Name = y.User!.Username}).ToList();
                     entityAccessDto.UsersWrite = entityGroup.Value
-                                                  .Where(x => x.Access.GetAccess() == AccessTypeEnum.Write && x.User != null)
+                                                  .Where(x => x.Access.GetAccess() == AccessTypeEnum.Edit && x.User != null)
                                                   .Select(y=>new NameIdItemDto{Id=y.User!.Id,Name = y.User!.Username}).ToList();
 
                     accessTypeObjectsDtoList.Add(entityAccessDto);
@@ -272,7 +272,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         /// </summary>
         internal async Task<LayerSummaryDto> GetDeletedLayersAsync(RecordSearch rcd)
         {
-            var (_, _, _, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.ManageLayers, true);
+            var (_, _, _, _) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, true);
 
             var layerSummaryDto = await this.GetLayersAsync(rcd);
 
@@ -370,7 +370,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         /// </summary>
         internal async Task<LayerFileTimeDto> GetLayerFileTime(RecordlayerId rcd)
         {
-            var (_, _, _, hasAccess) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SystemAdministrator, true);
+            var (_, _, _, hasAccess) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
 
             if (!hasAccess)
             {
@@ -469,7 +469,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<LayerTbpInfoDto> GetLayerTbpInfo(RecordlayerId rcd)
         {
             var (_, _, permission, hasAccess) =
-                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SystemAdministrator, validateXsrf: true);
+                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, validateXsrf: true);
 
             LayerTbpInfoDto result = new LayerTbpInfoDto();
 
@@ -512,7 +512,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             try
             {
                 var (_, _, permission, hasAccess) = 
-                    AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SystemAdministrator, validateXsrf: true);
+                    AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, validateXsrf: true);
 
                 if (!hasAccess)
                 {

@@ -26,7 +26,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<LayerAliasDto> GetLayerAliasAsync(RecordLayerAliasName rcd)
         {
             //-- public-read  authorize
-            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.LOCAL_USER, true);
+            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Viewer, true);
 
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
             // The lookup is scoped by the current site's catalog id, not by any site carried in

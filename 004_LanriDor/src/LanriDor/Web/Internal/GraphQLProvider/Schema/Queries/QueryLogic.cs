@@ -34,7 +34,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
 
             //-- public-read  authorize
-            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.LOCAL_USER, true);
+            AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Viewer, true);
 
 
             var projectVersions= await ApiSettings.GetProjectVersionAsync(rcd.layerId);

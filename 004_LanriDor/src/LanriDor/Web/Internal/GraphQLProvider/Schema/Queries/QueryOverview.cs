@@ -34,7 +34,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
                 #region AUTHORIZE
 
-                var authRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.LOCAL_USER, true);
+                var authRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, Catalog.Model.UserPermissionType.Viewer, true);
 
                 // Null when the auth result has no user item; a null permission type then matches
                 // neither role check below.
@@ -61,7 +61,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 res.ErrorMessage = null;
                 // Only super users get the cluster-wide overview; for others GlobalOverviewDto
                 // stays unset.
-                if (userPermissionType == Catalog.Model.UserPermissionType.SUPER_USER)
+                if (userPermissionType == Catalog.Model.UserPermissionType.SuperAdmin)
                 {
                     res.GlobalOverviewDto = new OverviewDto();
                     res.GlobalOverviewDto.Uptime = SGServerInit.START_TIME;
@@ -74,14 +74,14 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 // Site figures go to users whose own site is the request's site, or to super users
                 // viewing any site.
                 if ((currentSite.CatalogItem.Id == authRes.Item2?.CatalogItem.Site.Id)
-                    || (authRes.Item2 != null && authRes.Item2.CatalogItem.Permission.GetPermissionType() == Catalog.Model.UserPermissionType.SUPER_USER))
+                    || (authRes.Item2 != null && authRes.Item2.CatalogItem.Permission.GetPermissionType() == Catalog.Model.UserPermissionType.SuperAdmin))
                 {
 
                     res.SiteOverviewDto = new OverviewDto();
                     // Users outside SUPER_USER and LOCAL_USER see DateTime.MinValue and zero
                     // servers instead of real cluster values.
-                    res.SiteOverviewDto.Uptime = (userPermissionType == Catalog.Model.UserPermissionType.SUPER_USER || userPermissionType == Catalog.Model.UserPermissionType.LOCAL_USER) ? SGServerInit.START_TIME : DateTime.MinValue;
-                    res.SiteOverviewDto.NumOfServers = (userPermissionType == Catalog.Model.UserPermissionType.SUPER_USER || userPermissionType == Catalog.Model.UserPermissionType.LOCAL_USER) ? SFSSettings.Instance.GetActiveClusterServersCount() : 0;
+                    res.SiteOverviewDto.Uptime = (userPermissionType == Catalog.Model.UserPermissionType.SuperAdmin || userPermissionType == Catalog.Model.UserPermissionType.Viewer) ? SGServerInit.START_TIME : DateTime.MinValue;
+                    res.SiteOverviewDto.NumOfServers = (userPermissionType == Catalog.Model.UserPermissionType.SuperAdmin || userPermissionType == Catalog.Model.UserPermissionType.Viewer) ? SFSSettings.Instance.GetActiveClusterServersCount() : 0;
                     res.SiteOverviewDto.CurrentSessions = (int)SFSSettings.Instance.GetCurrentSiteSessionsForDisplay(rcd.httpContext);                    
                     // A site with its session limit flag set reports its own cap; otherwise the
                     // cluster-wide maximum is shown.

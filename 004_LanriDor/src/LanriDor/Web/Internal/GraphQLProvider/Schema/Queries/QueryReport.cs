@@ -22,6 +22,7 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using HotChocolate.Language;
 using Microsoft.AspNetCore.Http;
+using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {
     /// <summary>
@@ -52,7 +53,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             var errorMessage = "";
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: false);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: false);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -99,7 +100,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -223,7 +224,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -323,7 +324,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         /// </summary>
         public async Task<MessageReportDto> GetMessageReportsByIdAsync(RecordEntityId rcd)
         {
-            (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+            (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
             if (!validationRes.ValidationResult)
             {
                 var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -376,7 +377,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
 
                 if (!validationRes.ValidationResult)
                 {
@@ -465,7 +466,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
 
                 if (!validationRes.ValidationResult)
                 {

@@ -45,7 +45,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         public List<SettingsKeyValueDto> GetSettingsKeyValue(RecordPaginated rcd, List<string>? keyList = null, bool isSuperAdmin = false)
         {
             /*********** AUTHORIZE *************/
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, SKYLINE_PERMISSIONS.EDITOR);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             // Settings are read from the catalog of the site resolved from this request, so each
             // site sees only its own keys.
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
@@ -135,7 +135,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal bool RestartServer(RecordContext rcd)
         {
             /*********** AUTHORIZE *************/
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, SKYLINE_PERMISSIONS.MASTER);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin);
 
             // Only callers that pass the MASTER check reach the restart; the true result is
             // returned after RestartServer returns.

@@ -34,7 +34,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<SiteSummaryDto> GetSitesAsync(RecordSearch rcd)
         {
             /*********** AUTHORIZE *************/
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, SKYLINE_PERMISSIONS.MASTER, false);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, false);
 
             List<SiteDto> siteDtos = new List<SiteDto>();
             List<string> errorMessages = new List<string>();

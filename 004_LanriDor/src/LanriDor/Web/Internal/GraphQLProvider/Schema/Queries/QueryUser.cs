@@ -37,7 +37,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<CurrentUserDto> GetCurrentUserAsync(HttpContext httpContext)
         {
             /*********** AUTHORIZE *************/
-            (CookieDetails cookieDetails, User user, UserPermissionType userType, bool isAuthorizationChecked) validate =  AuthServices.ValidateAndAuthorize(httpContext, SKYLINE_PERMISSIONS.EDITOR);
+            (CookieDetails cookieDetails, User user, UserPermissionType userType, bool isAuthorizationChecked) validate =  AuthServices.ValidateAndAuthorize(httpContext, UserPermissionType.Publisher);
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(httpContext);
 
             // Throws when the signed-in user has no record in the current site's catalog, for
@@ -61,7 +61,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             string? userName = rcd.userName;
 
             /*********** AUTHORIZE *************/
-            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, SKYLINE_PERMISSIONS.EDITOR);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
             ServerSite currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
             // The caller's own catalog record is loaded to compare permission levels with the
@@ -112,7 +112,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<UserSummaryDto> GetUsersAsync(RecordSearch rcd)
         {
             /*********** AUTHORIZE *************/
-            var contextDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, SKYLINE_PERMISSIONS.EDITOR);
+            var contextDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
 
             List<UserDto> userDtos = new();
             List<string> errorMessages = new();
@@ -136,7 +136,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             // Metadata lists the permission values a client may offer, and it is also passed to
             // the user query below.
             Metadata metadata = SharedFunctions.BuildEnumsMetaData<UserPermissionType>();
-            if(contextDetails.Item3 == UserPermissionType.Editor)
+            if(contextDetails.Item3 == UserPermissionType.Publisher)
             {
                 // Editors lose the entry at index 3 of the enum list; this depends on the order
                 // BuildEnumsMetaData gives, so reordering UserPermissionType changes which entry
@@ -187,7 +187,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             // Only callers that pass the EDITOR check get a token; the check's result is otherwise
             // unused.
-            var cookieDetails = AuthServices.ValidateAndAuthorize(httpContext, SKYLINE_PERMISSIONS.EDITOR);
+            var cookieDetails = AuthServices.ValidateAndAuthorize(httpContext, UserPermissionType.Publisher);
             string token = CatalogAPI.Instance.GenerateAccessToken();
             return token;
         }
