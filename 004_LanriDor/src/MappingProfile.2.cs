@@ -40,14 +40,12 @@ public partial class MappingProfile : Profile
             .ForMember(dest => dest.ConnectionString, opt => opt.MapFrom(src =>
                 new ConnectionStringDto
                 {
-                    Provider = src.Provider,
-                    SourceDataSource = src.SourceDataSource,
-                    Uri = src.Uri,
-                    BasePath = src.BasePath,
-                    UserName = src.UserName,
-                    Password = src.Password,
-                    SpatialProjectionWkt = src.SpatialProjectionWkt,
-                    SpatialReferenceLibraryFilePath = src.SpatialReferenceLibraryFilePath
+                    Server = src.ConnServer,
+                    Database = src.ConnDatabase,
+                    Port = src.ConnPort,
+                    ServiceName = src.ConnServiceName,
+                    Username = src.ConnUsername,
+                    Password = src.ConnPassword
                 })
             )
             .ForMember(dest => dest.DataSourceType, opt => opt.MapFrom(src => src.DataSourceType))

@@ -32,5 +32,10 @@ namespace Catalog.Model
         public virtual long LimitStorageValueMB { get; set; }
 
         public virtual string DataSourceName => _DataSource?.Name;
+
+        /// <summary>
+        /// Size of the group's files (not stored: filled by whoever reads it, e.g. from CatalogAPI.GetTotalFileSizeByGroupId).
+        /// </summary>
+        public virtual long TotalFileSize { get; set; }
     }
 }

@@ -176,7 +176,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider
         internal static void ThrowGraphQlExeption(string error)
         {
             // The status name "BadRequest" is passed as the error code, not the number 400.
-            throw new HotChocolate.GraphQLException(new Error { Message = error, Code = HttpStatusCode.BadRequest.ToString() });
+            throw new HotChocolate.GraphQLException(new Error { Message = error }.WithCode(HttpStatusCode.BadRequest.ToString()));
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Helpers
     public partial class MappingProfile : Profile
     {
         /// <summary>
-        /// Read and write levels start at QA because they are required on the record.
+        /// Read and write levels start at None because they are required on the record.
         /// </summary>
         private void MapDataSourceInputDtoToCatalogDataSource()
         {
@@ -29,8 +29,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Helpers
                 .ForMember(dest => dest.ConnServiceName, opt => opt.Ignore())
                 .ForMember(dest => dest.ConnUsername, opt => opt.Ignore())
                 // Provide defaults for required properties:
-                .ForMember(dest => dest.LastReadLevel, opt => opt.MapFrom(_ => PublishLevel.QA))
-                .ForMember(dest => dest.LastWriteLevel, opt => opt.MapFrom(_ => PublishLevel.QA))
+                .ForMember(dest => dest.LastReadLevel, opt => opt.MapFrom(_ => new PublishLevel().SetType(PublishLevelType.None)))
+                .ForMember(dest => dest.LastWriteLevel, opt => opt.MapFrom(_ => new PublishLevel().SetType(PublishLevelType.None)))
                 .ForMember(dest => dest.Site, opt => opt.Ignore()); // if no site is assigned
         }
 

@@ -11,6 +11,7 @@ using LanriDor.Web.Internal;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
+using MessagesAPI = Catalog.MessagesAPI;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -7,6 +7,7 @@ using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
+using MessagesAPI = Catalog.MessagesAPI;
 
 /// <summary>
 /// https://chillicream.com/docs/hotchocolate/defining-a-schema/mutations

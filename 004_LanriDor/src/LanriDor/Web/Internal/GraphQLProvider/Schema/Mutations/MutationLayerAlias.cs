@@ -49,7 +49,7 @@ public class MutationLayerAlias : ObjectType
             var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Message") ? Localization.L._("Log_LayerAlias_Update_Failed_Message", rcd.layerAliasesInputDto.LayerAlias1.LayerAliasInputDto.Name, layerName) : $"An error occurred while trying to update the layer alias '{rcd.layerAliasesInputDto.LayerAlias1.LayerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
             var valueError = Localization.Current.ContainsKey("Entity_LayerAlias_NotValidName") ? Localization.L._("Entity_LayerAlias_NotValidName") : "The provided name is not valid.";
             message += valueError;
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
             // Every early error is reported against the first input, even when the second alias
             // caused it; First throws if the request supplied neither alias.
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_NotValidName");
@@ -61,12 +61,12 @@ public class MutationLayerAlias : ObjectType
             var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Message") ? string.Format(Localization.L._("Log_LayerAlias_Update_Failed_Message"), rcd.layerAliasesInputDto.LayerAlias2.LayerAliasInputDto.Name, layerName) : $"An error occurred while trying to update the layer alias '{rcd.layerAliasesInputDto.LayerAlias2.LayerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
             var valueError = Localization.Current.ContainsKey("Entity_LayerAlias_NotValidName") ? Localization.L._("Entity_LayerAlias_NotValidName") : "The provided name is not valid.";
             message += valueError;
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_NotValidName");
         }
 
         // Cross-site settings validation
-        var crossSiteSettingsValidation = AuthServices.ValidateUserPermission(UserPermissionType.SuperAdmin, aux.User);
+        var crossSiteSettingsValidation = AuthServices.ValidateUserPermission(UserPermissionType.SuperAdmin, aux.user);
 
         // Marking an alias global needs the SuperSite permission in addition to Site_Management;
         // checking this before any write means a refused request changes nothing.
@@ -78,7 +78,7 @@ public class MutationLayerAlias : ObjectType
             var msg2 = Localization.Current.ContainsKey("Entity_LayerAlias_CrossSiteNotAllowed") ? Localization.L._("Entity_LayerAlias_CrossSiteNotAllowed") : "Cross-site settings are not allowed for this user.";
             msg += msg2;
 
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, msg, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, msg, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_CrossSiteNotAllowed");
         }
 
@@ -95,7 +95,7 @@ public class MutationLayerAlias : ObjectType
             var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Message") ? string.Format(Localization.L._("Log_LayerAlias_Update_Failed_Message"), string.Join(", ", duplicateAliases), layerName) : $"An error occurred while trying to update the layer alias '{string.Join(", ", duplicateAliases)}' for layer '{layerName}'. Reason: ";
             var valueError = Localization.Current.ContainsKey("Entity_LayerAlias_DuplicateAliases") ? Localization.L._("Entity_LayerAlias_DuplicateAliases") : "Duplicate aliases are not allowed for a layer.";
             message += valueError;
-            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
             return ReturnError(actionResultList, layerAliasInputDtos.First(), "Entity_LayerAlias_DuplicateAliases");
         }
 
@@ -201,7 +201,7 @@ public class MutationLayerAlias : ObjectType
 
                             var title = Localization.Current.ContainsKey("Log_LayerAlias_Reassignment_Title") ? Localization.L._("Log_LayerAlias_Reassignment_Title") : "Layer Alias Reassignment Successful";
                             var message = Localization.Current.ContainsKey("Log_LayerAlias_Reassignment_Message") ? Localization.L._("Log_LayerAlias_Reassignment_Message", layerAliasInputDto.Name, otherLayer.Name, layerName) : $"Layer alias '{layerAliasInputDto.Name}' was successfully reassigned from layer '{otherLayer.Name}' to layer '{layerName}'.";
-                            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                            MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
                         }
 
                         // The other layer is saved even when no slot matched.
@@ -263,7 +263,7 @@ public class MutationLayerAlias : ObjectType
                     await ApiLayerAlias.UpdateLayerAliasesAsync(new List<LayerAlias> { layerAlias });
                     var title = Localization.Current.ContainsKey("Log_LayerAlias_Update_Title") ? Localization.L._("Log_LayerAlias_Update_Title") : "Layer Alias Update Successful";
                     var message = Localization.Current.ContainsKey("Log_LayerAlias_Update_Message") ? Localization.L._("Log_LayerAlias_Update_Message", layerAliasInputDto.Name, layerName) : $"Layer alias '{layerAliasInputDto.Name}' was successfully updated for layer '{layerName}'.";
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
                 }
                 else if (layerAliasInputDto.IsDeleted && layerAliasInputDto.Id is not null)
                 {
@@ -279,7 +279,7 @@ public class MutationLayerAlias : ObjectType
                         await ApiLayerAlias.RemoveLayerAliasesAsync(new List<LayerAlias> { foundLayerAlias });
                         var title = Localization.Current.ContainsKey("Log_LayerAlias_Deletion_Title") ? Localization.L._("Log_LayerAlias_Deletion_Title") : "Layer Alias Deletion Successful";
                         var message = Localization.Current.ContainsKey("Log_LayerAlias_Deletion_Message") ? Localization.L._("Log_LayerAlias_Deletion_Message", aliasName, layerName) : $"Layer alias '{aliasName}' was successfully deleted from layer '{layerName}'.";
-                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                        MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
                     }
                 }
                 else if (!string.IsNullOrEmpty(layerAliasInputDto.Name) && !layerAliasInputDto.IsDeleted)
@@ -295,7 +295,7 @@ public class MutationLayerAlias : ObjectType
                     await ApiLayerAlias.InsertAliasesAsync(new List<LayerAlias> { layerAlias });
                     var title = Localization.Current.ContainsKey("Log_LayerAlias_Creation_Title") ? Localization.L._("Log_LayerAlias_Creation_Title") : "Layer Alias Creation Successful";
                     var message = Localization.Current.ContainsKey("Log_LayerAlias_Creation_Message") ? Localization.L._("Log_LayerAlias_Creation_Message", layerAliasInputDto.Name, layerName) : $"Layer alias '{layerAliasInputDto.Name}' was successfully created for layer '{layerName}'.";
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.AddLayerAlias, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.AddLayerAlias, currentServerSite.CatalogItem, aux.user.CatalogItem);
                 }
 
                 // Deleted aliases leave layerAlias null, so their slot stays empty from the
@@ -316,7 +316,7 @@ public class MutationLayerAlias : ObjectType
                 var localizationKey = operation == OperationEnum.DeleteLayerAlias ? "Log_LayerAlias_Deletion_Failed_Message" : operation == OperationEnum.EditLayerAlias ? "Log_LayerAlias_Update_Failed_Message" : "Log_LayerAlias_Creation_Failed_Message";
                 var message = Localization.Current.ContainsKey(localizationKey) ? Localization.L._(localizationKey, layerAliasInputDto.Name, layerName) : $"An error occurred while trying to {operation.ToString().ToLower()} the layer alias '{layerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
                 message += ex.Message;
-                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, operation, currentServerSite.CatalogItem, aux.User.CatalogItem);
+                MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, operation, currentServerSite.CatalogItem, aux.user.CatalogItem);
                 // A failure for one alias is logged and the loop goes on, so the other alias can
                 // still succeed and the layer is still saved below.
                 _logger.LogError("Exception occurred while processing layer alias {AliasName} for layer {LayerId}. Exception Message: {Message}, Exception Source: {Source}", layerAliasInputDto.Name, layerId, ex.Message, ex.Source);

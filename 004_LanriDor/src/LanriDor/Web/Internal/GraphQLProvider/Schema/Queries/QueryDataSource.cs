@@ -98,7 +98,7 @@ public class QueryDataSource
                     // "Failed". Both set SuccessStatus to false, so callers must read the message
                     // to tell the two apart.
                     actionResultDto.ErrorMessage = string.Format(CultureInfo.CurrentCulture,
-                        catalogDataSourceOutput.DataSourceType == CatalogDataSourceType.SG_SCANNER ?
+                        catalogDataSourceOutput.DataSourceType == CatalogDataSourceType.SG_Scanner ?
                         "OK. Warning: Missing edit permissions for user \"{0}\". Some features (e.g. transactions) will fail." :
                         "Failed. Missing write permissions for user \"{0}", username);
 
@@ -135,7 +135,7 @@ public class QueryDataSource
     /// </summary>
     internal async Task<AccessEntitiesSummaryDto> GetDataSourceAccessAsync(RecordDataSourceId rcd)
     {
-        var (_, _, _, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
+        var (_, _, _, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
         var errors = new List<string>();
 
         if (!isAuthorized)
@@ -295,7 +295,7 @@ public class QueryDataSource
         // Relies on enum order: every type declared before ORACLE_SPATIAL is treated as file based
         // and gets a UNC disk path; a new file type must be declared before it, and a new database
         // type after it.
-        if (catalogDataSourceType < CatalogDataSourceType.ORACLE_SPATIAL)
+        if (catalogDataSourceType < CatalogDataSourceType.OracleSpatialDatabase)
         {   // File based data sources
             // Normalize path to UNC. This handle cases of paths cross-machine
             string pathToUNC = UIBase.UNCHelper.ConvertPathToUNC(dtoInput.DiskPath);
@@ -322,7 +322,7 @@ public class QueryDataSource
     internal async Task<DataSourceDto> GetDataSourceAsync(RecordDataSourceId rcd)
     {
         // AuthServices will throw an exception if its not authorized
-        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
 
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
@@ -345,7 +345,7 @@ public class QueryDataSource
     internal async Task<DataSourceSummaryDto> GetDataSourcesAsync(RecordSearch rcd)
     {
         // AuthServices will throw an exception if its not authorized
-        var (_, _, userPermission, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
+        var (_, _, userPermission, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         var dataSourceDtoList = new List<DataSourceDto>();
@@ -444,7 +444,7 @@ public class QueryDataSource
     /// </summary>
     internal async Task<List<UserDto>> GetDataSourceOwnersAsync(RecordContext rcd)
     {
-        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, returnUser: true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         List<CatalogUser> catalogUserList = await ApiUser.GetEditorUsersAsync(currentSite.CatalogItem);
@@ -464,8 +464,8 @@ public class QueryDataSource
     {
         // Only scanner, upload and OSM sources are probed on disk; every other type reports write
         // permission as granted.
-        if (DataSourceItem.DataSourceType == CatalogDataSourceType.SG_SCANNER ||
-            DataSourceItem.DataSourceType == CatalogDataSourceType.SG_UPLOAD ||
+        if (DataSourceItem.DataSourceType == CatalogDataSourceType.SG_Scanner ||
+            DataSourceItem.DataSourceType == CatalogDataSourceType.SG_Upload ||
             DataSourceItem.DataSourceType == CatalogDataSourceType.OSM)
         {
             try
@@ -513,7 +513,7 @@ public class QueryDataSource
             CatalogDataSourceType type = (CatalogDataSourceType)enumValues.GetValue(i)!;
             if (!_enableScannerAndOSMTypes ||
                 userPermission == UserPermissionType.SuperAdmin ||
-                (type != CatalogDataSourceType.SG_SCANNER && type != CatalogDataSourceType.SG_UPLOAD && type != CatalogDataSourceType.OSM))
+                (type != CatalogDataSourceType.SG_Scanner && type != CatalogDataSourceType.SG_Upload && type != CatalogDataSourceType.OSM))
             {
                 keyValuePairs.Add(new KeyValuePair<string, string>(type.ToString(), GetCatalogDSTypeString(type)));
             }
@@ -529,12 +529,12 @@ public class QueryDataSource
     {
         get
         {
-            var dict = new Dictionary<string, string>() { {CatalogDataSourceType.SG_SCANNER.ToString(), Localization.L._("CatalogDataSourceType_SG_Scanner") },
-                    {CatalogDataSourceType.SG_UPLOAD.ToString(), Localization.L._("CatalogDataSourceType_SG_Upload")},
-                    {CatalogDataSourceType.ORACLE_SPATIAL.ToString(),Localization.L._("CatalogDataSourceType_OracleSpatialDatabase")},
+            var dict = new Dictionary<string, string>() { {CatalogDataSourceType.SG_Scanner.ToString(), Localization.L._("CatalogDataSourceType_SG_Scanner") },
+                    {CatalogDataSourceType.SG_Upload.ToString(), Localization.L._("CatalogDataSourceType_SG_Upload")},
+                    {CatalogDataSourceType.OracleSpatialDatabase.ToString(),Localization.L._("CatalogDataSourceType_OracleSpatialDatabase")},
                     {CatalogDataSourceType.OSM.ToString(),Localization.L._("CatalogDataSourceType_OSM")},
-                    {CatalogDataSourceType.POSTGRESQL_SPATIAL.ToString(),Localization.L._("CatalogDataSourceType_PostgreSqlSpatialDatabase")},
-                    {CatalogDataSourceType.SQLSERVER.ToString(),Localization.L._("CatalogDataSourceType_SqlServer")}
+                    {CatalogDataSourceType.PostgreSqlSpatialDatabase.ToString(),Localization.L._("CatalogDataSourceType_PostgreSqlSpatialDatabase")},
+                    {CatalogDataSourceType.SqlServer.ToString(),Localization.L._("CatalogDataSourceType_SqlServer")}
                 };
             return dict;
         }

@@ -469,7 +469,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         internal async Task<LayerTbpInfoDto> GetLayerTbpInfo(RecordlayerId rcd)
         {
             var (_, _, permission, hasAccess) =
-                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, validateXsrf: true);
+                AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin);
 
             LayerTbpInfoDto result = new LayerTbpInfoDto();
 
@@ -512,7 +512,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             try
             {
                 var (_, _, permission, hasAccess) = 
-                    AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, validateXsrf: true);
+                    AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin);
 
                 if (!hasAccess)
                 {

@@ -53,7 +53,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             var errorMessage = "";
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: false);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -100,7 +100,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -224,7 +224,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -324,7 +324,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         /// </summary>
         public async Task<MessageReportDto> GetMessageReportsByIdAsync(RecordEntityId rcd)
         {
-            (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
+            (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
             if (!validationRes.ValidationResult)
             {
                 var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -377,7 +377,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
 
                 if (!validationRes.ValidationResult)
                 {
@@ -466,7 +466,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
 
                 if (!validationRes.ValidationResult)
                 {

@@ -95,7 +95,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             // This runs after dispatch, so an unknown page fails here. An unknown column fails
             // earlier, inside the page helper.
             if (!isValidPage)
-                throw new GraphQLException(new HotChocolate.Error { Message = "pageName value is not valid", Code = HttpStatusCode.BadRequest.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = "pageName value is not valid" }.WithCode(HttpStatusCode.BadRequest.ToString()));
 
             // Sorting given list of AutoCompleteSearchDto by alphabetically
             var sortedAutoCompleteSearchDtoList = autoCompleteSearchDtoList.OrderBy(x => x.Value).ToList();
@@ -124,7 +124,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             // column name still reaches the search call exactly as the client sent it.
             var validColumns = new HashSet<string>(SiteColumns.FromClient.ValidColumns, StringComparer.OrdinalIgnoreCase);
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Sites", Code = HttpStatusCode.BadRequest.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Sites" }.WithCode(HttpStatusCode.BadRequest.ToString()));
 
             var autoCompleteSearchList = await ApiSearch.AutoCompleteSearch<CatalogSite>(serverSite.CatalogItem.Id, rcd.pageName, rcd.columnName, rcd.searchString, rcd.maxRecords, rcd.skipRecords, rcd.excludeIds);
             foreach (var (entityId, autoCompleteSearchDto) in autoCompleteSearchList)
@@ -135,7 +135,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             var validColumns = new HashSet<string>(GroupColumns.FromClient.ValidColumns, StringComparer.OrdinalIgnoreCase);
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Groups", Code = HttpStatusCode.BadRequest.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Groups" }.WithCode(HttpStatusCode.BadRequest.ToString()));
 
             var autoCompleteSearchList = await ApiSearch.AutoCompleteSearch<CatalogGroup>(serverSite.CatalogItem.Id, rcd.pageName, rcd.columnName, rcd.searchString, rcd.maxRecords, rcd.skipRecords, rcd.excludeIds);
             foreach (var (entityId, autoCompleteSearchDto) in autoCompleteSearchList)
@@ -146,7 +146,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             var validColumns = new HashSet<string>(UserColumns.FromClient.ValidColumns, StringComparer.OrdinalIgnoreCase);
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Users", Code = HttpStatusCode.BadRequest.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Users" }.WithCode(HttpStatusCode.BadRequest.ToString()));
 
             var autoCompleteSearchList = await ApiSearch.AutoCompleteSearch<CatalogUser>(serverSite.CatalogItem.Id, rcd.pageName, rcd.columnName, rcd.searchString, rcd.maxRecords, rcd.skipRecords, rcd.excludeIds);
             foreach (var (entityId, autoCompleteSearchDto) in autoCompleteSearchList)
@@ -163,7 +163,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             HttpStatusCode code = HttpStatusCode.BadRequest;
             
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = message, Code = code.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = message }.WithCode(code.ToString()));
 
             if (string.Equals(rcd.columnName, "dataSourceType", StringComparison.OrdinalIgnoreCase))
             {
@@ -232,7 +232,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             HttpStatusCode code = HttpStatusCode.BadRequest;
 
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = message, Code = code.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = message }.WithCode(code.ToString()));
 
             var groupedColumnStringList = new List<string>();
 
@@ -446,7 +446,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     {
                         message = "Not valid column";
                         code = HttpStatusCode.BadRequest;
-                        throw new GraphQLException(new HotChocolate.Error { Message = message, Code = code.ToString() });
+                        throw new GraphQLException(new HotChocolate.Error { Message = message }.WithCode(code.ToString()));
                     }
                 }
             }
@@ -461,7 +461,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             var validColumns = new HashSet<string>(DataReportsColumn.FromClient.ValidColumns, StringComparer.OrdinalIgnoreCase);
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Reports", Code = HttpStatusCode.BadRequest.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Reports" }.WithCode(HttpStatusCode.BadRequest.ToString()));
 
             // Report values come from the statistics API, which receives the current user and the
             // report metadata. The column check against DataReportsColumn still happens here
@@ -482,7 +482,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             // This reuses the Reports error text, so a client cannot tell from the message alone
             // which of these two pages rejected the column.
             if (!validColumns.Contains(rcd.columnName))
-                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Reports", Code = HttpStatusCode.BadRequest.ToString() });
+                throw new GraphQLException(new HotChocolate.Error { Message = "Not valid column for Reports" }.WithCode(HttpStatusCode.BadRequest.ToString()));
 
             // System-operation values come from the messages API, with the same user and metadata
             // scoping as reports.
