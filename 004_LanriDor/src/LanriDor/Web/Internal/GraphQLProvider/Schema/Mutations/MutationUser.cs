@@ -85,19 +85,19 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     try
                     {
                         existingUser = await ApiUser.GetUserByUsernameAsync(
-                            Username: rcd.userInputDto.Username);
+                            username: rcd.userInputDto.Username);
                     }
                     catch (MissingMethodException)
                     {
                         existingUser = await ApiUser.GetUserAsync(
-                        Username: rcd.userInputDto.Username);
+                        username: rcd.userInputDto.Username);
                     }
                 }
                 else // sysAdmin:
                 {
                     existingUser = await ApiUser.GetUserAsync(
                     site: currentSite.CatalogItem,
-                    Username: rcd.userInputDto.Username);
+                    username: rcd.userInputDto.Username);
                 }
                 if (existingUser != null)
                 {
@@ -296,11 +296,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     CatalogUser existingUser;
                     if (rcd.userInputDto.Permission == UserPermissionType.Viewer)
                     {
-                        existingUser = await ApiUser.GetUserByUsernameAsync(Username: rcd.userInputDto.Username);
+                        existingUser = await ApiUser.GetUserByUsernameAsync(username: rcd.userInputDto.Username);
                     }
                     else // sysAdmin:
                     {
-                        existingUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, Username: rcd.userInputDto.Username);
+                        existingUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, username: rcd.userInputDto.Username);
                     }
                     if (existingUser != null)
                     {

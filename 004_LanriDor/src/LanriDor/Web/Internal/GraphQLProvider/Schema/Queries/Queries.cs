@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using HotChocolate.Types;
 using HotChocolate.Resolvers;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
+using LanriDor.Web.Internal.GraphQLProvider.Types;
 using Microsoft.AspNetCore.Http;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
