@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using HotChocolate;
 using HotChocolate.Types;
+using SfsDirTool;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations;
 
@@ -35,7 +36,7 @@ public class MutationAwaitingLayer : ObjectType
     {
         var serverSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
         // Validate and authorize the user
-        var checkAuth = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Write, true);
+        var checkAuth = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher, true);
         var scanId = rcd.scanId;
         try
         {
@@ -75,7 +76,7 @@ public class MutationAwaitingLayer : ObjectType
             {
                 AwaitingSpatialItemInputDto? inputData = rcd.awaitingSpatialItemInputDtoList.FirstOrDefault(x => x.FileName == i.Value.Name);
                 
-                if (i.Value.Status == ItemStatus.Removed)
+                if (i.Value.Status == ItemStatus.Deleted)
                 {
                     layersToAdd.Add(i.Value.NewItem);
                 }
@@ -123,7 +124,7 @@ public class MutationAwaitingLayer : ObjectType
             }
 
             var dataSourceDefaultOwner = CatalogAPI.Instance.GetDataSourceDefaultOwner(dataSource);
-            var checkIfOwnerIsPrivate = dataSourceDefaultOwner != null && dataSourceDefaultOwner.Owner.Permission.GetPermissionType() == UserPermissionType.Private;
+            var checkIfOwnerIsPrivate = dataSourceDefaultOwner != null && dataSourceDefaultOwner.Owner.Permission.GetPermissionType() == UserPermissionType.Viewer;
 
             // Handle accesses
             var accessToMove = CatalogAPI.Instance.HandleAccesses(layersUpdate.Union(layerToKeep).ToList(), checkIfOwnerIsPrivate, dataSource.LastReadSelectedEntities, dataSource.LastWriteSelectedEntities, changeAccess, removeAccess);
@@ -150,7 +151,7 @@ public class MutationAwaitingLayer : ObjectType
                     logOwner?.Site?.Id,
                     serverSite.CatalogItem.Name,
                     message,
-                    OperationTypeEnum.Sync,
+                    OperationTypeEnum.System,
                     OperationEnum.ScanDataSource
                 );
             }
@@ -256,7 +257,7 @@ public class MutationAwaitingLayer : ObjectType
             if (!result.ContainsKey(mergeStr2))
             {
                 var spatialItemRecord =
-                    new SpatialItemRecord(ItemStatus.Removed, item, null);
+                    new SpatialItemRecord(ItemStatus.Deleted, item, null);
                 result.Add(mergeStr2, spatialItemRecord);
             }
           

@@ -1,7 +1,6 @@
 using Catalog;
 using Catalog.API.Utilities;
 using Catalog.Model;
-using GraphQL.Language.AST;
 using HotChocolate;
 using HotChocolate.Resolvers;
 using HotChocolate.Types;
@@ -19,7 +18,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
-using static LanriDor.Web.ServicesForAPI;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 
@@ -46,7 +44,7 @@ public class QueryDataSource
     {
         // Runs before any connection details are read, so unauthorized callers never trigger a
         // catalog lookup or disk write.
-        AuthServices.ValidateAndAuthorize(rcd.httpContext,UserPermissionType.Manager, true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext,UserPermissionType.Publisher, true);
 
         var actionResultDto = new ActionResultDto()
         {
@@ -100,7 +98,7 @@ public class QueryDataSource
                     // "Failed". Both set SuccessStatus to false, so callers must read the message
                     // to tell the two apart.
                     actionResultDto.ErrorMessage = string.Format(CultureInfo.CurrentCulture,
-                        catalogDataSourceOutput.DataSourceType == CatalogDataSourceType.SG_SCANNER ?
+                        catalogDataSourceOutput.DataSourceType == CatalogDataSourceType.SG_Scanner ?
                         "OK. Warning: Missing edit permissions for user \"{0}\". Some features (e.g. transactions) will fail." :
                         "Failed. Missing write permissions for user \"{0}", username);
 
@@ -137,7 +135,7 @@ public class QueryDataSource
     /// </summary>
     internal async Task<AccessEntitiesSummaryDto> GetDataSourceAccessAsync(RecordDataSourceId rcd)
     {
-        var (_, _, _, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        var (_, _, _, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
         var errors = new List<string>();
 
         if (!isAuthorized)
@@ -171,12 +169,12 @@ public class QueryDataSource
 
             List<long> groupWriteIds, groupReadIds, userReadIds, userWriteIds, siteReadIds, siteWriteIds;
 
-            groupWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.GROUP, true);
-            groupReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.GROUP, false);
-            userReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.USER, false);
-            userWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.USER, true);
-            siteReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.SITE, false);
-            siteWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.SITE, true);
+            groupWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Group, true);
+            groupReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Group, false);
+            userReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.User, false);
+            userWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.User, true);
+            siteReadIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Site, false);
+            siteWriteIds = SharedFunctions.BuildEntityAccess(dataSourceItem, EntityType.Site, true);
 
             // Groups are looked up within the current site's catalog item; currentSite is non-null
             // here because a null site adds an error and skips this block.
@@ -297,7 +295,7 @@ public class QueryDataSource
         // Relies on enum order: every type declared before ORACLE_SPATIAL is treated as file based
         // and gets a UNC disk path; a new file type must be declared before it, and a new database
         // type after it.
-        if (catalogDataSourceType < CatalogDataSourceType.ORACLE_SPATIAL)
+        if (catalogDataSourceType < CatalogDataSourceType.OracleSpatialDatabase)
         {   // File based data sources
             // Normalize path to UNC. This handle cases of paths cross-machine
             string pathToUNC = UIBase.UNCHelper.ConvertPathToUNC(dtoInput.DiskPath);
@@ -324,7 +322,7 @@ public class QueryDataSource
     internal async Task<DataSourceDto> GetDataSourceAsync(RecordDataSourceId rcd)
     {
         // AuthServices will throw an exception if its not authorized
-        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
 
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
@@ -347,7 +345,7 @@ public class QueryDataSource
     internal async Task<DataSourceSummaryDto> GetDataSourcesAsync(RecordSearch rcd)
     {
         // AuthServices will throw an exception if its not authorized
-        var (_, _, userPermission, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        var (_, _, userPermission, isAuthorized) = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         var dataSourceDtoList = new List<DataSourceDto>();
@@ -446,7 +444,7 @@ public class QueryDataSource
     /// </summary>
     internal async Task<List<UserDto>> GetDataSourceOwnersAsync(RecordContext rcd)
     {
-        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Manager, returnUser: true);
+        AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.Publisher);
         var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
 
         List<CatalogUser> catalogUserList = await ApiUser.GetEditorUsersAsync(currentSite.CatalogItem);
@@ -466,8 +464,8 @@ public class QueryDataSource
     {
         // Only scanner, upload and OSM sources are probed on disk; every other type reports write
         // permission as granted.
-        if (DataSourceItem.DataSourceType == CatalogDataSourceType.SG_SCANNER ||
-            DataSourceItem.DataSourceType == CatalogDataSourceType.SG_UPLOAD ||
+        if (DataSourceItem.DataSourceType == CatalogDataSourceType.SG_Scanner ||
+            DataSourceItem.DataSourceType == CatalogDataSourceType.SG_Upload ||
             DataSourceItem.DataSourceType == CatalogDataSourceType.OSM)
         {
             try
@@ -514,8 +512,8 @@ public class QueryDataSource
         {
             CatalogDataSourceType type = (CatalogDataSourceType)enumValues.GetValue(i)!;
             if (!_enableScannerAndOSMTypes ||
-                userPermission == UserPermissionType.Administrator ||
-                (type != CatalogDataSourceType.SG_SCANNER && type != CatalogDataSourceType.SG_UPLOAD && type != CatalogDataSourceType.OSM))
+                userPermission == UserPermissionType.SuperAdmin ||
+                (type != CatalogDataSourceType.SG_Scanner && type != CatalogDataSourceType.SG_Upload && type != CatalogDataSourceType.OSM))
             {
                 keyValuePairs.Add(new KeyValuePair<string, string>(type.ToString(), GetCatalogDSTypeString(type)));
             }
@@ -531,12 +529,12 @@ public class QueryDataSource
     {
         get
         {
-            var dict = new Dictionary<string, string>() { {CatalogDataSourceType.SG_SCANNER.ToString(), Localization.L._("CatalogDataSourceType_SG_Scanner") },
-                    {CatalogDataSourceType.SG_UPLOAD.ToString(), Localization.L._("CatalogDataSourceType_SG_Upload")},
-                    {CatalogDataSourceType.ORACLE_SPATIAL.ToString(),Localization.L._("CatalogDataSourceType_OracleSpatialDatabase")},
+            var dict = new Dictionary<string, string>() { {CatalogDataSourceType.SG_Scanner.ToString(), Localization.L._("CatalogDataSourceType_SG_Scanner") },
+                    {CatalogDataSourceType.SG_Upload.ToString(), Localization.L._("CatalogDataSourceType_SG_Upload")},
+                    {CatalogDataSourceType.OracleSpatialDatabase.ToString(),Localization.L._("CatalogDataSourceType_OracleSpatialDatabase")},
                     {CatalogDataSourceType.OSM.ToString(),Localization.L._("CatalogDataSourceType_OSM")},
-                    {CatalogDataSourceType.POSTGRESQL_SPATIAL.ToString(),Localization.L._("CatalogDataSourceType_PostgreSqlSpatialDatabase")},
-                    {CatalogDataSourceType.SQLSERVER.ToString(),Localization.L._("CatalogDataSourceType_SqlServer")}
+                    {CatalogDataSourceType.PostgreSqlSpatialDatabase.ToString(),Localization.L._("CatalogDataSourceType_PostgreSqlSpatialDatabase")},
+                    {CatalogDataSourceType.SqlServer.ToString(),Localization.L._("CatalogDataSourceType_SqlServer")}
                 };
             return dict;
         }

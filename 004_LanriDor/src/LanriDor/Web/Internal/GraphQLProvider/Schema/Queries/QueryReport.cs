@@ -7,7 +7,6 @@ using HotChocolate.Authorization;
 using LanriDor.Security;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
-using LanriDor.Web.SGCustomMiddlewares;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System;
@@ -23,7 +22,7 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using HotChocolate.Language;
 using Microsoft.AspNetCore.Http;
-using WrappedMemoryResponse = LanriDor.Web.Internal.FlsFeatures.ServerWrappedObjects.WrappedMemoryResponse;
+using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {
     /// <summary>
@@ -54,7 +53,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             var errorMessage = "";
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: false);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -101,7 +100,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -225,7 +224,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
                 if (!validationRes.ValidationResult)
                 {
                     var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -325,7 +324,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         /// </summary>
         public async Task<MessageReportDto> GetMessageReportsByIdAsync(RecordEntityId rcd)
         {
-            (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+            (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
             if (!validationRes.ValidationResult)
             {
                 var localizedValueValidationCheckCookie = "Validation_User_Unauthorized";
@@ -378,7 +377,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
         {
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
 
                 if (!validationRes.ValidationResult)
                 {
@@ -467,7 +466,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
             try
             {
-                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.REPORTS_VIEW, checkDatabaseForUserAccess: true);
+                (CookieDetails Cookie, User olUser, UserPermissionType olResult, bool ValidationResult) validationRes = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SiteAdmin);
 
                 if (!validationRes.ValidationResult)
                 {
