@@ -140,6 +140,11 @@ namespace Catalog.Model
         public virtual bool NoCache { get; set; }
 
         /// <summary>
+        /// The id of the project version (ProjectVersionings) the layer's files were last taken from; 0 for none.
+        /// </summary>
+        public virtual long ProjectVersionId { get; set; }
+
+        /// <summary>
         /// The index of the layer's current cache folder; raised to drop the cached data.
         /// </summary>
         public virtual long CacheCurrentIndex { get; set; }

@@ -195,8 +195,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider
             // A null NoCache keeps the stored value.
             catalogItem.NoCache = layerInputDto.NoCache ?? catalogItem.NoCache;
             // Projection and bounding box edits apply only to layers that are none of
-            // FlyContainer, Imagery or CompPcd.
-            if (layerInputDto.SourceGeoInformation != null && !catalogItem.IsTypeOf(SpatialItemType.FlyContainer | SpatialItemType.Imagery | SpatialItemType.CompPcd))
+            // TerraExplorer project, Imagery or PointCloud.
+            if (layerInputDto.SourceGeoInformation != null && !catalogItem.IsTypeOf(SpatialItemType.TerraExplorerProject | SpatialItemType.Imagery | SpatialItemType.PointCloud))
             {
                 // A missing WKT in the input falls back to the layer's current projection text.
                 string wkt = layerInputDto.SourceGeoInformation?.ProjectionSource?.Wkt ?? catalogItem.SourceGeoInformation.Projection.WellKnownText;
@@ -442,7 +442,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider
                 CreatedAt = projectVersioning.CreatedAt,
                 SpatialItemId = projectVersioning.CatalogItem.Id,
                 FlyContainedLayers = !string.IsNullOrEmpty(projectVersioning.FlyContainedLayersArray) ? (List<long>)JsonConvert.DeserializeObject(projectVersioning.FlyContainedLayersArray, typeof(List<long>)) : new List<long>(),
-                CreatedAtOffset = HelperMethods.GetLocalDateString(projectVersioning.CreatedAt)
+                CreatedAtOffset = HelperMethods.GetLocalDateString(projectVersioning.CreatedAt, "0")
 
             };
         }

@@ -348,7 +348,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			var siteDto = _mapperServices.MapServerSiteToSiteDto(currentSite);
 
 			var metaData = Queries.QueryLayer.GetMetaData();
-			var dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(dataSourceToBeProcessed, siteDto);
+			var dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(dataSourceToBeProcessed, siteDto, null);
 
 			// The default owner is stored through a separate call after the insert or update, so a
 			// failure here leaves the source saved without an owner.

@@ -79,7 +79,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 };
             }
             // The restricted-term check is an exact Contains on the name as given.
-            if (RistrictedTerms.ForSite.Contains(rcd.siteInputDto.Name))
+            if (Lists.ReservedWords.Contains(rcd.siteInputDto.Name))
             {
                 actionResult.SuccessStatus = false;
                 string key = "Entity_Site_Name_Restricted";
@@ -340,7 +340,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         }
                         // The acting admin is resolved within the current site and passed to the
                         // delete call along with the caller's permissions.
-                        var adminUser = await ApiUser.GetUserAsync(currentSite.CatalogItem, cookieDetails.user.Username, cookieDetails.permissions);
+                        var adminUser = await ApiUser.GetUserAsync(currentSite.CatalogItem, cookieDetails.user.Username, cookieDetails.userPermissionType);
                         var (Message, Success) = await ApiSite.DeleteSiteAsync(catalogSite, adminUser);
                         if (!Success)
                         {

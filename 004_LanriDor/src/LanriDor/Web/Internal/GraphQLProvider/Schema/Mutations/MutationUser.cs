@@ -90,7 +90,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     catch (MissingMethodException)
                     {
                         existingUser = await ApiUser.GetUserAsync(
-                        username: rcd.userInputDto.Username);
+                        site: currentSite.CatalogItem, username: rcd.userInputDto.Username);
                     }
                 }
                 else // sysAdmin:
@@ -630,7 +630,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
             var contextDetails = AuthServices.ValidateAndAuthorize(rcd.httpContext, UserPermissionType.SuperAdmin, true);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcd.httpContext);
-            var currentUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, Username: contextDetails.Item2.Username, Permission: contextDetails.Item3).ThrowIfNullOrEmpty();
+            var currentUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, username: contextDetails.Item2.Username, permissionType: contextDetails.Item3).ThrowIfNullOrEmpty();
 
             var logTitle = Localization.Current.ContainsKey("Log_User_Update_Failed_Title") ? 
             Localization.L._("Log_User_Update_Failed_Title") : "Failed to Update User";
@@ -787,7 +787,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             var contextDetails = AuthServices.ValidateAndAuthorize(rcdList[0].httpContext, UserPermissionType.SuperAdmin, true);
             var currentSite = SFSSettings.Instance.GetCurrentServerSite(rcdList[0].httpContext);
 
-            var currentUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, Username: contextDetails.Item2.Username, Permission: contextDetails.Item3).ThrowIfNullOrEmpty();
+            var currentUser = await ApiUser.GetUserAsync(site: currentSite.CatalogItem, username: contextDetails.Item2.Username, permissionType: contextDetails.Item3).ThrowIfNullOrEmpty();
 
 
             foreach (var rcd in rcdList)

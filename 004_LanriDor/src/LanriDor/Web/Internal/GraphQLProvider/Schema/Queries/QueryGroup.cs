@@ -32,7 +32,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             var user = await ApiUser.GetUserAsync(site.CatalogItem, username).ThrowIfNullOrEmpty();
             // The data source comes from the signed-in user's own group, not from the requested
             // group, and that DTO is then passed into the group mapping.
-            DataSourceDto catalogDataSourceToDataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(user._Group._DataSource, currentSiteDto);
+            DataSourceDto catalogDataSourceToDataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(user._Group._DataSource, currentSiteDto, null);
             // Site is set again after mapping, so the returned data source always carries the
             // current request's site.
             catalogDataSourceToDataSourceDto.Site = currentSiteDto;
@@ -74,14 +74,14 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 // user value is not read afterwards.
                 var user = await ApiUser.GetUserAsync(site.CatalogItem, authentication.Item2.Username, authentication.Item3).ThrowIfNullOrEmpty();
                 var currentSiteDto = _mapperServices.MapServerSiteToSiteDto(site).ThrowIfNullOrEmpty();
-                var resultSet = await ApiGroup.GetGroupsAsync(site.CatalogItem, rcd.searchString, skip: rcd.skipRecords, top: rcd.maxRecords, sortBy: rcd.sortByColumn, orderByDesc: rcd.isOrderByDesc);
+                var resultSet = await ApiGroup.GetGroupsAsync<CatalogGroup>(site.CatalogItem, rcd.searchString, skipRecords: rcd.skipRecords, maxRecords: rcd.maxRecords, sortByColumn: rcd.sortByColumn, isOrderByDesc: rcd.isOrderByDesc);
                 // TotalGroups takes the count reported by the search, while TotalFileSize is
                 // summed only over the groups returned on this page.
-                totalReccordCount = resultSet.TotalRecords;
-                foreach (var group in resultSet.Groups)
+                totalReccordCount = resultSet.Item2;
+                foreach (var group in resultSet.Item1)
                 {
                     // Each group maps with its own data source, unlike the single-group query.
-                    DataSourceDto catalogDataSourceToDataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(group._DataSource, currentSiteDto);
+                    DataSourceDto catalogDataSourceToDataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(group._DataSource, currentSiteDto, null);
                     GroupDto catalogGroupToGroupDto = _mapperServices.MapCatalogGroupToGroupDto(group, currentSiteDto, catalogDataSourceToDataSourceDto);
                     // Only groups in the current skip/top window are added, so this total changes
                     // with paging and is not a grand total.

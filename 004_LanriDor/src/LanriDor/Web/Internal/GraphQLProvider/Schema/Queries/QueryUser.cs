@@ -47,7 +47,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             SiteDto siteDto = _mapperServices.MapServerSiteToSiteDto(currentSite).ThrowIfNullOrEmpty();
             // The data source and group are taken from the user's own group so the DTO chain site,
             // data source, group, user stays consistent.
-            DataSourceDto dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(catalogUser._Group._DataSource, siteDto);
+            DataSourceDto dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(catalogUser._Group._DataSource, siteDto, null);
             GroupDto groupDto = _mapperServices.MapCatalogGroupToGroupDto(catalogUser._Group, siteDto, dataSourceDto);
             UserDto userDto = _mapperServices.MapCatalogUserToUserDto(catalogUser, siteDto, groupDto, validate.cookieDetails);
 
@@ -96,7 +96,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 };
             }
             SiteDto siteDto = _mapperServices.MapServerSiteToSiteDto(currentSite).ThrowIfNullOrEmpty();
-            DataSourceDto dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(catalogUser._Group._DataSource, siteDto);
+            DataSourceDto dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(catalogUser._Group._DataSource, siteDto, null);
             GroupDto groupDto = _mapperServices.MapCatalogGroupToGroupDto(catalogUser._Group, siteDto, dataSourceDto);
             UserDto userDto = _mapperServices.MapCatalogUserToUserDto(catalogUser, siteDto, groupDto, cookieDetails.Item1);
 
@@ -151,7 +151,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 CatalogUser currentUser = await ApiUser.GetUserAsync(currentSite.CatalogItem, contextDetails.Item2.Username, contextDetails.Item3).ThrowIfNullOrEmpty();
                 SiteDto siteDto = _mapperServices.MapServerSiteToSiteDto(currentSite).ThrowIfNullOrEmpty();
                 // Every listed user is mapped with the caller's data source, not each user's own.
-                DataSourceDto dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(currentUser._Group._DataSource, siteDto);
+                DataSourceDto dataSourceDto = _mapperServices.MapCatalogDataSourceToDataSourceDto(currentUser._Group._DataSource, siteDto, null);
 
                 /** Get Users from db **/
                 (List<CatalogUser> userCatalogs, long totalRecords, long totalCount, string columnName, string searchTerm) = await ApiUser.GetUsersAsync<CatalogUser>(currentSite.CatalogItem, rcd.searchString, null, rcd.sortByColumn, rcd.isOrderByDesc, rcd.skipRecords, rcd.maxRecords, null, metadata);
