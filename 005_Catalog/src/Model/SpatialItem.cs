@@ -145,6 +145,11 @@ namespace Catalog.Model
         public virtual long ProjectVersionId { get; set; }
 
         /// <summary>
+        /// The layer's access entries, filled by the caller that lists them (not stored with the layer).
+        /// </summary>
+        public virtual List<LayerAccess> LayerAccessesContext { get; set; }
+
+        /// <summary>
         /// The index of the layer's current cache folder; raised to drop the cached data.
         /// </summary>
         public virtual long CacheCurrentIndex { get; set; }

@@ -111,7 +111,7 @@ public class SettingsTEFConfigurationsDto
             tefConfig = config.Clone();
         }
 
-        if (!tefConfig.IsCreate())
+        if (!tefConfig.IsTransient())
         {
             var strSettings = tefConfig.JsonValue.ToString();
             // Deserialize can return null for JSON "null", which is why the fields below are read

@@ -85,7 +85,7 @@ public class MutationAwaitingLayer : ObjectType
                     if (i.Value != null && i.Value.NewItem!=null && inputData!=null)
                     {
                         SpatialItem newSpatial = i.Value.NewItem;
-                        if (i.Value.Status == ItemStatus.NotExists)
+                        if (i.Value.Status == ItemStatus.New)
                         {
                             if (inputData.KeepItem)
                             {
@@ -102,7 +102,7 @@ public class MutationAwaitingLayer : ObjectType
                         {
                             if (inputData.KeepItem)
                             {
-                                i.Value.ExistingItem.UpdateData(i.Value.NewItem, new Func<string, string>(fullPath => TGWrapper.GetMptInfo(fullPath)));
+                                i.Value.ExistingItem.UpdateData(i.Value.NewItem, new Catalog.Func<string, string>(fullPath => TGWrapper.GetMptInfo(fullPath)));
                                 i.Value.ExistingItem.LayerModifiedAt = DateTime.UtcNow;
                                 i.Value.ExistingItem.GuidId = Guid.NewGuid();
                                 layersUpdate.Add(i.Value.ExistingItem);
@@ -213,7 +213,7 @@ public class MutationAwaitingLayer : ObjectType
         }
         else
         {
-            params1.PublishLevelRead = PublishLevelType.LEVEL4;
+            params1.PublishLevelRead = PublishLevelType.All;
         }
         if (dataSourceObject.LastWriteLevel != null)
         {
@@ -221,7 +221,7 @@ public class MutationAwaitingLayer : ObjectType
         }
         else
         {
-            params1.PublishLevelWrite = PublishLevelType.LEVEL4;
+            params1.PublishLevelWrite = PublishLevelType.All;
         }
 
         params1.ReadSelectedEntities = dataSourceObject.LastReadSelectedEntities;

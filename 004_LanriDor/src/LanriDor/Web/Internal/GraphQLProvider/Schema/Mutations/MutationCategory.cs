@@ -96,7 +96,7 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                  * category with this path already exists, so we return an error message as well. We do not allow duplicate
                  * category paths, they need to be unique. 
                  */
-                newPath = parentCategory.Name + @"\" + rcd.categoryInputDto.Name;
+                newPath = parentCategory.Path + @"\" + rcd.categoryInputDto.Name;
             }
 
             Category category = await ApiCategory.GetCategoryAsync(currentSite.CatalogItem.Id, newPath);
@@ -134,8 +134,8 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                             : "Category Creation Successful";
 
                 message = Localization.Current.ContainsKey("Log_Category_Creation_Message")
-                              ? string.Format(Localization.L._("Log_Category_Creation_Message"), mCategory.Name)
-                              : "A new category has been created successfully. Category Name: " + mCategory.Name;
+                              ? string.Format(Localization.L._("Log_Category_Creation_Message"), mCategory.NameDecoded)
+                              : "A new category has been created successfully. Category Name: " + mCategory.NameDecoded;
 
                 MessagesAPI.Instance.AddMessage(MessageLevel.Info, title, message,
                                                 OperationTypeEnum.Admin, OperationEnum.AddCategory,
@@ -204,8 +204,8 @@ public class MutationCategory:HotChocolate.Types.ObjectType
                 // This uses the L._ overload with an argument, not string.Format as AddCategory
                 // does.
                 message = Localization.Current.ContainsKey("Log_Category_Update_Message")
-                              ? Localization.L._("Log_Category_Update_Message", mCategory.Name)
-                              : "The category '" + mCategory.Name + "' was successfully updated.";
+                              ? Localization.L._("Log_Category_Update_Message", mCategory.NameDecoded)
+                              : "The category '" + mCategory.NameDecoded + "' was successfully updated.";
 
                 MessagesAPI.Instance.AddMessage(
                     MessageLevel.Info, title, message, OperationTypeEnum.Admin, OperationEnum.EditCategory,

@@ -39,7 +39,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     DiskPath = item.SpatialItemObject.dataSource.ConnPath,
                     FileDescription = item.SpatialItemObject.Description,
                     FileName = item.SpatialItemObject.Name,
-                    DataSourceTypeName = item.SpatialItemObject.dataSource.DataSourceTypeName,
+                    DataSourceTypeName = item.SpatialItemObject.dataSource.DataSourceType.ToString(),
                     ScanId = string.Empty,
                     DataSourceName = string.Empty
                 };
