@@ -61,6 +61,11 @@ namespace Catalog.Model
         public virtual Category DefaultCategory { get; set; }
 
         /// <summary>
+        /// The default owner set by the last save (stored in its own table by UpdateDataSourceDefaultOwner).
+        /// </summary>
+        public virtual DataSourceDefaultOwner DataSourceDefaultOwner { get; set; }
+
+        /// <summary>
         /// The read level given to the layers found by the last scan.
         /// </summary>
         public virtual PublishLevel LastReadLevel { get; set; }

@@ -182,9 +182,9 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			}
 
 			var awaitingList = new List<AwaitingSpatialItemDto>();
-			// Local_Scan sources are never scanned here, even when DoScan is set; for other types
+			// SG_Upload sources are never scanned here, even when DoScan is set; for other types
 			// an empty scan result rejects the whole save, so nothing is inserted or updated.
-			if (inputDto.DoScan == true && dataSourceToBeProcessed.DataSourceType != CatalogDataSourceType.Local_Scan)
+			if (inputDto.DoScan == true && dataSourceToBeProcessed.DataSourceType != CatalogDataSourceType.SG_Upload)
 			{
 				var guid = Guid.NewGuid();
 				var scanid = guid.ToString();
@@ -245,7 +245,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 							DiskPath = item.SourcePath,
 							FileName = item.SourcePath,
 							DataSourceTypeName = inputDto.DataSourceType?.ToString(),
-							Status = ItemStatus.SCANNED,
+							Status = ItemStatus.New,
 							EditAccess = item.PublishLevelWrite.Level,
 							ViewAccess = item.PublishLevelRead.Level
 						});
@@ -299,7 +299,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 						message,
 						OperationTypeEnum.Admin,
 						OperationEnum.AddDataSource,
-						currentSite.CatalogItem);
+						currentSite.CatalogItem,
+						null);
 
 					return BuildInvalidActionResult("Entity_DataSource_NoDataSourceType", inputDto.Name ?? string.Empty);
 				}
@@ -586,7 +587,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 		}
 
 		/// <summary>
-		/// A missing read or write level defaults to OnlyForMe. A Custom level clears the stored
+		/// A missing read or write level defaults to Private. A SelectedList level clears the stored
 		/// selected entities, leaving SetAccesses to supply them.
 		/// </summary>
 		private static void SetPublishLevel(DataSourceInputDto inputDto, CatalogDataSource catalogDataSource)
@@ -597,7 +598,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			}
 			else
 			{
-				catalogDataSource.LastReadLevel = new PublishLevel().SetType(PublishLevelType.OnlyForMe);
+				catalogDataSource.LastReadLevel = new PublishLevel().SetType(PublishLevelType.Private);
 			}
 
 			if (inputDto.PublishLevelWriteType != null)
@@ -606,29 +607,29 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 			}
 			else
 			{
-				catalogDataSource.LastWriteLevel = new PublishLevel().SetType(PublishLevelType.OnlyForMe);
+				catalogDataSource.LastWriteLevel = new PublishLevel().SetType(PublishLevelType.Private);
 			}
 
-			if (catalogDataSource.LastReadLevel.LevelEnum == PublishLevelType.Custom)
+			if (catalogDataSource.LastReadLevel.LevelEnum == PublishLevelType.SelectedList)
 			{
 				catalogDataSource.LastReadSelectedEntities = string.Empty;
 			}
-			if (catalogDataSource.LastWriteLevel.LevelEnum == PublishLevelType.Custom)
+			if (catalogDataSource.LastWriteLevel.LevelEnum == PublishLevelType.SelectedList)
 			{
 				catalogDataSource.LastWriteSelectedEntities = string.Empty;
 			}
 		}
 
 		/// <summary>
-		/// Groups LayerScan messages by scan description; other message types are ignored.
-		/// BBOX_NOT_FOUND is replaced by localized text, all other messages are kept as given.
+		/// Groups the scan's Error messages by scan description; other message types are ignored.
+		/// BBox (bounding box not found) is replaced by localized text, all other messages are kept as given.
 		/// </summary>
 		private Dictionary<string, List<string>> ParseErrors(OutputMessageManager outputMessageManager)
 		{
 			var result = new Dictionary<string, List<string>>();
 			foreach (var om in outputMessageManager.GetAllOutputMessages())
 			{
-				if (om.OutputMessageType == OutputMessageTypeEnum.LayerScan)
+				if (om.OutputMessageType == OutputMessageTypeEnum.Error)
 				{
 					var key = om.DescriptionForScanning;
 					if (!result.ContainsKey(key))
@@ -636,7 +637,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 					var list = result[key];
 					switch (om.MessageType)
 					{
-						case MessageTypeEnum.BBOX_NOT_FOUND:
+						case MessageTypeEnum.BBox:
 							list.Add(Localization.L._("DataSourceEdit_BboxNotFound"));
 							break;
 						default:

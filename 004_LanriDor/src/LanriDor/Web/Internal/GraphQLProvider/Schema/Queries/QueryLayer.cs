@@ -148,9 +148,9 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                         // else, and every other source type, sees only the stored relative
                         // SourcePath. A null ConnPath also falls back to the relative path.
                         if (isAdmin
-                            && (type == CatalogDataSourceType.Local
-                                || type == CatalogDataSourceType.Net
-                                || type == CatalogDataSourceType.Cloud)
+                            && (type == CatalogDataSourceType.SG_Scanner
+                                || type == CatalogDataSourceType.SG_Upload
+                                || type == CatalogDataSourceType.OSM)
                             && l.dataSource.ConnPath != null)
                         {
                             dto.SourcePath = l.GetFullPath();
@@ -304,9 +304,9 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             }
 
             var type = catalogItem.dataSource.DataSourceType;
-            if (isSuperAdmin && (type == CatalogDataSourceType.Local
-                                 || type == CatalogDataSourceType.Net
-                                 || type == CatalogDataSourceType.Cloud))
+            if (isSuperAdmin && (type == CatalogDataSourceType.SG_Scanner
+                                 || type == CatalogDataSourceType.SG_Upload
+                                 || type == CatalogDataSourceType.OSM))
             {
                 // Unlike the list path, this combines ConnPath without a null check.
                 layerDto.SourcePath = System.IO.Path.Combine(catalogItem.dataSource.ConnPath, catalogItem.SourcePath);
