@@ -31,41 +31,45 @@ public partial class MappingProfile : Profile
             .ForMember(dest => dest.NoCache, opt => opt.MapFrom(src => src.NoCache))
             .ForMember(dest => dest.PublishLevelWriteType, opt => opt.MapFrom(src => (Catalog.Model.PublishLevelType)src.PublishLevelWrite.Id))
             .ForMember(dest => dest.PublishLevelReadType, opt => opt.MapFrom(src => (Catalog.Model.PublishLevelType)src.PublishLevelRead.Id))
-            .ForMember(dest => dest.Alias1, opt => opt.MapFrom(src => src.LayerAliases.Select(alias => new LayerAliasDto
-            {
-                RTSPPath = alias.RTSPPath,
-                SRT2Path = alias.SRTPath
-            }).FirstOrDefault()))
-            .ForMember(dest => dest.Alias2, opt => opt.MapFrom(src => src.LayerAliases.Skip(1).Select(alias => new LayerAliasDto
-            {
-                RTSPPath = alias.RTSPPath,
-                SRT2Path = alias.SRTPath
-            }).FirstOrDefault()))
+            .ForMember(dest => dest.Alias1, opt => opt.MapFrom(src => src.Alias1))
+            .ForMember(dest => dest.Alias2, opt => opt.MapFrom(src => src.Alias2))
             .ForMember(dest => dest.SourceGeoInformation, opt => opt.MapFrom(src => new SourceGeoInformationDto
             {
-                Lat = src.SourceGeoInformation.Latitude,
-                Lon = src.SourceGeoInformation.Longitude,
-                Alt = src.SourceGeoInformation.Altitude,
-                GeometryType = src.SourceGeoInformation.GeometryType,
-                Wkt = src.SourceGeoInformation.WKT,
-                Proj4Text = src.SourceGeoInformation.Proj4Text,
-                Wkid = src.SourceGeoInformation.WKID
+                BoundingBox = new BoundingBoxDto
+                {
+                    TopLeftX = src.SourceGeoInformation.BoundingBox.TopLeftX,
+                    TopLeftY = src.SourceGeoInformation.BoundingBox.TopLeftY,
+                    BottomRightX = src.SourceGeoInformation.BoundingBox.BottomRightX,
+                    BottomRightY = src.SourceGeoInformation.BoundingBox.BottomRightY
+                },
+                ProjectionSource = new SpatialReferenceDto
+                {
+                    Description = src.SourceGeoInformation.ProjectionSource.Description,
+                    Wkt = src.SourceGeoInformation.ProjectionSource.WellKnownText,
+                    IsFullWkt = src.SourceGeoInformation.ProjectionSource.IsWKTFull
+                }
             }))
             .ForMember(dest => dest.LatLonGeoInformation, opt => opt.MapFrom(src => new SourceGeoInformationDto
             {
-                Lat = src.LatLonGeoInformation.Latitude,
-                Lon = src.LatLonGeoInformation.Longitude,
-                Alt = src.LatLonGeoInformation.Altitude,
-                GeometryType = src.LatLonGeoInformation.GeometryType,
-                Wkt = src.LatLonGeoInformation.WKT,
-                Proj4Text = src.LatLonGeoInformation.Proj4Text,
-                Wkid = src.LatLonGeoInformation.WKID
+                BoundingBox = new BoundingBoxDto
+                {
+                    TopLeftX = src.LatLonGeoInformation.BoundingBox.TopLeftX,
+                    TopLeftY = src.LatLonGeoInformation.BoundingBox.TopLeftY,
+                    BottomRightX = src.LatLonGeoInformation.BoundingBox.BottomRightX,
+                    BottomRightY = src.LatLonGeoInformation.BoundingBox.BottomRightY
+                },
+                ProjectionSource = new SpatialReferenceDto
+                {
+                    Description = src.LatLonGeoInformation.ProjectionSource.Description,
+                    Wkt = src.LatLonGeoInformation.ProjectionSource.WellKnownText,
+                    IsFullWkt = src.LatLonGeoInformation.ProjectionSource.IsWKTFull
+                }
             }))
-            .ForMember(dest => dest.DataSource, opt => opt.MapFrom(src => src.DataSource))
+            .ForMember(dest => dest.DataSource, opt => opt.MapFrom(src => src.dataSource))
             .ForMember(dest => dest.Category, opt => opt.MapFrom(src => src.CategoryItem))
             .ForMember(dest => dest.ReadAccess, opt => opt.MapFrom(src => src.PublishLevelRead))
             .ForMember(dest => dest.WriteAccess, opt => opt.MapFrom(src => src.PublishLevelWrite))
-            .ForMember(dest => dest.Owner, opt => opt.MapFrom(src => src.Owner));
+            .ForMember(dest => dest.Owner, opt => opt.MapFrom(src => src.ItemUser));
     }
 
     /// <summary>
@@ -75,37 +79,27 @@ public partial class MappingProfile : Profile
     private void MapLayerInputDtoToSpatialItem()
     {
         CreateMap<LayerInputDto, SpatialItem>()
-            .ForMember(dest => dest.CategoryItem, opt => opt.MapFrom(src => new Category { Id = src.CategoryId }))
+            .ForMember(dest => dest.CategoryItem, opt => opt.MapFrom(src => new Category { Id = src.CategoryId ?? 0 }))
             .ForMember(dest => dest.LayerTags, opt => opt.MapFrom(src => src.Tags))
             .ForMember(dest => dest.Metadata, opt => opt.MapFrom(src => src.Metadata))
             .ForMember(dest => dest.ProjectVersionId, opt => opt.MapFrom(src => src.ProjectVersionId))
             .ForMember(dest => dest.SuggestedBlockSize, opt => opt.MapFrom(src => src.SuggestedBlockSize))
             .ForMember(dest => dest.MaximumRequestSize, opt => opt.MapFrom(src => src.MaximumRequestSize))
             .ForMember(dest => dest.IsAutoBlockWidth, opt => opt.MapFrom(src => src.IsAutoBlockWidth))
-            .ForMember(dest => dest.SourceGeoInformation, opt => opt.MapFrom(src => new GeographicalInformation
+            .ForMember(dest => dest.SourceGeoInformation, opt => opt.MapFrom(src => src.SourceGeoInformation == null || src.SourceGeoInformation.BoundingBox == null ? null : new GeographicalInformation
             {
-                Latitude = src.SourceGeoInformation.Lat,
-                Longitude = src.SourceGeoInformation.Lon,
-                Altitude = src.SourceGeoInformation.Alt,
-                GeometryType = src.SourceGeoInformation.GeometryType,
-                WKT = src.SourceGeoInformation.Wkt,
-                Proj4Text = src.SourceGeoInformation.Proj4Text,
-                WKID = src.SourceGeoInformation.Wkid
+                BoundingBox = new Region(src.SourceGeoInformation.BoundingBox.TopLeftX, src.SourceGeoInformation.BoundingBox.TopLeftY,
+                    src.SourceGeoInformation.BoundingBox.BottomRightX, src.SourceGeoInformation.BoundingBox.BottomRightY)
             }))
-            .ForMember(dest => dest.LatLonGeoInformation, opt => opt.MapFrom(src => new GeographicalInformation
+            .ForMember(dest => dest.LatLonGeoInformation, opt => opt.MapFrom(src => src.LatLonGeoInformation == null || src.LatLonGeoInformation.BoundingBox == null ? null : new GeographicalInformation
             {
-                Latitude = src.LatLonGeoInformation.Lat,
-                Longitude = src.LatLonGeoInformation.Lon,
-                Altitude = src.LatLonGeoInformation.Alt,
-                GeometryType = src.LatLonGeoInformation.GeometryType,
-                WKT = src.LatLonGeoInformation.Wkt,
-                Proj4Text = src.LatLonGeoInformation.Proj4Text,
-                WKID = src.LatLonGeoInformation.Wkid
+                BoundingBox = new Region(src.LatLonGeoInformation.BoundingBox.TopLeftX, src.LatLonGeoInformation.BoundingBox.TopLeftY,
+                    src.LatLonGeoInformation.BoundingBox.BottomRightX, src.LatLonGeoInformation.BoundingBox.BottomRightY)
             }));
     }
 
     /// <summary>
-    /// Only the Id of DefaultGroup is copied into _Group, so the group's other fields are not taken
+    /// Only the GroupId is copied into _Group, so the group's other fields are not taken
     /// from the input. ExpirationDate is renamed to ExpireDate.
     /// </summary>
     private void MapDtoToCatalogUser()
@@ -113,7 +107,7 @@ public partial class MappingProfile : Profile
         CreateMap<UserInputDto, CatalogUser>()
             .ForMember(dest => dest.Permission, opt => opt.MapFrom(src => src.Permission))
             .ForMember(dest => dest.ExpireDate, opt => opt.MapFrom(src => src.ExpirationDate))
-            .ForMember(dest => dest._Group, opt => opt.MapFrom(src => new CatalogGroup { Id = src.DefaultGroup.Id }));
+            .ForMember(dest => dest._Group, opt => opt.MapFrom(src => new CatalogGroup { Id = src.GroupId }));
     }
 
     /// <summary>
