@@ -86,7 +86,7 @@ namespace Catalog.API
         /// tuple is (Found, LayerName, LayerId, IsFromDifferentSite, itemSiteId, SiteName); an
         /// empty list means no conflict.
         /// </summary>
-        public static async Task<List<(bool, string, long, bool, long, string)>> IsAliasInDifferentLayer(long siteId, long spatialItemId,
+        public static async Task<List<(bool Found, string LayerName, long LayerId, bool IsDifferentSite, long SiteId, string SiteName)>> IsAliasInDifferentLayer(long siteId, long spatialItemId,
             string aliasName, bool isNewAliasGlobal = false)
         {
             List<(bool, string, long, bool, long, string)> duplicates = new List<(bool, string, long, bool, long, string)>();

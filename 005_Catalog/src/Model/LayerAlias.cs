@@ -18,6 +18,13 @@ namespace Catalog.Model
         public virtual bool IsDeleted { get; set; }
 
         /// <summary>
+        /// Whether the alias is reserved across all sites, and its sequence number.
+        /// </summary>
+        public virtual bool IsGlobalAlias { get; set; }
+
+        public virtual long Seq { get; set; }
+
+        /// <summary>
         /// The key the alias is looked up by: the alias in lower case.
         /// </summary>
         public virtual string AliasSite => Alias?.ToLower();

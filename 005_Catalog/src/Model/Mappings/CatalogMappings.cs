@@ -35,6 +35,8 @@ namespace Catalog.Model.Mappings
             Property(x => x.Alias);
             ManyToOne(x => x.Site);
             Property(x => x.IsDeleted);
+            Property(x => x.IsGlobalAlias);
+            Property(x => x.Seq);
         }
     }
 

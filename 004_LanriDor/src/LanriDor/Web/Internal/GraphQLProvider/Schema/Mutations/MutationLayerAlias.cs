@@ -70,7 +70,7 @@ public class MutationLayerAlias : ObjectType
 
         // Marking an alias global needs the SuperSite permission in addition to Site_Management;
         // checking this before any write means a refused request changes nothing.
-        if (!crossSiteSettingsValidation.hasPermission && ((rcd.layerAliasesInputDto?.LayerAlias1 != null && rcd.layerAliasesInputDto?.LayerAlias1?.LayerAliasInputDto?.IsGlobalAlias == true) || (rcd.layerAliasesInputDto?.LayerAlias2 != null && rcd.layerAliasesInputDto?.LayerAlias2?.LayerAliasInputDto?.IsGlobalAlias == true)))
+        if (!crossSiteSettingsValidation.haveAccess && ((rcd.layerAliasesInputDto?.LayerAlias1 != null && rcd.layerAliasesInputDto?.LayerAlias1?.LayerAliasInputDto?.IsGlobalAlias == true) || (rcd.layerAliasesInputDto?.LayerAlias2 != null && rcd.layerAliasesInputDto?.LayerAlias2?.LayerAliasInputDto?.IsGlobalAlias == true)))
         {
             var title = Localization.Current.ContainsKey("Log_LayerAlias_Update_Failed_Title") ? Localization.L._("Log_LayerAlias_Update_Failed_Title") : "Layer Alias Update Failed";
             var aliasName = rcd.layerAliasesInputDto?.LayerAlias1?.LayerAliasInputDto?.IsGlobalAlias == true ? rcd.layerAliasesInputDto.LayerAlias1.LayerAliasInputDto.Name : rcd.layerAliasesInputDto?.LayerAlias2?.LayerAliasInputDto?.Name;

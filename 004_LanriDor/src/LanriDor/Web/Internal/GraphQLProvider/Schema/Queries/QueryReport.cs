@@ -153,7 +153,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 // false flag yields a null SummaryDto here, whereas error paths return an empty
                 // ReportsSummaryDto instead. The count fields are narrowed to int by explicit
                 // casts.
-                var summaryDto = !rcd.includeSummary.HasValue || !rcd.includeSummary.Value ? null : new ReportsSummaryDto
+                var summaryDto = !rcd.includeSummary ? null : new ReportsSummaryDto
                 {
                     NumOfRecords = reportsRes.Summary.NumOfRecords,
                     DataStreamed = reportsRes.Summary.DataStreamed,
@@ -271,7 +271,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 }
 
                 // As with usage reports, the summary exists only when includeSummary is true.
-                var summaryDto = !rcd.includeSummary.HasValue || !rcd.includeSummary.Value ? null : new ReportsSummaryDto
+                var summaryDto = !rcd.includeSummary ? null : new ReportsSummaryDto
                 {
                     NumOfRecords = operationsRes.Summary.NumOfRecords
                 };

@@ -75,7 +75,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 isValidPage = true;
                 await AutoCompleteSearchDatasources(rcd, serverSite, autoCompleteSearchDtoList);
             }
-            else if (string.Equals(rcd.pageName, SgPages.DataReports.ToString(), StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(rcd.pageName, SgPages.Reports.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 // Report and system-operation searches get their metadata passed in. This is
                 // fetched only for those two pages.
@@ -84,7 +84,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 isValidPage = true;
                 await AutoCompleteSearchDataReports(rcd, serverSite, authResult.user.CatalogItem, datasourceInfoMetadata, autoCompleteSearchDtoList);
             }
-            else if (string.Equals(rcd.pageName, SgPages.SystemOperations.ToString(), StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(rcd.pageName, SgPages.SystemOperationsReports.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 var datasourceInfoMetadata = QueryReport.GetSystemOperationsMetadata();
 
@@ -255,7 +255,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                         if (normalized.Equals("TerraExplorerProject", StringComparison.OrdinalIgnoreCase)
                             || normalized.Equals("TerraExplorer Project", StringComparison.OrdinalIgnoreCase))
                         {
-                            allowedSpatialItemTypes.Add(SpatialItemType.TerraExplorer);
+                            allowedSpatialItemTypes.Add(SpatialItemType.TerraExplorerProject);
                             continue;
                         }
 
@@ -410,7 +410,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                         autoCompleteSearchDtoList.Add(new AutoCompleteSearchDto { Value = filteredItem, EntityId = default });
                     }
                 }
-                else if (string.Equals(rcd.columnName, nameof(SpatialItem.Owner) + ".username", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(rcd.columnName, nameof(LayerDto.Owner) + ".username", StringComparison.OrdinalIgnoreCase))
                 {
                     // Owner usernames are searched on users, not layers, so the ids returned are
                     // user ids.
