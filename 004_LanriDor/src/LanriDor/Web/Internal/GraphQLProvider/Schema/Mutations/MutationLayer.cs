@@ -137,7 +137,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                 // Only TerraExplorerProject layers may be flagged as public projects. Asking for
                 // it on any other type fails validation for that record.
-                if (rcd.layerInputDto.IsPublicProject == true && ((Catalog.Model.PostGisEnum.FeatureClassType)layer.Type != Catalog.Model.PostGisEnum.FeatureClassType.TerraExplorerProject))
+                if (rcd.layerInputDto.IsPublicProject == true && (layer.Type != SpatialItemType.TerraExplorerProject))
                 {
                     actionResult.SuccessStatus = false;
                     string key = "Layers_Invalid_TerraExplorer_Project";
@@ -145,7 +145,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResults.Add(new ActionResultDto { ErrorMessage = result, Key = rcd.layerInputDto.Id.ToString() });
                     isValid = false;
                 }
-                else if ((Catalog.Model.PostGisEnum.FeatureClassType)layer.Type == Catalog.Model.PostGisEnum.FeatureClassType.TerraExplorerProject)
+                else if (layer.Type == SpatialItemType.TerraExplorerProject)
                 {
                     if (SFSSettings.Instance.IsPublicProjectAllowed)
                     {
@@ -171,7 +171,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     // The admin flag is true only for system administrators. Ordinary
                     // administrators pass the authorization above but are mapped with isAdminUser
                     // false.
-                    bool isAdminUser = cookieDetails.rolesTypes == UserPermissionType.SuperAdmin;
+                    bool isAdminUser = cookieDetails.userPermissionType == UserPermissionType.SuperAdmin;
                     // Map properties from LayerInputDto to SpatialItem
                     _mapperServices.MapLayerInputDtoToSpatialItem(rcd.layerInputDto, layer, cookieDetails.user, isAdminUser);
                     // Access changes are worked out after the input has been mapped onto the layer
@@ -566,7 +566,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     actionResult.ErrorMessage = exception.ToString();
                     _logger.LogError("Exception occurred while deleting user {layerId}. Exception Message: {Message}, Exception Source: {Source}", layerId, exception.Message, exception.Source);
                     message += actionResult.ErrorMessage;
-                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem);
+                    MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.DeleteLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
                 }
                 actionResultDtoList.Add(actionResult);
             }
@@ -681,7 +681,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                           string.Format(Localization.L._("Log_Layer_PublicProject_Update_Failed_Message"), setOrRemovePublicProject) :
                           "An error occurred while trying to " + setOrRemovePublicProject + " the public project status. Reason: ";
 
-            if (!cookieDetails.validAdmin)
+            if (!cookieDetails.haveAccess)
             {
                 string key1 = "Validation_User_Unauthorized";
                 var unauthorizedMessage = Localization.Current.ContainsKey(key1) ? Localization.L._(key1) : key1;
@@ -707,7 +707,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             // [1,2] with projectLayers [2,5] gives [1,2,5]. When removing, only projectLayers are
             // loaded.
             var layerIds = rcd.layerPublicProjectInputDto.isPublicProject ? rcd.layerPublicProjectInputDto.layerIds.Concat(rcd.layerPublicProjectInputDto.projectLayers).Distinct().ToList() : rcd.layerPublicProjectInputDto.projectLayers;
-            var (spatialItems, _, _, errorKey, _) = await ApiSpatialItem.GetLayersAsync<SpatialItem>(catalogSite: currentSite.CatalogItem, idList: layerIds);
+            var (spatialItems, _, _, errorKey, _) = await ApiSpatialItem.GetLayersAsync<SpatialItem>(site: currentSite.CatalogItem, layerIdList: layerIds);
 
             // A non-empty errorKey from the lookup is shown through localization when the key
             // exists, and otherwise as the raw key.
@@ -765,7 +765,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 // before anything is saved.
                 if (rcd.layerPublicProjectInputDto.projectLayers.Contains(layer.Id))
                 {
-                    if (layer.Type != PostGisEnum.FeatureClassType.TerraExplorerProject)
+                    if (layer.Type != SpatialItemType.TerraExplorerProject)
                     {
                         actionResult.SuccessStatus = false;
                         string key = "Layers_Invalid_TerraExplorer_Project";
@@ -807,15 +807,15 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
         }
 
         /// <summary>
-        /// Turns a view-access string into a PublishLevel. A null or empty string gives Users.
-        /// Parsing ignores case, so "users" and "Users" both give Users. Enum.TryParse also accepts
+        /// Turns a view-access string into a PublishLevel. A null or empty string gives All.
+        /// Parsing ignores case, so "all" and "All" both give All. Enum.TryParse also accepts
         /// numeric strings. Any other value throws ArgumentException.
         /// </summary>
         private PublishLevel SetParsePublishLevel(string viewAccess)
         {
             if (string.IsNullOrEmpty(viewAccess))
             {
-                return new PublishLevel().SetType(PublishLevelType.Users); // Default value
+                return new PublishLevel().SetType(PublishLevelType.All); // Default value
             }
             if (Enum.TryParse<PublishLevelType>(viewAccess, true, out var result))
             {
