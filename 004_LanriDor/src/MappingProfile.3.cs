@@ -3,6 +3,7 @@ using Catalog.Model;
 using Newtonsoft.Json;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
 using System.Dynamic;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Helpers;
@@ -67,9 +68,32 @@ public partial class MappingProfile : Profile
             }))
             .ForMember(dest => dest.DataSource, opt => opt.MapFrom(src => src.dataSource))
             .ForMember(dest => dest.Category, opt => opt.MapFrom(src => src.CategoryItem))
-            .ForMember(dest => dest.ReadAccess, opt => opt.MapFrom(src => src.PublishLevelRead))
-            .ForMember(dest => dest.WriteAccess, opt => opt.MapFrom(src => src.PublishLevelWrite))
+            .ForMember(dest => dest.ReadAccess, opt => opt.MapFrom(src => new ReadAccessDto
+            {
+                SiteReadEntities = AccessIds(src.LayerAccessesContext, x => x.Site, false),
+                GroupReadEntities = AccessIds(src.LayerAccessesContext, x => x.Group, false),
+                UserReadEntities = AccessIds(src.LayerAccessesContext, x => x.User, false)
+            }))
+            .ForMember(dest => dest.WriteAccess, opt => opt.MapFrom(src => new WriteAccessDto
+            {
+                SiteWriteEntities = AccessIds(src.LayerAccessesContext, x => x.Site, true),
+                GroupWriteEntities = AccessIds(src.LayerAccessesContext, x => x.Group, true),
+                UserWriteEntities = AccessIds(src.LayerAccessesContext, x => x.User, true)
+            }))
             .ForMember(dest => dest.Owner, opt => opt.MapFrom(src => src.ItemUser));
+    }
+
+    /// <summary>
+    /// The ids of the sites, groups or users whose access entries on the layer (LayerAccessesContext)
+    /// match: READ entries for read, WRITE or READ_WRITE entries for write. Null when none match.
+    /// </summary>
+    private static List<long> AccessIds(List<LayerAccess> accesses, System.Func<LayerAccess, Entity> entity, bool write)
+    {
+        var ids = accesses?.Where(x => entity(x) != null && (write
+                ? (int)x.Access.GetAccess() == Constants.WRITE || (int)x.Access.GetAccess() == Constants.READ_WRITE
+                : (int)x.Access.GetAccess() == Constants.READ))
+            .Select(x => entity(x).Id).ToList();
+        return ids?.Count > 0 ? ids : null;
     }
 
     /// <summary>
