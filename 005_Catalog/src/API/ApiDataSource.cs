@@ -340,7 +340,7 @@ public static class ApiDataSource
     /// <returns>A task that represents the asynchronous operation. The task result contains a tuple with the retrieved
     /// data sources, the total number of matching records before pagination, the total number of records in the result
     /// set, and strings for internal use.</returns>
-    public static async Task<(List<T> groups, long filteredCount, long totalCount, string nextPage, string prevPage)> GetDataSourcesAsync<T>(CatalogSite site, Metadata metadata = default, bool? showDeleted = false, string searchString = default, int? maxRecords = default, int? skipRecords = default, string sortByColumn = "", bool? isOrderByDesc = false) where T : CatalogDataSource
+    public static async Task<(List<T> dataSources, long filteredCount, long totalCount, string nextPage, string prevPage)> GetDataSourcesAsync<T>(CatalogSite site, Metadata metadata = default, bool? showDeleted = false, string searchString = default, int? maxRecords = default, int? skipRecords = default, string sortByColumn = "", bool? isOrderByDesc = false) where T : CatalogDataSource
     {
         // Three criteria are built. baseCriteria fetches the rows, baseFilterCriteria counts the
         // rows that pass the filters, and baseCountCriteria counts the site total. The extra true

@@ -1,4 +1,5 @@
 using Catalog;
+using Catalog.API;
 using Catalog.API.Utilities;
 using Catalog.Model;
 using HotChocolate;
@@ -18,6 +19,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
+using Path = System.IO.Path;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 
@@ -178,7 +180,7 @@ public class QueryDataSource
 
             // Groups are looked up within the current site's catalog item; currentSite is non-null
             // here because a null site adds an error and skips this block.
-            var (groups, _, _, _, _) = await ApiGroup.GetGroupsAsync<CatalogGroup>(currentSite.CatalogItem, queryParams: null, fields: null, skipRecords: 0, maxRecords: 0, sortByColumns: "", isOrderByDesc: false, idList: groupReadIds);
+            var (groups, _, _, _, _) = await ApiGroup.GetGroupsAsync<CatalogGroup>(currentSite.CatalogItem, searchString: null, fieldsTranslate: null, skipRecords: 0, maxRecords: 0, sortByColumn: "", isOrderByDesc: false, ids: groupReadIds);
             foreach (var item in groups)
             {
                 var nameIdItemDto = new NameIdItemDto
@@ -192,7 +194,7 @@ public class QueryDataSource
 
             accessTyeObject.GroupsRead = groupsReadList;
 
-            var (groupresults, _, _, _, _) = await ApiGroup.GetGroupsAsync<CatalogGroup>(currentSite.CatalogItem, queryParams: null, fields: null, skipRecords: 0, maxRecords: 0, sortByColumns: "", isOrderByDesc: false, idList: groupWriteIds);
+            var (groupresults, _, _, _, _) = await ApiGroup.GetGroupsAsync<CatalogGroup>(currentSite.CatalogItem, searchString: null, fieldsTranslate: null, skipRecords: 0, maxRecords: 0, sortByColumn: "", isOrderByDesc: false, ids: groupWriteIds);
             foreach (var item in groupresults)
             {
                 var nameIdItemDto = new NameIdItemDto
@@ -210,7 +212,7 @@ public class QueryDataSource
             var usersReadList = new List<NameIdItemDto>();
             var usersWriteList = new List<NameIdItemDto>();
 
-            var (users, _, _, _, _) = await ApiUser.GetUsersAsync<CatalogUser>(currentSite.CatalogItem, queryParams: null, fields: null, search: "", onlyU2U: false, skipRecords: null, maxRecords: null, idList: userReadIds);
+            var (users, _, _, _, _) = await ApiUser.GetUsersAsync<CatalogUser>(currentSite.CatalogItem, searchString: null, fieldsTranslate: null, skipRecords: null, maxRecords: null, userIds: userReadIds);
             foreach (var item in users)
             {
                 var nameIdItemDto = new NameIdItemDto
@@ -224,7 +226,7 @@ public class QueryDataSource
 
             accessTyeObject.UsersRead = usersReadList;
 
-            var (userWriteItems, _, _, _, _) = await ApiUser.GetUsersAsync<CatalogUser>(currentSite.CatalogItem, queryParams: null, fields: null, search: "", onlyU2U: false, skipRecords: null, maxRecords: null, idList: userWriteIds);
+            var (userWriteItems, _, _, _, _) = await ApiUser.GetUsersAsync<CatalogUser>(currentSite.CatalogItem, searchString: null, fieldsTranslate: null, skipRecords: null, maxRecords: null, userIds: userWriteIds);
             foreach (var item in userWriteItems)
             {
                 var nameIdItemDto = new NameIdItemDto
@@ -244,7 +246,7 @@ public class QueryDataSource
 
             // Sites are not scoped to the current site, unlike groups and users, since sites are
             // the top-level entities.
-            var (sites, _, _, _, _) = await ApiSite.GetSitesAsync<CatalogSite>(queryParams: null, skipRecords: 0, maxRecords: 0, sortByColumns: "", isOrderByDesc: false, idList: siteReadIds);
+            var (sites, _, _, _, _) = await ApiSite.GetSitesAsync<CatalogSite>(searchString: null, skipRecords: 0, maxRecords: 0, sortByColumn: "", isOrderByDesc: false, ids: siteReadIds);
             foreach (var item in sites)
             {
                 var nameIdItemDto = new NameIdItemDto
@@ -258,7 +260,7 @@ public class QueryDataSource
 
             accessTyeObject.SitesRead = siteReadList;
 
-            var (siteResults, _, _, _, _) = await ApiSite.GetSitesAsync<CatalogSite>(queryParams: null, skipRecords: 0, maxRecords: 0, sortByColumns: "", isOrderByDesc: false, idList: siteWriteIds);
+            var (siteResults, _, _, _, _) = await ApiSite.GetSitesAsync<CatalogSite>(searchString: null, skipRecords: 0, maxRecords: 0, sortByColumn: "", isOrderByDesc: false, ids: siteWriteIds);
             foreach (var item in siteResults)
             {
                 var nameIdItemDto = new NameIdItemDto
@@ -298,7 +300,7 @@ public class QueryDataSource
         if (catalogDataSourceType < CatalogDataSourceType.OracleSpatialDatabase)
         {   // File based data sources
             // Normalize path to UNC. This handle cases of paths cross-machine
-            string pathToUNC = UIBase.UNCHelper.ConvertPathToUNC(dtoInput.DiskPath);
+            string pathToUNC = Catalog.TBImports.UNCHelper.ConvertPathToUNC(dtoInput.DiskPath);
             dataSource.ConnPath = pathToUNC;
         }
         dataSource.ConnServer = dtoConn.Server;
@@ -311,7 +313,7 @@ public class QueryDataSource
         // keeps the stored password, any other value, including empty or null, replaces it.
         if (dtoConn.Password != "***NOT***AVAILABLE***")
         {   // only modify if the client sent a new password
-            dataSource.ForceNewPassword(dtoConn.Password);
+            dataSource.ConnPassword = dtoConn.Password;
         }
     }
 
@@ -382,14 +384,13 @@ public class QueryDataSource
 
             var results = await ApiDataSource.GetDataSourcesAsync<CatalogDataSource>(currentSite.CatalogItem,
                                                                                         metadata,
-                                                                                        fullReading: false,
-                                                                                        search: rcd.searchString,
+                                                                                        searchString: rcd.searchString,
                                                                                         maxRecords: rcd.maxRecords,
                                                                                         skipRecords: rcd.skipRecords,
-                                                                                        sortByColumns: rcd.sortByColumn,
+                                                                                        sortByColumn: rcd.sortByColumn,
                                                                                         isOrderByDesc: rcd.isOrderByDesc
                                                                                     );
-            totalCount = results.total;
+            totalCount = results.filteredCount;
 
             // Get data source default owners
             var dataSourceDefaultOwners = await ApiDataSource.GetDataSourceDefaultOwners();
@@ -471,7 +472,7 @@ public class QueryDataSource
             try
             {
                 // Normalize path to UNC. This handle cases of paths cross-machine
-                string pathToUNC = UIBase.UNCHelper.ConvertPathToUNC(DataSourceItem.ConnPath);
+                string pathToUNC = Catalog.TBImports.UNCHelper.ConvertPathToUNC(DataSourceItem.ConnPath);
 
                 // A fixed name in the data folder; a file already named WriteTest.txt there is
                 // overwritten and then deleted.
