@@ -10,5 +10,8 @@ namespace IxvaTo.Common.Localization
         string this[string key, params object[] args] { get; }
 
         bool ContainsKey(string key);
+
+        /// <summary>The name of the primary culture (such as "en-US").</summary>
+        string? GetPrimaryName();
     }
 }
