@@ -196,7 +196,7 @@ namespace Catalog.MessagesAPI
         /// The columns auto-complete serves: its query, the column its value is matched on and the
         /// Id column excludeIds leave out.
         /// </summary>
-        private static readonly Dictionary<string, (string Query, string Column, string Id)> AutoCompleteColumns = new Dictionary<string, (string, string, string)>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly Dictionary<string, (string Query, string Column, string Id)> AutoCompleteColumns = new Dictionary<string, (string, string, string)>(StringComparer.OrdinalIgnoreCase)
         {
             { "TargetSiteId", (Queries.AutoCompleteTargetSiteId, "Id", "Id") }, { "TargetSiteName", (Queries.AutoCompleteTargetSiteName, "SiteName", "Id") },
             { "OperatorSiteId", (Queries.AutoCompleteOperatorSiteId, "Id", "Id") }, { "OperatorSiteName", (Queries.AutoCompleteOperatorSiteName, "SiteName", "Id") },

@@ -40,7 +40,7 @@ namespace Catalog.StatisticsAPI
         /// <summary>
         /// The columns auto-complete serves: its query and the column its value is matched on.
         /// </summary>
-        private static readonly Dictionary<string, (string Query, string Column)> AutoCompleteColumns = new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly Dictionary<string, (string Query, string Column)> AutoCompleteColumns = new Dictionary<string, (string, string)>(StringComparer.OrdinalIgnoreCase)
         {
             { "LayerId", (Queries.AutoCompleteLayerId, "Id") }, { "LayerName", (Queries.AutoCompleteLayerName, "LayerName") },
             { "PublicProjectId", (Queries.AutoCompletePublicProjectId, "Id") }, { "PublicProjectName", (Queries.AutoCompletePublicProjectName, "LayerName") },
