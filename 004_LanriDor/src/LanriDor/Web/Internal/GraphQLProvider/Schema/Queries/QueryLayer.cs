@@ -325,7 +325,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             switch (catalogItem.Type)
             {
                 case SpatialItemType.Project:
-                case SpatialItemType.WebProject:
+                case SpatialItemType.TerraExplorerProjectWeb:
                     layerDto.PublicUrl = $"{siteUrl}/terraexplorerweb/terraexplorer.html?catalogid={Uri.EscapeDataString(catalogItem.CatalogIDDescription)}";
                     break;
                 default:
@@ -341,7 +341,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 layerDto.EsriUrl = $"/{siteName}/arcgis/rest/services/{catalogItem.CatalogIDDescription}/SceneServer";
             }
 
-            if (catalogItem.Type == SpatialItemType.ProjectPointCloud)
+            if (catalogItem.Type == SpatialItemType.PointCloud)
             {
                 var siteName = layerDto.Owner?.Site?.Name ?? "";
                 layerDto.CesiumPointCloudUrl = $"/{siteName}/pnts/{catalogItem.CatalogIDDescription}/tileset.json";
@@ -499,7 +499,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             }
 
             result.LayerId = catalogItem.Id;
-            result.TbpInfo = catalogItem.TbpInfo;
+            result.TbpInfo = CatalogAPI.GetTbpInfo(catalogItem.GetFullPath());
 
             return result;
         }
