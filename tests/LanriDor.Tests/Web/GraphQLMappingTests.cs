@@ -1,6 +1,7 @@
 using AutoMapper;
 using Catalog.Model;
 using LanriDor.Web.Internal.GraphQLProvider;
+using LanriDor.Web.Internal.GraphQLProvider.Helpers;
 using Xunit;
 
 namespace LanriDor.Tests.Web;
