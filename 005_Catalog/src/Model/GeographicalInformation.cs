@@ -62,6 +62,11 @@ namespace Catalog.Model
         public virtual SpatialReference Projection => ProjectionSource;
 
         /// <summary>
+        /// The projection's full WKT, or the source's WKT when no full one is held.
+        /// </summary>
+        public virtual string GetWKTAsFull() => (ProjectionWKTFull ?? ProjectionSource)?.WellKnownText;
+
+        /// <summary>
         /// Returns this information with the bounding box reprojected to the target reference;
         /// null when the box cannot be reprojected.
         /// </summary>

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Builder;
 using IxvaTo.Common;
-using static IxvaTo.Common.Enums;
 
 namespace LanriDor.Web.SGCustomMiddlewares
 {

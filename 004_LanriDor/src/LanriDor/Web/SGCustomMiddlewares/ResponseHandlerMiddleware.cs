@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using System.IO;
 using System.Threading.Tasks;
-using static IxvaTo.Common.Enums;
 
 namespace LanriDor.Web.SGCustomMiddlewares
 {

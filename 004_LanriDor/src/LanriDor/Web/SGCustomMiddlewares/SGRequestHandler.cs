@@ -26,7 +26,6 @@ using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Newtonsoft.Json.Linq;
-using static IxvaTo.Common.Enums;
 
 namespace LanriDor.Web.SGCustomMiddlewares
 {

@@ -462,7 +462,7 @@ namespace LanriDor.Web.Internal.SLMCProvider
             }
             catch (Exception ex)
             {
-                Logger.Error("SLMC provider error in GetSLMCItem", ex, context.GetSiteName());
+                Logger.Error("SLMC provider error in GetSLMCItem", ex, Methods.GetSiteName(context));
                 throw;
             }
             
@@ -650,7 +650,7 @@ namespace LanriDor.Web.Internal.SLMCProvider
 
         private static Boolean IsCacheSupportedAndAllowed(SLMCRequestType requestType, SpatialItem item)
         {
-            return !SGServerInit.DISABLE_B3DM_CACHE && IsB3DMRequest(requestType) && item.Type == CatalogItemType.BuildingModel;
+            return !SGServerInit.DISABLE_B3DM_CACHE && IsB3DMRequest(requestType) && item.Type == SpatialItemType.Mesh3DML;
         }
         private static string GetCacheFileName(HttpContext context, SpatialItem item, SLMCRequestType requestType,
             VDatumEnum defaultVDatum)

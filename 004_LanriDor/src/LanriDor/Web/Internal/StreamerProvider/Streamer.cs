@@ -164,7 +164,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                         System.Globalization.CultureInfo.CurrentCulture,
                         Localization.L._("Streaming_UnexpectedError"),
                         context.Request.GetDisplayUrl()
-                    ), ex, context.GetSiteName());
+                    ), ex, Methods.GetSiteName(context));
                 }
                 else
                 {
@@ -172,7 +172,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                         System.Globalization.CultureInfo.CurrentCulture,
                         Localization.L._("Streaming_UnexpectedError"),
                         postBodyString
-                    ), ex, context.GetSiteName());
+                    ), ex, Methods.GetSiteName(context));
                 }
             }
 

@@ -150,7 +150,7 @@ namespace LanriDor.Web.Internal.TGProvider
                 // Keeps a failed response cached for only 10 seconds so a temporary error is not
                 // served for long.
                 Settings.SetCacheExpiration(_context, DateTime.UtcNow.AddSeconds(10));
-                Logger.Error("DoComletedWork", ex, _context.GetSiteName());
+                Logger.Error("DoComletedWork", ex, Methods.GetSiteName(_context));
             }
             finally
             {
@@ -285,7 +285,7 @@ namespace LanriDor.Web.Internal.TGProvider
                 }
                 else
                 {
-                    var msg = string.Format("Layer {0} is missing resource files on disk", mapName, _context.GetSiteName());
+                    var msg = string.Format("Layer {0} is missing resource files on disk", mapName, Methods.GetSiteName(_context));
                     Logger.Error(msg);
                 }
 
@@ -301,7 +301,7 @@ namespace LanriDor.Web.Internal.TGProvider
             {
                 _layer = null;
                 Settings.SetCacheExpiration(_context!, DateTime.UtcNow.AddSeconds(10));
-                Logger.Error("DoCheckWork", ex, _context.GetSiteName());
+                Logger.Error("DoCheckWork", ex, Methods.GetSiteName(_context));
                 return 2; //Unexpected error
             }
         }

@@ -1,0 +1,194 @@
+using System.Security.Claims;
+using System.Text;
+using System.Text.RegularExpressions;
+using Catalog.Model;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Newtonsoft.Json.Linq;
+using LanriDor.Security;
+using LanriDor.Settings;
+using LanriDor.Web.SGCustomMiddlewares;
+
+namespace LanriDor.Web.Internal.AuthProvider
+{
+    /// <summary>
+    /// The sign-in cookie of the server: reads and replaces it, turns a user's permanent access
+    /// token (CatalogUser.AccessTokenKey) into a full cookie, and sets the cookies' SameSite mode
+    /// and domain from the settings.
+    /// </summary>
+    public class ConnectSG
+    {
+        private static readonly Regex PermanentTokenRegex = new Regex("^[0-9a-f]{32}$");
+
+        /// <summary>
+        /// A permanent token has the form CatalogAPI.GenerateAccessToken gives: 32 lowercase hex
+        /// characters.
+        /// </summary>
+        public static bool IsTokenPermanentlyType(string token)
+        {
+            return !string.IsNullOrEmpty(token) && PermanentTokenRegex.IsMatch(token);
+        }
+
+        /// <summary>
+        /// The first segment of the request path that is a permanent token, or null.
+        /// </summary>
+        public static string FindPermanentlyTokenInRequest(HttpContext context)
+        {
+            var segments = (context.Request.Path.Value ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
+            return segments.FirstOrDefault(IsTokenPermanentlyType);
+        }
+
+        /// <summary>
+        /// The sign-in cookie value of the user that holds this permanent token, or null when no
+        /// user holds it.
+        /// </summary>
+        public static string GetFullToken(HttpContext context, string permanentToken)
+        {
+            CatalogUser user = CatalogAPI.Instance.GetUserByToken(permanentToken);
+            if (user == null)
+            {
+                return null;
+            }
+
+            var options = GetCookieOptions(context);
+            var userData = new JObject { ["PermanentToken"] = permanentToken, ["UserId"] = user.Id };
+            var expires = DateTimeOffset.UtcNow.Add(options.ExpireTimeSpan);
+            var identity = new ClaimsIdentity(new[]
+            {
+                new Claim(ClaimTypes.Name, user.Username),
+                new Claim(ClaimTypes.UserData, userData.ToString(Newtonsoft.Json.Formatting.None)),
+                new Claim(ClaimTypes.Expiration, expires.UtcDateTime.ToString("o")),
+                new Claim(ClaimTypes.IsPersistent, true.ToString()),
+                new Claim("LoginDate", DateTime.UtcNow.ToString("o"))
+            }, CookieAuthenticationDefaults.AuthenticationScheme);
+            var properties = new AuthenticationProperties { IsPersistent = true, ExpiresUtc = expires };
+            var ticket = new AuthenticationTicket(new ClaimsPrincipal(identity), properties, CookieAuthenticationDefaults.AuthenticationScheme);
+            return options.TicketDataFormat.Protect(ticket);
+        }
+
+        /// <summary>
+        /// Replaces (or adds) one cookie of the request, so the authentication that follows reads
+        /// the new value.
+        /// </summary>
+        public static void ReplaceCookieValue(HttpContext context, string cookieName, string value)
+        {
+            var cookies = context.Request.Cookies
+                .Where(c => !string.Equals(c.Key, cookieName, StringComparison.OrdinalIgnoreCase))
+                .Select(c => $"{c.Key}={c.Value}")
+                .Append($"{cookieName}={value}");
+            context.Request.Headers.Cookie = string.Join("; ", cookies);
+        }
+
+        /// <summary>
+        /// The request body as text; the body stays readable for the handlers after this one.
+        /// </summary>
+        public static async Task<string> GetRequestInputString(HttpContext context)
+        {
+            context.Request.EnableBuffering();
+            context.Request.Body.Position = 0;
+            using var reader = new StreamReader(context.Request.Body, Encoding.UTF8, leaveOpen: true);
+            string body = await reader.ReadToEndAsync();
+            context.Request.Body.Position = 0;
+            return body;
+        }
+
+        /// <summary>
+        /// The details of the request's sign-in cookie, or null when it has none.
+        /// </summary>
+        public static CookieDetails GetAuthCookieDetails(HttpContext context)
+        {
+            var options = GetCookieOptions(context);
+            if (!context.Request.Cookies.TryGetValue(options.Cookie.Name, out string cookie) || string.IsNullOrEmpty(cookie))
+            {
+                return null;
+            }
+
+            var details = SecurityHelper.ParseCookie(options.TicketDataFormat.Unprotect(cookie));
+            details.Cookie = cookie;
+            return details;
+        }
+
+        /// <summary>
+        /// The permanent token of the signed-in user, or null.
+        /// </summary>
+        public static string GetPermanentToken(HttpContext context)
+        {
+            return GetAuthCookieDetails(context)?.UserData?["PermanentToken"]?.ToString();
+        }
+
+        /// <summary>
+        /// The custom authentication's redirect rule of the request: the login manager for the
+        /// site root while no one is signed in, when a target is set for it.
+        /// </summary>
+        public static RedirectRule GetRedirectRule(HttpContext context)
+        {
+            if (SGServerInit.PagesRedirect == null || !SGServerInit.PagesRedirect.ContainsKey(RedirectRule.LoginManager))
+            {
+                return RedirectRule.None;
+            }
+
+            bool isRoot = (context.Request.Path.Value ?? "").Trim('/') == "";
+            var details = GetAuthCookieDetails(context);
+            bool signedIn = details != null && details.IsValid && !details.IsExpired;
+            return isRoot && !signedIn ? RedirectRule.LoginManager : RedirectRule.None;
+        }
+
+        /// <summary>
+        /// The target customAuthPagesRedirector.json names for the rule, or null.
+        /// </summary>
+        public static string GetRuleRedirectUrl(RedirectRule rule)
+        {
+            if (rule == RedirectRule.None || SGServerInit.PagesRedirect == null)
+            {
+                return null;
+            }
+
+            return SGServerInit.PagesRedirect.TryGetValue(rule, out string url) ? url : null;
+        }
+
+        /// <summary>
+        /// Gives the cookies set on this response the SameSite mode of the settings (None only
+        /// together with Secure).
+        /// </summary>
+        public static void SetSameSiteCookie(HttpContext context)
+        {
+            var mode = SFSSettings.Instance.SameSiteCookies;
+            string attribute = "samesite=" + mode.ToString().ToLowerInvariant();
+            if (mode == SameSiteMode.None && SFSSettings.Instance.IsSameSiteNoneSecure)
+            {
+                attribute += "; secure";
+            }
+
+            RewriteSetCookies(context, c => Regex.Replace(c, @";\s*samesite=[^;]*", "", RegexOptions.IgnoreCase) + "; " + attribute);
+        }
+
+        /// <summary>
+        /// Gives the cookies set on this response the base domain of the request's host.
+        /// </summary>
+        public static void SetCookieDomain(HttpContext context)
+        {
+            string domain = SecurityHelper.GetBaseDomain(context.Request.Host.Host, context.Request.Headers.UserAgent.ToString());
+            if (string.IsNullOrEmpty(domain))
+            {
+                return;
+            }
+
+            RewriteSetCookies(context, c => Regex.IsMatch(c, @";\s*domain=", RegexOptions.IgnoreCase) ? c : c + "; domain=" + domain);
+        }
+
+        private static void RewriteSetCookies(HttpContext context, Func<string, string> rewrite)
+        {
+            var setCookies = context.Response.Headers.SetCookie.ToArray();
+            context.Response.Headers.SetCookie = setCookies.Select(c => rewrite(c)).ToArray();
+        }
+
+        private static CookieAuthenticationOptions GetCookieOptions(HttpContext context)
+        {
+            return context.RequestServices.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>()
+                .Get(CookieAuthenticationDefaults.AuthenticationScheme);
+        }
+    }
+}
