@@ -14,7 +14,7 @@ CREATE TABLE users (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Site BIGINT REFERENCES
     PasswordNeverExpires BOOLEAN NOT NULL DEFAULT FALSE, PasswordChangeRequired BOOLEAN NOT NULL DEFAULT FALSE, PasswordChangedAt DATETIME);
 CREATE TABLE layeraliases (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Alias TEXT NOT NULL,
     IsGlobalAlias BOOLEAN NOT NULL DEFAULT FALSE, IsDeleted BOOLEAN NOT NULL DEFAULT FALSE);
-CREATE TABLE spatialreferences (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN NOT NULL DEFAULT FALSE, IsWKTFull BOOLEAN NOT NULL DEFAULT FALSE);
+CREATE TABLE spatialreferences (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN, IsWKTFull BOOLEAN NOT NULL DEFAULT FALSE);
 CREATE TABLE spatialitems (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Name TEXT, Type TEXT, UserId BIGINT REFERENCES users (Id),
     SourceProjection BIGINT, Alias1 BIGINT REFERENCES layeraliases (Id), Alias2 BIGINT REFERENCES layeraliases (Id),
     PublishLevelRead BIGINT, PublishLevelWrite BIGINT,
@@ -63,6 +63,8 @@ INSERT INTO usercredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms')
     (3, 'AD', 'AD'), (4, 'Custom', 'Custom');
 CREATE TABLE accesstypes (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO accesstypes (Id, Name, Description) VALUES (1, 'View', 'View'), (2, 'Edit', 'Edit');
+-- The preloaded default site (IsDefault), which the server's default data source and groups belong to
+INSERT INTO sites (Name, Description, IsDefault, IsActive, ExpireDate, DateCreated) VALUES ('Default', 'Default site', TRUE, TRUE, '9999-12-31 00:00:00', CURRENT_TIMESTAMP);
 CREATE TABLE taskstatuses (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO taskstatuses (Id, Name, Description) VALUES (1, 'Pending', 'Pending'), (2, 'Working', 'Working'),
     (3, 'Succeed', 'Succeed'), (4, 'Failed', 'Failed');

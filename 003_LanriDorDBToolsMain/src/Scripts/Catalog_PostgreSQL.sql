@@ -14,7 +14,7 @@ CREATE TABLE Users (Id BIGSERIAL PRIMARY KEY, Site BIGINT REFERENCES Sites (Id),
     PasswordNeverExpires BOOLEAN NOT NULL DEFAULT FALSE, PasswordChangeRequired BOOLEAN NOT NULL DEFAULT FALSE, PasswordChangedAt TIMESTAMP);
 CREATE TABLE LayerAliases (Id BIGSERIAL PRIMARY KEY, Alias TEXT NOT NULL,
     IsGlobalAlias BOOLEAN NOT NULL DEFAULT FALSE, IsDeleted BOOLEAN NOT NULL DEFAULT FALSE);
-CREATE TABLE SpatialReferences (Id BIGSERIAL PRIMARY KEY, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN NOT NULL DEFAULT FALSE, IsWKTFull BOOLEAN NOT NULL DEFAULT FALSE);
+CREATE TABLE SpatialReferences (Id BIGSERIAL PRIMARY KEY, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN, IsWKTFull BOOLEAN NOT NULL DEFAULT FALSE);
 CREATE TABLE SpatialItems (Id BIGSERIAL PRIMARY KEY, Name TEXT, Type TEXT, UserId BIGINT REFERENCES Users (Id),
     SourceProjection BIGINT, Alias1 BIGINT REFERENCES LayerAliases (Id), Alias2 BIGINT REFERENCES LayerAliases (Id),
     PublishLevelRead BIGINT, PublishLevelWrite BIGINT,
@@ -63,6 +63,8 @@ INSERT INTO UserCredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms')
     (3, 'AD', 'AD'), (4, 'Custom', 'Custom');
 CREATE TABLE AccessTypes (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO AccessTypes (Id, Name, Description) VALUES (1, 'View', 'View'), (2, 'Edit', 'Edit');
+-- The preloaded default site (IsDefault), which the server's default data source and groups belong to
+INSERT INTO Sites (Name, Description, IsDefault, IsActive, ExpireDate, DateCreated) VALUES ('Default', 'Default site', TRUE, TRUE, '9999-12-31 00:00:00', CURRENT_TIMESTAMP);
 CREATE TABLE TaskStatuses (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO TaskStatuses (Id, Name, Description) VALUES (1, 'Pending', 'Pending'), (2, 'Working', 'Working'),
     (3, 'Succeed', 'Succeed'), (4, 'Failed', 'Failed');

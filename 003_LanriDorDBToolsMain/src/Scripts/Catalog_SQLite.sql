@@ -14,7 +14,7 @@ CREATE TABLE Users (Id INTEGER PRIMARY KEY AUTOINCREMENT, Site INTEGER REFERENCE
     PasswordNeverExpires BOOLEAN NOT NULL DEFAULT 0, PasswordChangeRequired BOOLEAN NOT NULL DEFAULT 0, PasswordChangedAt TEXT);
 CREATE TABLE LayerAliases (Id INTEGER PRIMARY KEY AUTOINCREMENT, Alias TEXT NOT NULL,
     IsGlobalAlias BOOLEAN NOT NULL DEFAULT 0, IsDeleted BOOLEAN NOT NULL DEFAULT 0);
-CREATE TABLE SpatialReferences (Id INTEGER PRIMARY KEY AUTOINCREMENT, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN NOT NULL DEFAULT 0, IsWKTFull BOOLEAN NOT NULL DEFAULT 0);
+CREATE TABLE SpatialReferences (Id INTEGER PRIMARY KEY AUTOINCREMENT, Description TEXT, WellKnownText TEXT, IsLatLon BOOLEAN, IsWKTFull BOOLEAN NOT NULL DEFAULT 0);
 CREATE TABLE SpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type TEXT, UserId INTEGER REFERENCES Users (Id),
     SourceProjection INTEGER, Alias1 INTEGER REFERENCES LayerAliases (Id), Alias2 INTEGER REFERENCES LayerAliases (Id),
     PublishLevelRead INTEGER, PublishLevelWrite INTEGER,
@@ -63,6 +63,8 @@ INSERT INTO UserCredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms')
     (3, 'AD', 'AD'), (4, 'Custom', 'Custom');
 CREATE TABLE AccessTypes (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO AccessTypes (Id, Name, Description) VALUES (1, 'View', 'View'), (2, 'Edit', 'Edit');
+-- The preloaded default site (IsDefault), which the server's default data source and groups belong to
+INSERT INTO Sites (Name, Description, IsDefault, IsActive, ExpireDate, DateCreated) VALUES ('Default', 'Default site', TRUE, TRUE, '9999-12-31 00:00:00', CURRENT_TIMESTAMP);
 CREATE TABLE TaskStatuses (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO TaskStatuses (Id, Name, Description) VALUES (1, 'Pending', 'Pending'), (2, 'Working', 'Working'),
     (3, 'Succeed', 'Succeed'), (4, 'Failed', 'Failed');

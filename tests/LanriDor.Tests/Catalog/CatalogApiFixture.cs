@@ -11,7 +11,7 @@ namespace LanriDor.Tests.Catalog;
 /// <summary>
 /// The one catalog of the test process behind CatalogAPI.Instance (a process-wide singleton), set
 /// up as the server does: localization, settings SharedDataPath and CatalogDBType, the .VER files in the working
-/// folder, the three databases made by the database tool, and a default site.
+/// folder, the three databases made by the database tool, with their default site.
 /// </summary>
 public class CatalogApiFixture
 {
@@ -48,8 +48,8 @@ public class CatalogApiFixture
         using (var session = CatalogContextFactory.BuildContextFromFile(db.ConnectionString, DatabaseType.Sqlite).DatabaseContext.SessionFactory.OpenSession())
         using (var tx = session.BeginTransaction())
         {
-            _defaultSite = new CatalogSite { Name = "Default", IsDefault = true, IsActive = true, ExpireDate = DateTime.MaxValue.Date };
-            session.Save(_defaultSite);
+            // The create script preloads the default site
+            _defaultSite = session.QueryOver<CatalogSite>().Where(s => s.IsDefault).SingleOrDefault();
             tx.Commit();
         }
         Folder = folder;

@@ -71,13 +71,13 @@ public class DBToolCliTests
         Assert.Contains("Done.", run.Output);
     }
 
-    /// <summary>A catalog with a site, group, user, layer and upload, for the custom actions and migration.</summary>
+    /// <summary>A catalog with its site, a group, user, layer and upload, for the custom actions and migration.</summary>
     static void FillCatalog(string uri)
     {
         using var conn = Open(uri, DBSchema.Catalog);
         foreach (var sql in new[]
                  {
-                     "INSERT INTO sites (Id, Name) VALUES (1, 'Main')",
+                     "UPDATE sites SET Name = 'Main' WHERE Id = 1", // the preloaded default site
                      "INSERT INTO groups (Id, Site, Name) VALUES (1, 1, 'Editors')",
                      "INSERT INTO users (Id, Site, GroupId, Username, Permission) VALUES (1, 1, 1, 'ann', 2)",
                      "INSERT INTO spatialitems (Id, Name, Type, UserId, AllowedSitesViewAccess, AllowedUsersEditAccess) VALUES (5, 'roads', 'SG_Scanner', 1, '[1]', '[1]')",

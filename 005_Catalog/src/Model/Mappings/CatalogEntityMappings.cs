@@ -152,7 +152,8 @@ namespace Catalog.Model.Mappings
         {
             Property(x => x.Description);
             Property(x => x.WellKnownText);
-            Property(x => x.IsLatLon);
+            // Null until SetLatLon has worked it out (CatalogAPI.InitSRLatLonField looks for null)
+            Property("IsLatLonInternal", m => m.Column("IsLatLon"));
             Property(x => x.IsWKTFull);
         }
     }
