@@ -4,8 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
-using SLCCore;
-using SLCGeometry;
 using LanriDor.Security;
 using LanriDor.Settings;
 using IxvaTo.Common.Localization;
@@ -23,7 +21,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
 using LanriDor.Web.Internal.SLMCProvider;
-using static LanriDor.Web.SGCustomMiddlewares.SGMiddlewares;
 using Catalog.API;
 using Catalog;
 using IxvaTo.Common;
@@ -37,7 +34,6 @@ using LanriDor.Web.SGCustomMiddlewares;
 using Catalog.StatisticsAPI;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using Point = SLCGeometry.Point;
 
 namespace LanriDor.Web.Internal.ArcGISProvider
 {

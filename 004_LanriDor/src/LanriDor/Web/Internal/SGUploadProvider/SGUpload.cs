@@ -16,7 +16,6 @@ using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System.Web;
 using Catalog.Model;
-using SNModel;
 using LanriDor.Settings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

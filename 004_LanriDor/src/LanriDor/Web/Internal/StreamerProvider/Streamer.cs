@@ -17,6 +17,7 @@ using System.Text.RegularExpressions;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing.Mesh;
 using System.Linq;
 using Catalog.StatisticsAPI;
+using FieldDetails = Catalog.Model.FieldDetails;
 using LanriDor.Web.SGCustomMiddlewares;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS;

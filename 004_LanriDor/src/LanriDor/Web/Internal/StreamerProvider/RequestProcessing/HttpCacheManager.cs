@@ -17,7 +17,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
         /// Holds the time each layer was last checked against its source, so the source is asked at
         /// most once a minute per layer.
         /// </summary>
-        private static ConcurrentDictionary<Settings.Layer, DateTime> ModifyDateLastCheck = new ConcurrentDictionary<Settings.Layer, DateTime>();
+        private static ConcurrentDictionary<LanriDor.Settings.Layer, DateTime> ModifyDateLastCheck = new ConcurrentDictionary<LanriDor.Settings.Layer, DateTime>();
         private static object modifyDateRecheck = new object();
         private HttpContext Context { get; set; }
 
@@ -30,7 +30,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
         /// Returns true only when a 304 has been set. Requires a non-null Context, because the
         /// constructor allows null but this method dereferences it.
         /// </summary>
-        public bool IsClientCached(Settings.Layer layer, string guidPropertyName, int cacheDurationInHours)
+        public bool IsClientCached(LanriDor.Settings.Layer layer, string guidPropertyName, int cacheDurationInHours)
         {
             ModifyDateLastCheck.TryAdd(layer, DateTime.MinValue);
 

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Http;
 using System.Globalization;
 using System.Security.Principal;
 using System;
+using IxvaTo.Common;
 using Microsoft.Extensions.Logging;
 
 

@@ -4,7 +4,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
     using IxvaTo.Common;
     using IxvaTo.Common.Localization;
     using Microsoft.AspNetCore.Http;
-    using Settings;
+    using LanriDor.Settings;
     using System;
     using System.Globalization;
     using System.Text;

@@ -5,7 +5,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
     using Microsoft.AspNetCore.Http;
     using SFSDataAdapters;
     using SFSDataAdapters.Filter;
-    using Settings;
+    using LanriDor.Settings;
     using System;
     using System.Collections.Generic;
     using System.Globalization;
@@ -68,14 +68,14 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
 
         public bool IsOnGrid { get; private set; }
         public List<LayerBlock> RequiredBlocks { get; private set; }
-        public Settings.Layer Layer { get; set; }
+        public LanriDor.Settings.Layer Layer { get; set; }
         public int MaxFeatures { get; set; }
 
         private GetFeatureQuery()
         {
             RequiredBlocks = new List<LayerBlock>();            
         }
-        public GetFeatureQuery(Settings.Layer layer, FilterFactory filter, int maxFeatures)
+        public GetFeatureQuery(LanriDor.Settings.Layer layer, FilterFactory filter, int maxFeatures)
             : this()
         {
             Layer = layer;
@@ -241,7 +241,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
         {
             // Each matching layer name yields its own query. A layer with no Query element matched
             // by name, or by namespace:name, still yields one query without a filter.
-            foreach (Settings.Layer layer in Layers)
+            foreach (LanriDor.Settings.Layer layer in Layers)
             {
                 var layerNames = layer.GetXMLEscapedLayerNames(null, SFSSettings.Instance.GetCurrentServerSite(Context));
                 FilterFactory filter = null;
@@ -279,7 +279,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
             // Shared across layers, so a layer whose bbox fails to parse reuses the previous
             // layer's filter.
             FilterFactory filterFactory = new FilterFactory((LayerBlock)null);
-            foreach (Settings.Layer layer in Layers)
+            foreach (LanriDor.Settings.Layer layer in Layers)
             {
                 // bbox takes precedence over filter when both are given.
                 if(!string.IsNullOrEmpty(context.Request.Query[BBOX]))
