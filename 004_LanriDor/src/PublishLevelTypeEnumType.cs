@@ -13,7 +13,7 @@ public class PublishLevelTypeEnumType : EnumType<PublishLevelType>
 			.Name("PublishLevelType")
 			.Description("Represents the publishing levels for layers.");
 
-		descriptor.Value(PublishLevelType.Unspecified)
+		descriptor.Value(PublishLevelType.None)
 			.Description("No access level specified.");
 
 		descriptor.Value(PublishLevelType.Private)
@@ -22,7 +22,7 @@ public class PublishLevelTypeEnumType : EnumType<PublishLevelType>
 		descriptor.Value(PublishLevelType.Group)
 			.Description("Access granted to specific groups.");
 
-		descriptor.Value(PublishLevelType.Public)
+		descriptor.Value(PublishLevelType.All)
 			.Description("Access open to all users.");
 
 		descriptor.Value(PublishLevelType.SelectedList)

@@ -59,6 +59,11 @@ namespace Catalog.Model
 
         public virtual long FileSize { get; set; }
 
+        /// <summary>
+        /// The file size with its unit, as the lists show it.
+        /// </summary>
+        public virtual string FileSizeSuffix => IxvaTo.Common.Methods.CalcFileSizeSuffix(FileSize);
+
         public virtual long FeatureCount { get; set; }
 
         public virtual CatalogUser ItemUser { get; set; }

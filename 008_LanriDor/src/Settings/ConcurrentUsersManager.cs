@@ -27,17 +27,30 @@ public static class ConcurrentUsersManager
     }
 
     /// <summary>
-    /// Counts the request's session (the SGSession cookie) in the site of the item it reads.
+    /// Counts the request's session (the SGSession cookie) in the site of the item it reads; a new
+    /// session beyond the licensed maximum or the site's limit is refused.
     /// </summary>
     public static void SessionCheckin(HttpContext context, SpatialItem item)
     {
         string sessionId = GetSessionId(context);
-        if (string.IsNullOrEmpty(sessionId) || item?.ItemUser?.Site == null)
+        CatalogSite site = item?.ItemUser?.Site;
+        if (string.IsNullOrEmpty(sessionId) || site == null)
         {
             return;
         }
 
-        CurrentClusterTotalSessionsPerSite.GetOrAdd(item.ItemUser.Site.Id.ToString(), _ => new ConcurrentDictionary<string, byte>()).TryAdd(sessionId, 0);
+        var siteSessions = CurrentClusterTotalSessionsPerSite.GetOrAdd(site.Id.ToString(), _ => new ConcurrentDictionary<string, byte>());
+        if (siteSessions.ContainsKey(sessionId))
+        {
+            return;
+        }
+
+        if (!IsSessionIdUsable(sessionId, context) || (site.LimitSessionsFlag && siteSessions.Count >= site.LimitSessionsValue))
+        {
+            throw new SGConcurrentUsersException($"The concurrent sessions limit is reached (site {site.Name})");
+        }
+
+        siteSessions.TryAdd(sessionId, 0);
     }
 
     /// <summary>

@@ -11,6 +11,7 @@ using LanriDor.LicenseManager;
 using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
 using LanriDor.Tests.Adapters;
+using Microsoft.AspNetCore.Http;
 
 namespace LanriDor.Tests.Core;
 
@@ -123,5 +124,26 @@ public class ServerCoreTests : IDisposable
         ActionsQueueManager.Instance.Enqueue(new DeleteFileAction(file));
         for (var i = 0; i < 100 && File.Exists(file); i++) Thread.Sleep(100);
         Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public void SessionsBeyondTheLicensedMaximumAreRefused()
+    {
+        LicenceField.SetValue(SGLicenseManager.Instance, new GlobalLicense { IsValid = true, LicenseType = "unlimited", MaxSessions = 1 });
+        ConcurrentUsersManager.Init();
+        var item = new SpatialItem { ItemUser = new CatalogUser { Site = new Catalog.CatalogApiFixture().DefaultSite } };
+        HttpContext Session(string id)
+        {
+            var context = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+            context.Request.Headers.Cookie = "SGSession=" + id;
+            return context;
+        }
+
+        ConcurrentUsersManager.SessionCheckin(Session("first"), item);
+        ConcurrentUsersManager.SessionCheckin(Session("first"), item);
+        Assert.Throws<SGConcurrentUsersException>(() => ConcurrentUsersManager.SessionCheckin(Session("second"), item));
+        Assert.True(ConcurrentUsersManager.IsSessionIdUsable("first", Session("first")));
+        Assert.False(ConcurrentUsersManager.IsSessionIdUsable("second", Session("second")));
+        ConcurrentUsersManager.Init();
     }
 }

@@ -410,8 +410,8 @@ SELECT MAX(Ver) FROM Version;
             { PublishLevelType.None.ToString(), Localization.L._("PublishLevelType_None") }, 
             { PublishLevelType.Private.ToString(), Localization.L._("PublishLevelType_Private") }, 
             { PublishLevelType.Group.ToString(), Localization.L._("PublishLevelType_Group") }, 
-            { PublishLevelType.BrineTro.ToString(), Localization.L._("PublishLevelType_Site") }, 
-            { PublishLevelType.Everyone.ToString(), Localization.L._("PublishLevelType_All") },
+            { PublishLevelType.Site.ToString(), Localization.L._("PublishLevelType_Site") }, 
+            { PublishLevelType.All.ToString(), Localization.L._("PublishLevelType_All") },
             { PublishLevelType.SelectedList.ToString(), Localization.L._("PublishLevelType_SelectedList") }
         };
 	}

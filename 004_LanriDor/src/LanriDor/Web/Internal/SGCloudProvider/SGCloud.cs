@@ -728,17 +728,17 @@ namespace LanriDor.Web.Internal.SGCloudProvider
             long remainingConcurrent = catalogSite.LimitSessionsFlag ? maxConcurrent - GetSiteCurrentSessions(catalogSite) : -1;
 
             long currentStorage = CatalogAPI.Instance.GetSiteTotalStorageSize(catalogSite);
-            string currentStorageStr = currentStorage.CalcFileSizeSuffix(false);
+            string currentStorageStr = Methods.CalcFileSizeSuffix(currentStorage, false);
 
             // MB convert to byte
             long maxStorageByte = catalogSite.LimitStorageFlag ? catalogSite.LimitStorageValueMB * 1024 * 1024 : 0;
-            string maxStorageStr = maxStorageByte.CalcFileSizeSuffix(false);
+            string maxStorageStr = Methods.CalcFileSizeSuffix(maxStorageByte, false);
 
             long remainingStorageByte = (maxStorageByte == 0 ? 0 : Math.Max(0, maxStorageByte - currentStorage));
             string remainingStorageStr = "";
             if (remainingStorageByte > 0)
             {
-                remainingStorageStr = remainingStorageByte.CalcFileSizeSuffix(false);
+                remainingStorageStr = Methods.CalcFileSizeSuffix(remainingStorageByte, false);
             }
 
             // return the token for user "viewer", if not viewer - we use the first valid token available

@@ -56,7 +56,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
 
             try
             {
-                Logger.Debug("Streamer.ProcessRequest() start: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("Streamer.ProcessRequest() start: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Debug);
 
                 var serviceValue = context.Request.Query["service"].ToString().Trim().ToLower();
                 // On the wmsserver path, any service value other than "wms" gets a 404. A missing
@@ -111,7 +111,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                     StatisticsAPI.Instance.AddStreamData(pair.Key.CatalogItem, StatisticsAPI.ParseServiceType(serviceName), user?.CatalogItem, userIP, sessionId, SFSSettings.Instance.GetPublicProjectLayer(context), pair.Value);
                 }
 
-                Logger.Debug("Streamer.ProcessRequest() end: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("Streamer.ProcessRequest() end: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Debug);
             }
             catch (NotSupportedException nsEx)
             {

@@ -96,7 +96,7 @@ namespace LanriDor.Web.Internal.TGProvider
         {
             try
             {
-                Logger.Debug("AsynchOperation.DoComletedWork start: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("AsynchOperation.DoComletedWork start: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Debug);
                 // Copies the native buffer right away, since the pointer is only known to be valid
                 // during this callback.
                 _resultDataBytes = new byte[dataSize];
@@ -158,7 +158,7 @@ namespace LanriDor.Web.Internal.TGProvider
                 // Runs on every path, including internal requests and exceptions, so
                 // StartAsyncWork always resumes once this callback fires.
                 _TaskCompletionSource!.SetResult();
-                Logger.Debug("AsynchOperation.DoComletedWork end: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("AsynchOperation.DoComletedWork end: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Debug);
             }
         }
 
@@ -171,7 +171,7 @@ namespace LanriDor.Web.Internal.TGProvider
         {
             try
             {
-                Logger.Debug("AsynchOperation.DoCheckWork start: " + _context?.Request.GetDisplayUrl() + ", map name: " + mapName, logLevel: LogLevel.Trace);
+                Logger.Debug("AsynchOperation.DoCheckWork start: " + _context?.Request.GetDisplayUrl() + ", map name: " + mapName, logLevel: LogLevel.Debug);
                 if (_internalRequest)
                 {
                     return 0;
@@ -289,7 +289,7 @@ namespace LanriDor.Web.Internal.TGProvider
                     Logger.Error(msg);
                 }
 
-                Logger.Debug($"AsynchOperation.DoCheckWork end: {_context?.Request.GetDisplayUrl()}, full path: {fullPath}, file exist: {fileExist}", logLevel: LogLevel.Trace);
+                Logger.Debug($"AsynchOperation.DoCheckWork end: {_context?.Request.GetDisplayUrl()}, full path: {fullPath}, file exist: {fileExist}", logLevel: LogLevel.Debug);
                 if (fileExist)
                 {
                     return 0;

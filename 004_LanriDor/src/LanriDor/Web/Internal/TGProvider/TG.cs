@@ -18,7 +18,7 @@ namespace LanriDor.Web.Internal.TGProvider
 
         public async Task ProcessRequest(HttpContext context, string internalRequest = null)
         {
-            Logger.Debug("TGHandler.BeginProcessRequest: " + UriHelper.GetDisplayUrl(context.Request), null, null, null, LogLevel.Trace);
+            Logger.Debug("TGHandler.BeginProcessRequest: " + UriHelper.GetDisplayUrl(context.Request), null, null, null, LogLevel.Debug);
 
             SGRequestHandler.CheckServerAllowed(context);
 
