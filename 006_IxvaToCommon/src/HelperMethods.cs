@@ -12,6 +12,14 @@ namespace IxvaTo.Common
     public static class HelperMethods
     {
         /// <summary>
+        /// The member of T that the text names, case ignored; throws ArgumentException when none does.
+        /// </summary>
+        public static T EnumParse<T>(this string value) where T : struct, Enum
+        {
+            return Enum.Parse<T>(value, true);
+        }
+
+        /// <summary>
         /// https://stackoverflow.com/questions/6041332/best-way-to-check-if-a-string-is-json-or-not
         /// </summary>
         /// <param name="inputString"></param>

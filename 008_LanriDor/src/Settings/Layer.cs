@@ -82,6 +82,53 @@ public class Layer
 
     public bool Enabled { get; set; }
 
+    /// <summary>
+    /// The layer whose data this one shows (a layer of a project), or null.
+    /// </summary>
+    public Layer ParentLayer { get; set; }
+
+    /// <summary>
+    /// Whether the requesting user may write to the layer (set per request).
+    /// </summary>
+    public bool Editable { get; set; }
+
+    /// <summary>
+    /// The key of the layer's XML namespace in SFSSettings.Namespaces.
+    /// </summary>
+    public string Namespace { get; set; } = Names.SG.ToLower();
+
+    public string CatalogIDDescription => CatalogItem?.CatalogIDDescription;
+
+    public long MaximumRequestSize => CatalogItem?.MaximumRequestSize ?? 0;
+
+    /// <summary>
+    /// Whether the layer's source projection is geographic (lat/lon).
+    /// </summary>
+    public bool IsLatLon => CatalogItem?.SourceGeoInformation?.ProjectionSource?.IsLatLon ?? false;
+
+    /// <summary>
+    /// The first of the spatial reference systems the layer is served in.
+    /// </summary>
+    public string DefaultSRS => SupportedSRS?.FirstOrDefault();
+
+    /// <summary>
+    /// The names the layer answers to, escaped for XML: the given name (or the layer's), then its
+    /// aliases that are not deleted.
+    /// </summary>
+    public List<string> GetXMLEscapedLayerNames(string layerName, ServerSite site)
+    {
+        var names = new List<string> { layerName ?? Name };
+        foreach (var alias in new[] { CatalogItem?.Alias1, CatalogItem?.Alias2 })
+        {
+            if (alias != null && !alias.IsDeleted && !string.IsNullOrEmpty(alias.Alias) && !names.Contains(alias.Alias))
+            {
+                names.Add(alias.Alias);
+            }
+        }
+
+        return names.Select(x => System.Security.SecurityElement.Escape(x)).ToList();
+    }
+
     public long SuggestedBlockSize => CatalogItem?.SuggestedBlockSize ?? 0;
 
     /// <summary>

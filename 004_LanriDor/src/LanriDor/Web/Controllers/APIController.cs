@@ -514,7 +514,7 @@ namespace LanriDor.Web.Controllers
             {
                 // The full exception is recorded in the message log, while the caller receives
                 // only the generic localized error.
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Site_CreateError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.CreateSite, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Site_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CreateSite, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Site_CreateError"));
             }
         }
@@ -636,7 +636,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Site_UpdateError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.UpdateSite, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Site_UpdateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.UpdateSite, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Site_UpdateError"));
             }
         }
@@ -700,7 +700,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {               
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_FetchError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.CatalogExplorerFetchUserGroups, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_FetchError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CatalogExplorerFetchUserGroups, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Group_FetchError"));
             }
         }
@@ -830,7 +830,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_CreateError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.CreateGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CreateGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Group_CreateError"));
             }
         }
@@ -960,7 +960,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_UpdateError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.UpdateGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_UpdateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.UpdateGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Group_UpdateError"));
             }
         }
@@ -1028,7 +1028,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_FetchError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.CatalogExplorerFetchUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_FetchError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CatalogExplorerFetchUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_User_FetchError"));
             }
         }
@@ -1204,7 +1204,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_CreateError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.CreateUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CreateUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_User_CreateError"));
             }
         }
@@ -1394,7 +1394,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_UpdateError"), exp.ParseException(), OperationTypeEnum.WebClient, OperationEnum.UpdateUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_UpdateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.UpdateUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_User_UpdateError"));
             }
         }

@@ -45,7 +45,7 @@ namespace LanriDor.Web.Controllers
                 {
                     sw = new System.Diagnostics.Stopwatch();
                     context.Items["DEBUG_3DML_REQUESTS"] = sw;
-                    IxvaTo.Common.Logger.Admin($"Debug B3DM request [B3DM.Start B3DM.ProcessRequest]: {sw.Elapsed}, IDENTIFIER: {context.Items["DEBUG_IDENTIFIER"]}");
+                    LanriDor.Logger.Admin($"Debug B3DM request [B3DM.Start B3DM.ProcessRequest]: {sw.Elapsed}, IDENTIFIER: {context.Items["DEBUG_IDENTIFIER"]}");
                     sw.Start();
                 }
 
@@ -96,11 +96,11 @@ namespace LanriDor.Web.Controllers
                 if (SGServerInit.DEBUG_3DML_REQUESTS)
                 {
                     sw = (System.Diagnostics.Stopwatch)context.Items["DEBUG_3DML_REQUESTS"];
-                    IxvaTo.Common.Logger.Admin($"Debug B3DM request [B3DM.SGSInitDone B3DM.ProcessRequest]: {sw.Elapsed}, IDENTIFIER: {context.Items["DEBUG_IDENTIFIER"]}");
+                    LanriDor.Logger.Admin($"Debug B3DM request [B3DM.SGSInitDone B3DM.ProcessRequest]: {sw.Elapsed}, IDENTIFIER: {context.Items["DEBUG_IDENTIFIER"]}");
                 }
 
                 // To show notification popup to enable default auth (only once)
-                if (item.PublishLevelRead.GetPublishLevelType() == PublishLevelType.Anonymous)
+                if (item.PublishLevelRead.GetPublishLevelType() == PublishLevelType.All)
                 {
                     // The header is added only if it is absent, so it is never sent twice on one
                     // response.
@@ -147,7 +147,7 @@ namespace LanriDor.Web.Controllers
                 {
                     sw = (System.Diagnostics.Stopwatch)context.Items["DEBUG_3DML_REQUESTS"];
                     sw.Stop();
-                    IxvaTo.Common.Logger.Admin($"Debug B3DM request [B3DM.End B3DM.ProcessRequest]: {sw.Elapsed}, IDENTIFIER: {context.Items["DEBUG_IDENTIFIER"]}");
+                    LanriDor.Logger.Admin($"Debug B3DM request [B3DM.End B3DM.ProcessRequest]: {sw.Elapsed}, IDENTIFIER: {context.Items["DEBUG_IDENTIFIER"]}");
                 }
 
                 return Ok();
@@ -194,7 +194,7 @@ namespace LanriDor.Web.Controllers
                 await context.Response.WriteAsync(JObject.FromObject(
                     new
                     {
-                        error = LayerErrorType.LayerNotFound.ToString(),
+                        error = LayerErrorType.NotFound.ToString(),
                         reason = string.Format(Localization.L._("B3DM_LayerNotFound"), resourceName)
                     }).ToString());
                 return null;
@@ -205,7 +205,7 @@ namespace LanriDor.Web.Controllers
                 await context.Response.WriteAsync(JObject.FromObject(
                     new
                     {
-                        error = LayerErrorType.AccessDenied.ToString(),
+                        error = LayerErrorType.NotAuthorized.ToString(),
                         reason = string.Format(Localization.L._("B3DM_LayerNotAuthorized"), resourceName)
                     }).ToString());
                 return null;

@@ -54,7 +54,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                 return null;
 
             string tableName = null;
-            if (parentLayer.CatalogItem.Type == Catalog.Model.SpatialItemType.Mesh_3DML)
+            if (parentLayer.CatalogItem.Type == Catalog.Model.SpatialItemType.Mesh3DML)
             {
                 using (var dataAdapter = parentLayer.DataSource.GetAdapterInstance<ILayerProvider>())
                 {

@@ -28,29 +28,29 @@ namespace LanriDor.Web.Internal.StreamerProvider
                 Dictionary<string, SpatialItemType> ret = new Dictionary<string, SpatialItemType>();
                 ret.Add(Localization.L._("LayersType_Unsupported"), SpatialItemType.Unsupported);
                 ret.Add(Localization.L._("LayersType_TerraBuilderProject"), SpatialItemType.TerraBuilderProject);
-                ret.Add(Localization.L._("LayersType_ElevationLayer"), SpatialItemType.ElevationRaster);
+                ret.Add(Localization.L._("LayersType_ElevationLayer"), SpatialItemType.Elevation);
                 ret.Add(Localization.L._("LayersType_ImageryLayer"), SpatialItemType.Imagery);
                 ret.Add(Localization.L._("LayersType_UnknownRaster"), SpatialItemType.Raster);
                 ret.Add(Localization.L._("LayersType_FeatureComplex"), SpatialItemType.Feature);
-                ret.Add(Localization.L._("LayersType_FeaturePoint"), SpatialItemType.PointLayer);
-                ret.Add(Localization.L._("LayersType_FeatureLine"), SpatialItemType.LineLayer);
-                ret.Add(Localization.L._("LayersType_FeaturePolygon"), SpatialItemType.PolygonLayer);
-                ret.Add(Localization.L._("LayersType_TerraExplorerMobileProject"), SpatialItemType.TerraExplorerMobileProject);
-                ret.Add(Localization.L._("LayersType_TerraExplorerWebProject"), SpatialItemType.TerraExplorerWebProject);
-                ret.Add(Localization.L._("LayersType_RasterComplex"), SpatialItemType.RasterFolder);
+                ret.Add(Localization.L._("LayersType_FeaturePoint"), SpatialItemType.FeaturePoint);
+                ret.Add(Localization.L._("LayersType_FeatureLine"), SpatialItemType.FeatureLine);
+                ret.Add(Localization.L._("LayersType_FeaturePolygon"), SpatialItemType.FeaturePolygon);
+                ret.Add(Localization.L._("LayersType_TerraExplorerMobileProject"), SpatialItemType.TerraExplorerProjectMobile);
+                ret.Add(Localization.L._("LayersType_TerraExplorerWebProject"), SpatialItemType.TerraExplorerProjectWeb);
+                ret.Add(Localization.L._("LayersType_RasterComplex"), SpatialItemType.RasterComplex);
                 ret.Add(Localization.L._("LayersType_CityBuilderProject"), SpatialItemType.CityBuilderProject);
-                ret.Add(Localization.L._("LayersType_Mesh3DML"), SpatialItemType.Mesh_3DML);
-                ret.Add(Localization.L._("LayersType_MeshPhotoMesh"), SpatialItemType.Mesh_PhotoMesh);
-                ret.Add(Localization.L._("LayersType_OSM"), SpatialItemType.OpenStreetMap);
-                ret.Add(Localization.L._("LayersType_PointCloudLayer"), SpatialItemType.PointCloudLayer);
-                ret.Add(Localization.L._("LayersType_ResourcesFolder"), SpatialItemType.Resources);
+                ret.Add(Localization.L._("LayersType_Mesh3DML"), SpatialItemType.Mesh3DML);
+                ret.Add(Localization.L._("LayersType_MeshPhotoMesh"), SpatialItemType.MeshPhotoMesh);
+                ret.Add(Localization.L._("LayersType_OSM"), SpatialItemType.OSM);
+                ret.Add(Localization.L._("LayersType_PointCloudLayer"), SpatialItemType.PointCloud);
+                ret.Add(Localization.L._("LayersType_ResourcesFolder"), SpatialItemType.ResourcesFolder);
                 ret.Add(Localization.L._("LayersType_KMZ"), SpatialItemType.KMZ);
-                ret.Add(Localization.L._("LayersType_KMLKMZ"), SpatialItemType.KMLKMZ);
+                ret.Add(Localization.L._("LayersType_KMLKMZ"), SpatialItemType.KML);
                 ret.Add(Localization.L._("LayersType_TerraExplorerProject"), SpatialItemType.TerraExplorerProject);
                 ret.Add(Localization.L._("LayersType_Project"), SpatialItemType.Project);
-                ret.Add(Localization.L._("LayersType_Raster"), SpatialItemType.Raster_folder);
-                ret.Add(Localization.L._("LayersType_FeatureLayer"), SpatialItemType.Feature_folder);
-                ret.Add(Localization.L._("LayersType_3DMLLayer"), SpatialItemType.Mesh_folder);
+                ret.Add(Localization.L._("LayersType_Raster"), SpatialItemType.Raster);
+                ret.Add(Localization.L._("LayersType_FeatureLayer"), SpatialItemType.Feature);
+                ret.Add(Localization.L._("LayersType_3DMLLayer"), SpatialItemType.Mesh);
                 return ret;
             }
         }
@@ -75,12 +75,12 @@ namespace LanriDor.Web.Internal.StreamerProvider
             get
             {
                 Dictionary<string, string> ret = new Dictionary<string, string>();
-                ret.Add(PublishLevelType.Public.ToString(), Localization.L._("PublishLevelType_None"));
+                ret.Add(PublishLevelType.None.ToString(), Localization.L._("PublishLevelType_None"));
                 ret.Add(PublishLevelType.Private.ToString(), Localization.L._("PublishLevelType_Private"));
-                ret.Add(PublishLevelType.PublishToGroup.ToString(), Localization.L._("PublishLevelType_Group"));
-                ret.Add(PublishLevelType.PublishToSite.ToString(), Localization.L._("PublishLevelType_Site"));
-                ret.Add(PublishLevelType.PublishToAll.ToString(), Localization.L._("PublishLevelType_All"));
-                ret.Add(PublishLevelType.PublishToSelectedList.ToString(), Localization.L._("PublishLevelType_SelectedList"));
+                ret.Add(PublishLevelType.Group.ToString(), Localization.L._("PublishLevelType_Group"));
+                ret.Add(PublishLevelType.Site.ToString(), Localization.L._("PublishLevelType_Site"));
+                ret.Add(PublishLevelType.All.ToString(), Localization.L._("PublishLevelType_All"));
+                ret.Add(PublishLevelType.SelectedList.ToString(), Localization.L._("PublishLevelType_SelectedList"));
                 return ret;
             }
         }
@@ -126,7 +126,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
             {
                 Dictionary<string, string> ret = new Dictionary<string, string>();
                 ret.Add(CatalogDataSourceType.SG_Scanner.ToString(), Localization.L._("CatalogDataSourceType_SG_Scanner"));
-                ret.Add(CatalogDataSourceType.SGUpload.ToString(), Localization.L._("CatalogDataSourceType_SGUpload"));
+                ret.Add(CatalogDataSourceType.SG_Upload.ToString(), Localization.L._("CatalogDataSourceType_SGUpload"));
                 ret.Add(CatalogDataSourceType.OracleSpatialDatabase.ToString(), Localization.L._("CatalogDataSourceType_OracleSpatialDatabase"));
                 ret.Add(CatalogDataSourceType.OSM.ToString(), Localization.L._("CatalogDataSourceType_OSM"));
                 ret.Add(CatalogDataSourceType.PostgreSqlSpatialDatabase.ToString(), Localization.L._("CatalogDataSourceType_PostgreSqlSpatialDatabase"));
