@@ -1371,7 +1371,7 @@ public class SFSSettings
 		// following day, so an expiry on the 10th is first seen as expired on the 12th (UTC).
 		if (utcDateTime.Date > DateTime.MinValue.Date)
 		{
-			return utcDateTime.Date.AddDays(1.0) < DateTime.UtcNow.Date;
+			return utcDateTime.Date < DateTime.UtcNow.Date.AddDays(-1.0);
 		}
 		return false;
 	}

@@ -83,8 +83,10 @@ public class ServerCoreTests : IDisposable
             {
                 var group = new CatalogGroup { Name = "Editors", Site = site, IsActive = true, ExpireDate = DateTime.MaxValue };
                 session.Save(group);
-                session.Save(new CatalogUser { Username = "ann", Site = site, _Group = group, IsActive = true,
-                    ExpireDate = DateTime.MaxValue, Permission = session.Get<UserPermission>(3L) });
+                var ann = new CatalogUser { Username = "ann", Site = site, _Group = group, IsActive = true,
+                    ExpireDate = DateTime.MaxValue, Permission = session.Get<UserPermission>(3L) };
+                ann.SetNewPassword("secret", passwordNeverExpires: true);
+                session.Save(ann);
                 tx.Commit();
             }
             context.DatabaseContext.SessionFactory.Dispose();

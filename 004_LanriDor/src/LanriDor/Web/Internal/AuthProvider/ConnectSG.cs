@@ -4,7 +4,9 @@ using System.Text.RegularExpressions;
 using Catalog.Model;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
@@ -15,13 +17,75 @@ using LanriDor.Web.SGCustomMiddlewares;
 namespace LanriDor.Web.Internal.AuthProvider
 {
     /// <summary>
-    /// The sign-in cookie of the server: reads and replaces it, turns a user's permanent access
-    /// token (CatalogUser.AccessTokenKey) into a full cookie, and sets the cookies' SameSite mode
-    /// and domain from the settings.
+    /// Sign-in of catalog users and the server's sign-in cookie: signs a user in (the security
+    /// provider checks the password, the user's and site's state), reads and replaces the cookie,
+    /// turns a user's permanent access token (CatalogUser.AccessTokenKey) into a full cookie, and
+    /// sets the cookies' SameSite mode and domain from the settings.
     /// </summary>
     public class ConnectSG
     {
         private static readonly Regex PermanentTokenRegex = new Regex("^[0-9a-f]{32}$");
+
+        private readonly IConfiguration _configuration;
+        private readonly IDataProtectionProvider _dataProtectionProvider;
+        private readonly IOptionsMonitor<CookieAuthenticationOptions> _optionsMonitor;
+
+        public ConnectSG(IConfiguration configuration, IDataProtectionProvider dataProtectionProvider, IOptionsMonitor<CookieAuthenticationOptions> optionsMonitor)
+        {
+            _configuration = configuration;
+            _dataProtectionProvider = dataProtectionProvider;
+            _optionsMonitor = optionsMonitor;
+        }
+
+        /// <summary>
+        /// Signs a catalog user in to the request's site from the posted username and password
+        /// (form or query) and sets the sign-in cookie. With checkUpload the user must also be
+        /// allowed to publish (Publisher or above). Answers JSON: success, and the reason on failure
+        /// (status 401, or 403 when the user may not upload).
+        /// </summary>
+        public async Task ProcessRequest(HttpContext context, bool checkUpload)
+        {
+            var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
+            string username = form?["username"].FirstOrDefault() ?? context.Request.Query["username"].FirstOrDefault();
+            string password = form?["password"].FirstOrDefault() ?? context.Request.Query["password"].FirstOrDefault();
+            string site = context.Items["site"]?.ToString();
+
+            var result = new JObject();
+            if (SecurityProvider.Current.Authenticate(site, username, password, out LoginFailReason reason) == null)
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                result["success"] = false;
+                result["reason"] = reason.ToString();
+            }
+            else
+            {
+                CatalogUser user = SFSSettings.Instance.FindUserBySiteAndUsername(site, username).CatalogItem;
+                if (checkUpload && (user.Permission?.Id ?? 0) < (long)UserPermissionType.Publisher)
+                {
+                    context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                    result["success"] = false;
+                    result["reason"] = LoginFailReason.Failed.ToString();
+                }
+                else
+                {
+                    await SetCookie(context, user);
+                    result["success"] = true;
+                }
+            }
+
+            context.Response.ContentType = "application/json";
+            await context.Response.WriteAsync(result.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        /// <summary>
+        /// Signs the user in: the sign-in cookie goes on the response.
+        /// </summary>
+        public async Task SetCookie(HttpContext context, CatalogUser user)
+        {
+            var options = _optionsMonitor.Get(CookieAuthenticationDefaults.AuthenticationScheme);
+            var ticket = CreateTicket(user, options);
+            await context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, ticket.Principal, ticket.Properties);
+        }
 
         /// <summary>
         /// A permanent token has the form CatalogAPI.GenerateAccessToken gives: 32 lowercase hex
@@ -54,7 +118,15 @@ namespace LanriDor.Web.Internal.AuthProvider
             }
 
             var options = GetCookieOptions(context);
-            var userData = new JObject { ["PermanentToken"] = permanentToken, ["UserId"] = user.Id };
+            return options.TicketDataFormat.Protect(CreateTicket(user, options));
+        }
+
+        /// <summary>
+        /// The sign-in ticket of a catalog user, with the claims SecurityHelper.ParseCookie reads.
+        /// </summary>
+        private static AuthenticationTicket CreateTicket(CatalogUser user, CookieAuthenticationOptions options)
+        {
+            var userData = new JObject { ["PermanentToken"] = user.AccessTokenKey, ["UserId"] = user.Id, ["Site"] = user.Site?.Name };
             var expires = DateTimeOffset.UtcNow.Add(options.ExpireTimeSpan);
             var identity = new ClaimsIdentity(new[]
             {
@@ -65,8 +137,7 @@ namespace LanriDor.Web.Internal.AuthProvider
                 new Claim("LoginDate", DateTime.UtcNow.ToString("o"))
             }, CookieAuthenticationDefaults.AuthenticationScheme);
             var properties = new AuthenticationProperties { IsPersistent = true, ExpiresUtc = expires };
-            var ticket = new AuthenticationTicket(new ClaimsPrincipal(identity), properties, CookieAuthenticationDefaults.AuthenticationScheme);
-            return options.TicketDataFormat.Protect(ticket);
+            return new AuthenticationTicket(new ClaimsPrincipal(identity), properties, CookieAuthenticationDefaults.AuthenticationScheme);
         }
 
         /// <summary>
