@@ -45,6 +45,11 @@ namespace IxvaTo.Common
     {
         General = 1,
         NotFound = 2,
-        NotAuthorized = 3
+        NotAuthorized = 3,
+        // The ErrorType header values of the streamer: no layer named, none of the named layers
+        // readable, none of them visible
+        NotDefined = 4,
+        NonExistenceOrNoPermissions = 5,
+        AllHidden = 6
     }
 }

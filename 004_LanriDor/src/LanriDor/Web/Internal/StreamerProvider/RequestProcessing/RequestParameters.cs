@@ -145,9 +145,9 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
                 //DO NOT MAKE CHANGES BELOW unless you have a thorough understanding of the Server code base and how access control works!
 
                 //No {READ|DOWNLOAD} capability, no access!
-                if (SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.STREAM_READ, layer.CatalogItem, sgUser, true))
+                if (SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.Read, layer.CatalogItem, sgUser, true))
                 {
-                    layer.Editable = SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.STREAM_WRITE, layer.CatalogItem, sgUser);
+                    layer.Editable = SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.Write, layer.CatalogItem, sgUser);
                     validatedLayers.Add(layer);
                 }
             }

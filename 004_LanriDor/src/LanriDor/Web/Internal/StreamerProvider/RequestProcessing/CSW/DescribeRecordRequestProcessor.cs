@@ -35,12 +35,12 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
             }
 
             if (requestParameters.OutputFormat != "application/xml") {
-                throw new StreamerException(string.Format(CultureInfo.CurrentCulture, Localization.L._("StreamingCSW_OutputFormatNotSupported"), requestParameters.OutputFormat), outputParameter: "outputFormat");
+                throw new StreamerException(string.Format(CultureInfo.CurrentCulture, Localization.L._("StreamingCSW_OutputFormatNotSupported"), requestParameters.OutputFormat), ogcCode: null, locator: "outputFormat");
             }
 
             if (!string.Equals(requestParameters.SchemaLanguage, "XMLSCHEMA", StringComparison.InvariantCultureIgnoreCase)
                 && !string.Equals(requestParameters.SchemaLanguage, "http://www.w3.org/XML/Schema", StringComparison.InvariantCultureIgnoreCase)) {
-                throw new StreamerException(string.Format(CultureInfo.CurrentCulture, Localization.L._("StreamingCSW_SchemaLanguageNotSupported"), requestParameters.SchemaLanguage), outputParameter: "schemaLanguage");
+                throw new StreamerException(string.Format(CultureInfo.CurrentCulture, Localization.L._("StreamingCSW_SchemaLanguageNotSupported"), requestParameters.SchemaLanguage), ogcCode: null, locator: "schemaLanguage");
             }
 
             Context.Response.ContentType = "text/xml";

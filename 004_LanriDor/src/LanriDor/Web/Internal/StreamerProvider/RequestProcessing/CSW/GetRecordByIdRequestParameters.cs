@@ -31,10 +31,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
             OutputFormat = GetOutputFormat(ValueOrDefaultFromQueryString("outputFormat", "application/xml"));
             OutputSchema = ValueOrDefaultFromQueryString("OutputSchema", "http://www.opengis.net/cat/csw/2.0.2");
             if (Id.Count == 0) {
-                throw new StreamerException(string.Format(Localization.L._("StreamingCSW_ParameterMissing"), "Id"), errorCode: "MissingParameterValue", outputParameter: "Id");
+                throw new StreamerException(string.Format(Localization.L._("StreamingCSW_ParameterMissing"), "Id"), ogcCode: "MissingParameterValue", locator: "Id");
             }
             if (OutputSchema != "http://www.opengis.net/cat/csw/2.0.2") {
-                throw new StreamerException(string.Format(Localization.L._("StreamingCSW_OutputSchemaNotSupported"), OutputSchema), errorCode: "InvalidParameterValue", outputParameter: "OutputSchema");
+                throw new StreamerException(string.Format(Localization.L._("StreamingCSW_OutputSchemaNotSupported"), OutputSchema), ogcCode: "InvalidParameterValue", locator: "OutputSchema");
             }
         }
         private GetRecordByIdOutputFormat GetOutputFormat(string outputFormat)
@@ -47,7 +47,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
                         return GetRecordByIdOutputFormat.ApplicationXml;
                     }
                 default: {
-                        throw new StreamerException(string.Format(System.Globalization.CultureInfo.InvariantCulture, Localization.L._("StreamingCSW_OutputFormatNotSupported"), outputFormat), errorCode: "InvalidParameterValue", outputParameter: "OutputFormat");
+                        throw new StreamerException(string.Format(System.Globalization.CultureInfo.InvariantCulture, Localization.L._("StreamingCSW_OutputFormatNotSupported"), outputFormat), ogcCode: "InvalidParameterValue", locator: "OutputFormat");
                     }
             }
         }

@@ -64,7 +64,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
             }
             if (OutputSchema != "http://www.opengis.net/cat/csw/2.0.2")
             {
-                throw new StreamerException(string.Format(Localization.L._("StreamingCSW_OutputSchemaNotSupported"), OutputSchema), errorCode: "InvalidParameterValue", outputParameter: "OutputSchema");
+                throw new StreamerException(string.Format(Localization.L._("StreamingCSW_OutputSchemaNotSupported"), OutputSchema), ogcCode: "InvalidParameterValue", locator: "OutputSchema");
             }
         }
 
@@ -123,7 +123,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
                 }
                 default:
                 {
-                    throw new StreamerException(string.Format(System.Globalization.CultureInfo.InvariantCulture, Localization.L._("StreamingCSW_OutputFormatNotSupported"), outputFormat), errorCode: "InvalidParameterValue", outputParameter: "OutputFormat");
+                    throw new StreamerException(string.Format(System.Globalization.CultureInfo.InvariantCulture, Localization.L._("StreamingCSW_OutputFormatNotSupported"), outputFormat), ogcCode: "InvalidParameterValue", locator: "OutputFormat");
                 }
             }
         }

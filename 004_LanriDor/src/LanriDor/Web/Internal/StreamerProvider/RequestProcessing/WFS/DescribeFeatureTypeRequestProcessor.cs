@@ -36,27 +36,27 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
 
         private Dictionary<LanriDor.SFSDataAdapters.LayerType, String> _typesTranslations = new Dictionary<LanriDor.SFSDataAdapters.LayerType, String>()
         {
-            { LanriDor.SFSDataAdapters.LayerType.GeometryAssociation, "GeometryAssociationType" },
-            { LanriDor.SFSDataAdapters.LayerType.LineString, "LineStringPropertyType" },
-            { LanriDor.SFSDataAdapters.LayerType.MultiLineString, "MultiLineStringPropertyType" },
+            { LanriDor.SFSDataAdapters.LayerType.Collection, "GeometryAssociationType" },
+            { LanriDor.SFSDataAdapters.LayerType.Line, "LineStringPropertyType" },
+            { LanriDor.SFSDataAdapters.LayerType.Multiline, "MultiLineStringPropertyType" },
             { LanriDor.SFSDataAdapters.LayerType.Point, "PointPropertyType" },
-            { LanriDor.SFSDataAdapters.LayerType.MultiPoint, "MultiPointPropertyType" },
+            { LanriDor.SFSDataAdapters.LayerType.Multipoint, "MultiPointPropertyType" },
             { LanriDor.SFSDataAdapters.LayerType.Polygon, "PolygonPropertyType" },
-            { LanriDor.SFSDataAdapters.LayerType.MultiPolygon, "MultiPolygonPropertyType" },
-            { LanriDor.SFSDataAdapters.LayerType.Text, "GeometryAssociationType" },
+            { LanriDor.SFSDataAdapters.LayerType.Multipolygon, "MultiPolygonPropertyType" },
+            { LanriDor.SFSDataAdapters.LayerType.Unknown, "GeometryAssociationType" },
 
         };
 
         private Dictionary<LanriDor.SFSDataAdapters.LayerType, String> _typesTranslationsOgcCertified = new Dictionary<LanriDor.SFSDataAdapters.LayerType, String>()
         {
-            { LanriDor.SFSDataAdapters.LayerType.GeometryAssociation, "geometryAssociation" },
-            { LanriDor.SFSDataAdapters.LayerType.LineString, "lineStringProperty" },
-            { LanriDor.SFSDataAdapters.LayerType.MultiLineString, "multiLineStringProperty" },
+            { LanriDor.SFSDataAdapters.LayerType.Collection, "geometryAssociation" },
+            { LanriDor.SFSDataAdapters.LayerType.Line, "lineStringProperty" },
+            { LanriDor.SFSDataAdapters.LayerType.Multiline, "multiLineStringProperty" },
             { LanriDor.SFSDataAdapters.LayerType.Point, "pointProperty" },
-            { LanriDor.SFSDataAdapters.LayerType.MultiPoint, "multiPointProperty" },
+            { LanriDor.SFSDataAdapters.LayerType.Multipoint, "multiPointProperty" },
             { LanriDor.SFSDataAdapters.LayerType.Polygon, "polygonProperty" },
-            { LanriDor.SFSDataAdapters.LayerType.MultiPolygon, "multiPolygonProperty" },
-            { LanriDor.SFSDataAdapters.LayerType.Text, "geometryAssociation" },
+            { LanriDor.SFSDataAdapters.LayerType.Multipolygon, "multiPolygonProperty" },
+            { LanriDor.SFSDataAdapters.LayerType.Unknown, "geometryAssociation" },
 
         };
 
