@@ -42,6 +42,16 @@ namespace OSGeo.OSR
             return OSRImportFromEPSG(Handle, code);
         }
 
+        public int EPSGTreatsAsLatLong()
+        {
+            return OSREPSGTreatsAsLatLong(Handle);
+        }
+
+        public int EPSGTreatsAsNorthingEasting()
+        {
+            return OSREPSGTreatsAsNorthingEasting(Handle);
+        }
+
         public int ExportToWkt(out string argout, string[] options)
         {
             int err = OSRExportToWkt(Handle, out IntPtr p);
@@ -96,6 +106,8 @@ namespace OSGeo.OSR
         [DllImport(GdalLibrary.Name)] private static extern int OSRReference(IntPtr h);
         [DllImport(GdalLibrary.Name)] private static extern void OSRRelease(IntPtr h);
         [DllImport(GdalLibrary.Name)] private static extern int OSRImportFromEPSG(IntPtr h, int code);
+        [DllImport(GdalLibrary.Name)] private static extern int OSREPSGTreatsAsLatLong(IntPtr h);
+        [DllImport(GdalLibrary.Name)] private static extern int OSREPSGTreatsAsNorthingEasting(IntPtr h);
         [DllImport(GdalLibrary.Name)] private static extern int OSRExportToWkt(IntPtr h, out IntPtr wkt);
         [DllImport(GdalLibrary.Name)] private static extern int OSRExportToPrettyWkt(IntPtr h, out IntPtr wkt, int simplify);
         [DllImport(GdalLibrary.Name)] private static extern int OSRAutoIdentifyEPSG(IntPtr h);

@@ -38,5 +38,26 @@ namespace Catalog.Model
         /// The category's own name, decoded.
         /// </summary>
         public virtual string NameDecoded => Path == null ? null : HttpUtility.UrlDecode(Path.Substring(Path.LastIndexOf('\\') + 1));
+
+        /// <summary>
+        /// The decoded name, escaped for an XML attribute.
+        /// </summary>
+        public virtual string NameForXmlAttribute => GetNameForXmlAttribute(NameDecoded);
+
+        /// <summary>
+        /// The path with each name decoded, escaped for an XML attribute.
+        /// </summary>
+        public virtual string PathDecodedForXmlAttribute =>
+            Path == null ? null : GetNameForXmlAttribute(string.Join("\\", Array.ConvertAll(Path.Split('\\'), DecodeCategoryName)));
+
+        /// <summary>
+        /// A category name as the paths hold it (URL-encoded), decoded.
+        /// </summary>
+        public static string DecodeCategoryName(string name) => HttpUtility.UrlDecode(name);
+
+        /// <summary>
+        /// The text escaped for an XML attribute (either quote).
+        /// </summary>
+        public static string GetNameForXmlAttribute(string name) => System.Security.SecurityElement.Escape(name);
     }
 }

@@ -51,6 +51,24 @@ namespace UIBase
 
         public string WKT { get; private set; }
 
+        /// <summary>
+        /// Whether the EPSG system ("EPSG:4326", "urn:ogc:def:crs:EPSG::4326") orders its axes
+        /// latitude/longitude or northing/easting, so coordinates in its own units come reversed
+        /// (WMS 1.3, WMTS); CRS:84 and systems that are not EPSG codes are not.
+        /// </summary>
+        public static bool IsCoordinatesReversedInCrsUnits(string srs)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(srs ?? string.Empty, @"EPSG:(?::)?(\d+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (!match.Success)
+                return false;
+            using (SpatialReference sr = new SpatialReference(""))
+            {
+                if (sr.ImportFromEPSG(int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)) != 0)
+                    return false;
+                return sr.EPSGTreatsAsLatLong() != 0 || sr.EPSGTreatsAsNorthingEasting() != 0;
+            }
+        }
+
         private bool _isGeographic;
 
         private void Read(SpatialReference sr)
