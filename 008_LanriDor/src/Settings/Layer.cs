@@ -68,7 +68,7 @@ public class Layer
 
     public string ProjectionWKTFull { get; set; }
 
-    public List<LayerAttribute> Attributes { get; } = new List<LayerAttribute>();
+    public List<LayerAttribute> Attributes { get; set; } = new List<LayerAttribute>();
 
     public SerializableStringDictionary<object> Properties { get; set; } = new SerializableStringDictionary<object>();
 
@@ -129,7 +129,7 @@ public class Layer
         return names.Select(x => System.Security.SecurityElement.Escape(x)).ToList();
     }
 
-    public long SuggestedBlockSize => CatalogItem?.SuggestedBlockSize ?? 0;
+    public double SuggestedBlockSize => CatalogItem?.SuggestedBlockSize ?? 0;
 
     /// <summary>
     /// Cache entries made before this time are stale (see IsTimeExpired).

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS;
+using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System;
 using System.Threading.Tasks;

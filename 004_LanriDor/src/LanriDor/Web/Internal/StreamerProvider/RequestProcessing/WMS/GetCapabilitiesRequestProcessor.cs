@@ -329,9 +329,9 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
                 {
                     templ = SRS_130_TEMPLATE;
                 }
-                foreach (string srs in layer.SupportedSRS)
+                foreach (string supportedSrs in layer.SupportedSRS)
                 {
-                    result.AppendFormat(templ, srs);
+                    result.AppendFormat(templ, supportedSrs);
                 }
 
 
