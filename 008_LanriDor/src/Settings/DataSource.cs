@@ -10,9 +10,9 @@ public class DataSource
 {
     public string Name { get; set; }
 
-    public string TypeName { get; set; }
+    public string DataAdapterClassName { get; set; }
 
-    public string[] Values { get; set; }
+    public string[] ConnectionParameters { get; set; }
 
     /// <summary>
     /// Whether the adapter reads its source on each request (its DataAdapter attribute; true without one).
@@ -21,13 +21,13 @@ public class DataSource
     {
         get
         {
-            Type type = TypeName == null ? null : Type.GetType(TypeName);
+            Type type = DataAdapterClassName == null ? null : Type.GetType(DataAdapterClassName);
             return type == null || ((DataAdapterAttribute)Attribute.GetCustomAttribute(type, typeof(DataAdapterAttribute)))?.Dynamic != false;
         }
     }
 
     public T GetAdapterInstance<T>() where T : class
     {
-        return new DataAdapterReflectionHelper(TypeName).GetAdapterInstance<T>(Values);
+        return new DataAdapterReflectionHelper(DataAdapterClassName).GetAdapterInstance<T>(ConnectionParameters);
     }
 }

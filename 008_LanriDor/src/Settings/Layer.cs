@@ -14,6 +14,14 @@ public class Layer
 
     public DataSource DataSource { get; set; }
 
+    /// <summary>
+    /// Serves the layer from another data source than its catalog item's (a mesh layer's feature table).
+    /// </summary>
+    public void SetCustomDataSource(DataSource dataSource)
+    {
+        DataSource = dataSource;
+    }
+
     public string ID { get; set; }
 
     public string Name { get; set; }

@@ -147,7 +147,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
                 //No {READ|DOWNLOAD} capability, no access!
                 if (SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.Read, layer.CatalogItem, sgUser, true))
                 {
-                    layer.Editable = SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.Write, layer.CatalogItem, sgUser);
+                    layer.Editable = SFSSettings.Instance.IsLayerAllowed(Context, LayerAccessType.Write, layer.CatalogItem, sgUser, true);
                     validatedLayers.Add(layer);
                 }
             }

@@ -60,7 +60,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
 
         };
 
-        private static Boolean CERTIFICATION_MODE = ConfigurationManager.AppSettings["Cert"] == "1" ? true : false;
+        private static Boolean CERTIFICATION_MODE = IxvaTo.Common.SGConfigurationManager.AppSettings["Cert"] == "1" ? true : false;
 
         public DescribeFeatureTypeRequestProcessor(HttpContext context, Version version, string postBodyString) : base(context, version, postBodyString)
         {
