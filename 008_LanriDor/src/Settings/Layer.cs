@@ -14,6 +14,14 @@ public class Layer
 
     public DataSource DataSource { get; set; }
 
+    /// <summary>
+    /// Serves the layer from another data source than its catalog item's (a mesh layer's feature table).
+    /// </summary>
+    public void SetCustomDataSource(DataSource dataSource)
+    {
+        DataSource = dataSource;
+    }
+
     public string ID { get; set; }
 
     public string Name { get; set; }
@@ -68,7 +76,7 @@ public class Layer
 
     public string ProjectionWKTFull { get; set; }
 
-    public List<LayerAttribute> Attributes { get; } = new List<LayerAttribute>();
+    public List<LayerAttribute> Attributes { get; set; } = new List<LayerAttribute>();
 
     public SerializableStringDictionary<object> Properties { get; set; } = new SerializableStringDictionary<object>();
 
@@ -82,7 +90,54 @@ public class Layer
 
     public bool Enabled { get; set; }
 
-    public long SuggestedBlockSize => CatalogItem?.SuggestedBlockSize ?? 0;
+    /// <summary>
+    /// The layer whose data this one shows (a layer of a project), or null.
+    /// </summary>
+    public Layer ParentLayer { get; set; }
+
+    /// <summary>
+    /// Whether the requesting user may write to the layer (set per request).
+    /// </summary>
+    public bool Editable { get; set; }
+
+    /// <summary>
+    /// The key of the layer's XML namespace in SFSSettings.Namespaces.
+    /// </summary>
+    public string Namespace { get; set; } = Names.SG.ToLower();
+
+    public string CatalogIDDescription => CatalogItem?.CatalogIDDescription;
+
+    public long MaximumRequestSize => CatalogItem?.MaximumRequestSize ?? 0;
+
+    /// <summary>
+    /// Whether the layer's source projection is geographic (lat/lon).
+    /// </summary>
+    public bool IsLatLon => CatalogItem?.SourceGeoInformation?.ProjectionSource?.IsLatLon ?? false;
+
+    /// <summary>
+    /// The first of the spatial reference systems the layer is served in.
+    /// </summary>
+    public string DefaultSRS => SupportedSRS?.FirstOrDefault();
+
+    /// <summary>
+    /// The names the layer answers to, escaped for XML: the given name (or the layer's), then its
+    /// aliases that are not deleted.
+    /// </summary>
+    public List<string> GetXMLEscapedLayerNames(string layerName, ServerSite site)
+    {
+        var names = new List<string> { layerName ?? Name };
+        foreach (var alias in new[] { CatalogItem?.Alias1, CatalogItem?.Alias2 })
+        {
+            if (alias != null && !alias.IsDeleted && !string.IsNullOrEmpty(alias.Alias) && !names.Contains(alias.Alias))
+            {
+                names.Add(alias.Alias);
+            }
+        }
+
+        return names.Select(x => System.Security.SecurityElement.Escape(x)).ToList();
+    }
+
+    public double SuggestedBlockSize => CatalogItem?.SuggestedBlockSize ?? 0;
 
     /// <summary>
     /// Cache entries made before this time are stale (see IsTimeExpired).

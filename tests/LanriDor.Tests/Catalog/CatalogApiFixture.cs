@@ -12,7 +12,7 @@ namespace LanriDor.Tests.Catalog;
 /// <summary>
 /// The one catalog of the test process behind CatalogAPI.Instance (a process-wide singleton), set
 /// up as the server does: localization, settings SharedDataPath and CatalogDBType, the .VER files in the working
-/// folder, the three databases made by the database tool, and a default site with its base KML configuration.
+/// folder, the three databases made by the database tool, with their preloaded default site and its base KML configuration.
 /// </summary>
 public class CatalogApiFixture
 {
@@ -65,8 +65,8 @@ public class CatalogApiFixture
         using (var session = CatalogContextFactory.BuildContextFromFile(db.ConnectionString, postgres ? DatabaseType.PostgreSql : DatabaseType.Sqlite).DatabaseContext.SessionFactory.OpenSession())
         using (var tx = session.BeginTransaction())
         {
-            _defaultSite = new CatalogSite { Name = "Default", IsDefault = true, IsActive = true, ExpireDate = DateTime.MaxValue.Date };
-            session.Save(_defaultSite);
+            // The create script preloads the default site
+            _defaultSite = session.QueryOver<CatalogSite>().Where(s => s.IsDefault).SingleOrDefault();
             session.Save(new TE4WConfigFile { Name = "DefaultKml", Site = _defaultSite, XmlValue = BaseKml, IsBaseConfig = true });
             tx.Commit();
         }

@@ -13,6 +13,7 @@ using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
 using LanriDor.SFSDataAdapters;
 using LanriDor.Tests.Adapters;
+using Microsoft.AspNetCore.Http;
 
 namespace LanriDor.Tests.Core;
 
@@ -84,8 +85,10 @@ public class ServerCoreTests : IDisposable
             {
                 var group = new CatalogGroup { Name = "Editors", Site = site, IsActive = true, ExpireDate = DateTime.MaxValue };
                 session.Save(group);
-                session.Save(new CatalogUser { Username = "ann", Site = site, _Group = group, IsActive = true,
-                    ExpireDate = DateTime.MaxValue, Permission = session.Get<UserPermission>(3L) });
+                var ann = new CatalogUser { Username = "ann", Site = site, _Group = group, IsActive = true,
+                    ExpireDate = DateTime.MaxValue, Permission = session.Get<UserPermission>(3L) };
+                ann.SetNewPassword("secret", passwordNeverExpires: true);
+                session.Save(ann);
                 tx.Commit();
             }
             context.DatabaseContext.SessionFactory.Dispose();
@@ -174,5 +177,26 @@ public class ServerCoreTests : IDisposable
         Thread.Sleep(10);
         layer.InvalidateCache(layer.CacheFullPath);
         Assert.False(tree.IsEmpty(west));
+    }
+
+    [Fact]
+    public void SessionsBeyondTheLicensedMaximumAreRefused()
+    {
+        LicenceField.SetValue(SGLicenseManager.Instance, new GlobalLicense { IsValid = true, LicenseType = "unlimited", MaxSessions = 1 });
+        ConcurrentUsersManager.Init();
+        var item = new SpatialItem { ItemUser = new CatalogUser { Site = new Catalog.CatalogApiFixture().DefaultSite } };
+        HttpContext Session(string id)
+        {
+            var context = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+            context.Request.Headers.Cookie = "SGSession=" + id;
+            return context;
+        }
+
+        ConcurrentUsersManager.SessionCheckin(Session("first"), item);
+        ConcurrentUsersManager.SessionCheckin(Session("first"), item);
+        Assert.Throws<SGConcurrentUsersException>(() => ConcurrentUsersManager.SessionCheckin(Session("second"), item));
+        Assert.True(ConcurrentUsersManager.IsSessionIdUsable("first", Session("first")));
+        Assert.False(ConcurrentUsersManager.IsSessionIdUsable("second", Session("second")));
+        ConcurrentUsersManager.Init();
     }
 }

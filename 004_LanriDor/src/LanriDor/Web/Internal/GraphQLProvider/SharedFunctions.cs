@@ -19,7 +19,6 @@ using Common = IxvaTo.Common;
 using HotChocolate;
 using System.Net;
 
-using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider
 {
     /// <summary>

@@ -17,6 +17,7 @@ using System.Text.RegularExpressions;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing.Mesh;
 using System.Linq;
 using Catalog.StatisticsAPI;
+using FieldDetails = Catalog.Model.FieldDetails;
 using LanriDor.Web.SGCustomMiddlewares;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing;
 using LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS;
@@ -55,7 +56,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
 
             try
             {
-                Logger.Debug("Streamer.ProcessRequest() start: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("Streamer.ProcessRequest() start: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Debug);
 
                 var serviceValue = context.Request.Query["service"].ToString().Trim().ToLower();
                 // On the wmsserver path, any service value other than "wms" gets a 404. A missing
@@ -110,7 +111,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                     StatisticsAPI.Instance.AddStreamData(pair.Key.CatalogItem, StatisticsAPI.ParseServiceType(serviceName), user?.CatalogItem, userIP, sessionId, SFSSettings.Instance.GetPublicProjectLayer(context), pair.Value);
                 }
 
-                Logger.Debug("Streamer.ProcessRequest() end: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("Streamer.ProcessRequest() end: " + context.Request?.GetDisplayUrl(), logLevel: LogLevel.Debug);
             }
             catch (NotSupportedException nsEx)
             {
@@ -164,7 +165,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                         System.Globalization.CultureInfo.CurrentCulture,
                         Localization.L._("Streaming_UnexpectedError"),
                         context.Request.GetDisplayUrl()
-                    ), ex, context.GetSiteName());
+                    ), ex, Methods.GetSiteName(context));
                 }
                 else
                 {
@@ -172,7 +173,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                         System.Globalization.CultureInfo.CurrentCulture,
                         Localization.L._("Streaming_UnexpectedError"),
                         postBodyString
-                    ), ex, context.GetSiteName());
+                    ), ex, Methods.GetSiteName(context));
                 }
             }
 

@@ -96,7 +96,7 @@ namespace LanriDor.Web.Internal.TGProvider
         {
             try
             {
-                Logger.Debug("AsynchOperation.DoComletedWork start: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("AsynchOperation.DoComletedWork start: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Debug);
                 // Copies the native buffer right away, since the pointer is only known to be valid
                 // during this callback.
                 _resultDataBytes = new byte[dataSize];
@@ -150,7 +150,7 @@ namespace LanriDor.Web.Internal.TGProvider
                 // Keeps a failed response cached for only 10 seconds so a temporary error is not
                 // served for long.
                 Settings.SetCacheExpiration(_context, DateTime.UtcNow.AddSeconds(10));
-                Logger.Error("DoComletedWork", ex, _context.GetSiteName());
+                Logger.Error("DoComletedWork", ex, Methods.GetSiteName(_context));
             }
             finally
             {
@@ -158,7 +158,7 @@ namespace LanriDor.Web.Internal.TGProvider
                 // Runs on every path, including internal requests and exceptions, so
                 // StartAsyncWork always resumes once this callback fires.
                 _TaskCompletionSource!.SetResult();
-                Logger.Debug("AsynchOperation.DoComletedWork end: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Trace);
+                Logger.Debug("AsynchOperation.DoComletedWork end: " + _context.Request.GetDisplayUrl(), logLevel: LogLevel.Debug);
             }
         }
 
@@ -171,7 +171,7 @@ namespace LanriDor.Web.Internal.TGProvider
         {
             try
             {
-                Logger.Debug("AsynchOperation.DoCheckWork start: " + _context?.Request.GetDisplayUrl() + ", map name: " + mapName, logLevel: LogLevel.Trace);
+                Logger.Debug("AsynchOperation.DoCheckWork start: " + _context?.Request.GetDisplayUrl() + ", map name: " + mapName, logLevel: LogLevel.Debug);
                 if (_internalRequest)
                 {
                     return 0;
@@ -285,11 +285,11 @@ namespace LanriDor.Web.Internal.TGProvider
                 }
                 else
                 {
-                    var msg = string.Format("Layer {0} is missing resource files on disk", mapName, _context.GetSiteName());
+                    var msg = string.Format("Layer {0} is missing resource files on disk", mapName, Methods.GetSiteName(_context));
                     Logger.Error(msg);
                 }
 
-                Logger.Debug($"AsynchOperation.DoCheckWork end: {_context?.Request.GetDisplayUrl()}, full path: {fullPath}, file exist: {fileExist}", logLevel: LogLevel.Trace);
+                Logger.Debug($"AsynchOperation.DoCheckWork end: {_context?.Request.GetDisplayUrl()}, full path: {fullPath}, file exist: {fileExist}", logLevel: LogLevel.Debug);
                 if (fileExist)
                 {
                     return 0;
@@ -301,7 +301,7 @@ namespace LanriDor.Web.Internal.TGProvider
             {
                 _layer = null;
                 Settings.SetCacheExpiration(_context!, DateTime.UtcNow.AddSeconds(10));
-                Logger.Error("DoCheckWork", ex, _context.GetSiteName());
+                Logger.Error("DoCheckWork", ex, Methods.GetSiteName(_context));
                 return 2; //Unexpected error
             }
         }

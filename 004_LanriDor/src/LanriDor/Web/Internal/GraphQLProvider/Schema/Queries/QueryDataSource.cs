@@ -19,7 +19,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;
-using Path = System.IO.Path;
 
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries;
 

@@ -22,7 +22,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using HotChocolate.Language;
 using Microsoft.AspNetCore.Http;
-using Path = System.IO.Path;
 namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 {
     /// <summary>
