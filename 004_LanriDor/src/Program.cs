@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Authentication.Cookies;
 using LanriDor.Web.Internal;
+using LanriDor.Web.Internal.GraphQLProvider;
 using LanriDor.Web.SGCustomMiddlewares;
 
 // The web server: settings, data protection and localization (AppConfigurationInitializer), cookie
@@ -10,7 +11,7 @@ AppConfigurationInitializer.ConfigureBuilder(builder, args);
 
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
 builder.Services.AddControllers();
-// GraphQLInitializer.Initialize(builder); -- comes in with GraphQLProvider/GraphQLInitializer.cs
+GraphQLInitializer.Initialize(builder);
 
 var app = builder.Build();
 AppConfigurationInitializer.ConfigureApp(builder, app);
@@ -38,6 +39,6 @@ app.UseCustomAuthMiddleware();
 app.UseDefaultPageFallbackMiddleware();
 
 app.MapControllers();
-// app.MapGraphQL(); -- comes in with GraphQLProvider/GraphQLInitializer.cs
+app.MapGraphQL();
 
 app.Run();

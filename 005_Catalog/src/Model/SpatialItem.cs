@@ -116,6 +116,19 @@ namespace Catalog.Model
         public virtual long MaxRequestDefault => 0;
 
         /// <summary>
+        /// The maximum request sizes a layer of the given block width may take, label to value in
+        /// metres: unlimited (0), then each block width of the table not smaller than the block.
+        /// </summary>
+        public virtual Dictionary<string, string> GetMaxRequestByBlockWidth(string blockWidth, string unlimitedText)
+        {
+            var result = new Dictionary<string, string> { { unlimitedText, "0" } };
+            long width = long.Parse(blockWidth, System.Globalization.CultureInfo.InvariantCulture);
+            foreach (var kvp in CatalogAPI.BLOCK_WIDTH_VALUES.Where(kvp => kvp.Value >= width))
+                result[kvp.Key] = kvp.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return result;
+        }
+
+        /// <summary>
         /// The contained layer ids of a fly project, as JSON.
         /// </summary>
         public virtual string FlyContainedLayersArray { get; set; }

@@ -45,6 +45,11 @@ namespace Catalog.Model
         KML = 0x3 << 21, // When checking time, its { kml, kmz }
         Open3DML = 0x1 << 23, // .o3dml
         Mesh3DGS = 0x1 << 24,  // .3dgs
+        LocalModel3DPackage = 0x1 << 25, // 3D model package, served as 3D tiles and scene layers
+        Map3DPackage = 0x1 << 26, // i3s scene layer package
+        LocalMap3DPackage = 0x1 << 27, // local 3D map package
+        CesiumTileset = 0x1 << 28, // 3D tiles tileset
+        EsriService = 0x1 << 29, // scene service
 
         /// <summary>
         /// 0x800 | 0x1000 | 0x2000 | 0x600000 = 0x603800.

@@ -79,10 +79,10 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             if (validCredentials)
             {
                 metadata = GetMetaData();
-                var pagOptions = await ApiSpatialItem.GetLayersAsync<SpatialItem>(serverSite.CatalogItem,
+                (List<SpatialItem> layers, long totalCount, long deleteCount, string error, string) pagOptions = await ApiSpatialItem.GetLayersAsync<SpatialItem>(serverSite.CatalogItem,
                     metadata, rcd.showDeleted, rcd.searchString, rcd.maxRecords, rcd.skipRecords,
-                    rcd.sortByColumn, rcd.isOrderByDesc, null, 0, userId,ids: rcd.ids, sitesIds: new List<long>(){user.CatalogItem.Id},
-                    disableGroupSecurity: !isManagerServer, layerTypes: layerTypes, createdBy: user.CatalogItem);
+                    rcd.sortByColumn, rcd.isOrderByDesc, null, 0, userId, layerIdList: rcd.ids,
+                    layerTypes: layerTypes, requestingUser: isManagerServer ? user.CatalogItem : null);
 
                 if (!string.IsNullOrEmpty(pagOptions.error))
                 {
@@ -231,7 +231,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 // with excludeLocal.
                 var allLayerAccessList = permission == UserPermissionType.SuperAdmin
                                              ? await CatalogAPI.Instance.GetLayerAccessesAsync(rcd.layerIds)
-                                             : await CatalogAPI.Instance.GetLayerAccessesAsync(rcd.layerIds, excludeLocal:true);
+                                             : await CatalogAPI.Instance.GetLayerAccessesAsync(rcd.layerIds, includeSites: false);
                 // Grouping by layer id gives one DTO per layer that has at least one access entry;
                 // requested ids with no entries are absent from the result.
                 var entityGroups = allLayerAccessList.GroupBy(x => x.Layer.Id).ToDictionary(y => y.Key, y=>y.ToList());
@@ -407,7 +407,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 }
 
                 // Get the capabilities result and parse it as JSON
-                string getCapabilitiesJsonResponse = SLMC.GetCapabilities(CatalogItem.GetFullPath());
+                string getCapabilitiesJsonResponse = SLMC.GetCapabilities(CatalogItem.GetFullPath(), 0);
                 var jObject = JObject.Parse(getCapabilitiesJsonResponse);
 
                 // Validate the captured data
@@ -541,7 +541,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 }
 
                 // Get the requested layers of the current site
-                var layerDetailsResult = await ApiSpatialItem.GetLayersAsync<SpatialItem>(
+                (List<SpatialItem> layers, long, long, string error, string) layerDetailsResult = await ApiSpatialItem.GetLayersAsync<SpatialItem>(
                     site: currentSite.CatalogItem,
                     metadata: null,
                     showDeleted: false,
@@ -550,12 +550,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     skipRecords: null,
                     sortByColumn: "",
                     isOrderByDesc: false,
-                    error: null,
-                    active: 0,
-                    userId: 0,
-                    ids: layerIdsToProcess,
-                    sitesIds: null,
-                    disableGroupSecurity: false);
+                    layerIdList: layerIdsToProcess);
 
                 if (!string.IsNullOrEmpty(layerDetailsResult.error))
                 {
@@ -598,7 +593,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     }
 
                     // Get the layer and its child layers
-                    var associatedLayersResult = await ApiSpatialItem.GetLayersAsync<SpatialItem>(
+                    (List<SpatialItem> layers, long, long, string error, string) associatedLayersResult = await ApiSpatialItem.GetLayersAsync<SpatialItem>(
                         site: currentSite.CatalogItem,
                         metadata: null,
                         showDeleted: false,
@@ -607,12 +602,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                         skipRecords: null,
                         sortByColumn: "",
                         isOrderByDesc: false,
-                        error: null,
-                        active: 0,
-                        userId: 0,
-                        ids: assosiatedLayerIds,
-                        sitesIds: null,
-                        disableGroupSecurity: false);
+                        layerIdList: assosiatedLayerIds);
 
                     if (!string.IsNullOrEmpty(associatedLayersResult.error))
                     {
@@ -626,7 +616,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     {
                         LayerId = l.Id,
                         LayerName = l.Name,
-                        ViewAccess = (PublishLevelType?) l.PublishLevelRead.Id,
+                        ViewAccess = (PublishLevelType) l.PublishLevelRead.Id,
                     }).ToList();
 
                 }

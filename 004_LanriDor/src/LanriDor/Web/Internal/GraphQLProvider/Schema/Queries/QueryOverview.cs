@@ -6,6 +6,7 @@ using Catalog.Model;
 using Catalog.StatisticsAPI;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
+using LanriDor.Web.SGCustomMiddlewares;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
  

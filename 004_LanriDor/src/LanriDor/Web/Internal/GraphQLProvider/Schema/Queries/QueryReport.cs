@@ -7,6 +7,7 @@ using HotChocolate.Authorization;
 using LanriDor.Security;
 using LanriDor.Settings;
 using LanriDor.Web.Internal.GraphQLProvider.Dtos;
+using LanriDor.Web.SGCustomMiddlewares;
 using IxvaTo.Common;
 using IxvaTo.Common.Localization;
 using System;
