@@ -8,6 +8,8 @@ namespace IxvaTo.Common
         NONE = 0,
         Admin = 1,
         AccessControl = 2,
-        System = 3
+        System = 3,
+        WebClient = 4,
+        Upload = 5
     }
 }

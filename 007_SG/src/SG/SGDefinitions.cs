@@ -71,6 +71,7 @@ public class SiteDetails
 /// </summary>
 public enum SGPermissionType
 {
+    AccessPolicy = 1,
     Viewer = 2,
     Publisher = 3,
     SiteAdmin = 4,

@@ -270,11 +270,11 @@ namespace LanriDor.Web.Controllers
         {            
             context.Response.StatusCode = (int)statusCode;
 
-            // Every response uses one envelope. status is "success" only for 200 and "error" for
+            // Every response uses one envelope. status is "success" only for 200 and "failed" for
             // any other code, and data and errorMessage sit beside it.
             var resBody = new
             {
-                status = (statusCode == HttpStatusCode.OK ? SGResultType.success.ToString().ToLower() : SGResultType.error.ToString().ToLower()),
+                status = (statusCode == HttpStatusCode.OK ? SGResultType.Success.ToString().ToLower() : SGResultType.Failed.ToString().ToLower()),
                 data = data,
                 errorMessage = errorMessage
             };
@@ -293,7 +293,7 @@ namespace LanriDor.Web.Controllers
         {
             var resBody = new
             {
-                status = SGResultType.success.ToString().ToLower(),
+                status = SGResultType.Success.ToString().ToLower(),
                 data = "Healthy"
             };
             HttpContext.Response.ContentType = "application/json";
@@ -514,7 +514,7 @@ namespace LanriDor.Web.Controllers
             {
                 // The full exception is recorded in the message log, while the caller receives
                 // only the generic localized error.
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Site_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CreateSite, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Site_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.AddSite, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Site_CreateError"));
             }
         }
@@ -700,7 +700,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {               
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_FetchError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CatalogExplorerFetchUserGroups, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_FetchError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.GetGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Group_FetchError"));
             }
         }
@@ -830,7 +830,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CreateGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_Group_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.AddGroup, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_Group_CreateError"));
             }
         }
@@ -1028,7 +1028,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_FetchError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CatalogExplorerFetchUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_FetchError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.GetUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_User_FetchError"));
             }
         }
@@ -1204,7 +1204,7 @@ namespace LanriDor.Web.Controllers
             }
             catch (Exception exp)
             {
-                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.CreateUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
+                MessagesAPI.Instance.AddMessage(MessageLevel.Error, Localization.L._("API_User_CreateError"), Logger.ParseException(exp), OperationTypeEnum.WebClient, OperationEnum.AddUser, sgUser.CatalogItem.Site, sgUser.CatalogItem, null);
                 await WriteResponse(context, HttpStatusCode.BadRequest, null, Localization.L._("API_User_CreateError"));
             }
         }
@@ -1451,7 +1451,7 @@ namespace LanriDor.Web.Controllers
             // status file "abc.csv.status".
             string exportStatusPath = exportCsvPath + ".status";
 
-            var exportStatus = Catalog.StatisticsAPI.ExportStatus.ERROR;
+            var exportStatus = Catalog.StatisticsAPI.ExportStatus.Failed;
             // The export must have a status file next to the CSV. Its first line, trimmed and
             // matched case-insensitively, names an ExportStatus value. If the file is missing or
             // that line is not a known name, both actions answer not-found, whatever the CSV
@@ -1468,12 +1468,12 @@ namespace LanriDor.Web.Controllers
                     // The download url is filled only when the status is SUCCESS and is empty
                     // otherwise. The url is prefixed with the site name so that it resolves to the
                     // same per-site folder.
-                    await WriteResponse(context, HttpStatusCode.OK, new { id = exportId, status = exportStatus.ToString(), url = (exportStatus != Catalog.StatisticsAPI.ExportStatus.SUCCESS ? "" : $"/{currentSite.Name}/api/v1/export/{type}/download/{exportId}") }, "");
+                    await WriteResponse(context, HttpStatusCode.OK, new { id = exportId, status = exportStatus.ToString(), url = (exportStatus != Catalog.StatisticsAPI.ExportStatus.Done ? "" : $"/{currentSite.Name}/api/v1/export/{type}/download/{exportId}") }, "");
                     break;
                 case "download":
                     // A status of SUCCESS is not enough on its own. The CSV must still exist,
                     // because a download removes it while the status file could remain briefly.
-                    if (exportStatus != Catalog.StatisticsAPI.ExportStatus.SUCCESS || !System.IO.File.Exists(exportCsvPath))
+                    if (exportStatus != Catalog.StatisticsAPI.ExportStatus.Done || !System.IO.File.Exists(exportCsvPath))
                     {
                         await WriteResponse(context, HttpStatusCode.BadRequest, new { id = exportId, status = exportStatus.ToString() }, "");
                         return;

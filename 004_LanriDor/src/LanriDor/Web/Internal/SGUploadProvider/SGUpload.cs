@@ -369,7 +369,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                         ex.Message,
                         ex.Message,
                         IxvaTo.Common.OperationTypeEnum.Upload,
-                        IxvaTo.Common.OperationEnum.UploadFailureToSiteLimit,
+                        IxvaTo.Common.OperationEnum.UploadStorageLimitSite,
                         user.Site,
                         user);
                     break;
@@ -379,7 +379,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                         ex.Message,
                         ex.Message,
                         IxvaTo.Common.OperationTypeEnum.Upload,
-                        IxvaTo.Common.OperationEnum.UploadFailureToGroupLimit,
+                        IxvaTo.Common.OperationEnum.UploadStorageLimitGroup,
                         user.Site,
                         user);
                     break;
@@ -389,7 +389,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                         ex.Message,
                         ex.Message,
                         IxvaTo.Common.OperationTypeEnum.Upload,
-                        IxvaTo.Common.OperationEnum.UploadFailureToUserLimit,
+                        IxvaTo.Common.OperationEnum.UploadStorageLimitUser,
                         user.Site,
                         user);
                     break;

@@ -134,7 +134,7 @@ namespace LanriDor.Web.Internal.TGProvider
                     {
                         serviceName = "PointCloud";
                     }
-                    if (_layer.CatalogType == SpatialItemType.DirectConnect)
+                    if ((_layer.CatalogType & SpatialItemType.Raster) != 0) // rasters served as they are (DirectConnect)
                     {
                         serviceName = "DirectConnect";
                     }
@@ -212,7 +212,7 @@ namespace LanriDor.Web.Internal.TGProvider
                 fullPath = _layer.CatalogItem.GetFullPath();
 
                 String serviceName = "Terrain";
-                if (_layer.CatalogType == SpatialItemType.DirectConnect)
+                if ((_layer.CatalogType & SpatialItemType.Raster) != 0) // rasters served as they are (DirectConnect)
                 {
                     serviceName = "DirectConnect";
                 }
@@ -228,7 +228,7 @@ namespace LanriDor.Web.Internal.TGProvider
                     return 50002;
                 }
 
-                if (_layer.PublishLevelRead == PublishLevelType.Unpublished)
+                if (_layer.PublishLevelRead == PublishLevelType.None)
                 {
                     _layer = null;
                     return 50001;
@@ -267,7 +267,7 @@ namespace LanriDor.Web.Internal.TGProvider
                     }
 
                     var serverSite = SFSSettings.Instance.GetServerSite(_context.Items["site"]?.ToString());
-                    if (!SFSSettings.Instance.IsLayerAllowed(_context, LayerAccessType.Read, spatialItem, user))
+                    if (!SFSSettings.Instance.IsLayerAllowed(_context, LayerAccessType.Read, spatialItem, user, true))
                     {
                         //deleted, unpublished
                         _layer = null;
