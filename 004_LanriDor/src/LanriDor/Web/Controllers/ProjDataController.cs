@@ -68,7 +68,7 @@ namespace LanriDor.Web.Controllers
                 }
                 else 
                 {
-                    var sharedProjDataFolder = Catalog.Model.CatalogAPI.GetUNCBaseFolder(sharedFolderPrefix: "SharedProjData");
+                    var sharedProjDataFolder = Catalog.Model.CatalogAPI.GetUNCBaseFolder(null, "SharedProjData");
 
                     if (ResourcesController.IsSubPathOfBasePath(sharedProjDataFolder, System.IO.Path.Combine(sharedProjDataFolder, requestedFile)))
                     {

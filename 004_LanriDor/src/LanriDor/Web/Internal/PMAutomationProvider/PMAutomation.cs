@@ -59,8 +59,8 @@ namespace LanriDor.Web.Internal.PMAutomationProvider
 
                 // Administrators may act in any site. Site administrators may act only in their
                 // own site, and every other permission type is refused.
-                if ((sgUser.CatalogItem.Permission.GetPermissionType() != UserPermissionType.Administrator && sgUser.CatalogItem.Permission.GetPermissionType() != UserPermissionType.SiteAdministrator) ||
-                (sgUser.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SiteAdministrator && sgUser.CatalogItem.Site.Id != serverSite.CatalogItem.Id))
+                if ((sgUser.CatalogItem.Permission.GetPermissionType() != UserPermissionType.SuperAdmin && sgUser.CatalogItem.Permission.GetPermissionType() != UserPermissionType.SiteAdmin) ||
+                (sgUser.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SiteAdmin && sgUser.CatalogItem.Site.Id != serverSite.CatalogItem.Id))
                 {
                     throw new Exception("user '" + sgUser.Username + "' is not allowed to perform actions in site '" + serverSite.Name + "'");
                 }

@@ -420,12 +420,12 @@ namespace LanriDor.Web.Internal.SGCloudProvider
                     List<LayerAccess> noAccessToLayers = new List<LayerAccess>();
                     foreach (var layer in layers)
                     {
-                        if (!accesses.Any(x => x.Layer.Id == layer.Id && x.Access.GetAccess() == AccessTypeEnum.Allowed && x.Site != null && x.Site.Id == catalogSite.Id))
+                        if (!accesses.Any(x => x.Layer.Id == layer.Id && x.Access.GetAccess() == AccessTypeEnum.View && x.Site != null && x.Site.Id == catalogSite.Id))
                         {
                             noAccessToLayers.Add(new LayerAccess()
                             {
                                 Layer = layer,
-                                Access = new AccessType() { Id = (long)AccessTypeEnum.Allowed },
+                                Access = new AccessType() { Id = (long)AccessTypeEnum.View },
                                 Site = catalogSite,
                             });
                         }
@@ -595,7 +595,7 @@ namespace LanriDor.Web.Internal.SGCloudProvider
                 if (isAdminUser)
                 {
                     //the user with same name exist as admin user
-                    CatalogUser adminUser = CatalogAPI.Instance.GetUsers(null).Where(x => x.Site.Id == serverSite.CatalogItem.Id).First();
+                    CatalogUser adminUser = CatalogAPI.Instance.GetUsers(site: null).Where(x => x.Site.Id == serverSite.CatalogItem.Id).First();
 
                     //update response data
                     usernameForResponse = adminUser.Username;
@@ -609,7 +609,7 @@ namespace LanriDor.Web.Internal.SGCloudProvider
                     sgUser.IsActive = activeUser;
                     sgUser.IsSGCloudUser = true;
                     sgUser.DisplayName = email;
-                    sgUser.Permission.SetType(UserPermissionType.LocalUser);
+                    sgUser.Permission.SetType(UserPermissionType.Publisher);
                     sgUser._Group = CatalogAPI.Instance.GetGroups(serverSite.CatalogItem)[0];
                     string password = CatalogUser.GenerateNewPassword();
                     sgUser.SetNewPassword(password);
@@ -637,7 +637,7 @@ namespace LanriDor.Web.Internal.SGCloudProvider
                     viewerUser.DisplayName = serverSite.CatalogItem.Name + " Viewer";
                     //add password, but we need to create a token for embed mode of URL
                     viewerUser.SetNewPassword(CatalogUser.GenerateNewPassword());
-                    viewerUser.Permission.SetType(UserPermissionType.ViewerOnly);
+                    viewerUser.Permission.SetType(UserPermissionType.Viewer);
                     viewerUser._Group = CatalogAPI.Instance.GetGroups(serverSite.CatalogItem)[0];
 
                     //create user
@@ -667,12 +667,12 @@ namespace LanriDor.Web.Internal.SGCloudProvider
                     List<LayerAccess> noAccessToLayers = new List<LayerAccess>();
                     foreach (var layer in layers)
                     {
-                        if (!accesses.Any(x => x.Layer.Id == layer.Id && x.Access.GetAccess() == AccessTypeEnum.Allowed && x.Site != null && x.Site.Id == serverSite.CatalogItem.Id))
+                        if (!accesses.Any(x => x.Layer.Id == layer.Id && x.Access.GetAccess() == AccessTypeEnum.View && x.Site != null && x.Site.Id == serverSite.CatalogItem.Id))
                         {
                             noAccessToLayers.Add(new LayerAccess()
                             {
                                 Layer = layer,
-                                Access = new AccessType() { Id = (long)AccessTypeEnum.Allowed },
+                                Access = new AccessType() { Id = (long)AccessTypeEnum.View },
                                 Site = serverSite.CatalogItem,
                             });
                         }

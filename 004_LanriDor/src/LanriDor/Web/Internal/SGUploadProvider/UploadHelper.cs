@@ -475,8 +475,8 @@ namespace LanriDor.Web.Internal.SGUploadProvider
             if (user == null)
                 return false;
             return (user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SiteAdmin ||
-              user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.GroupAdmin ||
-              user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.LocalUser);
+              user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.SuperAdmin ||
+              user.CatalogItem.Permission.GetPermissionType() == UserPermissionType.Publisher);
         }
 
         public static bool IsUserUploadToHisSite(User user, ServerSite serverSite)
