@@ -33,7 +33,7 @@ CREATE TABLE spatialitems (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Name TEXT, Type
     DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion BIGINT NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT FALSE,
     SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE filerepository (Id BIGINT AUTO_INCREMENT PRIMARY KEY, CatalogItem BIGINT REFERENCES spatialitems (Id),
-    UserUploaded BIGINT REFERENCES users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TEXT,
+    UserUploaded BIGINT REFERENCES users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt DATETIME, FileHash TEXT, FileModifiedAt DATETIME,
     RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT FALSE, CreatedAt DATETIME);
 CREATE TABLE awaitingspatialitems (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Name TEXT, Session TEXT, SpatialItemString TEXT);
 CREATE TABLE scanningoutputmessages (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);

@@ -33,7 +33,7 @@ CREATE TABLE SpatialItems (Id BIGSERIAL PRIMARY KEY, Name TEXT, Type TEXT, UserI
     DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion BIGINT NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT FALSE,
     SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE FileRepository (Id BIGSERIAL PRIMARY KEY, CatalogItem BIGINT REFERENCES SpatialItems (Id),
-    UserUploaded BIGINT REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TEXT,
+    UserUploaded BIGINT REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TIMESTAMP, FileHash TEXT, FileModifiedAt TIMESTAMP,
     RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT FALSE, CreatedAt TIMESTAMP);
 CREATE TABLE AwaitingSpatialItems (Id BIGSERIAL PRIMARY KEY, Name TEXT, Session TEXT, SpatialItemString TEXT);
 CREATE TABLE ScanningOutputMessages (Id BIGSERIAL PRIMARY KEY, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);

@@ -33,7 +33,7 @@ CREATE TABLE SpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type
     DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion INTEGER NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT 0,
     SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE FileRepository (Id INTEGER PRIMARY KEY AUTOINCREMENT, CatalogItem INTEGER REFERENCES SpatialItems (Id),
-    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt TEXT,
+    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt DATETIME, FileHash TEXT, FileModifiedAt DATETIME,
     RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT 0, CreatedAt DATETIME);
 CREATE TABLE AwaitingSpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Session TEXT, SpatialItemString TEXT);
 CREATE TABLE ScanningOutputMessages (Id INTEGER PRIMARY KEY AUTOINCREMENT, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);

@@ -17,6 +17,8 @@ namespace Catalog.Model
         /// </summary>
         public virtual string FullPath { get; set; }
 
+        public virtual string FileName { get; set; }
+
         /// <summary>
         /// The path relative to the upload folder.
         /// </summary>
@@ -30,5 +32,17 @@ namespace Catalog.Model
         public virtual bool IsComplete { get; set; }
 
         public virtual DateTime CreatedAt { get; set; }
+
+        public virtual DateTime ModifiedAt { get; set; }
+
+        /// <summary>
+        /// The hash the uploader gave for the file's content.
+        /// </summary>
+        public virtual string FileHash { get; set; }
+
+        /// <summary>
+        /// The modification time of the file on the uploader's side.
+        /// </summary>
+        public virtual DateTime FileModifiedAt { get; set; }
     }
 }

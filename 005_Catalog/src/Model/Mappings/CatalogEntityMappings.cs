@@ -244,8 +244,12 @@ namespace Catalog.Model.Mappings
             ManyToOne(x => x.CatalogItem);
             ManyToOne(x => x.UserUploaded);
             Property(x => x.FullPath);
+            Property(x => x.FileName);
             Property(x => x.RelativePath);
             Property(x => x.FileSize);
+            Property(x => x.ModifiedAt);
+            Property(x => x.FileHash);
+            Property(x => x.FileModifiedAt);
             Property(x => x.IsComplete);
             Property(x => x.CreatedAt);
         }

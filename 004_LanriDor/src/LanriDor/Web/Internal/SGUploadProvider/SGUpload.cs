@@ -540,7 +540,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                             layer.ProjectVersionId = projectVer?.Id ?? 0;
                         }
 
-                        var success = CatalogAPI.Instance.UpdateLayerWithFileRepositoryDetails(layer, file.RelativePath, file.FileSize, flyContainedLayersFinalArray.ToString(), true);
+                        CatalogAPI.Instance.UpdateLayerWithFileRepositoryDetails(layer, file.RelativePath, file.FileSize, flyContainedLayersFinalArray.ToString(), true);
                         fileData.CatalogId = layer.Id;
                         fileData.CatalogIdOut = layer.Id.ToString();
                     }
@@ -738,10 +738,10 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                 userPermissionsForLayer.LayerId = layer.CatalogId;
                 userPermissionsForLayer.LayerDescription = layer.CatalogIDDescription;
                 userPermissionsForLayer.ReadPermission = (int)layer.CatalogItem.PublishLevelRead.Id;
-                userPermissionsForLayer.ReadAllowed = (user == null) ? layer.CatalogItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.PublicAccess :
-                    user.IsItemReadAllowed(layer.CatalogItem);
+                userPermissionsForLayer.ReadAllowed = (user == null) ? layer.CatalogItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.All :
+                    user.IsItemReadAllowed(layer.CatalogItem, false);
                 userPermissionsForLayer.WritePermission = (int)layer.CatalogItem.PublishLevelWrite.Id;
-                userPermissionsForLayer.WriteAllowed = (user == null) ? layer.CatalogItem.PublishLevelWrite.GetPublishLevelType() == PublishLevelType.PublicAccess
+                userPermissionsForLayer.WriteAllowed = (user == null) ? layer.CatalogItem.PublishLevelWrite.GetPublishLevelType() == PublishLevelType.All
                     : user.IsItemWriteAllowed(layer.CatalogItem);
 
                 return userPermissionsForLayer;

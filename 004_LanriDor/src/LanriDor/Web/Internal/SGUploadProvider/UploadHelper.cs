@@ -249,21 +249,21 @@ namespace LanriDor.Web.Internal.SGUploadProvider
             {
                 case "AUTO":
                 case "":
-                    return SpatialItemType.Unknown;
+                    return SpatialItemType.Unsupported;
                 case "TE_PROJECT_DESKTOP":
-                    return SpatialItemType.TEProjectDesktop;
+                    return SpatialItemType.TerraExplorerProject;
                 case "TE_PROJECT_MOBILE":
-                    return SpatialItemType.TEProjectMobile;
+                    return SpatialItemType.TerraExplorerProjectMobile;
                 case "TE_PROJECT_WEB":
-                    return SpatialItemType.TEProjectWeb;
+                    return SpatialItemType.TerraExplorerProjectWeb;
                 case "FEATURE":
-                    return SpatialItemType.AnyFeature;
+                    return SpatialItemType.Feature;
                 case "IMAGERY":
-                    return SpatialItemType.Imagery_ALL;
+                    return SpatialItemType.Imagery;
                 case "ELEVATION":
-                    return SpatialItemType.Elevation_ALL;
+                    return SpatialItemType.Elevation;
                 case "RASTER_COMPLEX":
-                    return SpatialItemType.RasterAsComplex;
+                    return SpatialItemType.RasterComplex;
                 default:
                     throw new Exception("unknown file type: " + fileTypeStr);
             }
@@ -363,7 +363,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
             }
         }
 
-        public static List<FileData> GetFileData(User user, string path, string hash)
+        public static List<FileData> GetFileData(User user, string path, string hash = null)
         {
             // try for file uploaded by file name
             var items = Catalog.Model.CatalogAPI.Instance.GetFilesRepository(user.CatalogItem.Site, path, Catalog.Model.RepositoryField.FileName, false);
@@ -486,7 +486,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
             return (user.CatalogItem.Site.Id == serverSite.CatalogItem.Id);
         }
 
-        public static string GetFullPath(User user, string relativePath)
+        public static string GetFullPath(User user, string relativePath = null)
         {
             string baseUserPath = GetUserTargetBase(user);
             if (baseUserPath == null)
