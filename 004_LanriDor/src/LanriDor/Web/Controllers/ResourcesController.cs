@@ -167,10 +167,10 @@ namespace LanriDor.Web.Controllers
                 }
 
                 // special case where the project is actually a container (folder)
-                if(requestPath == "projects" && spatialItem != null && spatialItem.Type == SpatialItemType.ResourceFolder && SGServerInit.FORCE_FLY_PROJECT)
+                if(requestPath == "projects" && spatialItem != null && spatialItem.Type == SpatialItemType.ResourcesFolder && SGServerInit.FORCE_FLY_PROJECT)
                 {
                     // took the first child if exists
-                    spatialItem = CatalogAPI.Instance.GetLayersByDatasourceIdAndType(spatialItem.ResourcesFolderId?.Id ?? 0, SpatialItemType.File_FLY);
+                    spatialItem = CatalogAPI.Instance.GetLayersByDatasourceIdAndType(spatialItem.ResourcesFolderId?.Id ?? 0, SpatialItemType.TerraExplorerProject);
                     if(spatialItem != null)
                     {
                         keyId = spatialItem.Id;
@@ -191,14 +191,14 @@ namespace LanriDor.Web.Controllers
 
                 if(requestPath == "resources")
                 {
-                    if (spatialItem == null || (spatialItem.Type != SpatialItemType.SiteResources))
+                    if (spatialItem == null || (spatialItem.Type != SpatialItemType.ResourcesFolder))
                     {
                         await WriteErrorResult(httpContext, ResourceFailReason.UnknownResource, HttpStatusCode.NotFound);
                         return;
                     }
                 }
 
-                if(spatialItem.Type == SpatialItemType.SiteResources) {
+                if(spatialItem.Type == SpatialItemType.ResourcesFolder) {
 
                     if (IsResourceFolderDeleted(spatialItem))
                     {
@@ -212,13 +212,13 @@ namespace LanriDor.Web.Controllers
                 {
                     var isAllowLink = spatialItem != null && (
                         (spatialItem.Type & (
-                               SpatialItemType.File_FLY |
-                               SpatialItemType.Server |
-                               SpatialItemType.ResourceFolder |
-                               SpatialItemType.File_KML)) == spatialItem.Type
-                        || (spatialItem.Type & SpatialItemType.Resource) == spatialItem.Type
-                        || spatialItem.Type == SpatialItemType.Server // special case - when project is a container (server)
-                        || spatialItem.Type == SpatialItemType.File_Projects
+                               SpatialItemType.TerraExplorerProject |
+                               SpatialItemType.TerraExplorerProjectWeb |
+                               SpatialItemType.ResourcesFolder |
+                               SpatialItemType.KML)) == spatialItem.Type
+                        || (spatialItem.Type & SpatialItemType.TerraExplorerProjectAll) == spatialItem.Type
+                        || spatialItem.Type == SpatialItemType.TerraExplorerProjectWeb // special case - when project is a container (server)
+                        || spatialItem.Type == SpatialItemType.TerraBuilderProject
                         );
 
                     if (!isAllowLink)
@@ -280,14 +280,14 @@ namespace LanriDor.Web.Controllers
                         {
                             switch (spatialItem.Type)
                             {
-                                case SpatialItemType.File_Projects:
+                                case SpatialItemType.TerraBuilderProject:
                                     httpContext.Response.ContentType = "application/tbp";
                                     break;
-                                case SpatialItemType.File_FLY:
-                                case SpatialItemType.Server:
+                                case SpatialItemType.TerraExplorerProject:
+                                case SpatialItemType.TerraExplorerProjectWeb:
                                     httpContext.Response.ContentType = "application/fly";
                                     break;
-                                case SpatialItemType.File_KML:
+                                case SpatialItemType.KML:
                                     httpContext.Response.ContentType = "application/vnd.google-earth.kml";
                                     break;
                                 default:
@@ -342,7 +342,7 @@ namespace LanriDor.Web.Controllers
                         break;
                 }
 
-                if (spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.Anonymous &&
+                if (spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.All &&
                     !httpContext.Response.Headers.ContainsKey("X-AnonymousLayer")
                     )
                 {
@@ -457,7 +457,7 @@ namespace LanriDor.Web.Controllers
 
         private bool CheckPermissions(HttpContext context, ProjMd item)
         {
-            if (item.Type == SpatialItemType.SiteResources)
+            if (item.Type == SpatialItemType.ResourcesFolder)
             {
                 var projs = SFSSettings.Instance.ResourceFolderToProjects[item.Id];
                 if (projs != null && projs.Count > 0)
@@ -470,7 +470,7 @@ namespace LanriDor.Web.Controllers
 
             }
 
-            if (!SFSSettings.Instance.IsLayerAllowed(context, LayerAccessType.Anonymous_READ, item, true))
+            if (!SFSSettings.Instance.IsLayerAllowed(context, LayerAccessType.Read, item, true))
             {
                 return false;
             }
@@ -480,7 +480,7 @@ namespace LanriDor.Web.Controllers
 
         private bool IsResourceFolderDeleted(ProjMd item)
         {
-            if (item.Type == SpatialItemType.SiteResources)
+            if (item.Type == SpatialItemType.ResourcesFolder)
             {
                 var projs = SFSSettings.Instance.ResourceFolderToProjects[item.Id];
                 if (projs == null || projs.Count == 0)
