@@ -60,7 +60,7 @@ CREATE TABLE PublishLevels (Id BIGINT PRIMARY KEY, Level TEXT, LevelDescription 
 INSERT INTO PublishLevels (Id, Level, LevelDescription) VALUES (1, 'None', 'None'), (2, 'Private', 'Private'),
     (3, 'Group', 'Group'), (4, 'All', 'All'), (5, 'SelectedList', 'Selected list'), (6, 'Site', 'Site');
 CREATE TABLE UserPermissions (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
-INSERT INTO UserPermissions (Id, Name, Description) VALUES (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
+INSERT INTO UserPermissions (Id, Name, Description) VALUES (1, 'AccessPolicy', 'Access policy'), (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
     (4, 'SiteAdmin', 'Site administrator'), (5, 'SuperAdmin', 'Super administrator');
 CREATE TABLE UserCredentials (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO UserCredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms'), (2, 'Windows', 'Windows'),

@@ -1,10 +1,12 @@
 namespace Catalog.Model
 {
     /// <summary>
-    /// Permission levels start at 2; higher means more rights.
+    /// Permission levels; higher means more rights. AccessPolicy (1) has only the rights the
+    /// layers' access entries give.
     /// </summary>
     public enum UserPermissionType
     {
+        AccessPolicy = 1,
         Viewer = 2,
         Publisher = 3,
         SiteAdmin = 4,

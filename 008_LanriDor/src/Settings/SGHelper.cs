@@ -165,6 +165,8 @@ namespace LanriDor.Settings
                         catalogUser = new CatalogUser();
                         catalogUser.Username = username;
                         catalogUser.IsActive = true;
+                        // A new user starts with the lowest permission; a given permission type replaces it.
+                        catalogUser.Permission = new UserPermission(UserPermissionType.Viewer);
                         // Set the group. If no group name is given, use default group.
                         SetGroupByName(catalogUser, groupName, defaultGroupName);
                         catalogUser.Site = CurrentSiteContext.CatalogItem;

@@ -14,11 +14,16 @@ namespace LanriDor.Tests.Web;
 [Collection("Server core")]
 public class RestApiTests
 {
-    private static async Task<JsonElement> Call(Func<APIController, Task> action, string query, string userName)
+    private static async Task<JsonElement> Call(Func<APIController, Task> action, string query, string userName, string body = null)
     {
         var context = new DefaultHttpContext();
         context.Items["site"] = "default";
         context.Request.QueryString = new QueryString(query);
+        if (body != null)
+        {
+            context.Request.Method = "POST";
+            context.Request.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body));
+        }
         context.Response.Body = new MemoryStream();
         if (userName != null)
             context.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, userName) }, "Cookies"));
@@ -29,14 +34,21 @@ public class RestApiTests
         return JsonDocument.Parse(context.Response.Body).RootElement;
     }
 
-    [Fact]
-    public async Task VersionAnswersAndASuperAdminGetsTheDefaultSite()
+    /// <summary>The super admin "root" of the default site, whom the API calls are signed in as.</summary>
+    private static CatalogSite AddSuperAdmin()
     {
-        using var core = new ServerCoreTests();
         var site = SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem;
         if (CatalogAPI.Instance.GetUser(site, "root") == null)
             CatalogAPI.Instance.AddUser(new CatalogUser { Username = "root", Site = site, _Group = CatalogAPI.Instance.GetGroups(site).First(),
                 IsActive = true, ExpireDate = DateTime.MaxValue, Permission = CatalogAPI.Instance.GetUserPermission((long)UserPermissionType.SuperAdmin) });
+        return site;
+    }
+
+    [Fact]
+    public async Task VersionAnswersAndASuperAdminGetsTheDefaultSite()
+    {
+        using var core = new ServerCoreTests();
+        var site = AddSuperAdmin();
 
         var version = await Call(c => c.Version(), "", null);
         Assert.Equal("success", version.GetProperty("status").GetString());
@@ -45,5 +57,18 @@ public class RestApiTests
         var siteAnswer = await Call(c => c.GetSite(), "?siteName=Default", "root");
         Assert.Equal("success", siteAnswer.GetProperty("status").GetString());
         Assert.Contains("Default", siteAnswer.GetProperty("data").GetRawText());
+    }
+
+    [Fact]
+    public async Task AUserCreatedWithoutAPermissionTypeGetsTheAccessPolicy()
+    {
+        using var core = new ServerCoreTests();
+        var site = AddSuperAdmin();
+
+        await Call(c => c.CreateUser(), "", "root", "{\"username\":\"dora\",\"newPassword\":\"Secret-123\"}");
+
+        var dora = CatalogAPI.Instance.GetUser(site, "dora");
+        Assert.Equal(UserPermissionType.AccessPolicy, dora.Permission.GetPermissionType());
+        Assert.True(dora.CheckPassword("Secret-123"));
     }
 }
