@@ -33,7 +33,7 @@ CREATE TABLE spatialitems (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Name TEXT, Type
     DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion BIGINT NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT FALSE,
     SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE filerepository (Id BIGINT AUTO_INCREMENT PRIMARY KEY, CatalogItem BIGINT REFERENCES spatialitems (Id),
-    UserUploaded BIGINT REFERENCES users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TEXT,
+    UserUploaded BIGINT REFERENCES users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TEXT, FileHash TEXT, FileModifiedAt DATETIME,
     RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT FALSE, CreatedAt DATETIME);
 CREATE TABLE awaitingspatialitems (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Name TEXT, Session TEXT, SpatialItemString TEXT);
 CREATE TABLE scanningoutputmessages (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);
@@ -60,7 +60,7 @@ CREATE TABLE publishlevels (Id BIGINT PRIMARY KEY, Level TEXT, LevelDescription 
 INSERT INTO publishlevels (Id, Level, LevelDescription) VALUES (1, 'None', 'None'), (2, 'Private', 'Private'),
     (3, 'Group', 'Group'), (4, 'All', 'All'), (5, 'SelectedList', 'Selected list'), (6, 'Site', 'Site');
 CREATE TABLE userpermissions (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
-INSERT INTO userpermissions (Id, Name, Description) VALUES (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
+INSERT INTO userpermissions (Id, Name, Description) VALUES (1, 'AccessPolicy', 'Access policy'), (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
     (4, 'SiteAdmin', 'Site administrator'), (5, 'SuperAdmin', 'Super administrator');
 CREATE TABLE usercredentials (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO usercredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms'), (2, 'Windows', 'Windows'),

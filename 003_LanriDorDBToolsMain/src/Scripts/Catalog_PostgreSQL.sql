@@ -33,7 +33,7 @@ CREATE TABLE SpatialItems (Id BIGSERIAL PRIMARY KEY, Name TEXT, Type TEXT, UserI
     DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion BIGINT NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT FALSE,
     SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE FileRepository (Id BIGSERIAL PRIMARY KEY, CatalogItem BIGINT REFERENCES SpatialItems (Id),
-    UserUploaded BIGINT REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TEXT,
+    UserUploaded BIGINT REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize BIGINT, ModifiedAt TEXT, FileHash TEXT, FileModifiedAt TIMESTAMP,
     RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT FALSE, CreatedAt TIMESTAMP);
 CREATE TABLE AwaitingSpatialItems (Id BIGSERIAL PRIMARY KEY, Name TEXT, Session TEXT, SpatialItemString TEXT);
 CREATE TABLE ScanningOutputMessages (Id BIGSERIAL PRIMARY KEY, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);
@@ -60,7 +60,7 @@ CREATE TABLE PublishLevels (Id BIGINT PRIMARY KEY, Level TEXT, LevelDescription 
 INSERT INTO PublishLevels (Id, Level, LevelDescription) VALUES (1, 'None', 'None'), (2, 'Private', 'Private'),
     (3, 'Group', 'Group'), (4, 'All', 'All'), (5, 'SelectedList', 'Selected list'), (6, 'Site', 'Site');
 CREATE TABLE UserPermissions (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
-INSERT INTO UserPermissions (Id, Name, Description) VALUES (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
+INSERT INTO UserPermissions (Id, Name, Description) VALUES (1, 'AccessPolicy', 'Access policy'), (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
     (4, 'SiteAdmin', 'Site administrator'), (5, 'SuperAdmin', 'Super administrator');
 CREATE TABLE UserCredentials (Id BIGINT PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO UserCredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms'), (2, 'Windows', 'Windows'),

@@ -33,7 +33,7 @@ CREATE TABLE SpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Type
     DataAdapterType TEXT, DataAdapterDescription TEXT, DataAdapterCacheVersion INTEGER NOT NULL DEFAULT 0, DataAdapterHasZValue BOOLEAN NOT NULL DEFAULT 0,
     SupportedSRS TEXT, SLMCGetInfo TEXT);
 CREATE TABLE FileRepository (Id INTEGER PRIMARY KEY AUTOINCREMENT, CatalogItem INTEGER REFERENCES SpatialItems (Id),
-    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt TEXT,
+    UserUploaded INTEGER REFERENCES Users (Id), FullPath TEXT, FileName TEXT, FileSize INTEGER, ModifiedAt TEXT, FileHash TEXT, FileModifiedAt DATETIME,
     RelativePath TEXT, IsComplete BOOLEAN NOT NULL DEFAULT 0, CreatedAt DATETIME);
 CREATE TABLE AwaitingSpatialItems (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Session TEXT, SpatialItemString TEXT);
 CREATE TABLE ScanningOutputMessages (Id INTEGER PRIMARY KEY AUTOINCREMENT, Message TEXT, RowModifiedAt TEXT, ScanId TEXT, DataObjectString TEXT);
@@ -60,7 +60,7 @@ CREATE TABLE PublishLevels (Id INTEGER PRIMARY KEY, Level TEXT, LevelDescription
 INSERT INTO PublishLevels (Id, Level, LevelDescription) VALUES (1, 'None', 'None'), (2, 'Private', 'Private'),
     (3, 'Group', 'Group'), (4, 'All', 'All'), (5, 'SelectedList', 'Selected list'), (6, 'Site', 'Site');
 CREATE TABLE UserPermissions (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
-INSERT INTO UserPermissions (Id, Name, Description) VALUES (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
+INSERT INTO UserPermissions (Id, Name, Description) VALUES (1, 'AccessPolicy', 'Access policy'), (2, 'Viewer', 'Viewer'), (3, 'Publisher', 'Publisher'),
     (4, 'SiteAdmin', 'Site administrator'), (5, 'SuperAdmin', 'Super administrator');
 CREATE TABLE UserCredentials (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO UserCredentials (Id, Name, Description) VALUES (1, 'Forms', 'Forms'), (2, 'Windows', 'Windows'),

@@ -139,4 +139,41 @@ namespace Catalog.Model.NhibernateTypes
 
         public object Disassemble(object value) => DeepCopy(value);
     }
+
+    /// <summary>
+    /// Stores a date as its text "yyyy-MM-dd HH:mm:ss" in a text column, where the catalog's own SQL
+    /// reads the date as text (FileRepository.ModifiedAt, cut with SUBSTR by the upload statistics).
+    /// </summary>
+    [Serializable]
+    public class DateTimeTextType : IUserType
+    {
+        public SqlType[] SqlTypes => new[] { new StringSqlType() };
+
+        public Type ReturnedType => typeof(DateTime);
+
+        public bool IsMutable => false;
+
+        public new bool Equals(object x, object y) => object.Equals(x, y);
+
+        public int GetHashCode(object x) => x?.GetHashCode() ?? 0;
+
+        public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
+        {
+            var value = rs[names[0]];
+            return value is DateTime date ? date : value is string text && text.Length > 0 ? DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture) : default(DateTime);
+        }
+
+        public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
+        {
+            NHibernateUtil.String.NullSafeSet(cmd, ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), index, session);
+        }
+
+        public object DeepCopy(object value) => value;
+
+        public object Replace(object original, object target, object owner) => original;
+
+        public object Assemble(object cached, object owner) => cached;
+
+        public object Disassemble(object value) => value;
+    }
 }
