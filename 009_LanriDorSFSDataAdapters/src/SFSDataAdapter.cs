@@ -51,7 +51,7 @@ namespace LanriDor.SFSDataAdapters
 
         public abstract List<LayerInfo> GetLayersList();
 
-        public abstract List<string> GetSupportedSRSList(string defaultWKT);
+        public abstract List<string> GetSupportedSRSList(string defaultWKT = null);
 
         public abstract string GetWellKnowText();
 

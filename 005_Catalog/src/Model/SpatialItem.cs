@@ -148,6 +148,11 @@ namespace Catalog.Model
         public virtual long ProjectVersionId { get; set; }
 
         /// <summary>
+        /// The feature tables stored with a mesh layer (Mesh_22G, Mesh_23G), by feature layer index.
+        /// </summary>
+        public virtual Dictionary<int, MeshFeature> MeshFeatures { get; set; } = new Dictionary<int, MeshFeature>();
+
+        /// <summary>
         /// The layer's access entries, filled by the caller that lists them (not stored with the layer).
         /// </summary>
         public virtual List<LayerAccess> LayerAccessesContext { get; set; }

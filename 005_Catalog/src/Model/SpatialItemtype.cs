@@ -45,6 +45,27 @@ namespace Catalog.Model
         KML = 0x3 << 21, // When checking time, its { kml, kmz }
         Open3DML = 0x1 << 23, // .o3dml
         Mesh3DGS = 0x1 << 24,  // .3dgs
+        Mesh_22G = 0x1 << 25, // mesh layer whose feature tables the catalog records (MeshFeatures)
+        Mesh_23G = 0x1 << 26, // mesh layer whose feature tables the catalog records (MeshFeatures)
+
+        /// <summary>
+        /// Catalog record types of the CSW service (its dc:type codes and the types GetRecords
+        /// skips). They take the four top bits together, 0x1 &lt;&lt; 27 to 0xD &lt;&lt; 27, so no
+        /// group above holds them.
+        /// </summary>
+        Globe = 0x1 << 27,
+        Geography = 0x2 << 27,
+        GPX = 0x3 << 27,
+        Collection = 0x4 << 27,
+        MapProjection = 0x5 << 27,
+        FlatRaster = 0x6 << 27,
+        AGKLayer = 0x7 << 27,
+        Annotation = 0x8 << 27,
+        Tile = 0x9 << 27,
+        Service = 0xA << 27,
+        Widget = 0xB << 27,
+        Camera = 0xC << 27,
+        Inaccessible = 0xD << 27,
 
         /// <summary>
         /// 0x800 | 0x1000 | 0x2000 | 0x600000 = 0x603800.

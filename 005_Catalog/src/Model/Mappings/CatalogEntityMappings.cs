@@ -204,6 +204,7 @@ namespace Catalog.Model.Mappings
             Property(x => x.EncryptData);
             Property(x => x.NoCache);
             Property(x => x.ProjectVersionId);
+            Property(x => x.MeshFeatures, m => m.Type<JsonType<Dictionary<int, MeshFeature>>>());
             Property(x => x.DataAdapterAttributes, m => m.Type<JsonType<List<LayerAttribute>>>());
             Property(x => x.DataAdapterLayerType, m => m.Type<JsonType<LayerType>>());
             Property(x => x.DataAdapterSRSList, m => m.Type<JsonType<List<string>>>());

@@ -47,8 +47,8 @@ namespace LanriDor.Web.Internal.StreamerProvider
                 return null;
 
             var parentLayer = SFSSettings.Instance.Layers[parentLayerName];
-            // Only parents of type Mesh_23G_Cache are accepted.
-            if (parentLayer?.Type != LanriDor.Settings.SpatialItemType.Mesh_23G_Cache)
+            // Only mesh parents are accepted.
+            if (parentLayer?.Type != LayerType.Mesh)
                 parentLayer = null;
             if (parentLayer == null)
                 return null;

@@ -329,26 +329,26 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
                 //Mesh - special handling
                 if (GetType() == typeof(LanriDor.Web.Internal.StreamerProvider.RequestProcessing.Mesh.MeshRequestParameters))
                 {
-                    spatialType = SpatialItemType.MeshLayerOnly;
+                    spatialType = SpatialItemType.Mesh;
                 }
 
                 else if (GetType() == typeof(LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS.WMSRequestParameters))
                 {
-                    spatialType = SpatialItemType.AnyWMSCompatible;
+                    spatialType = SpatialItemType.Raster;
                 }
 
                 else if (GetType() == typeof(LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMTS.WMTSRequestParameters))
                 {
-                    spatialType = SpatialItemType.AnyWMSCompatible;
+                    spatialType = SpatialItemType.Raster;
                 }
 
                 else if (GetType() == typeof(LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS.WFSRequestParameters))
                 {
-                    spatialType = SpatialItemType.AnyWFSCompatible;
+                    spatialType = SpatialItemType.Feature;
                 }
 
                 // Ids are turned into strings because the layer lookup is keyed by string.
-                List<string> fetchedLayerNames = SFSSettings.Instance.Layers.GetLayerIdsBySiteOrPublishLevel(site, PublishLevelType.WMS, spatialType)
+                List<string> fetchedLayerNames = SFSSettings.Instance.Layers.GetLayerIdsBySiteOrPublishLevel(site, PublishLevelType.All, spatialType)
                                                     .Select(x => x.ToString()).ToList();
 
                 List<Layer> layers = SFSSettings.Instance.Layers.Get(fetchedLayerNames).Values.ToList();

@@ -37,21 +37,21 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
         {
             switch(Item.Type)
             {
-                case SpatialItemType.Features:
+                case SpatialItemType.Feature:
                 case SpatialItemType.Mesh:
                     return 38;
                 case SpatialItemType.Globe:
-                case SpatialItemType.Terrain:
+                case SpatialItemType.Elevation:
                 case SpatialItemType.Geography:
                 case SpatialItemType.GPX:
                     return 26;
                 case SpatialItemType.Collection:
                     return 29; 
-                case SpatialItemType.Image:
+                case SpatialItemType.Imagery:
                 case SpatialItemType.MapProjection:
                 case SpatialItemType.FlatRaster:
                 case SpatialItemType.Raster:
-                case SpatialItemType.LAS:
+                case SpatialItemType.PointCloud:
                     return 36;
                 case SpatialItemType.AGKLayer:
                     return 28;

@@ -32,7 +32,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.Mesh
             
             using (var adapter = layer.DataSource.GetAdapterInstance<SFSDataAdapter3DMLFolder>())
             {
-                adapter.OpenConnection(layer.ID, layer.Name, layer.FullPath);
+                adapter.OpenConnection(layer.ID, layer.Name, layer.FullPath, false);
                 var data = adapter.Extract3DMLData(request, parameter);
                 Context.Response.ContentType = "application/octet-stream";
                 // Statistics are recorded before the write, so bytes are counted even if the

@@ -56,9 +56,9 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.Mesh
             List<Layer> layers = requestParams.Layers;
             AuthorizedLayers = layers;
 
-            // Only catalog items of the mesh datasource type are listed; other authorized layers
+            // Only mesh catalog items are listed; other authorized layers
             // are dropped silently.
-            layers = layers.Where(x => x.CatalogItem.IsTypeOf(Catalog.Model.SpatialItemType.DATASOURCE_MESH_SM)).ToList();
+            layers = layers.Where(x => x.CatalogItem.IsTypeOf(Catalog.Model.SpatialItemType.Mesh)).ToList();
 
             var serverSite = SFSSettings.Instance.GetCurrentServerSite(Context);
             var user = SFSSettings.Instance.GetSGUser(Context);

@@ -35,7 +35,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.Mesh
 
         protected override bool IsLayerValid(Layer layer)
         {
-            return layer.Type == LayerType.MESH;
+            return layer.Type == LayerType.Mesh;
         }
 
         protected override string XPathQuery

@@ -25,13 +25,13 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
         /// </summary>
         protected override bool IsLayerValid(Layer layer)
         {
-            return layer.Type == LayerType.STYLE ||
-                   layer.Type == LayerType.FEATURE ||
-                   layer.Type == LayerType.KML ||
-                   layer.Type == LayerType.KMZ ||
-                   layer.Type == LayerType.EDM ||
-                   layer.Type == LayerType.LLSHP ||
-                   layer.Type == LayerType.TRANSFORMED;
+            return layer.Type == LayerType.Point ||
+                   layer.Type == LayerType.Line ||
+                   layer.Type == LayerType.Polygon ||
+                   layer.Type == LayerType.Collection ||
+                   layer.Type == LayerType.Multipoint ||
+                   layer.Type == LayerType.Multiline ||
+                   layer.Type == LayerType.Multipolygon;
         }
 
         protected override string XPathQuery

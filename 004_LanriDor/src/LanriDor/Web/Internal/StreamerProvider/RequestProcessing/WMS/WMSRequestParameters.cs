@@ -18,8 +18,8 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
         }
 
         /// <summary>
-        /// Layers flagged as missing Strmi are dropped. Only the Mpt, Sgd, Sgdx and Vbs catalog
-        /// types can be served over WMS.
+        /// Layers flagged as missing Strmi are dropped. Only the raster catalog
+        /// types (Raster's members) can be served over WMS.
         /// </summary>
         protected override bool IsLayerValid(Layer layer)
         {
@@ -27,10 +27,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
             {
                 return false;
             }
-            return layer.CatalogType == SpatialItemType.Mpt ||
-                   layer.CatalogType == SpatialItemType.Sgd ||
-                   layer.CatalogType == SpatialItemType.Sgdx ||
-                   layer.CatalogType == SpatialItemType.Vbs;
+            return layer.CatalogType == SpatialItemType.Imagery ||
+                   layer.CatalogType == SpatialItemType.Elevation ||
+                   layer.CatalogType == SpatialItemType.UnknownRaster ||
+                   layer.CatalogType == SpatialItemType.RasterComplex;
         }
 
         protected override string XPathQuery

@@ -60,7 +60,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMTS
         public static TileMatrixSet Build(Layer layer, bool isArcgisRequest = false)
         {
             string tileData = null;
-            if (!(layer.CatalogItem.Type == Catalog.Model.SpatialItemType.Virtual) &&
+            if (!(layer.CatalogItem.Type == Catalog.Model.SpatialItemType.RasterComplex) &&
                 !layer.Properties.ContainsKey(SFSDataAdapters.LayerProperties.WMS_TileData))
             {
                 throw new StreamerException(string.Format(System.Globalization.CultureInfo.CurrentCulture, L._("WMTS_GetCapabilites_FailedToReadData"),

@@ -18,9 +18,9 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMTS
         protected override bool IsLayerValid(Layer layer)
         {
             if ((layer.CatalogItem.IsMissingStrmi == null || !layer.CatalogItem.IsMissingStrmi.Value) && (
-                layer.CatalogType == Catalog.Model.SpatialItemType.Image ||
-                layer.CatalogType == Catalog.Model.SpatialItemType.Virtual ||
-                layer.CatalogType == Catalog.Model.SpatialItemType.ElevationModel))
+                layer.CatalogType == Catalog.Model.SpatialItemType.Imagery ||
+                layer.CatalogType == Catalog.Model.SpatialItemType.RasterComplex ||
+                layer.CatalogType == Catalog.Model.SpatialItemType.Elevation))
             {
                 // Throws if the adapter type name cannot be resolved to a type, since
                 // IsAssignableFrom receives null.
