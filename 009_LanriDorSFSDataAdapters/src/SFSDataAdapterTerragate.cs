@@ -26,7 +26,7 @@ namespace LanriDor.SFSDataAdapters
     /// </summary>
     [DataAdapter]
     [LocalizedName("Terragate_Name")]
-    public class SFSDataAdapterTerragate : SFSDataAdapter, IWMSDataProvider
+    public class SFSDataAdapterTerragate : SFSDataAdapter, IWMSDataProvider, IWMTSDataProvider
     {
         /// <summary>
         /// -1 is passed to the native proxy unchanged when the matching app setting is missing or
