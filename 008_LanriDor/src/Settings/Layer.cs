@@ -144,6 +144,11 @@ public class Layer
     /// </summary>
     public DateTime CacheInvalidationTime { get; set; } = DateTime.MinValue;
 
+    /// <summary>
+    /// When blocks of the layer's cache were last invalidated by a request (UTC).
+    /// </summary>
+    public DateTime CachePartialInvalidationTime { get; set; } = DateTime.MinValue;
+
     [NonSerialized]
     private CacheTree.CacheTree _cacheTree;
 
@@ -170,6 +175,23 @@ public class Layer
     public void InvalidateCache(string folder)
     {
         CacheInvalidationTime = DateTime.Now; // local time, as the cache tree and cache files record theirs
+        _cacheTree = null;
+    }
+
+    /// <summary>
+    /// Deletes the given blocks from the layer's cache (from folder when one is given); the cache
+    /// tree is built again on next use.
+    /// </summary>
+    public void InvalidateCache(List<LayerBlock> blocks, string folder)
+    {
+        using (var repository = LanriDor.CacheRepository.CacheRepositoryFactory.GetCacheRepository(this, false, folder))
+        {
+            if (repository != null)
+            {
+                repository.OpenConnection();
+                repository.DeleteData(blocks);
+            }
+        }
         _cacheTree = null;
     }
 
