@@ -45,11 +45,32 @@ namespace Catalog.Model
         KML = 0x3 << 21, // When checking time, its { kml, kmz }
         Open3DML = 0x1 << 23, // .o3dml
         Mesh3DGS = 0x1 << 24,  // .3dgs
+        /// <summary>
+        /// The types below are compared whole, never as flags: each takes its own code in the bits
+        /// from 0x1 &lt;&lt; 25 up, so no group above holds them.
+        /// </summary>
         LocalModel3DPackage = 0x1 << 25, // 3D model package, served as 3D tiles and scene layers
-        Map3DPackage = 0x1 << 26, // i3s scene layer package
-        LocalMap3DPackage = 0x1 << 27, // local 3D map package
-        CesiumTileset = 0x1 << 28, // 3D tiles tileset
-        EsriService = 0x1 << 29, // scene service
+        Map3DPackage = 0x2 << 25, // i3s scene layer package
+        LocalMap3DPackage = 0x3 << 25, // local 3D map package
+        CesiumTileset = 0x4 << 25, // 3D tiles tileset
+        EsriService = 0x5 << 25, // scene service
+        Mesh_22G = 0x6 << 25, // mesh layer whose feature tables the catalog records (MeshFeatures)
+        Mesh_23G = 0x7 << 25, // mesh layer whose feature tables the catalog records (MeshFeatures)
+
+        // Catalog record types of the CSW service (its dc:type codes and the types GetRecords skips).
+        Globe = 0x8 << 25,
+        Geography = 0x9 << 25,
+        GPX = 0xA << 25,
+        Collection = 0xB << 25,
+        MapProjection = 0xC << 25,
+        FlatRaster = 0xD << 25,
+        AGKLayer = 0xE << 25,
+        Annotation = 0xF << 25,
+        Tile = 0x10 << 25,
+        Service = 0x11 << 25,
+        Widget = 0x12 << 25,
+        Camera = 0x13 << 25,
+        Inaccessible = 0x14 << 25,
 
         /// <summary>
         /// 0x800 | 0x1000 | 0x2000 | 0x600000 = 0x603800.
