@@ -95,6 +95,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             Datasources(descriptor);
             DatasourceVerifyConnection(descriptor);
             DeletedLayers(descriptor);
+            Group(descriptor);
             Groups(descriptor);
             LayerAlias(descriptor);
             LayerFileTime(descriptor);
