@@ -23,17 +23,21 @@ internal sealed class GraphQLServer : IAsyncDisposable
 
     public GraphQLServer()
     {
-        var site = SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem;
-        if (CatalogAPI.Instance.GetUser(site, Admin) == null)
-        {
-            var admin = new CatalogUser { Username = Admin, Site = site, _Group = CatalogAPI.Instance.GetGroups(site).First(), IsActive = true,
-                ExpireDate = DateTime.MaxValue, Permission = CatalogAPI.Instance.GetUserPermission((long)UserPermissionType.SuperAdmin) };
-            admin.SetNewPassword(Password, passwordNeverExpires: true);
-            CatalogAPI.Instance.AddUser(admin);
-        }
+        AddUser(Admin, UserPermissionType.SuperAdmin);
         Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", Catalog.CatalogApiFixture.Folder);
         _factory = new WebApplicationFactory<Program>();
         _client = _factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = true });
+    }
+
+    /// <summary>A user of the default site with the password <see cref="Password"/>, unless it exists.</summary>
+    public static void AddUser(string username, UserPermissionType permission)
+    {
+        var site = SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem;
+        if (CatalogAPI.Instance.GetUser(site, username) != null) return;
+        var user = new CatalogUser { Username = username, Site = site, _Group = CatalogAPI.Instance.GetGroups(site).First(), IsActive = true,
+            ExpireDate = DateTime.MaxValue, Permission = CatalogAPI.Instance.GetUserPermission((long)permission) };
+        user.SetNewPassword(Password, passwordNeverExpires: true);
+        CatalogAPI.Instance.AddUser(user);
     }
 
     /// <summary>Signs in (POST /ConnectSG); the client keeps the cookie.</summary>
