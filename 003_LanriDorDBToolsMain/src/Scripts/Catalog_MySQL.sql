@@ -45,6 +45,7 @@ CREATE TABLE datasources (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Name TEXT, Descr
 CREATE TABLE datasourcedefaultowners (Id BIGINT AUTO_INCREMENT PRIMARY KEY, DataSourceId BIGINT, Owner BIGINT);
 CREATE TABLE categories (Id BIGINT AUTO_INCREMENT PRIMARY KEY, Site BIGINT, Path TEXT, OrderValue DOUBLE NOT NULL DEFAULT 0);
 CREATE TABLE settings (Id BIGINT AUTO_INCREMENT PRIMARY KEY, `key` TEXT, Value TEXT, ValueType TEXT, Site BIGINT, IsGlobalSetting BOOLEAN NOT NULL DEFAULT FALSE, RowModifiedAt DATETIME);
+INSERT INTO settings (`key`, Value, IsGlobalSetting) VALUES ('B3DMCacheVersion', '1', TRUE), ('FeatureCacheVersion', '1', TRUE), ('TGCacheVersion', '1', TRUE);
 CREATE TABLE projectversionings (Id BIGINT AUTO_INCREMENT PRIMARY KEY, CatalogItem BIGINT, FileRepository BIGINT, FlyContainedLayersArray TEXT, CreatedAt DATETIME);
 CREATE TABLE sgtasks (Id BIGINT AUTO_INCREMENT PRIMARY KEY, TaskName TEXT, ItemId TEXT, Status BIGINT, ServerName TEXT, ServerIp TEXT,
     StartAt DATETIME, EndAt DATETIME, KeepAliveAt DATETIME);

@@ -45,6 +45,7 @@ CREATE TABLE DataSources (Id BIGSERIAL PRIMARY KEY, Name TEXT, Description TEXT,
 CREATE TABLE DataSourceDefaultOwners (Id BIGSERIAL PRIMARY KEY, DataSourceId BIGINT, Owner BIGINT);
 CREATE TABLE Categories (Id BIGSERIAL PRIMARY KEY, Site BIGINT, Path TEXT, OrderValue DOUBLE PRECISION NOT NULL DEFAULT 0);
 CREATE TABLE Settings (Id BIGSERIAL PRIMARY KEY, "key" TEXT, Value TEXT, ValueType TEXT, Site BIGINT, IsGlobalSetting BOOLEAN NOT NULL DEFAULT FALSE, RowModifiedAt TIMESTAMP);
+INSERT INTO Settings ("key", Value, IsGlobalSetting) VALUES ('B3DMCacheVersion', '1', TRUE), ('FeatureCacheVersion', '1', TRUE), ('TGCacheVersion', '1', TRUE);
 CREATE TABLE ProjectVersionings (Id BIGSERIAL PRIMARY KEY, CatalogItem BIGINT, FileRepository BIGINT, FlyContainedLayersArray TEXT, CreatedAt TIMESTAMP);
 CREATE TABLE SGTasks (Id BIGSERIAL PRIMARY KEY, TaskName TEXT, ItemId TEXT, Status BIGINT, ServerName TEXT, ServerIp TEXT,
     StartAt TIMESTAMP, EndAt TIMESTAMP, KeepAliveAt TIMESTAMP);

@@ -108,6 +108,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             Settings(descriptor);
             Sites(descriptor);
             Users(descriptor);
+            CurrentUser(descriptor);
+            GenerateAccessToken(descriptor);
             HelpSettings(descriptor);
             ReportsType(descriptor);
             DataReports(descriptor);

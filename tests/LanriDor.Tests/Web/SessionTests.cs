@@ -1,0 +1,130 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using Catalog.Model;
+using IxvaTo.Common;
+using LanriDor.Settings;
+using LanriDor.Tests.Adapters;
+using LanriDor.Tests.Core;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
+
+namespace LanriDor.Tests.Web;
+
+/// <summary>
+/// Sign-in, access tokens and the GraphQL user fields through the real server in this process,
+/// behind the licence check (granted as ServerCoreTests does), over the server core tests' catalog.
+/// </summary>
+[Collection("Server core")]
+public class SessionTests : IDisposable
+{
+    private readonly ServerCoreTests _core = new();
+
+    public void Dispose() => _core.Dispose();
+
+    private static async Task<T> WithServer<T>(Func<HttpClient, Task<T>> run)
+    {
+        var currentDirectory = Environment.CurrentDirectory;
+        Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", Catalog.CatalogApiFixture.Folder);
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>();
+            using var client = factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+            return await run(client);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", null);
+            SGConfigurationManager.AppSettings.Set(AdapterSettings.Values);
+            Environment.CurrentDirectory = currentDirectory;
+        }
+    }
+
+    private static Task<HttpResponseMessage> SignIn(HttpClient client, string username, string password) =>
+        client.PostAsync("/ConnectSG", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["password"] = password }));
+
+    /// <summary>The sign-in cookie ("name=value") the response sets.</summary>
+    private static string SignInCookie(HttpResponseMessage response) =>
+        response.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(".AspNetCore.Cookies=")).Split(';')[0];
+
+    private static async Task<JObject> GraphQL(HttpClient client, string query, string pathAndQuery = "/graphql", Action<HttpRequestMessage> prepare = null)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, pathAndQuery)
+        {
+            Content = new StringContent(new JObject { ["query"] = query }.ToString(), Encoding.UTF8, "application/json")
+        };
+        prepare?.Invoke(request);
+        var response = await client.SendAsync(request);
+        return JObject.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    private const string CurrentUserQuery = "{ CurrentUser { user { username } } }";
+
+    [Fact]
+    public async Task SignInChecksPasswordUserAndExpiry()
+    {
+        var site = new Catalog.CatalogApiFixture().DefaultSite;
+        if (CatalogAPI.Instance.GetUser("default:old") == null)
+        {
+            var ann = CatalogAPI.Instance.GetUser("default:ann");
+            var old = new CatalogUser { Username = "old", Site = site, _Group = ann._Group, IsActive = true,
+                ExpireDate = DateTime.UtcNow.AddDays(-3), Permission = ann.Permission };
+            old.SetNewPassword("secret", passwordNeverExpires: true);
+            CatalogAPI.Instance.AddUser(old);
+        }
+
+        var answers = await WithServer(async client =>
+        {
+            var list = new List<(HttpStatusCode, string, bool)>();
+            foreach (var (user, password) in new[] { ("ann", "secret"), ("ann", "wrong"), ("nobody", "secret"), ("old", "secret") })
+            {
+                var response = await SignIn(client, user, password);
+                list.Add((response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers.Contains("Set-Cookie")
+                    && response.Headers.GetValues("Set-Cookie").Any(c => c.StartsWith(".AspNetCore.Cookies="))));
+            }
+            return list;
+        });
+
+        Assert.Equal((HttpStatusCode.OK, "{\"success\":true}", true), answers[0]);
+        Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"UserNotFound\"}", false), answers[1]);
+        Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"UserNotFound\"}", false), answers[2]);
+        Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"UserExpired\"}", false), answers[3]);
+    }
+
+    /// <summary>
+    /// CurrentUser answers for the user of the sign-in cookie, of a token in the query, of a
+    /// permanent token and of an Authorization header; without a token it asks for a sign-in.
+    /// GenerateAccessToken gives the signed-in user a new permanent-form token.
+    /// </summary>
+    [Fact]
+    public async Task TokensLetASignedInRequestThroughAndStopAnAnonymousOne()
+    {
+        var ann = CatalogAPI.Instance.GetUser("default:ann");
+        ann.AccessTokenKey = CatalogAPI.Instance.GenerateAccessToken();
+        CatalogAPI.Instance.UpdateUser(ann);
+
+        var answers = await WithServer(async client =>
+        {
+            var cookie = SignInCookie(await SignIn(client, "ann", "secret"));
+            var ticket = cookie.Substring(cookie.IndexOf('=') + 1);
+            return new[]
+            {
+                await GraphQL(client, CurrentUserQuery, prepare: r => r.Headers.Add("Cookie", cookie)),
+                await GraphQL(client, CurrentUserQuery, "/graphql?token=" + Uri.EscapeDataString(ticket)),
+                await GraphQL(client, CurrentUserQuery, "/graphql?token=" + ann.AccessTokenKey),
+                await GraphQL(client, CurrentUserQuery, prepare: r => r.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ticket)),
+                await GraphQL(client, CurrentUserQuery),
+                await GraphQL(client, CurrentUserQuery, "/graphql?token=" + CatalogAPI.Instance.GenerateAccessToken()),
+                await GraphQL(client, "{ GenerateAccessToken }", prepare: r => r.Headers.Add("Cookie", cookie)),
+                await GraphQL(client, "{ GenerateAccessToken }")
+            };
+        });
+
+        for (var i = 0; i < 4; i++)
+            Assert.Equal("ann", (string)answers[i].SelectToken("data.CurrentUser.user.username"));
+        for (var i = 4; i < 6; i++)
+            Assert.Equal("LoginRequired", (string)answers[i].SelectToken("errors[0].extensions.reasonCode"));
+        Assert.Matches("^[0-9a-f]{32}$", (string)answers[6].SelectToken("data.GenerateAccessToken"));
+        Assert.Equal("LoginRequired", (string)answers[7].SelectToken("errors[0].extensions.reasonCode"));
+    }
+}
