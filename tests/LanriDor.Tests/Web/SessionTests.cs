@@ -71,14 +71,23 @@ public class SessionTests : IDisposable
                 ExpireDate = DateTime.UtcNow.AddDays(-3), Permission = ann.Permission };
             old.SetNewPassword("secret", passwordNeverExpires: true);
             CatalogAPI.Instance.AddUser(old);
+            var closed = new CatalogSite { Name = "closed", IsActive = true, ExpireDate = DateTime.UtcNow.AddDays(-3), DateCreated = DateTime.UtcNow };
+            CatalogAPI.Instance.AddSite(closed);
+            var group = new CatalogGroup { Name = "Closed", Site = closed, IsActive = true, ExpireDate = DateTime.MaxValue };
+            CatalogAPI.Instance.AddGroup(group);
+            var cid = new CatalogUser { Username = "cid", Site = closed, _Group = group, IsActive = true, ExpireDate = DateTime.MaxValue, Permission = ann.Permission };
+            cid.SetNewPassword("secret", passwordNeverExpires: true);
+            CatalogAPI.Instance.AddUser(cid);
         }
 
         var answers = await WithServer(async client =>
         {
             var list = new List<(HttpStatusCode, string, bool)>();
-            foreach (var (user, password) in new[] { ("ann", "secret"), ("ann", "wrong"), ("nobody", "secret"), ("old", "secret") })
+            foreach (var (user, password) in new[] { ("ann", "secret"), ("ann", "wrong"), ("nobody", "secret"), ("old", "secret"), ("closed/cid", "secret") })
             {
-                var response = await SignIn(client, user, password);
+                var site = user.Contains('/') ? "/" + user.Split('/')[0] : "";
+                var response = await client.PostAsync(site + "/ConnectSG", new FormUrlEncodedContent(
+                    new Dictionary<string, string> { ["username"] = user.Split('/').Last(), ["password"] = password }));
                 list.Add((response.StatusCode, await response.Content.ReadAsStringAsync(), response.Headers.Contains("Set-Cookie")
                     && response.Headers.GetValues("Set-Cookie").Any(c => c.StartsWith(".AspNetCore.Cookies="))));
             }
@@ -89,6 +98,7 @@ public class SessionTests : IDisposable
         Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"UserNotFound\"}", false), answers[1]);
         Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"UserNotFound\"}", false), answers[2]);
         Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"UserExpired\"}", false), answers[3]);
+        Assert.Equal((HttpStatusCode.Unauthorized, "{\"success\":false,\"reason\":\"SiteExpired\"}", false), answers[4]);
     }
 
     /// <summary>
