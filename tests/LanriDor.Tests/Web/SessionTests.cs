@@ -26,15 +26,21 @@ public class SessionTests : IDisposable
     {
         var currentDirectory = Environment.CurrentDirectory;
         Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", Catalog.CatalogApiFixture.Folder);
+        // The custom authentication's login page, read once as the server starts (from its base folder).
+        Environment.SetEnvironmentVariable("SGS__ServerConfig__UseCustomAuth", "true");
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "customAuthPagesRedirector.json"),
+            "{\"redirectRules\": {\"LoginManager\": {\"targetUrl\": \"/login.html\"}}}");
         try
         {
             await using var factory = new WebApplicationFactory<Program>();
-            using var client = factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
+            using var client = factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, AllowAutoRedirect = false });
             return await run(client);
         }
         finally
         {
             Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", null);
+            Environment.SetEnvironmentVariable("SGS__ServerConfig__UseCustomAuth", null);
+            File.Delete(Path.Combine(AppContext.BaseDirectory, "customAuthPagesRedirector.json"));
             SGConfigurationManager.AppSettings.Set(AdapterSettings.Values);
             Environment.CurrentDirectory = currentDirectory;
         }
@@ -136,5 +142,22 @@ public class SessionTests : IDisposable
             Assert.Equal("LoginRequired", (string)answers[i].SelectToken("errors[0].extensions.reasonCode"));
         Assert.Matches("^[0-9a-f]{32}$", (string)answers[6].SelectToken("data.GenerateAccessToken"));
         Assert.Equal("LoginRequired", (string)answers[7].SelectToken("errors[0].extensions.reasonCode"));
+    }
+
+    /// <summary>With the custom authentication on, the site root sends an anonymous request to the login page, not a signed-in one.</summary>
+    [Fact]
+    public async Task CustomAuthSendsAnAnonymousRequestForTheRootToTheLoginPage()
+    {
+        var (anonymous, signedIn) = await WithServer(async client =>
+        {
+            var cookie = SignInCookie(await SignIn(client, "ann", "secret"));
+            var request = new HttpRequestMessage(HttpMethod.Get, "/");
+            request.Headers.Add("Cookie", cookie);
+            return (await client.GetAsync("/?sgsredirect=/admin"), await client.SendAsync(request));
+        });
+
+        Assert.Equal(HttpStatusCode.Redirect, anonymous.StatusCode);
+        Assert.Equal("/login.html?sgsredirect=%2Fadmin", anonymous.Headers.Location.OriginalString);
+        Assert.NotEqual(HttpStatusCode.Redirect, signedIn.StatusCode);
     }
 }
