@@ -192,7 +192,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
             {
                 ConnectSG connectSG = new ConnectSG(configuration, dataProtectionProvider, optionsMonitor);
-                _ = await connectSG.Login(context, true, username, password, false, null, false, null, true, null, false, null, null, false, ConnectSourceEnum.ArcGIS, false);
+                _ = await connectSG.Login(context, username, password, ConnectSourceEnum.ArcGIS);
             }
             string token = ConnectSG.GetAuthCookieDetails(context)?.UserData["PermanentToken"]?.ToString();
             if (!string.IsNullOrEmpty(token))
@@ -495,9 +495,9 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                 (items, total, _, _, _) = await ApiSpatialItem.GetLayersAsync<SpatialItem>(site.CatalogItem, metadata, false,
                     queryMatch.Success ? queryMatch.Groups[1].Value.ToLower() : "",
                     numOfResults, start, "id", true,
-                    itemCategories: new List<string> { "Mesh", "Open 3DML" },
-                    user: sgUser?.CatalogItem,
-                    includeGlobePolicyProp: true
+                    layerTypes: new List<string> { "Mesh", "Open 3DML" },
+                    requestingUser: sgUser?.CatalogItem,
+                    isArcGISRequesting: true
                     );
             }
 
@@ -537,7 +537,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                     .Replace("{json_top_y}", item.SourceGeoInformation.BoundingBox.TopLeftY.ToString())
                     .Replace("{json_url}", url)
                     .Replace("{json_access}", item.PublishLevelRead.LevelEnum ==
-                        PublishLevelType.Public ? "public" : "org")
+                        PublishLevelType.All ? "public" : "org")
                     .Replace("{json_name_id}", HttpUtility.JavaScriptStringEncode(item.CatalogIDDescription))
                     .Replace("{json_score_completeness}", numOfResults.ToString())
                     .Replace("{json_type}", type);
@@ -601,7 +601,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                     {
                         var connectSG = new ConnectSG(configuration, dataProtectionProvider, optionsMonitor);
                         var customAuthValidResult = await connectSG.ValidateCustomAuth(context, false, null, username, password);
-                        if (customAuthValidResult.Status == SG.StatusEnum.OK)
+                        if (customAuthValidResult.Status == SG.StatusEnum.Authorize)
                         {
                             siteUserString = SecurityProvider.Current.Authenticate(
                                 context.Items["site"]?.ToString(),
@@ -672,11 +672,11 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             {
                 throw new Exception(string.Format("Layer {0} not found", layerName));
             }
-            if (layer.CatalogItem.Type == SpatialItemType.Streamer3dml || layer.CatalogItem.IsO3DMLVirtualLayer)
+            if (layer.CatalogItem.Type == SpatialItemType.Mesh3DML || layer.CatalogItem.IsO3DMLVirtualLayer)
             {
                 throw new Exception(String.Format(Localization.L._("ArcGIS_LayerSpecificTypeNotSupported"), layerName));
             }
-            if (!SFSSettings.Instance.IsLayerAllowed(context, LayerAccessType.Read, layer.CatalogItem))
+            if (!SFSSettings.Instance.IsLayerAllowed(context, LayerAccessType.Read, layer.CatalogItem, false))
             {
                 await SendTokenRequiredError(context);
                 return;
@@ -700,7 +700,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                 .Replace("{json_top_y}", layer.CatalogItem.SourceGeoInformation.BoundingBox.TopLeftY.ToString())
                 .Replace("{json_url}", url)
                 .Replace("{json_access}", layer.CatalogItem.PublishLevelRead.LevelEnum ==
-                    PublishLevelType.Public ? "public" : "org") // For security reasons never allow write access level to be set directly
+                    PublishLevelType.All ? "public" : "org") // For security reasons never allow write access level to be set directly
                 .Replace("{json_name_id}", HttpUtility.JavaScriptStringEncode(layer.CatalogIDDescription))
                 .Replace("{json_size}", layer.CatalogItem.FileSize.ToString())
                 .Replace("{json_type}", type);
@@ -727,14 +727,14 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             if (layer == null)
                 throw new Exception(string.Format("Layer {0} not found", tileId));
 
-            if (layer.CatalogItem.Type == SpatialItemType.Streamer3dml
+            if (layer.CatalogItem.Type == SpatialItemType.Mesh3DML
                 || layer.CatalogItem.IsO3DMLVirtualLayer)
             {
                 throw new Exception(String.Format(Localization.L._("ArcGIS_LayerSpecificTypeNotSupported"), tileId));
             }
 
             ConcurrentUsersManager.SessionCheckin(context, layer.CatalogItem);
-            if (!SFSSettings.Instance.IsLayerAllowed(context, LayerAccessType.Read, layer.CatalogItem))
+            if (!SFSSettings.Instance.IsLayerAllowed(context, LayerAccessType.Read, layer.CatalogItem, true))
             {
                 await SendTokenRequiredError(context);
                 return;
@@ -759,14 +759,14 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                 path = path + "layers/0/nodes/" + match.Groups[6].Value.Trim('/');
             }
 
-            if (Methods.IsDebugEnabled) stopwatch.RecordAndLogStopWatch("I3S request", context, "B3DMWrapper.ConvertToI3S", display: DebugDisplayType.ServerLog);
+            Logger.Debug("I3S request", siteName: site.Name, message: "B3DMWrapper.ConvertToI3S " + stopwatch.ElapsedMilliseconds + " ms");
 
             path = path + "/";
             long payload_size = 0;
 
-            TaskResponseDetails response = await CatalogAPI.Instance.DataProvider.WriteData(context,
+            TaskResponseDetails response = await SLMC.WriteData(context,
                 SLMCRequestType.I3S, layer.CatalogItem, path, SetLayerNameToJson, false);
-            if (Methods.IsDebugEnabled) stopwatch.RecordAndLogStopWatch("I3S request", context, "B3DMWrapper.ConvertToI3S");
+            Logger.Debug("I3S request", siteName: site.Name, message: "B3DMWrapper.ConvertToI3S " + stopwatch.ElapsedMilliseconds + " ms");
 
             string sessionId = context.Items["SGSession"]?.ToString();
             if (!ConcurrentUsersManager.IsSessionIdUsable(sessionId, context))
@@ -775,7 +775,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             }
             string ip = Methods.GetIPAddress(context, CatalogAPI.Instance.ServerHostIP);
             StatisticsAPI.Instance.AddStreamData(
-                layer.CatalogItem, Catalog.StatisticsAPI.SGServiceType.MapTilePackage,
+                layer.CatalogItem, Catalog.StatisticsAPI.SGServiceType._3D,
                     sgUser?.CatalogItem, ip, sessionId, SFSSettings.Instance.GetPublicProjectLayer(context), payload_size);
         }
 
@@ -946,14 +946,14 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             string type = "";
             switch (layer.Type)
             {
-                case SpatialItemType.Vector2d:
-                case SpatialItemType.Wmts:
-                case SpatialItemType.Wms:
+                case SpatialItemType.FeatureComplex:
+                case SpatialItemType.Imagery:
+                case SpatialItemType.Elevation:
                     type = "WMS";
                     break;
-                case SpatialItemType.Streamer3dml:
-                case SpatialItemType.SimpleStreamer3dml:
-                case SpatialItemType.VirtualStreamer3dml:
+                case SpatialItemType.Mesh3DML:
+                case SpatialItemType.MeshPhotoMesh:
+                case SpatialItemType.Open3DML:
                     type = "Scene Service";
                     break;
             }
@@ -968,15 +968,15 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             string url = "";
             switch (layer.Type)
             {
-                case SpatialItemType.Vector2d:
-                case SpatialItemType.Wmts:
-                case SpatialItemType.Wms:
+                case SpatialItemType.FeatureComplex:
+                case SpatialItemType.Imagery:
+                case SpatialItemType.Elevation:
                     url = publicUrl + "/arcgis/services/" + HttpUtility.HtmlEncode(layer.CatalogIDDescription) + "/WMSServer";
                     break;
 
-                case SpatialItemType.Streamer3dml:
-                case SpatialItemType.SimpleStreamer3dml:
-                case SpatialItemType.VirtualStreamer3dml:
+                case SpatialItemType.Mesh3DML:
+                case SpatialItemType.MeshPhotoMesh:
+                case SpatialItemType.Open3DML:
                     url = publicUrl + "/arcgis/rest/services/" + HttpUtility.HtmlEncode(layer.CatalogIDDescription) + "/SceneServer";
                     break;
             }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Claims;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -13,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using LanriDor.Security;
 using LanriDor.Settings;
 using LanriDor.Web.SGCustomMiddlewares;
+using IxvaTo.Common.Localization;
 
 namespace LanriDor.Web.Internal.AuthProvider
 {
@@ -85,6 +87,87 @@ namespace LanriDor.Web.Internal.AuthProvider
             var options = _optionsMonitor.Get(CookieAuthenticationDefaults.AuthenticationScheme);
             var ticket = CreateTicket(user, options);
             await context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, ticket.Principal, ticket.Properties);
+        }
+
+        /// <summary>
+        /// Signs a user in from a username and password given to another service (source names
+        /// which), through the custom authentication where it applies, and sets the sign-in
+        /// cookie. False when the sign-in fails.
+        /// </summary>
+        public async Task<bool> Login(HttpContext context, string username, string password, ConnectSourceEnum source)
+        {
+            string site = context.Items["site"]?.ToString();
+            string siteUserString = null;
+            LoginFailReason reason = LoginFailReason.None;
+            if (IsCustomAuthLogin(context, SFSSettings.Instance.GetSGUser(SFSSettings.Instance.BuildSiteUserString(site, username))))
+            {
+                var result = await ValidateCustomAuth(context, false, null, username, password);
+                if (result.Status == SG.StatusEnum.Authorize)
+                {
+                    siteUserString = SecurityProvider.Current.Authenticate(site, result.ResultValue, null, out reason, true);
+                }
+            }
+            else
+            {
+                siteUserString = SecurityProvider.Current.Authenticate(site, username, password, out reason);
+            }
+
+            User user = string.IsNullOrEmpty(siteUserString) ? null : SFSSettings.Instance.GetSGUser(siteUserString);
+            if (user == null)
+            {
+                Logger.Info(source + " sign-in failed", siteName: site, message: username + ": " + reason);
+                return false;
+            }
+
+            await SetCookie(context, user.CatalogItem);
+            return true;
+        }
+
+        /// <summary>
+        /// Whether the user signs in through the custom authentication: it is on and the catalog
+        /// holds no password of the user's own (unknown users, and those the plug-in made).
+        /// </summary>
+        public static bool IsCustomAuthLogin(HttpContext context, User sgUser)
+        {
+            return SGServerInit.USE_CUSTOM_AUTH && string.IsNullOrEmpty(sgUser?.CatalogItem?.PasswordHash);
+        }
+
+        /// <summary>
+        /// Runs the custom authentication plug-in (SFSSettings.m_AuthDllName beside the server)
+        /// on the username and password; Deny when no plug-in is there.
+        /// </summary>
+        public Task<SG.AuthorizeResult> ValidateCustomAuth(HttpContext context, bool isManagerAccess, string externalValue, string username, string password)
+        {
+            string path = Path.Combine(AppContext.BaseDirectory, SFSSettings.m_AuthDllName);
+            Type type = File.Exists(path)
+                ? Assembly.LoadFrom(path).GetTypes().FirstOrDefault(t => typeof(SG.ISGCustomAuthorize).IsAssignableFrom(t) && !t.IsAbstract)
+                : null;
+            if (type == null)
+            {
+                return Task.FromResult(new SG.AuthorizeResult { Status = SG.StatusEnum.Deny });
+            }
+
+            var helper = new SGHelper(context) { IsManagerAccess = isManagerAccess, ExternalValue = externalValue, InputUsername = username, InputPassword = password };
+            return Task.FromResult(((SG.ISGCustomAuthorize)Activator.CreateInstance(type)).Validate(helper));
+        }
+
+        /// <summary>
+        /// The message shown for a failed sign-in; args fill the message's placeholders.
+        /// </summary>
+        public static string GetLoginErrorMessage(LoginFailReason reason, string[] args)
+        {
+            return Localization.L._("LoginFailReason_" + reason, args);
+        }
+
+        /// <summary>
+        /// Whether the request's sign-in cookie is valid and holds a permanent token, which it
+        /// gives.
+        /// </summary>
+        public static bool IsPermanentCookieAndValid(HttpContext context, out string token)
+        {
+            var details = GetAuthCookieDetails(context);
+            token = details?.UserData?["PermanentToken"]?.ToString();
+            return details != null && details.IsValid && !details.IsExpired && IsTokenPermanentlyType(token);
         }
 
         /// <summary>
@@ -261,5 +344,13 @@ namespace LanriDor.Web.Internal.AuthProvider
             return context.RequestServices.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>()
                 .Get(CookieAuthenticationDefaults.AuthenticationScheme);
         }
+    }
+
+    /// <summary>
+    /// The service a sign-in comes from.
+    /// </summary>
+    public enum ConnectSourceEnum
+    {
+        ArcGIS
     }
 }
