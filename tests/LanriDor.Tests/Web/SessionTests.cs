@@ -3,6 +3,8 @@ using System.Net.Http.Headers;
 using System.Text;
 using Catalog.Model;
 using IxvaTo.Common;
+using LanriDor.LicenseManager;
+using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
 using LanriDor.Tests.Adapters;
 using LanriDor.Tests.Core;
@@ -142,6 +144,32 @@ public class SessionTests : IDisposable
             Assert.Equal("LoginRequired", (string)answers[i].SelectToken("errors[0].extensions.reasonCode"));
         Assert.Matches("^[0-9a-f]{32}$", (string)answers[6].SelectToken("data.GenerateAccessToken"));
         Assert.Equal("LoginRequired", (string)answers[7].SelectToken("errors[0].extensions.reasonCode"));
+    }
+
+    /// <summary>
+    /// The ArcGIS-style generateToken signs the user in and answers the sign-in cookie as the
+    /// token; a wrong password gets the failure answer and no token.
+    /// </summary>
+    [Fact]
+    public async Task ArcGISGenerateTokenSignsInWithThePassword()
+    {
+        // The licence the server core tests grant, with the 3D service (the ArcGIS services) in it.
+        SGLicenseManager.Instance.CurrentSettings.Services["3D"] = new ServiceLicenseDetails { Name = "3D", IsEnabledInLicense = true };
+        var answers = await WithServer(async client =>
+        {
+            var list = new List<string>();
+            foreach (var password in new[] { "secret", "wrong" })
+            {
+                var response = await client.PostAsync("/ArcGIS/sharing/rest/generateToken", new FormUrlEncodedContent(
+                    new Dictionary<string, string> { ["request"] = "getToken", ["username"] = "ann", ["password"] = password }));
+                list.Add(await response.Content.ReadAsStringAsync());
+            }
+            return list;
+        });
+
+        Assert.False(string.IsNullOrEmpty((string)JObject.Parse(answers[0])["token"]));
+        Assert.Null(JObject.Parse(answers[1])["token"]);
+        Assert.Equal(400, (int)JObject.Parse(answers[1])["error"]["code"]);
     }
 
     /// <summary>With the custom authentication on, the site root sends an anonymous request to the login page, not a signed-in one.</summary>
