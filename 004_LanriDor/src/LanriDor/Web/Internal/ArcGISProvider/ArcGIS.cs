@@ -672,7 +672,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             {
                 throw new Exception(string.Format("Layer {0} not found", layerName));
             }
-            if (layer.CatalogItem.Type == SpatialItemType.Mesh3DML || layer.CatalogItem.IsO3DMLVirtualLayer)
+            if (layer.CatalogItem.Type == SpatialItemType.Open3DML || layer.CatalogItem.IsO3DMLVirtualLayer)
             {
                 throw new Exception(String.Format(Localization.L._("ArcGIS_LayerSpecificTypeNotSupported"), layerName));
             }
@@ -727,7 +727,7 @@ namespace LanriDor.Web.Internal.ArcGISProvider
             if (layer == null)
                 throw new Exception(string.Format("Layer {0} not found", tileId));
 
-            if (layer.CatalogItem.Type == SpatialItemType.Mesh3DML
+            if (layer.CatalogItem.Type == SpatialItemType.Open3DML
                 || layer.CatalogItem.IsO3DMLVirtualLayer)
             {
                 throw new Exception(String.Format(Localization.L._("ArcGIS_LayerSpecificTypeNotSupported"), tileId));
@@ -951,9 +951,9 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                 case SpatialItemType.Elevation:
                     type = "WMS";
                     break;
+                case SpatialItemType.Open3DML:
                 case SpatialItemType.Mesh3DML:
                 case SpatialItemType.MeshPhotoMesh:
-                case SpatialItemType.Open3DML:
                     type = "Scene Service";
                     break;
             }
@@ -974,9 +974,9 @@ namespace LanriDor.Web.Internal.ArcGISProvider
                     url = publicUrl + "/arcgis/services/" + HttpUtility.HtmlEncode(layer.CatalogIDDescription) + "/WMSServer";
                     break;
 
+                case SpatialItemType.Open3DML:
                 case SpatialItemType.Mesh3DML:
                 case SpatialItemType.MeshPhotoMesh:
-                case SpatialItemType.Open3DML:
                     url = publicUrl + "/arcgis/rest/services/" + HttpUtility.HtmlEncode(layer.CatalogIDDescription) + "/SceneServer";
                     break;
             }
