@@ -92,6 +92,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             AwaitingSpatialItems(descriptor);
             Categories(descriptor);
             DataSourceAccess(descriptor);
+            Datasource(descriptor);
+            DatasourceOwners(descriptor);
             Datasources(descriptor);
             DatasourceVerifyConnection(descriptor);
             DeletedLayers(descriptor);
