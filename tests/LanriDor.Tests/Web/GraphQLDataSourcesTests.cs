@@ -52,4 +52,29 @@ public class GraphQLDataSourcesTests
         Assert.False(deleted.GetProperty("actionResultDtoList")[1].GetProperty("successStatus").GetBoolean(), deleted.ToString());
         Assert.True(CatalogAPI.Instance.GetDataSource(id)?.IsDeleted ?? true);
     }
+
+    /// <summary>Runs against the PostGIS database named by LANRIDOR_TEST_POSTGIS (set by .ci/run); without it the test does nothing.</summary>
+    [Fact]
+    public async Task PostgreSqlDataSourceKeepsItsPasswordWhenAnUpdateLeavesItBlank()
+    {
+        var uri = Environment.GetEnvironmentVariable("LANRIDOR_TEST_POSTGIS");
+        if (string.IsNullOrEmpty(uri))
+            return;
+        var csb = new Npgsql.NpgsqlConnectionStringBuilder(uri);
+        object Input(long? id, string password) => new { id, name = "Places", description = "gis", dataSourceType = "POSTGRE_SQL_SPATIAL_DATABASE", publishLevelReadType = "ALL",
+            publishLevelWriteType = "PRIVATE", isAutoScan = false, autoScanPeriod = 0, doScan = false,
+            connectionString = new { server = csb.Host, port = csb.Port.ToString(), database = csb.Database, username = csb.Username, password } };
+        await using var server = new GraphQLServer();
+        await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
+
+        var created = (await server.Data(Create, new { d = Input(null, csb.Password) })).GetProperty("CreateDataSource");
+        Assert.True(created.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), created.ToString());
+        var id = created.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64();
+        var updated = (await server.Data(Update, new { d = Input(id, "") })).GetProperty("UpdateDataSource");
+        Assert.True(updated.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), updated.ToString());
+
+        var stored = CatalogAPI.Instance.GetDataSource(id);
+        Assert.Equal((csb.Database, csb.Password), (stored.ConnDatabase, stored.ConnPassword));
+        await server.Data("mutation($ids: [Long]) { DeleteDataSources(dataSourceIds: $ids) " + Result + " }", new { ids = new[] { id } });
+    }
 }
