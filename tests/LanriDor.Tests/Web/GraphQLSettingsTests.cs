@@ -33,6 +33,8 @@ public class GraphQLSettingsTests
         Assert.False(unknown.GetProperty("successStatus").GetBoolean(), unknown.ToString());
         var help = (await server.Data("{ HelpSettings { allowExternalLinks knowledgeBaseURL } }")).GetProperty("HelpSettings");
         Assert.Equal(System.Text.Json.JsonValueKind.True == help.GetProperty("allowExternalLinks").ValueKind, !string.IsNullOrEmpty(help.GetProperty("knowledgeBaseURL").GetString()));
+        var versions = (await server.Data("{ ProjectVersions(layerId: 999999, timeOffset: 60) { id createdAtOffset } }")).GetProperty("ProjectVersions");
+        Assert.Equal(0, versions.GetArrayLength());
         await server.Data(Update, new { s = new { settingsSiteInput = site with { isDracoCompression = draco } } });
 
         await server.SignIn("ann", "secret");
