@@ -21,43 +21,13 @@ namespace Catalog.MessagesAPI
     /// </summary>
     public class DBManager
     {
-        private DbConnection OpenConnection()
-        {
-            DbConnection connection;
-            switch (CatalogDB.GetCatalogDBType())
-            {
-                case DatabaseType.PostgreSql:
-                    connection = new Npgsql.NpgsqlConnection(DBObject.BuildDBObject(DBType.PostgreSQL, DBSchema.Messages, SGConfigurationManager.AppSettings["CatalogPostgreSqlConnString"] ?? "").ConnectionString);
-                    break;
-                case DatabaseType.MySql:
-                    connection = new MySql.Data.MySqlClient.MySqlConnection(DBObject.BuildDBObject(DBType.MySQL, DBSchema.Messages, SGConfigurationManager.AppSettings["CatalogMySqlConnString"] ?? "").ConnectionString);
-                    break;
-                default:
-                    connection = new System.Data.SQLite.SQLiteConnection(DBObject.BuildDBObject(DBType.SQLite, DBSchema.Messages, "sqlite://" + SGConfigurationManager.AppSettings["SharedDataPath"]).ConnectionString);
-                    break;
-            }
-            connection.Open();
-            return connection;
-        }
+        private DbConnection OpenConnection() => SchemaDatabase.Open(DBSchema.Messages);
 
-        private int Execute(string sql, params (string Name, object Value)[] parameters)
-        {
-            using var connection = OpenConnection();
-            using var command = connection.CreateCommand();
-            command.CommandText = sql;
-            foreach (var (name, value) in parameters)
-            {
-                var parameter = command.CreateParameter();
-                parameter.ParameterName = name;
-                parameter.Value = value ?? DBNull.Value;
-                command.Parameters.Add(parameter);
-            }
-            return command.ExecuteNonQuery();
-        }
+        private int Execute(string sql, params (string Name, object Value)[] parameters) => SchemaDatabase.Execute(DBSchema.Messages, sql, parameters);
 
-        private static string Text(string value) => value == null ? "NULL" : "'" + value.Replace("'", "''") + "'";
+        private static string Text(string value) => SchemaDatabase.Text(value);
 
-        private static string Number(long? value) => value.HasValue ? value.Value.ToString(CultureInfo.InvariantCulture) : "NULL";
+        private static string Number(long? value) => SchemaDatabase.Number(value);
 
         public void TestDBConnect()
         {

@@ -51,48 +51,15 @@ namespace Catalog.StatisticsAPI
             { "UserId", (Queries.AutoCompleteUserId, "Id") }, { "Username", (Queries.AutoCompleteUsername, "Username") }
         };
 
-        private DbConnection OpenConnection()
-        {
-            DbConnection connection;
-            switch (CatalogDB.GetCatalogDBType())
-            {
-                case DatabaseType.PostgreSql:
-                    connection = new Npgsql.NpgsqlConnection(DBObject.BuildDBObject(DBType.PostgreSQL, DBSchema.SGStatistics, SGConfigurationManager.AppSettings["CatalogPostgreSqlConnString"] ?? "").ConnectionString);
-                    break;
-                case DatabaseType.MySql:
-                    connection = new MySql.Data.MySqlClient.MySqlConnection(DBObject.BuildDBObject(DBType.MySQL, DBSchema.SGStatistics, SGConfigurationManager.AppSettings["CatalogMySqlConnString"] ?? "").ConnectionString);
-                    break;
-                default:
-                    connection = new System.Data.SQLite.SQLiteConnection(DBObject.BuildDBObject(DBType.SQLite, DBSchema.SGStatistics, "sqlite://" + SGConfigurationManager.AppSettings["SharedDataPath"]).ConnectionString);
-                    break;
-            }
-            connection.Open();
-            return connection;
-        }
+        private DbConnection OpenConnection() => SchemaDatabase.Open(DBSchema.SGStatistics);
 
-        private static void AddParameters(DbCommand command, params (string Name, object Value)[] parameters)
-        {
-            foreach (var (name, value) in parameters)
-            {
-                var parameter = command.CreateParameter();
-                parameter.ParameterName = name;
-                parameter.Value = value ?? DBNull.Value;
-                command.Parameters.Add(parameter);
-            }
-        }
+        private static void AddParameters(DbCommand command, params (string Name, object Value)[] parameters) => SchemaDatabase.AddParameters(command, parameters);
 
-        private int Execute(string sql, params (string Name, object Value)[] parameters)
-        {
-            using var connection = OpenConnection();
-            using var command = connection.CreateCommand();
-            command.CommandText = sql;
-            AddParameters(command, parameters);
-            return command.ExecuteNonQuery();
-        }
+        private int Execute(string sql, params (string Name, object Value)[] parameters) => SchemaDatabase.Execute(DBSchema.SGStatistics, sql, parameters);
 
-        private static string Text(string value) => value == null ? "NULL" : "'" + value.Replace("'", "''") + "'";
+        private static string Text(string value) => SchemaDatabase.Text(value);
 
-        private static string Number(long? value) => value.HasValue ? value.Value.ToString(CultureInfo.InvariantCulture) : "NULL";
+        private static string Number(long? value) => SchemaDatabase.Number(value);
 
         /// <summary>
         /// The hour bucket of a row, as ExecutionDt stores it (UTC).
