@@ -14,6 +14,7 @@ namespace Catalog
         OracleSpatialDatabase = 200,
         PostgreSqlSpatialDatabase = 201,
         SqlServer = 202,//MS SqlServer
+        WMS = 300,//web map service, read by WMTS GetCapabilities
     }
 
     /// <summary>

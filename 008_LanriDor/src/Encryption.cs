@@ -128,5 +128,34 @@ namespace LanriDor
             byte[] clearBytes = Decrypt(Convert.FromBase64String(cipherText), password);
             return Encoding.UTF8.GetString(clearBytes);
         }
+
+        /// <summary>
+        /// Scrambles the block's XML in place for the cache of an encrypted layer (see Unscramble).
+        /// </summary>
+        public static void Scramble(LanriDor.SFSDataAdapters.CacheData data)
+        {
+            data.Xml = Unscramble(data.Xml);
+        }
+
+        /// <summary>
+        /// Rotates letters by 13 and digits by 5, so scrambling twice gives the text back. Each
+        /// character maps on its own and keeps its place, so the feature offsets of a block still
+        /// hold and any run of features can be unscrambled; markup characters stay as they are.
+        /// </summary>
+        public static string Unscramble(string text)
+        {
+            char[] chars = text.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                char c = chars[i];
+                if (c >= 'a' && c <= 'z')
+                    chars[i] = (char)('a' + (c - 'a' + 13) % 26);
+                else if (c >= 'A' && c <= 'Z')
+                    chars[i] = (char)('A' + (c - 'A' + 13) % 26);
+                else if (c >= '0' && c <= '9')
+                    chars[i] = (char)('0' + (c - '0' + 5) % 10);
+            }
+            return new string(chars);
+        }
     }
 }

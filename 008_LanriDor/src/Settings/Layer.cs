@@ -158,6 +158,8 @@ public class Layer
         set => _cacheTree = value;
     }
 
+    public bool CacheTreeEnabled => _cacheTree != null;
+
     /// <summary>
     /// The layer's cache folder under the data location: its internal id and the catalog item's
     /// current cache index, so that advancing the index (ClearLayerCache) starts a new folder.
