@@ -130,12 +130,12 @@ public class ServerCoreTests : IDisposable
         Assert.False(File.Exists(file));
     }
 
-    private static void WritePoint(string file, double x, double y) => File.WriteAllText(file,
+    internal static void WritePoint(string file, double x, double y) => File.WriteAllText(file,
         "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"properties\":{\"name\":\"a\"},\"geometry\":{\"type\":\"Point\",\"coordinates\":["
         + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + y.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]}}]}");
 
     /// <summary>A GeoJSON layer of one point imported into the catalog as the awaiting-layers mutation does, loaded by the layers manager.</summary>
-    private static (Layer Layer, string File) ImportPointLayer(double x, double y)
+    internal static (Layer Layer, string File) ImportPointLayer(double x, double y)
     {
         var settings = SFSSettings.Instance;
         var folder = Directory.CreateTempSubdirectory().FullName;
