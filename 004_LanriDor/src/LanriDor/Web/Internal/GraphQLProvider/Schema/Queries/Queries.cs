@@ -546,7 +546,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                     // supplied. It ties the result to a single datasource scan session.
                     var sessionId = context.ArgumentValue<Guid>("sessionId");
                     var recordSessionId = new RecordSessionId(_httpContextAccessor.HttpContext!, sessionId);
-                    return await _queryAwaitingLayer.GetAwaitingSpatialItemsAsync(recordSessionId);
+                    return (await _queryAwaitingLayer.GetAwaitingSpatialItemsAsync(recordSessionId)).AwaitingSpatialItemList;
                 });
         }
 

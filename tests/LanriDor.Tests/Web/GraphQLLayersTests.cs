@@ -1,0 +1,100 @@
+using System.Runtime.InteropServices;
+using Catalog.API;
+using Catalog.Model;
+using LanriDor.Settings;
+using LanriDor.Tests.Core;
+
+namespace LanriDor.Tests.Web;
+
+/// <summary>The GraphQL layers group through the in-process server: a scanner data source's shapefile approved as a layer, then read, updated and deleted.</summary>
+[Collection("Server core")]
+public class GraphQLLayersTests
+{
+    private const string Result = "{ actionResultDtoList { successStatus errorMessage key } layerDtoList { id name description isDeleted } }";
+    private const string Alias = "mutation($a: LayerAliasesInput) { UpdateLayerAlias(layerAliasesInputDto: $a) { actionResultDtoList { successStatus errorMessage } } }";
+    private const string PublicProject = "mutation($p: LayerPublicProjectInput!) { UpdateLayersPublicProject(layerPublicProjectInput: $p) { successStatus errorMessage } }";
+
+    /// <summary>A shapefile of one point, converted by GDAL from the GeoJSON the server core tests write (the scanner reads no GeoJSON).</summary>
+    private static void WriteShapefile(string file, double x, double y)
+    {
+        var json = Path.ChangeExtension(file, ".json");
+        ServerCoreTests.WritePoint(json, x, y);
+        OSGeo.OGR.Ogr.RegisterAll();
+        var source = OGROpen(json, 0, IntPtr.Zero);
+        OGR_DS_Destroy(OGR_Dr_CopyDataSource(OGRGetDriverByName("ESRI Shapefile"), source, file, IntPtr.Zero));
+        OGR_DS_Destroy(source);
+        File.Delete(json);
+    }
+
+    [DllImport("libgdal.so.32")] private static extern IntPtr OGROpen([MarshalAs(UnmanagedType.LPUTF8Str)] string path, int update, IntPtr driver);
+    [DllImport("libgdal.so.32")] private static extern IntPtr OGRGetDriverByName([MarshalAs(UnmanagedType.LPUTF8Str)] string name);
+    [DllImport("libgdal.so.32")] private static extern IntPtr OGR_Dr_CopyDataSource(IntPtr driver, IntPtr source, [MarshalAs(UnmanagedType.LPUTF8Str)] string name, IntPtr options);
+    [DllImport("libgdal.so.32")] private static extern void OGR_DS_Destroy(IntPtr dataSource);
+
+    [Fact]
+    public async Task ScannedLayersAreApprovedReadUpdatedAndDeleted()
+    {
+        await using var server = new GraphQLServer();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        WriteShapefile(Path.Combine(folder, "towns.shp"), 11, 20.5);
+        var name = "Towns" + Guid.NewGuid().ToString("N")[..6];
+        await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
+
+        var scanned = (await server.Data("mutation($d: DataSourceInput) { CreateDataSource(dataSourceInputDto: $d) { dataSourceDtoList { id } awaitingSpatialItemDtoList { fileName scanId } } }",
+            new { d = new { name, diskPath = folder, dataSourceType = "SG_SCANNER", publishLevelReadType = "ALL", publishLevelWriteType = "PRIVATE", isAutoScan = false, autoScanPeriod = 0, doScan = true, connectionString = new { } } })).GetProperty("CreateDataSource");
+        var scanId = scanned.GetProperty("awaitingSpatialItemDtoList")[0].GetProperty("scanId").GetString();
+        var awaiting = (await server.Data("query($s: UUID!) { AwaitingSpatialItems(sessionId: $s) { fileName diskPath } }", new { s = scanId })).GetProperty("AwaitingSpatialItems");
+        Assert.Equal(("towns.shp", folder), (awaiting[0].GetProperty("fileName").GetString(), awaiting[0].GetProperty("diskPath").GetString()));
+        var approved = (await server.Data("mutation($n: String!, $id: Long, $s: String!, $l: [AwaitingSpatialItemInput]) { AwaitingLayersSelection(dataSourceName: $n, dataSourceId: $id, scanId: $s, awaitingSpatialItemInputDtoList: $l) " + Result + " }",
+            new { n = name, id = scanned.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64(), s = scanId, l = new[] { new { fileName = "towns.shp", keepItem = true } } })).GetProperty("AwaitingLayersSelection");
+        Assert.True(approved.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), approved.ToString());
+        var layerId = approved.GetProperty("layerDtoList")[0].GetProperty("id").GetInt64();
+        var ids = new[] { layerId, 999999 };
+
+        var read = await server.Data("query($id: Long!, $ids: [Long]) { Layers(searchString: \"towns\") { totalLayers layerDtoList { id owner { username } } } LayersAccess(layerIds: $ids) { errorMessages } "
+            + "AssociatedLayers(layerIds: $ids) { errorMessage } LayerFileTime(layerId: $id) { fileModified } LayerTbpInfo(layerId: $id) { layerId } unknown: LayerTbpInfo(layerId: 999999) { errorMessage } }", new { id = layerId, ids });
+        Assert.Equal(GraphQLServer.Admin, read.GetProperty("Layers").GetProperty("layerDtoList").EnumerateArray().Single(l => l.GetProperty("id").GetInt64() == layerId).GetProperty("owner").GetProperty("username").GetString());
+        Assert.Equal(0, read.GetProperty("LayersAccess").GetProperty("errorMessages").GetArrayLength());
+        Assert.Equal("Layers_Invalid_TerraExplorer_Project", read.GetProperty("AssociatedLayers").GetProperty("errorMessage").GetString());
+        Assert.Equal(new DateTimeOffset(File.GetLastWriteTimeUtc(Path.Combine(folder, "towns.shp"))).ToUnixTimeMilliseconds(), (long)double.Parse(read.GetProperty("LayerFileTime").GetProperty("fileModified").GetString()));
+        Assert.Equal(layerId, read.GetProperty("LayerTbpInfo").GetProperty("layerId").GetInt64());
+        Assert.Equal("Entity_Layer_NotExists", read.GetProperty("unknown").GetProperty("errorMessage").GetString());
+
+        object Input(long id) => new { layerId = id, description = "capital", projectVersionId = 0, suggestedBlockSize = 0, maximumRequestSize = 0, readAccess = new { }, writeAccess = new { }, publishLevelReadType = "ALL", publishLevelWriteType = "PRIVATE" };
+        var updated = (await server.Data("mutation($l: [LayerInput]) { UpdateLayers(layerInputDtoList: $l) " + Result + " }", new { l = new[] { Input(layerId), Input(999999) } })).GetProperty("UpdateLayers");
+        Assert.Equal("capital", updated.GetProperty("layerDtoList").EnumerateArray().Single().GetProperty("description").GetString());
+        Assert.Equal(("Entity_Layer_NotExists", "999999"), (updated.GetProperty("actionResultDtoList")[0].GetProperty("errorMessage").GetString(), updated.GetProperty("actionResultDtoList")[0].GetProperty("key").GetString()));
+
+        object AliasInput(string alias) => new { layerAliasInputDto = new { name = alias, isGlobalAlias = false, isDeleted = false } };
+        var aliased = (await server.Data(Alias, new { a = new { layerId, layerAlias1 = AliasInput("capitals") } })).GetProperty("UpdateLayerAlias");
+        Assert.True(aliased.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), aliased.ToString());
+        Assert.Equal("capitals", (await server.Data("{ LayerAlias(layerName: \"capitals\") { name } }")).GetProperty("LayerAlias").GetProperty("name").GetString());
+        var twice = (await server.Data(Alias, new { a = new { layerId, layerAlias1 = AliasInput("cities"), layerAlias2 = AliasInput("cities") } })).GetProperty("UpdateLayerAlias");
+        Assert.Contains("DuplicateAliases", twice.GetProperty("actionResultDtoList")[0].GetProperty("errorMessage").GetString());
+
+        var publicInput = new { p = new { projectLayers = Array.Empty<long>(), layerIds = new[] { layerId }, isPublicProject = true } };
+        Assert.Contains("license", (await server.Data(PublicProject, publicInput)).GetProperty("UpdateLayersPublicProject").GetProperty("errorMessage").GetString());
+        var site = SFSSettings.Instance.Sites["default"].CatalogItem;
+        (LanriDor.LicenseManager.SGLicenseManager.Instance.CurrentSettings.IsPublicProjectAllowed, site.IsPublicProjectAllowed) = (true, true);
+        var set = (await server.Data(PublicProject, publicInput)).GetProperty("UpdateLayersPublicProject");
+        site.IsPublicProjectAllowed = false;
+        Assert.True(set.GetProperty("successStatus").GetBoolean(), set.ToString());
+
+        bool[] Statuses(System.Text.Json.JsonElement answer, string field) => answer.GetProperty(field).GetProperty("actionResultDtoList").EnumerateArray().Select(r => r.GetProperty("successStatus").GetBoolean()).ToArray();
+        var layerIdList = new { ids };
+        Assert.Equal(new[] { true, false }, Statuses(await server.Data("mutation($ids: [Long]) { ClearLayersCache(layerIdList: $ids) " + Result + " }", layerIdList), "ClearLayersCache"));
+        Assert.Equal(new[] { true, false }, Statuses(await server.Data("mutation($ids: [Long]) { DeleteLayers(layerIdList: $ids) " + Result + " }", layerIdList), "DeleteLayers"));
+        var deleted = (await server.Data("{ DeletedLayers { totalCountDeleted layerDtoList { id isDeleted } } }")).GetProperty("DeletedLayers");
+        Assert.True(deleted.GetProperty("layerDtoList").EnumerateArray().Single(l => l.GetProperty("id").GetInt64() == layerId).GetProperty("isDeleted").GetBoolean());
+        Assert.Equal(new[] { true, false }, Statuses(await server.Data("mutation($ids: [Long]) { RestoreDeletedLayers(layerIds: $ids) " + Result + " }", layerIdList), "RestoreDeletedLayers"));
+        Assert.False((await ApiSpatialItem.GetLayerByIdAsync(layerId)).IsDeleted);
+
+        await server.SignIn("ann", "secret");
+        var refused = await server.Post("mutation($ids: [Long]) { DeleteLayers(layerIdList: $ids) " + Result + " }", layerIdList);
+        Assert.Contains("not authorized", refused.GetProperty("errors")[0].GetProperty("extensions").GetProperty("exception").GetProperty("message").GetString());
+        await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
+        await server.Data("mutation($ids: [Long]) { DeleteLayers(layerIdList: $ids) " + Result + " }", new { ids = new[] { layerId } });
+        Assert.Equal(new[] { true, false }, Statuses(await server.Data("mutation($ids: [Long]) { DeleteLayersPermanently(layerIdList: $ids) " + Result + " }", layerIdList), "DeleteLayersPermanently"));
+        Assert.Null(await ApiSpatialItem.GetLayerByIdAsync(layerId));
+    }
+}
