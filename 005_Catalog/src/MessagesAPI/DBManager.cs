@@ -136,6 +136,8 @@ namespace Catalog.MessagesAPI
             using var command = connection.CreateCommand();
             string where = BuildWhere(nodes, targetSite, currentSiteDataOnly, command);
             string sortColumn = string.IsNullOrEmpty(sortByColumn) ? "data.Id" : new string(sortByColumn.Where(char.IsLetterOrDigit).ToArray());
+            // Every joined table has an Id; the messages' own is meant.
+            sortColumn = sortColumn.Equals("Id", StringComparison.OrdinalIgnoreCase) ? "data.Id" : sortColumn;
             string orderBy = "ORDER BY " + sortColumn + (isOrderByDesc == true ? " DESC" : " ASC");
             command.CommandText = string.Format(CultureInfo.InvariantCulture, Queries.GetMessages, where, orderBy, maxRecords ?? int.MaxValue, skipRecords ?? 0,
                 currentUser?.Id ?? 0, "1 = 1");
@@ -199,7 +201,7 @@ namespace Catalog.MessagesAPI
             using var connection = OpenConnection();
             using var command = connection.CreateCommand();
             command.CommandText = string.Format(CultureInfo.InvariantCulture, Queries.GetMessages, BuildWhere(nodes, targetSite, currentSiteDataOnly, command),
-                "ORDER BY Id", int.MaxValue, 0, currentUser?.Id ?? 0, "1 = 1");
+                "ORDER BY data.Id", int.MaxValue, 0, currentUser?.Id ?? 0, "1 = 1");
             using var reader = await command.ExecuteReaderAsync();
             using var writer = new StreamWriter(exportCsvPath);
             MessagesExportResult.ExportMessagesRows(reader, writer);
