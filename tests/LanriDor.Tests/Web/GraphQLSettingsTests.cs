@@ -40,4 +40,37 @@ public class GraphQLSettingsTests
         await server.SignIn("ann", "secret");
         Assert.NotNull(await server.Error(Update, new { s = new { settingsSiteInput = site } }));
     }
+
+    /// <summary>The site's TerraExplorer Fusion profiles: created (the first is the default), renamed, read, deleted down to the one a site must keep.</summary>
+    [Fact]
+    public async Task TefProfilesAreCreatedUpdatedAndDeletedAndTheRestartIsRefusedBelowSuperAdmin()
+    {
+        const string Tef = "mutation($t: TefDataInput) { UpdateSettingsTefData(SettingsTefDataInputDto: $t) { successStatus errorMessage } }";
+        const string Delete = "mutation($id: Long!) { DeleteTefData(tefId: $id) { successStatus errorMessage } }";
+        await using var server = new GraphQLServer();
+        await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
+        async Task<System.Text.Json.JsonElement> Result(string query, object variables, string field) => (await server.Data(query, variables)).GetProperty(field);
+        async Task<System.Text.Json.JsonElement[]> Profiles() => (await server.Data("{ Settings { settingsSite { tefConfigurations { tefDataList { key name isDefault loginMode startupScript } } } } }"))
+            .GetProperty("Settings").GetProperty("settingsSite").GetProperty("tefConfigurations").GetProperty("tefDataList").EnumerateArray().ToArray();
+
+        Assert.True((await Result(Tef, new { t = new { name = "Field", isDefault = false, loginMode = "none", startupScript = "go()" } }, "UpdateSettingsTefData")).GetProperty("successStatus").GetBoolean());
+        Assert.True((await Result(Tef, new { t = new { name = "Office", isDefault = false, loginMode = "force" } }, "UpdateSettingsTefData")).GetProperty("successStatus").GetBoolean());
+        Assert.Equal("Common_Name_AlreadyExists", (await Result(Tef, new { t = new { name = "Office", isDefault = false } }, "UpdateSettingsTefData")).GetProperty("errorMessage").GetString());
+        Assert.Equal("TEFSettings_Token_Empty", (await Result(Tef, new { t = new { name = "Kiosk", isDefault = false, loginMode = "token", loginToken = " " } }, "UpdateSettingsTefData")).GetProperty("errorMessage").GetString());
+        var profiles = await Profiles();
+        Assert.Equal(("go()", true), (profiles.Single(p => p.GetProperty("name").GetString() == "Field").GetProperty("startupScript").GetString(), profiles.Single(p => p.GetProperty("name").GetString() == "Field").GetProperty("isDefault").GetBoolean()));
+        var office = profiles.Single(p => p.GetProperty("name").GetString() == "Office").GetProperty("key").GetInt64();
+        Assert.True((await Result(Tef, new { t = new { key = office, name = "Office2", isDefault = false, loginMode = "none" } }, "UpdateSettingsTefData")).GetProperty("successStatus").GetBoolean());
+        Assert.Contains(await Profiles(), p => p.GetProperty("key").GetInt64() == office && p.GetProperty("name").GetString() == "Office2");
+
+        Assert.Equal("Entity_TefSettings_NotExists", (await Result(Delete, new { id = 999999 }, "DeleteTefData")).GetProperty("errorMessage").GetString());
+        Assert.True((await Result(Delete, new { id = office }, "DeleteTefData")).GetProperty("successStatus").GetBoolean());
+        var last = (await Profiles()).Single().GetProperty("key").GetInt64();
+        Assert.Equal("Entity_TefSettings_AtLeastOneRequired", (await Result(Delete, new { id = last }, "DeleteTefData")).GetProperty("errorMessage").GetString());
+
+        // RestartServer as a super administrator ends the process (Environment.Exit), so only its refusal is run here.
+        await server.SignIn("ann", "secret");
+        Assert.NotNull(await server.Error("{ RestartServer }"));
+        Assert.NotNull(await server.Error(Delete, new { id = last }));
+    }
 }
