@@ -37,6 +37,7 @@ public class GraphQLLayersTests
         await using var server = new GraphQLServer();
         var folder = Directory.CreateTempSubdirectory().FullName;
         WriteShapefile(Path.Combine(folder, "towns.shp"), 11, 20.5);
+        File.WriteAllText(Path.Combine(folder, "tour.fly"), "<Project/>");
         var name = "Towns" + Guid.NewGuid().ToString("N")[..6];
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 
@@ -46,16 +47,19 @@ public class GraphQLLayersTests
         var awaiting = (await server.Data("query($s: UUID!) { AwaitingSpatialItems(sessionId: $s) { fileName diskPath } }", new { s = scanId })).GetProperty("AwaitingSpatialItems");
         Assert.Equal(("towns.shp", folder), (awaiting[0].GetProperty("fileName").GetString(), awaiting[0].GetProperty("diskPath").GetString()));
         var approved = (await server.Data("mutation($n: String!, $id: Long, $s: String!, $l: [AwaitingSpatialItemInput]) { AwaitingLayersSelection(dataSourceName: $n, dataSourceId: $id, scanId: $s, awaitingSpatialItemInputDtoList: $l) " + Result + " }",
-            new { n = name, id = scanned.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64(), s = scanId, l = new[] { new { fileName = "towns.shp", keepItem = true } } })).GetProperty("AwaitingLayersSelection");
+            new { n = name, id = scanned.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64(), s = scanId, l = new[] { new { fileName = "towns.shp", keepItem = true }, new { fileName = "tour.fly", keepItem = true } } })).GetProperty("AwaitingLayersSelection");
         Assert.True(approved.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), approved.ToString());
-        var layerId = approved.GetProperty("layerDtoList")[0].GetProperty("id").GetInt64();
+        long Id(string file) => approved.GetProperty("layerDtoList").EnumerateArray().Single(l => l.GetProperty("name").GetString() == file).GetProperty("id").GetInt64();
+        var (layerId, projectId) = (Id("towns.shp"), Id("tour.fly"));
         var ids = new[] { layerId, 999999 };
 
-        var read = await server.Data("query($id: Long!, $ids: [Long]) { Layers(searchString: \"towns\") { totalLayers layerDtoList { id owner { username } } } LayersAccess(layerIds: $ids) { errorMessages } "
-            + "AssociatedLayers(layerIds: $ids) { errorMessage } LayerFileTime(layerId: $id) { fileModified } LayerTbpInfo(layerId: $id) { layerId } unknown: LayerTbpInfo(layerId: 999999) { errorMessage } }", new { id = layerId, ids });
+        var read = await server.Data("query($id: Long!, $ids: [Long], $project: [Long]) { Layers(searchString: \"towns\") { totalLayers layerDtoList { id owner { username } } } LayersAccess(layerIds: $ids) { errorMessages } "
+            + "AssociatedLayers(layerIds: $ids) { errorMessage } project: AssociatedLayers(layerIds: $project) { layersWithAssociations { layerId associatedLayers { layerId } } } LayerFileTime(layerId: $id) { fileModified } LayerTbpInfo(layerId: $id) { layerId } unknown: LayerTbpInfo(layerId: 999999) { errorMessage } }", new { id = layerId, ids, project = new[] { projectId } });
         Assert.Equal(GraphQLServer.Admin, read.GetProperty("Layers").GetProperty("layerDtoList").EnumerateArray().Single(l => l.GetProperty("id").GetInt64() == layerId).GetProperty("owner").GetProperty("username").GetString());
         Assert.Equal(0, read.GetProperty("LayersAccess").GetProperty("errorMessages").GetArrayLength());
         Assert.Equal("Layers_Invalid_TerraExplorer_Project", read.GetProperty("AssociatedLayers").GetProperty("errorMessage").GetString());
+        var association = read.GetProperty("project").GetProperty("layersWithAssociations").EnumerateArray().Single();
+        Assert.Equal((projectId, projectId), (association.GetProperty("layerId").GetInt64(), association.GetProperty("associatedLayers")[0].GetProperty("layerId").GetInt64()));
         Assert.Equal(new DateTimeOffset(File.GetLastWriteTimeUtc(Path.Combine(folder, "towns.shp"))).ToUnixTimeMilliseconds(), (long)double.Parse(read.GetProperty("LayerFileTime").GetProperty("fileModified").GetString()));
         Assert.Equal(layerId, read.GetProperty("LayerTbpInfo").GetProperty("layerId").GetInt64());
         Assert.Equal("Entity_Layer_NotExists", read.GetProperty("unknown").GetProperty("errorMessage").GetString());
@@ -72,13 +76,18 @@ public class GraphQLLayersTests
         var twice = (await server.Data(Alias, new { a = new { layerId, layerAlias1 = AliasInput("cities"), layerAlias2 = AliasInput("cities") } })).GetProperty("UpdateLayerAlias");
         Assert.Contains("DuplicateAliases", twice.GetProperty("actionResultDtoList")[0].GetProperty("errorMessage").GetString());
 
-        var publicInput = new { p = new { projectLayers = Array.Empty<long>(), layerIds = new[] { layerId }, isPublicProject = true } };
+        var publicInput = new { p = new { projectLayers = new[] { projectId }, layerIds = new[] { layerId }, isPublicProject = true } };
         Assert.Contains("license", (await server.Data(PublicProject, publicInput)).GetProperty("UpdateLayersPublicProject").GetProperty("errorMessage").GetString());
+        LanriDor.LicenseManager.SGLicenseManager.Instance.CurrentSettings.IsPublicProjectAllowed = true;
+        Assert.Contains("site", (await server.Data(PublicProject, publicInput)).GetProperty("UpdateLayersPublicProject").GetProperty("errorMessage").GetString());
         var site = SFSSettings.Instance.Sites["default"].CatalogItem;
-        (LanriDor.LicenseManager.SGLicenseManager.Instance.CurrentSettings.IsPublicProjectAllowed, site.IsPublicProjectAllowed) = (true, true);
+        site.IsPublicProjectAllowed = true;
+        var notProject = (await server.Data(PublicProject, new { p = new { projectLayers = new[] { layerId }, layerIds = Array.Empty<long>(), isPublicProject = true } })).GetProperty("UpdateLayersPublicProject");
         var set = (await server.Data(PublicProject, publicInput)).GetProperty("UpdateLayersPublicProject");
         site.IsPublicProjectAllowed = false;
+        Assert.Equal("The layers are not TerraExplorer Project.", notProject.GetProperty("errorMessage").GetString());
         Assert.True(set.GetProperty("successStatus").GetBoolean(), set.ToString());
+        Assert.True((await ApiSpatialItem.GetLayerByIdAsync(projectId)).IsPublicProject);
 
         bool[] Statuses(System.Text.Json.JsonElement answer, string field) => answer.GetProperty(field).GetProperty("actionResultDtoList").EnumerateArray().Select(r => r.GetProperty("successStatus").GetBoolean()).ToArray();
         var layerIdList = new { ids };
