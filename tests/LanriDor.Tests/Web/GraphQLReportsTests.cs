@@ -5,7 +5,7 @@ using LanriDor.Web.SGCustomMiddlewares;
 
 namespace LanriDor.Tests.Web;
 
-/// <summary>The GraphQL reports group through the in-process server: the messages the server's own operations write, read, marked seen and exported.</summary>
+/// <summary>The GraphQL reports group through the in-process server: the messages the server's own operations write and the bytes its streamer serves, read, marked seen and exported.</summary>
 [Collection("Server core")]
 public class GraphQLReportsTests
 {
@@ -18,6 +18,11 @@ public class GraphQLReportsTests
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
         var name = "Reported" + Guid.NewGuid().ToString("N")[..6];
         await server.Data("mutation($c: CategoryInputDtoInputType) { AddCategory(categoryInputDto: $c) { actionResultDtoList { successStatus } } }", new { c = new { name } });
+        // A WFS GetFeature of a layer: the streamer counts its bytes for the data reports (written every pass of the statistics writer, about 21 s).
+        var (layer, _) = Core.ServerCoreTests.ImportPointLayer(11, 20.5);
+        var licence = LanriDor.LicenseManager.SGLicenseManager.Instance.CurrentSettings;
+        (licence.Services["Features"], licence.MaxSessions) = (new LanriDor.LicenseManager.Objects.ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true }, 10);
+        Assert.Contains("11.0,20.5", await (await server.Get("/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName=places_" + layer.CatalogId)).Content.ReadAsStringAsync());
         var mine = new { s = "OperatorUserId = " + CatalogAPI.Instance.GetUser(SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem, GraphQLServer.Admin).Id };
         JsonElement reports = default, row = default;
         for (var i = 0; i < 50 && row.ValueKind == JsonValueKind.Undefined; i++, Thread.Sleep(200))
@@ -40,10 +45,16 @@ public class GraphQLReportsTests
         Assert.True(reread.EnumerateArray().Single(r => r.GetProperty("id").GetInt64() == id).GetProperty("seenByUser").GetBoolean());
         Assert.Contains("Invalid search string", (await server.Data(Operations, new { s = "OperatorUserId =" })).GetProperty("SystemOperationsReports").GetProperty("errorMessage").GetString());
 
-        var read = await server.Data("{ ReportsType { reportTypes { id } } DataReports(includeSummary: true) { errorMessage summaryDto { numOfRecords } } "
-            + "DataOverview { globalOverviewDto { numOfServers } siteOverviewDto { maxSessions } } ExportDataReports { exportId } ExportDataSystemOperations { exportId exportStatusUrl } }");
+        JsonElement streamed = default;
+        for (var i = 0; i < 50 && streamed.ValueKind == JsonValueKind.Undefined; i++, Thread.Sleep(1000))
+            streamed = (await server.Data("{ DataReports(includeSummary: true) { summaryDto { numOfRecords } reportsDataDtoList { layerId layerName size userName serviceType } } }"))
+                .GetProperty("DataReports").GetProperty("reportsDataDtoList").EnumerateArray().FirstOrDefault(r => r.GetProperty("layerId").GetInt64() == layer.CatalogId);
+        Assert.True(JsonValueKind.Object == streamed.ValueKind, "no data report of the streamed layer");
+        Assert.Equal((GraphQLServer.Admin, "FEATURES"), (streamed.GetProperty("userName").GetString(), streamed.GetProperty("serviceType").GetString()));
+        Assert.True(streamed.GetProperty("size").GetInt64() > 0);
+        var read = await server.Data("{ ReportsType { reportTypes { id } } DataOverview { globalOverviewDto { numOfServers } siteOverviewDto { maxSessions } } "
+            + "ExportDataReports { exportId } ExportDataSystemOperations { exportId exportStatusUrl } }");
         Assert.Equal(new[] { "data", "system_operations" }, read.GetProperty("ReportsType").GetProperty("reportTypes").EnumerateArray().Select(t => t.GetProperty("id").GetString()));
-        Assert.Equal(JsonValueKind.Null, read.GetProperty("DataReports").GetProperty("errorMessage").ValueKind);
         Assert.Equal(1, read.GetProperty("DataOverview").GetProperty("globalOverviewDto").GetProperty("numOfServers").GetInt32());
         var export = read.GetProperty("ExportDataSystemOperations");
         var exportId = export.GetProperty("exportId").GetString();
@@ -51,7 +62,9 @@ public class GraphQLReportsTests
         var csv = Path.Combine(SGServerInit.ExportsSystemOperationsFolder, "default_" + SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem.Id, exportId + ".csv");
         for (var i = 0; i < 50 && !(File.Exists(csv + ".status") && File.ReadAllText(csv + ".status") == "Done"); i++) Thread.Sleep(100);
         Assert.Contains(row.GetProperty("title").GetString(), File.ReadAllText(csv));
-        Assert.False(string.IsNullOrEmpty(read.GetProperty("ExportDataReports").GetProperty("exportId").GetString()));
+        var reportsCsv = Path.Combine(SGServerInit.ExportsReportsFolder, "default_" + SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem.Id, read.GetProperty("ExportDataReports").GetProperty("exportId").GetString() + ".csv");
+        for (var i = 0; i < 50 && !(File.Exists(reportsCsv + ".status") && File.ReadAllText(reportsCsv + ".status") == "Done"); i++) Thread.Sleep(100);
+        Assert.Contains(streamed.GetProperty("layerName").GetString(), File.ReadAllText(reportsCsv));
 
         await server.SignIn("ann", "secret");
         Assert.Equal("Validation_User_Unauthorized", (await server.Data("{ ReportsType { errorMessage } }")).GetProperty("ReportsType").GetProperty("errorMessage").GetString());
