@@ -397,9 +397,7 @@ namespace LanriDor.Settings
                 Boolean isDefaultDataSourceNotEqual = !string.IsNullOrEmpty(defaultUploadsDataSource) && catalogGroup.DataSourceName.Trim().ToLower() != defaultUploadsDataSource.Trim().ToLower();
 
                 Boolean mustUpdate = true;
-                // desc is not part of this check, so changing only the description of an existing
-                // group is not saved.
-                if (isDefaultDataSourceNotEqual == false &&
+                if (isDefaultDataSourceNotEqual == false && (desc == null || catalogGroup.Description == desc) &&
                         (expireDate == null || catalogGroup.ExpireDate == expireDate) && (isActive == null || catalogGroup.IsActive == isActive) && (isStorageLimit == null || catalogGroup.LimitStorageFlag == isStorageLimit) && (isSessionsLimit == null || catalogGroup.LimitSessionsFlag == isSessionsLimit))
                 {
                     mustUpdate = false;

@@ -320,7 +320,7 @@ namespace LanriDor.Web.Controllers
             }
 
             string layerId = context.Request.Query["layer"].ToString();
-            if (layerId == null)
+            if (string.IsNullOrEmpty(layerId))
             {
                 await WriteResponse(context, HttpStatusCode.BadRequest, "", Localization.L._("API_LayerIdParameterIsMissing"));
                 return;

@@ -79,10 +79,11 @@ namespace LanriDor.Web.Internal.TGProvider
             catch (Exception ex)
             {
                 Logger.Error("StartAsyncWork: " + Logger.ParseException(ex));
+                throw;
             }
 
-            // Completes only when DoComletedWork calls SetResult; if ProcessRequest throws before
-            // the callback runs, this await never returns.
+            // Completes only when DoComletedWork calls SetResult; a ProcessRequest that throws
+            // before the callback runs goes to the caller instead.
             await t;
             // Internal requests only collect the bytes through GetResponseData; nothing is written
             // to the response.
