@@ -70,6 +70,7 @@ public class RestApiTests
 
         await Ok(server, "site/update", new { siteName = "restsite", desc = "second" });
         Assert.Contains("second", (await Ok(server, "site/get?siteName=restsite")).GetRawText());
+        Assert.Equal("second", CatalogAPI.Instance.GetSite("restsite").Description);
     }
 
     [Fact]
