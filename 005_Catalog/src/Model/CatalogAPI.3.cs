@@ -702,6 +702,7 @@ namespace Catalog.Model
 
                 // Each imported layer gets a new Guid, even if the scan had already set one.
                 scanLayer.GuidId = Guid.NewGuid();
+                scanLayer.LayerCreatedAt = scanLayer.LayerModifiedAt = DateTime.UtcNow;
 
                 if (scanLayer.BaseHash == null)
                 {

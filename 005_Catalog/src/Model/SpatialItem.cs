@@ -226,9 +226,10 @@ namespace Catalog.Model
         public virtual string CategoryPath => CategoryItem?.Path;
 
         /// <summary>
-        /// The layer's id and name, for messages.
+        /// The layer's name and id joined by the special display character ("places_1"): the name
+        /// the server gives a layer and reads back (SFSSettings.GetLayer).
         /// </summary>
-        public virtual string CatalogIDDescription => $"{Id} ({Name})";
+        public virtual string CatalogIDDescription => $"{Name}{SpecialDisplayChar}{Id}";
 
         /// <summary>
         /// The source's full path, see <see cref="GetFullPath"/>.
