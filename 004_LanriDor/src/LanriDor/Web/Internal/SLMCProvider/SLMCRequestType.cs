@@ -5,10 +5,11 @@ namespace LanriDor.Web.Internal.SLMCProvider
     /// </summary>
     public enum SLMCRequestType
     {
-        Json,
-        Tile,
         B3DMJson,
         B3DMData,
+        // The 3D tiles controller's names for the tileset and a tile
+        Json = B3DMJson,
+        Tile = B3DMData,
         I3S,
         O3DML,
         Mesh3DML
