@@ -1,5 +1,6 @@
 using System.Net;
 using System.Xml.Linq;
+using Catalog.Model;
 using LanriDor.LicenseManager;
 using LanriDor.LicenseManager.Objects;
 using LanriDor.Tests.Core;
@@ -26,16 +27,15 @@ public class ArcGISTests
     }
 
     /// <summary>
-    /// The portal paths (/sharing/rest rewritten under /arcgis), the layer's item and scene service, the
-    /// search and thumbnail for a signed-in user; the WMS server path is sent on to the streamer.
+    /// The portal paths (/sharing/rest rewritten under /arcgis), a mesh layer's item, search result and
+    /// scene service, and the thumbnail for a signed-in user; the WMS server path is sent on to the streamer.
     /// </summary>
     [Fact]
     public async Task ArcGISServicesAnswerForACatalogLayer()
     {
         await using var server = new GraphQLServer();
         Grant("3D", "Maps");
-        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
-        var name = layer.CatalogIDDescription;
+        var name = ResourcesTests.Item(SpatialItemType.Mesh3DML, "places.geojson").CatalogIDDescription;
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 
         Assert.Contains("currentVersion", (await Get(server, "/sharing/rest?f=json")).Body);
@@ -44,7 +44,8 @@ public class ArcGISTests
         Assert.Equal(GraphQLServer.Admin, (string)JObject.Parse((await Get(server, "/arcgis/sharing/rest/portals/self?f=json")).Body)["user"]["username"]);
         var item = JObject.Parse((await Get(server, $"/arcgis/sharing/rest/content/items/{name}?f=json")).Body);
         Assert.Equal((name, "ann", "[[10,19.5],[12,21.5]]"), ((string)item["id"], (string)item["owner"], item["extent"].ToString(Newtonsoft.Json.Formatting.None)));
-        Assert.Equal(GraphQLServer.Admin, (string)JObject.Parse((await Get(server, $"/arcgis/sharing/rest/search?q=owner:{GraphQLServer.Admin}&f=json")).Body)["username"]);
+        var found = JObject.Parse((await Get(server, "/arcgis/sharing/rest/search?q=(places) and type:\"scene service\"&f=json")).Body)["results"].Single(r => (string)r["id"] == name);
+        Assert.Equal(("Scene Service", $"http://localhost/arcgis/rest/services/{name}/SceneServer"), ((string)found["type"], (string)found["url"]));
         Assert.Equal((HttpStatusCode.OK, ""), await Get(server, $"/arcgis/rest/services/{name}/SceneServer/layers/0/nodes/root?f=json"));
         Assert.Equal("image/jpeg", (await server.Get("/arcgis/sharing/rest/thumbnail/x.jpg")).Content.Headers.ContentType.MediaType);
 

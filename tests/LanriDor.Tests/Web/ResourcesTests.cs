@@ -23,7 +23,7 @@ public class ResourcesTests
     }
 
     /// <summary>A catalog layer made into an item of another type, its file beside the layer's.</summary>
-    private static SpatialItem Item(SpatialItemType type, string relativePath, SpatialItem resourcesFolder = null)
+    internal static SpatialItem Item(SpatialItemType type, string relativePath, SpatialItem resourcesFolder = null)
     {
         var item = CatalogAPI.Instance.GetLayer(ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogId);
         (item.Type, item.RelativePath, item.ResourcesFolderId) = (type, relativePath, resourcesFolder);
@@ -45,7 +45,7 @@ public class ResourcesTests
         var projectFolder = Path.GetDirectoryName(project.GetFullPath());
         File.WriteAllText(project.GetFullPath(), "<fly/>");
         File.WriteAllText(Path.Combine(projectFolder, "logo.png"), "png");
-        File.WriteAllText(Path.Combine(folder.GetFullPath(), "model.png"), "model");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder.GetFullPath(), "models")).FullName, "model.png"), "model");
         File.WriteAllText(Path.Combine(projectFolder, "..", "outside.txt"), "outside");
 
         Assert.Equal((HttpStatusCode.Unauthorized, "NoPermissions"), await Failure(server, $"/projects/{project.Id}"));
@@ -54,7 +54,7 @@ public class ResourcesTests
         Assert.Equal(("application/fly", "<fly/>"), (fly.Content.Headers.ContentType.MediaType, await fly.Content.ReadAsStringAsync()));
         Assert.NotEmpty(fly.Headers.GetValues("X-Server-Log").Single());
         Assert.Equal((HttpStatusCode.OK, "image/png", "png"), await Get(server, $"/projects/{project.Id}/logo.png"));
-        Assert.Equal((HttpStatusCode.OK, "image/png", "model"), await Get(server, $"/resources/{folder.Id}/model.png"));
+        Assert.Equal((HttpStatusCode.OK, "image/png", "model"), await Get(server, $"/resources/{folder.Id}/models/model.png"));
 
         Assert.Equal((HttpStatusCode.NotFound, "UnknownProject"), await Failure(server, "/projects/nosuch"));
         Assert.Equal((HttpStatusCode.NotFound, "UnknownResource"), await Failure(server, $"/resources/{project.Id}"));

@@ -125,7 +125,7 @@ namespace LanriDor.Web.Controllers
                     }
                     if(parmts.Length > 1)
                     {
-                        subPath = string.Join("\\", parmts.Skip(1));
+                        subPath = string.Join(Path.DirectorySeparatorChar, parmts.Skip(1));
                     }
                 }
 
