@@ -14,17 +14,21 @@ public class B3DMTests
         return (response.StatusCode, response.Content.Headers.ContentType?.MediaType, await response.Content.ReadAsStringAsync());
     }
 
-    /// <summary>A tileset and a tile go through the converter (empty here) for a signed-in reader.</summary>
+    /// <summary>A tileset and a tile, of a mesh and of a point cloud, go through the converters (empty here) for a signed-in reader.</summary>
     [Fact]
-    public async Task B3DMServesATilesetAndATileOfACatalogLayer()
+    public async Task B3DMServesTilesetsAndTilesOfACatalogLayer()
     {
         await using var server = new GraphQLServer();
-        ArcGISTests.Grant("3D");
+        ArcGISTests.Grant("3D", "PointCloud");
+        // The projection plug-in is loaded by name from the loader's search path (a deployment's library path).
+        System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libprjplg.so"));
         var id = ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogId;
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 
         Assert.Equal((HttpStatusCode.OK, "application/json", ""), await Get(server, $"/b3dm/{id}/tileset.json"));
         Assert.Equal((HttpStatusCode.OK, null, ""), await Get(server, $"/o3dml/{id}/tiles/0.b3dm"));
+        Assert.Equal((HttpStatusCode.OK, "application/json", ""), await Get(server, $"/pnts/{id}/tileset.json"));
+        Assert.Equal((HttpStatusCode.OK, null, ""), await Get(server, $"/pnts/{id}/0.pnts?a=0"));
     }
 
     /// <summary>
