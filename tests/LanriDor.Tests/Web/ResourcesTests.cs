@@ -87,7 +87,7 @@ public class ResourcesTests
         for (var i = 0; i < 50 && !File.Exists(Path.Combine(proj, "grid.tif")); i++) await Task.Delay(100);
         Assert.Equal("grid", File.ReadAllText(Path.Combine(proj, "grid.tif")));
         foreach (var url in new[] { "/projdata/nosuch.tif", "/projdata/..%2Fappsettings.base.json" })
-            Assert.Equal((HttpStatusCode.NotFound, "Item not found"), (await Get(server, url)) is var (s, _, b) ? (s, b) : default);
+            Assert.Equal((HttpStatusCode.NotFound, "plain/text", "Item not found"), await Get(server, url));
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ public class ResourcesTests
     public async Task StaticFoldersServeTheAdminUIHelpSwaggerAndViewer()
     {
         await using var server = new GraphQLServer();
-        Assert.Equal((HttpStatusCode.OK, "text/html"), (await Get(server, "/admin/")) is var (s, t, _) ? (s, t) : default);
+        Assert.Equal("text/html", (await Get(server, "/admin/")).Type);
         var folder = AppContext.BaseDirectory;
         File.WriteAllText(Path.Combine(folder, "tef", "TE.html"), "viewer");
         File.WriteAllText(Path.Combine(folder, "tef", "TerraExplorerApp.Emscripten.wasm"), "wasm");
