@@ -53,12 +53,6 @@ internal sealed class GraphQLServer : IAsyncDisposable
         Assert.True(200 == (int)response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
-    /// <summary>A GET through the server with the client's cookie.</summary>
-    public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
-
-    /// <summary>A request through the server with the client's cookie.</summary>
-    public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
-
     /// <summary>The JSON answer of one GraphQL request.</summary>
     public async Task<JsonElement> Post(string query, object variables = null)
     {
