@@ -24,19 +24,23 @@ public class GraphQLReportsTests
         (licence.Services["Features"], licence.MaxSessions) = (new LanriDor.LicenseManager.Objects.ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true }, 10);
         Assert.Contains("11.0,20.5", await (await server.Get("/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName=places_" + layer.CatalogId)).Content.ReadAsStringAsync());
         var mine = new { s = "OperatorUserId = " + CatalogAPI.Instance.GetUser(SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem, GraphQLServer.Admin).Id };
-        JsonElement reports = default, row = default;
+        const string ById = "query($id: Long!) { GetMessageReportsById(id: $id) { title message } unknown: GetMessageReportsById(id: 999999) { title } }";
+        JsonElement reports = default, row = default, message = default;
         for (var i = 0; i < 50 && row.ValueKind == JsonValueKind.Undefined; i++, Thread.Sleep(200))
         {
             reports = (await server.Data(Operations, mine)).GetProperty("SystemOperationsReports");
-            row = reports.GetProperty("reportsSystemOperationsDtoList").EnumerateArray().FirstOrDefault(r => r.GetProperty("operation").GetString() == "ADD_CATEGORY");
+            foreach (var added in reports.GetProperty("reportsSystemOperationsDtoList").EnumerateArray().Where(r => r.GetProperty("operation").GetString() == "ADD_CATEGORY").Take(5))
+                if ((message = await server.Data(ById, new { id = added.GetProperty("id").GetInt64() })).GetProperty("GetMessageReportsById").GetProperty("message").GetString().Contains(name))
+                {
+                    row = added;
+                    break;
+                }
         }
         Assert.True(JsonValueKind.Object == row.ValueKind, reports.ToString());
         Assert.Equal(GraphQLServer.Admin, row.GetProperty("operatorUserName").GetString());
         Assert.True(reports.GetProperty("summaryDto").GetProperty("numOfRecords").GetInt64() >= 1);
         var id = row.GetProperty("id").GetInt64();
-        var message = await server.Data("query($id: Long!) { GetMessageReportsById(id: $id) { title message } unknown: GetMessageReportsById(id: 999999) { title } }", new { id });
         Assert.Equal(row.GetProperty("title").GetString(), message.GetProperty("GetMessageReportsById").GetProperty("title").GetString());
-        Assert.Contains(name, message.GetProperty("GetMessageReportsById").GetProperty("message").GetString());
         Assert.Equal(JsonValueKind.Null, message.GetProperty("unknown").GetProperty("title").ValueKind);
 
         var seen = (await server.Data("mutation($id: Long!) { SetLastSeenId(systemOperationInputDto: { id: $id }) { actionResultDtoList { successStatus } } }", new { id })).GetProperty("SetLastSeenId");

@@ -76,9 +76,6 @@ internal sealed class GraphQLServer : IAsyncDisposable
         return errors[0].GetProperty("message").GetString();
     }
 
-    /// <summary>A GET through the in-process server, with the sign-in cookie.</summary>
-    public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
-
     public async ValueTask DisposeAsync()
     {
         _client.Dispose();
