@@ -45,7 +45,7 @@ public class GraphQLLayersTests
             new { d = new { name, diskPath = folder, dataSourceType = "SG_SCANNER", publishLevelReadType = "ALL", publishLevelWriteType = "PRIVATE", isAutoScan = false, autoScanPeriod = 0, doScan = true, connectionString = new { } } })).GetProperty("CreateDataSource");
         var scanId = scanned.GetProperty("awaitingSpatialItemDtoList")[0].GetProperty("scanId").GetString();
         var awaiting = (await server.Data("query($s: UUID!) { AwaitingSpatialItems(sessionId: $s) { fileName diskPath } }", new { s = scanId })).GetProperty("AwaitingSpatialItems");
-        Assert.Equal(("towns.shp", folder), (awaiting[0].GetProperty("fileName").GetString(), awaiting[0].GetProperty("diskPath").GetString()));
+        Assert.Equal(new[] { ("tour.fly", folder), ("towns.shp", folder) }, awaiting.EnumerateArray().Select(a => (a.GetProperty("fileName").GetString(), a.GetProperty("diskPath").GetString())).OrderBy(a => a.Item1));
         var approved = (await server.Data("mutation($n: String!, $id: Long, $s: String!, $l: [AwaitingSpatialItemInput]) { AwaitingLayersSelection(dataSourceName: $n, dataSourceId: $id, scanId: $s, awaitingSpatialItemInputDtoList: $l) " + Result + " }",
             new { n = name, id = scanned.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64(), s = scanId, l = new[] { new { fileName = "towns.shp", keepItem = true }, new { fileName = "tour.fly", keepItem = true } } })).GetProperty("AwaitingLayersSelection");
         Assert.True(approved.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), approved.ToString());
@@ -53,10 +53,9 @@ public class GraphQLLayersTests
         var (layerId, projectId) = (Id("towns.shp"), Id("tour.fly"));
         var ids = new[] { layerId, 999999 };
 
-        var read = await server.Data("query($id: Long!, $ids: [Long], $project: [Long]) { Layers(searchString: \"towns\") { totalLayers layerDtoList { id owner { username } } } LayersAccess(layerIds: $ids) { errorMessages } "
+        var read = await server.Data("query($id: Long!, $ids: [Long], $project: [Long]) { Layers(searchString: \"towns\") { totalLayers layerDtoList { id owner { username } } } "
             + "AssociatedLayers(layerIds: $ids) { errorMessage } project: AssociatedLayers(layerIds: $project) { layersWithAssociations { layerId associatedLayers { layerId } } } LayerFileTime(layerId: $id) { fileModified } LayerTbpInfo(layerId: $id) { layerId } unknown: LayerTbpInfo(layerId: 999999) { errorMessage } }", new { id = layerId, ids, project = new[] { projectId } });
         Assert.Equal(GraphQLServer.Admin, read.GetProperty("Layers").GetProperty("layerDtoList").EnumerateArray().Single(l => l.GetProperty("id").GetInt64() == layerId).GetProperty("owner").GetProperty("username").GetString());
-        Assert.Equal(0, read.GetProperty("LayersAccess").GetProperty("errorMessages").GetArrayLength());
         Assert.Equal("Layers_Invalid_TerraExplorer_Project", read.GetProperty("AssociatedLayers").GetProperty("errorMessage").GetString());
         var association = read.GetProperty("project").GetProperty("layersWithAssociations").EnumerateArray().Single();
         Assert.Equal((projectId, projectId), (association.GetProperty("layerId").GetInt64(), association.GetProperty("associatedLayers")[0].GetProperty("layerId").GetInt64()));
@@ -64,10 +63,14 @@ public class GraphQLLayersTests
         Assert.Equal(layerId, read.GetProperty("LayerTbpInfo").GetProperty("layerId").GetInt64());
         Assert.Equal("Entity_Layer_NotExists", read.GetProperty("unknown").GetProperty("errorMessage").GetString());
 
-        object Input(long id) => new { layerId = id, description = "capital", projectVersionId = 0, suggestedBlockSize = 0, maximumRequestSize = 0, readAccess = new { }, writeAccess = new { }, publishLevelReadType = "ALL", publishLevelWriteType = "PRIVATE" };
+        var ann = CatalogAPI.Instance.GetUser(SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem, "ann").Id;
+        object Input(long id) => new { layerId = id, description = "capital", projectVersionId = 0, suggestedBlockSize = 0, maximumRequestSize = 0, readAccess = new { userReadEntities = new[] { ann } }, writeAccess = new { },
+            publishLevelReadType = "SELECTED_LIST", publishLevelWriteType = "PRIVATE" };
         var updated = (await server.Data("mutation($l: [LayerInput]) { UpdateLayers(layerInputDtoList: $l) " + Result + " }", new { l = new[] { Input(layerId), Input(999999) } })).GetProperty("UpdateLayers");
         Assert.Equal("capital", updated.GetProperty("layerDtoList").EnumerateArray().Single().GetProperty("description").GetString());
         Assert.Equal(("Entity_Layer_NotExists", "999999"), (updated.GetProperty("actionResultDtoList")[0].GetProperty("errorMessage").GetString(), updated.GetProperty("actionResultDtoList")[0].GetProperty("key").GetString()));
+        var access = (await server.Data("query($ids: [Long]) { LayersAccess(layerIds: $ids) { accessEntitiesList { entityId usersRead { id name } } } }", new { ids })).GetProperty("LayersAccess").GetProperty("accessEntitiesList");
+        Assert.Equal((layerId, "ann"), (access.EnumerateArray().Single().GetProperty("entityId").GetInt64(), access[0].GetProperty("usersRead").EnumerateArray().Single().GetProperty("name").GetString()));
 
         object AliasInput(string alias) => new { layerAliasInputDto = new { name = alias, isGlobalAlias = false, isDeleted = false } };
         var aliased = (await server.Data(Alias, new { a = new { layerId, layerAlias1 = AliasInput("capitals") } })).GetProperty("UpdateLayerAlias");
