@@ -681,7 +681,7 @@ namespace Catalog.Model
                     if ((scanLayer.SourceGeoInformation.BoundingBox is not null) && scanLayer.SourceGeoInformation.BoundingBox.IsEstimatedLatLon())
                         scanLayer.SourceGeoInformation.ProjectionSource = Catalog.Model.SpatialReference.WGS84;
                     else
-                        scanLayer.SourceGeoInformation.ProjectionSource = SpatialReference.BuildSpatialReference("-1");
+                        scanLayer.SourceGeoInformation.ProjectionSource = SpatialReference.BuildSpatialReference("-1", true);
                 }
                 if (scanLayer.LatLonGeoInformation.ProjectionSource == null)
                 {

@@ -87,9 +87,9 @@ namespace Catalog.Model
 
         public virtual bool IsPublicProject { get; set; }
 
-        public virtual GeographicalInformation SourceGeoInformation { get; set; }
+        public virtual GeographicalInformation SourceGeoInformation { get; set; } = new GeographicalInformation();
 
-        public virtual GeographicalInformation LatLonGeoInformation { get; set; }
+        public virtual GeographicalInformation LatLonGeoInformation { get; set; } = new GeographicalInformation();
 
         public virtual FormalMetadata Metadata { get; set; }
 

@@ -70,6 +70,12 @@ internal sealed class GraphQLServer : IAsyncDisposable
         return errors[0].GetProperty("message").GetString();
     }
 
+    /// <summary>A raw GET through the in-process server, with the sign-in cookie.</summary>
+    public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
+
+    /// <summary>A raw request through the in-process server, with the sign-in cookie.</summary>
+    public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
+
     public async ValueTask DisposeAsync()
     {
         _client.Dispose();

@@ -9,6 +9,8 @@ using LanriDor.Settings;
 using LanriDor.Tests.Adapters;
 using LanriDor.Tests.Core;
 using Microsoft.AspNetCore.Mvc.Testing;
+using LanriDor.Web.Internal.AuthProvider;
+using LanriDor.Web.SGCustomMiddlewares;
 using Newtonsoft.Json.Linq;
 
 namespace LanriDor.Tests.Web;
@@ -24,6 +26,9 @@ public class SessionTests : IDisposable
 
     public void Dispose() => _core.Dispose();
 
+    private static readonly System.Reflection.FieldInfo CustomAuth = typeof(SGServerInit).GetField("_USE_CUSTOM_AUTH",
+        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
     private static async Task<T> WithServer<T>(Func<HttpClient, Task<T>> run)
     {
         var currentDirectory = Environment.CurrentDirectory;
@@ -32,6 +37,9 @@ public class SessionTests : IDisposable
         Environment.SetEnvironmentVariable("SGS__ServerConfig__UseCustomAuth", "true");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "customAuthPagesRedirector.json"),
             "{\"redirectRules\": {\"LoginManager\": {\"targetUrl\": \"/login.html\"}}}");
+        // The server starts once a process: whichever test started it, custom authentication is on for these requests.
+        CustomAuth.SetValue(null, true);
+        SGServerInit.PagesRedirect = new() { [RedirectRule.LoginManager] = "/login.html" };
         try
         {
             await using var factory = new WebApplicationFactory<Program>();
@@ -42,6 +50,8 @@ public class SessionTests : IDisposable
         {
             Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", null);
             Environment.SetEnvironmentVariable("SGS__ServerConfig__UseCustomAuth", null);
+            CustomAuth.SetValue(null, false);
+            SGServerInit.PagesRedirect = new();
             File.Delete(Path.Combine(AppContext.BaseDirectory, "customAuthPagesRedirector.json"));
             SGConfigurationManager.AppSettings.Set(AdapterSettings.Values);
             Environment.CurrentDirectory = currentDirectory;
