@@ -1,16 +1,17 @@
 namespace LanriDor.Web.Internal.SLMCProvider
 {
     /// <summary>
-    /// The kind of mesh data an SLMC request asks for.
+    /// The kind of mesh data an SLMC request asks for. The 3D Tiles controller names its two kinds
+    /// Json and Tile (the B3DM tileset and data), the mesh streamer its 3DML blocks Mesh3DML (O3DML).
     /// </summary>
     public enum SLMCRequestType
     {
-        Json,
-        Tile,
         B3DMJson,
         B3DMData,
         I3S,
         O3DML,
-        Mesh3DML
+        Json = B3DMJson,
+        Tile = B3DMData,
+        Mesh3DML = O3DML
     }
 }
