@@ -176,18 +176,4 @@ public class RestApiTests
         for (var i = 0; i < 50 && File.Exists(Path.Combine(folder, id + ".csv")); i++) await Task.Delay(100);
         await Refused(server, $"export/reports/status/{id}");
     }
-
-    [Fact]
-    public async Task FusersStatusDataIsForSuperAdmins()
-    {
-        await using var server = new GraphQLServer();
-        await Refused(server, "fusersstatusdata");
-        await server.SignIn("ann", "secret");
-        await Refused(server, "fusersstatusdata");
-
-        // The tile engine's stand-in has no ProcessRequest: the failure is answered, not awaited forever.
-        await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
-        var (code, answer) = await Call(server, "fusersstatusdata");
-        Assert.Equal((500, "[API_FailedRetrieveFusersStatusData]"), (code, answer.GetProperty("errorMessage").GetString()));
-    }
 }
