@@ -16,6 +16,13 @@ namespace LanriDor
     {
         private const int FOLDER_STEP = 5;
 
+        static FileNameManager()
+        {
+            // Outside Windows the helper is libSGSHelper beside the server, not in an x86 or x64 folder.
+            NativeLibrary.SetDllImportResolver(typeof(FileNameManager).Assembly, (name, assembly, path) =>
+                name.EndsWith("SGSHelper", StringComparison.Ordinal) && !OperatingSystem.IsWindows() ? NativeLibrary.Load("SGSHelper", assembly, path) : IntPtr.Zero);
+        }
+
         /// <summary>
         /// Gets the relative path to layerBlock.xml.
         /// </summary>

@@ -226,9 +226,9 @@ namespace Catalog.Model
         public virtual string CategoryPath => CategoryItem?.Path;
 
         /// <summary>
-        /// The layer's id and name, for messages.
+        /// The layer's name as the services give it: its name and id, joined by <see cref="SpecialDisplayChar"/>.
         /// </summary>
-        public virtual string CatalogIDDescription => $"{Id} ({Name})";
+        public virtual string CatalogIDDescription => $"{Name}{SpecialDisplayChar}{Id}";
 
         /// <summary>
         /// The source's full path, see <see cref="GetFullPath"/>.

@@ -33,7 +33,7 @@ public class GraphQLMappingTests
 
         var dto = NewMapperServices().MapSpatialItemToLayerDto(item);
 
-        Assert.Equal("7 (roads)", dto.CatalogID);
+        Assert.Equal("roads_7", dto.CatalogID);
         Assert.Equal("streets", dto.Tags);
         Assert.Equal(3, dto.ProjectVersionId);
         Assert.Equal("main-roads", dto.Alias1.Name);

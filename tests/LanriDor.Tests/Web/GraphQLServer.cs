@@ -70,6 +70,11 @@ internal sealed class GraphQLServer : IAsyncDisposable
         return errors[0].GetProperty("message").GetString();
     }
 
+    /// <summary>A raw request through the server, with the sign-in cookie.</summary>
+    public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
+
+    public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
+
     public async ValueTask DisposeAsync()
     {
         _client.Dispose();

@@ -1,7 +1,9 @@
 using System.Net;
+using System.Reflection;
 using System.Net.Http.Headers;
 using System.Text;
 using Catalog.Model;
+using LanriDor.Web.SGCustomMiddlewares;
 using IxvaTo.Common;
 using LanriDor.LicenseManager;
 using LanriDor.LicenseManager.Objects;
@@ -24,6 +26,8 @@ public class SessionTests : IDisposable
 
     public void Dispose() => _core.Dispose();
 
+    private static readonly FieldInfo CustomAuth = typeof(SGServerInit).GetField("_USE_CUSTOM_AUTH", BindingFlags.NonPublic | BindingFlags.Static);
+
     private static async Task<T> WithServer<T>(Func<HttpClient, Task<T>> run)
     {
         var currentDirectory = Environment.CurrentDirectory;
@@ -36,10 +40,14 @@ public class SessionTests : IDisposable
         {
             await using var factory = new WebApplicationFactory<Program>();
             using var client = factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false, AllowAutoRedirect = false });
+            // The server reads these once a process, when the first test's server starts.
+            CustomAuth.SetValue(null, true);
+            typeof(SGServerInit).GetMethod("InitPagesRedirectDictionary", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             return await run(client);
         }
         finally
         {
+            CustomAuth.SetValue(null, false);
             Environment.SetEnvironmentVariable("SGS__ServerConfig__SharedDataPath", null);
             Environment.SetEnvironmentVariable("SGS__ServerConfig__UseCustomAuth", null);
             File.Delete(Path.Combine(AppContext.BaseDirectory, "customAuthPagesRedirector.json"));

@@ -1,42 +1,224 @@
+using System.Text;
 using System.Xml.Linq;
+using Catalog;
+using Catalog.API;
+using Catalog.Model;
 using LanriDor.LicenseManager;
 using LanriDor.LicenseManager.Objects;
+using LanriDor.Settings;
+using LanriDor.SFSDataAdapters;
 using LanriDor.Tests.Core;
-using LanriDor.Web.Internal.StreamerProvider;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Configuration;
+using Npgsql;
 
 namespace LanriDor.Tests.Web;
 
-/// <summary>The OGC streamer behind the licence check, over the server core tests' catalog.</summary>
+/// <summary>The OGC streamer through the in-process server, behind the licence check, over the server core tests' catalog.</summary>
 [Collection("Server core")]
 public class StreamerTests
 {
-    [Fact]
-    public async Task WfsGetCapabilitiesAnswersTheCapabilitiesXml()
+    private static readonly XNamespace Wfs = "http://www.opengis.net/wfs", Gml = "http://www.opengis.net/gml", Xsd = "http://www.w3.org/2001/XMLSchema";
+
+    /// <summary>The server, signed in as its administrator, with the licence holding the streamer's services.</summary>
+    private static async Task<GraphQLServer> Start()
     {
-        using var core = new ServerCoreTests();
-        // The licence the server core tests grant, with the feature service (WFS) in it.
-        SGLicenseManager.Instance.CurrentSettings.Services["Features"] = new ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true };
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddDataProtection();
-        services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
-        using var provider = services.BuildServiceProvider();
-        var context = new DefaultHttpContext { RequestServices = provider };
-        context.Items["site"] = "default";
-        context.Request.Method = "GET";
-        context.Request.Path = "/streamer";
-        context.Request.QueryString = new QueryString("?service=WFS&version=1.1.0&request=GetCapabilities");
-        context.Response.Body = new MemoryStream();
+        var server = new GraphQLServer();
+        foreach (var name in new[] { "Features", "Maps", "3D" })
+            SGLicenseManager.Instance.CurrentSettings.Services[name] = new ServiceLicenseDetails { Name = name, IsEnabledInLicense = true };
+        SGLicenseManager.Instance.CurrentSettings.MaxSessions = 10;
+        await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
+        return server;
+    }
 
-        await new Streamer(new ConfigurationBuilder().Build()).ProcessRequest(context);
+    private static async Task<XElement> Xml(Task<HttpResponseMessage> request)
+    {
+        var response = await request;
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(200 == (int)response.StatusCode, body);
+        return XDocument.Parse(body).Root;
+    }
 
-        context.Response.Body.Position = 0;
-        var body = await new StreamReader(context.Response.Body).ReadToEndAsync();
-        Assert.True(200 == context.Response.StatusCode, body);
-        Assert.True("WFS_Capabilities" == XDocument.Parse(body).Root.Name.LocalName, body);
+    private static Task<XElement> Post(GraphQLServer server, string xml) =>
+        Xml(server.Send(new HttpRequestMessage(HttpMethod.Post, "/streamer") { Content = new StringContent(xml, Encoding.UTF8, "text/xml") }));
+
+    /// <summary>The exception code of an OGC error answer.</summary>
+    private static async Task<string> ErrorCode(Task<HttpResponseMessage> request)
+    {
+        var root = await Xml(request);
+        return root.Descendants().Select(e => (string)e.Attribute("exceptionCode") ?? (string)e.Attribute("code")).First(c => c != null);
+    }
+
+    /// <summary>A PostGIS table of two points (alpha, rank 1 at 10.5 20.5; beta, rank 2 at 12 22) imported into the catalog as the database scan does; null without LANRIDOR_TEST_POSTGIS.</summary>
+    private static Layer ImportTable(string table)
+    {
+        var uri = Environment.GetEnvironmentVariable("LANRIDOR_TEST_POSTGIS");
+        if (string.IsNullOrEmpty(uri)) return null;
+        using (var connection = new NpgsqlConnection(uri))
+        {
+            connection.Open();
+            new NpgsqlCommand($"DROP TABLE IF EXISTS public.{table}; CREATE TABLE public.{table} (id serial PRIMARY KEY, name text, rank integer, geom geometry(Point, 4326));" +
+                $"INSERT INTO public.{table} (name, rank, geom) VALUES ('alpha', 1, ST_SetSRID(ST_MakePoint(10.5, 20.5), 4326)), ('beta', 2, ST_SetSRID(ST_MakePoint(12, 22), 4326));", connection).ExecuteNonQuery();
+        }
+        var csb = new NpgsqlConnectionStringBuilder(uri);
+        var settings = SFSSettings.Instance;
+        var dataSource = new CatalogDataSource { Name = "gis" + Guid.NewGuid().ToString("N")[..8], Site = settings.Sites.ServerDefaultSite.CatalogItem,
+            DataSourceType = CatalogDataSourceType.PostgreSqlSpatialDatabase, ConnServer = csb.Host, ConnPort = csb.Port.ToString(), ConnUsername = csb.Username,
+            ConnPassword = csb.Password, ConnDatabase = csb.Database };
+        ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource }).GetAwaiter().GetResult();
+        var box = new GeographicalInformation { BoundingBox = new Region(10.5, 22, 12, 20.5), ProjectionSource = SpatialReference.WGS84 };
+        var scanned = new SpatialItem { Name = "public." + table, SourceTableName = "public." + table, RelativePath = $"public.{table}[geom]", Type = SpatialItemType.FeaturePoint,
+            DataAdapterType = nameof(SFSDataAdapterPostgreSQL), DataAdapterLayerType = LayerType.Point,
+            DataAdapterAttributes = new List<LayerAttribute> { new("name", LayerAttributeType.String), new("rank", LayerAttributeType.Integer) },
+            PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 6 }, SourceGeoInformation = box, LatLonGeoInformation = box };
+        var item = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, settings.Users["default:ann"].CatalogItem).Single();
+        return settings.Layers[item.Id.ToString()];
+    }
+
+    private static void DropTable(string table)
+    {
+        using var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("LANRIDOR_TEST_POSTGIS"));
+        connection.Open();
+        new NpgsqlCommand($"DROP TABLE IF EXISTS public.{table}", connection).ExecuteNonQuery();
+    }
+
+    [Fact]
+    public async Task WfsGetCapabilitiesListsTheLayerInBothVersions()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+
+        var caps = await Xml(server.Get("/streamer?service=WFS&version=1.1.0&request=GetCapabilities"));
+        Assert.Equal("1.1.0", (string)caps.Attribute("version"));
+        var type = caps.Descendants(Wfs + "FeatureType").Single(t => (string)t.Element(Wfs + "Name") == layer.Name);
+        Assert.Equal("10 19.5", (string)type.Descendants(XNamespace.Get("http://www.opengis.net/ows") + "LowerCorner").Single());
+
+        caps = await Xml(server.Get("/streamer?service=WFS&version=1.0.0&request=GetCapabilities"));
+        Assert.Equal("1.0.0", (string)caps.Attribute("version"));
+        Assert.Contains(caps.Descendants(Wfs + "FeatureType"), t => (string)t.Element(Wfs + "Name") == layer.Name);
+    }
+
+    [Fact]
+    public async Task WfsDescribeFeatureTypeGivesTheLayersSchema()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+
+        var schema = await Xml(server.Get($"/streamer?service=WFS&version=1.1.0&request=DescribeFeatureType&typeName={layer.Name}"));
+        Assert.Equal(layer.Name, (string)schema.Element(Xsd + "element").Attribute("name"));
+        var elements = schema.Descendants(Xsd + "sequence").Single().Elements().ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Attribute("type"));
+        Assert.Equal("gml:PointPropertyType", elements["Geom"]);
+        Assert.Equal("xsd:string", elements["name"]);
+    }
+
+    [Fact]
+    public async Task WfsGetFeatureAnswersTheFeaturesInTheBoxAndThoseTheFilterKeeps()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+
+        var features = await Xml(server.Get($"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={layer.Name}&bbox=10,20,12,21"));
+        Assert.Equal("11.0,20.5", (string)features.Descendants(Gml + "coordinates").Last());
+        Assert.Equal("a", (string)features.Descendants().Single(e => e.Name.LocalName == "name"));
+        features = await Xml(server.Get($"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={layer.Name}&bbox=-10,20,-8,21"));
+        Assert.Empty(features.Descendants(Gml + "featureMember"));
+
+        var table = "streamer_get_" + Guid.NewGuid().ToString("N")[..8];
+        var tableLayer = ImportTable(table);
+        if (tableLayer == null) return;
+        try
+        {
+            var filter = Uri.EscapeDataString("<Filter><PropertyIsGreaterThan><PropertyName>rank</PropertyName><Literal>1</Literal></PropertyIsGreaterThan></Filter>");
+            features = await Xml(server.Get($"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={tableLayer.Name}&filter={filter}"));
+            Assert.Equal(new[] { "beta" }, features.Descendants().Where(e => e.Name.LocalName == "name").Select(e => e.Value));
+        }
+        finally { DropTable(table); }
+    }
+
+    [Fact]
+    public async Task WfsTransactionInsertsUpdatesAndDeletesRowsOfAPostGisTable()
+    {
+        await using var server = await Start();
+        var table = "streamer_tx_" + Guid.NewGuid().ToString("N")[..8];
+        var layer = ImportTable(table);
+        if (layer == null) return;
+        try
+        {
+            string Equal(string name, string value) => $"<ogc:Filter><ogc:PropertyIsEqualTo><ogc:PropertyName>{name}</ogc:PropertyName><ogc:Literal>{value}</ogc:Literal></ogc:PropertyIsEqualTo></ogc:Filter>";
+            var answer = await Post(server, "<wfs:Transaction service='WFS' version='1.1.0' xmlns:wfs='http://www.opengis.net/wfs' xmlns:gml='http://www.opengis.net/gml' xmlns:ogc='http://www.opengis.net/ogc'>"
+                + $"<wfs:Insert><{layer.Name}><name>gamma</name><rank>3</rank><gml:pointProperty><gml:Point srsName='EPSG:4326'><gml:coordinates>11,21</gml:coordinates></gml:Point></gml:pointProperty></{layer.Name}></wfs:Insert>"
+                + $"<wfs:Update typeName='{layer.Name}'><wfs:Property><wfs:Name>rank</wfs:Name><wfs:Value>5</wfs:Value></wfs:Property>{Equal("name", "alpha")}</wfs:Update>"
+                + $"<wfs:Delete typeName='{layer.Name}'>{Equal("name", "beta")}</wfs:Delete></wfs:Transaction>");
+            Assert.True(answer.Descendants(Wfs + "totalInserted").Any(), answer.ToString());
+            Assert.Equal(new[] { "1", "1", "1" }, new[] { "totalInserted", "totalUpdated", "totalDeleted" }.Select(n => (string)answer.Descendants(Wfs + n).Single()));
+
+            using var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("LANRIDOR_TEST_POSTGIS"));
+            connection.Open();
+            using var reader = new NpgsqlCommand($"SELECT name, rank, ST_AsText(geom) FROM public.{table} ORDER BY name", connection).ExecuteReader();
+            var rows = new List<string>();
+            while (reader.Read()) rows.Add($"{reader.GetString(0)} {reader.GetInt32(1)} {reader.GetString(2)}");
+            Assert.Equal(new[] { "alpha 5 POINT(10.5 20.5)", "gamma 3 POINT(11 21)" }, rows);
+        }
+        finally { DropTable(table); }
+    }
+
+    [Fact]
+    public async Task WfsLockFeatureLocksTheLayerOnce()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+        var url = $"/streamer?service=WFS&version=1.1.0&request=LockFeature&typeName={layer.Name}&expiry=5";
+        try
+        {
+            var answer = await Xml(server.Get(url));
+            Assert.True(Guid.TryParse((string)answer.Element(Wfs + "LockId"), out var lockId) && lockId != Guid.Empty, answer.ToString());
+            Assert.Equal("NoApplicableCode", await ErrorCode(server.Get(url)));
+        }
+        finally { File.Delete(Path.Combine(LanriDor.Web.SGCustomMiddlewares.SGServerInit.SerializationDirectory, layer.Name + ".lock")); }
+    }
+
+    [Fact]
+    public async Task WfsGetLayerExBaseInfoGivesTheLayersBlockWidthAndProjection()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+
+        var info = await Xml(server.Get($"/streamer?request=GetLayerExBaseInfo&typeName={layer.Name}"));
+        Assert.True(double.Parse((string)info.Element("BlockWidth"), System.Globalization.CultureInfo.InvariantCulture) > 0);
+        Assert.Contains("WGS 84", (string)info.Element("WKT"));
+    }
+
+    [Fact]
+    public async Task WfsInvalidateCacheMakesGetFeatureReadTheSourceAgain()
+    {
+        await using var server = await Start();
+        var (layer, file) = ServerCoreTests.ImportPointLayer(11, 20.5);
+        var url = $"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={layer.Name}&bbox=10,20,12,21";
+        Task<string> Coordinates() => Xml(server.Get(url)).ContinueWith(t => string.Join(" ", t.Result.Descendants(Gml + "featureMember").Descendants(Gml + "coordinates").Select(c => c.Value)));
+        Assert.Equal("11.0,20.5", await Coordinates());
+        // The source's answer is saved to the layer's cache by the actions queue.
+        for (var i = 0; i < 100 && !(Directory.Exists(layer.CacheFullPath) && Directory.EnumerateFiles(layer.CacheFullPath, "*", SearchOption.AllDirectories).Any()); i++) await Task.Delay(100);
+        ServerCoreTests.WritePoint(file, 11.5, 20.5);
+        Assert.Equal("11.0,20.5", await Coordinates());
+
+        var response = await server.Send(new HttpRequestMessage(HttpMethod.Post, "/streamer") { Content = new StringContent($"<InvalidateCache service='WFS'><InvalidateCacheOperation typeName='{layer.Name}'/></InvalidateCache>") });
+        Assert.Equal(200, (int)response.StatusCode);
+        Assert.Equal("11.5,20.5", await Coordinates());
+    }
+
+    [Fact]
+    public async Task WfsErrorsAnswerAnExceptionReport()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+
+        Assert.Equal("LayerNotDefined", await ErrorCode(server.Get("/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName=nosuch_0")));
+        Assert.Equal("InvalidParameterValue", await ErrorCode(server.Get("/streamer?service=WFS&version=1.1.0&request=Nonsense")));
+        Assert.Equal("InvalidFormat", await ErrorCode(server.Get($"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={layer.Name}&outputFormat=json")));
+        // Version 1.0.0 answers its own report.
+        var report = await Xml(server.Get("/streamer?service=WFS&version=1.0.0&request=GetFeature&typeName=nosuch_0"));
+        Assert.Equal("ServiceExceptionReport", report.Name.LocalName);
+        // A version below the lowest is answered in the lowest.
+        Assert.Equal("1.0.0", (string)(await Xml(server.Get("/streamer?service=WFS&version=0.9.0&request=GetCapabilities"))).Attribute("version"));
+        // Transactions are posted only.
+        Assert.Equal("NoApplicableCode", await ErrorCode(server.Get($"/streamer?service=WFS&version=1.1.0&request=Transaction&typeName={layer.Name}")));
     }
 }

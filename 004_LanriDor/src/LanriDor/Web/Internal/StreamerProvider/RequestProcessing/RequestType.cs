@@ -9,6 +9,19 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
         Capabilities,
         GetCapabilities,
         GetMap,
-        GetLayerExBaseInfo
+        GetLayerExBaseInfo,
+        DescribeFeatureType,
+        GetFeature,
+        Transaction,
+        LockFeature,
+        InvalidateCache,
+        GetTile,
+        DescribeRecord,
+        GetRecords,
+        GetRecordById,
+        GetCustomFields,
+        GetMesh,
+        GetMeshIndex,
+        Extract3DML
     }
 }
