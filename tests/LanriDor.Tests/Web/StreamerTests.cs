@@ -221,4 +221,85 @@ public class StreamerTests
         // Transactions are posted only.
         Assert.Equal("NoApplicableCode", await ErrorCode(server.Get($"/streamer?service=WFS&version=1.1.0&request=Transaction&typeName={layer.Name}")));
     }
+
+    /// <summary>An imagery layer (a GeoTIFF's catalog item, as the scanner records it) of the default site.</summary>
+    private static Layer ImportImagery()
+    {
+        var settings = SFSSettings.Instance;
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var dataSource = new CatalogDataSource { Name = "img" + Guid.NewGuid().ToString("N")[..8], Site = settings.Sites.ServerDefaultSite.CatalogItem,
+            DataSourceType = CatalogDataSourceType.SG_Scanner, ConnPath = folder };
+        ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource }).GetAwaiter().GetResult();
+        var box = new GeographicalInformation { BoundingBox = new Region(10, 22, 12, 20), ProjectionSource = SpatialReference.WGS84 };
+        var scanned = new SpatialItem { Name = "relief", LayerName = "relief", RelativePath = "relief.tif", Type = SpatialItemType.Imagery, DataAdapterLayerType = (LayerType)100,
+            PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 2 }, SourceGeoInformation = box, LatLonGeoInformation = box };
+        scanned.SetSupportedSRS();
+        var item = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, settings.Users["default:ann"].CatalogItem).Single();
+        return settings.Layers[item.Id.ToString()];
+    }
+
+    [Fact]
+    public async Task WmsGetCapabilitiesListsTheImageryLayerInBothVersions()
+    {
+        await using var server = await Start();
+        var layer = ImportImagery();
+
+        XNamespace wms = "http://www.opengis.net/wms";
+        var caps = await Xml(server.Get("/streamer?service=WMS&version=1.3.0&request=GetCapabilities"));
+        var entry = caps.Descendants(wms + "Layer").Single(l => (string)l.Element(wms + "Name") == layer.Name + ".I");
+        Assert.Equal("22", (string)entry.Descendants(wms + "northBoundLatitude").Single());
+        caps = await Xml(server.Get("/streamer?service=WMS&version=1.1.1&request=GetCapabilities"));
+        Assert.Equal("WMT_MS_Capabilities", caps.Name.LocalName);
+        Assert.Contains(caps.Descendants("Layer"), l => (string)l.Element("Name") == layer.Name + ".E");
+    }
+
+    [Fact]
+    public async Task CswGetCapabilitiesAndDescribeRecordAnswerTheCatalogService()
+    {
+        await using var server = await Start();
+        XNamespace csw = "http://www.opengis.net/cat/csw/2.0.2";
+        Assert.Equal(csw + "Capabilities", (await Xml(server.Get("/streamer?service=CSW&version=2.0.2&request=GetCapabilities"))).Name);
+        var described = await Xml(server.Get("/streamer?service=CSW&version=2.0.2&request=DescribeRecord"));
+        Assert.Contains(described.Descendants(Xsd + "element"), e => (string)e.Attribute("name") == "Record");
+        Assert.Equal("VersionNegotiationFailed", await ErrorCode(server.Get("/streamer?service=CSW&request=GetCapabilities&AcceptVersions=1.0.0")));
+    }
+
+    [Fact]
+    public async Task CswGetRecordsAndGetRecordByIdAnswerTheLayersRecords()
+    {
+        await using var server = await Start();
+        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+        XNamespace dc = "http://purl.org/dc/elements/1.1/";
+
+        var records = await Xml(server.Get("/streamer?service=CSW&version=2.0.2&request=GetRecords&typeNames=csw:Record&elementSetName=full&resultType=results"));
+        var record = records.Descendants(dc + "identifier").Single(i => i.Value == layer.Name).Parent;
+        Assert.Equal("10 19.5", record.Descendants().Single(e => e.Name.LocalName == "LowerCorner").Value);
+
+        record = await Xml(server.Get($"/streamer?service=CSW&version=2.0.2&request=GetRecordById&id={layer.Name},nosuch_0"));
+        Assert.Equal(new[] { layer.Name }, record.Descendants(dc + "identifier").Select(i => i.Value));
+        Assert.Equal("MissingParameterValue", await ErrorCode(server.Get("/streamer?service=CSW&version=2.0.2&request=GetRecordById")));
+    }
+
+    [Fact]
+    public async Task CswGetCustomFieldsAnswersTheEnabledFields()
+    {
+        await using var server = await Start();
+        var context = CatalogContextFactory.BuildContextFromFile(LanriDor.DBTools.Main.Objects.DBObject.BuildDBObject(LanriDor.DBTools.Main.Enums.DBType.SQLite,
+            LanriDor.DBTools.Main.Enums.DBSchema.Catalog, "sqlite://" + Tests.Catalog.CatalogApiFixture.Folder).ConnectionString, DatabaseType.Sqlite);
+        using (var session = context.DatabaseContext.SessionFactory.OpenSession())
+        {
+            session.Save(new CustomField { QueryName = "owner", PropertyName = "ItemUser.Username", Enabled = true });
+            session.Save(new CustomField { QueryName = "hidden", PropertyName = "Name", Enabled = false });
+            session.Flush();
+        }
+        context.DatabaseContext.SessionFactory.Dispose();
+
+        var response = await server.Get("/streamer?service=CSW&version=2.0.2&request=GetCustomFields");
+        Assert.Equal("application/catalogdata", response.Content.Headers.ContentType.MediaType);
+#pragma warning disable SYSLIB0011 // the catalog data answer is a BinaryFormatter stream
+        var fields = (List<CustomField>)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(await response.Content.ReadAsStreamAsync());
+#pragma warning restore SYSLIB0011
+        Assert.Contains(fields, f => f.QueryName == "owner");
+        Assert.DoesNotContain(fields, f => f.QueryName == "hidden");
+    }
 }

@@ -217,7 +217,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
             {
                 serviceName = "3D";
             }
-            else if (request is GetRecordsRequestProcessor)
+            else if (request is CSWRequestProcessor)
             {
                 return;
             }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Catalog.Model;
 using Microsoft.AspNetCore.Http;
 using IxvaTo.Common;
+using LanriDor.Settings;
 using IxvaTo.Common.Localization;
 
 namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
@@ -22,7 +24,18 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
             var requestParameters = new GetRecordByIdRequestParameters(Context, PostBodyString);
 
             AuthorizedLayers = requestParameters.Layers;
-            await Task.CompletedTask;
+            // The records named by their identifiers (name_id, as GetRecords gives them) that the caller may read.
+            var site = SFSSettings.Instance.GetCurrentServerSite(Context);
+            var items = SFSSettings.Instance.AuthorizeLayersAccess(LayerAccessType.Read,
+                requestParameters.Id.Select(id => SFSSettings.Instance.GetLayer(site, id)?.CatalogItem).Where(x => x != null).ToList(), Context, true);
+            if (requestParameters.OutputFormat == GetRecordByIdOutputFormat.ApplicationCatalogData)
+            {
+                await OutputApplicationData(items.ToArray());
+            }
+            else
+            {
+                await OutputApplicationXml(items.ToArray(), CatalogAPI.Instance.GetEnabledCustomFields());
+            }
         }
 
         private async Task OutputApplicationXml(SpatialItem[] spatialItems, IList<CustomField> customFields)
