@@ -195,6 +195,10 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
             if (spatialItem.DataAdapterAttributes != null)
                 layer.Attributes.AddRange(spatialItem.DataAdapterAttributes);
 
+            // The adapter's layer properties (tile data, mesh details) as the scan recorded them.
+            foreach (var property in spatialItem.DataAdapterProperties ?? new SFSDataAdapters.SerializableStringDictionary<object>())
+                layer.Properties[property.Key] = property.Value;
+
             if (layer.Type == SFSDataAdapters.LayerType.Unknown)
                 layer.Type = spatialItem.DataAdapterLayerType;
 

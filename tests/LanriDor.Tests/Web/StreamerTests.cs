@@ -222,16 +222,17 @@ public class StreamerTests
         Assert.Equal("NoApplicableCode", await ErrorCode(server.Get($"/streamer?service=WFS&version=1.1.0&request=Transaction&typeName={layer.Name}")));
     }
 
-    /// <summary>An imagery layer (a GeoTIFF's catalog item, as the scanner records it) of the default site.</summary>
-    private static Layer ImportImagery()
+    /// <summary>A scanned file's catalog item, with the adapter and properties the scan records, in a folder data source of the default site.</summary>
+    private static Layer ImportScanned(string file, SpatialItemType type, LayerType layerType, string adapterType, SerializableStringDictionary<object> properties = null, string tileData = null)
     {
         var settings = SFSSettings.Instance;
         var folder = Directory.CreateTempSubdirectory().FullName;
-        var dataSource = new CatalogDataSource { Name = "img" + Guid.NewGuid().ToString("N")[..8], Site = settings.Sites.ServerDefaultSite.CatalogItem,
+        var dataSource = new CatalogDataSource { Name = "scan" + Guid.NewGuid().ToString("N")[..8], Site = settings.Sites.ServerDefaultSite.CatalogItem,
             DataSourceType = CatalogDataSourceType.SG_Scanner, ConnPath = folder };
         ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource }).GetAwaiter().GetResult();
         var box = new GeographicalInformation { BoundingBox = new Region(10, 22, 12, 20), ProjectionSource = SpatialReference.WGS84 };
-        var scanned = new SpatialItem { Name = "relief", LayerName = "relief", RelativePath = "relief.tif", Type = SpatialItemType.Imagery, DataAdapterLayerType = (LayerType)100,
+        var scanned = new SpatialItem { Name = Path.GetFileNameWithoutExtension(file), LayerName = Path.GetFileNameWithoutExtension(file), RelativePath = file, Type = type,
+            DataAdapterLayerType = layerType, DataAdapterType = adapterType, DataAdapterProperties = properties, TileData = tileData,
             PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 2 }, SourceGeoInformation = box, LatLonGeoInformation = box };
         scanned.SetSupportedSRS();
         var item = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, settings.Users["default:ann"].CatalogItem).Single();
@@ -242,7 +243,7 @@ public class StreamerTests
     public async Task WmsGetCapabilitiesListsTheImageryLayerInBothVersions()
     {
         await using var server = await Start();
-        var layer = ImportImagery();
+        var layer = ImportScanned("relief.tif", SpatialItemType.Imagery, LayerType.Imagery, nameof(SFSDataAdapterWMSFilesBased));
 
         XNamespace wms = "http://www.opengis.net/wms";
         var caps = await Xml(server.Get("/streamer?service=WMS&version=1.3.0&request=GetCapabilities"));
@@ -251,6 +252,42 @@ public class StreamerTests
         caps = await Xml(server.Get("/streamer?service=WMS&version=1.1.1&request=GetCapabilities"));
         Assert.Equal("WMT_MS_Capabilities", caps.Name.LocalName);
         Assert.Contains(caps.Descendants("Layer"), l => (string)l.Element("Name") == layer.Name + ".E");
+    }
+
+    [Fact]
+    public async Task WmtsGetCapabilitiesListsTheImageryLayersTileMatrices()
+    {
+        await using var server = await Start();
+        // The tile engine's description of the image's pyramid, as the import records it.
+        var tileData = "<MapInfo><BestMpp>0.001</BestMpp><Levels>3</Levels><Color><MapFormat>png</MapFormat></Color></MapInfo>";
+        var layer = ImportScanned("relief.tif", SpatialItemType.Imagery, LayerType.Imagery, nameof(SFSDataAdapterWMSFilesBased),
+            new SerializableStringDictionary<object> { [LayerProperties.WMS_TileData] = tileData }, tileData);
+
+        XNamespace wmts = "http://www.opengis.net/wmts/1.0", ows = "http://www.opengis.net/ows/1.1";
+        var caps = await Xml(server.Get("/streamer?service=WMTS&version=1.0.0&request=GetCapabilities"));
+        var entry = caps.Descendants(wmts + "Layer").Single(l => (string)l.Element(ows + "Identifier") == layer.Name + ".I");
+        Assert.Equal("image/png", (string)entry.Element(wmts + "Format"));
+        var set = caps.Descendants(wmts + "TileMatrixSet").Single(t => (string)t.Element(ows + "Identifier") == (string)entry.Descendants(wmts + "TileMatrixSet").Single());
+        Assert.Equal(3, set.Elements(wmts + "TileMatrix").Count());
+    }
+
+    [Fact]
+    public async Task MeshGetCapabilitiesListsTheMeshLayer()
+    {
+        await using var server = await Start();
+        // The 3DML project's details as the scan records them.
+        var guid = Guid.NewGuid();
+        var layer = ImportScanned("city", SpatialItemType.Mesh3DML, LayerType.Mesh, nameof(SFSDataAdapter3DMLFolder), new SerializableStringDictionary<object>
+        {
+            [LayerProperties.Mesh_BestResolution] = 0.5, [LayerProperties.Mesh_WorstResolution] = 64.0, [LayerProperties.Mesh_Version] = 2,
+            [LayerProperties.Mesh_GUID] = guid.ToString(), [LayerProperties.Mesh_StartMeshIndexId] = 1
+        });
+
+        XNamespace sfs = "urn:lanridor:sfs";
+        var caps = await Xml(server.Get("/streamer?service=3dml&request=GetCapabilities"));
+        var entry = caps.Descendants(sfs + "MeshLayer").Single(l => (string)l.Element(sfs + "Name") == layer.Name);
+        Assert.Equal(guid.ToString(), (string)entry.Element(sfs + "GUID"));
+        Assert.Equal("64", (string)entry.Element(sfs + "Resolution").Attribute("max"));
     }
 
     [Fact]
@@ -271,7 +308,7 @@ public class StreamerTests
         var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
         XNamespace dc = "http://purl.org/dc/elements/1.1/";
 
-        var records = await Xml(server.Get("/streamer?service=CSW&version=2.0.2&request=GetRecords&typeNames=csw:Record&elementSetName=full&resultType=results"));
+        var records = await Xml(server.Get("/streamer?service=CSW&version=2.0.2&request=GetRecords&typeNames=csw:Record&elementSetName=full&resultType=results&maxRecords=1000"));
         var record = records.Descendants(dc + "identifier").Single(i => i.Value == layer.Name).Parent;
         Assert.Equal("10 19.5", record.Descendants().Single(e => e.Name.LocalName == "LowerCorner").Value);
 
