@@ -5,13 +5,15 @@ namespace LanriDor.SFSDataAdapters
 {
     /// <summary>
     /// Loads native libraries on Linux through the runtime's loader (dlopen, dlsym, dlclose).
-    /// Failures give IntPtr.Zero, as LoadLibrary and GetProcAddress do on Windows.
+    /// Failures give IntPtr.Zero, as LoadLibrary and GetProcAddress do on Windows; a bare name is
+    /// looked for beside the application first, as LoadLibrary does.
     /// </summary>
     public class DllLoadUtilsLinux : DllLoadUtils
     {
         public IntPtr LoadLibrary(string fileName)
         {
-            NativeLibrary.TryLoad(fileName, out IntPtr handle);
+            if (!NativeLibrary.TryLoad(System.IO.Path.Combine(AppContext.BaseDirectory, fileName), out IntPtr handle))
+                NativeLibrary.TryLoad(fileName, out handle);
             return handle;
         }
 

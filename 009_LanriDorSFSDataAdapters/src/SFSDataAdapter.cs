@@ -8,7 +8,7 @@ namespace LanriDor.SFSDataAdapters
     /// one layer (OpenConnection with a LayerInfo) and then asked about that layer. Dispose closes
     /// the connection.
     /// </summary>
-    public abstract class SFSDataAdapter : IDisposable
+    public abstract class SFSDataAdapter : ILayerProvider
     {
         /// <summary>
         /// The layer the adapter is opened on.
@@ -18,6 +18,13 @@ namespace LanriDor.SFSDataAdapters
         private bool _skipBBOXCalc;
 
         public abstract void OpenConnection();
+
+        // Meshes are served by the adapters that hold them (the databases, 3DML folders), which
+        // implement these themselves; the other adapters have none.
+        System.Threading.Tasks.Task<byte[]> ILayerProvider.GetMesh(long id) => throw new NotSupportedException();
+        System.Threading.Tasks.Task<byte[]> ILayerProvider.GetMeshIndex(long id) => throw new NotSupportedException();
+        string ILayerProvider.FeatureLayerIndexToTabeName(int index) => throw new NotSupportedException();
+        byte[] ILayerProvider.Extract3DMLData(string command, string param) => throw new NotSupportedException();
 
         public abstract void CloseConnection();
 

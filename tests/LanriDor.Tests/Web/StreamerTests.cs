@@ -29,11 +29,11 @@ public class StreamerTests
         return server;
     }
 
-    private static async Task<XElement> Xml(Task<HttpResponseMessage> request)
+    private static async Task<XElement> Xml(Task<HttpResponseMessage> request, bool ok = true)
     {
         var response = await request;
         var body = await response.Content.ReadAsStringAsync();
-        Assert.True(200 == (int)response.StatusCode, body);
+        Assert.True(!ok || 200 == (int)response.StatusCode, body);
         return XDocument.Parse(body).Root;
     }
 
@@ -43,7 +43,9 @@ public class StreamerTests
     /// <summary>The exception code of an OGC error answer.</summary>
     private static async Task<string> ErrorCode(Task<HttpResponseMessage> request)
     {
-        var root = await Xml(request);
+        var body = await (await request).Content.ReadAsStringAsync();
+        // The WMS 1.1.1 report names its DTD.
+        var root = XDocument.Load(System.Xml.XmlReader.Create(new StringReader(body), new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore })).Root;
         return root.Descendants().Select(e => (string)e.Attribute("exceptionCode") ?? (string)e.Attribute("code")).First(c => c != null);
     }
 
@@ -239,11 +241,33 @@ public class StreamerTests
         return settings.Layers[item.Id.ToString()];
     }
 
+    /// <summary>A 64 by 64 GeoTIFF over 10..12 east, 20..22 north, imported as imagery with the tile engine's description of its pyramid (two levels, 360 and 180 degree tiles).</summary>
+    private static Layer ImportRelief()
+    {
+        var tileData = "<MapInfo><BestMpp>0.703125</BestMpp><Levels>2</Levels><Color><MapFormat>png</MapFormat></Color></MapInfo>";
+        var layer = ImportScanned("relief.tif", SpatialItemType.Imagery, LayerType.Imagery, nameof(SFSDataAdapterWMSFilesBased),
+            new SerializableStringDictionary<object> { [LayerProperties.WMS_TileData] = tileData }, tileData);
+        using var tiff = OSGeo.GDAL.Gdal.GetDriverByName("GTiff").Create(layer.FullPath, 64, 64, 1, OSGeo.GDAL.DataType.GDT_Byte, null);
+        tiff.SetGeoTransform(new[] { 10, 2 / 64.0, 0, 22, 0, -2 / 64.0 });
+        tiff.SetProjection(SpatialReference.WGS84.WellKnownText);
+        return layer;
+    }
+
+    /// <summary>The width and height of a PNG image.</summary>
+    private static async Task<(int Width, int Height)> PngSize(Task<HttpResponseMessage> request)
+    {
+        var response = await request;
+        var image = await response.Content.ReadAsByteArrayAsync();
+        Assert.True("image/png" == response.Content.Headers.ContentType?.MediaType, System.Text.Encoding.UTF8.GetString(image));
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, image[..4]);
+        return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(image.AsSpan(16)), System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(image.AsSpan(20)));
+    }
+
     [Fact]
     public async Task WmsGetCapabilitiesListsTheImageryLayerInBothVersions()
     {
         await using var server = await Start();
-        var layer = ImportScanned("relief.tif", SpatialItemType.Imagery, LayerType.Imagery, nameof(SFSDataAdapterWMSFilesBased));
+        var layer = ImportRelief();
 
         XNamespace wms = "http://www.opengis.net/wms";
         var caps = await Xml(server.Get("/streamer?service=WMS&version=1.3.0&request=GetCapabilities"));
@@ -258,17 +282,37 @@ public class StreamerTests
     public async Task WmtsGetCapabilitiesListsTheImageryLayersTileMatrices()
     {
         await using var server = await Start();
-        // The tile engine's description of the image's pyramid, as the import records it.
-        var tileData = "<MapInfo><BestMpp>0.001</BestMpp><Levels>3</Levels><Color><MapFormat>png</MapFormat></Color></MapInfo>";
-        var layer = ImportScanned("relief.tif", SpatialItemType.Imagery, LayerType.Imagery, nameof(SFSDataAdapterWMSFilesBased),
-            new SerializableStringDictionary<object> { [LayerProperties.WMS_TileData] = tileData }, tileData);
+        var layer = ImportRelief();
 
         XNamespace wmts = "http://www.opengis.net/wmts/1.0", ows = "http://www.opengis.net/ows/1.1";
         var caps = await Xml(server.Get("/streamer?service=WMTS&version=1.0.0&request=GetCapabilities"));
         var entry = caps.Descendants(wmts + "Layer").Single(l => (string)l.Element(ows + "Identifier") == layer.Name + ".I");
         Assert.Equal("image/png", (string)entry.Element(wmts + "Format"));
         var set = caps.Descendants(wmts + "TileMatrixSet").Single(t => (string)t.Element(ows + "Identifier") == (string)entry.Descendants(wmts + "TileMatrixSet").Single());
-        Assert.Equal(3, set.Elements(wmts + "TileMatrix").Count());
+        Assert.Equal(2, set.Elements(wmts + "TileMatrix").Count());
+    }
+
+    [Fact]
+    public async Task WmsGetMapRendersTheBoxOfTheImage()
+    {
+        await using var server = await Start();
+        var layer = ImportRelief();
+
+        var url = $"/streamer?service=WMS&version=1.1.1&request=GetMap&layers={layer.Name}.I&styles=&srs=CRS:84&bbox=10,21,12,22&width=64&height=32";
+        Assert.Equal((64, 32), await PngSize(server.Get(url + "&format=image/png")));
+        Assert.Equal("InvalidFormat", await ErrorCode(server.Get(url + "&format=image/gif")));
+        Assert.Equal("LayerNotDefined", await ErrorCode(server.Get(url.Replace(layer.Name, "nosuch_0") + "&format=image/png")));
+    }
+
+    [Fact]
+    public async Task WmtsGetTileRendersTheTileOfTheImage()
+    {
+        await using var server = await Start();
+        var layer = ImportRelief();
+
+        var set = "TileMatrixSet:" + layer.Name;
+        Assert.Equal((256, 256), await PngSize(server.Get($"/streamer?service=WMTS&version=1.0.0&request=GetTile&layer={layer.Name}.I&style=default&tileMatrixSet={set}&tileMatrix={set}:1&TileRow=0&TileCol=1&format=image/png")));
+        Assert.Equal("TileOutOfRange", await ErrorCode(server.Get($"/streamer?service=WMTS&version=1.0.0&request=GetTile&layer={layer.Name}.I&tileMatrixSet={set}&tileMatrix={set}:1&TileRow=1&TileCol=1")));
     }
 
     [Fact]

@@ -38,7 +38,8 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
 
         public override async Task HandleError(StreamerException ex)
         {
-            ExceptionFormat exceptionFormat = ParseExceptionFormat((string)Context.Request.Form["exceptions"]);
+            // Only a posted form carries the format; other requests have no form to read.
+            ExceptionFormat exceptionFormat = ParseExceptionFormat(Context.Request.HasFormContentType ? (string)Context.Request.Form["exceptions"] : null);
 
             if (exceptionFormat == ExceptionFormat.Xml)
             {
