@@ -222,6 +222,9 @@ public class StreamerTests
         Assert.Equal("1.0.0", (string)(await Xml(server.Get("/streamer?service=WFS&version=0.9.0&request=GetCapabilities"))).Attribute("version"));
         // Transactions are posted only.
         Assert.Equal("NoApplicableCode", await ErrorCode(server.Get($"/streamer?service=WFS&version=1.1.0&request=Transaction&typeName={layer.Name}")));
+        // A licence without the feature service refuses it.
+        SGLicenseManager.Instance.CurrentSettings.Services["Features"].IsEnabledInLicense = false;
+        Assert.Equal("NoApplicableCode", await ErrorCode(server.Get("/streamer?service=WFS&version=1.1.0&request=GetCapabilities")));
     }
 
     /// <summary>A scanned file's catalog item, with the adapter and properties the scan records, in a folder data source of the default site.</summary>
