@@ -40,6 +40,12 @@ internal sealed class GraphQLServer : IAsyncDisposable
         CatalogAPI.Instance.AddUser(user);
     }
 
+    /// <summary>A GET through the server, with the cookie of the last sign-in.</summary>
+    public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
+
+    /// <summary>A request through the server, with the cookie of the last sign-in.</summary>
+    public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
+
     /// <summary>Signs in (POST /ConnectSG); the client keeps the cookie.</summary>
     public async Task SignIn(string username, string password)
     {
@@ -69,11 +75,6 @@ internal sealed class GraphQLServer : IAsyncDisposable
         Assert.True(answer.TryGetProperty("errors", out var errors), answer.ToString());
         return errors[0].GetProperty("message").GetString();
     }
-
-    /// <summary>A raw request through the server, with the sign-in cookie.</summary>
-    public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
-
-    public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
 
     public async ValueTask DisposeAsync()
     {
