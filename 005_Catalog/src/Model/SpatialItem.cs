@@ -226,7 +226,8 @@ namespace Catalog.Model
         public virtual string CategoryPath => CategoryItem?.Path;
 
         /// <summary>
-        /// The layer's name as the services give it: its name and id, joined by <see cref="SpecialDisplayChar"/>.
+        /// The layer's name and id joined by the special display character ("places_1"): the name
+        /// the server gives a layer and reads back (SFSSettings.GetLayer).
         /// </summary>
         public virtual string CatalogIDDescription => $"{Name}{SpecialDisplayChar}{Id}";
 
