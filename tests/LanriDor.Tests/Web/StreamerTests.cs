@@ -14,8 +14,11 @@ namespace LanriDor.Tests.Web;
 
 /// <summary>The OGC streamer through the in-process server, behind the licence check, over the server core tests' catalog.</summary>
 [Collection("Server core")]
-public class StreamerTests
+public class StreamerTests : IDisposable
 {
+    /// <summary>The sessions the streamer counted leave with the test.</summary>
+    public void Dispose() => ConcurrentUsersManager.Init();
+
     private static readonly XNamespace Wfs = "http://www.opengis.net/wfs", Gml = "http://www.opengis.net/gml", Xsd = "http://www.w3.org/2001/XMLSchema";
 
     /// <summary>The server, signed in as its administrator, with the licence holding the streamer's services.</summary>
@@ -319,7 +322,7 @@ public class StreamerTests
     }
 
     [Fact]
-    public async Task MeshGetCapabilitiesListsTheMeshLayer()
+    public async Task MeshGetCapabilitiesListsTheMeshLayerAndGetMeshAsksTheConverter()
     {
         await using var server = await Start();
         // The 3DML project's details as the scan records them.
@@ -335,6 +338,11 @@ public class StreamerTests
         var entry = caps.Descendants(sfs + "MeshLayer").Single(l => (string)l.Element(sfs + "Name") == layer.Name);
         Assert.Equal(guid.ToString(), (string)entry.Element(sfs + "GUID"));
         Assert.Equal("64", (string)entry.Element(sfs + "Resolution").Attribute("max"));
+
+        // The converter's stand-in opens the source and converts nothing, so no block is found.
+        File.WriteAllText(layer.FullPath, "");
+        Assert.Equal("InvalidMeshId", await ErrorCode(server.Get($"/streamer?service=3dml&request=GetMesh&layer={layer.Name}&id=1")));
+        Assert.Equal("InvalidMeshIndexId", await ErrorCode(server.Get($"/streamer?service=3dml&request=GetMeshIndex&layer={layer.Name}&id=1")));
     }
 
     [Fact]

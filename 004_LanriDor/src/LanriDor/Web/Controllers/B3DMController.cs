@@ -118,7 +118,7 @@ namespace LanriDor.Web.Controllers
                     // Group 2 is everything after the resource segment, for example
                     // "/b3dm/city/tiles/0.b3dm" gives "/tiles/0.b3dm". A URL with nothing after
                     // the resource name fails to match and throws.
-                    Match matchUrl = Regex.Match(context.Request.GetDisplayUrl() ?? "", "\\/(b3dm|o3dml)\\/[^\\/]+(.+)$", RegexOptions.IgnoreCase);
+                    Match matchUrl = Regex.Match(context.Request.GetDisplayUrl() ?? "", "\\/(b3dm|o3dml)\\/[^\\/]+(\\/.+)$", RegexOptions.IgnoreCase);
                     if (matchUrl.Success)
                     {
                         path = matchUrl.Groups[2].Value;

@@ -12,6 +12,7 @@ namespace LanriDor.Web.Internal.SLMCProvider
         Tile = B3DMData,
         I3S,
         O3DML,
-        Mesh3DML
+        // The mesh service's name for the 3DML stream
+        Mesh3DML = O3DML
     }
 }
