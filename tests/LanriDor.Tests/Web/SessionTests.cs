@@ -182,6 +182,43 @@ public class SessionTests : IDisposable
         Assert.Equal(400, (int)JObject.Parse(answers[1])["error"]["code"]);
     }
 
+    /// <summary>
+    /// The streamer counts each session that reads a layer and refuses a new one beyond the licensed
+    /// maximum; the ArcGIS portal's self page, asked with a token, signs the cookie's user out.
+    /// </summary>
+    [Fact]
+    public async Task SignOutEndsTheCookieAndSessionsAreCountedUpToTheLicence()
+    {
+        SGLicenseManager.Instance.CurrentSettings.Services["3D"] = new ServiceLicenseDetails { Name = "3D", IsEnabledInLicense = true };
+        SGLicenseManager.Instance.CurrentSettings.Services["Features"] = new ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true };
+        SGLicenseManager.Instance.CurrentSettings.MaxSessions = 1;
+        var (layer, _) = ServerCoreTests.ImportPointLayer(3, 4);
+        var describe = "/streamer?service=WFS&version=1.1.0&request=DescribeFeatureType&typename=" + layer.Name;
+        var answers = await WithServer(async client =>
+        {
+            var cookie = SignInCookie(await SignIn(client, "ann", "secret"));
+            ConcurrentUsersManager.Init();
+            var list = new List<HttpResponseMessage>();
+            foreach (var session in new[] { "one", "one", "two" })
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, describe);
+                request.Headers.Add("Cookie", cookie + "; SGSession=" + session);
+                list.Add(await client.SendAsync(request));
+            }
+            var portal = new HttpRequestMessage(HttpMethod.Get, "/ArcGIS/sharing/rest/portals/self?f=json&token=" + Uri.EscapeDataString(cookie.Substring(cookie.IndexOf('=') + 1)));
+            portal.Headers.Add("Cookie", cookie);
+            list.Add(await client.SendAsync(portal));
+            return list;
+        });
+
+        Assert.Contains("<xsd:schema", await answers[0].Content.ReadAsStringAsync());
+        Assert.Contains("<xsd:schema", await answers[1].Content.ReadAsStringAsync());
+        Assert.Contains("The concurrent sessions limit is reached", await answers[2].Content.ReadAsStringAsync());
+        Assert.Equal(1, ConcurrentUsersManager.CurrentServerTotalSession);
+        Assert.Contains(answers[3].Headers.GetValues("Set-Cookie"), c => c.StartsWith(".AspNetCore.Cookies=;") && c.Contains("1970"));
+        ConcurrentUsersManager.Init();
+    }
+
     /// <summary>With the custom authentication on, the site root sends an anonymous request to the login page, not a signed-in one.</summary>
     [Fact]
     public async Task CustomAuthSendsAnAnonymousRequestForTheRootToTheLoginPage()
