@@ -26,7 +26,7 @@ public class B3DMTests
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 
         Assert.Equal((HttpStatusCode.OK, "application/json", ""), await Get(server, $"/b3dm/{id}/tileset.json"));
-        Assert.Equal((HttpStatusCode.OK, null, ""), await Get(server, $"/o3dml/{id}/tiles/0.b3dm"));
+        Assert.Equal((HttpStatusCode.OK, "application/octet-stream", ""), await Get(server, $"/o3dml/{id}/tiles/0.b3dm"));
         Assert.Equal((HttpStatusCode.OK, "application/json", ""), await Get(server, $"/pnts/{id}/tileset.json"));
         Assert.Equal((HttpStatusCode.OK, null, ""), await Get(server, $"/pnts/{id}/0.pnts?a=0"));
     }

@@ -1,7 +1,7 @@
 namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
 {
     /// <summary>
-    /// The OGC request named by the "request" parameter or the root element of a posted document; names match the request text, case ignored, and name the processor classes (WFS.GetFeatureRequestProcessor).
+    /// The OGC request named by the "request" parameter or the root element of a posted document; names match the request text, case ignored.
     /// </summary>
     public enum RequestType
     {
@@ -10,15 +10,15 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
         GetCapabilities,
         GetMap,
         GetLayerExBaseInfo,
-        GetFeature,
         DescribeFeatureType,
+        GetFeature,
         Transaction,
         LockFeature,
         InvalidateCache,
         GetTile,
+        DescribeRecord,
         GetRecords,
         GetRecordById,
-        DescribeRecord,
         GetCustomFields,
         GetMesh,
         GetMeshIndex,
