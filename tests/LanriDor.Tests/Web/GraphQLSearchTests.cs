@@ -11,7 +11,7 @@ public class GraphQLSearchTests
 {
     private const string Search = "query($i: AutoCompleteInput) { AutoCompleteSearch(searchInputDto: $i) { value entityId } }";
 
-    private static object Input(string pageName, string columnName, string searchString, params long[] excludeIds) => new { i = new { pageName, columnName, searchString, maxRecords = 10, excludeIds } };
+    private static object Input(string pageName, string columnName, string searchString, params long[] excludeIds) => new { i = new { pageName, columnName, searchString, maxRecords = 1000, excludeIds } };
 
     [Fact]
     public async Task AutoCompleteSuggestsEachPagesValues()
@@ -29,7 +29,8 @@ public class GraphQLSearchTests
         Assert.Empty(await Suggest("users", "Username", "gqlad", admin.GetProperty("entityId").GetInt64()));
         Assert.Equal(new[] { "Default" }, Values(await Suggest("Sites", "name", "Defau")));
         Assert.Equal(new[] { "Editors" }, Values(await Suggest("Groups", "Name", "Edit")));
-        Assert.Contains((await ApiSpatialItem.GetLayerByIdAsync(layer.CatalogId)).dataSource.Name, Values(await Suggest("Datasources", "name", "scan")));
+        var dataSource = (await ApiSpatialItem.GetLayerByIdAsync(layer.CatalogId)).dataSource.Name;
+        Assert.Equal(new[] { dataSource }, Values(await Suggest("Datasources", "name", dataSource[2..])));
         Assert.Contains(await Suggest("Layers", "name", "plac"), r => r.GetProperty("value").GetString().StartsWith("places") && r.GetProperty("entityId").GetInt64() == layer.CatalogId);
         Assert.Contains("Feature", Values(await Suggest("Layers", "type", "Feature")));
         Assert.Empty(await Suggest("Reports", "LayerName", "nothing streamed"));
