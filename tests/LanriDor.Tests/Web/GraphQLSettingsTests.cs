@@ -1,6 +1,3 @@
-using Catalog.API;
-using Catalog.Model;
-using LanriDor.Tests.Core;
 using LanriDor.Settings;
 
 namespace LanriDor.Tests.Web;
@@ -44,9 +41,9 @@ public class GraphQLSettingsTests
         Assert.NotNull(await server.Error(Update, new { s = new { settingsSiteInput = site } }));
     }
 
-    /// <summary>The site's TerraExplorer Fusion profiles: created (the first is the default), renamed, read, deleted down to the one a site must keep; a layer's project versions.</summary>
+    /// <summary>The site's TerraExplorer Fusion profiles: created (the first is the default), renamed, read, deleted down to the one a site must keep.</summary>
     [Fact]
-    public async Task TefProfilesAreCreatedUpdatedAndDeletedProjectVersionsListedAndTheRestartRefusedBelowSuperAdmin()
+    public async Task TefProfilesAreCreatedUpdatedAndDeletedAndTheRestartIsRefusedBelowSuperAdmin()
     {
         const string Tef = "mutation($t: TefDataInput) { UpdateSettingsTefData(SettingsTefDataInputDto: $t) { successStatus errorMessage } }";
         const string Delete = "mutation($id: Long!) { DeleteTefData(tefId: $id) { successStatus errorMessage } }";
@@ -70,13 +67,6 @@ public class GraphQLSettingsTests
         Assert.True((await Result(Delete, new { id = office }, "DeleteTefData")).GetProperty("successStatus").GetBoolean());
         var last = (await Profiles()).Single().GetProperty("key").GetInt64();
         Assert.Equal("Entity_TefSettings_AtLeastOneRequired", (await Result(Delete, new { id = last }, "DeleteTefData")).GetProperty("errorMessage").GetString());
-
-        var (layer, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
-        var item = await ApiSpatialItem.GetLayerByIdAsync(layer.CatalogId);
-        var created = new DateTime(2026, 3, 1, 14, 30, 0, DateTimeKind.Utc);
-        CatalogAPI.Instance.AddProjectVersionings(new() { new() { CatalogItem = item, FlyContainedLayersArray = "[" + item.Id + "]", CreatedAt = created } });
-        var version = (await Result("query($id: Long!) { ProjectVersions(layerId: $id, timeOffset: 120) { spatialItemId flyContainedLayers createdAt createdAtOffset } }", new { id = item.Id }, "ProjectVersions")).EnumerateArray().Single();
-        Assert.Equal((item.Id, item.Id, "01/03/2026 16:30:00"), (version.GetProperty("spatialItemId").GetInt64(), version.GetProperty("flyContainedLayers")[0].GetInt64(), version.GetProperty("createdAtOffset").GetString()));
 
         // RestartServer as a super administrator ends the process (Environment.Exit), so only its refusal is run here.
         await server.SignIn("ann", "secret");

@@ -111,7 +111,12 @@ public class UploadTests
         Assert.Equal(SpatialItemType.ResourcesFolder, CatalogAPI.Instance.GetLayer(folder).Type);
         var layer = CatalogAPI.Instance.GetLayer(project.GetProperty("catalogId").GetInt64());
         Assert.Equal((SpatialItemType.TerraExplorerProject, folder), (layer.Type, layer.ResourcesFolderId.Id));
-        Assert.Equal(fly, Assert.Single(CatalogAPI.Instance.GetProjectVersionsByLayer(layer.Id)).FileRepository.RelativePath);
+        var stored = Assert.Single(CatalogAPI.Instance.GetProjectVersionsByLayer(layer.Id));
+        Assert.Equal(fly, stored.FileRepository.RelativePath);
+        // The GraphQL version history shows its time shifted by the caller's offset in minutes.
+        var version = (await server.Data("query($id: Long!) { ProjectVersions(layerId: $id, timeOffset: 120) { id spatialItemId createdAtOffset } }", new { id = layer.Id })).GetProperty("ProjectVersions").EnumerateArray().Single();
+        Assert.Equal((stored.Id, layer.Id, stored.CreatedAt.ToUniversalTime().AddHours(2).ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)),
+            (version.GetProperty("id").GetInt64(), version.GetProperty("spatialItemId").GetInt64(), version.GetProperty("createdAtOffset").GetString()));
     }
 
     [Fact]
