@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Catalog;
 using Catalog.API;
 using Catalog.Model;
@@ -133,6 +134,23 @@ public class ServerCoreTests : IDisposable
     internal static void WritePoint(string file, double x, double y) => File.WriteAllText(file,
         "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"properties\":{\"name\":\"a\"},\"geometry\":{\"type\":\"Point\",\"coordinates\":["
         + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + y.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]}}]}");
+
+    /// <summary>A point shape file (.shp, .shx, .dbf, .prj), converted by GDAL from the GeoJSON WritePoint writes (the scanner reads no GeoJSON).</summary>
+    internal static void WriteShapefile(string file, double x, double y)
+    {
+        var json = Path.ChangeExtension(file, ".json");
+        WritePoint(json, x, y);
+        OSGeo.OGR.Ogr.RegisterAll();
+        var source = GDALOpenEx(json, 0x04, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+        GDALClose(GDALVectorTranslate(file, IntPtr.Zero, 1, new[] { source }, GDALVectorTranslateOptionsNew(new[] { "-f", "ESRI Shapefile", null }, IntPtr.Zero), out _));
+        GDALClose(source);
+        File.Delete(json);
+    }
+
+    [DllImport("libgdal.so.32")] private static extern IntPtr GDALOpenEx([MarshalAs(UnmanagedType.LPUTF8Str)] string path, uint flags, IntPtr drivers, IntPtr options, IntPtr siblings);
+    [DllImport("libgdal.so.32")] private static extern IntPtr GDALVectorTranslateOptionsNew([MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] argv, IntPtr binary);
+    [DllImport("libgdal.so.32")] private static extern IntPtr GDALVectorTranslate([MarshalAs(UnmanagedType.LPUTF8Str)] string dest, IntPtr dstDS, int count, IntPtr[] srcDS, IntPtr options, out int usageError);
+    [DllImport("libgdal.so.32")] private static extern void GDALClose(IntPtr dataset);
 
     /// <summary>A GeoJSON layer of one point imported into the catalog as the awaiting-layers mutation does, loaded by the layers manager.</summary>
     internal static (Layer Layer, string File) ImportPointLayer(double x, double y)

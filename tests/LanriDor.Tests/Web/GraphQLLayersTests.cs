@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Catalog.API;
 using Catalog.Model;
 using LanriDor.Settings;
@@ -14,29 +13,12 @@ public class GraphQLLayersTests
     private const string Alias = "mutation($a: LayerAliasesInput) { UpdateLayerAlias(layerAliasesInputDto: $a) { actionResultDtoList { successStatus errorMessage } } }";
     private const string PublicProject = "mutation($p: LayerPublicProjectInput!) { UpdateLayersPublicProject(layerPublicProjectInput: $p) { successStatus errorMessage } }";
 
-    /// <summary>A shapefile of one point, converted by GDAL from the GeoJSON the server core tests write (the scanner reads no GeoJSON).</summary>
-    private static void WriteShapefile(string file, double x, double y)
-    {
-        var json = Path.ChangeExtension(file, ".json");
-        ServerCoreTests.WritePoint(json, x, y);
-        OSGeo.OGR.Ogr.RegisterAll();
-        var source = OGROpen(json, 0, IntPtr.Zero);
-        OGR_DS_Destroy(OGR_Dr_CopyDataSource(OGRGetDriverByName("ESRI Shapefile"), source, file, IntPtr.Zero));
-        OGR_DS_Destroy(source);
-        File.Delete(json);
-    }
-
-    [DllImport("libgdal.so.32")] private static extern IntPtr OGROpen([MarshalAs(UnmanagedType.LPUTF8Str)] string path, int update, IntPtr driver);
-    [DllImport("libgdal.so.32")] private static extern IntPtr OGRGetDriverByName([MarshalAs(UnmanagedType.LPUTF8Str)] string name);
-    [DllImport("libgdal.so.32")] private static extern IntPtr OGR_Dr_CopyDataSource(IntPtr driver, IntPtr source, [MarshalAs(UnmanagedType.LPUTF8Str)] string name, IntPtr options);
-    [DllImport("libgdal.so.32")] private static extern void OGR_DS_Destroy(IntPtr dataSource);
-
     [Fact]
     public async Task ScannedLayersAreApprovedReadUpdatedAndDeleted()
     {
         await using var server = new GraphQLServer();
         var folder = Directory.CreateTempSubdirectory().FullName;
-        WriteShapefile(Path.Combine(folder, "towns.shp"), 11, 20.5);
+        ServerCoreTests.WriteShapefile(Path.Combine(folder, "towns.shp"), 11, 20.5);
         File.WriteAllText(Path.Combine(folder, "tour.fly"), "<Project/>");
         var name = "Towns" + Guid.NewGuid().ToString("N")[..6];
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);

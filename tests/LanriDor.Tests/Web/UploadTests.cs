@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using Catalog;
 using Catalog.Model;
@@ -12,23 +11,12 @@ namespace LanriDor.Tests.Web;
 [Collection("Server core")]
 public class UploadTests
 {
-    [DllImport("libgdal.so.32")] private static extern IntPtr GDALOpenEx([MarshalAs(UnmanagedType.LPUTF8Str)] string path, uint flags, IntPtr drivers, IntPtr options, IntPtr siblings);
-    [DllImport("libgdal.so.32")] private static extern IntPtr GDALVectorTranslateOptionsNew([MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] argv, IntPtr binary);
-    [DllImport("libgdal.so.32")] private static extern IntPtr GDALVectorTranslate([MarshalAs(UnmanagedType.LPUTF8Str)] string dest, IntPtr dstDS, int count, IntPtr[] srcDS, IntPtr options, out int usageError);
-    [DllImport("libgdal.so.32")] private static extern void GDALClose(IntPtr dataset);
-
     /// <summary>A zip of a point shape file (roads.shp, .shx, .dbf, .prj) written by OGR.</summary>
     private static byte[] ZippedShapeFile()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        var json = Path.Combine(folder, "roads.geojson");
-        ServerCoreTests.WritePoint(json, 11, 20.5);
-        OSGeo.OGR.Ogr.RegisterAll();
-        var source = GDALOpenEx(json, 0x04, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
         var shape = Directory.CreateDirectory(Path.Combine(folder, "shape")).FullName;
-        GDALClose(GDALVectorTranslate(Path.Combine(shape, "roads.shp"), IntPtr.Zero, 1, new[] { source },
-            GDALVectorTranslateOptionsNew(new[] { "-f", "ESRI Shapefile", null }, IntPtr.Zero), out _));
-        GDALClose(source);
+        ServerCoreTests.WriteShapefile(Path.Combine(shape, "roads.shp"), 11, 20.5);
         var zip = Path.Combine(folder, "roads.zip");
         ZipFile.CreateFromDirectory(shape, zip);
         return File.ReadAllBytes(zip);
