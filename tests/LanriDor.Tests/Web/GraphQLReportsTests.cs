@@ -14,11 +14,14 @@ public class GraphQLReportsTests
     [Fact]
     public async Task MessagesOfTheServersOperationsAreReportedMarkedSeenAndExported()
     {
+        // The statistics writer stores its rows at its next pass (about 21 s) once a second has passed since its last write.
+        Environment.SetEnvironmentVariable("SGS__ServerConfig__UpdateStatisticsDBPeriodSeconds", "1");
         await using var server = new GraphQLServer();
+        Environment.SetEnvironmentVariable("SGS__ServerConfig__UpdateStatisticsDBPeriodSeconds", null);
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
         var name = "Reported" + Guid.NewGuid().ToString("N")[..6];
         await server.Data("mutation($c: CategoryInputDtoInputType) { AddCategory(categoryInputDto: $c) { actionResultDtoList { successStatus } } }", new { c = new { name } });
-        // A WFS GetFeature of a layer: the streamer counts its bytes for the data reports (written every pass of the statistics writer, about 21 s).
+        // A WFS GetFeature of a layer: the streamer counts its bytes for the data reports.
         var (layer, _) = Core.ServerCoreTests.ImportPointLayer(11, 20.5);
         var licence = LanriDor.LicenseManager.SGLicenseManager.Instance.CurrentSettings;
         (licence.Services["Features"], licence.MaxSessions) = (new LanriDor.LicenseManager.Objects.ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true }, 10);
@@ -51,7 +54,7 @@ public class GraphQLReportsTests
 
         JsonElement streamed = default;
         for (var i = 0; i < 50 && streamed.ValueKind == JsonValueKind.Undefined; i++, Thread.Sleep(1000))
-            streamed = (await server.Data("{ DataReports(includeSummary: true) { summaryDto { numOfRecords } reportsDataDtoList { layerId layerName size userName serviceType } } }"))
+            streamed = (await server.Data("{ DataReports(includeSummary: true, sortByColumn: \"Id\", isOrderByDesc: true) { summaryDto { numOfRecords } reportsDataDtoList { layerId layerName size userName serviceType } } }"))
                 .GetProperty("DataReports").GetProperty("reportsDataDtoList").EnumerateArray().FirstOrDefault(r => r.GetProperty("layerId").GetInt64() == layer.CatalogId);
         Assert.True(JsonValueKind.Object == streamed.ValueKind, "no data report of the streamed layer");
         Assert.Equal((GraphQLServer.Admin, "FEATURES"), (streamed.GetProperty("userName").GetString(), streamed.GetProperty("serviceType").GetString()));
