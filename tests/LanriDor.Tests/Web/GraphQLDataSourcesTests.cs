@@ -11,6 +11,11 @@ public class GraphQLDataSourcesTests
     private const string Create = "mutation($d: DataSourceInput) { CreateDataSource(dataSourceInputDto: $d) " + Result + " }";
     private const string Update = "mutation($d: DataSourceInput) { UpdateDataSource(dataSourceInputDto: $d) " + Result + " }";
 
+    private const string Verify = "query($c: DataSourceConnctionInput) { DatasourceVerifyConnection(dataSourceVerifyConnctionInputDto: $c) { actionResultDtoList { successStatus errorMessage } } }";
+
+    private static async Task<bool> Verified(GraphQLServer server, object connection) =>
+        (await server.Data(Verify, new { c = connection })).GetProperty("DatasourceVerifyConnection").GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean();
+
     private static object Input(long? id, string name, string description, string diskPath) => new { id, name, description, diskPath, dataSourceType = "SG_SCANNER",
         publishLevelReadType = "ALL", publishLevelWriteType = "PRIVATE", isAutoScan = false, autoScanPeriod = 0, doScan = false, connectionString = new { } };
 
@@ -26,6 +31,8 @@ public class GraphQLDataSourcesTests
         Assert.Contains("not authorized", refused.GetProperty("actionResultDtoList")[0].GetProperty("errorMessage").GetString());
 
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
+        Assert.True(await Verified(server, new { diskPath = folder, dataSourceType = "SG_SCANNER", connectionString = new { } }));
+        Assert.False(await Verified(server, new { diskPath = Path.Combine(folder, "missing"), dataSourceType = "SG_SCANNER", connectionString = new { } }));
         var created = (await server.Data(Create, new { d = Input(null, "Shapes", "first", folder) })).GetProperty("CreateDataSource");
         Assert.True(created.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), created.ToString());
         var id = created.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64();
@@ -67,6 +74,10 @@ public class GraphQLDataSourcesTests
         await using var server = new GraphQLServer();
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 
+        object Connection(string password) => new { dataSourceType = "POSTGRE_SQL_SPATIAL_DATABASE",
+            connectionString = new { server = csb.Host, port = csb.Port.ToString(), database = csb.Database, username = csb.Username, password } };
+        Assert.True(await Verified(server, Connection(csb.Password)));
+        Assert.False(await Verified(server, Connection("wrong")));
         var created = (await server.Data(Create, new { d = Input(null, csb.Password) })).GetProperty("CreateDataSource");
         Assert.True(created.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), created.ToString());
         var id = created.GetProperty("dataSourceDtoList")[0].GetProperty("id").GetInt64();
