@@ -1,5 +1,5 @@
 // Stand-in of the 3DML engine (not rebuilt here): the handler that answers 3DML data commands
-// for a project. Without the engine there is no project data, so it answers nothing.
+// for a project. Without the engine there is no project data, so it answers no bytes.
 namespace ThreeDML.Db.SFS
 {
     public class SFSDbCommandServerHandler
@@ -16,7 +16,7 @@ namespace ThreeDML.Db.SFS
 
         public byte[] GetServerResponse(string command, string param)
         {
-            return null;
+            return new byte[0];
         }
     }
 }

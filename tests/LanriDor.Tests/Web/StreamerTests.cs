@@ -343,6 +343,9 @@ public class StreamerTests : IDisposable
         File.WriteAllText(layer.FullPath, "");
         Assert.Equal("InvalidMeshId", await ErrorCode(server.Get($"/streamer?service=3dml&request=GetMesh&layer={layer.Name}&id=1")));
         Assert.Equal("InvalidMeshIndexId", await ErrorCode(server.Get($"/streamer?service=3dml&request=GetMeshIndex&layer={layer.Name}&id=1")));
+        // Extract3DML hands its command to the 3DML engine's stand-in, which answers no bytes.
+        var extract = await server.Get($"/streamer?service=3dml&request=Extract3DML&layer={layer.Name}&command=info&param=1");
+        Assert.Equal(("application/octet-stream", 0L), (extract.Content.Headers.ContentType?.MediaType, (await extract.Content.ReadAsByteArrayAsync()).LongLength));
     }
 
     [Fact]
