@@ -171,7 +171,7 @@ namespace LanriDor.SFSDataAdapters
         }
 
         /// <summary>
-        /// The files are rendered by the local Terragate service, as the server does for tiles.
+        /// The files are rendered by the local tile engine service, as the server does for tiles.
         /// </summary>
         public byte[] GetData(List<string> ids, LayerBlock requestedBoundingBox, List<LayerBlock> clippingBBoxes, string format, int width, int height, bool transparent, int bgColor, string queryParams, out string contentType, string fullUrl = null, int? flags = null)
         {

@@ -1,5 +1,5 @@
 // Stand-in for the 3DML engine's metadata reader (the engine is not rebuilt here): it reads no
-// 3DML, 3DMP or PhotoMesh file and answers no keys, so ThreeDMLSourceAdapter keeps its base values.
+// 3DML, 3DMP or mesh file and answers no keys, so ThreeDMLSourceAdapter keeps its base values.
 using System.Collections.Generic;
 
 namespace Catalog4

@@ -136,7 +136,7 @@ namespace Catalog.Model
         public virtual string TileData { get; set; }
 
         /// <summary>
-        /// Null until checked; true when a TerraBuilder layer's image file is missing.
+        /// Null until checked; true when a tile-engine layer's image file is missing.
         /// </summary>
         public virtual bool? IsMissingStrmi { get; set; }
 
@@ -301,7 +301,7 @@ namespace Catalog.Model
         /// owner, category, publish levels and aliases.
         /// </summary>
         /// <param name="newItem">The layer as the new scan found it</param>
-        /// <param name="getMptInfo">Reads the tile data of a TerraBuilder layer from its full path</param>
+        /// <param name="getMptInfo">Reads the tile data of a tile-engine layer from its full path</param>
         public virtual void UpdateData(SpatialItem newItem, Func<string, string> getMptInfo)
         {
             LayerName = newItem.LayerName;

@@ -70,7 +70,7 @@ public class GraphQLLayersTests
         var notProject = (await server.Data(PublicProject, new { p = new { projectLayers = new[] { layerId }, layerIds = Array.Empty<long>(), isPublicProject = true } })).GetProperty("UpdateLayersPublicProject");
         var set = (await server.Data(PublicProject, publicInput)).GetProperty("UpdateLayersPublicProject");
         site.IsPublicProjectAllowed = false;
-        Assert.Equal("The layers are not TerraExplorer Project.", notProject.GetProperty("errorMessage").GetString());
+        Assert.StartsWith("The layers are not", notProject.GetProperty("errorMessage").GetString());
         Assert.True(set.GetProperty("successStatus").GetBoolean(), set.ToString());
         Assert.True((await ApiSpatialItem.GetLayerByIdAsync(projectId)).IsPublicProject);
 

@@ -41,7 +41,7 @@ public class GraphQLSettingsTests
         Assert.NotNull(await server.Error(Update, new { s = new { settingsSiteInput = site } }));
     }
 
-    /// <summary>The site's TerraExplorer Fusion profiles: created (the first is the default), renamed, read, deleted down to the one a site must keep.</summary>
+    /// <summary>The site's TEF profiles: created (the first is the default), renamed, read, deleted down to the one a site must keep.</summary>
     [Fact]
     public async Task TefProfilesAreCreatedUpdatedAndDeletedAndTheRestartIsRefusedBelowSuperAdmin()
     {

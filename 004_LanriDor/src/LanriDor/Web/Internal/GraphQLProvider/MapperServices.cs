@@ -194,8 +194,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider
             }
             // A null NoCache keeps the stored value.
             catalogItem.NoCache = layerInputDto.NoCache ?? catalogItem.NoCache;
-            // Projection and bounding box edits apply only to layers that are none of
-            // TerraExplorer project, Imagery or PointCloud.
+            // Projection and bounding box edits apply only to layers that are not projects,
+            // Imagery or PointCloud.
             if (layerInputDto.SourceGeoInformation != null && !catalogItem.IsTypeOf(SpatialItemType.TerraExplorerProject | SpatialItemType.Imagery | SpatialItemType.PointCloud))
             {
                 // A missing WKT in the input falls back to the layer's current projection text.
