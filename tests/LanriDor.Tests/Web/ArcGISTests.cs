@@ -2,7 +2,6 @@ using System.Net;
 using System.Xml.Linq;
 using Catalog.Model;
 using LanriDor.LicenseManager;
-using LanriDor.LicenseManager.Objects;
 using LanriDor.Tests.Core;
 using Newtonsoft.Json.Linq;
 
@@ -12,14 +11,6 @@ namespace LanriDor.Tests.Web;
 [Collection("Server core")]
 public class ArcGISTests
 {
-    /// <summary>The services in the licence the server core tests grant, and room for sessions.</summary>
-    internal static void Grant(params string[] services)
-    {
-        SGLicenseManager.Instance.CurrentSettings.MaxSessions = 10;
-        foreach (var name in services)
-            SGLicenseManager.Instance.CurrentSettings.Services[name] = new ServiceLicenseDetails { Name = name, IsEnabledInLicense = true };
-    }
-
     private static async Task<(HttpStatusCode Status, string Body)> Get(GraphQLServer server, string url)
     {
         var response = await server.Get(url);
@@ -34,7 +25,7 @@ public class ArcGISTests
     public async Task ArcGISServicesAnswerForACatalogLayer()
     {
         await using var server = new GraphQLServer();
-        Grant("3D", "Maps");
+        GraphQLServer.Grant("3D", "Maps");
         var name = ResourcesTests.Item(SpatialItemType.Mesh3DML, "places.geojson").CatalogIDDescription;
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 
@@ -59,7 +50,7 @@ public class ArcGISTests
     public async Task ArcGISServicesRefuseAnonymousReadersUnknownLayersAndAnUnlicensedServer()
     {
         await using var server = new GraphQLServer();
-        Grant("3D");
+        GraphQLServer.Grant("3D");
         var name = ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogIDDescription;
 
         foreach (var url in new[] { $"/arcgis/sharing/rest/content/items/{name}?f=json", $"/arcgis/rest/services/{name}/SceneServer?f=json" })

@@ -19,7 +19,7 @@ public class B3DMTests
     public async Task B3DMServesTilesetsAndTilesOfACatalogLayer()
     {
         await using var server = new GraphQLServer();
-        ArcGISTests.Grant("3D", "PointCloud");
+        GraphQLServer.Grant("3D", "PointCloud");
         // The projection plug-in is loaded by name from the loader's search path (a deployment's library path).
         System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libprjplg.so"));
         var id = ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogId;
@@ -40,7 +40,7 @@ public class B3DMTests
     public async Task B3DMRefusesWhatTheRequestLacks()
     {
         await using var server = new GraphQLServer();
-        ArcGISTests.Grant("3D", "PointCloud");
+        GraphQLServer.Grant("3D", "PointCloud");
         var id = ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogId;
 
         Assert.Contains("\"NotAuthorized\"", (await Get(server, $"/b3dm/{id}/tileset.json")).Body);

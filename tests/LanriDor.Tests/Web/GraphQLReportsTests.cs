@@ -23,8 +23,7 @@ public class GraphQLReportsTests
         await server.Data("mutation($c: CategoryInputDtoInputType) { AddCategory(categoryInputDto: $c) { actionResultDtoList { successStatus } } }", new { c = new { name } });
         // A WFS GetFeature of a layer: the streamer counts its bytes for the data reports.
         var (layer, _) = Core.ServerCoreTests.ImportPointLayer(11, 20.5);
-        var licence = LanriDor.LicenseManager.SGLicenseManager.Instance.CurrentSettings;
-        (licence.Services["Features"], licence.MaxSessions) = (new LanriDor.LicenseManager.Objects.ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true }, 10);
+        GraphQLServer.Grant("Features");
         Assert.Contains("11.0,20.5", await (await server.Get("/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName=places_" + layer.CatalogId)).Content.ReadAsStringAsync());
         var mine = new { s = "OperatorUserId = " + CatalogAPI.Instance.GetUser(SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem, GraphQLServer.Admin).Id };
         const string ById = "query($id: Long!) { GetMessageReportsById(id: $id) { title message } unknown: GetMessageReportsById(id: 999999) { title } }";

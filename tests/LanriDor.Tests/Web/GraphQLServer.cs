@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Catalog.Model;
 using IxvaTo.Common;
+using LanriDor.LicenseManager;
+using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
 using LanriDor.Tests.Adapters;
 using LanriDor.Tests.Core;
@@ -45,6 +47,14 @@ internal sealed class GraphQLServer : IAsyncDisposable
 
     /// <summary>A request through the server, with the cookie of the last sign-in.</summary>
     public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
+
+    /// <summary>Grants the test licence the given services and room for 10 sessions.</summary>
+    internal static void Grant(params string[] services)
+    {
+        SGLicenseManager.Instance.CurrentSettings.MaxSessions = 10;
+        foreach (var name in services)
+            SGLicenseManager.Instance.CurrentSettings.Services[name] = new ServiceLicenseDetails { Name = name, IsEnabledInLicense = true };
+    }
 
     /// <summary>Signs in (POST /ConnectSG); the client keeps the cookie.</summary>
     public async Task SignIn(string username, string password)

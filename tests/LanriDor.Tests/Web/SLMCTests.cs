@@ -1,8 +1,6 @@
 using Catalog;
 using Catalog.API;
 using Catalog.Model;
-using LanriDor.LicenseManager;
-using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
 
 namespace LanriDor.Tests.Web;
@@ -32,8 +30,7 @@ public class SLMCTests
     {
         await using var server = new GraphQLServer();
         // The licence the server core tests grant, with the 3D service and sessions in it.
-        SGLicenseManager.Instance.CurrentSettings.Services["3D"] = new ServiceLicenseDetails { Name = "3D", IsEnabledInLicense = true };
-        SGLicenseManager.Instance.CurrentSettings.MaxSessions = 10;
+        GraphQLServer.Grant("3D");
 
         var response = await server.Get($"/b3dm/{ImportMesh("city", true).Id}/tileset.json");
         Assert.True(200 == (int)response.StatusCode, await response.Content.ReadAsStringAsync());

@@ -189,8 +189,7 @@ public class SessionTests : IDisposable
     [Fact]
     public async Task SignOutEndsTheCookieAndSessionsAreCountedUpToTheLicence()
     {
-        SGLicenseManager.Instance.CurrentSettings.Services["3D"] = new ServiceLicenseDetails { Name = "3D", IsEnabledInLicense = true };
-        SGLicenseManager.Instance.CurrentSettings.Services["Features"] = new ServiceLicenseDetails { Name = "Features", IsEnabledInLicense = true };
+        GraphQLServer.Grant("3D", "Features");
         SGLicenseManager.Instance.CurrentSettings.MaxSessions = 1;
         var (layer, _) = ServerCoreTests.ImportPointLayer(3, 4);
         var describe = "/streamer?service=WFS&version=1.1.0&request=DescribeFeatureType&typename=" + layer.Name;

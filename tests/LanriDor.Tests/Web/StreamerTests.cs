@@ -4,7 +4,6 @@ using Catalog;
 using Catalog.API;
 using Catalog.Model;
 using LanriDor.LicenseManager;
-using LanriDor.LicenseManager.Objects;
 using LanriDor.Settings;
 using LanriDor.SFSDataAdapters;
 using LanriDor.Tests.Core;
@@ -25,9 +24,7 @@ public class StreamerTests : IDisposable
     private static async Task<GraphQLServer> Start()
     {
         var server = new GraphQLServer();
-        foreach (var name in new[] { "Features", "Maps", "3D" })
-            SGLicenseManager.Instance.CurrentSettings.Services[name] = new ServiceLicenseDetails { Name = name, IsEnabledInLicense = true };
-        SGLicenseManager.Instance.CurrentSettings.MaxSessions = 10;
+        GraphQLServer.Grant("Features", "Maps", "3D");
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
         return server;
     }
