@@ -69,6 +69,10 @@ CREATE TABLE AccessTypes (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);
 INSERT INTO AccessTypes (Id, Name, Description) VALUES (1, 'View', 'View'), (2, 'Edit', 'Edit');
 -- The preloaded default site (IsDefault), which the server's default data source and groups belong to
 INSERT INTO Sites (Name, Description, IsDefault, IsActive, ExpireDate, DateCreated) VALUES ('Default', 'Default site', TRUE, TRUE, '9999-12-31 00:00:00', CURRENT_TIMESTAMP);
+-- Its base viewer configuration and its default group, as InitNewSite makes a new site's
+INSERT INTO TE4WConfigFiles (Site, Name, XmlValue, IsBaseConfig, CreatedAt, ModifiedAt) VALUES ((SELECT Id FROM Sites WHERE IsDefault), 'DefaultKml',
+    '<kml xmlns="http://www.opengis.net/kml/2.2"><Document/></kml>', TRUE, CURRENT_TIMESTAMP, CURRENT_TIMESTAMP);
+INSERT INTO Groups (Site, Name, Description, IsActive, ExpireDate) VALUES ((SELECT Id FROM Sites WHERE IsDefault), 'DefaultSiteGroup', 'Default group', TRUE, '9999-12-31 00:00:00');
 -- The cache version settings the server's cache folders are named after.
 INSERT INTO Settings ("key", Value, ValueType, IsGlobalSetting) VALUES ('B3DMCacheVersion', '1', 'Int32', TRUE), ('FeatureCacheVersion', '1', 'Int32', TRUE), ('TGCacheVersion', '1', 'Int32', TRUE);
 CREATE TABLE TaskStatuses (Id INTEGER PRIMARY KEY, Name TEXT, Description TEXT);

@@ -12,7 +12,7 @@ namespace LanriDor.Tests.Catalog;
 /// <summary>
 /// The one catalog of the test process behind CatalogAPI.Instance (a process-wide singleton), set
 /// up as the server does: localization, settings SharedDataPath and CatalogDBType, the .VER files in the working
-/// folder, the three databases made by the database tool, with their preloaded default site and its base KML configuration.
+/// folder, the three databases made by the database tool, with their preloaded default site, its base KML configuration and its group.
 /// </summary>
 public class CatalogApiFixture
 {
@@ -20,10 +20,6 @@ public class CatalogApiFixture
     private static CatalogSite _defaultSite;
 
     public CatalogSite DefaultSite => _defaultSite;
-
-    public string DefaultKml => BaseKml;
-
-    private const string BaseKml = "<kml><Document /></kml>";
 
     public static string Folder { get; private set; }
 
@@ -63,13 +59,8 @@ public class CatalogApiFixture
         var db = DBObject.BuildDBObject(type, DBSchema.Catalog, uri);
         DBToolManager.CreateDB(db, versions[DBSchema.Catalog]);
         using (var session = CatalogContextFactory.BuildContextFromFile(db.ConnectionString, postgres ? DatabaseType.PostgreSql : DatabaseType.Sqlite).DatabaseContext.SessionFactory.OpenSession())
-        using (var tx = session.BeginTransaction())
-        {
             // The create script preloads the default site
             _defaultSite = session.QueryOver<CatalogSite>().Where(s => s.IsDefault).SingleOrDefault();
-            session.Save(new TE4WConfigFile { Name = "DefaultKml", Site = _defaultSite, XmlValue = BaseKml, IsBaseConfig = true });
-            tx.Commit();
-        }
         Folder = folder;
         _ = CatalogAPI.Instance;
     }

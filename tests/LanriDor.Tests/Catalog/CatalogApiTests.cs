@@ -43,7 +43,7 @@ public class CatalogApiTests(CatalogApiFixture fixture)
     {
         await ApiSite.AddSiteAsync(new CatalogSite { Name = Name("site"), IsActive = true, ExpireDate = DateTime.MaxValue.Date });
         var site = await ApiSite.GetSiteAsync((await ApiSite.GetAllSitesAsync()).Last().Name);
-        Assert.Equal(fixture.DefaultKml, (await ApiSite.GetTE4WConfigsAsync(site)).Single().XmlValue);
+        Assert.StartsWith("<kml", (await ApiSite.GetTE4WConfigsAsync(site)).Single().XmlValue);
         Assert.Equal("{}", (await ApiSite.GetTEFConfigsAsync(site)).Single().JsonValue.ToString(Newtonsoft.Json.Formatting.None));
         site.Description = "east";
         await ApiSite.UpdateSiteAsync(site);

@@ -78,7 +78,7 @@ public class DBToolCliTests
         foreach (var sql in new[]
                  {
                      "UPDATE sites SET Name = 'Main' WHERE Id = 1", // the preloaded default site
-                     "INSERT INTO groups (Id, Site, Name) VALUES (1, 1, 'Editors')",
+                     "UPDATE groups SET Name = 'Editors' WHERE Id = 1", // the default site's group
                      "INSERT INTO users (Id, Site, GroupId, Username, Permission) VALUES (1, 1, 1, 'ann', 2)",
                      "INSERT INTO spatialitems (Id, Name, Type, UserId, AllowedSitesViewAccess, AllowedUsersEditAccess) VALUES (5, 'roads', 'SG_Scanner', 1, '[1]', '[1]')",
                      "INSERT INTO filerepository (Id, CatalogItem, UserUploaded, FullPath, FileName, FileSize, ModifiedAt) VALUES (1, 5, 1, '/up/roads.shp', 'roads.shp', 100, '2024-05-01 10:00:00')",

@@ -8,8 +8,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Catalog.Model.Mappings
 {
-    // The mappings of the classes that are left out of the build with their entities (see the
-    // project file); CatalogContextFactory picks them up as they come in.
+    // The catalog entities' mappings; CatalogContextFactory picks up every mapping of this namespace.
 
     public class CatalogSiteMap : EntityMap<CatalogSite>
     {
