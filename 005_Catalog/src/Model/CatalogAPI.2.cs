@@ -260,12 +260,12 @@ namespace Catalog.Model
             defaultUser.Username = catalogSite.Name + "SiteAdmin";
             defaultUser.Permission.SetType(UserPermissionType.SiteAdmin);
             defaultUser.IsActive = true;
-            AddUser(defaultUser);
 
             if (makePasswordRandom)
                 defaultUser.SetNewPassword(CatalogUser.GenerateNewPassword(), true);
             else
                 defaultUser.SetNewPassword(defaultUser.Username, true);
+            AddUser(defaultUser);
         }
 
         public string FindUploadFolderForSite(string siteName)

@@ -29,5 +29,24 @@ namespace Catalog.Model
         {
             return Id == 0;
         }
+
+        /// <summary>
+        /// Two saved entities are equal when they are of one type with one identity, so the same
+        /// row loaded twice counts once; an unsaved entity equals only itself.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as Entity;
+            if (ReferenceEquals(this, other))
+                return true;
+            if (other == null || IsTransient() || other.IsTransient())
+                return false;
+            return Id == other.Id && GetType() == other.GetType();
+        }
+
+        public override int GetHashCode()
+        {
+            return IsTransient() ? base.GetHashCode() : HashCode.Combine(GetType(), Id);
+        }
     }
 }

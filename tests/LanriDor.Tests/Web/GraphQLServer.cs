@@ -45,6 +45,9 @@ internal sealed class GraphQLServer : IAsyncDisposable
     /// <summary>A GET through the server, with the cookie of the last sign-in.</summary>
     public Task<HttpResponseMessage> Get(string url) => _client.GetAsync(url);
 
+    /// <summary>A GET through the server with no cookie.</summary>
+    public Task<HttpResponseMessage> GetWithoutCookie(string url) => _factory.CreateClient().GetAsync(url);
+
     /// <summary>A request through the server, with the cookie of the last sign-in.</summary>
     public Task<HttpResponseMessage> Send(HttpRequestMessage request) => _client.SendAsync(request);
 

@@ -33,9 +33,15 @@ public class PMAutomationTests
             CatalogAPI.Instance.GetUser(site, "acme42_publisher").Permission.GetPermissionType()));
         Assert.Equal(UserPermissionType.Viewer, CatalogAPI.Instance.GetUser(site, "acme42_viewer").Permission.GetPermissionType());
 
-        // Asked again, the organization and its users are reused.
-        Assert.Equal("Success", (await Organization(server, "{\"site\": \"Default\", \"orgID\": \"acme42\"}")).GetProperty("status").GetString());
+        // Asked again, the organization and its users are reused, the viewer's token with them.
+        var token = answer.GetProperty("viewer").GetProperty("token").GetString();
+        var again = await Organization(server, "{\"site\": \"Default\", \"orgID\": \"acme42\"}");
+        Assert.Equal(("Success", token), (again.GetProperty("status").GetString(), again.GetProperty("viewer").GetProperty("token").GetString()));
         Assert.Single(CatalogAPI.Instance.GetGroups(site), g => g.Name == "acme42");
+
+        // The token signs the viewer's requests in.
+        var owner = await server.GetWithoutCookie("/api/v1/isuserowneroflayer?layer=0&token=" + token);
+        Assert.True(200 == (int)owner.StatusCode, await owner.Content.ReadAsStringAsync());
     }
 
     [Fact]

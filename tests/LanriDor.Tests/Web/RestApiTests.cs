@@ -71,6 +71,11 @@ public class RestApiTests
         await Ok(server, "site/update", new { siteName = "restsite", desc = "second" });
         Assert.Contains("second", (await Ok(server, "site/get?siteName=restsite")).GetRawText());
         Assert.Equal("second", CatalogAPI.Instance.GetSite("restsite").Description);
+
+        // The new site's administrator signs in to it with the password InitNewSite gives it.
+        var signIn = await server.Send(new HttpRequestMessage(HttpMethod.Post, "/restsite/ConnectSG") { Content = new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["username"] = "restsiteSiteAdmin", ["password"] = "restsiteSiteAdmin" }) });
+        Assert.True(200 == (int)signIn.StatusCode, await signIn.Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -101,6 +101,8 @@ public class UploadTests
         Assert.Equal((SpatialItemType.TerraExplorerProject, folder), (layer.Type, layer.ResourcesFolderId.Id));
         var stored = Assert.Single(CatalogAPI.Instance.GetProjectVersionsByLayer(layer.Id));
         Assert.Equal(fly, stored.FileRepository.RelativePath);
+        // Found by its path and by its hash, the uploaded file is listed once.
+        Assert.Single((await Json(await server.Get($"/sgupload/GetMetaData?relativePath={fly}&hashcode={stored.FileRepository.FileHash}"))).EnumerateArray());
         // The GraphQL version history shows its time shifted by the caller's offset in minutes.
         var version = (await server.Data("query($id: Long!) { ProjectVersions(layerId: $id, timeOffset: 120) { id spatialItemId createdAtOffset } }", new { id = layer.Id })).GetProperty("ProjectVersions").EnumerateArray().Single();
         Assert.Equal((stored.Id, layer.Id, stored.CreatedAt.ToUniversalTime().AddHours(2).ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)),

@@ -144,9 +144,6 @@ namespace LanriDor.Web.Internal.PMAutomationProvider
                     viewerUser.Permission.SetType(UserPermissionType.Viewer);
                     viewerUser._Group = organization;
 
-                    CatalogAPI.Instance.AddUser(viewerUser);
-                    // The token is requested after AddUser and only assigned to the in-memory
-                    // object. A failure here throws with the viewer already added.
                     var token2 = CatalogAPI.Instance.GenerateAccessToken();
                     if (!string.IsNullOrEmpty(token2))
                     {
@@ -156,6 +153,7 @@ namespace LanriDor.Web.Internal.PMAutomationProvider
                     {
                         throw new Exception("failed to generate a token for a viewer user");
                     }
+                    CatalogAPI.Instance.AddUser(viewerUser);
                 }
 
                 // Viewer users that already existed are returned with their stored AccessTokenKey,

@@ -640,15 +640,15 @@ namespace LanriDor.Web.Internal.SGCloudProvider
                     viewerUser.Permission.SetType(UserPermissionType.Viewer);
                     viewerUser._Group = CatalogAPI.Instance.GetGroups(serverSite.CatalogItem)[0];
 
-                    //create user
-                    CatalogAPI.Instance.AddUser(viewerUser);
-
                     //update viewer token
                     string newToken = CatalogAPI.Instance.GenerateAccessToken();
                     if (!string.IsNullOrEmpty(newToken))
                     {
                         viewerUser.AccessTokenKey = newToken;
                     }
+
+                    //create user
+                    CatalogAPI.Instance.AddUser(viewerUser);
                 }
 
                 //if there was a requst to update the layers group
