@@ -7,7 +7,7 @@ namespace LanriDor.Tests.Web;
 [Collection("Server core")]
 public class GraphQLDataSourcesTests
 {
-    private const string Result = "{ actionResultDtoList { successStatus errorMessage key } dataSourceDtoList { id name description diskPath dataSourceType } }";
+    private const string Result = "{ actionResultDtoList { successStatus errorMessage key } dataSourceDtoList { id name description diskPath dataSourceType } awaitingSpatialItemDtoList { fileName } }";
     private const string Create = "mutation($d: DataSourceInput) { CreateDataSource(dataSourceInputDto: $d) " + Result + " }";
     private const string Update = "mutation($d: DataSourceInput) { UpdateDataSource(dataSourceInputDto: $d) " + Result + " }";
 

@@ -11,7 +11,7 @@ public class GraphQLGroupsTests
     private const string Create = "mutation($g: GroupInput) { CreateGroup(groupInputDto: $g) " + Result + " }";
 
     private static object Input(long? id, string name, string description, long dataSourceId) => new { id, siteName = "Default", name, description, uploadDataSourceId = dataSourceId, isActive = true,
-        resourceLimits = new { isLimitSessions = false, isLimitStorage = false, limitSessionsValue = 0, limitStorageValueMB = 0 } };
+        expirationDate = "2099-01-02T00:00:00Z", resourceLimits = new { isLimitSessions = true, isLimitStorage = true, limitSessionsValue = 3, limitStorageValueMB = 40 } };
 
     [Fact]
     public async Task GroupsAreCreatedReadUpdatedAndDeleted()
@@ -38,6 +38,8 @@ public class GraphQLGroupsTests
             new { g = new[] { Input(id, "Surveyors", "third", dataSourceId), Input(999999, "Nobody", "x", dataSourceId) } })).GetProperty("UpdateGroups");
         Assert.True(many.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), many.ToString());
         Assert.Contains("NotExists", many.GetProperty("actionResultDtoList")[1].GetProperty("errorMessage").GetString());
+        var stored = CatalogAPI.Instance.GetGroup(id);
+        Assert.Equal((new DateTime(2099, 1, 2), true, 3L, true, 40L), (stored.ExpireDate.Date, stored.LimitSessionsFlag, stored.LimitSessionsValue, stored.LimitStorageFlag, stored.LimitStorageValueMB));
 
         var group = (await server.Data("query($id: Int) { Group(groupId: $id) { id name description } }", new { id })).GetProperty("Group");
         Assert.Equal("third", group.GetProperty("description").GetString());

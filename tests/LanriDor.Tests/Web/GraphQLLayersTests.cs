@@ -36,7 +36,7 @@ public class GraphQLLayersTests
         var ids = new[] { layerId, 999999 };
 
         var read = await server.Data("query($id: Long!, $ids: [Long], $project: [Long]) { Layers(searchString: \"towns\") { totalLayers layerDtoList { id owner { username } } } "
-            + "AssociatedLayers(layerIds: $ids) { errorMessage } project: AssociatedLayers(layerIds: $project) { layersWithAssociations { layerId associatedLayers { layerId } } } LayerFileTime(layerId: $id) { fileModified } LayerTbpInfo(layerId: $id) { layerId } unknown: LayerTbpInfo(layerId: 999999) { errorMessage } }", new { id = layerId, ids, project = new[] { projectId } });
+            + "AssociatedLayers(layerIds: $ids) { errorMessage } project: AssociatedLayers(layerIds: $project) { layersWithAssociations { layerId associatedLayers { layerId } } } LayerFileTime(layerId: $id) { fileModified } LayerTbpInfo(layerId: $id) { layerId errorMessage } unknown: LayerTbpInfo(layerId: 999999) { errorMessage } }", new { id = layerId, ids, project = new[] { projectId } });
         Assert.Equal(GraphQLServer.Admin, read.GetProperty("Layers").GetProperty("layerDtoList").EnumerateArray().Single(l => l.GetProperty("id").GetInt64() == layerId).GetProperty("owner").GetProperty("username").GetString());
         Assert.Equal("Layers_Invalid_TerraExplorer_Project", read.GetProperty("AssociatedLayers").GetProperty("errorMessage").GetString());
         var association = read.GetProperty("project").GetProperty("layersWithAssociations").EnumerateArray().Single();
@@ -48,11 +48,17 @@ public class GraphQLLayersTests
         var ann = CatalogAPI.Instance.GetUser(SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem, "ann").Id;
         object Input(long id) => new { layerId = id, description = "capital", projectVersionId = 0, suggestedBlockSize = 0, maximumRequestSize = 0, readAccess = new { userReadEntities = new[] { ann } }, writeAccess = new { },
             publishLevelReadType = "SELECTED_LIST", publishLevelWriteType = "PRIVATE" };
-        var updated = (await server.Data("mutation($l: [LayerInput]) { UpdateLayers(layerInputDtoList: $l) " + Result + " }", new { l = new[] { Input(layerId), Input(999999) } })).GetProperty("UpdateLayers");
-        Assert.Equal("capital", updated.GetProperty("layerDtoList").EnumerateArray().Single().GetProperty("description").GetString());
+        // Two layers in one update: each gets its own access entries, and the answer and the list show them.
+        const string Accessed = "{ id description readAccess { userReadEntities } }";
+        var updated = (await server.Data("mutation($l: [LayerInput]) { UpdateLayers(layerInputDtoList: $l) { actionResultDtoList { errorMessage key } layerDtoList " + Accessed + " } }",
+            new { l = new[] { Input(layerId), Input(projectId), Input(999999) } })).GetProperty("UpdateLayers");
+        static (long, string, long) Read(System.Text.Json.JsonElement l) => (l.GetProperty("id").GetInt64(), l.GetProperty("description").GetString(), l.GetProperty("readAccess").GetProperty("userReadEntities").EnumerateArray().Single().GetInt64());
+        Assert.Equal(new[] { (layerId, "capital", ann), (projectId, "capital", ann) }, updated.GetProperty("layerDtoList").EnumerateArray().Select(Read));
         Assert.Equal(("Entity_Layer_NotExists", "999999"), (updated.GetProperty("actionResultDtoList")[0].GetProperty("errorMessage").GetString(), updated.GetProperty("actionResultDtoList")[0].GetProperty("key").GetString()));
-        var access = (await server.Data("query($ids: [Long]) { LayersAccess(layerIds: $ids) { accessEntitiesList { entityId usersRead { id name } } } }", new { ids })).GetProperty("LayersAccess").GetProperty("accessEntitiesList");
-        Assert.Equal((layerId, "ann"), (access.EnumerateArray().Single().GetProperty("entityId").GetInt64(), access[0].GetProperty("usersRead").EnumerateArray().Single().GetProperty("name").GetString()));
+        var listed = (await server.Data("{ Layers(searchString: \"towns\") { layerDtoList " + Accessed + " } }")).GetProperty("Layers").GetProperty("layerDtoList");
+        Assert.Equal((layerId, "capital", ann), Read(listed.EnumerateArray().Single(l => l.GetProperty("id").GetInt64() == layerId)));
+        var access = (await server.Data("query($ids: [Long]) { LayersAccess(layerIds: $ids) { accessEntitiesList { entityId usersRead { id name } } } }", new { ids = new[] { layerId, projectId } })).GetProperty("LayersAccess").GetProperty("accessEntitiesList");
+        Assert.Equal(new[] { (layerId, "ann"), (projectId, "ann") }, access.EnumerateArray().Select(a => (a.GetProperty("entityId").GetInt64(), a.GetProperty("usersRead").EnumerateArray().Single().GetProperty("name").GetString())).OrderBy(a => a.Item1));
 
         object AliasInput(string alias) => new { layerAliasInputDto = new { name = alias, isGlobalAlias = false, isDeleted = false } };
         var aliased = (await server.Data(Alias, new { a = new { layerId, layerAlias1 = AliasInput("capitals") } })).GetProperty("UpdateLayerAlias");

@@ -9,7 +9,7 @@ namespace LanriDor.Tests.Web;
 [Collection("Server core")]
 public class GraphQLReportsTests
 {
-    private const string Operations = "query($s: String) { SystemOperationsReports(searchString: $s, includeSummary: true, sortByColumn: \"Id\", isOrderByDesc: true) { errorMessage summaryDto { numOfRecords } reportsSystemOperationsDtoList { id title operation operatorUserName seenByUser } } }";
+    private const string Operations = "query($s: String) { SystemOperationsReports(searchString: $s, includeSummary: true, sortByColumn: \"Id\", isOrderByDesc: true) { errorMessage summaryDto { numOfRecords } reportsSystemOperationsDtoList { id title operation operatorUserName operatorUserRole severity seenByUser } } }";
 
     [Fact]
     public async Task MessagesOfTheServersOperationsAreReportedMarkedSeenAndExported()
@@ -39,7 +39,7 @@ public class GraphQLReportsTests
                 }
         }
         Assert.True(JsonValueKind.Object == row.ValueKind, reports.ToString());
-        Assert.Equal(GraphQLServer.Admin, row.GetProperty("operatorUserName").GetString());
+        Assert.Equal((GraphQLServer.Admin, "SUPER_ADMIN", "INFO"), (row.GetProperty("operatorUserName").GetString(), row.GetProperty("operatorUserRole").GetString(), row.GetProperty("severity").GetString()));
         Assert.True(reports.GetProperty("summaryDto").GetProperty("numOfRecords").GetInt64() >= 1);
         var id = row.GetProperty("id").GetInt64();
         Assert.Equal(row.GetProperty("title").GetString(), message.GetProperty("GetMessageReportsById").GetProperty("title").GetString());

@@ -21,8 +21,10 @@ public class GraphQLSettingsTests
         var updated = (await server.Data(Update, new { s = new { settingsSiteInput = site } })).GetProperty("UpdateSettings");
         Assert.True(updated.GetProperty("successStatus").GetBoolean(), updated.ToString());
         Assert.Equal(!draco, SFSSettings.Instance.SettingsBySites[SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem.Name].IsDracoCompression);
-        var read = (await server.Data("{ Settings { settingsSite { isDracoCompression } } }")).GetProperty("Settings");
+        var read = (await server.Data("{ Settings { settingsSite { isDracoCompression } settingsGlobal { languages { list { key } } } } }")).GetProperty("Settings");
         Assert.Equal(!draco, read.GetProperty("settingsSite").GetProperty("isDracoCompression").GetBoolean());
+        // The server's default culture file ships with it.
+        Assert.Contains("en-US", read.GetProperty("settingsGlobal").GetProperty("languages").GetProperty("list").EnumerateArray().Select(l => l.GetProperty("key").GetString()));
 
         var global = new { serverName = "s", serverTitle = "t", publicAccessUrl = "", sameSiteCookies = "Lax", sgServicesSource = "/nowhere/services.xml", dataLocation = Path.GetTempPath(), language = "en",
             allowDataSourcesAutoScan = false, corsEnabled = false, fadeEnabled = false, wmsJpegQuality = 80, wmsImageQuality = 80, wmsMaximumImageSize = 2048, freeTBPConn = 1, minTBPConn = 1, maxFusersPerTBP = 1, serversIsAvailable = Array.Empty<object>() };
@@ -31,7 +33,7 @@ public class GraphQLSettingsTests
 
         var unknown = (await server.Data("mutation { DeleteSetting(settingsKey: \"NoSuchKey\") { successStatus errorMessage } }")).GetProperty("DeleteSetting");
         Assert.False(unknown.GetProperty("successStatus").GetBoolean(), unknown.ToString());
-        var help = (await server.Data("{ HelpSettings { allowExternalLinks knowledgeBaseURL } }")).GetProperty("HelpSettings");
+        var help = (await server.Data("{ HelpSettings { allowExternalLinks knowledgeBaseURL errorMessage } }")).GetProperty("HelpSettings");
         Assert.Equal(System.Text.Json.JsonValueKind.True == help.GetProperty("allowExternalLinks").ValueKind, !string.IsNullOrEmpty(help.GetProperty("knowledgeBaseURL").GetString()));
         var versions = (await server.Data("{ ProjectVersions(layerId: 999999, timeOffset: 60) { id createdAtOffset } }")).GetProperty("ProjectVersions");
         Assert.Equal(0, versions.GetArrayLength());

@@ -1,3 +1,5 @@
+using Catalog.Model;
+
 namespace LanriDor.Tests.Web;
 
 /// <summary>The GraphQL sites group through the in-process server, signed in as an administrator.</summary>
@@ -10,7 +12,7 @@ public class GraphQLSitesTests
     public async Task SitesAreCreatedListedUpdatedAndDeleted()
     {
         await using var server = new GraphQLServer();
-        var input = new { name = "North", description = "first", isActive = true,
+        var input = new { name = "North", description = "first", isActive = true, expirationDate = "2099-01-02T00:00:00Z",
             resourceLimits = new { isLimitSessions = false, isLimitStorage = false, limitSessionsValue = 0, limitStorageValueMB = 0 } };
 
         await server.SignIn("ann", "secret");
@@ -29,8 +31,11 @@ public class GraphQLSitesTests
             new { s = new[] { input with { description = "second" } } })).GetProperty("UpdateSites");
         Assert.True(updated.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), updated.ToString());
 
-        var sites = (await server.Data("{ Sites(searchString: \"North\") { totalSites siteDtoList { name description } } }")).GetProperty("Sites");
-        Assert.Equal("second", sites.GetProperty("siteDtoList").EnumerateArray().Single(s => s.GetProperty("name").GetString() == "North").GetProperty("description").GetString());
+        var sites = (await server.Data("{ Sites(searchString: \"North\") { totalSites siteDtoList { name description expirationDate } } }")).GetProperty("Sites");
+        var north = sites.GetProperty("siteDtoList").EnumerateArray().Single(s => s.GetProperty("name").GetString() == "North");
+        Assert.Equal(("second", "2099-01-02"), (north.GetProperty("description").GetString(), north.GetProperty("expirationDate").GetString()[..10]));
+        var current = (await server.Data("{ CurrentUser { currentSite { id } } }")).GetProperty("CurrentUser");
+        Assert.Equal(CatalogAPI.Instance.GetDefaultSite().Id, current.GetProperty("currentSite").GetProperty("id").GetInt64());
 
         var deleted = (await server.Data("mutation { DeleteSites(siteNames: [\"North\", \"Nowhere\"]) " + Result + " }")).GetProperty("DeleteSites");
         Assert.True(deleted.GetProperty("actionResultDtoList")[0].GetProperty("successStatus").GetBoolean(), deleted.ToString());

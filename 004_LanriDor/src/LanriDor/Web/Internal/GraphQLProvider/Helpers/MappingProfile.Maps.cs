@@ -14,6 +14,8 @@ public partial class MappingProfile
 {
     private void MapServerSiteToSiteDto() =>
         CreateMap<ServerSite, SiteDto>()
+        .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.CatalogItem.Id))
+        .ForMember(dest => dest.ExpirationDate, opt => opt.MapFrom(src => src.ExpireDate))
         .ForMember(dest => dest.ResourceLimits, opt => opt.MapFrom(src => new ResourceLimitsDto
         {
             LimitSessionsValue = src.CatalogItem.LimitSessionsValue,
@@ -24,6 +26,7 @@ public partial class MappingProfile
 
     private void MapCatalogSiteToSiteDto() =>
         CreateMap<CatalogSite, SiteDto>()
+        .ForMember(dest => dest.ExpirationDate, opt => opt.MapFrom(src => src.ExpireDate))
         .ForMember(dest => dest.ResourceLimits, opt => opt.MapFrom(src => new ResourceLimitsDto
         {
             LimitSessionsValue = src.LimitSessionsValue,
@@ -42,7 +45,12 @@ public partial class MappingProfile
             options.PreCondition(src => src.Id.HasValue);
             options.MapFrom(src => new CatalogSite { Id = src.Id.Value });
         })
-        .ForMember(dest => dest._DataSource, options => options.MapFrom(src => new CatalogDataSource { Id = src.UploadDataSourceId }));
+        .ForMember(dest => dest._DataSource, options => options.MapFrom(src => new CatalogDataSource { Id = src.UploadDataSourceId }))
+        .ForMember(dest => dest.ExpireDate, opt => opt.MapFrom(src => src.ExpirationDate))
+        .ForMember(dest => dest.LimitSessionsFlag, opt => opt.MapFrom(src => src.ResourceLimits.IsLimitSessions))
+        .ForMember(dest => dest.LimitSessionsValue, opt => opt.MapFrom(src => src.ResourceLimits.LimitSessionsValue))
+        .ForMember(dest => dest.LimitStorageFlag, opt => opt.MapFrom(src => src.ResourceLimits.IsLimitStorage))
+        .ForMember(dest => dest.LimitStorageValueMB, opt => opt.MapFrom(src => src.ResourceLimits.LimitStorageValueMB));
 
     private void MapCategoryInputDtoToCategory() => CreateMap<CategoryInputDto, Category>();
 

@@ -50,11 +50,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
             // query and grouped by layer id. A layer with no access rows has no key in this
             // dictionary, so HandleLayerAccesses falls back to an empty list for it.
             var allCurrentLayerAccesses = (await CatalogAPI.Instance.GetLayerAccessesAsync(rcdLayerIds, null, null, null, true)).GroupBy(y => y.Layer.Id).ToDictionary(z => z.Key, z => z.ToList()); ;
-            var layerAccessToAdd = new List<LayerAccess>();
-            var layerAccessToRemove = new List<LayerAccess>();
 
             foreach (var rcd in rcdList)
             {
+                var layerAccessToAdd = new List<LayerAccess>();
+                var layerAccessToRemove = new List<LayerAccess>();
                 var isValid = true;
                 var actionResult = new ActionResultDto { ErrorMessage = string.Empty, SuccessStatus = true };
                 // The failure title and message are prepared up front and replaced with the
@@ -209,6 +209,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
 
                     // The DTO is built from the in-memory layer, so it is returned for every
                     // record that passed validation, whether or not the save above threw.
+                    layer.LayerAccessesContext = await CatalogAPI.Instance.GetLayerAccessesAsync(new List<long> { layer.Id }, includeSites: isAdminUser);
                     var layerDto = _mapperServices.MapSpatialItemToLayerDto(layer);
                     layerDtoList.Add(layerDto);
                 }

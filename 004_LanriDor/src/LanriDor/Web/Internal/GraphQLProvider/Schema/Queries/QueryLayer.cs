@@ -99,8 +99,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
 
                 totalLayers  = pagOptions.totalCount;
                 totalDeleted = pagOptions.deleteCount;
+                // The layers' access entries give their read and write access lists.
+                var accesses = (await CatalogAPI.Instance.GetLayerAccessesAsync(pagOptions.layers.Select(x => x.Id).ToList(), includeSites: isAdmin)).ToLookup(x => x.Layer.Id);
                 foreach (var l in pagOptions.layers)
                 {
+                    l.LayerAccessesContext = accesses[l.Id].ToList();
                     var dto = _mapperServices.MapSpatialItemToLayerDto(l);
                     // Settings are re-read for every layer in the loop, so a page of N layers
                     // makes N identical settings lookups; the values depend only on the request,
