@@ -105,9 +105,13 @@ namespace LanriDor.SFSDataAdapters
             return new SerializableStringDictionary<object>();
         }
 
+        /// <summary>
+        /// The block cache an adapter's layers use: version 4, the SQLite cache (CacheRepositorySQLite),
+        /// which LayersManager also gives a layer whose scan recorded none (-1).
+        /// </summary>
         public virtual int GetCacheVersion()
         {
-            return 0;
+            return 4;
         }
 
         /// <summary>

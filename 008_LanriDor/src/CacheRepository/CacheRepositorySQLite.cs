@@ -117,8 +117,8 @@ namespace LanriDor.CacheRepository
 					}
 					catch
 					{
-						// The timestamp is written as a string, so it may come back as text that
-						// GetDateTime cannot read.
+						// The timestamp is written as invariant text, which GetDateTime may not
+						// read.
 						return System.DateTime.Parse(reader.GetString(0), CultureInfo.InvariantCulture);
 					}
 				}
@@ -138,7 +138,7 @@ namespace LanriDor.CacheRepository
 			Command.CommandText = "INSERT INTO cache (x1,y1,x2,y2,data,timestamp) VALUES(:x1,:y1,:x2,:y2,:data,:timestamp)";
 			AppendBlockAsParameters(data.BoundingBox);
 			Command.Parameters.Add(DataTableName, DbType.Binary).Value = data.Serialize();
-			Command.Parameters.Add("timestamp", DbType.String).Value = System.DateTime.Now;
+			Command.Parameters.Add("timestamp", DbType.String).Value = System.DateTime.Now.ToString(CultureInfo.InvariantCulture);
 			Command.ExecuteNonQuery();
 		}
 

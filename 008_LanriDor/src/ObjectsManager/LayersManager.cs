@@ -169,7 +169,7 @@ public class LayersManager : ObjectsManagerBase<string, Layer>
             layer.NoLayerCache = spatialItem.NoCache;
             layer.DataSource = GetDataSource(spatialItem);
 
-            layer.IsAnonymousLayer = spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.None;
+            layer.IsAnonymousLayer = spatialItem.PublishLevelRead.GetPublishLevelType() == PublishLevelType.All;
 
             if (spatialItem.SourceGeoInformation != null && spatialItem.SourceGeoInformation.BoundingBox != null)
                 layer.BoundingBoxOriginal = new SFSDataAdapters.LayerBlock(spatialItem.SourceGeoInformation.BoundingBox.TopLeftX, spatialItem.SourceGeoInformation.BoundingBox.TopLeftY, spatialItem.SourceGeoInformation.BoundingBox.BottomRightX, spatialItem.SourceGeoInformation.BoundingBox.BottomRightY

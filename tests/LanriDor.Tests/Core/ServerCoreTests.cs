@@ -163,7 +163,7 @@ public class ServerCoreTests : IDisposable
         ApiDataSource.InsertDataSourcesAsync(new List<CatalogDataSource> { dataSource }).GetAwaiter().GetResult();
         var box = new GeographicalInformation { BoundingBox = new Region(x - 1, y + 1, x + 1, y - 1), ProjectionSource = SpatialReference.WGS84 };
         var scanned = new SpatialItem { Name = "places", LayerName = "places", RelativePath = "places.geojson", Type = SpatialItemType.FeaturePoint,
-            DataAdapterType = nameof(SFSDataAdapterShapeFolder), DataAdapterLayerType = LayerType.Point,
+            DataAdapterType = nameof(SFSDataAdapterShapeFolder), DataAdapterLayerType = LayerType.Point, DataAdapterCacheVersion = new SFSDataAdapterShapeFolder(folder).GetCacheVersion(),
             DataAdapterAttributes = new List<LayerAttribute> { new("name", LayerAttributeType.String) }, PublishLevelRead = new PublishLevel { Id = 6 }, PublishLevelWrite = new PublishLevel { Id = 2 },
             SourceGeoInformation = box, LatLonGeoInformation = box };
         var item = CatalogAPI.Instance.ImportLayers(new List<SpatialItem> { scanned }, dataSource, settings.Users["default:ann"].CatalogItem).Single();

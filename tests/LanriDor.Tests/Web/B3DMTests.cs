@@ -20,8 +20,6 @@ public class B3DMTests
     {
         await using var server = new GraphQLServer();
         GraphQLServer.Grant("3D", "PointCloud");
-        // The projection plug-in is loaded by name from the loader's search path (a deployment's library path).
-        System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libprjplg.so"));
         var id = ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogId;
         await server.SignIn(GraphQLServer.Admin, GraphQLServer.Password);
 

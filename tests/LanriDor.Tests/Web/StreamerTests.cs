@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml.Linq;
 using Catalog;
@@ -122,6 +124,14 @@ public class StreamerTests : IDisposable
         Assert.Equal("a", (string)features.Descendants().Single(e => e.Name.LocalName == "name"));
         features = await Xml(server.Get($"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={layer.Name}&bbox=-10,20,-8,21"));
         Assert.Empty(features.Descendants(Gml + "featureMember"));
+        // An older catalog's layer (cache version 0) names its blocks through SGSHelper, whose declarations
+        // name their marshaler's assembly with its version: the build gives IxvaTo.Common that version.
+        var marshaler = typeof(FileNameManager).GetNestedType("NativeMethods", BindingFlags.NonPublic).GetMethod("swprintf64").GetParameters()[1].GetCustomAttribute<MarshalAsAttribute>().MarshalType;
+        Assert.Equal(new AssemblyName(marshaler[(marshaler.IndexOf(',') + 1)..]).Version, typeof(IxvaTo.Common.SGStringTCharMarshaller).Assembly.GetName().Version);
+        var (older, _) = ServerCoreTests.ImportPointLayer(11, 20.5);
+        older.CacheVersion = 0;
+        features = await Xml(server.Get($"/streamer?service=WFS&version=1.0.0&request=GetFeature&typeName={older.Name}&bbox=10,20,12,21"));
+        Assert.Equal("11.0,20.5", (string)features.Descendants(Gml + "coordinates").Last());
 
         var table = "streamer_get_" + Guid.NewGuid().ToString("N")[..8];
         var tableLayer = ImportTable(table);
@@ -189,21 +199,31 @@ public class StreamerTests : IDisposable
     }
 
     [Fact]
-    public async Task WfsInvalidateCacheMakesGetFeatureReadTheSourceAgain()
+    public async Task WfsInvalidateCacheOfABlockOrOfTheLayerMakesGetFeatureReadTheSourceAgain()
     {
         await using var server = await Start();
         var (layer, file) = ServerCoreTests.ImportPointLayer(11, 20.5);
         var url = $"/streamer?service=WFS&version=1.1.0&request=GetFeature&typeName={layer.Name}&bbox=10,20,12,21";
         Task<string> Coordinates() => Xml(server.Get(url)).ContinueWith(t => string.Join(" ", t.Result.Descendants(Gml + "featureMember").Descendants(Gml + "coordinates").Select(c => c.Value)));
-        Assert.Equal("11.0,20.5", await Coordinates());
-        // The source's answer is saved to the layer's cache by the actions queue.
-        for (var i = 0; i < 100 && !(Directory.Exists(layer.CacheFullPath) && Directory.EnumerateFiles(layer.CacheFullPath, "*", SearchOption.AllDirectories).Any()); i++) await Task.Delay(100);
-        ServerCoreTests.WritePoint(file, 11.5, 20.5);
-        Assert.Equal("11.0,20.5", await Coordinates());
+        foreach (var (x, operation) in new[] { (11.5, "<BoundingBox>10,20 12,21</BoundingBox>"), (11.7, "") })
+        {
+            var before = await Coordinates();
+            // The source's answer is saved to the layer's cache by the actions queue.
+            for (var i = 0; i < 100 && !Cached(layer); i++) await Task.Delay(100);
+            ServerCoreTests.WritePoint(file, x, 20.5);
+            Assert.Equal(before, await Coordinates());
 
-        var response = await server.Send(new HttpRequestMessage(HttpMethod.Post, "/streamer") { Content = new StringContent($"<InvalidateCache service='WFS'><InvalidateCacheOperation typeName='{layer.Name}'/></InvalidateCache>") });
-        Assert.Equal(200, (int)response.StatusCode);
-        Assert.Equal("11.5,20.5", await Coordinates());
+            var response = await server.Send(new HttpRequestMessage(HttpMethod.Post, "/streamer") { Content = new StringContent($"<InvalidateCache service='WFS'><InvalidateCacheOperation typeName='{layer.Name}'>{operation}</InvalidateCacheOperation></InvalidateCache>") });
+            Assert.True(200 == (int)response.StatusCode, await response.Content.ReadAsStringAsync());
+            Assert.Equal(x.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + ",20.5", await Coordinates());
+        }
+    }
+
+    private static bool Cached(Layer layer)
+    {
+        using var cache = LanriDor.CacheRepository.CacheRepositoryFactory.GetCacheRepository(layer);
+        cache.OpenConnection();
+        return cache.All.Any();
     }
 
     [Fact]

@@ -138,7 +138,7 @@ namespace LanriDor.Web.Internal.B3DMProvider
             // Initialize the library handle
             if (dllPointer == IntPtr.Zero)
             {
-                dllPointer = dlopen("libprjplg.so", RTLD_NOW);
+                dllPointer = new SFSDataAdapters.DllLoadUtilsLinux().LoadLibrary("libprjplg.so");
                 if (dllPointer == IntPtr.Zero)
                 {
                     throw new Exception($"Failed to load library: {Marshal.PtrToStringAnsi(dlerror())}");
