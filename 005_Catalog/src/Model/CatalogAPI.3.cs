@@ -278,9 +278,10 @@ namespace Catalog.Model
 
             using (var session = _CatalogDB.CurrentDatabaseContext.SessionFactory.OpenStatelessSession())
             {
+                // The lat/lon information is a component of the item: NHibernate reads its members by a
+                // dotted path, as IsLayersLatLonUpdateRequired does (an alias of a component names no table).
                 sameLS_srs = new List<SpatialItem>(DetachedCriteria.For<SpatialItem>()
-                            .CreateAlias("LatLonGeoInformation", "latlongi", NHibernate.SqlCommand.JoinType.InnerJoin)
-                            .Add(Restrictions.IsNull("latlongi.ProjectionSource"))
+                            .Add(Restrictions.IsNull("LatLonGeoInformation.ProjectionSource"))
                             .GetExecutableCriteria(session).List<SpatialItem>());
             }
             // Each layer receives the shared WGS84 reference, and that reference is queued so it

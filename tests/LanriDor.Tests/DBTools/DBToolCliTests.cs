@@ -131,6 +131,8 @@ public class DBToolCliTests
         if (target == null) return;
         Ok(Run("-a", "create", "-t", source, "-r", "latest"));
         FillCatalog(source);
+        // A statistics row as the server writes it (IsPublicProject 0 or 1).
+        Scalar(source, DBSchema.SGStatistics, "INSERT INTO data (LayerId, ExecutionDt, ServiceType, UserId, IsPublicProject, TotalSize, TotalRequests) VALUES (5, '2024-05-01 10:00:00', 1, 1, 1, 100, 2)");
         Ok(Run("-a", "drop", "-t", target));
 
         Ok(Run("-a", "migrate", "-s", source, "-t", target));
@@ -144,6 +146,7 @@ public class DBToolCliTests
             Assert.Equal("[1]", Scalar(uri, DBSchema.Catalog, "SELECT AllowedUsersEditAccess FROM spatialitems WHERE Id = 5"));
             Assert.Equal(1L, Convert.ToInt64(Scalar(uri, DBSchema.Catalog, "SELECT COUNT(*) FROM filerepository")));
             Assert.Equal(0L, Convert.ToInt64(Scalar(uri, DBSchema.Catalog, "SELECT COUNT(*) FROM layeraccesses")));
+            Assert.Equal(1L, Convert.ToInt64(Scalar(uri, DBSchema.SGStatistics, "SELECT IsPublicProject FROM data WHERE LayerId = 5")));
         }
         if (engine != "sqlite") Ok(Run("-a", "drop", "-t", target));
     }
