@@ -73,7 +73,7 @@ public class WebServerTests
         var sharedDataPath = Directory.CreateTempSubdirectory("lanridor-web-").FullName;
 
         var answer = await FirstRequest(sharedDataPath);
-        Assert.True((HttpStatusCode.InternalServerError, new LicenseException().Message) == answer, answer.Text[Math.Max(0, answer.Text.Length - 1500)..]);
+        Assert.Equal((HttpStatusCode.InternalServerError, new LicenseException().Message), answer);
         foreach (var file in new[] { "catalog.db", "messages.db", "sgstatistics.db" })
             Assert.True(File.Exists(Path.Combine(sharedDataPath, file)), file);
     }
@@ -102,7 +102,7 @@ public class WebServerTests
         Scalar("INSERT INTO SpatialItems (Id, Name, Type, UserId, SourceProjection) VALUES (5, 'roads', 'FeaturePoint', 3, 7)");
 
         var answer = await FirstRequest(sharedDataPath);
-        Assert.True((HttpStatusCode.InternalServerError, new LicenseException().Message) == answer, answer.Text[Math.Max(0, answer.Text.Length - 1500)..]);
+        Assert.Equal((HttpStatusCode.InternalServerError, new LicenseException().Message), answer);
         Assert.Equal("v1.01", Scalar("SELECT Ver FROM Version"));
         Assert.NotNull(Scalar("SELECT LatLonProjection FROM SpatialItems WHERE Id = 5") as long?);
     }
