@@ -31,8 +31,8 @@ internal class FillUsers : ICustomAction
             var userName = readerMgr.GetValue(2);
             var userRol = readerMgr.GetValue(3);
 
-            var statement = $"INSERT INTO {queryText} (Id, SiteId, Username, UserRoleId) VALUES ({id}, {siteId}," +
-                            $" '{userName?.ToString()!.Replace("'", "''")}', {userRol});{Environment.NewLine}";
+            var statement = $"INSERT INTO {queryText} (Id, SiteId, Username, UserRoleId) VALUES ({id}, {(siteId is null or DBNull ? "NULL" : siteId)}," +
+                            $" '{userName?.ToString()!.Replace("'", "''")}', {(userRol is null or DBNull ? "NULL" : userRol)});{Environment.NewLine}";
 
             statements.Add(statement);
         }
