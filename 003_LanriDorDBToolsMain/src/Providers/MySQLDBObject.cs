@@ -39,7 +39,7 @@ namespace LanriDor.DBTools.Main.Providers
             if (uri != null)
                 connStringk += "server=" + uri.Host + "; ";
 
-            if (uri != null)
+            if (uri != null && uri.Port != -1)
                 connStringk += $"port={uri.Port}; ";
 
             if (queryParams != null && queryParams["username"] != null)
