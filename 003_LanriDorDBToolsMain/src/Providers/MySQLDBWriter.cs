@@ -119,10 +119,9 @@ namespace LanriDor.DBTools.Main.Providers
                         var actionStatement = reader["ACTION_STATEMENT"].ToString();
                         var actionTiming = reader["ACTION_TIMING"].ToString();
 
-                        // Any quoting around the trigger body is stripped and doubled quotes are
-                        // collapsed, and a single trailing semicolon is kept so the script runs as
-                        // one statement.
-                        var triggerCreateScript = $"CREATE TRIGGER `{triggerName}` {actionTiming} {eventManipulation} ON `{objectTable}` FOR EACH ROW {actionStatement.Trim('\'').Replace("''", "'")}".Trim(';') + ";";
+                        // The trigger body is used exactly as stored, and a single trailing semicolon
+                        // is kept so the script runs as one statement.
+                        var triggerCreateScript = $"CREATE TRIGGER `{triggerName}` {actionTiming} {eventManipulation} ON `{objectTable}` FOR EACH ROW {actionStatement}".Trim(';') + ";";
                         _TriggerScripts.Add(triggerName, triggerCreateScript);
                     }
                 }
