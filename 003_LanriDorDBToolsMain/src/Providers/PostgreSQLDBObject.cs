@@ -36,7 +36,7 @@ namespace LanriDor.DBTools.Main.Providers
                 dbUri.Scheme = dbType.ToString().ToLower();
                 dbUri.Host = npgsqlConnectionStringBuilder.Host;
                 dbUri.Port = npgsqlConnectionStringBuilder.Port;
-                dbUri.Query = "?Username=" + npgsqlConnectionStringBuilder.Username + "&Password=" + npgsqlConnectionStringBuilder.Password;
+                dbUri.Query = "?Username=" + HttpUtility.UrlEncode(npgsqlConnectionStringBuilder.Username) + "&Password=" + HttpUtility.UrlEncode(npgsqlConnectionStringBuilder.Password);
             }
 
             // ParseQueryString keys match without regard to case, so Username from the branch
@@ -48,7 +48,7 @@ namespace LanriDor.DBTools.Main.Providers
             {
                 cs += $"server={dbUri.Host}" + "; ";
             }
-            if (dbUri != null)
+            if (dbUri != null && dbUri.Port != -1)
             {
                 cs += $"port={dbUri.Port}" + "; ";
             }
@@ -79,6 +79,7 @@ namespace LanriDor.DBTools.Main.Providers
             {
                 ConnectionString = cs;
                 ConnectionStringNoDBParam = cs.Replace(dbNameMatch.Value, "");
+                DBName_ = dbNameMatch.Value.Substring(dbNameMatch.Value.IndexOf('=') + 1).Trim();
             }
         }
         

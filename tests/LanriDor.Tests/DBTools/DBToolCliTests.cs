@@ -117,6 +117,9 @@ public class DBToolCliTests
         var again = Run("-a", "create:catalog", "-t", uri, "-r", "latest");
         Assert.Equal(1, again.Code);
         Assert.Contains("The target Catalog database already exists.", again.Output);
+        // A URI without a port connects to the engine's default port.
+        var portless = engine == "sqlite" ? uri : new UriBuilder(uri) { Port = -1 }.ToString();
+        Assert.Contains("The target Catalog database already exists.", Run("-a", "create:catalog", "-t", portless, "-r", "latest").Output);
 
         Ok(Run("-a", "drop", "-t", uri));
         Assert.False(LanriDor.DBTools.Main.DBToolManager.IsDBExists(DBObject.BuildDBObject(
