@@ -103,9 +103,10 @@ JOIN information_schema.key_column_usage kcu
 JOIN information_schema.referential_constraints rc
     ON tc.constraint_name = rc.constraint_name
     AND tc.constraint_schema = rc.constraint_schema
-JOIN information_schema.constraint_column_usage ccu
+JOIN information_schema.key_column_usage ccu
     ON rc.unique_constraint_name = ccu.constraint_name
-    AND rc.constraint_schema = ccu.constraint_schema
+    AND rc.unique_constraint_schema = ccu.constraint_schema
+    AND ccu.ordinal_position = kcu.position_in_unique_constraint
 WHERE tc.constraint_type = 'FOREIGN KEY'
 GROUP BY
     tc.table_schema,
@@ -320,9 +321,9 @@ WHERE tc.constraint_type = 'FOREIGN KEY';";
 
                         if (result != null && result != DBNull.Value)
                         {
-                            // The cast to Int64 works only when MAX returns a bigint; an integer
-                            // key gives Int32 and the unboxing throws.
-                            using (var cmd = new NpgsqlCommand($"ALTER SEQUENCE {seqExistResult} RESTART WITH {((Int64)result) + 1}", _Connection, _Transaction))
+                            // MAX returns the key column's own type, so it is converted to Int64
+                            // rather than unboxed.
+                            using (var cmd = new NpgsqlCommand($"ALTER SEQUENCE {seqExistResult} RESTART WITH {Convert.ToInt64(result) + 1}", _Connection, _Transaction))
                             {
                                 result = cmd.ExecuteNonQuery();
                             }
