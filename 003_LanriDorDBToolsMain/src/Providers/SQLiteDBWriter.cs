@@ -81,7 +81,7 @@ namespace LanriDor.DBTools.Main.Providers
 
         public void DisableForeignKeys()
         {
-            using (var cmd = new SQLiteCommand("PRAGMA foreign_keys = OFF;", _Connection, _Transaction))
+            using (var cmd = new SQLiteCommand("PRAGMA defer_foreign_keys = ON;", _Connection, _Transaction))
             {
                 cmd.ExecuteNonQuery();
 
