@@ -289,7 +289,7 @@ namespace LanriDor.Web.Controllers
         /// </summary>
         [HttpGet]
         [Route("CheckHealth")]
-        public async void CheckHealth()
+        public async Task CheckHealth()
         {
             var resBody = new
             {
