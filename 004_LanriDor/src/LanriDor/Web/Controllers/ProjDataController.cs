@@ -58,7 +58,7 @@ namespace LanriDor.Web.Controllers
                 }
                 else if (requestedFile.ToLower().EndsWith(".gsb"))
                 {
-                    HttpContext.Response.ContentType = "application/x-\u00ADogc-\u00ADgsbg";
+                    HttpContext.Response.ContentType = "application/x-ogc-gsbg";
                 }
                 var baseProjPath = System.IO.Path.Combine(Environment.CurrentDirectory, "proj");
 
