@@ -240,7 +240,7 @@ namespace LanriDor.Web.Controllers
                 }
                 if (!string.IsNullOrEmpty(subPath))
                 {
-                    filePath = Path.Combine(filePath0, subPath);
+                    filePath = Path.Combine(filePath0, subPath.Replace('/', Path.DirectorySeparatorChar));
                 }
 
 
