@@ -300,6 +300,7 @@ namespace LanriDor.Web.Internal.B3DMProvider
             lock (o_CptDictionaryLocker) {
                 if (DictionaryPointCloude.ContainsKey(dictionaryKey)) { 
                     chachedCpt = DictionaryPointCloude[dictionaryKey];
+                    B3DMWrapper.RestartInactivity(chachedCpt);
                 }
             }
             if (chachedCpt == null)
@@ -359,20 +360,26 @@ namespace LanriDor.Web.Internal.B3DMProvider
                     {
                         DictionaryPointCloude.Add(dictionaryKey, chachedCpt);
                     }
+                    B3DMWrapper.RestartInactivity(chachedCpt);
                 }
             }
-            chachedCpt.InactivityCts?.Cancel();
-            chachedCpt.InactivityCts = new CancellationTokenSource();
-            chachedCpt.InactivityTask = B3DMWrapper.MonitorInactivityAsync(chachedCpt, B3DMWrapper.CloseInactiveResourceTimeout, chachedCpt.InactivityCts.Token);
             
             return chachedCpt;
+        }
+
+        private static void RestartInactivity(DictEntryPointCloud entry) {
+            entry.InactivityCts?.Cancel();
+            entry.InactivityCts = new CancellationTokenSource();
+            entry.InactivityTask = B3DMWrapper.MonitorInactivityAsync(entry, B3DMWrapper.CloseInactiveResourceTimeout, entry.InactivityCts.Token);
         }
 
         private static async Task MonitorInactivityAsync(DictEntryPointCloud entry, int timeoutMs, CancellationToken token) {
             try { 
                 await Task.Delay(timeoutMs, token);
-                if (!token.IsCancellationRequested) { 
-                    B3DMWrapper.PointCloudTimeout(entry);
+                lock (o_CptDictionaryLocker) {
+                    if (!token.IsCancellationRequested) { 
+                        B3DMWrapper.PointCloudTimeout(entry);
+                    }
                 }
             }catch (TaskCanceledException) { }
         }
