@@ -42,11 +42,11 @@ namespace LanriDor.Web.Internal.GraphQLProvider.AutoMappers
                 UserReadEntities = src.LayerAccessesContext != null && src.LayerAccessesContext.Where(x => x.User != null && (int)x.Access.GetAccess() == Constants.READ).Count() > 0 ? src.LayerAccessesContext
                                                                                                                                                                                                      .Where(x => x.User != null && (int)x.Access.GetAccess() == Constants.READ)
                                                                                                                                                                                                      .Select(x => x.User.Id).ToList() : null,
-            }));
+            }))
             // Builds WriteAccess the same way, counting entries whose access is WRITE or
             // READ_WRITE. Each list is null when nothing matches, so callers must tell null apart
             // from an empty list.
-            CreateMap<SpatialItem, LayerDto>(MemberList.Ignore).ForMember(d => d.WriteAccess, opt => opt.MapFrom(src => new WriteAccessDto()
+            .ForMember(d => d.WriteAccess, opt => opt.MapFrom(src => new WriteAccessDto()
             {
                 SiteWriteEntities = src.LayerAccessesContext != null && src.LayerAccessesContext.Where(x => x.Site != null && ((int)x.Access.GetAccess() == Constants.WRITE || (int)x.Access.GetAccess() == Constants.READ_WRITE)).Count() > 0 ? src.LayerAccessesContext
                                                                                                                                                                                                         .Where(x => x.Site != null && ((int)x.Access.GetAccess() == Constants.WRITE || (int)x.Access.GetAccess() == Constants.READ_WRITE))
