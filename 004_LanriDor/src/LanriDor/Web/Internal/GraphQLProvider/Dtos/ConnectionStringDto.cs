@@ -69,6 +69,7 @@ public class ConnectionStringDtoType : HotChocolate.Types.ObjectType<ConnectionS
 
         descriptor
             .Field(c => c.Password)
-            .Description("The password for the connection.");
+            .Description("The password for the connection. Always returned as null.")
+            .Resolve(_ => (object?)null);
     }
 }
