@@ -125,9 +125,10 @@ public class SettingsTEFConfigurationsDto
                 param = CatalogAPI.Instance.GetDefaultTEFConfig(CatalogAPI.Instance.GetDefaultSite());
             }
 
-            // In the create branch the returned settings stay an empty JsonObject, so all script
-            // and login fields come back null.
+            // In the create branch the settings are read from the default TEF config, or stay
+            // empty when none is found.
             string strDefaultSettings = param?.JsonValue?.ToString() ?? "{}";
+            settings = System.Text.Json.JsonSerializer.Deserialize<JsonObject>(strDefaultSettings);
         }
 
         var settingsTefDataDto = new SettingsTefDataDto
