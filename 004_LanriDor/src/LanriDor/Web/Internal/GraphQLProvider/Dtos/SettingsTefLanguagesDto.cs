@@ -17,7 +17,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Dtos
             // Returns full paths, not folder names, and throws if tef/lang is missing under the
             // app base directory.
             dirs = Directory.GetDirectories(langDir);
-            foreach (string dir in dirs) { List.Add(dir, dir); }
+            foreach (string dir in dirs) { string name = Path.GetFileName(dir); List.Add(name, name); }
 
             // Added last, after every language folder.
             List.Add("Custom", Localization.L._("Settings_TefLanguages_CustomOption"));
