@@ -204,7 +204,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider
                 // null, the text itself is stored as the WKT.
                 if (wkt == "") wkt = "-1";
                 catalogItem.SourceGeoInformation.ProjectionSource.WellKnownText = CatalogAPI.GetWktFromEPSG(wkt) ?? wkt;
-                catalogItem.SourceGeoInformation.ProjectionSource.Description = layerInputDto.SourceGeoInformation.ProjectionSource.Description;
+                if (layerInputDto.SourceGeoInformation.ProjectionSource != null)
+                    catalogItem.SourceGeoInformation.ProjectionSource.Description = layerInputDto.SourceGeoInformation.ProjectionSource.Description;
                 catalogItem.SourceGeoInformation.BoundingBox.TopLeftX = layerInputDto.SourceGeoInformation.BoundingBox.TopLeftX;
                 catalogItem.SourceGeoInformation.BoundingBox.TopLeftY = layerInputDto.SourceGeoInformation.BoundingBox.TopLeftY;
                 catalogItem.SourceGeoInformation.BoundingBox.BottomRightX = layerInputDto.SourceGeoInformation.BoundingBox.BottomRightX;
