@@ -347,8 +347,8 @@ namespace Catalog.API
                                         }
 
                                         var importParams = new ImportDefaultParams();
-                                        importParams.PublishLevelRead = datasource.LastReadLevel.GetPublishLevelType();
-                                        importParams.PublishLevelWrite = datasource.LastWriteLevel.GetPublishLevelType();
+                                        importParams.PublishLevelRead = datasource.LastReadLevel?.GetPublishLevelType() ?? PublishLevelType.All;
+                                        importParams.PublishLevelWrite = datasource.LastWriteLevel?.GetPublishLevelType() ?? PublishLevelType.All;
 
                                         // Without a default owner, the imported layers get owner
                                         // ID 0.

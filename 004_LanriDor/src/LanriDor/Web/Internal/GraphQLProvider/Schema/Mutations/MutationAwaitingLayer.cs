@@ -119,8 +119,8 @@ public class MutationAwaitingLayer : ObjectType
             // Apply the data source publish levels to the updated layers
             foreach (SpatialItem sp in layersUpdate)
             {
-                sp.PublishLevelRead.SetType(dataSource.LastReadLevel.GetPublishLevelType());
-                sp.PublishLevelWrite.SetType(dataSource.LastWriteLevel.GetPublishLevelType());
+                sp.PublishLevelRead.SetType(dataSource.LastReadLevel?.GetPublishLevelType() ?? PublishLevelType.All);
+                sp.PublishLevelWrite.SetType(dataSource.LastWriteLevel?.GetPublishLevelType() ?? PublishLevelType.All);
             }
 
             var dataSourceDefaultOwner = CatalogAPI.Instance.GetDataSourceDefaultOwner(dataSource);
