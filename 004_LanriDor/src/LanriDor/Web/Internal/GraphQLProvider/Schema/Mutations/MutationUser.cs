@@ -651,7 +651,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 var existingUser = await ApiUser.GetUserAsync(currentSite.CatalogItem, rcd.userInputDto.Username);
 
                 // error, trying to update a user with higher permission.. In this case, only sysAdmin -> SysAdmin is valid and not sysAdmin -> Admin, which has a lower permission
-                if (existingUser != null && existingUser.Permission.Id > currentUser.Permission.Id)
+                if ((existingUser != null && existingUser.Permission.Id > currentUser.Permission.Id) ||
+                    (rcd.userInputDto.Permission.HasValue && (int)rcd.userInputDto.Permission > currentUser.Permission.Id))
                 {
                     actionResult.SuccessStatus = false;
                     string msg = "Entity_User_InsufficientPermissionToUpdate";
@@ -811,7 +812,8 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                     $"An error occurred while trying to update the user {rcd.userInputDto.Username}. Reason: ";
 
                     // error, trying to update a user with higher permission
-                    if (existingUser != null && existingUser.Permission.Id > currentUser.Permission.Id)
+                    if ((existingUser != null && existingUser.Permission.Id > currentUser.Permission.Id) ||
+                        (rcd.userInputDto.Permission.HasValue && (int)rcd.userInputDto.Permission > currentUser.Permission.Id))
                     {
                         actionResult.SuccessStatus = false;
                         string msg = "Entity_User_InsufficientPermissionToUpdate";
