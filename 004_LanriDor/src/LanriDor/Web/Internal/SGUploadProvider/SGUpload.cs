@@ -240,7 +240,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                     {
                         fileType = "TE_PROJECT_MOBILE";
                     }
-                    if (relativePath.EndsWith(".fly"))
+                    else if (relativePath.EndsWith(".fly"))
                     {
                         fileType = "TE_PROJECT_DESKTOP";
                     }
@@ -306,7 +306,9 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                         if (extractZipAsync)
                         {
                             fileData.ExtractZipInProgress = true;
-                            var t = Task.Run(() => HandleZip(targetFile, fullPath, relativePath, overrideFolder, fileHash, zipRecordSize, user, isZipPartsMode, zipPartsModeStep));
+                            var t = Task.Run(() => HandleZip(targetFile, fullPath, relativePath, overrideFolder, fileHash, zipRecordSize, user, isZipPartsMode, zipPartsModeStep))
+                                .ContinueWith(task => Logger.Error(string.Format(Localization.L._("SGUpload_ExtractZipFailed"), relativePath, Logger.ParseException(task.Exception.GetBaseException())), task.Exception.GetBaseException()),
+                                    TaskContinuationOptions.OnlyOnFaulted);
                         }
                         else
                         {
