@@ -481,9 +481,8 @@ namespace LanriDor.Web.Internal.SLMCProvider
             {
                 string errorMSG = "Error (-2): could not read data - ";
                 errorMSG += " " + ex.Message;
-                // On a failed copy the caller receives this UTF-16 error text as if it were
-                // payload, so the returned length can differ from outBufSize.
-                return System.Text.Encoding.Unicode.GetBytes(errorMSG);
+                // On a failed copy the error text is raised to the caller as an exception.
+                throw new Exception(errorMSG, ex);
             }
             finally
             {
