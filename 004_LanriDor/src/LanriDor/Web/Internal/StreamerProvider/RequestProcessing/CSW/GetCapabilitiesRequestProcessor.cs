@@ -23,7 +23,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
             var requestParameters = new GetCapabilitiesRequestParameters(Context, PostBodyString);
             
             AuthorizedLayers = requestParameters.Layers;
-            if (requestParameters.AcceptVersions.Count > 0) {
+            if (requestParameters.AcceptVersions != null && requestParameters.AcceptVersions.Count > 0) {
                 if (!requestParameters.AcceptVersions.Contains(Version)) {
                     throw new StreamerException(Localization.L._("StreamingCSW_VersionNotSupported"), "VersionNegotiationFailed");
                 }
