@@ -154,7 +154,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
 
             if (catalogQueryNode != null)
             {
-                _catalogQuery = catalogQueryNode.Value;
+                _catalogQuery = catalogQueryNode.InnerText;
             }
             else if (constraintNode != null)
             {
@@ -192,7 +192,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
                 node =>
                 {
                     var propertyField = node.SelectSingleNode("ogc:PropertyName", NSManager).InnerText;
-                    var sortOrder = node.SelectSingleNode("ogc:SortOrder", NSManager).InnerText;
+                    var sortOrder = node.SelectSingleNode("ogc:SortOrder", NSManager)?.InnerText ?? "ASC";
                     SortOrder.Add(mapper[propertyField] + " " + sortOrder.ToLowerInvariant());
                 });
 
