@@ -50,28 +50,33 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
                         {
                             spatialName = "_" + spatialName;
                         }
+                        left = ToFilterValue(left);
+                        spatialName = ToFilterValue(spatialName);
                         appendedSQLFilter = $"(Id = {right} AND (Name like '%{left}%' OR Name like '%{spatialName}%')) OR (Id like '%{right}%' AND (Name like '%{left}%' OR Name like '%{spatialName}%'))";
                     }
                     else
                     {
-                        appendedSQLFilter = $"Id like %{requestParameters.CatalogQuery}% or Name like %{requestParameters.CatalogQuery}% or alias like %{requestParameters.CatalogQuery}%";
+                        string query = ToFilterValue(requestParameters.CatalogQuery);
+                        appendedSQLFilter = $"Id like %{query}% or Name like %{query}% or alias like %{query}%";
                     }
                 }
                 else
                 {
-                    appendedSQLFilter = $"Id like %{requestParameters.CatalogQuery}% or Name like %{requestParameters.CatalogQuery}% or alias like %{requestParameters.CatalogQuery}%";
+                    string query = ToFilterValue(requestParameters.CatalogQuery);
+                    appendedSQLFilter = $"Id like %{query}% or Name like %{query}% or alias like %{query}%";
                 }
 
                 if (requestParameters.RequestedTypes != null && requestParameters.RequestedTypes.Trim() != "")
                 {
-                    var types = requestParameters.RequestedTypes.Split(new char[] {'|'}, StringSplitOptions.RemoveEmptyEntries);
+                    var types = requestParameters.RequestedTypes.Split(new char[] {'|'}, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(x => x.Trim()).Where(x => Regex.IsMatch(x, "^[A-Za-z0-9_]+$"));
                     var typeFilter = string.Join(" OR ", types.Select(x => "Type = " + x));
                     appendedSQLFilter = "(" + typeFilter + ") AND (" + appendedSQLFilter + ")";
                 }
 
                 if (requestParameters.RequestedTag != null && requestParameters.RequestedTag.Trim() != "")
                 {
-                    appendedSQLFilter = "(Tags = " +  requestParameters.RequestedTag.Trim()  + ") AND (" + appendedSQLFilter + ")";
+                    appendedSQLFilter = "(Tags = " +  ToFilterValue(requestParameters.RequestedTag.Trim())  + ") AND (" + appendedSQLFilter + ")";
                 }
                 
                 var currentSite = SFSSettings.Instance.GetCurrentServerSite(Context);
@@ -102,6 +107,15 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.CSW
                         throw new Exception("not handle this type of request: OutputFormat=" + requestParameters.OutputFormat.ToString());
                 }
             }
+        }
+
+        /// <summary>
+        /// The catalog filter is split at " and " and " or " and at brackets, even inside quotes, so
+        /// a client's text is kept to one value: spaces, brackets, quotes and operators become %.
+        /// </summary>
+        private static string ToFilterValue(string value)
+        {
+            return Regex.Replace(value ?? string.Empty, @"[\s()'""=<>*!]+", "%");
         }
 
         private List<SpatialItem> AuthenticateRequest(List<SpatialItem> inputItems)
