@@ -70,14 +70,15 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
                 return false;
             }
 
-            // On Linux the stored UTC value is converted to local time before it is formatted and
-            // compared.
+            // The header is formatted from the stored UTC value. On Linux that value is then
+            // converted to local time before it is compared.
+            var lastModifiedHeader = contentModified.ToString("R");
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 contentModified = contentModified.ToLocalTime();
             }
 
-            Context.Response.Headers.Add("Last-Modified", contentModified.ToString("R"));
+            Context.Response.Headers.Add("Last-Modified", lastModifiedHeader);
 
             bool isClientCached = RequestIsValidOnClient(contentModified);
             if (isClientCached)
