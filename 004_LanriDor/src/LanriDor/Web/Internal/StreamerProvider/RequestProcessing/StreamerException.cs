@@ -76,7 +76,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing
                                         <Exception exceptionCode='{1}' locator='{2}'>
                                             <ExceptionText><![CDATA[{0}]]></ExceptionText>
                                         </Exception>
-                                    </ExceptionReport>", Message, OGCCode, Locator);
+                                    </ExceptionReport>", Message.Replace("]]>", "]]]]><![CDATA[>"), OGCCode, Locator);
         }
 
         /// <summary>

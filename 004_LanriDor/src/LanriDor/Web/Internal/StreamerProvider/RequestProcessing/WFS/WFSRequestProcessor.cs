@@ -37,7 +37,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                                             <![CDATA[{0}]]>
                                         </ServiceException>
                                     </ServiceExceptionReport>",
-                                        ex.Message, ex.OGCCode, ex.Locator);
+                                        ex.Message.Replace("]]>", "]]]]><![CDATA[>"), ex.OGCCode, ex.Locator);
                 await Context.Response.WriteAsync(output);
                 return;
             }

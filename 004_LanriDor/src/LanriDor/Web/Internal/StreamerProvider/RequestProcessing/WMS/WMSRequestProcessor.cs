@@ -55,7 +55,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
                                         <ServiceException code='{1}'>
                                             <![CDATA[{0}]]>
                                         </ServiceException>
-                                    </ServiceExceptionReport>", ex.Message, ex.OGCCode);
+                                    </ServiceExceptionReport>", ex.Message.Replace("]]>", "]]]]><![CDATA[>"), ex.OGCCode);
                 }
                 await Context.Response.WriteAsync(result);
             }
