@@ -188,6 +188,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
 					{
 						return BuildQueryResponseFromDatasource(query);
 					}
+					if (data == null)
+					{
+						return QueryResponse.Empty;
+					}
 				}
 				return BuildQueryResponseFromDataBlocks(query, data);
 			}
@@ -322,7 +326,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
 						{
 							if (feature.BoundingBox == null || query.BoundingBox.IsIntersect(feature.BoundingBox))
 							{
-								added[feature.FeatureId] = true;
+								added[feature.FeatureId ?? string.Empty] = true;
 								response.Data.Append(blockCacheData.Xml.Substring(feature.Offset, feature.Length));
 								response.FeatureCount++;
 								// Stops once the number of distinct ids reaches MaxFeatures.
