@@ -44,7 +44,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                         using (FileStream reader = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             Lock l = (Lock)_serializer.Deserialize(reader);
-                            _locksByGuid[l.Id] = l;
+                            lock (_locksByGuid)
+                            {
+                                _locksByGuid[l.Id] = l;
+                            }
                         }
                     }
                     catch (Exception)
@@ -98,7 +101,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                 // file this call did not create.
                 acquiredLocks.Add(filePath);
             }
-            _locksByGuid[@lock.Id] = @lock;
+            lock (_locksByGuid)
+            {
+                _locksByGuid[@lock.Id] = @lock;
+            }
             return @lock.Id;
         }
 
@@ -142,7 +148,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                     Lock @lock = (Lock)_serializer.Deserialize(reader);
                     // The index is refreshed from disk, so locks taken after startup become known
                     // here.
-                    _locksByGuid[@lock.Id] = @lock;
+                    lock (_locksByGuid)
+                    {
+                        _locksByGuid[@lock.Id] = @lock;
+                    }
                     return @lock.Id == lockId;
                 }
             }
@@ -165,6 +174,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                     Lock @lock = (Lock)_serializer.Deserialize(reader);
                     return true;
                 }
+            }
+            catch (IOException)
+            {
+                return File.Exists(LockFileName(layer));
             }
             catch
             {
@@ -193,15 +206,19 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
         /// </summary>
         public void ReleaseLock(Guid lockId)
         {
-            if (!_locksByGuid.ContainsKey(lockId))
+            Lock @lock;
+            lock (_locksByGuid)
             {
-                LoadLocks();
+                if (!_locksByGuid.ContainsKey(lockId))
+                {
+                    LoadLocks();
+                }
+                if (!_locksByGuid.ContainsKey(lockId))
+                {
+                    throw new StreamerException(String.Format(CultureInfo.CurrentCulture, Localization.L._("LockManager_LockDoesNotExists"), lockId));
+                }
+                @lock = _locksByGuid[lockId];
             }
-            if (!_locksByGuid.ContainsKey(lockId))
-            {
-                throw new StreamerException(String.Format(CultureInfo.CurrentCulture, Localization.L._("LockManager_LockDoesNotExists"), lockId));
-            }
-            Lock @lock = _locksByGuid[lockId];
 
             foreach (string layerName in @lock.Layers)
             {
@@ -224,7 +241,10 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                 {
                 }
             }
-            _locksByGuid.Remove(lockId);
+            lock (_locksByGuid)
+            {
+                _locksByGuid.Remove(lockId);
+            }
         }
 
         private static string LockFileName(Layer layer)
