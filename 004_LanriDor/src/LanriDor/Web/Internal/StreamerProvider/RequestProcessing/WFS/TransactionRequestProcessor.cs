@@ -45,6 +45,9 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
             // First() throw here, before any transaction starts.
             ConcurrentUsersManager.SessionCheckin(Context, AuthorizedLayers.First().CatalogItem);
 
+            bool lockAcquired = _requestParameters.LockId == Guid.Empty;
+            ValidateLock();
+
             try
             {
                 // Connections are opened for every layer before any operation runs, so all changes
@@ -87,6 +90,13 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                 {
                 }
                 throw;
+            }
+            finally
+            {
+                if (lockAcquired)
+                {
+                    ReleaseLock();
+                }
             }
 
             await System.Threading.Tasks.Task.CompletedTask;
@@ -173,8 +183,8 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
         {
             foreach (IWFSDataProviderTransactional dataAdapter in _dataAdapters.Values)
             {
-                dataAdapter.RollbackTransaction();
-                dataAdapter.CloseConnection();
+                try { dataAdapter.RollbackTransaction(); } catch { }
+                try { dataAdapter.CloseConnection(); } catch { }
             }
         }
 
