@@ -76,7 +76,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
                 // never clears cached tiles.
                 InvalidateCaches();
 
-                _response.Render(Version);
+                await _response.Render(Version);
             }
             catch (Exception)
             {

@@ -79,19 +79,19 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WFS
         public Dictionary<string, List<string>> InsertedIds { get; private set; }
 
         /// <summary>
-        /// Any version other than 1.0.0 falls through to the 1.1.0 layout. The render tasks are not
-        /// awaited here, so the response write can still be running when this method returns.
+        /// Any version other than 1.0.0 falls through to the 1.1.0 layout. The returned task ends
+        /// when the response is written.
         /// </summary>
-        public void Render(Version version)
+        public Task Render(Version version)
         {
             Context.Response.ContentType = "text/xml";
             if (version == WFSRequestProcessor.Version_1_0_0)
             {
-                RenderV100();
+                return RenderV100();
             }
             else
             {
-                RenderV110();
+                return RenderV110();
             }
         }
 
