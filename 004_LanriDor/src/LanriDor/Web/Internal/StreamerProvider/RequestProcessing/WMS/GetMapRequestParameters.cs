@@ -42,18 +42,27 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMS
         {
             Width = ValueOrDefaultFromQueryString("width", 255,
                 s => int.Parse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture));
-            // A size of 2049 is clamped to 2048. Other values, including larger ones, are not
-            // changed here.
-            if (Width == 2049)
+            // A size above the larger of 2048 and the WMS maximum image size is clamped to it. A
+            // size of zero or less throws.
+            int maxSize = Math.Max(SFSSettings.Instance.WMSMaximumImageSize, 2048);
+            if (Width > maxSize)
             {
-                Width = 2048;
+                Width = maxSize;
+            }
+            else if (Width <= 0)
+            {
+                throw new ArgumentOutOfRangeException("width");
             }
 
             Height = ValueOrDefaultFromQueryString("height", 255,
                 s => int.Parse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture));
-            if (Height == 2049)
+            if (Height > maxSize)
             {
-                Height = 2048;
+                Height = maxSize;
+            }
+            else if (Height <= 0)
+            {
+                throw new ArgumentOutOfRangeException("height");
             }
 
             Transparent = ValueOrDefaultFromQueryString("transparent", false, s => bool.Parse(s));
