@@ -138,7 +138,7 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMTS
                 {
                     // Lat/lon extents are clamped to the world range; y2 is the lower edge and y1
                     // the upper edge in this bounding box.
-                    wsg84BoundingBox += string.Format(@"
+                    wsg84BoundingBox += string.Format(CultureInfo.InvariantCulture, @"
     <ows:WGS84BoundingBox>
         <ows:LowerCorner>{0} {1}</ows:LowerCorner>
         <ows:UpperCorner>{2} {3}</ows:UpperCorner>
@@ -156,13 +156,13 @@ namespace LanriDor.Web.Internal.StreamerProvider.RequestProcessing.WMTS
                     // x, except to arcgis clients.
                     if (UIBase.Projection.IsCoordinatesReversedInCrsUnits(layerCrs) && !isArcgis)
                     {
-                        wsg84BoundingBox += string.Format(boundingBoxTemplate,
-                            layer.BoundingBox.y1, layer.BoundingBox.x2, layer.BoundingBox.y2, layer.BoundingBox.x1,
+                        wsg84BoundingBox += string.Format(CultureInfo.InvariantCulture, boundingBoxTemplate,
+                            layer.BoundingBox.y2, layer.BoundingBox.x1, layer.BoundingBox.y1, layer.BoundingBox.x2,
                             layerCrs);
                     }
                     else
                     {
-                        wsg84BoundingBox += string.Format(boundingBoxTemplate,
+                        wsg84BoundingBox += string.Format(CultureInfo.InvariantCulture, boundingBoxTemplate,
                             layer.BoundingBox.x1, layer.BoundingBox.y2, layer.BoundingBox.x2, layer.BoundingBox.y1,
                             layerCrs);
                     }
