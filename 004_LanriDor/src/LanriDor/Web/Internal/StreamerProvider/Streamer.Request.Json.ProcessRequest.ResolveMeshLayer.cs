@@ -110,7 +110,7 @@ namespace LanriDor.Web.Internal.StreamerProvider
                     }
                     else
                     {
-                        ret.LatLonBoundingBox = new LayerBlock(-180, 90, -90, 180, true);
+                        ret.LatLonBoundingBox = new LayerBlock(-180, 90, 180, -90, true);
                     }
                 }
                 ret.SourceDescription = DA.GetSourceDescription();
