@@ -20,19 +20,26 @@ namespace LanriDor.Web.SGCustomMiddlewares
             using (var memoryStream = new MemoryStream())
             {
                 context.Response.Body = memoryStream; // Redirect response stream
-                await _next(context); // Process request
-                /*
-                   Content-Length header short fix.
-                   https://github.com/dotnet/aspnetcore/issues/45410
-                   https://github.com/dotnet/aspnetcore/issues/45410#issuecomment-1495168506
-                */
-                if (context.Response.Body.Length > 0)
+                try
                 {
-                    context.Response.ContentLength = memoryStream.Length;
-                    memoryStream.Seek(0, SeekOrigin.Begin);
-                    await memoryStream.CopyToAsync(originalBodyStream);
+                    await _next(context); // Process request
+                    /*
+                       Content-Length header short fix.
+                       https://github.com/dotnet/aspnetcore/issues/45410
+                       https://github.com/dotnet/aspnetcore/issues/45410#issuecomment-1495168506
+                    */
+                    if (context.Response.Body.Length > 0)
+                    {
+                        context.Response.ContentLength = memoryStream.Length;
+                        memoryStream.Seek(0, SeekOrigin.Begin);
+                        await memoryStream.CopyToAsync(originalBodyStream);
+                        context.Response.Body = originalBodyStream;
+                        await context.Response.CompleteAsync();
+                    }
+                }
+                finally
+                {
                     context.Response.Body = originalBodyStream;
-                    await context.Response.CompleteAsync();
                 }
             }
         }
