@@ -470,7 +470,7 @@ namespace LanriDor.Web.SGCustomMiddlewares
 
             if (!TestConnectionToDB())
             {
-              context.Request.Path = new PathString("DBConnectionError");
+              context.Request.Path = new PathString("/DBConnectionError");
               return false;
             }
           }
