@@ -124,7 +124,7 @@ SELECT MAX(Ver) FROM Version;
             string port = new Uri(Microsoft.AspNetCore.Http.Extensions.UriHelper.GetDisplayUrl(context.Request)).Port.ToString();
 
             context.Response.ContentType = "application/json";
-            await context.Response.WriteAsJsonAsync(
+            await context.Response.WriteAsync(
                 JsonConvert.SerializeObject(
                     new { a = 1, b = "SG", c = Convert.ToInt32(context.Request.Scheme == Uri.UriSchemeHttps).ToString(), d = port }
                     )
