@@ -17,8 +17,8 @@ namespace LanriDor.Web
         }
 
         /// <summary>
-        /// Types that System.Type.GetType can't resolve from the metadata key, such as those living
-        /// in other assemblies, are skipped without warning.
+        /// Types that can't be resolved from the metadata key in any loaded assembly are skipped
+        /// without warning.
         /// </summary>
         private void InitializeTableMappings(ISessionFactory sessionFactory)
         {
@@ -31,7 +31,7 @@ namespace LanriDor.Web
                 if (classMetadata != null)
                 {
                     // Get the Type by its fully qualified name
-                    Type type = System.Type.GetType(meta.Key);
+                    Type type = System.Type.GetType(meta.Key) ?? FindType(meta.Key);
                     if (type != null)
                     {
                         // Check if it is an entity persister
@@ -44,6 +44,19 @@ namespace LanriDor.Web
                     }
                 }
             }
+        }
+
+        private static Type FindType(string typeName)
+        {
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type found = assembly.GetType(typeName);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
         }
 
         /// <summary>
