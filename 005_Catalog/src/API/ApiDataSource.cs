@@ -202,7 +202,7 @@ public static class ApiDataSource
     /// Asynchronously updates the default owner for all data sources associated with the specified current owner,
     /// assigning them to a new owner.
     /// </summary>
-    /// <remarks>Default owner records of the current owner are reassigned to the new owner and then removed.
+    /// <remarks>Default owner records of the current owner are reassigned to the new owner, or removed when the new owner is null.
     /// If the new owner is null, automatic scanning is turned off for the affected data sources.</remarks>
     /// <param name="currentOwner">The catalog user whose data sources will be updated. All data sources currently owned by this user will be
     /// reassigned.</param>
@@ -226,7 +226,7 @@ public static class ApiDataSource
             // The data source is added to the update list only when ownership is cleared, so it
             // can switch off AutoScan. When a new owner is given, the data source rows are not
             // saved at all. Only the Owner set on the default-owner records changes, and those
-            // records are then removed.
+            // records are then saved.
             if (newOwner == null)
             {
                 item._DataSource.AutoScan = false;
@@ -236,9 +236,12 @@ public static class ApiDataSource
 
         await UpdateDataSourceAsync(items);
 
-        // The default-owner records are removed after the data source update. With a non-null
-        // newOwner, the Owner assigned above is therefore dropped together with the records.
-        await CatalogAPI._CatalogDB.RemoveItemsAsync(dsDefaultOwners);
+        // The default-owner records are written after the data source update. With a non-null
+        // newOwner they are saved with the Owner assigned above; otherwise they are removed.
+        if (newOwner == null)
+            await CatalogAPI._CatalogDB.RemoveItemsAsync(dsDefaultOwners);
+        else
+            await CatalogAPI._CatalogDB.UpdateItemsAsync(dsDefaultOwners);
     }
 
 
