@@ -139,7 +139,7 @@ namespace Catalog.API
                 // the constant -1.
                 var results = productDataSourcesQuery.List<object[]>();
                 return results
-                    .Select(row => Tuple.Create((long?)row[0], (string)row[1]))
+                    .Select(row => Tuple.Create(row[0] == null ? (long?)null : Convert.ToInt64(row[0]), (string)row[1]))
                     .ToList();
             }
             else
