@@ -51,8 +51,8 @@ namespace Catalog.API
         }
 
         /// <summary>
-        /// Matches ProjectVersionings by its own Id against the spatial item Ids, not through a
-        /// foreign key. A null list throws in Select before the empty check is reached.
+        /// Matches ProjectVersionings through the linked CatalogItem Id against the spatial item Ids.
+        /// A null list throws in Select before the empty check is reached.
         /// </summary>
         public static async Task<List<Model.ProjectVersionings>> GetVersionsAsync(List<Model.SpatialItem> spatialItems)
         {
@@ -82,7 +82,8 @@ namespace Catalog.API
 
                     // Retrieve the relevant project versionings for this chunk
                     var chunkProjectVersionings = await DetachedCriteria.For<Model.ProjectVersionings>()
-                        .Add(Restrictions.In("Id", chunkIds.ToArray())) // Get item versions for this chunk
+                        .CreateAlias("CatalogItem", "ci", NHibernate.SqlCommand.JoinType.InnerJoin)
+                        .Add(Restrictions.In("ci.Id", chunkIds.ToArray())) // Get item versions for this chunk
                         .GetExecutableCriteria(session)
                         .ListAsync<Model.ProjectVersionings>();
 

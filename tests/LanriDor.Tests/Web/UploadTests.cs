@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using Catalog;
+using Catalog.API;
 using Catalog.Model;
 using LanriDor.Settings;
 using LanriDor.Tests.Core;
@@ -107,6 +108,9 @@ public class UploadTests
         var version = (await server.Data("query($id: Long!) { ProjectVersions(layerId: $id, timeOffset: 120) { id spatialItemId createdAtOffset } }", new { id = layer.Id })).GetProperty("ProjectVersions").EnumerateArray().Single();
         Assert.Equal((stored.Id, layer.Id, stored.CreatedAt.ToUniversalTime().AddHours(2).ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)),
             (version.GetProperty("id").GetInt64(), version.GetProperty("spatialItemId").GetInt64(), version.GetProperty("createdAtOffset").GetString()));
+
+        // The layer's versions are found through the layer.
+        Assert.Equal(stored.Id, Assert.Single(await ApiSettings.GetVersionsAsync(new() { layer })).Id);
     }
 
     [Fact]
