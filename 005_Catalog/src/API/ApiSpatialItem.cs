@@ -656,9 +656,9 @@ namespace Catalog.API
                 layer.IsDeleted = true;
                 layer.DeletedAt = DateTime.UtcNow;
 
-                // Aliases are fetched for the whole site on each pass. The Contains check below
+                // Only this layer's own aliases are taken on each pass. The Contains check below
                 // keeps them from being added twice to the save list.
-                var aliases = await ApiLayerAlias.GetAliasesAsync(siteId);
+                var aliases = new List<LayerAlias> { layer.Alias1, layer.Alias2 }.Where(x => x != null).ToList();
                 aliases?.ForEach(x => x.IsDeleted = true);
 
                 aliases = aliases.Where(x => !listAliases.Contains(x)).ToList();
@@ -808,7 +808,7 @@ namespace Catalog.API
                     bool deleteSucceed = true;
 
                     var resourceFolderItems = await ApiFileRepository.GetResourceFolderItemsAsync(layer.Id);
-                    if (resourceFolderItems.All(x => layers.Exists(y => y.Id == x.Id)))
+                    if (resourceFolderItems.All(x => listSpatialItems.Exists(y => y.Id == x.Id)))
                     {
                         var filesRepos = await ApiFileRepository.GetFileRepositoryByCatalogAsync(layer.Id);
 
@@ -840,8 +840,12 @@ namespace Catalog.API
             }
 
             {
-                // Project versions tied to the files go first, then the file rows, so no version
-                // row is left pointing at a removed file.
+                // The layers' project versions go first, then those tied to the files, then the
+                // file rows, so no version row is left pointing at a removed file. Folder items can
+                // add the same files that a layer already added, so each file is removed once.
+                await CatalogAPI._CatalogDB.RemoveItemsAsync(listProjectVersionings);
+
+                listFiles = listFiles.GroupBy(x => x.Id).Select(y => y.First()).ToList();
                 var listFileIds = listFiles.Select(x => x.Id).ToList();
 
                 if (listFileIds.Any())
@@ -853,8 +857,6 @@ namespace Catalog.API
                 {
                     await CatalogAPI._CatalogDB.RemoveItemsAsync(listFiles);
                 }
-
-                await CatalogAPI._CatalogDB.RemoveItemsAsync(listProjectVersionings);
             }
 
             {
@@ -1127,8 +1129,8 @@ namespace Catalog.API
                     var junction = Restrictions.Conjunction()
                         .Add(Restrictions.Gt("LatLonGeoInformation.BoundingBox.BottomRightX", minx))
                         .Add(Restrictions.Lt("LatLonGeoInformation.BoundingBox.TopLeftX", minx + width))
-                        .Add(Restrictions.Gt("LatLonGeoInformation.BoundingBox.BottomRightY", miny))
-                        .Add(Restrictions.Lt("LatLonGeoInformation.BoundingBox.TopLeftY", miny + height));
+                        .Add(Restrictions.Lt("LatLonGeoInformation.BoundingBox.BottomRightY", miny + height))
+                        .Add(Restrictions.Gt("LatLonGeoInformation.BoundingBox.TopLeftY", miny));
                     fetchCriteria = fetchCriteria.Add(junction);
                     countCriteria = countCriteria.Add(junction);
                 }

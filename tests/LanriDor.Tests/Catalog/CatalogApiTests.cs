@@ -157,6 +157,8 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         var read = await ApiSpatialItem.GetLayerAsync(site.Id, layer.Id);
         Assert.Equal(SpatialItemType.FeaturePoint, read.Type);
         Assert.Equal(user.Id, read.ItemUser.Id);
+        // A box search finds the layer whose box overlaps the searched box.
+        Assert.Contains((await ApiSpatialItem.GetLayersAsync<SpatialItem>(site, searchString: "bbox=11,20.5,13,25,intersect")).items, x => x.Id == layer.Id);
 
         read.Description = "towns";
         await ApiSpatialItem.UpdateLayersAsync(new List<SpatialItem> { read });
