@@ -200,7 +200,7 @@ namespace Catalog.API
             {
                 Name = "DefaultKml",
                 Site = catalogSite,
-                XmlValue = defaultTe4WConfig.XmlValue,
+                XmlValue = defaultTe4WConfig?.XmlValue,
                 IsBaseConfig = true,
             };
             await CatalogAPI._CatalogDB.AddItemsAsync<TE4WConfigFile>(new List<TE4WConfigFile> { te4WConfigFile });
@@ -260,7 +260,7 @@ namespace Catalog.API
                 return foundTE4W;
             }
 
-            return configs.Count > 1 ? configs.First() : null;
+            return configs.Count > 0 ? configs.First() : null;
 
 
         }
@@ -289,7 +289,7 @@ namespace Catalog.API
                 return foundTE4W;
             }
 
-            return configs.Count() > 1 ? configs.First() : null;
+            return configs.Count() > 0 ? configs.First() : null;
         }
 
         public static async Task UpdateSiteAsync(CatalogSite site)
@@ -459,6 +459,11 @@ namespace Catalog.API
                     // removed, so parent folders can be checked against the complete sets.
                     await ApiFileRepository.CheckParentDeleted(listAll, listFiles, readyToDeleteLayers, listCheckParent);
 
+                    if (listProjectVersionings.Any())
+                    {
+                        await CatalogAPI._CatalogDB.RemoveItemsAsync<ProjectVersionings>(listProjectVersionings);
+                    }
+
                     //remove project versioning
                     List<long> idsFile = listFiles.Select(x => x.Id).ToList();
                     if (idsFile.Any())
@@ -472,11 +477,6 @@ namespace Catalog.API
                     if (listFiles.Any())
                     {
                         await CatalogAPI._CatalogDB.RemoveItemsAsync<FileRepository>(listFiles);
-                    }
-
-                    if (listProjectVersionings.Any())
-                    {
-                        await CatalogAPI._CatalogDB.RemoveItemsAsync<ProjectVersionings>(listProjectVersionings);
                     }
 
                     if (listLayerAccesses.Any())
