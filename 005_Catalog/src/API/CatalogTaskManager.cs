@@ -268,7 +268,13 @@ namespace Catalog.API
                                             // source leaves m_ActiveTasks and keep-alive stops
                                             // refreshing its task.
                                             if (!IsDirectoryModified(datasource))
+                                            {
+                                                lock (((System.Collections.ICollection)m_ActiveTasks).SyncRoot)
+                                                {
+                                                    m_ActiveTasks.Remove(datasource.Id);
+                                                }
                                                 continue;
+                                            }
 
                                         }
                                     }
