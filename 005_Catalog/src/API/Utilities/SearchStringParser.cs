@@ -10,7 +10,7 @@ namespace Catalog.API.Utilities
     public class SearchStringParser
     {
         //Default operators
-        private readonly string[] _ComparisonOperators = new[] { "=", "!=", ">", ">=", "<", "<=", "~", "!~", "IS", "Like" };
+        private readonly string[] _ComparisonOperators = new[] { "=", "!=", ">=", ">", "<=", "<", "~", "!~", "IS", "Like" };
         private readonly string[] _LogicalOperators = new[] { "AND", "OR" };
 
         public SearchStringParser() { }
