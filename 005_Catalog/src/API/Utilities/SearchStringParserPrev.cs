@@ -22,8 +22,8 @@ namespace Catalog.API.Utilities
         /// <returns></returns>
         public static ICriterion ConvertQueryToCriterion(string query, Dictionary<string, FieldDetails> fieldsTranslate = null)
         {
-            // Candidate split points are every whitespace-delimited and/or, tried left to right.
-            var matchesOperators = Regex.Matches(query, @"\s+(?<oper>and|or)\s+", RegexOptions.IgnoreCase);
+            // Candidate split points are every whitespace-delimited and/or outside quotes; each or is tried before any and, left to right.
+            var matchesOperators = Regex.Matches(query, @"\s+(?<oper>and|or)\s+(?=(?:[^'""]*['""][^'""]*['""])*[^'""]*$)", RegexOptions.IgnoreCase);
             if (matchesOperators.Count == 0)//without logical operators
             {
                 return BuildCriterion(query, fieldsTranslate);
@@ -32,7 +32,7 @@ namespace Catalog.API.Utilities
             {
                 // The first split where both sides have balanced brackets wins, so the split
                 // happens outside any bracket group.
-                foreach (Match matchOperator in matchesOperators)
+                foreach (Match matchOperator in matchesOperators.Cast<Match>().OrderBy(m => m.Groups["oper"].Value.ToLower() == "or" ? 0 : 1))
                 {
                     var leftExpr = query.Substring(0, matchOperator.Index);
                     var rightExpr = query.Substring(matchOperator.Index + matchOperator.Length);
@@ -112,8 +112,7 @@ namespace Catalog.API.Utilities
             var field = match.Groups[1].Value.Replace(" ", "");
             var oper = match.Groups[2].Value;
             var realField = field;
-            // Alias lookup uses the lowercased field, but the value parser lookup below uses the
-            // field as typed.
+            // Alias lookup and the value parser lookup below both use the lowercased field.
             if ((fieldsTranslate != null) && fieldsTranslate.ContainsKey(field.ToLower()))
             {
                 realField = fieldsTranslate[field.ToLower()].Value;
@@ -121,9 +120,9 @@ namespace Catalog.API.Utilities
 
             // All quote characters are removed, including any inside the value.
             var val = (object)match.Groups[3].Value.Replace("'", "").Replace("\"", "");
-            if (((fieldsTranslate != null) && fieldsTranslate.ContainsKey(field)) && (fieldsTranslate[field].ValueParserFunction != null))
+            if (((fieldsTranslate != null) && fieldsTranslate.ContainsKey(field.ToLower())) && (fieldsTranslate[field.ToLower()].ValueParserFunction != null))
             {
-                val = fieldsTranslate[field].ValueParserFunction(val);
+                val = fieldsTranslate[field.ToLower()].ValueParserFunction(val);
             }
 
             return BuildICriterion(realField, oper, val);
@@ -196,6 +195,7 @@ namespace Catalog.API.Utilities
                             : Restrictions.Eq(fieldName, val)
                         : Restrictions.Or(Restrictions.Eq("_Alias1.Alias", val).IgnoreCase(),
                             Restrictions.Eq("_Alias2.Alias", val).IgnoreCase());
+                case "<>":
                 case "!=":
                     // Unlike "=", this branch is chosen by the mapped alias paths, not by the
                     // "alias" name.
@@ -291,8 +291,10 @@ namespace Catalog.API.Utilities
                         return Restrictions.Or(Restrictions.Le("_Alias1.Alias", val), Restrictions.Le("_Alias2.Alias", val));
                     }
                 case "is":
-                    // The value is ignored, so "IS anything" always means IS NULL.
-                    return Restrictions.IsNull(fieldName);
+                    // A value of "not null" means IS NOT NULL; any other value means IS NULL.
+                    return string.Equals((val as string)?.Trim(), "not null", StringComparison.OrdinalIgnoreCase)
+                        ? Restrictions.IsNotNull(fieldName)
+                        : Restrictions.IsNull(fieldName);
                 case "like":
                 // The "*" case is reachable only through a caller-supplied operator, because the
                 // built-in regex never produces it.
