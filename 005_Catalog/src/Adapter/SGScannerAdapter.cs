@@ -732,9 +732,18 @@ namespace Catalog.Adapter
           return;
         }
         dataAdapter = new SFSDataAdapterShapeFolder(item.dataSource.ConnPath);
-        string fileName = Path.GetFileNameWithoutExtension(fullPath);
-        LayerInfo info = new LayerInfo(item.RelativePath, fileName);
-        dataAdapter.OpenConnection(info);
+        try
+        {
+          string fileName = Path.GetFileNameWithoutExtension(fullPath);
+          LayerInfo info = new LayerInfo(item.RelativePath, fileName);
+          dataAdapter.OpenConnection(info);
+          dataAdapter.RebuildIndex();
+        }
+        finally
+        {
+          dataAdapter.CloseConnection();
+        }
+        return;
       }
       dataAdapter.RebuildIndex();
     }
@@ -769,7 +778,7 @@ namespace Catalog.Adapter
           sfsDataAdapter = new SFSDataAdapterShapeFolder(dataSource.ConnPath);
           info = new LayerInfo { ID = spatialItem.LayerName, Name = spatialItem.LayerName, FullPath = fullPath };
         }
-        else if ((spatialItem.Type & SpatialItemType.Mesh) == spatialItem.Type)
+        else if ((spatialItem.Type & SpatialItemType.Mesh) == spatialItem.Type && spatialItem.Type != SpatialItemType.Open3DML && spatialItem.Type != SpatialItemType.Mesh3DGS)
         {
           sfsDataAdapter = new SFSDataAdapter3DMLFolder(dataSource.ConnPath);
           var dbAdapter = new Adapter3DML(Adapter3DML.BuildDbDriver(fullPath));
