@@ -178,9 +178,9 @@ namespace Catalog.Adapter
         public bool CheckConnection(CatalogImportParameters importParameters)
         {
             CatalogDataSource cds = importParameters.DataSource;
-            // The database argument is null when no database is configured, otherwise an empty
-            // string.
-            SFSDataAdapterSql oracle = new SFSDataAdapterSql(cds.ConnServer, cds.ConnUsername, cds.ConnPassword, !String.IsNullOrEmpty(cds.ConnDatabase) ? "": null);
+            // The database argument is null when no database is configured, otherwise the
+            // configured database name.
+            SFSDataAdapterSql oracle = new SFSDataAdapterSql(cds.ConnServer, cds.ConnUsername, cds.ConnPassword, !String.IsNullOrEmpty(cds.ConnDatabase) ? cds.ConnDatabase : null);
             return oracle.CheckConnection();
         }
 
