@@ -123,11 +123,15 @@ namespace LanriDor.SFSDataAdapters
             int level = layerBlock.Level;
             double actualGridSize = 0;
             double gridTolerance = 0;
+            double xOffset = 0;
+            double yOffset = 0;
             if (layerBlock.IsLatLon)
             {
-                // Absolute values are compared, so the grid is mirrored around zero on both axes.
+                // Lat/lon grid lines are multiples of the block size from -180/-90.
                 actualGridSize = LatlonWorldSize / (1 << level);
                 gridTolerance = LatlonGridTolerance;
+                xOffset = 180;
+                yOffset = 90;
             }
             else
             {
@@ -138,10 +142,10 @@ namespace LanriDor.SFSDataAdapters
             }
 
             return
-                Math.Abs(Math.Round(Math.Abs(layerBlock.x1) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.x1)) < gridTolerance &&
-                Math.Abs(Math.Round(Math.Abs(layerBlock.y1) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.y1)) < gridTolerance &&
-                Math.Abs(Math.Round(Math.Abs(layerBlock.x2) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.x2)) < gridTolerance &&
-                Math.Abs(Math.Round(Math.Abs(layerBlock.y2) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.y2)) < gridTolerance;
+                Math.Abs(Math.Round(Math.Abs(layerBlock.x1 + xOffset) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.x1 + xOffset)) < gridTolerance &&
+                Math.Abs(Math.Round(Math.Abs(layerBlock.y1 + yOffset) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.y1 + yOffset)) < gridTolerance &&
+                Math.Abs(Math.Round(Math.Abs(layerBlock.x2 + xOffset) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.x2 + xOffset)) < gridTolerance &&
+                Math.Abs(Math.Round(Math.Abs(layerBlock.y2 + yOffset) / actualGridSize) * actualGridSize - Math.Abs(layerBlock.y2 + yOffset)) < gridTolerance;
         }
 
         

@@ -136,12 +136,16 @@ namespace Catalog.Adapter
             int level = layerBlock.Level;
             double blockSize = 0;
             double gridTolerance = 0;
+            double xOffset = 0;
+            double yOffset = 0;
             if (layerBlock.IsLatLon)
             {
-                // Lat/lon grid lines here are multiples of blockSize from 0, not from -180/-90 as
+                // Lat/lon grid lines here are multiples of blockSize from -180/-90, as
                 // in the snapping methods.
                 blockSize = WorldGeometry.LatlonWorldSize / (1 << level);
                 gridTolerance = WorldGeometry.LatlonGridTolerance;
+                xOffset = 180;
+                yOffset = 90;
             }
             else
             {
@@ -151,10 +155,10 @@ namespace Catalog.Adapter
 
             // Each coordinate is compared by absolute value to the nearest multiple of blockSize.
             // Negative and positive grid lines are treated the same.
-            return ((Math.Abs((Math.Round(Math.Abs(layerBlock.x1) / blockSize) * blockSize) - Math.Abs(layerBlock.x1)) < gridTolerance) &&
-                    (Math.Abs((Math.Round(Math.Abs(layerBlock.y1) / blockSize) * blockSize) - Math.Abs(layerBlock.y1)) < gridTolerance) &&
-                    (Math.Abs((Math.Round(Math.Abs(layerBlock.x2) / blockSize) * blockSize) - Math.Abs(layerBlock.x2)) < gridTolerance) &&
-                    (Math.Abs((Math.Round(Math.Abs(layerBlock.y2) / blockSize) * blockSize) - Math.Abs(layerBlock.y2)) < gridTolerance));
+            return ((Math.Abs((Math.Round(Math.Abs(layerBlock.x1 + xOffset) / blockSize) * blockSize) - Math.Abs(layerBlock.x1 + xOffset)) < gridTolerance) &&
+                    (Math.Abs((Math.Round(Math.Abs(layerBlock.y1 + yOffset) / blockSize) * blockSize) - Math.Abs(layerBlock.y1 + yOffset)) < gridTolerance) &&
+                    (Math.Abs((Math.Round(Math.Abs(layerBlock.x2 + xOffset) / blockSize) * blockSize) - Math.Abs(layerBlock.x2 + xOffset)) < gridTolerance) &&
+                    (Math.Abs((Math.Round(Math.Abs(layerBlock.y2 + yOffset) / blockSize) * blockSize) - Math.Abs(layerBlock.y2 + yOffset)) < gridTolerance));
         }
 
         /// <summary>
