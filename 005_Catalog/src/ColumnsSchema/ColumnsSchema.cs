@@ -65,7 +65,7 @@ public class SitesColumnsSchema : ITableSchema<string>
     private readonly Dictionary<string, Type> _columnTypes = new()
     {
         { nameof(CatalogSite.Name), typeof(string) },
-        { "resourceLimits.limitStorageValueMB", typeof(string) },
+        { "resourceLimits.limitStorageValueMB", typeof(long) },
         { "resourceLimits.limitSessionsValue", typeof(long) }
     };
     
