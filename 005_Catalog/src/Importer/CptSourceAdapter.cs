@@ -98,9 +98,9 @@ namespace Catalog.Importer
         {
             get
             {
-                var maxX = startPosition[0] + max[0];
+                var maxY = startPosition[2] + max[2];
                 var minY = startPosition[2] + min[2];
-                return (long)Math.Abs(maxX - minY);
+                return (long)Math.Abs(maxY - minY);
             }
         }
 
@@ -109,8 +109,8 @@ namespace Catalog.Importer
             get
             {
                 var minX = startPosition[0] + min[0];
-                var maxY = startPosition[2] + max[2];
-                return (long)Math.Abs(minX - maxY);
+                var maxX = startPosition[0] + max[0];
+                return (long)Math.Abs(maxX - minX);
             }
         }
 
