@@ -293,6 +293,8 @@ namespace Catalog.Importer
 
                   using (Geometry geom = feature.GetGeometryRef())
                   {
+                     if (geom == null)
+                        continue;
                      wkbGeometryType type = geom.GetGeometryType();
                      switch (type)
                      {
