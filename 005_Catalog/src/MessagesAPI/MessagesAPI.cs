@@ -60,18 +60,16 @@ namespace Catalog.MessagesAPI
                         instance.m_DBManager = new DBManager();
                         instance.m_DBManager.TestDBConnect();
                         instance.InitJobScanner();
+                        _Instance = instance;
                     }
                     catch (Exception e)
                     {
                         // A failure is logged here and not rethrown. Whatever was built, possibly
-                        // null, is cached below, so later calls return it without trying to
-                        // connect again.
+                        // null, is returned but not cached, so a later call tries to connect again.
                         Logger.Error($"Failed to connect messages db", e);
                     }
 
-                    _Instance = instance;
-
-                    return _Instance;
+                    return instance;
                 }
             }
         }
@@ -114,13 +112,12 @@ namespace Catalog.MessagesAPI
                                 
                                 var operationTypesValues = new List<string>();
                                 var operationsValues = new List<string>();
-                                // The enum lookup tables are sent only with the first batch this
-                                // process writes; every later batch passes empty lists.
+                                // The enum lookup tables are sent with each batch until one lookup
+                                // insert succeeds; every later batch passes empty lists.
                                 if (!operationsEnumsInserted)
                                 {
                                     operationTypesValues = Enum.GetValues(typeof(OperationTypeEnum)).Cast<OperationTypeEnum>().Select(x => m_DBManager.GenerateOperationTypesValuesString(x)).ToList();
                                     operationsValues = Enum.GetValues(typeof(OperationEnum)).Cast<OperationEnum>().Select(x => m_DBManager.GenerateOperationsValuesString(x)).ToList();
-                                    operationsEnumsInserted = true;
                                 }
 
                                 // Referenced rows are inserted before the message rows that point
@@ -129,6 +126,7 @@ namespace Catalog.MessagesAPI
                                 var succeeded = m_DBManager.InsertForeignKeysRows(targetSitesDistinct, operatorSitesDistinct, operatorGroupsDistinct, operatorUsersDistinct, operationTypesValues, operationsValues);
                                 if (succeeded)
                                 {
+                                    operationsEnumsInserted = true;
                                     var dataValuesStrings = rows.Select(x => m_DBManager.GenerateDataValuesString(x)).ToList();
 
                                     m_DBManager.InsertDataRows(dataValuesStrings);
