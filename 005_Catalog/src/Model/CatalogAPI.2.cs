@@ -52,7 +52,7 @@ namespace Catalog.Model
             {
                 ret = NHibernate.Criterion.DetachedCriteria.For<CatalogSite>()
                     .SetProjection(NHibernate.Criterion.Projections.Count(NHibernate.Criterion.Projections.Id()))
-                    .GetExecutableCriteria(session).UniqueResult<Int64>();
+                    .GetExecutableCriteria(session).UniqueResult<int>();
             }
             if (ret == 1)
             {
@@ -191,12 +191,11 @@ namespace Catalog.Model
         public bool IsMandatorySite(CatalogSite site)
         {
             //Check the site is not a default site. (IsDefault=true indicates preloaded default site)
-            //find the site
+            //find all sites
             List<CatalogSite> catalogSites = new List<CatalogSite>();
             using (var session = _CatalogDB.CurrentDatabaseContext.SessionFactory.OpenStatelessSession())
             {
                 catalogSites = new List<CatalogSite>(NHibernate.Criterion.DetachedCriteria.For<CatalogSite>()
-                    .Add(NHibernate.Criterion.Restrictions.IdEq(site.Id))
                     .GetExecutableCriteria(session).List<CatalogSite>());
             }
             if (site.IsDefault)
@@ -210,8 +209,7 @@ namespace Catalog.Model
             }
             else
             {
-                GetUsers().Any(x => x.Permission.GetPermissionType() == UserPermissionType.SuperAdmin && x.Site.Id != site.Id);
-                return false;
+                return !GetUsers().Any(x => x.Permission.GetPermissionType() == UserPermissionType.SuperAdmin && x.Site.Id != site.Id);
             }
         }
 
@@ -478,7 +476,7 @@ namespace Catalog.Model
 
             //first remove all the sharing rules
             var layerAccesses = GetLayerAccessesAsync(new List<long>(), null, group.Id, null, true).GetAwaiter().GetResult();
-            RemoveLayersAccessesAsync(layerAccesses);
+            RemoveLayersAccessesAsync(layerAccesses).GetAwaiter().GetResult();
 
             if (group != null)
                 _CatalogDB.RemoveItems(new List<CatalogGroup>() { group });
@@ -618,7 +616,9 @@ namespace Catalog.Model
             }
 
             List<CatalogUser> users = new List<CatalogUser>();
-            NHibernate.Criterion.DetachedCriteria criteria = NHibernate.Criterion.DetachedCriteria.For<CatalogUser>();
+            NHibernate.Criterion.DetachedCriteria criteria = NHibernate.Criterion.DetachedCriteria.For<CatalogUser>()
+                .CreateAlias("Site", "s")
+                .Add(NHibernate.Criterion.Restrictions.Eq("s.Id", site.Id));
 
             if (idx == 1)
             {
@@ -626,7 +626,7 @@ namespace Catalog.Model
                 {
                     criteria = criteria.Add(NHibernate.Criterion.Restrictions.And(
                         NHibernate.Criterion.Restrictions.IsNotNull("String1"),
-                        NHibernate.Criterion.Restrictions.InsensitiveLike("String1", str)));
+                        NHibernate.Criterion.Restrictions.InsensitiveLike("String1", str, NHibernate.Criterion.MatchMode.Anywhere)));
                 } else
                 {
                     criteria = criteria.Add(NHibernate.Criterion.Restrictions.And(
@@ -639,7 +639,7 @@ namespace Catalog.Model
                 {
                     criteria = criteria.Add(NHibernate.Criterion.Restrictions.And(
                         NHibernate.Criterion.Restrictions.IsNotNull("String2"),
-                        NHibernate.Criterion.Restrictions.InsensitiveLike("String2", str)));
+                        NHibernate.Criterion.Restrictions.InsensitiveLike("String2", str, NHibernate.Criterion.MatchMode.Anywhere)));
                 }
                 else
                 {
