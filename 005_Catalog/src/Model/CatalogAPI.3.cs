@@ -546,7 +546,7 @@ namespace Catalog.Model
 
         /// <summary>
         /// Counts SuperAdmins whose group is not this group, and returns true only when that count
-        /// is more than one.
+        /// is zero.
         /// </summary>
         public bool IsGroupContainLastAdmin(CatalogGroup catalogGroup)
         {
@@ -560,7 +560,7 @@ namespace Catalog.Model
                                              .GetExecutableCriteria(session)
                                              .UniqueResult<int>();
 
-                return result > 1;
+                return result == 0;
             }
         }
         #endregion CatalogUser
