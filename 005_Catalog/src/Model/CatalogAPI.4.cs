@@ -315,11 +315,11 @@ namespace Catalog.Model
                     else if (match.Groups[5].Value.ToLower() == "intersect")
                     {
                         // intersect
-                        //  minx< LatLonBottomRightX AND LatLonUpperLeftX < maxx AND miny<LatLonUpperLeftY AND LatLonUpperLeftY<maxy
+                        //  minx< LatLonBottomRightX AND LatLonUpperLeftX < maxx AND miny<LatLonUpperLeftY AND LatLonBottomRightY<maxy
                         finalCriteria = finalCriteria.Add(Restrictions.Conjunction().Add(new NHibernate.Criterion.SQLCriterion(new NHibernate.SqlCommand.SqlString(FormattableString.Invariant($"{ resultx } < LatLonBottomRightX")), new object[0], new NHibernate.Type.IType[0]))
                                                       .Add(new NHibernate.Criterion.SQLCriterion(new NHibernate.SqlCommand.SqlString(FormattableString.Invariant($"LatLonUpperLeftX < { resultx + widthx }")), new object[0], new NHibernate.Type.IType[0]))
                                                       .Add(new NHibernate.Criterion.SQLCriterion(new NHibernate.SqlCommand.SqlString(FormattableString.Invariant($"{ resulty } < LatLonUpperLeftY")), new object[0], new NHibernate.Type.IType[0]))
-                                                      .Add(new NHibernate.Criterion.SQLCriterion(new NHibernate.SqlCommand.SqlString(FormattableString.Invariant($"LatLonUpperLeftY < { resulty + widthy }")), new object[0], new NHibernate.Type.IType[0])));
+                                                      .Add(new NHibernate.Criterion.SQLCriterion(new NHibernate.SqlCommand.SqlString(FormattableString.Invariant($"LatLonBottomRightY < { resulty + widthy }")), new object[0], new NHibernate.Type.IType[0])));
                     }
                 }
             }
