@@ -386,10 +386,9 @@ namespace Catalog.Model
                 }
 
                 var layersInFolders = GetResourceFolderItems(folder.Id);
-                // This check is against the incoming layers, not against what step 1 actually
-                // kept. A layer whose resource deletion failed still counts as covered by the
-                // removal.
-                if (layersInFolders.All(x => layers.Exists(y => y.Id == x.Id)))
+                // This check is against the layers that step 1 actually kept. A layer whose
+                // resource deletion failed does not count as covered by the removal.
+                if (layersInFolders.All(x => listDeleteLayers.Exists(y => y.Id == x.Id)))
                 {
                     var isSuccess = true;
                     var baseResourceFolder = GetFileRepositoryByCatalog(folder.Id);
@@ -420,9 +419,8 @@ namespace Catalog.Model
             // Delete Alias objects
             RemoveAliases(listAliases);
 
-            _CatalogDB.RemoveItems(listDeleteRepos);
             _CatalogDB.RemoveItems(listProjectVersion);
-            // This is a second removal pass over the repositories, with duplicates by Id collapsed
+            // This is the removal pass over the repositories, with duplicates by Id collapsed
             // to one entry each. Folder items can add the same repositories that a layer already
             // added in step 1.
             _CatalogDB.RemoveItems(listDeleteRepos.GroupBy(x => x.Id).Select(y => y.FirstOrDefault()).ToList());
