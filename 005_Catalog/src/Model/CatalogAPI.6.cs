@@ -375,6 +375,7 @@ namespace Catalog.Model
             {
                 Logger.Error($"[AddFileRepository] Insert failed. Inner: {ex.InnerException?.Message}; " +
                              $"Type: {ex.InnerException?.GetType().FullName}", ex);
+                throw;
             }
         }
 
