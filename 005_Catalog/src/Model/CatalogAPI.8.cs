@@ -360,14 +360,14 @@ namespace Catalog.Model
 
         public ICriterion ConvertQueryToCriterion(string query, Dictionary<string, FieldDetails> fieldsTranslate = null)
         {
-            // Each "and"/"or" surrounded by whitespace is tried as a split point from left to
-            // right. The first split that leaves balanced brackets on both sides is used, so the
-            // result is left-nested at that operator.
-            var opers = Regex.Matches(query, @"\s+(?<oper>and|or)\s+", RegexOptions.IgnoreCase);
+            // Each "and"/"or" surrounded by whitespace and outside quotes is tried as a split
+            // point, every "or" before any "and", from left to right. The first split that leaves
+            // balanced brackets on both sides is used.
+            var opers = Regex.Matches(query, @"\s+(?<oper>and|or)\s+(?=(?:[^'""]*['""][^'""]*['""])*[^'""]*$)", RegexOptions.IgnoreCase);
             if (opers.Count == 0)
                 return BuildCriterion(query, fieldsTranslate);
 
-            foreach (Match m in opers)
+            foreach (Match m in opers.Cast<Match>().OrderBy(x => x.Groups["oper"].Value.ToLower() == "or" ? 0 : 1))
             {
                 var left = query.Substring(0, m.Index);
                 var right = query.Substring(m.Index + m.Length);
@@ -432,13 +432,13 @@ namespace Catalog.Model
             var fldOrg = m.Groups[1].Value.Replace(" ", "");
             var oper = m.Groups[2].Value;
             var fld = fldOrg;
-            // The field name is translated using its lowercased form, but the value parser is
-            // looked up with the original casing.
+            // The field name is translated using its lowercased form, and the value parser is
+            // looked up the same way.
             if (fieldsTranslate != null && fieldsTranslate.ContainsKey(fldOrg.ToLower()))
                 fld = fieldsTranslate[fldOrg.ToLower()].Value;
             object val = m.Groups[3].Value.Replace("'", "").Replace("\"", "");
-            if (fieldsTranslate != null && fieldsTranslate.ContainsKey(fldOrg) && fieldsTranslate[fldOrg].ValueParserFunction != null)
-                val = fieldsTranslate[fldOrg].ValueParserFunction(val);
+            if (fieldsTranslate != null && fieldsTranslate.ContainsKey(fldOrg.ToLower()) && fieldsTranslate[fldOrg.ToLower()].ValueParserFunction != null)
+                val = fieldsTranslate[fldOrg.ToLower()].ValueParserFunction(val);
             return GetCriterion(fld, oper, val);
         }
 
@@ -467,6 +467,7 @@ namespace Catalog.Model
                         return Restrictions.Eq(fld, val).IgnoreCase();
 
                     return Restrictions.Eq(fld, v);
+                case "<>":
                 case "!=":
                     if (fld.ToLower() == tfld)
                         return Restrictions.And(
