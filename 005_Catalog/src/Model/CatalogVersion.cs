@@ -23,9 +23,9 @@ namespace Catalog.Model
         /// <returns>true if objects are equal; otherwise false</returns>
         public override bool Equals(object obj)
         {
-            // Compares the version string with obj itself, so it is true only when obj is a string
-            // equal to Ver, not another CatalogVersion; throws when Ver is null.
-            return Ver.Equals(obj);
+            // Compares the version string with the version string of another CatalogVersion.
+            var other = obj as CatalogVersion;
+            return other != null && string.Equals(Ver, other.Ver);
         }
 
         /// <summary>
@@ -34,9 +34,9 @@ namespace Catalog.Model
         /// <returns>A hash code for the current</returns>
         public override int GetHashCode()
         {
-            // Throws when Ver is null; equal strings give the same hash, matching the string
-            // comparison in Equals.
-            return Ver.GetHashCode();
+            // Equal strings give the same hash, matching the string comparison in Equals; a null
+            // Ver gives 0.
+            return Ver?.GetHashCode() ?? 0;
         }
 
     }
