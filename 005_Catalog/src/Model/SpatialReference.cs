@@ -91,6 +91,7 @@ namespace Catalog.Model
 
         public SpatialReference(string wellKnownText, bool isWKTFull = false)
         {
+            IsWKTFull = isWKTFull;
             SetWellKnownText(wellKnownText);
         }
 
@@ -247,7 +248,8 @@ namespace Catalog.Model
 
         public override int GetHashCode()
         {
-            return this.WellKnownText.GetHashCode();
+            // Equivalent WKTs may be written differently, so the text cannot be hashed; all references share one hash.
+            return 0;
         }
 
         public override bool Equals(object obj)
