@@ -83,8 +83,7 @@ namespace Catalog.StatisticsAPI
             // part.
             DateTime ExecutionDtClone = ExecutionDt.ToUniversalTime()
                 .AddSeconds(-ExecutionDt.Second)
-                .AddMinutes(-ExecutionDt.Minute)
-                .AddHours(-ExecutionDt.Hour);
+                .AddMinutes(-ExecutionDt.Minute);
 
             hash = hash * 23 + ExecutionDtClone.ToString("yyyy-MM-dd HH:mm:ss").GetHashCode();
             return hash;
