@@ -123,10 +123,10 @@ namespace Catalog.StatisticsAPI
                     }
                     catch (Exception ex)
                     {
-                        // The instance is stored even when setup throws, so the failure is logged
-                        // once and later calls get the same partly set up object instead of
-                        // retrying.
+                        // The instance is not stored when setup throws, so a later call retries
+                        // the setup instead of reusing a partly set up object.
                         Logger.Error("Failed to connect statistics db", ex);
+                        return instance;
                     }
 
                     // remember the new instance so that no other instance will need to be created
