@@ -87,7 +87,7 @@ namespace IxvaTo.Common
 
             return match == null
                 ? new NotFoundFileInfo(subpath)
-                : new Microsoft.Extensions.FileProviders.Physical.PhysicalFileInfo(new FileInfo(match));
+                : _inner.GetFileInfo(Path.GetRelativePath(_root, match));
         }
 
         public IChangeToken Watch(string filter)
