@@ -439,10 +439,10 @@ namespace IxvaTo.Common
                 using var key = Microsoft.Win32.Registry.LocalMachine
                     .OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x64", false);
 
-                if (key == null)
+                if (key == null && !exitIfMissing)
                     return false;
 
-                var installed = key.GetValue("Installed") is int v && v == 1;
+                var installed = key?.GetValue("Installed") is int v && v == 1;
 
                 if (exitIfMissing && !installed)
                 {
