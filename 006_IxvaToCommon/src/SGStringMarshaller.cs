@@ -22,7 +22,7 @@ namespace IxvaTo.Common
         }
 
         /// <summary>
-        /// Windows frees with FreeHGlobal; other systems hand the pointer back to the SGSHelper
+        /// Windows frees with FreeBSTR; other systems hand the pointer back to the SGSHelper
         /// library.
         /// </summary>
         public void CleanUpNativeData(IntPtr pNativeData)
@@ -31,7 +31,7 @@ namespace IxvaTo.Common
             {
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
-                    Marshal.FreeHGlobal(pNativeData);
+                    Marshal.FreeBSTR(pNativeData);
                 }
                 else
                 {
