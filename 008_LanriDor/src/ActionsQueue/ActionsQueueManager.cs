@@ -40,12 +40,6 @@ namespace LanriDor.ActionsQueue
 
 		public void Enqueue(IAction action, int priority)
 		{
-			// Unlocked pre-check, repeated under the lock, because the dictionary may change
-			// concurrently.
-			if (_existingActions.ContainsKey(action.Id))
-			{
-				return;
-			}
 			lock (_syncLock)
 			{
 				if (_existingActions.ContainsKey(action.Id))
