@@ -94,9 +94,12 @@ namespace LanriDor
         public static byte[] Encrypt(byte[] clearData, string password)
         {
             MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, GetEncryptor(password), CryptoStreamMode.Write);
-            cs.Write(clearData, 0, clearData.Length);
-            cs.Close();
+            lock (encryptorCache)
+            {
+                CryptoStream cs = new CryptoStream(ms, GetEncryptor(password), CryptoStreamMode.Write);
+                cs.Write(clearData, 0, clearData.Length);
+                cs.Close();
+            }
             return ms.ToArray();
         }
 
@@ -114,9 +117,12 @@ namespace LanriDor
         public static byte[] Decrypt(byte[] cipherData, string password)
         {
             MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, GetDecryptor(password), CryptoStreamMode.Write);
-            cs.Write(cipherData, 0, cipherData.Length);
-            cs.Close();
+            lock (decryptorCache)
+            {
+                CryptoStream cs = new CryptoStream(ms, GetDecryptor(password), CryptoStreamMode.Write);
+                cs.Write(cipherData, 0, cipherData.Length);
+                cs.Close();
+            }
             return ms.ToArray();
         }
 
