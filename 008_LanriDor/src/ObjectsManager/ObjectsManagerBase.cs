@@ -187,7 +187,18 @@ namespace LanriDor.ObjectsManager
                         Dictionary<TKey, TValue> objectsForUpdate3 = new Dictionary<TKey, TValue>();
 
                         //refresh objects
-                        objectsForUpdate3 = LoadObjects(objectsForUpdate2.Keys.ToList());
+                        try
+                        {
+                            objectsForUpdate3 = LoadObjects(objectsForUpdate2.Keys.ToList());
+                        }
+                        catch (Exception)
+                        {
+                            objectsForUpdate3 = null;
+                        }
+
+                        // A failed or null load refreshes and deletes nothing on this pass.
+                        if (objectsForUpdate3 == null)
+                            objectsForUpdate2.Clear();
 
                         foreach (KeyValuePair<TKey, TValue> kvp in objectsForUpdate2)
                         {
@@ -264,10 +275,8 @@ namespace LanriDor.ObjectsManager
         /// </summary>
         private TValue GetObject(TKey key)
         {
-            if (_Objects.ContainsKey(key))
+            if (_Objects.TryGetValue(key, out ObjectBase<TValue> obj))
             {
-                ObjectBase<TValue> obj = _Objects[key];
-
                 obj.UpdateLastAccess();
 
                 return obj.ObjectValue;
@@ -329,9 +338,8 @@ namespace LanriDor.ObjectsManager
 
             Task.Run(() =>
             {
-                // Raises the added notification for the whole cache after the merge, not only for
-                // objDictionary.
-                OnObjectsAdded(newObjectsDict.Select(x => x.Value.ObjectValue).ToList());
+                // Raises the added notification only for the objects in objDictionary.
+                OnObjectsAdded(objDictionary.Values.ToList());
             });
         }
         #endregion

@@ -61,8 +61,7 @@ namespace LanriDor.ObjectsManager
         }
 
         /// <summary>
-        /// Called with every cached site after a batch add, so a default site already in the cache
-        /// sets the field again.
+        /// Called with the sites just added, so the field is set when the default site is among them.
         /// </summary>
         protected override void OnObjectsAdded(List<ServerSite> addedObjects)
         {
