@@ -871,8 +871,8 @@ public class SFSSettings
 				}
 			}
 			// The next incremental query starts from the newest row time seen. With no timestamps,
-			// including when nothing changed, it uses the current UTC time.
-			_LastCatalogSettingModifiedAt = (list.Any((Settings x) => x.RowModifiedAt.HasValue) ? list.Max((Settings x) => x.RowModifiedAt).Value : DateTime.UtcNow);
+			// including when nothing changed, it keeps the previous value.
+			_LastCatalogSettingModifiedAt = (list.Any((Settings x) => x.RowModifiedAt.HasValue) ? list.Max((Settings x) => x.RowModifiedAt).Value : _LastCatalogSettingModifiedAt);
 			SettingsBySites = settingsBySites;
 			CheckForRestartServer();
 			// Data-source scanning runs only after the singleton is published, and only on servers
