@@ -75,8 +75,8 @@ namespace LanriDor.Settings
             // The TG folder is per server (host name plus IP), so servers sharing one data
             // location keep separate TG caches.
             string tg_cache_id = CatalogAPI.Instance.ServerHostName + "_" + CatalogAPI.Instance.ServerHostIP;
-            // The TG path nests under the feature cache version, not the TG version.
-            TG_CACHE_FOLDER = Path.Combine(GLOBAL_CACHE_FOLDER, "tg_cache", FEATURE_CACHE_VERSION_FOLDER, Methods.CleanInvalidFileNameChars(tg_cache_id, "_"));
+            // The TG path nests under the TG cache version.
+            TG_CACHE_FOLDER = Path.Combine(GLOBAL_CACHE_FOLDER, "tg_cache", TG_CACHE_VERSION_FOLDER, Methods.CleanInvalidFileNameChars(tg_cache_id, "_"));
             CreateCacheFolder(TG_CACHE_FOLDER);
 
             FEATURE_CACHE_FOLDER = Path.Combine(GLOBAL_CACHE_FOLDER, "feature_layers_cache", FEATURE_CACHE_VERSION_FOLDER);
@@ -108,8 +108,7 @@ namespace LanriDor.Settings
                 totalSize += GetDirectorySize(SFSSettings.Instance.DataLocation, "b3dm_cache", "tg_cache", "feature_layers_cache");
                 totalSize += GetDirectorySize(Path.Combine(SFSSettings.Instance.DataLocation, "b3dm_cache"), B3DMCacheVersionFolder);
                 totalSize += GetDirectorySize(Path.Combine(SFSSettings.Instance.DataLocation, "feature_layers_cache"), FeatureCacheVersionFolder);
-                // The TG root is filtered by the TG version while TG data is written under the
-                // feature version, so the two differ when those settings differ.
+                // The TG root is filtered by the TG version, under which TG data is written.
                 totalSize += GetDirectorySize(Path.Combine(SFSSettings.Instance.DataLocation, "tg_cache"), TGCacheVersionFolder);
 
                 return totalSize;
