@@ -82,10 +82,14 @@ namespace LanriDor.SFSDataAdapters
             string version = null;
             try
             {
-                // Data without a leading length-prefixed version string usually makes ReadString
-                // throw, and is then treated as unversioned raw XML. If it happens to decode, the
-                // unknown version is rejected below.
-                version = binaryReader.ReadString();
+                // Data starting with '<' is unversioned raw XML. Other data without a leading
+                // length-prefixed version string usually makes ReadString throw, and is then
+                // treated as unversioned raw XML. If it happens to decode, the unknown version is
+                // rejected below.
+                if (binaryReader.PeekChar() != '<')
+                {
+                    version = binaryReader.ReadString();
+                }
             }
             catch
             {
