@@ -14,6 +14,8 @@ namespace LanriDor.SFSDataAdapters.Dialects
 
         public override string SelectAttributesClause()
         {
+            if (TInfo.Attributes.Count == 0)
+                return ", NULL as attributes";
             return ", extract(ATTRIBUTES,'//FieldsData/" + string.Join(" | //FieldsData/", TInfo.Attributes.ConvertAll<string>(delegate (LayerAttribute a) { return a.Name; }).ToArray()) + "')  as attributes";
         }
     }
