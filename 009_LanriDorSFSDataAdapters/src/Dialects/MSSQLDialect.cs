@@ -53,7 +53,7 @@ namespace LanriDor.SFSDataAdapters.Dialects
 
         protected override string SafeDbName(string columnName)
         {
-            return "[" + columnName.Replace("[", "[[") + "]";
+            return "[" + columnName.Replace("]", "]]") + "]";
         }
 
         public override string GetIsExistsQuery(LayerBlock block)
