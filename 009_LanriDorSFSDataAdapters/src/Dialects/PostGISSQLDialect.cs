@@ -53,7 +53,7 @@ namespace LanriDor.SFSDataAdapters.Dialects
 
         public override string ReturnInsertedIdClause()
         {
-            return string.Format(CultureInfo.InvariantCulture, " returning {0}", TInfo.IdColumn);
+            return string.Format(CultureInfo.InvariantCulture, " returning {0}", SafeDbName(TInfo.IdColumn));
         }
 
         public override string GeometryConstructorName()
