@@ -25,8 +25,8 @@ namespace LanriDor.SFSDataAdapters.Dialects
         public override string BoundingBoxClause(LayerBlock bbox)
         {
             return string.Format(CultureInfo.InvariantCulture,
-                "ROWID in (SELECT pkid FROM \"idx_{4}_GEOMETRY\" WHERE xmin <= {2} AND xmax >= {0} AND ymin <= {1} AND ymax >= {3})",
-                bbox.x1, bbox.y1, bbox.x2, bbox.y2, TInfo.TableName);
+                "ROWID in (SELECT pkid FROM \"idx_{4}_{5}\" WHERE xmin <= {2} AND xmax >= {0} AND ymin <= {1} AND ymax >= {3})",
+                bbox.x1, bbox.y1, bbox.x2, bbox.y2, TInfo.TableName, TInfo.GeomColumn);
         }
 
         public override string ApplyLimitClause(string sql, int limit)
