@@ -80,7 +80,14 @@ namespace LanriDor.SFSDataAdapters.Filter
 
         public override string GetXPath(string ns, string layerName)
         {
-            return "@fid='" + layerName + "." + Value +"'";
+            return "@fid=" + XPathLiteral(layerName + "." + Value);
+        }
+
+        private static string XPathLiteral(string s)
+        {
+            if (!s.Contains("'")) return "'" + s + "'";
+            if (!s.Contains("\"")) return "\"" + s + "\"";
+            return "concat('" + s.Replace("'", "', \"'\", '") + "')";
         }
     }
 }
