@@ -40,7 +40,14 @@ namespace LanriDor.SFSDataAdapters.Filter
 
         public override string GetXPath(string ns, string layerName)
         {
-            return "(" + _left.GetXPath(ns, layerName) + ") " + Operator + " (" + _right.GetXPath(ns, layerName) + ")";
+            string left = _left.GetXPath(ns, layerName);
+            string right = _right.GetXPath(ns, layerName);
+            // An empty XPath (a true or box operand) holds for every feature.
+            if (left.Length == 0 || right.Length == 0)
+            {
+                return Operator == "or" ? string.Empty : left + right;
+            }
+            return "(" + left + ") " + Operator + " (" + right + ")";
         }
     }
 }
