@@ -125,9 +125,24 @@ namespace LanriDor.SFSDataAdapters.Filter
             }
             if (Operator.Trim() == "like")
             {
-                return "sfs:string-regexmatch(" + ns + ":" + PropertyName + ",\"" + Value.Replace("_",".").Replace("%", ".*") + "\")";
+                return "sfs:string-regexmatch(" + ns + ":" + PropertyName + "," + XPathLiteral(Value.Replace("_",".").Replace("%", ".*"), '"') + ")";
             }
-            return "sfs:string-compare("+ ns + ":" + PropertyName +",'" + Value+"')" + modifiedOperator +"0";
+            return "sfs:string-compare("+ ns + ":" + PropertyName +"," + XPathLiteral(Value, '\'') + ")" + modifiedOperator +"0";
+        }
+
+        private static string XPathLiteral(string value, char quote)
+        {
+            value = value ?? "";
+            char other = quote == '"' ? '\'' : '"';
+            if (value.IndexOf(quote) < 0)
+            {
+                return quote + value + quote;
+            }
+            if (value.IndexOf(other) < 0)
+            {
+                return other + value + other;
+            }
+            return "concat(" + quote + value.Replace(quote.ToString(), quote + "," + other + quote + other + "," + quote) + quote + ")";
         }
     }
 }
