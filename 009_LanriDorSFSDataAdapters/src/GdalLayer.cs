@@ -247,7 +247,7 @@ namespace LanriDor.SFSDataAdapters
       using (FeatureDefn layerDefinition = Layer.GetLayerDefn())
       {
         wkbGeometryType gdalGeometry;
-        if (this.DataSource.GetName() == "XLSX")
+        if (this.DataSource.GetDriver().name == "XLSX")
         {
           // In Excel the layer is always GeomType wkbNone, it must be parsed from items
           gdalGeometry = wkbGeometryType.wkbPoint25D;
@@ -514,7 +514,8 @@ namespace LanriDor.SFSDataAdapters
           }
           var newBlock = new LayerBlock(envelope.MinX, envelope.MaxY, envelope.MaxX, envelope.MinY, epsg == 4326);
           affectedBlocks.Add(newBlock);
-          updates += this.Layer.SetFeature(feature);
+          if (this.Layer.SetFeature(feature) == 0)
+            updates++;
         }
       }
       return updates;
@@ -548,7 +549,8 @@ namespace LanriDor.SFSDataAdapters
           }
           var newBlock = new LayerBlock(envelope.MinX, envelope.MaxY, envelope.MaxX, envelope.MinY, epsg  == 4326);
           affectedBlocks.Add(newBlock);
-          deletes += this.Layer.DeleteFeature(id);
+          if (this.Layer.DeleteFeature(id) == 0)
+            deletes++;
         }
       }
       return deletes;
