@@ -114,7 +114,7 @@ namespace LanriDor.SFSDataAdapters
                 return Adapter3DML.GetSupportedSRSList();
             }
             
-            if (!LayerSrid.HasValue && defaultWKT != null)
+            if ((!LayerSrid.HasValue || LayerSrid.Value == -1) && defaultWKT != null)
             {
                 var auth = GdalLayer.GetProjecitonAuthorityNameAndCode(defaultWKT);
                 return new List<string> { auth };
@@ -157,7 +157,7 @@ namespace LanriDor.SFSDataAdapters
                 }
                 else
                 {
-                    LayerAttributeList = new List<LayerAttribute>();
+                    var attributeList = new List<LayerAttribute>();
 
                     Command.CommandTimeout = ScanningCommandTimeout;
                     Command.CommandText =
@@ -199,9 +199,11 @@ namespace LanriDor.SFSDataAdapters
                                     break;
                             }
 
-                            LayerAttributeList.Add(currentAttribute);
+                            attributeList.Add(currentAttribute);
                         }
                     }
+
+                    LayerAttributeList = attributeList;
 
                 }
 
@@ -308,7 +310,7 @@ namespace LanriDor.SFSDataAdapters
             Command.Parameters.Clear();
 
             var result = Command.ExecuteScalar();
-            if (result != null)
+            if (result != null && result != DBNull.Value)
             {
                 LayerGeometryType = (LayerType)((decimal)result % 100);
             }
@@ -340,6 +342,7 @@ namespace LanriDor.SFSDataAdapters
             _hasZValue = false;
             LayerBoundingBox = null;
             LayerAttributeList = null;
+            Adapter3DML = null;
         }
 
         public override long GetFeatureCount()
