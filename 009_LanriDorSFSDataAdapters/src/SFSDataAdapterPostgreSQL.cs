@@ -142,7 +142,7 @@ namespace LanriDor.SFSDataAdapters
 					// The older, underscored estimate function may fail or return nothing, so the
 					// newer spelling is tried next. A null result is taken to mean that this step
 					// failed.
-					if (!_layerInfo.SkipBBOXCalc && string.IsNullOrEmpty(extent))
+					if (string.IsNullOrEmpty(extent))
 					{
 						try
 						{
@@ -266,7 +266,7 @@ namespace LanriDor.SFSDataAdapters
 					_attributeList = Adapter3DML.GetAttributes();
 				else
 				{
-					_attributeList = new List<LayerAttribute>();
+					var attributeList = new List<LayerAttribute>();
 					// The layer ID has the form "schema.table". It is split at the first dot only,
 					// so a table name can itself contain dots. An ID without a dot leaves
 					// values[1] out of range.
@@ -299,9 +299,11 @@ AND a.attname <> 'gid'; ";
 							LayerAttribute attr = new LayerAttribute();
 							attr.Name = columnsReader.GetString(0);
 							attr.Type = DbType2AttributeType(columnsReader.GetString(1));
-							_attributeList.Add(attr);
+							attributeList.Add(attr);
 						}
 					}
+
+					_attributeList = attributeList;
 				}
 			}
 
@@ -384,6 +386,9 @@ AND a.attname <> 'gid'; ";
                                     inner join INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS tc 
                                         on tc.CONSTRAINT_TYPE = 'PRIMARY KEY' 
                                            and tc.CONSTRAINT_NAME = kcu.CONSTRAINT_NAME
+                                           and tc.CONSTRAINT_SCHEMA = kcu.CONSTRAINT_SCHEMA
+                                           and tc.TABLE_SCHEMA = kcu.TABLE_SCHEMA
+                                           and tc.TABLE_NAME = kcu.TABLE_NAME
                                     where kcu.table_schema=@schema and kcu.table_name=@table_name and kcu.position_in_unique_constraint is null";
 			Command.Parameters.Clear();
 			AddParameter("schema", values[0]);
