@@ -42,12 +42,10 @@ namespace LanriDor.SFSDataAdapters
                 [LocalizedName("MsSQL_InitialCatalog")]  string initialCatalog) {
 
             if (string.IsNullOrEmpty(initialCatalog)) {
-                ConnectionString = string.Format(CultureInfo.InvariantCulture,
-                @"Data Source={0};Persist Security Info=True;User ID={1};Password={2};Connection Timeout={3}", server, user, password, ScanningCommandTimeout);
+                ConnectionString = new SqlConnectionStringBuilder { DataSource = server ?? string.Empty, PersistSecurityInfo = true, UserID = user ?? string.Empty, Password = password ?? string.Empty, ["Connection Timeout"] = ScanningCommandTimeout }.ConnectionString;
             }
             else {
-                ConnectionString = string.Format(CultureInfo.InvariantCulture,
-                @"Data Source={0};Persist Security Info=True;User ID={1};Password={2};Initial Catalog={3};Connection Timeout={4}", server, user, password, initialCatalog, ScanningCommandTimeout);
+                ConnectionString = new SqlConnectionStringBuilder { DataSource = server ?? string.Empty, PersistSecurityInfo = true, UserID = user ?? string.Empty, Password = password ?? string.Empty, InitialCatalog = initialCatalog, ["Connection Timeout"] = ScanningCommandTimeout }.ConnectionString;
             }
         }
 
@@ -122,7 +120,7 @@ namespace LanriDor.SFSDataAdapters
                 if (this.Adapter3DML != null) {
                     this._attributeList = this.Adapter3DML.GetAttributes();
                 } else {
-                    this._attributeList = new List<LayerAttribute>();
+                    var attributeList = new List<LayerAttribute>();
 
                     // The ID is "catalog.schema.table"; splitting into at most 3 parts keeps any
                     // further dots inside the table name.
@@ -151,9 +149,11 @@ namespace LanriDor.SFSDataAdapters
                             // Unlisted SQL types such as smallint, uniqueidentifier or varbinary
                             // fall back to String.
                             layerAttribute.Type = DbType2AttributeType(reader.GetString(1));
-                            _attributeList.Add(layerAttribute);
+                            attributeList.Add(layerAttribute);
                         }
                     }
+
+                    this._attributeList = attributeList;
                 }
             }
             return this._attributeList;
@@ -238,7 +238,7 @@ namespace LanriDor.SFSDataAdapters
             // Identify the geometry column and its type
             Command.CommandText =
                     $@"select COLUMN_NAME,DATA_TYPE
-                    from INFORMATION_SCHEMA.COLUMNS where TABLE_SCHEMA = @schema and TABLE_NAME = @table
+                    from {EscapeDbName(ls[0])}.INFORMATION_SCHEMA.COLUMNS where TABLE_SCHEMA = @schema and TABLE_NAME = @table
                 and (DATA_TYPE = 'geometry' or DATA_TYPE = 'geography') ";
             Command.Parameters.Clear();
             this.AddParameter("@schema", ls[1]);
@@ -258,8 +258,9 @@ namespace LanriDor.SFSDataAdapters
             // sp_pkeys returns the key column name in its fourth column (index 3). Only the first
             // key column is kept, and tablePK stays null for a table without a primary key.
             Command.CommandType = CommandType.StoredProcedure;
-            Command.CommandText = "sp_pkeys";
+            Command.CommandText = EscapeDbName(ls[0]) + ".sys.sp_pkeys";
             this.AddParameter("@table_name", ls[2]);
+            this.AddParameter("@table_owner", ls[1]);
             using (var reader = Command.ExecuteReader()) {
                 if (reader.Read())
                     tablePK = reader.GetString(3);
@@ -275,7 +276,7 @@ namespace LanriDor.SFSDataAdapters
             Command.CommandText = "SELECT top 1 " + _geometryColumnName + ".STSrid, "
                     + _geometryColumnName + ".STGeometryType() from " + EscapeDbName(_layerInfo.ID);
             using (DbDataReader reader = Command.ExecuteReader()) {
-                if (reader.Read()) {
+                if (reader.Read() && !reader.IsDBNull(0)) {
                     // Only the first row's SRID and geometry type are taken as valid for the whole
                     // layer; an empty table leaves _srid null and the geometry type at its earlier
                     // value.
@@ -365,6 +366,7 @@ namespace LanriDor.SFSDataAdapters
             _featureCount = 0;
             _boundingBox = null;
             _attributeList = null;
+            Adapter3DML = null;
         }
 
 
