@@ -234,6 +234,10 @@ namespace LanriDor.SFSDataAdapters
                     _gdalLayer.Layer.SetSpatialFilter(geom);
                 }
             }
+            else
+            {
+                _gdalLayer.Layer.SetSpatialFilter(null);
+            }
 
             //apply WFS filter
             var tableInformation = new TableInformation(attributes, _layerInfo.ID, ID_COLUMN_NAME);
@@ -245,9 +249,12 @@ namespace LanriDor.SFSDataAdapters
                 if (_gdalLayer.DataSource.GetDriver().name != "GPKG" && _gdalLayer.DataSource.GetDriver().name != "SQLite")
                     where = where.Replace(Restrictions.True().GetSql(null, tableInformation), "FID != -1");
 
-                // The attribute filter is set only when a where-clause exists, so a filter from an
-                // earlier request stays on the layer otherwise.
+                // The attribute filter is set when a where-clause exists and cleared otherwise.
                 _gdalLayer.Layer.SetAttributeFilter(where);
+            }
+            else
+            {
+                _gdalLayer.Layer.SetAttributeFilter(null);
             }
 
             // ResetReading restarts iteration so that the new filters take effect from the first
@@ -291,7 +298,7 @@ namespace LanriDor.SFSDataAdapters
                 {
                     ds = _gdalLayer.DataSource.ExecuteSQL(
                        $"select * from {GetSafeName(_gdalLayer.Layer.GetName())} where st_intersects(geom,st_geomfromtext('{wkt}'))", null, null);
-                    using (var f = ds.GetNextFeature())
+                    using (var f = ds?.GetNextFeature())
                     {
                         if (f != null) // there is a feature in this block
                             return true;

@@ -56,6 +56,8 @@ public class OgrAdapterTests
         data = adapter.GetData(new LayerBlock(10, 21, 11, 20, true), attributes, null, FilterFactory.Empty);
         Assert.Contains("<name>alpha</name>", data.Xml);
         Assert.DoesNotContain("beta", data.Xml);
+        // Without a box, the earlier box no longer filters.
+        Assert.Contains("<name>beta</name>", adapter.GetData(null, attributes, null, FilterFactory.Empty).Xml);
     }
 
     [Fact]
