@@ -43,7 +43,7 @@ namespace LanriDor.SFSDataAdapters
             string[] parts = node.InnerText.Split(new char[] { ' ', ',' });
             // Coordinates "x1,y1 x2,y2" split on space and comma into x1, y1, x2, y2; they are
             // passed as x1, y2, x2, y1 to match LayerBlock's argument order.
-            return new LayerBlock(double.Parse(parts[0]), double.Parse(parts[3]), double.Parse(parts[2]), double.Parse(parts[1]), false);
+            return new LayerBlock(double.Parse(parts[0], CultureInfo.InvariantCulture), double.Parse(parts[3], CultureInfo.InvariantCulture), double.Parse(parts[2], CultureInfo.InvariantCulture), double.Parse(parts[1], CultureInfo.InvariantCulture), false);
         }
 
         public override List<string> GetSupportedSRSList(string defaultWKT)
@@ -128,9 +128,15 @@ namespace LanriDor.SFSDataAdapters
                     List<XmlNode> list = new List<XmlNode>();
                     foreach (XmlNode node in nodes)
                     {
-                        // The leading "//" makes this search the whole document, not just this
-                        // node, so every node reads the first point in the file.
-                        string[] nodename = node.SelectSingleNode("//gml:pointProperty/gml:Point/gml:coordinates", _nsManager).InnerText.Split(',');
+                        // The relative path reads this node's own point; only points are tested
+                        // against the box, and other features stay.
+                        XmlNode coordNode = node.SelectSingleNode("gml:pointProperty/gml:Point/gml:coordinates", _nsManager);
+                        if (coordNode == null)
+                        {
+                            list.Add(node);
+                            continue;
+                        }
+                        string[] nodename = coordNode.InnerText.Split(',');
                         double nodelon = Double.Parse(nodename[0], CultureInfo.InvariantCulture);
                         double nodelat = Double.Parse(nodename[1], CultureInfo.InvariantCulture);
 
@@ -139,6 +145,7 @@ namespace LanriDor.SFSDataAdapters
                             list.Add(node);
                         }
                     }
+                    nodes = list;
                 }
             }
             // Both caches start from the same fixed fallback extent used by GetBoundingBox.
@@ -225,14 +232,17 @@ namespace LanriDor.SFSDataAdapters
         {
             string layerNameSpace = _layerInfo.ID.Split(':')[0];
             string layerName = _layerInfo.ID.Split(':')[1];
-            // Every property is written into a child element named with the layer's prefix; each
-            // matched node must have those children.
+            // Every property is written into a child element named with the layer's prefix; a
+            // missing child is created and appended.
             XmlNodeList nodes = GetNodes(criterion);
             foreach (XmlNode node in nodes)
             {
                 foreach (string property in propertiesToUpdate.Keys)
                 {
-                    node.SelectSingleNode(layerNameSpace + ":" + property, _nsManager).InnerText =
+                    XmlNode target = node.SelectSingleNode(layerNameSpace + ":" + property, _nsManager);
+                    if (target == null)
+                        target = node.AppendChild(_doc.CreateElement(layerNameSpace, property, _nsManager.LookupNamespace(layerNameSpace)));
+                    target.InnerText =
                     propertiesToUpdate[property];
                 }
             }
@@ -244,7 +254,7 @@ namespace LanriDor.SFSDataAdapters
 
         public int Delete(List<LayerAttribute> attributes, Filter.AbstractCriterion criterion)
         {
-            XmlNodeList nodes = GetNodes(criterion);
+            List<XmlNode> nodes = GetNodes(criterion).Cast<XmlNode>().ToList();
             foreach (XmlNode node in nodes)
             {
                 // Removal uses the parent node, so matched features are detached from wherever
