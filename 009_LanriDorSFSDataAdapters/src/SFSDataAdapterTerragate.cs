@@ -406,7 +406,10 @@ namespace LanriDor.SFSDataAdapters
             List<LayerInfo> layerIds = new List<LayerInfo>();
             foreach (XmlNode layerNode in _capabilitiesXml.SelectNodes("//wms:Layer", _nsManager))
             {
-                var id = layerNode.SelectSingleNode("wms:Name", _nsManager).InnerText;
+                var nameNode = layerNode.SelectSingleNode("wms:Name", _nsManager);
+                if (nameNode == null)
+                    continue;
+                var id = nameNode.InnerText;
                 layerIds.Add(new LayerInfo(id, id));
             }
             return layerIds;
