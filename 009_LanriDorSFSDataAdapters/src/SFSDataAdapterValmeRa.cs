@@ -51,7 +51,7 @@ namespace LanriDor.SFSDataAdapters
             // instance, even after OpenConnection switches layers.
             if (LayerAttributeList == null)
             {
-                LayerAttributeList = new List<LayerAttribute>();
+                var attributeList = new List<LayerAttribute>();
 
                 Command.CommandTimeout = ScanningCommandTimeout;
                 // Only the first row's XML is read. Each child element name becomes an attribute
@@ -76,8 +76,10 @@ namespace LanriDor.SFSDataAdapters
                     layerAttr.Name = node.Name;
                     layerAttr.Type = (LayerAttributeType)int.Parse(types[0], CultureInfo.InvariantCulture);
 
-                    LayerAttributeList.Add(layerAttr);
+                    attributeList.Add(layerAttr);
                 }
+
+                LayerAttributeList = attributeList;
             }
 
             return LayerAttributeList;
