@@ -96,8 +96,8 @@ namespace LanriDor.SFSDataAdapters
         public virtual string GeometryColumnType => null;
 
         /// <summary>
-        /// Collects blocks from every Update, Delete and geometry write; nothing shown ever clears
-        /// it, so AffectedBlocks keeps growing across operations.
+        /// Collects blocks from every Update, Delete and geometry write of the transaction, which
+        /// the caller invalidates once all of them have run.
         /// </summary>
         private List<LayerBlock> _affectedBlocks = new List<LayerBlock>();
 
@@ -157,12 +157,12 @@ namespace LanriDor.SFSDataAdapters
         ///}</code></example>
         public virtual int Update(List<LayerAttribute> attributes, Dictionary<string, string> propertiesToUpdate, AbstractCriterion criterion)
         {
-            // save affected blocks
-            _affectedBlocks.AddRange(EnumerateBlocksAffectedByCriterion(criterion));
-
             // Must precede the criterion SQL and the typed values, which read column information
             // from TInfo.
             TInfo.SetAttributes(attributes);
+
+            // save affected blocks
+            _affectedBlocks.AddRange(EnumerateBlocksAffectedByCriterion(criterion));
             // The id column is never written by an update, even when the caller supplies it.
             propertiesToUpdate.Remove(TInfo.IdColumn);
 
@@ -184,7 +184,7 @@ namespace LanriDor.SFSDataAdapters
             // Clear the parameters first: the criterion and the property fragments both add
             // parameters to this same command while the text is being built.
             Command.CommandText = string.Format(CultureInfo.InvariantCulture, " update {0} set {1} where {2} ",
-                Dialect.SafeTableName(_layerInfo.ID), Join(EnumeratePropertiesAsSqlFragmentsForUpdate(propertiesToUpdate), ","), criterion.GetSql(Dialect, TInfo, Command));
+                Dialect.SafeTableName(_layerInfo.ID), Join(EnumeratePropertiesAsSqlFragmentsForUpdate(propertiesToUpdate), ","), criterion == null ? "1=1" : criterion.GetSql(Dialect, TInfo, Command));
 
             try {
                 // Affected blocks are already recorded before this runs, so they stay in the list
@@ -217,10 +217,11 @@ namespace LanriDor.SFSDataAdapters
         /// </example>
         public virtual int Delete(List<LayerAttribute> attributes, AbstractCriterion criterion)
         {
+            TInfo.SetAttributes(attributes);
+
             // save effected blocks
             _affectedBlocks.AddRange(EnumerateBlocksAffectedByCriterion(criterion));
 
-            TInfo.SetAttributes(attributes);
             Command.Parameters.Clear();
 
             // Parameters are cleared before GetSql so that the criterion's parameters are the only
@@ -332,8 +333,8 @@ namespace LanriDor.SFSDataAdapters
         /// </summary>
         public virtual void BeginTransaction()
         {
-            // Nested transactions are refused; the Transaction property is not reset on commit or
-            // rollback here, so a second Begin on the same instance throws.
+            // Nested transactions are refused; commit or rollback resets the Transaction property,
+            // so a new Begin is allowed afterwards.
             if (Transaction != null) {
                 throw new Exception("Transaction already open");
             }
@@ -350,6 +351,8 @@ namespace LanriDor.SFSDataAdapters
         {
             if (Transaction != null) {
                 Transaction.Commit();
+                Transaction.Dispose();
+                Transaction = null;
             }
             // The command is detached whether or not a transaction existed, so later statements
             // run outside any transaction.
@@ -364,6 +367,8 @@ namespace LanriDor.SFSDataAdapters
         {
             if (Transaction != null) {
                 Transaction.Rollback();
+                Transaction.Dispose();
+                Transaction = null;
             }
             Command.Transaction = null;
         }
@@ -378,7 +383,7 @@ namespace LanriDor.SFSDataAdapters
             // construct query that selects just boundary for the result set
             string sql = Dialect.SelectBBoxClause();
             sql += Dialect.FromClause();
-            sql += Dialect.WhereClause(new List<string> { criterion.GetSql(Dialect, TInfo, Command) });
+            sql += Dialect.WhereClause(criterion == null ? new List<string>() : new List<string> { criterion.GetSql(Dialect, TInfo, Command) });
             Command.CommandText = sql;
 
             DbDataReader reader = null;
