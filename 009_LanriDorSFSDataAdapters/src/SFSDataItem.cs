@@ -138,11 +138,15 @@ namespace LanriDor.SFSDataAdapters
                     else {
                         var valueType = value.GetType();
                         // Caches the ToString(IFormatProvider) lookup per type; the static
-                        // dictionary has no locking.
-                        if (!_typeToMethod.ContainsKey(valueType)) {
-                            _typeToMethod[valueType] = valueType.GetMethod("ToString", new Type[] { typeof(IFormatProvider) });
+                        // dictionary is accessed under a lock.
+                        System.Reflection.MethodInfo toStringMethod;
+                        lock (_typeToMethod) {
+                            if (!_typeToMethod.TryGetValue(valueType, out toStringMethod)) {
+                                toStringMethod = valueType.GetMethod("ToString", new Type[] { typeof(IFormatProvider) });
+                                _typeToMethod[valueType] = toStringMethod;
+                            }
                         }
-                        if (_typeToMethod[valueType] != null) {
+                        if (toStringMethod != null) {
                           
                             if (valueType.AssemblyQualifiedName == typeof(String).AssemblyQualifiedName) {
                                 // Strings are re-decoded from the default encoding to UTF-8,
@@ -150,7 +154,7 @@ namespace LanriDor.SFSDataAdapters
                                 attributeValue = GetStringEncodedAs(value.ToString(), Encoding.Default, Encoding.UTF8, true);
                             }
                             else {
-                                attributeValue = (string)_typeToMethod[valueType].Invoke(value, new object[] { CultureInfo.InvariantCulture });
+                                attributeValue = (string)toStringMethod.Invoke(value, new object[] { CultureInfo.InvariantCulture });
                             }
                         }
                         else {
