@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Xml;
 using OGROSR = OSGeo.OGR;
 
 namespace LanriDor.SFSDataAdapters
@@ -103,7 +104,7 @@ namespace LanriDor.SFSDataAdapters
                 string fieldName = string.Empty;
                 using (OGROSR.FieldDefn fieldDef = _item.GetFieldDefnRef(i))
                 {
-                    fieldName = fieldDef.GetName();
+                    fieldName = XmlConvert.EncodeName(fieldDef.GetName());
                     // The filter keys ignore case, so "NAME" in the layer matches an attribute
                     // selected as "name".
                     if (_attributes != null && !_attributes.ContainsKey(fieldName))
@@ -114,7 +115,7 @@ namespace LanriDor.SFSDataAdapters
 
                 // Encode the xml reserved characters
                 value = value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
-                // Field names are written as element names unescaped; only the value is encoded.
+                // Field names are encoded as valid XML element names; the value is entity-encoded.
                 sb.AppendFormat("<{0}>{1}</{0}>", fieldName, value);
             }
         }
