@@ -37,9 +37,9 @@ namespace LanriDor.SFSDataAdapters
                 attributeString = _item.GetString(3);
                 //Remove any data that start with t=
                 int index = 0;
-                // Each match removes from the character before "t=" to the end of that tag's first
-                // ">" or "/>", so a "t=" at position 0 fails.
-                while ((index=attributeString.IndexOf("t=", System.StringComparison.Ordinal)) != -1)
+                // Each match is a "t=" attribute inside a tag; removal runs from the whitespace before
+                // "t=" to the end of that tag's first ">" or "/>".
+                while ((index=IndexOfTAttribute(attributeString)) != -1)
                 {
                     // When "/>" follows, the nearer of ">" and "/>" bounds the removal.
                     if (attributeString.IndexOf("/>", index, System.StringComparison.Ordinal) > 0)
@@ -64,6 +64,17 @@ namespace LanriDor.SFSDataAdapters
 
                 sb.Append(attributeString);
             }
+        }
+
+        private static int IndexOfTAttribute(string s)
+        {
+            int i = -1;
+            while ((i = s.IndexOf("t=", i + 1, StringComparison.Ordinal)) != -1)
+            {
+                if (i > 0 && char.IsWhiteSpace(s[i - 1]) && s.LastIndexOf('<', i) > s.LastIndexOf('>', i))
+                    return i;
+            }
+            return -1;
         }
     }
 }
