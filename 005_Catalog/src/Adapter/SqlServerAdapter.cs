@@ -26,17 +26,17 @@ namespace Catalog.Adapter
         {
             List<SpatialItem> results = new List<SpatialItem>();
             CatalogDataSource cds = importParameters.DataSource;
-            SFSDataAdapterSql oracle = null;
+            SFSDataAdapterSql sfsDataAdapter = null;
             try
             {
                 // An empty database name is passed as null rather than as an empty string.
-                oracle = new SFSDataAdapterSql(cds.ConnServer, cds.ConnUsername, cds.ConnPassword, !String.IsNullOrEmpty(cds.ConnDatabase) ? cds.ConnDatabase : null);
+                sfsDataAdapter = new SFSDataAdapterSql(cds.ConnServer, cds.ConnUsername, cds.ConnPassword, !String.IsNullOrEmpty(cds.ConnDatabase) ? cds.ConnDatabase : null);
                 // One connection is kept open and switched between layers, so it must be closed in
                 // the finally block.
-                oracle.ReuseConnection = true;
-                oracle.OpenConnection();
+                sfsDataAdapter.ReuseConnection = true;
+                sfsDataAdapter.OpenConnection();
 
-                List<LayerInfo> fl = oracle.GetLayersList();
+                List<LayerInfo> fl = sfsDataAdapter.GetLayersList();
                 var addedLayers = new HashSet<string>();
                 foreach (LayerInfo layer in fl)
                 {
@@ -59,18 +59,18 @@ namespace Catalog.Adapter
                         }
                         // This switches the shared connection to this layer; the getters below
                         // read from the current layer.
-                        oracle.OpenConnection(layer);
+                        sfsDataAdapter.OpenConnection(layer);
                         SpatialItem item = new SpatialItem();
-                        item.Type = SGLayerToCatalog.GetGeometryType(oracle.GetLayerType());
+                        item.Type = SGLayerToCatalog.GetGeometryType(sfsDataAdapter.GetLayerType());
                         // Layer types that GetGeometryType does not map are dropped without any
                         // message.
                         if (item.Type == SpatialItemType.Unsupported)
                         {
                             continue;
                         }
-                        SpatialReference sr = SpatialReference.BuildSpatialReference(oracle.GetWKTFull());
+                        SpatialReference sr = SpatialReference.BuildSpatialReference(sfsDataAdapter.GetWKTFull());
                         item.SourceGeoInformation = new GeographicalInformation();
-                        var supportedSrsList = oracle.GetSupportedSRSList(null);
+                        var supportedSrsList = sfsDataAdapter.GetSupportedSRSList(null);
                         int srsId = 0;
                         // Only the first supported SRS is read, and only an "EPSG:n" form; for
                         // example " epsg:32633 " gives 32633, and anything else leaves 0.
@@ -83,7 +83,7 @@ namespace Catalog.Adapter
                                 srsId = int.Parse(matchId.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                             }
                         }
-                        var bbox = oracle.GetBoundingBox();
+                        var bbox = sfsDataAdapter.GetBoundingBox();
                         // A latitude/longitude box with no EPSG code is taken as 4326, but only
                         // when it has some extent; an all-zero box stays 0.
                         if (srsId == 0 && bbox.IsLatLon)
@@ -122,25 +122,25 @@ namespace Catalog.Adapter
                         item.LatLonGeoInformation.BoundingBox = item.SourceGeoInformation.ProjectionSource.ReprojectTo(latLon, item.SourceGeoInformation.BoundingBox, ref sourcePrecision, ref destPrecision);
                         item.LatLonGeoInformation.ProjectionSource = latLon;
 
-                        var geomColumn = oracle.GetGeomColumn();
+                        var geomColumn = sfsDataAdapter.GetGeomColumn();
                         // The geometry column is appended in brackets, e.g. "dbo.Roads[Shape]";
                         // UpdateFromDataAdapter parses this form back.
                         item.RelativePath = layer.ID + (!String.IsNullOrEmpty(geomColumn) ? $"[{geomColumn}]" : "");
-                        item.Description = oracle.GetBoundingBox().ToString();
+                        item.Description = sfsDataAdapter.GetBoundingBox().ToString();
                         item.Name = layer.ID;
                         // Each dot-separated name part is bracketed, e.g. "dbo.Roads" becomes
                         // "[dbo].[Roads]"; empty parts are dropped.
                         item.SourceTableName = string.Join(".", layer.ID.Split(new char[] { '.' },
                                                                             StringSplitOptions.RemoveEmptyEntries)
                                                                             .Select(x => $"[{x}]"));
-                        item.FeatureCount = oracle.GetFeatureCount();
-                        item.DataAdapterAttributes = oracle.GetAttributes();
-                        item.DataAdapterLayerType = oracle.GetLayerType();
+                        item.FeatureCount = sfsDataAdapter.GetFeatureCount();
+                        item.DataAdapterAttributes = sfsDataAdapter.GetAttributes();
+                        item.DataAdapterLayerType = sfsDataAdapter.GetLayerType();
                         item.DataAdapterSRSList = supportedSrsList;
-                        item.DataAdapterProperties = oracle.GetLayerProperties();
-                        item.DataAdapterType = oracle.GetType().Name;
-                        item.DataAdapterDescription = oracle.GetSourceDescription();
-                        item.DataAdapterCacheVersion = oracle.GetCacheVersion();
+                        item.DataAdapterProperties = sfsDataAdapter.GetLayerProperties();
+                        item.DataAdapterType = sfsDataAdapter.GetType().Name;
+                        item.DataAdapterDescription = sfsDataAdapter.GetSourceDescription();
+                        item.DataAdapterCacheVersion = sfsDataAdapter.GetCacheVersion();
                         item.DataAdapterHasZValue = false;
                         item.dataSource = cds;
                         // The ID is recorded only after the item is fully built, so a layer that
@@ -165,7 +165,7 @@ namespace Catalog.Adapter
             }
             finally
             {
-                oracle?.CloseConnection();
+                sfsDataAdapter?.CloseConnection();
             }
             //AddTempLayers
             if (importParameters.GuiMode)
@@ -180,8 +180,8 @@ namespace Catalog.Adapter
             CatalogDataSource cds = importParameters.DataSource;
             // The database argument is null when no database is configured, otherwise the
             // configured database name.
-            SFSDataAdapterSql oracle = new SFSDataAdapterSql(cds.ConnServer, cds.ConnUsername, cds.ConnPassword, !String.IsNullOrEmpty(cds.ConnDatabase) ? cds.ConnDatabase : null);
-            return oracle.CheckConnection();
+            SFSDataAdapterSql sfsDataAdapter = new SFSDataAdapterSql(cds.ConnServer, cds.ConnUsername, cds.ConnPassword, !String.IsNullOrEmpty(cds.ConnDatabase) ? cds.ConnDatabase : null);
+            return sfsDataAdapter.CheckConnection();
         }
 
         /// <summary>
