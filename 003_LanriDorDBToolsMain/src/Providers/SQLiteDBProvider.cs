@@ -26,8 +26,8 @@ namespace LanriDor.DBTools.Main.Providers
             // File name is the schema name lower-cased plus ".db", inside that folder; for example
             // "/data" with schema Catalog gives "/data/catalog.db".
             _ConnectionStringForSGSConfig = Path.Combine(path, dbSchema.ToString().ToLower() + ".db");
-            // Foreign keys stay off, as the migration's writer expects: its PRAGMA cannot change them
-            // inside its transaction, and the bundled SQLite library turns them on by default.
+            // Foreign keys stay off, as the migration's writer expects when it copies tables in any
+            // order; the bundled SQLite library turns them on by default.
             ConnectionString = $"Data Source=" + _ConnectionStringForSGSConfig + ";Foreign Keys=False";
         }
     }
