@@ -84,9 +84,10 @@ public class ResourcesTests
         Assert.Equal((HttpStatusCode.OK, "image/gtx", "0123456789"), await Get(server, "/projdata/geoid.gtx"));
         Assert.Equal((HttpStatusCode.PartialContent, "image/gtx", "234"), await Get(server, "/projdata/geoid.gtx", "bytes=2-4"));
         Assert.Equal((HttpStatusCode.OK, "image/tiff", "grid"), await Get(server, "/projdata/grid.tif"));
-        // The copy runs after the answer: wait until it is whole.
+        // The copy runs after the answer, holding the file while it writes: wait until it is whole.
         var copy = Path.Combine(proj, "grid.tif");
-        for (var i = 0; i < 50 && !(File.Exists(copy) && File.ReadAllText(copy) == "grid"); i++) await Task.Delay(100);
+        bool Copied() { try { return File.ReadAllText(copy) == "grid"; } catch (IOException) { return false; } }
+        for (var i = 0; i < 50 && !Copied(); i++) await Task.Delay(100);
         Assert.Equal("grid", File.ReadAllText(copy));
         foreach (var url in new[] { "/projdata/nosuch.tif", "/projdata/..%2Fappsettings.base.json" })
             Assert.Equal((HttpStatusCode.NotFound, "plain/text", "Item not found"), await Get(server, url));
