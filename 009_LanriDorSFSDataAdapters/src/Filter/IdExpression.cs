@@ -80,14 +80,7 @@ namespace LanriDor.SFSDataAdapters.Filter
 
         public override string GetXPath(string ns, string layerName)
         {
-            return "@fid=" + XPathLiteral(layerName + "." + Value);
-        }
-
-        private static string XPathLiteral(string s)
-        {
-            if (!s.Contains("'")) return "'" + s + "'";
-            if (!s.Contains("\"")) return "\"" + s + "\"";
-            return "concat('" + s.Replace("'", "', \"'\", '") + "')";
+            return "@fid=" + SimpleExpression.XPathLiteral(layerName + "." + Value, '\'');
         }
     }
 }

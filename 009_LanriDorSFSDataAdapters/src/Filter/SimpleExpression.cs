@@ -130,7 +130,7 @@ namespace LanriDor.SFSDataAdapters.Filter
             return "sfs:string-compare("+ ns + ":" + PropertyName +"," + XPathLiteral(Value, '\'') + ")" + modifiedOperator +"0";
         }
 
-        private static string XPathLiteral(string value, char quote)
+        internal static string XPathLiteral(string value, char quote)
         {
             value = value ?? "";
             char other = quote == '"' ? '\'' : '"';
