@@ -268,6 +268,14 @@ namespace LanriDor.SFSDataAdapters
         public string Insert(List<LayerAttribute> attributes, Dictionary<string, string> properties)
         {
             XmlDocument doc = new XmlDocument();
+            // The feature is written as an insert of the layer's element: each property in the
+            // layer's prefix, and the geometry under the geometry property the layer's features use.
+            string layerNameSpace = _layerInfo.ID.Split(':')[0];
+            XmlNode geometryProperty = _doc.SelectSingleNode("//" + _layerInfo.ID + "/gml:*[contains(local-name(), 'Property')]", _nsManager);
+            string geometryName = "gml:" + (geometryProperty?.LocalName ?? "pointProperty");
+            doc.LoadXml("<wfs:Transaction xmlns:wfs=\"http://www.opengis.net/wfs\" xmlns:gml=\"http://www.opengis.net/gml\" xmlns:" + layerNameSpace + "=\"" + _nsManager.LookupNamespace(layerNameSpace) + "\"><wfs:Insert><" + _layerInfo.ID + ">" +
+                string.Concat(properties.Select(p => p.Key == "Geom" ? "<" + geometryName + ">" + p.Value + "</" + geometryName + ">" : "<" + layerNameSpace + ":" + p.Key + ">" + p.Value + "</" + layerNameSpace + ":" + p.Key + ">")) +
+                "</" + _layerInfo.ID + "></wfs:Insert></wfs:Transaction>");
             string str = doc.DocumentElement.FirstChild.OuterXml;
 
             XmlNode newNode = _doc.ImportNode(doc.DocumentElement.FirstChild.FirstChild, true);

@@ -310,7 +310,8 @@ namespace Catalog.API
 
                 if (userIdList != null && userIdList.Count > 0)
                 {
-                    orCriteria.Add(Restrictions.In("_User.Id", userIdList));
+                    fetchCriteria.Add(Restrictions.In("_User.Id", userIdList));
+                    countSearchCriteria.Add(Restrictions.In("_User.Id", userIdList));
                 }
 
                 // A search string holding "bbox=" takes this path only. Any other CQL or free text

@@ -190,9 +190,9 @@ namespace Catalog.API
             // criteriaCount counts rows after the id and search filters. criteriaTotal is built
             // with the extra flag and gets neither filter, so it gives the unfiltered total for
             // the site.
-            var criteria = CriteriaHelper.CreateBaseCriteriaForEntity<T>(site.Id);
-            var criteriaCount = CriteriaHelper.CreateBaseCriteriaForEntity<T>(site.Id).SetProjection(Projections.RowCountInt64());
-            var criteriaTotal = CriteriaHelper.CreateBaseCriteriaForEntity<T>(site.Id, true)
+            var criteria = CriteriaHelper.CreateBaseCriteriaForEntity<T>(site?.Id ?? -1);
+            var criteriaCount = CriteriaHelper.CreateBaseCriteriaForEntity<T>(site?.Id ?? -1).SetProjection(Projections.RowCountInt64());
+            var criteriaTotal = CriteriaHelper.CreateBaseCriteriaForEntity<T>(site?.Id ?? -1, true)
                   .SetProjection(Projections.RowCountInt64());
 
             List<T> results = new List<T>();

@@ -437,9 +437,8 @@ namespace Catalog.API
                                         Logger.Error(string.Format(Localization.L._("AutoScan_UnableToScan"), datasource.Name, datasource.Id), ex, datasource?.Site?.Name);
 
 
-                                        // A failed scan also stamps LastScanAt, so the next round
-                                        // does not count it as a first scan.
-                                        datasource.LastScanAt = DateTime.UtcNow;
+                                        // A failed scan leaves LastScanAt where it was, so the
+                                        // next round still sees the changes made since then.
                                         CatalogAPI.Instance.UpdateDataSource(new List<CatalogDataSource> { datasource });
                                         lock (((System.Collections.ICollection)m_ActiveTasks).SyncRoot)
                                         {

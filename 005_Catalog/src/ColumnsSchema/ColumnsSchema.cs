@@ -10,10 +10,7 @@ namespace Catalog.ColumnsSchema;
 /// </summary>
 public class DataSourceColumnsSchema : ITableSchema<string>
 {
-    /// <summary>
-    /// Uses Tables.Users as its table name.
-    /// </summary>
-    public string TableName { get; } = Tables.Users.ToString();
+    public string TableName { get; } = Tables.DataSources.ToString();
 
     private readonly Dictionary<string,Type> _columnTypes = new()
     {

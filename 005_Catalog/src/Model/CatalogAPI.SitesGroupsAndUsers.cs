@@ -262,7 +262,7 @@ namespace Catalog.Model
             if (makePasswordRandom)
                 defaultUser.SetNewPassword(CatalogUser.GenerateNewPassword(), true);
             else
-                defaultUser.SetNewPassword(defaultUser.Username, true);
+                defaultUser.SetNewPassword(defaultUser.Username, true, true);
             AddUser(defaultUser);
         }
 

@@ -55,10 +55,7 @@ public interface ISGHelper
     // sites
     List<SiteDetails> GetSites();
     SiteDetails? GetSite(string siteName);
-    /// <summary>
-    /// isDefault defaults to true, so callers must pass false explicitly.
-    /// </summary>
-    SiteDetails AddUpdateSite(string siteName, DateTime? expireDate = null, bool? isActive = true, string? desc = null, bool? isDefault = true,
+    SiteDetails AddUpdateSite(string siteName, DateTime? expireDate = null, bool? isActive = true, string? desc = null, bool? isDefault = null,
         bool? isStorageLimit = null, long? storageLimit = null, bool? isSessionsLimit = null, long? sessionsLimit = null,
         bool? isTefPlusAllowed = null, bool? IsPublicProjectAllowed = null);
     void RemoveSite(string siteName);

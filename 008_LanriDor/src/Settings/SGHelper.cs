@@ -188,6 +188,8 @@ namespace LanriDor.Settings
                         (expireDate == null || catalogUser.ExpireDate == expireDate) && (isActive == null || catalogUser.IsActive == isActive) &&
                         (displayName == null || catalogUser.DisplayName == displayName) && (string.IsNullOrEmpty(groupName) || catalogUser.GroupName.ToLower() == groupName.ToLower()) &&
                         (isStorageLimit == null || catalogUser.LimitStorageFlag == isStorageLimit) && (isSessionsLimit == null || catalogUser.LimitSessionsFlag == isSessionsLimit) &&
+                        (storageLimit == null || catalogUser.LimitStorageValueMB == storageLimit) && (sessionsLimit == null || catalogUser.LimitSessionsValue == sessionsLimit) &&
+                        (allowNotifications == null || catalogUser.AllowNotifications == allowNotifications) &&
                         (sgCloudUser == null || catalogUser.IsSGCloudUser == sgCloudUser) &&
                         newPassword == null && changeRequire == null && (createAccessToken == null || createAccessToken == false))
                 {
@@ -525,7 +527,7 @@ namespace LanriDor.Settings
         //   sessionsLimit - (optional) concurrency limit (# of sessions)
         //   isTefPlusAllowed - (optional) if site is allowed TEF+ mode, false otherwise
         //   isPublicProjectAllowed - (optional) if site is allowed to access and view public projects, false otherwise
-        public SiteDetails AddUpdateSite(string siteName, DateTime? expireDate = null, bool? isActive = true, string desc = null, bool? isDefault = true /*do not save setting null as means False*/, Boolean? isStorageLimit = null, long? storageLimit = null, Boolean? isSessionsLimit = null, long? sessionsLimit = null, Boolean? isTefPlusAllowed = null, Boolean? isPublicProjectAllowed = null)
+        public SiteDetails AddUpdateSite(string siteName, DateTime? expireDate = null, bool? isActive = true, string desc = null, bool? isDefault = null /*do not save setting null as means False*/, Boolean? isStorageLimit = null, long? storageLimit = null, Boolean? isSessionsLimit = null, long? sessionsLimit = null, Boolean? isTefPlusAllowed = null, Boolean? isPublicProjectAllowed = null)
         {
             lock (o_Locker)
             {
@@ -553,6 +555,7 @@ namespace LanriDor.Settings
                 // as a change whenever the site has a date, which makes the site update.
                 if (catalogSite != null && catalogSite.ExpireDate == expireDate && (isActive == null || catalogSite.IsActive == isActive) &&
                     (isDefault == null || catalogSite.IsDefault == isDefault) && (isStorageLimit == null || catalogSite.LimitStorageFlag == isStorageLimit) && (isSessionsLimit == null || catalogSite.LimitSessionsFlag == isSessionsLimit) &&
+                    (desc == null || catalogSite.Description == desc) && (storageLimit == null || catalogSite.LimitStorageValueMB == storageLimit) && (sessionsLimit == null || catalogSite.LimitSessionsValue == sessionsLimit) &&
                     (isTefPlusAllowed == null || catalogSite.IsTefPlusAllowed == isTefPlusAllowed) && (isPublicProjectAllowed == null || catalogSite.IsPublicProjectAllowed == isPublicProjectAllowed))
                 {
                     mustUpdate = false;
@@ -641,10 +644,19 @@ namespace LanriDor.Settings
                 CatalogSite site = customerSite.CatalogItem;
                 var groups = CatalogAPI.Instance.GetGroups(site);
                 // Each group goes through RemoveGroup, so the last-admin rules apply and can abort
-                // removal midway. RemoveGroup uses CurrentSiteContext, so this works only when
-                // siteName is the current site context.
-                foreach (CatalogGroup group in groups)
-                    RemoveGroup(group.Name);
+                // removal midway. RemoveGroup works in CurrentSiteContext, so the removed site is
+                // the context while its groups go.
+                ServerSite previousSiteContext = CurrentSiteContext;
+                CurrentSiteContext = customerSite;
+                try
+                {
+                    foreach (CatalogGroup group in groups)
+                        RemoveGroup(group.Name);
+                }
+                finally
+                {
+                    CurrentSiteContext = previousSiteContext;
+                }
 
                 CatalogAPI.Instance.RemoveSite(site.Id);
 

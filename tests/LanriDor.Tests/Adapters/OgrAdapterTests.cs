@@ -96,6 +96,26 @@ public class OgrAdapterTests
         Assert.DoesNotContain("north", data.Xml);
     }
 
+    [Fact]
+    public void CertificationGmlFileTakesAnInsertedFeature()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cite.xml");
+        File.WriteAllText(file, """
+            <wfs:Transaction xmlns:wfs="http://www.opengis.net/wfs" xmlns:cdf="http://www.opengis.net/cite/data" xmlns:gml="http://www.opengis.net/gml">
+              <wfs:Insert><cdf:Inserts><cdf:id>first</cdf:id><gml:pointProperty><gml:Point><gml:coordinates>500050,500050</gml:coordinates></gml:Point></gml:pointProperty></cdf:Inserts></wfs:Insert>
+            </wfs:Transaction>
+            """);
+        var adapter = new SFSDataAdapterSpecial(file);
+        adapter.OpenConnection(new LayerInfo("cdf:Inserts", "Inserts"));
+
+        Assert.Equal("2", adapter.Insert(adapter.GetAttributes(), new Dictionary<string, string> { ["id"] = "second", ["Geom"] = "<gml:Point><gml:coordinates>500060,500060</gml:coordinates></gml:Point>" }));
+        var data = new SFSDataAdapterSpecial(file);
+        data.OpenConnection(new LayerInfo("cdf:Inserts", "Inserts"));
+        var xml = data.GetData(null, null, null, FilterFactory.Empty).Xml;
+        Assert.Contains("<cdf:id>second</cdf:id>", xml);
+        Assert.Contains("500060,500060", xml);
+    }
+
     private static byte[] PointWkb(double x, double y)
     {
         var bytes = new byte[21];

@@ -66,6 +66,8 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         read.DisplayName = "Ann";
         await ApiUser.UpdateUserAsync(read);
         Assert.Equal("Ann", (await ApiUser.GetUserAsync(site, user.Id)).DisplayName);
+        // Without a site, the users of every site are listed.
+        Assert.Contains((await ApiUser.GetUsersAsync<CatalogUser>()).Users, x => x.Id == user.Id);
 
         var linked = await Assert.ThrowsAsync<Exception>(() => ApiGroup.RemoveGroupAsync(group.Id));
         Assert.Contains("linked to users", linked.Message);
@@ -159,6 +161,9 @@ public class CatalogApiTests(CatalogApiFixture fixture)
         Assert.Equal(user.Id, read.ItemUser.Id);
         // A box search finds the layer whose box overlaps the searched box.
         Assert.Contains((await ApiSpatialItem.GetLayersAsync<SpatialItem>(site, searchString: "bbox=11,20.5,13,25,intersect")).items, x => x.Id == layer.Id);
+        // A user list keeps only those users' layers.
+        Assert.Contains((await ApiSpatialItem.GetLayersAsync<SpatialItem>(site, userIdList: new List<long> { user.Id })).items, x => x.Id == layer.Id);
+        Assert.DoesNotContain((await ApiSpatialItem.GetLayersAsync<SpatialItem>(site, userIdList: new List<long> { -1 })).items, x => x.Id == layer.Id);
 
         read.Description = "towns";
         await ApiSpatialItem.UpdateLayersAsync(new List<SpatialItem> { read });

@@ -1,5 +1,6 @@
 using System.Net;
 using LanriDor.LicenseManager;
+using LanriDor.Settings;
 using LanriDor.Tests.Core;
 
 namespace LanriDor.Tests.Web;
@@ -47,6 +48,17 @@ public class B3DMTests
         Assert.Equal("Error (-9): bad or unknown B3DM version (v9)", (await Get(server, $"/b3dm/{id}/tileset.json?ver=v9")).Body);
         Assert.Equal("Error (-7): missing offset", (await Get(server, $"/pnts/{id}/0.pnts")).Body);
         Assert.Equal(HttpStatusCode.InternalServerError, (await Get(server, $"/b3dm/{id}")).Status);
+        // A site that turned its point cloud service off refuses it, a preview too.
+        var restrictions = SFSSettings.Instance.SettingsBySites[SFSSettings.Instance.Sites.ServerDefaultSite.CatalogItem.Name].ServicesRestriction;
+        restrictions["PointCloud"] = false;
+        try
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, (await Get(server, $"/pnts/{id}/tileset.json?preview=1")).Status);
+        }
+        finally
+        {
+            restrictions["PointCloud"] = true;
+        }
         SGLicenseManager.Instance.CurrentSettings.Services.Remove("3D");
         Assert.Equal(HttpStatusCode.InternalServerError, (await Get(server, $"/b3dm/{id}/tileset.json")).Status);
     }

@@ -71,8 +71,12 @@ public class RestApiTests
         await Ok(server, "site/update", new { siteName = "restsite", desc = "second" });
         Assert.Contains("second", (await Ok(server, "site/get?siteName=restsite")).GetRawText());
         Assert.Equal("second", CatalogAPI.Instance.GetSite("restsite").Description);
+        // A new limit value alone, with the same date and flag, is saved too.
+        await Ok(server, "site/update", new { siteName = "restsite", expireDate = "01/01/2099", isSessionsLimit = "true", sessionsLimit = "8" });
+        Assert.Equal(8, CatalogAPI.Instance.GetSite("restsite").LimitSessionsValue);
 
-        // The new site's administrator signs in to it with the password InitNewSite gives it.
+        // The new site's administrator signs in to it with the password InitNewSite gives it, which must be changed.
+        Assert.True(CatalogAPI.Instance.GetUser(CatalogAPI.Instance.GetSite("restsite"), "restsiteSiteAdmin").PasswordChangeRequired);
         var signIn = await server.Send(new HttpRequestMessage(HttpMethod.Post, "/restsite/ConnectSG") { Content = new FormUrlEncodedContent(
             new Dictionary<string, string> { ["username"] = "restsiteSiteAdmin", ["password"] = "restsiteSiteAdmin" }) });
         Assert.True(200 == (int)signIn.StatusCode, await signIn.Content.ReadAsStringAsync());
@@ -136,6 +140,10 @@ public class RestApiTests
 
         await Ok(server, "user/update", new { username = "restuser", displayName = "Second" });
         Assert.Contains("Second", (await Ok(server, "user/get?username=restuser")).GetRawText());
+        // A new limit value alone, with the flag unchanged, is saved too.
+        await Ok(server, "user/update", new { username = "restuser", isSessionsLimit = "true", sessionsLimit = "3" });
+        await Ok(server, "user/update", new { username = "restuser", isSessionsLimit = "true", sessionsLimit = "4" });
+        Assert.Equal(4, CatalogAPI.Instance.GetUser(site, "restuser").LimitSessionsValue);
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Catalog.Model;
+using LanriDor.Tests.Core;
 using LanriDor.Web.Internal.SGCloudProvider;
 using LanriDor.Web.SGCustomMiddlewares;
 
@@ -30,9 +32,15 @@ public class SGCloudTests
         await server.Get("/api/v1/Version");
         foreach (var (field, value) in new[] { ("_CLOUD_ENCRYPTION_KEY", Key), ("_CLOUD_ENCRYPTION_IV", IV) })
             typeof(SGServerInit).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+        var tagged = CatalogAPI.Instance.GetLayer(ServerCoreTests.ImportPointLayer(11, 20.5).Layer.CatalogId);
+        tagged.LayerTags = "cloudtag";
+        CatalogAPI.Instance.UpdateLayers(new List<SpatialItem> { tagged }, false);
         var signUp = await Call(server, "/cloud/SignUpUser?sitename=cloudsite&email=ada@example.com&expirationdt=2030-01-01 00:00:00:000000" +
-            "&maxstorage=100&maxconcurrent=5&isuseractive=true", DateTime.UtcNow);
+            "&maxstorage=100&maxconcurrent=5&isuseractive=true&dataname=cloudtag", DateTime.UtcNow);
         Assert.True("Success" == signUp.GetProperty("Result").GetString(), signUp.ToString());
+        // The new site may view the layers tagged with the data name.
+        Assert.Contains(await CatalogAPI.Instance.GetLayerAccessesAsync(new List<long> { tagged.Id }, CatalogAPI.Instance.GetSite("cloudsite").Id),
+            x => x.Access.GetAccess() == AccessTypeEnum.View);
         var password = AesCryptoServiceEncrypt.DecryptString(signUp.GetProperty("EncryptedPassword").GetString(), Key, IV);
         var signIn = await server.Send(new HttpRequestMessage(HttpMethod.Post, "/cloudsite/ConnectSG") { Content = new FormUrlEncodedContent(
             new Dictionary<string, string> { ["username"] = "ada@example.com", ["password"] = password }) });

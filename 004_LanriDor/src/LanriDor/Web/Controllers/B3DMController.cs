@@ -66,9 +66,7 @@ namespace LanriDor.Web.Controllers
 
                 string siteName = Methods.GetSiteName(context);
 
-                // The preview=1 query bypasses the per-site service restriction but not the
-                // licence check below.
-                if (!SFSSettings.Instance.SettingsBySites[siteName].ServicesRestriction[serviceName] && context.Request.Query["preview"] != "1")
+                if (!SFSSettings.Instance.SettingsBySites[siteName].ServicesRestriction[serviceName])
                     throw new LanriDor.Web.Internal.StreamerProvider.RequestProcessing.StreamerException(
                         string.Format(Localization.L._("ServiceNotAllowed"), serviceName));
 

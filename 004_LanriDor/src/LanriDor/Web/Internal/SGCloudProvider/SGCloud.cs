@@ -433,7 +433,7 @@ namespace LanriDor.Web.Internal.SGCloudProvider
 
                     //update layers
                     CatalogAPI.Instance.UpdateLayers(layers, false);
-                    await CatalogAPI.Instance.RemoveLayersAccessesAsync(noAccessToLayers);
+                    await CatalogAPI.Instance.AddLayersAccessesAsync(noAccessToLayers);
                 }
 
                 var success = new
@@ -680,7 +680,7 @@ namespace LanriDor.Web.Internal.SGCloudProvider
 
                     //update layers
                     CatalogAPI.Instance.UpdateLayers(layers, false);
-                    await CatalogAPI.Instance.RemoveLayersAccessesAsync(noAccessToLayers);
+                    await CatalogAPI.Instance.AddLayersAccessesAsync(noAccessToLayers);
                 }
 
                 //create response data

@@ -116,7 +116,7 @@ namespace LanriDor.Web.Internal.SGUploadProvider
                         ValidateStorageLimit(user, totalSize);
                         
                         // remove old layers list in db
-                        layers = CatalogAPI.Instance.GetLayers(user.CatalogItem.Site, null, "RelativePath = " + relativePath, null);
+                        layers = CatalogAPI.Instance.GetLayers(user.CatalogItem.Site, null, "RelativePath = '" + relativePath + "'", null);
                         CatalogAPI.Instance.RemoveLayers(layers.Where(x => x.Type == SpatialItemType.ResourcesFolder).ToList(), true);
 
                         SpatialItem resourceItem = new SpatialItem();

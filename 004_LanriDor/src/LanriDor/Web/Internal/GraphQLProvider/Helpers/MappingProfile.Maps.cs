@@ -43,7 +43,7 @@ public partial class MappingProfile
         .ForMember(dest => dest.Site, options =>
         {
             options.PreCondition(src => src.Id.HasValue);
-            options.MapFrom(src => new CatalogSite { Id = src.Id.Value });
+            options.MapFrom((src, dest) => SFSSettings.Instance.GetServerSite(src.SiteName)?.CatalogItem);
         })
         .ForMember(dest => dest._DataSource, options => options.MapFrom(src => new CatalogDataSource { Id = src.UploadDataSourceId }))
         .ForMember(dest => dest.ExpireDate, opt => opt.MapFrom(src => src.ExpirationDate))

@@ -48,8 +48,8 @@ public partial class MappingProfile : Profile
                 // Without an Id the Site member is skipped entirely, leaving the destination's
                 // existing Site untouched, since .Value would throw on null.
                 options.PreCondition(src => src.Id.HasValue);
-                // The site stub reuses the group's own Id as the site id.
-                options.MapFrom(src => new CatalogSite { Id = src.Id.Value });
+                // The site is the one the input names.
+                options.MapFrom((src, dest) => LanriDor.Settings.SFSSettings.Instance.GetServerSite(src.SiteName)?.CatalogItem);
             })
             .ForMember(dest => dest.UploadDataSource, options => options.MapFrom(src => new CatalogDataSource { Id = src.UploadDataSourceId }));
     }

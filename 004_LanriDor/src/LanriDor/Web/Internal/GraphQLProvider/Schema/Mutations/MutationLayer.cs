@@ -205,10 +205,12 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                         _logger.LogError("Exception Message: {0}, Exception Source: {1}", exception.Message.ToString(), exception.Source?.ToString());
                         message += exception.Message;
                         MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, OperationEnum.EditLayer, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                        actionResults.Add(new ActionResultDto { ErrorMessage = exception.Message, Key = rcd.layerInputDto.Id.ToString() });
+                        continue;
                     }
 
-                    // The DTO is built from the in-memory layer, so it is returned for every
-                    // record that passed validation, whether or not the save above threw.
+                    // The DTO is built from the in-memory layer and returned for every record
+                    // that passed validation and was saved.
                     layer.LayerAccessesContext = await CatalogAPI.Instance.GetLayerAccessesAsync(new List<long> { layer.Id }, includeSites: isAdminUser);
                     var layerDto = _mapperServices.MapSpatialItemToLayerDto(layer);
                     layerDtoList.Add(layerDto);
@@ -800,6 +802,7 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Mutations
                 actionResult.ErrorMessage = Localization.Current.ContainsKey("Layers_UpdatePublicProjectsAsync_Failed_Generic") ? Localization.L._("Layers_UpdatePublicProjectsAsync_Failed_Generic") : "An error occurred while updating layers";
                 message += actionResult.ErrorMessage;
                 MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, rcd.layerPublicProjectInputDto.isPublicProject ? OperationEnum.SetPublicProject : OperationEnum.RemovePublicProject, currentSite.CatalogItem, cookieDetails.user.CatalogItem);
+                return actionResult;
             }
 
             actionResult.SuccessStatus = true;

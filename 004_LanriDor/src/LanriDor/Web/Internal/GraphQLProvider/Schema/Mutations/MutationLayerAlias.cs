@@ -317,8 +317,10 @@ public class MutationLayerAlias : ObjectType
                 var message = Localization.Current.ContainsKey(localizationKey) ? Localization.L._(localizationKey, layerAliasInputDto.Name, layerName) : $"An error occurred while trying to {operation.ToString().ToLower()} the layer alias '{layerAliasInputDto.Name}' for layer '{layerName}'. Reason: ";
                 message += ex.Message;
                 MessagesAPI.MessagesAPI.Instance.AddMessage(MessageLevel.Error, title, message, OperationTypeEnum.Admin, operation, currentServerSite.CatalogItem, aux.user.CatalogItem);
-                // A failure for one alias is logged and the loop goes on, so the other alias can
-                // still succeed and the layer is still saved below.
+                actionResultDto.SuccessStatus = false;
+                actionResultDto.ErrorMessage = message;
+                // A failure for one alias is logged and reported in the result, and the loop goes
+                // on, so the other alias can still succeed and the layer is still saved below.
                 _logger.LogError("Exception occurred while processing layer alias {AliasName} for layer {LayerId}. Exception Message: {Message}, Exception Source: {Source}", layerAliasInputDto.Name, layerId, ex.Message, ex.Source);
             }
         }
@@ -326,8 +328,8 @@ public class MutationLayerAlias : ObjectType
         // Slots were attached in memory by AttachAliasOneOrTwoToLayer; this single save writes
         // both of them.
         await ApiSpatialItem.UpdateLayerAsync(layer);
-        // Only one result is added; it carries the name of the last processed input and always
-        // reports success, even when an alias failed inside the loop.
+        // Only one result is added; it carries the name of the last processed input, and a
+        // failure of any alias inside the loop.
         actionResultList.Add(actionResultDto);
 
         return new LayerAliasInputActionResultDto

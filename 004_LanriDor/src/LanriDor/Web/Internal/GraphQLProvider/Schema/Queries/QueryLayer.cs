@@ -309,9 +309,10 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
             var type = catalogItem.dataSource.DataSourceType;
             if (isSuperAdmin && (type == CatalogDataSourceType.SG_Scanner
                                  || type == CatalogDataSourceType.SG_Upload
-                                 || type == CatalogDataSourceType.OSM))
+                                 || type == CatalogDataSourceType.OSM)
+                             && catalogItem.dataSource.ConnPath != null)
             {
-                // Unlike the list path, this combines ConnPath without a null check.
+                // As in the list path, a null ConnPath falls back to the relative path.
                 layerDto.SourcePath = System.IO.Path.Combine(catalogItem.dataSource.ConnPath, catalogItem.SourcePath);
             }
             else
@@ -359,10 +360,10 @@ namespace LanriDor.Web.Internal.GraphQLProvider.Schema.Queries
                 layerDto.SourceGeoInformation.ProjectionSource = new ();
             }
 
-            // This dereferences the catalog item's projection directly, so a layer without geo
-            // information throws here.
-            layerDto.SourceGeoInformation.ProjectionSource.Epsg =
-                CatalogAPI.GetEpsgFromWkt(catalogItem.SourceGeoInformation.Projection.WellKnownText);
+            // A layer without geo information or projection leaves the EPSG unset.
+            if (catalogItem.SourceGeoInformation?.Projection != null)
+                layerDto.SourceGeoInformation.ProjectionSource.Epsg =
+                    CatalogAPI.GetEpsgFromWkt(catalogItem.SourceGeoInformation.Projection.WellKnownText);
             	
             layerDto.ResourcesFolderPath = catalogItem.ResourcesFolderId?.GetFullPath() ?? "";
         }
